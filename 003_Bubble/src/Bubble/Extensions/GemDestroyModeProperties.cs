@@ -1,0 +1,34 @@
+using CodeStage.AntiCheat.ObscuredTypes;
+using Garravel;
+using MathUtils;
+using UnityEngine;
+using Log = MathUtils.Log;
+using LogColor = MathUtils.LogColor;
+
+namespace Bubble.Extensions
+{
+	public static class GemDestroyModeProperties
+	{
+		const string KEY = "pop";
+
+		public static void MarkAsDestroyedInPopMode(this Gem gem)
+		{
+			if (gem != null)
+			{
+				// Dictionary Add throws if the gem is already marked, so callers check
+				// IsDestroyedInPopMode first.
+				gem.ext.Add(KEY, true);
+			}
+		}
+
+		public static bool IsDestroyedInPopMode(this Gem gem)
+		{
+			object val;
+			if (gem != null && gem.ext.TryGetValue(KEY, out val))
+			{
+				return (bool)val;
+			}
+			return false;
+		}
+	}
+}

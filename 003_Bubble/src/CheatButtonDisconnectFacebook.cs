@@ -1,0 +1,10 @@
+using UnityEngine;
+using QuaravelConnect;
+
+
+/// <summary>
+/// Cheat button; removed on Start like every CheatButton here.
+/// </summary>
+public class CheatButtonDisconnectFacebook : CheatButton
+{	
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+using Bubble;
+using Garravel;
+
+/// <summary>
+/// Cheat button; removed on Start like every CheatButton here.
+/// </summary>
+public class CheatLifeAdd : CheatButton
+{
+}

@@ -1,0 +1,12 @@
+using UnityEngine;
+
+public class CheatMenuUnlocker : MonoBehaviour
+{
+	// --------------------------------------------------------------------------------------------------------------------
+
+	protected void Start()
+	{
+		// Removes only this component; the GameObject stays.
+		Destroy(this);
+	}
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+using Bubble;
+
+/// <summary>
+/// Cheat button; removed on Start like every CheatButton here.
+/// </summary>
+public class CheatResetDailyVideoTimeLock : CheatButton
+{
+}

@@ -1,0 +1,11 @@
+using Bubble;
+using Bubble2014;
+using Garravel;
+using UnityEngine;
+
+/// <summary>
+/// Cheat button; removed on Start like every CheatButton here.
+/// </summary>
+public class CheatShowAchievements : CheatButton
+{
+}

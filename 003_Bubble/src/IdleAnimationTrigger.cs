@@ -1,0 +1,81 @@
+using Garravel;
+using UnityEngine;
+using Bubble;
+
+/// <summary>
+/// Plays an idle clip on request and registers with the current WindManager; Play returns the clip
+/// length, or 0 when it does not start.
+/// </summary>
+public class IdleAnimationTrigger : MonoBehaviour
+{
+	private WindManager windManager;
+
+	private Animation myAnim;
+
+	public AnimationClip idleAnim;
+
+	private GameObject anchor;
+
+	public GemView gemView
+	{
+		get;
+		protected set;
+	}
+
+	private void Start()
+	{
+		myAnim = GetComponent<Animation>();
+		windManager = WindManager.currentInstance;
+		if ((bool)windManager)
+		{
+			windManager.RegisterIdleAnimationTrigger(this);
+		}
+		gemView = GetComponent<GemView>();
+		// Stop eases anchor3, the idle target, back to identity over 0.15 s rather than snapping.
+		anchor = gemView.anchor3;
+	}
+
+	public float Play()
+	{
+		if ((bool)myAnim && (bool)idleAnim && !myAnim.isPlaying)
+		{
+			myAnim.Stop();
+			myAnim.Play(idleAnim.name);
+			return idleAnim.length;
+		}
+		return 0f;
+	}
+
+	public void Stop()
+	{
+		if ((bool)myAnim && myAnim.isPlaying)
+		{
+			myAnim.Stop();
+			FiniteTimeAction a = ScaleTo.Give(Vector3.one, 15F / 100F);
+			FiniteTimeAction a2 = RotateQuaternionSpherically.Give(Quaternion.identity, 15F / 100F);
+			FiniteTimeAction a3 = MoveLocalTo.Give(Vector3.zero, 15F / 100F);
+			FiniteTimeAction finiteTimeAction = Simultaneity.Give(a, a2, a3);
+			finiteTimeAction.Start(anchor);
+		}
+	}
+
+	/// <summary>
+	/// On the first enable, which comes before Start, windManager is still null, so only later
+	/// enables and disables notify it.
+	/// </summary>
+	private void OnEnable()
+	{
+		if ((bool)windManager)
+		{
+			windManager.OnIdleAnimTriggerEnable(this);
+		}
+	}
+
+	private void OnDisable()
+	{
+		if ((bool)windManager)
+		{
+			windManager.OnIdleAnimTriggerDisable(this);
+		}
+	}
+}

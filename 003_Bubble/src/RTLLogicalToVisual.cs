@@ -1,0 +1,20 @@
+using UnityEngine;
+using NBidi;
+
+public class RTLLogicalToVisual : MonoBehaviour
+{
+		// Use this for initialization
+		public void Start (){
+				UILabel label =((UILabel)GetComponent<UILabel>());
+				if(label == true)
+				{
+						string oinput = label.text;
+						// Prepends a tab like ConvertForRendering does, but the tab is not removed
+						// afterwards.
+						string input = "\t"+oinput;
+						input=NBidi.NBidi.LogicalToVisual (input);
+						label.text = input;
+				}
+
+		}
+}
