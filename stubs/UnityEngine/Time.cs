@@ -1,0 +1,30 @@
+// Stand-in for the Unity engine (UnityEngine): Time, advanced by Host one frame at a time.
+namespace UnityEngine {
+	public static class Time {
+		internal static double timeValue, unscaledTimeValue;
+		static float delta, unscaledDelta, smoothDelta;
+
+		internal static void Advance(float step) {
+			frameCount++;
+			unscaledDelta = step;
+			delta = step * timeScale;
+			smoothDelta = smoothDelta == 0f ? delta : smoothDelta * 0.8f + delta * 0.2f;
+			unscaledTimeValue += step;
+			timeValue += delta;
+		}
+
+		public static float time { get { return (float)timeValue; } }
+		public static float deltaTime { get { return delta; } }
+		public static float smoothDeltaTime { get { return smoothDelta; } }
+		public static float unscaledTime { get { return (float)unscaledTimeValue; } }
+		public static float unscaledDeltaTime { get { return unscaledDelta; } }
+		/// <summary>The host's clock: the unscaled time of the frames run so far.</summary>
+		public static float realtimeSinceStartup { get { return (float)unscaledTimeValue; } }
+		public static float timeSinceLevelLoad { get { return (float)timeValue; } }
+		public static float fixedDeltaTime { get; set; } = 0.02f;
+		public static float maximumDeltaTime { get; set; } = 0.333f;
+		public static float timeScale { get; set; } = 1f;
+		public static int frameCount { get; private set; }
+		public static int captureFramerate { get; set; }
+	}
+}

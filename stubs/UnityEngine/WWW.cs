@@ -1,0 +1,99 @@
+// Stand-in for the Unity engine (UnityEngine): WWW and WWWForm, doing real HTTP. Where $GAME_SERVER_URL is set (e.g.
+// http://127.0.0.1:5080), every http(s) request goes there instead, as GAME_SERVER_URL/<original host>/<original path>.
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace UnityEngine {
+	public sealed class WWWForm {
+		readonly List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
+		public Dictionary<string, string> headers { get { return new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }; } }
+		public void AddField(string fieldName, string value) { fields.Add(new KeyValuePair<string, string>(fieldName, value)); }
+		public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString()); }
+		public byte[] data {
+			get {
+				var sb = new StringBuilder();
+				foreach (var f in fields) {
+					if (sb.Length > 0) sb.Append('&');
+					sb.Append(WWW.EscapeURL(f.Key)).Append('=').Append(WWW.EscapeURL(f.Value));
+				}
+				return Encoding.UTF8.GetBytes(sb.ToString());
+			}
+		}
+	}
+
+	public class WWW : CustomYieldInstruction, IDisposable {
+		static readonly HttpClient client = new HttpClient();
+		readonly Task task;
+		byte[] responseBytes = new byte[0];
+		string errorText;
+		Dictionary<string, string> headers = new Dictionary<string, string>();
+
+		public WWW(string url) : this(url, null, null) { }
+		public WWW(string url, WWWForm form) : this(url, form.data, form.headers) { }
+		public WWW(string url, byte[] postData) : this(url, postData, null) { }
+		public WWW(string url, byte[] postData, Dictionary<string, string> headers) {
+			this.url = url;
+			task = Run(url, postData, headers);
+		}
+
+		/// <summary>Where a request for the URL really goes: the URL itself, or the stand-in server named by $GAME_SERVER_URL.</summary>
+		public static string Redirect(string url) {
+			var server = System.Environment.GetEnvironmentVariable("GAME_SERVER_URL");
+			Uri uri;
+			if (string.IsNullOrEmpty(server) || !Uri.TryCreate(url, UriKind.Absolute, out uri) || (uri.Scheme != "http" && uri.Scheme != "https")) return url;
+			return server.TrimEnd('/') + "/" + uri.Host + uri.PathAndQuery;
+		}
+
+		async Task Run(string url, byte[] postData, Dictionary<string, string> requestHeaders) {
+			try {
+				if (url.StartsWith("file://")) { responseBytes = System.IO.File.ReadAllBytes(new Uri(url).LocalPath); return; }
+				var request = new HttpRequestMessage(postData == null ? HttpMethod.Get : HttpMethod.Post, Redirect(url));
+				if (postData != null) request.Content = new ByteArrayContent(postData);
+				if (requestHeaders != null) {
+					foreach (var h in requestHeaders) {
+						if (!request.Headers.TryAddWithoutValidation(h.Key, h.Value) && request.Content != null) {
+							request.Content.Headers.Remove(h.Key);
+							request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
+						}
+					}
+				}
+				using (var response = await client.SendAsync(request).ConfigureAwait(false)) {
+					responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+					var h = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+					foreach (var pair in response.Headers) h[pair.Key.ToUpperInvariant()] = string.Join(",", pair.Value);
+					foreach (var pair in response.Content.Headers) h[pair.Key.ToUpperInvariant()] = string.Join(",", pair.Value);
+					h["STATUS"] = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
+					headers = h;
+					if (!response.IsSuccessStatusCode) errorText = (int)response.StatusCode + " " + response.ReasonPhrase;
+				}
+			} catch (Exception e) {
+				errorText = e.InnerException != null ? e.InnerException.Message : e.Message;
+			}
+		}
+
+		public string url { get; private set; }
+		public bool isDone { get { return task.IsCompleted; } }
+		public float progress { get { return isDone ? 1f : 0f; } }
+		public float uploadProgress { get { return isDone ? 1f : 0f; } }
+		public override bool keepWaiting { get { return !isDone; } }
+		public string error { get { return isDone ? errorText : null; } }
+		public byte[] bytes { get { return isDone ? responseBytes : new byte[0]; } }
+		public int bytesDownloaded { get { return bytes.Length; } }
+		public string text { get { return Encoding.UTF8.GetString(bytes); } }
+		public Dictionary<string, string> responseHeaders { get { return isDone ? headers : new Dictionary<string, string>(); } }
+		public Texture2D texture { get { var t = new Texture2D(2, 2); t.LoadImage(bytes); return t; } }
+		public Texture2D textureNonReadable { get { return texture; } }
+		public AssetBundle assetBundle { get { return null; } }
+		public AudioClip GetAudioClip(bool threeD) { return new AudioClip(); }
+		public AudioClip GetAudioClip(bool threeD, bool stream) { return new AudioClip(); }
+		public AudioClip GetAudioClip(bool threeD, bool stream, AudioType audioType) { return new AudioClip(); }
+		public void Dispose() { }
+
+		public static string EscapeURL(string s) { return Uri.EscapeDataString(s ?? ""); }
+		public static string EscapeURL(string s, Encoding e) { return EscapeURL(s); }
+		public static string UnEscapeURL(string s) { return Uri.UnescapeDataString(s ?? ""); }
+	}
+}
