@@ -266,7 +266,7 @@ public class EncryptedDataStore : IDataStore {
         try {
             // constructing data and converting to base 64
             AesCryptoServiceProvider aes = GCP ( ref key1 , ref key2 );
-            string data                 = JSON.Encode ( dataStore , useProperties : false , quotedNames : false );
+            string data                 = JSON.Encode ( dataStore , false , false );
             ICryptoTransform enc		= aes.CreateEncryptor ( aes.Key , aes.IV );
 
             string savePath				= GetStorePath(external);
