@@ -269,6 +269,37 @@ namespace Garravel
             }
         }
 
+        // use only instead of BaseAction.Finish() and BaseAction.Abort()
+        public static bool removeAction( BaseAction action )
+        {
+            return ActionManager.exists && instance.RemoveAction( action );
+        }
+
+        /// <summary>
+        /// Abort actions for specified GameObject (and specified tag, if specified).
+        /// </summary>
+        public static void AbortTarget( GameObject target, string tag = null )
+        {
+            if ( ActionManager.exists )
+            {
+                instance.Abort( target, tag );
+            }
+        }
+
+        /// <summary>
+        /// Abort every running action.
+        /// </summary>
+        public static void AbortAllActions()
+        {
+            if ( ActionManager.exists )
+            {
+                foreach ( BaseAction action in new List<BaseAction>( instance.currentActions.Values ) )
+                {
+                    action.Abort( 0 );
+                }
+            }
+        }
+
         void PauseComponent<T>() where T : Component
         {
             foreach ( var pair in currentActions )

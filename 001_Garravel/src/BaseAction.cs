@@ -174,6 +174,14 @@ namespace Garravel
             }
         }
         
+        /// <summary>
+        /// Abort action in whatever use it is now.
+        /// </summary>
+        public void Abort()
+        {
+            Abort( 0 );
+        }
+
         public void Step()
         {
             Step( Time.deltaTime );

@@ -1,5 +1,3 @@
-using GarravelHelpers;
-
 namespace Garravel
 {
 	using System;

@@ -1,5 +1,3 @@
-using GarravelHelpers;
-
 namespace Garravel
 {
 	/// <summary>

@@ -1,5 +1,4 @@
 using UnityEngine;
-using GarravelHelpers;
 
 namespace Garravel
 {
