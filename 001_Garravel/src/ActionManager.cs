@@ -208,9 +208,6 @@ namespace Garravel
                     {
                         if ( string.IsNullOrEmpty( tag ) || tag == action.tag )
                         {
-                            // After OnExit the action is no longer active, so the following
-                            // Abort(0) returns at its active check.
-                            action.OnExit();
                             actionsToAbort.Add( action );
                         }
                     }

@@ -56,6 +56,9 @@ namespace Garravel
             Color _white = Color.white;
             originalColor = _white;
             targetColor = _white;
+            targetWidget = null;
+            targetMaterial = null;
+            targetLight = null;
             base.Clean();
         }
         

@@ -91,6 +91,7 @@ namespace Garravel
 		public override void Step(float dt)
 		{
 			base.Step(dt);
+			previousInterval = innerAction.interval;
 			innerAction.Step(dt);
 
 			while (innerAction.isDone)
@@ -114,6 +115,7 @@ namespace Garravel
 
 				// The inner action is restarted on the same target for the next pass.
 				innerAction.OnEnter(target);
+				previousInterval = innerAction.interval;
 
 				if (dt > 0)
 				{
@@ -123,8 +125,6 @@ namespace Garravel
 				{
 					break;
 				}
-
-				previousInterval = innerAction.interval;
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace Garravel
 		{
 			base.OnEnter(newTarget);
 			innerAction.OnEnter(target);
-			// previousInterval records the inner action's interval at each start, which the
+			// previousInterval records the inner action's interval before each step, which the
 			// leftover-time calculation subtracts.
 			previousInterval = innerAction.interval;
 			count = 0;

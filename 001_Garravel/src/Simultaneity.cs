@@ -164,12 +164,15 @@ namespace Garravel
 					return;
 				}
 				FiniteTimeAction action = actions[i];
-				StepDebug(action);
 				// Children that finished earlier are skipped, so shorter children stay at their
 				// end state while longer ones run.
 				if (action.active)
 				{
 					action.Step(dt);
+					if (action.isDone && action.active)
+					{
+						action.OnExit();
+					}
 				}
 			}
 		}
