@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Garravel;
 using UnityEngine;
 using Xunit;
@@ -96,7 +97,7 @@ public class ActionTests
 	[Fact]
 	public void EveryEaseEndsWhereItsCurveEnds()
 	{
-		var movers = new System.Collections.Generic.Dictionary<EaseEnum, GameObject>();
+		var movers = new Dictionary<EaseEnum, GameObject>();
 		foreach (EaseEnum ease in Enum.GetValues(typeof(EaseEnum)))
 		{
 			movers[ease] = new GameObject(ease.ToString());
@@ -147,21 +148,25 @@ public class ActionTests
 	{
 		var go = new GameObject("aborted");
 		int holderAborts = 0, targetAborts = 0;
-		var holder = new ActionHolder();
-		holder.StartAction(MoveLocalBy.Give(Vector3.up, 1f).SetOnAbort(() => holderAborts++), go);
+		var holders = new List<ActionHolder>();
+		var move = holders.StartAction(MoveLocalBy.Give(Vector3.up, 1f).SetOnAbort(() => holderAborts++), go);
 		RotateBy.Give(new Vector3(0, 0, 90), 1f).SetOnAbort(() => targetAborts++).Start(go);
-		ScaleTo.Give(Vector3.one * 2, 1f).Start(go);
+		var scale = ScaleTo.Give(Vector3.one * 2, 1f).Start(go);
 		Host.RunFor(0.25f);
-		holder.CancelAction();
-		holder.CancelAction();
-		ActionManager.AbortTarget(go);
+		scale.pause = true;
+		holders.CancelAllActions();
+		move.Abort();
 		var position = go.transform.localPosition;
-		var scale = go.transform.localScale;
+		var scaled = go.transform.localScale;
 		Host.RunFor(0.25f);
 		Assert.Equal(1, holderAborts);
-		Assert.Equal(1, targetAborts);
-		Assert.False(holder.IsActive);
 		Assert.Equal(position, go.transform.localPosition);
-		Assert.Equal(scale, go.transform.localScale);
+		Assert.Equal(scaled, go.transform.localScale);
+		ActionManager.AbortTarget(go);
+		var angle = go.transform.localEulerAngles.z;
+		Host.RunFor(0.25f);
+		Assert.Equal(1, targetAborts);
+		Assert.Equal(angle, go.transform.localEulerAngles.z);
+		Assert.False(scale.active);
 	}
 }
