@@ -266,7 +266,7 @@ namespace Garravel
             }
         }
 
-        // use only instead of BaseAction.Finish() and BaseAction.Abort()
+        // use only from BaseAction.Finish() and BaseAction.Abort()
         public static bool removeAction( BaseAction action )
         {
             return ActionManager.exists && instance.RemoveAction( action );
