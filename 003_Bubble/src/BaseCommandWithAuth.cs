@@ -58,7 +58,7 @@ public abstract class BaseCommandWithAuth : Command
 
 		if (!string.IsNullOrEmpty(responseError))
 		{
-			errorCode = CommandErrorCode.InternetConnection;
+			errorCode = responseError.StartsWith("401") ? CommandErrorCode.AuthorizationError : CommandErrorCode.InternetConnection;
 			NotifyCommandFailAndCleanup();
 			yield break;
 		}

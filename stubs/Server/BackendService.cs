@@ -105,7 +105,10 @@ public sealed class BackendService {
 		var parts = call == "notification/send" ? new[] { Part("senderId", 2, 0, 1), Part("receiverId", 1, 0, 2) } : new[] { Part("userId", 2, 0, 1) };
 		var answer = Versioned();
 		answer["timestamp"] = now;
-		if (!Signed(request, call, user, parts)) return Error(answer, 401);
+		if (!Signed(request, call, user, parts)) {
+			status = 401;
+			return "unauthorized";
+		}
 		switch (call) {
 			case "shop/restartLimits":
 				restocked[user] = now;

@@ -1,4 +1,5 @@
 using System.Collections;
+using ChallengeControllerInternals;
 using Garravel;
 using System.Collections.Generic;
 
@@ -38,6 +39,10 @@ namespace NotificationsControllerInternals {
 
         protected override void HandleResponseObject(object responseObject) {
             base.HandleResponseObject(responseObject);
+            if (this.errorCode != CommandErrorCode.NoError) {
+                NotifyCommandFailAndCleanup();
+                return;
+            }
 
             IDictionary response = (IDictionary)responseObject;
             IList limits = (IList)response["limits"];
@@ -65,6 +70,7 @@ namespace NotificationsControllerInternals {
                     activeLimits.Add(limit);
                 } 
             }
+            NotifyCommandSuccessAndCleanup();
         }
     }
 }
