@@ -11,5 +11,13 @@ namespace Garravel
 		{
 			return (GameObject)Object.Instantiate(prefab, parent != null ? parent.transform : null, false);
 		}
+
+		/// <summary>
+		/// The first component of the object that implements the interface T, or null.
+		/// </summary>
+		public static T GetComponentByInterface<T>(this GameObject gameObject) where T : class
+		{
+			return gameObject.GetComponent(typeof(T)) as T;
+		}
 	}
 }

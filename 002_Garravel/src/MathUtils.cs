@@ -7,6 +7,18 @@ namespace Garravel
 	/// </summary>
 	public static class MathUtils
 	{
+		#region Vectors
+
+		/// <summary>
+		/// The vector with each component made non-negative.
+		/// </summary>
+		public static Vector2 Abs(Vector2 v)
+		{
+			return new Vector2(Mathf.Abs(v.x), Mathf.Abs(v.y));
+		}
+
+		#endregion
+
 		#region Bezier
 
 		/// <summary>

@@ -70,6 +70,7 @@ namespace UnityEngine {
 		#region Frames
 		public static void RunFrame() {
 			Time.Advance(frameTime);
+			Input.NextFrame();
 			var snapshot = behaviours.ToArray();
 			foreach (var b in snapshot) {
 				if (!b.started && b.isActiveAndEnabled && b.awoken) {
@@ -84,6 +85,9 @@ namespace UnityEngine {
 			StepCoroutines(true);
 			RunDestroys();
 		}
+
+		/// <summary>Presses the key for the next frame: Input.GetKeyDown answers true during it.</summary>
+		public static void PressKey(KeyCode key) { Input.Press(key); }
 
 		public static void RunFrames(int count) { for (int i = 0; i < count; i++) RunFrame(); }
 
