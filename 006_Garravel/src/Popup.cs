@@ -62,7 +62,7 @@ public class Popup : MonoBehaviour {
    }
 
    /// <summary>
-   /// Each read with a class name set creates a new provider instance; the resolved Type, null
+   /// The provider is created on the first read with a class name set; the resolved Type, null
    /// included, is cached per name in the static map, so a bad name is looked up only once but logs
    /// an error on every read.
    /// </summary>
@@ -82,7 +82,7 @@ public class Popup : MonoBehaviour {
             if(t != null)
             {
                // Activator needs a public parameterless constructor on the named type.
-               _customTweenProvider = Activator.CreateInstance(t) as IPopupTweenProvider;
+               _customTweenProvider = _customTweenProvider ?? Activator.CreateInstance(t) as IPopupTweenProvider;
                if(_customTweenProvider == null)
                {
                   Debug.LogError("Invalid custom tween provider class name - type exists but doesn't implements IPopupTweenProvider.");
@@ -210,6 +210,7 @@ public class Popup : MonoBehaviour {
    /// if it has a PoolElement, otherwise destroys it.
    /// </summary>
    public virtual void RemoveSelf () {
+      popupManager = null;
       OnClosed ();
       var poolElement = GetComponent<PoolElement>();
       if(poolElement != null)
@@ -294,11 +295,14 @@ public class Popup : MonoBehaviour {
    //##############################################################################
 
    protected virtual void OnDestroy () {
-      // Drops subscribers so a destroyed popup keeps no listeners alive.
+      // Drops subscribers and the custom tween provider's objects, so a destroyed popup keeps nothing alive.
       onQueued = null;
       onShowed = null;
       onHiden = null;
       onClosed = null;
+      if (_customTweenProvider != null) {
+         _customTweenProvider.Cleanup ();
+      }
    }
 
    // This debug code will contribute to clean flow off state changes - showed -> hiding -> queued but wasn't showed etc

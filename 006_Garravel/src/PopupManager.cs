@@ -482,9 +482,8 @@ namespace Garravel
             else
             {
                 popup.shoulbBeClosed = true;
-                for (int i = 0, n = popup.childs.Count; i < n; i++)
+                foreach (var child in popup.childs.ToArray())
                 {
-                    var child = popup.childs[i];
                     MarkToClose(child, false, closeAll);
                 }
             }
@@ -682,7 +681,7 @@ namespace Garravel
                 try
                 {
                     var tweenProvider = popupNode.popup.customTweenProvider ?? popupTweenProvider;
-                    tweenProvider.Cancel(popupNode.popup.gameObject);
+                    tweenProvider.Cancel(popupNode.container);
                 }
                 catch (Exception e)
                 {

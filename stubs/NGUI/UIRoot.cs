@@ -68,17 +68,25 @@ public class UICamera : MonoBehaviour {
 public class UIAnchor : MonoBehaviour {
 	public enum Side { BottomLeft, Left, TopLeft, Top, TopRight, Right, BottomRight, Bottom, Center }
 
-	public Side side = Side.Center;
+	[SerializeField] Side mSide = Side.Center;
 	public bool runOnlyOnce = true;
 
+	/// <summary>Setting the side moves the object there at once.</summary>
+	public Side side { get { return mSide; } set { mSide = value; Place(); } }
+
 	void Update() {
+		Place();
+		if (runOnlyOnce) enabled = false;
+	}
+
+	void Place() {
 		var half = NGUITools.screenSize * 0.5f;
+		var side = mSide;
 		float x = side == Side.BottomLeft || side == Side.Left || side == Side.TopLeft ? -half.x
 			: side == Side.BottomRight || side == Side.Right || side == Side.TopRight ? half.x : 0f;
 		float y = side == Side.BottomLeft || side == Side.Bottom || side == Side.BottomRight ? -half.y
 			: side == Side.TopLeft || side == Side.Top || side == Side.TopRight ? half.y : 0f;
 		transform.position = new Vector3(x, y, transform.position.z);
-		if (runOnlyOnce) enabled = false;
 	}
 }
 
