@@ -34,6 +34,7 @@ public class UIPanel : UIRect, IPanel {
 	/// <summary>Rebuild the panel's draw calls: nothing is drawn here.</summary>
 	public void Refresh() { }
 	public void SetDirty() { }
+	public void FillAllDrawCalls() { }
 
 	void OnEnable() { list.Add(this); }
 	void OnDisable() { list.Remove(this); }

@@ -45,7 +45,7 @@ public class UISprite : UIBasicSprite, ISprite {
 		get { var s = mSprite; return s != null ? new Vector4(s.borderLeft, s.borderBottom, s.borderRight, s.borderTop) : Vector4.zero; }
 	}
 
-	public void SetSprite(string spriteName, bool resetSize) {
+	public void SetSprite(string spriteName, bool resetSize = false) {
 		this.spriteName = spriteName;
 		if (resetSize) MakePixelPerfect();
 	}
@@ -73,5 +73,8 @@ public class UIAtlas : MonoBehaviour {
 	public float pixelSize = 1f;
 	public bool premultipliedAlpha;
 
-	public UISpriteData GetSprite(string name) { return spriteList.Find(s => s.name == name); }
+	/// <summary>The atlas whose sprites this one shows instead of its own, if any.</summary>
+	public UIAtlas replacement { get; set; }
+
+	public UISpriteData GetSprite(string name) { return replacement != null ? replacement.GetSprite(name) : spriteList.Find(s => s.name == name); }
 }

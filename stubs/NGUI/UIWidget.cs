@@ -29,6 +29,11 @@ public abstract class UIRect : MonoBehaviour {
 public class UIWidget : UIRect, IWidget {
 	public enum Pivot { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
 
+	public delegate void OnDimensionsChanged();
+
+	/// <summary>Runs when the widget's size changes.</summary>
+	public OnDimensionsChanged onChange;
+
 	[SerializeField] protected Color mColor = Color.white;
 	[SerializeField] protected Pivot mPivot = Pivot.Center;
 	[SerializeField] protected int mWidth = 100;
@@ -61,9 +66,13 @@ public class UIWidget : UIRect, IWidget {
 	}
 
 	public void SetDimensions(int w, int h) {
-		mWidth = Mathf.Max(w, minWidth);
-		mHeight = Mathf.Max(h, minHeight);
+		w = Mathf.Max(w, minWidth);
+		h = Mathf.Max(h, minHeight);
+		if (w == mWidth && h == mHeight) return;
+		mWidth = w;
+		mHeight = h;
 		mChanged = true;
+		if (onChange != null) onChange();
 	}
 
 	public virtual void MarkAsChanged() { mChanged = true; }
