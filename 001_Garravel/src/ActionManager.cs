@@ -208,9 +208,6 @@ namespace Garravel
                     {
                         if ( string.IsNullOrEmpty( tag ) || tag == action.tag )
                         {
-                            // After OnExit the action is no longer active, so the following
-                            // Abort(0) returns at its active check.
-                            action.OnExit();
                             actionsToAbort.Add( action );
                         }
                     }
@@ -266,6 +263,37 @@ namespace Garravel
             if ( ActionManager.exists )
             {
                 instance.AddAction( action );
+            }
+        }
+
+        // use only from BaseAction.Finish() and BaseAction.Abort()
+        public static bool removeAction( BaseAction action )
+        {
+            return ActionManager.exists && instance.RemoveAction( action );
+        }
+
+        /// <summary>
+        /// Abort actions for specified GameObject (and specified tag, if specified).
+        /// </summary>
+        public static void AbortTarget( GameObject target, string tag = null )
+        {
+            if ( ActionManager.exists )
+            {
+                instance.Abort( target, tag );
+            }
+        }
+
+        /// <summary>
+        /// Abort every running action.
+        /// </summary>
+        public static void AbortAllActions()
+        {
+            if ( ActionManager.exists )
+            {
+                foreach ( BaseAction action in new List<BaseAction>( instance.currentActions.Values ) )
+                {
+                    action.Abort( 0 );
+                }
             }
         }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Garravel
 {
 	/// <summary>
-	/// Developer diagnostics: errors go to the Unity log, verbose lines to the game log.
+	/// Developer messages to the Unity log.
 	/// </summary>
 	public static class Dev
 	{
@@ -14,7 +14,7 @@ namespace Garravel
 
 		public static void VerboseLog(string message)
 		{
-			GameLog.Log(new[] { "dev" }, LogPriority.Verbose, message);
+			Debug.Log(message);
 		}
 	}
 }

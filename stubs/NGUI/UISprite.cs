@@ -75,6 +75,12 @@ public class UIAtlas : MonoBehaviour {
 
 	/// <summary>The atlas whose sprites this one shows instead of its own, if any.</summary>
 	public UIAtlas replacement { get; set; }
+	[SerializeField] Material material;
+
+	public virtual Material spriteMaterial {
+		get { return replacement != null ? replacement.spriteMaterial : material; }
+		set { material = value; }
+	}
 
 	public UISpriteData GetSprite(string name) { return replacement != null ? replacement.GetSprite(name) : spriteList.Find(s => s.name == name); }
 }

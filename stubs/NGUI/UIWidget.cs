@@ -33,6 +33,10 @@ public class UIWidget : UIRect, IWidget {
 
 	/// <summary>Runs when the widget's size changes.</summary>
 	public OnDimensionsChanged onChange;
+	public delegate void OnRenderCallback(Material mat);
+
+	/// <summary>Runs when the widget is drawn with its material; nothing is drawn here.</summary>
+	public OnRenderCallback onRender;
 
 	[SerializeField] protected Color mColor = Color.white;
 	[SerializeField] protected Pivot mPivot = Pivot.Center;
