@@ -5,11 +5,9 @@ using Garravel;
 using UnityEngine;
 
 public abstract class UIBasicSprite : UIWidget {
-	public enum Type { Simple, Sliced, Tiled, Filled, Advanced }
 	public enum FillDirection { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 	public enum AdvancedType { Invisible, Sliced, Tiled }
 
-	[SerializeField] protected Type mType = Type.Simple;
 	[SerializeField] protected FillDirection mFillDirection = FillDirection.Radial360;
 	[SerializeField] protected float mFillAmount = 1f;
 	[SerializeField] protected bool mInvert;

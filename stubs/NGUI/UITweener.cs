@@ -13,31 +13,27 @@ public abstract class UITweener : MonoBehaviour {
 	public float duration = 1f;
 	public List<EventDelegate> onFinished = new List<EventDelegate>();
 	float mFactor;
-	float mDirection = 1f;
 
 	/// <summary>How far the tween is, 0 at the start and 1 at the end.</summary>
 	public float tweenFactor { get { return mFactor; } set { mFactor = Mathf.Clamp01(value); } }
 
 	void Update() {
-		mFactor += duration > 0f ? mDirection * Time.deltaTime / duration : mDirection;
-		if (mFactor >= 1f || mFactor <= 0f) {
-			mFactor = Mathf.Clamp01(mFactor);
-			Sample(mFactor, true);
-			enabled = false;
-			var previous = current;
-			current = this;
-			EventDelegate.Execute(onFinished);
-			current = previous;
-		} else {
+		mFactor = duration > 0f ? mFactor + Time.deltaTime / duration : 1f;
+		if (mFactor < 1f) {
 			Sample(mFactor, false);
+			return;
 		}
+		mFactor = 1f;
+		Sample(1f, true);
+		enabled = false;
+		var previous = current;
+		current = this;
+		EventDelegate.Execute(onFinished);
+		current = previous;
 	}
 
 	/// <summary>Plays on from where it is towards the end.</summary>
-	public void PlayForward() {
-		mDirection = 1f;
-		enabled = true;
-	}
+	public void PlayForward() { enabled = true; }
 
 	void Sample(float factor, bool isFinished) { OnUpdate(Ease(factor), isFinished); }
 
@@ -60,7 +56,6 @@ public abstract class UITweener : MonoBehaviour {
 		if (comp == null) comp = go.AddComponent<T>();
 		comp.duration = duration;
 		comp.mFactor = 0f;
-		comp.mDirection = 1f;
 		comp.enabled = true;
 		return comp;
 	}

@@ -33,6 +33,7 @@ public class UIWidget : UIRect, IWidget {
 
 	/// <summary>Runs when the widget's size changes.</summary>
 	public OnDimensionsChanged onChange;
+
 	public delegate void OnRenderCallback(Material mat);
 
 	/// <summary>Runs when the widget is drawn with its material; nothing is drawn here.</summary>
