@@ -6,7 +6,7 @@ namespace Garravel
 	public static class ReflectionUtils
 	{
 		/// <summary>
-		/// The type with this simple name (or full name) in any loaded assembly; null when none has it.
+		/// The type with this simple name in any loaded assembly; null when none has it.
 		/// </summary>
 		public static Type FindType(string name)
 		{
@@ -23,7 +23,7 @@ namespace Garravel
 				}
 				foreach (Type type in types)
 				{
-					if (type != null && (type.Name == name || type.FullName == name))
+					if (type != null && type.Name == name)
 					{
 						return type;
 					}

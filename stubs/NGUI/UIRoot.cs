@@ -6,7 +6,7 @@ using UnityEngine;
 public class UIRoot : MonoBehaviour {
 	public enum Scaling { PixelPerfect, Constrained, ConstrainedOnMobiles }
 
-	public static List<UIRoot> list = new List<UIRoot>();
+	static readonly List<UIRoot> list = new List<UIRoot>();
 
 	public Scaling scalingStyle = Scaling.PixelPerfect;
 	public int manualWidth = 1280;
@@ -25,8 +25,8 @@ public class UIRoot : MonoBehaviour {
 			float aspect = screen.x / screen.y;
 			if (scalingStyle == Scaling.Constrained || (scalingStyle == Scaling.ConstrainedOnMobiles && Application.isMobilePlatform)) {
 				float wantedAspect = (float)manualWidth / manualHeight;
-				if (fitWidth && (!fitHeight || wantedAspect > aspect)) return Mathf.RoundToInt(manualWidth / aspect);
-				return manualHeight;
+				bool byWidth = fitWidth != fitHeight ? fitWidth : fitWidth ? wantedAspect > aspect : wantedAspect < aspect;
+				return byWidth ? Mathf.RoundToInt(manualWidth / aspect) : manualHeight;
 			}
 			float height = Mathf.Clamp(screen.y, minimumHeight, maximumHeight);
 			if (shrinkPortraitUI && screen.y > screen.x) height /= aspect;
@@ -50,7 +50,7 @@ public class UICamera : MonoBehaviour {
 
 	public delegate void OnScreenResize();
 
-	public static List<UICamera> list = new List<UICamera>();
+	static readonly List<UICamera> list = new List<UICamera>();
 	public static OnScreenResize onScreenResize;
 	/// <summary>The touch being handled; none here, as no touches come in.</summary>
 	public static MouseOrTouch currentTouch;
