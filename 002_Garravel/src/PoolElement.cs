@@ -17,7 +17,7 @@ namespace Garravel
 		{
 			if (pool != null)
 			{
-				pool.ReturnInstance(prefab, gameObject);
+				pool.ReturnInstance(prefab, gameObject, pool.transform);
 			}
 			else
 			{
