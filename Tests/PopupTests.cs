@@ -33,7 +33,7 @@ public class PopupTests
 		ApplicationUtils.Initialize();
 	}
 
-	Popup Make(string name, PopupPriority priority = PopupPriority.Normal)
+	BackClosingPopup Make(string name, PopupPriority priority = PopupPriority.Normal)
 	{
 		var popup = new GameObject(name).AddComponent<BackClosingPopup>();
 		popup.priority = priority;
@@ -127,7 +127,7 @@ public class PopupTests
 		var parent = Make("parent");
 		parent.Show(manager);
 		var detached = Make("detached");
-		((BackClosingPopup)detached).detach = true;
+		detached.detach = true;
 		detached.Show(manager, parent);
 		var child = Make("child");
 		child.Show(manager, parent);
