@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -38,6 +39,28 @@ public class DataTests : IDisposable
 		return dataLibrary;
 	}
 
+	/// <summary>
+	/// Runs frames until the condition holds, for at most 10 s of real time (the requests are real HTTP).
+	/// </summary>
+	static bool Wait(Func<bool> condition)
+	{
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		while (!condition() && clock.Elapsed.TotalSeconds < 10)
+		{
+			Host.RunFrame();
+			Thread.Sleep(2);
+		}
+		return condition();
+	}
+
+	static Server.StandInServer StartServer()
+	{
+		var server = new Server.StandInServer();
+		server.Start(0);
+		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
+		return server;
+	}
+
 	[Fact]
 	public void ProgressIsReadBackAfterRestart()
 	{
@@ -69,5 +92,55 @@ public class DataTests : IDisposable
 		var elsewhere = Start();
 		Assert.Equal(2, corruptedSaves);
 		Assert.Equal(10, elsewhere.userData.gold.GetValue());
+	}
+
+	[Fact]
+	public void GameDataUpdateWritesTheNewDefinition()
+	{
+		using (var server = StartServer())
+		{
+			string plain = File.ReadAllText(GameDataFile.PlainPath);
+			server.Get<Server.BackendService>().Publish(plain.Replace("\"definition\": 1", "\"definition\": 2"));
+			string result = null;
+			var update = new UpdateGameDataCommand(BackendTargetName.Android, description, 65, 1, null, null, backend);
+			update.onDataUpdated += () => result = "updated";
+			update.onIsActual += () => result = "actual";
+			update.onFail += reason => result = reason.ToString();
+			update.Execute();
+			Assert.True(Wait(() => result != null));
+			Assert.Equal("updated", result);
+			Assert.True(File.Exists(ApplicationConstants.GetDownloadedGameDataPath()));
+			Assert.Equal(64, CodeStage.AntiCheat.ObscuredTypes.ObscuredPrefs.GetString("desc_hash").Length);
+
+			result = null;
+			var again = new UpdateGameDataCommand(BackendTargetName.Android, description, 65, 2, null, null, backend);
+			again.onDataUpdated += () => result = "updated";
+			again.onIsActual += () => result = "actual";
+			again.Execute();
+			Assert.True(Wait(() => result != null));
+			Assert.Equal("actual", result);
+		}
+	}
+
+	[Fact]
+	public void TimeCheckTrustsOnlyTheRightToken()
+	{
+		using (var server = StartServer())
+		{
+			bool? succeeded = null;
+			var check = new TimeSyncCommand("another salt");
+			check.onCommandSuccess += c => succeeded = true;
+			check.onCommandFail += c => succeeded = false;
+			check.Execute();
+			Assert.True(Wait(() => succeeded.HasValue));
+			Assert.False(succeeded.Value);
+
+			backend.CheckServerTime();
+			Assert.True(backend.IsTimeCheckInProgress);
+			Assert.True(Wait(() => !backend.IsTimeCheckInProgress));
+			Assert.False(backend.LastTimeCheckFail);
+			Assert.True(backend.IsLastKnownServerTimeConfident);
+			Assert.InRange(backend.ServerTimeOffset.TotalSeconds, -1, 1);
+		}
 	}
 }
