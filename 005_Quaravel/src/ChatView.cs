@@ -41,7 +41,7 @@ namespace Quaravel
             {
                 for(int i = 0; i < pAllowedHosts.Length; i++)
                 {
-                    _wrapper.WebView.AddHostFilter(pAllowedHosts[i], recursive:true);
+                    _wrapper.WebView.AddHostFilter(pAllowedHosts[i], pAllowFragments:true);
                 }
             }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Quaravel
 {
     /// <summary>
-    /// Talks to the remote subscriber service. Every fetch resolves to null (or FAILURE/false for
+    /// Talks to the remote subscriber service. Every fetch resolves to null (or Failed/false for
     /// submits) when the response is unsuccessful or not JSON, so callers must handle null rather
     /// than expect an exception.
     /// </summary>
@@ -140,7 +140,7 @@ namespace Quaravel
             Quaravel.JSON.JValue payload = new Quaravel.JSON.JValue(payloadDictionary);
 
             return _remote.SubmitAuthenticated(path, payload).Then(pNicknameResponse => {
-                return pNicknameResponse.IsSuccessful ? UpdateNicknameResult.SUCCESS : UpdateNicknameResult.FAILURE;
+                return pNicknameResponse.IsSuccessful ? UpdateNicknameResult.Success : UpdateNicknameResult.Failed;
             });
         }
 

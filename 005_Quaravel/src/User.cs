@@ -1,5 +1,4 @@
 using System;
-using Quaravel.Protocol;
 using Quaravel.JSON;
 
 namespace Quaravel

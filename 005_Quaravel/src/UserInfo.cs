@@ -1,8 +1,6 @@
 using System;
-using Quaravel.Protocol;
 using System.Collections.Generic;
 using Quaravel.JSON;
-using Quaravel.Transport;
 using UnityEngine;
 
 namespace Quaravel

@@ -49,6 +49,7 @@ namespace UnityEngine {
 		public static string version { get { return "1.0"; } }
 		public static string unityVersion { get { return "5.6.0f3"; } }
 		public static string bundleIdentifier { get { return "com.example.game"; } }
+		public static string productName { get { return "Bubble"; } }
 		public static int targetFrameRate { get; set; } = -1;
 		public static bool runInBackground { get; set; }
 

@@ -606,5 +606,19 @@ namespace Quaravel.Utilities {
 
             return mutableCopy;
         }
+
+        /// <summary>
+        /// A game link reads scheme://namespace/action?parameters; the namespace is the host.
+        /// </summary>
+        public static string ExtractNamespaceFromGameSpecificUri(System.Uri pUri) {
+            return pUri.Host;
+        }
+
+        /// <summary>
+        /// The path after the namespace, without its slashes.
+        /// </summary>
+        public static string ExtractQueryActionFromGameSpecificUri(System.Uri pUri, string pNamespace) {
+            return pUri.AbsolutePath.Trim('/');
+        }
     }
 }

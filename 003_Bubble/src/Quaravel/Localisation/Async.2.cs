@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 
-namespace Quaravel.Localisation {
+namespace Quaravel {
 	/// <summary>
 	/// Generic form of Async. The first Complete fixes the result, later calls are ignored, and
 	/// only one pending waiter is kept.
@@ -12,7 +12,7 @@ namespace Quaravel.Localisation {
 		T _result = default(T);
 		Action<T> _resultWaitCallback;
 		
-		public static Async<T> FromResult( T pSynchronousResult ) {
+		public static Async<T> MakePrecompleted( T pSynchronousResult ) {
 			var result = new Async<T>();
 			result.Complete( pSynchronousResult );
 			return result;

@@ -1,8 +1,9 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using Quaravel.Localisation;
 
-namespace Quaravel.Localisation {
+namespace Quaravel {
 	/// <summary>
 	/// A one-shot completion signal. Completing twice is ignored, and it holds only one waiter, so
 	/// a second Wait before completion replaces the first.
@@ -16,6 +17,10 @@ namespace Quaravel.Localisation {
 			Async result = new Async();
 			result.Complete();
 			return result;
+		}
+		
+		public static Async<T> MakePrecompleted<T>( T pResult ) {
+			return Async<T>.MakePrecompleted( pResult );
 		}
 		
 		public bool IsCompleted {

@@ -1,4 +1,3 @@
-using Quaravel.Utilities.JSON;
 using Callback = System.Action<string>;
 
 using UnityEngine;

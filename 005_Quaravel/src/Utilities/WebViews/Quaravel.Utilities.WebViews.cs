@@ -5,7 +5,7 @@ namespace Quaravel.Utilities.WebViews
     using System.Collections.Generic;
 
     using Quaravel.Utilities;
-    using Quaravel.Utilities.JSON;
+    using Quaravel.JSON;
     using System.IO;
 
     using Object = UnityEngine.Object;

@@ -1,7 +1,7 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-using Quaravel.Utilities.JSON;
+using Quaravel.JSON;
 
 namespace Quaravel.Utilities.WebViews
 {

@@ -1,0 +1,9 @@
+// Stand-in for the Unity engine (UnityEngine): Screen, a fixed portrait window of the desktop player.
+namespace UnityEngine {
+	public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4 }
+
+	public static class Screen {
+		public static int width { get { return 720; } }
+		public static ScreenOrientation orientation { get { return ScreenOrientation.Portrait; } }
+	}
+}
