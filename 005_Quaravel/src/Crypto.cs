@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using Quaravel.Utilities;
 
@@ -11,8 +10,7 @@ namespace Quaravel
     {
         public static string MD5(string pText)
         {
-            using (var md5 = System.Security.Cryptography.MD5.Create())
-                return md5.ComputeHash(Encoding.UTF8.GetBytes(pText)).ToHexString();
+            return Garravel.DataUtils.CalculateHashMD5(pText);
         }
 
         public static string HMACSHA1(string pMessage, string pKey)

@@ -172,7 +172,7 @@ namespace Quaravel.Http
         
         private HttpWebRequest CreateRequestWithData(HttpRequestData pRequestData)
         {
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create (new Uri(pRequestData.Url));
+            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create (new Uri(UnityEngine.WWW.Redirect(pRequestData.Url)));
             ((WebRequest)request).Method = pRequestData.Method.ToString();
             
             if(pRequestData.Headers != null)
