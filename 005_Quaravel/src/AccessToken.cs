@@ -30,8 +30,6 @@ namespace Quaravel
 
         public string TokenString { get { return _tokenString; } }
 
-        public DateTime ExpirationTime { get { return _expirationTime; } }
-
         public bool IsExpired { get { return _expirationTime <= DateTime.UtcNow; } }
 
         public bool IsValid { get { return !string.IsNullOrEmpty(_tokenString) && !IsExpired; } }

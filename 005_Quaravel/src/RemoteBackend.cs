@@ -173,11 +173,8 @@ namespace Quaravel
         internal AchievementInfo(JValue pAchievementData)
         {
             AchievementId = pAchievementData["id"].IntValue ?? -1;
-            Name = pAchievementData["name"].StringValue;
         }
 
         public int AchievementId { get; private set; }
-
-        public string Name { get; private set; }
     }
 }

@@ -85,11 +85,8 @@ namespace Quaravel
         internal Product(JValue pProductData)
         {
             ProductId = pProductData["id"].StringValue;
-            Price = pProductData["price"].StringValue;
         }
 
         public string ProductId { get; private set; }
-
-        public string Price { get; private set; }
     }
 }

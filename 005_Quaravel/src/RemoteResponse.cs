@@ -18,7 +18,6 @@ namespace Quaravel
         private Status _status;
         private JValue _payload;
         private TextureContainer _textureContainer;
-        private Dictionary<string, string> _headers;
 
         public RemoteResponse(Status pStatus) : this(pStatus, (string)null, null) { }
 
@@ -33,14 +32,12 @@ namespace Quaravel
         {
             _status = pStatus;
             _payload = JValue.Parse(pPayload);
-            _headers = pHeaders;
         }
 
         public RemoteResponse(Status pStatus, TextureContainer pTextureContainer, Dictionary<string, string> pHeaders)
         {
             _status = pStatus;
             _textureContainer = pTextureContainer;
-            _headers = pHeaders;
         }
 
         public bool IsSuccessful { get { return _status == Status.Success; } }
@@ -52,7 +49,5 @@ namespace Quaravel
         public JValue Payload { get { return _payload; } }
 
         public TextureContainer TextureContainer { get { return _textureContainer; } }
-
-        public Dictionary<string, string> Headers { get { return _headers; } }
     }
 }

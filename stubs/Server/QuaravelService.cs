@@ -30,7 +30,7 @@ namespace Server
 			public long Id;
 			public string Name;
 			public bool Discoverable = true;
-			public HashSet<long> Members = new HashSet<long>(), Moderators = new HashSet<long>();
+			public HashSet<long> Members = new HashSet<long>();
 		}
 
 		/// <summary>A game event as received: who sent it, its type, name, targets and properties.</summary>
@@ -124,7 +124,7 @@ namespace Server
 				Group group;
 				if (!Groups.TryGetValue(long.Parse(m.Groups[1].Value), out group)) x.Answer(404, "{}");
 				else if (m.Groups[2].Value == "") Ok(x, GroupJson(group));
-				else Ok(x, new JsonObject { ["id"] = group.Id, ["members"] = new JsonArray(group.Members.Select(id => (JsonNode)MemberJson(Users[id], group)).ToArray()) });
+				else Ok(x, new JsonObject { ["id"] = group.Id, ["members"] = new JsonArray(group.Members.Select(id => (JsonNode)MemberJson(Users[id])).ToArray()) });
 			}
 			else if ((m = Regex.Match(x.Path, @"^v2/resource/group/(join|leave)$")).Success) JoinOrLeave(x, user, (long)body["groupId"], m.Groups[1].Value == "join");
 			else if (x.Path == "v2/resource/gameevent") ReceiveEvent(x, user, body);
@@ -282,8 +282,7 @@ namespace Server
 		JsonObject UserGroupsJson(User u)
 		{
 			var groups = Groups.Values.Where(g => g.Members.Contains(u.Id)).Select(g => (JsonNode)new JsonObject {
-				["id"] = g.Id, ["name"] = g.Name, ["discoverable"] = g.Discoverable, ["mod"] = g.Moderators.Contains(u.Id),
-				["admin"] = false, ["banned"] = false, ["silenced"] = false
+				["id"] = g.Id, ["name"] = g.Name, ["discoverable"] = g.Discoverable, ["mod"] = false, ["admin"] = false, ["banned"] = false, ["silenced"] = false
 			});
 			return new JsonObject { ["id"] = u.Id, ["hash"] = u.Login, ["nickname"] = u.Nickname, ["groups"] = new JsonArray(groups.ToArray()) };
 		}
@@ -293,9 +292,9 @@ namespace Server
 			return new JsonObject { ["id"] = g.Id, ["name"] = g.Name, ["subscribers"] = g.Members.Count, ["discoverable"] = g.Discoverable };
 		}
 
-		JsonObject MemberJson(User u, Group g)
+		JsonObject MemberJson(User u)
 		{
-			return new JsonObject { ["id"] = u.Id, ["nickname"] = u.Nickname, ["hash"] = u.Login, ["mod"] = g.Moderators.Contains(u.Id), ["admin"] = false, ["banned"] = false, ["silenced"] = false };
+			return new JsonObject { ["id"] = u.Id, ["nickname"] = u.Nickname, ["hash"] = u.Login, ["mod"] = false, ["admin"] = false, ["banned"] = false, ["silenced"] = false };
 		}
 
 		JsonObject Entries(IEnumerable<Score> scores)

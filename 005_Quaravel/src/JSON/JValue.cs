@@ -24,8 +24,6 @@ namespace Quaravel.JSON
         /// </summary>
         private readonly object _value;
 
-        public JValue() { }
-
         public JValue(string pValue) { _value = pValue; }
 
         public JValue(long pValue) { _value = pValue; }
