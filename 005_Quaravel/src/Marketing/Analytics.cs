@@ -17,11 +17,4 @@ namespace Quaravel.Marketing
         /// </summary>
         public abstract void Clear();
     }
-
-    public class AppsFlyerTracking
-    {
-        internal AppsFlyerTracking(DeltaDNAAnalytics pAnalytics)
-        {
-        }
-    }
 }
