@@ -56,7 +56,7 @@ public class QuaravelTests : IDisposable
 		var clock = Stopwatch.StartNew();
 		while (!done) {
 			Assert.True(clock.Elapsed.TotalSeconds < 10, "no answer");
-			Thread.Sleep(5);
+			Thread.Sleep(10);
 			Host.RunFrame();
 		}
 		return result;
