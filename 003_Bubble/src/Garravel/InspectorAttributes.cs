@@ -1,0 +1,70 @@
+using UnityEngine;
+
+namespace Garravel
+{
+	/// <summary>
+	/// Marks an inspector reference that must be set.
+	/// </summary>
+	public class NotEmptyReferenceAttribute : PropertyAttribute
+	{
+		public readonly string title;
+		public readonly string tooltip;
+
+		public NotEmptyReferenceAttribute(string title = null, string tooltip = null)
+		{
+			this.title = title;
+			this.tooltip = tooltip;
+		}
+	}
+
+	/// <summary>
+	/// Marks an inspector reference that may stay empty.
+	/// </summary>
+	public class OptionalReferenceAttribute : PropertyAttribute
+	{
+		public readonly string title;
+		public readonly string tooltip;
+
+		public OptionalReferenceAttribute(string title = null, string tooltip = null)
+		{
+			this.title = title;
+			this.tooltip = tooltip;
+		}
+	}
+
+	/// <summary>
+	/// The field can be edited in the inspector only while the bool field named by fieldName has
+	/// the given value.
+	/// </summary>
+	public class EditableIfAttribute : PropertyAttribute
+	{
+		public readonly string fieldName;
+		public readonly bool value;
+
+		public EditableIfAttribute(string fieldName, bool value)
+		{
+			this.fieldName = fieldName;
+			this.value = value;
+		}
+	}
+
+	/// <summary>
+	/// The string field picks a sprite of the atlas held in the field named by atlasFieldName.
+	/// </summary>
+	public class SpriteSelectorAttribute : PropertyAttribute
+	{
+		public readonly string atlasFieldName;
+
+		public SpriteSelectorAttribute(string atlasFieldName)
+		{
+			this.atlasFieldName = atlasFieldName;
+		}
+	}
+
+	/// <summary>
+	/// Shows the bool field in the inspector as a button.
+	/// </summary>
+	public class DisplayAsButtonAttribute : PropertyAttribute
+	{
+	}
+}
