@@ -89,3 +89,12 @@ public class Evt<T1, T2> : EvtBase<EvtDelegate<T1, T2>>
 			handler(arg1, arg2);
 	}
 }
+
+public class Evt<T1, T2, T3> : EvtBase<EvtDelegate<T1, T2, T3>>
+{
+	public static void Dispatch(string name, T1 arg1, T2 arg2, T3 arg3)
+	{
+		foreach (var handler in Handlers(name))
+			handler(arg1, arg2, arg3);
+	}
+}

@@ -7,7 +7,6 @@ using Bubble.Extensions.Lollon;
 using Bubble.Extensions.Mine;
 using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.UberGem;
-using Evt;
 using UnityEngine;
 
 public class ObjectiveParticlesMatchDetector : BubbleObjectBase, IDestroyFilter
@@ -173,7 +172,7 @@ public class ObjectiveParticlesMatchDetector : BubbleObjectBase, IDestroyFilter
         EvtDelegate particlesDelegate = () =>
         {
             // The objective update is dispatched 0.5 s after the particles begin.
-            Garravel.Delayed.Call(0.5f, () => { Evt.Evt<string>.Dispatch("ogmovde", (obstacle as INodeObject).key); });
+            Garravel.Delayed.Call(0.5f, () => { Evt<string>.Dispatch("ogmovde", (obstacle as INodeObject).key); });
             genericObjectiveParticles.Emit(relativePosition);
         };
 
@@ -210,7 +209,7 @@ public class ObjectiveParticlesMatchDetector : BubbleObjectBase, IDestroyFilter
 		{
 			gem.onDestroyBegin += () =>
 			{
-				Garravel.Delayed.Call(0.5f, () => { Evt.Evt<string>.Dispatch("ogmovde", gem.type); });
+				Garravel.Delayed.Call(0.5f, () => { Evt<string>.Dispatch("ogmovde", gem.type); });
 				genericObjectiveParticles.Emit(relativePosition);
 			};
 		}
@@ -220,7 +219,7 @@ public class ObjectiveParticlesMatchDetector : BubbleObjectBase, IDestroyFilter
 			{
 				// The type is read when destruction begins, not when the handler is registered.
 				var type = gem.type;
-				Garravel.Delayed.Call(0.5f, () => { Evt.Evt<string>.Dispatch("ogmovde", type); });
+				Garravel.Delayed.Call(0.5f, () => { Evt<string>.Dispatch("ogmovde", type); });
 
 				object o; 
 				gemTypeToParticles.TryGetValue(type, out o);

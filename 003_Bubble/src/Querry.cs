@@ -27,3 +27,14 @@ public class Querry<R, T1, T2> : EvtBase<QuerryDelegate<R, T1, T2>>
 		return answer;
 	}
 }
+
+public class Querry<R, T> : EvtBase<QuerryDelegate<R, T>>
+{
+	public static R Ask(string name, T arg)
+	{
+		var answer = default(R);
+		foreach (var responder in Handlers(name))
+			answer = responder(arg);
+		return answer;
+	}
+}

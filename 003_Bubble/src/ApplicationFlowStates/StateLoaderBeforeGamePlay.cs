@@ -264,7 +264,7 @@ namespace ApplicationFlowStates
             // theme number minus one.
             int worldThemeNumber = appManager == null ||
                 appManager.dataLibrary == null ||
-                appManager.dataLibrary.sessionData == null ? 1 : appManager.dataLibrary.sessionData.selectedWorldThemeNumber;
+                appManager.dataLibrary.sessionData == null ? 1 : (int)appManager.dataLibrary.sessionData.selectedWorldThemeNumber;
 
             if (worldThemeNumber <= 0)
             {

@@ -1,6 +1,5 @@
 using Bubble.Model;
 using CodeStage.AntiCheat.ObscuredTypes;
-using Evt;
 using Garravel;
 using Garravel.Ex;
 using Garravel.Gui;

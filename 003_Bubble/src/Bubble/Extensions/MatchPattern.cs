@@ -77,7 +77,7 @@ namespace Bubble.Extensions
     {
       get
       {
-        return scoreData != null ? scoreData.balloon : 1;
+        return scoreData != null ? (int)scoreData.balloon : 1;
       }
     }
 
@@ -477,27 +477,27 @@ namespace Bubble.Extensions
       {
         if (gem.GetIsLineDestroyer())
         {
-          return scoreData != null ? (frenzyMode ? scoreData.line_frenzy : scoreData.lineDestroyer) : 1;
+          return scoreData != null ? (int)(frenzyMode ? scoreData.line_frenzy : scoreData.lineDestroyer) : 1;
         }
         else if (gem.GetIsBomb())
         {
-          return scoreData != null ? (frenzyMode ? scoreData.bomb_frenzy : scoreData.bomb) : 1;
+          return scoreData != null ? (int)(frenzyMode ? scoreData.bomb_frenzy : scoreData.bomb) : 1;
         }
         else if (gem.GetIsPrism())
         {
-          return scoreData != null ? scoreData.prism : 1;
+          return scoreData != null ? (int)scoreData.prism : 1;
         }
         else if (gem.GetIsMine())
         {
-          return scoreData != null ? scoreData.mine : 1;
+          return scoreData != null ? (int)scoreData.mine : 1;
         }
         else if (gem.GetIsFish())
         {
-          return scoreData != null ? (frenzyMode ? scoreData.fish_frenzy : scoreData.fish) : 1;
+          return scoreData != null ? (int)(frenzyMode ? scoreData.fish_frenzy : scoreData.fish) : 1;
         }
         else if (gem.GetIsUber())
         {
-          return scoreData != null ? scoreData.freeBunny : 1;
+          return scoreData != null ? (int)scoreData.freeBunny : 1;
         }
       }
 
@@ -659,7 +659,7 @@ namespace Bubble.Extensions
           // skipped.
           if (!countedMines.Contains(gem) && !match.GetMatchLoose())
           {
-            var increment = scoreData != null ? scoreData.lollon : 1;
+            var increment = scoreData != null ? (int)scoreData.lollon : 1;
             count += increment;
 
             // score -> node

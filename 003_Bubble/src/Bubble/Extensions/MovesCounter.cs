@@ -1,6 +1,5 @@
 using System;
 using CodeStage.AntiCheat.ObscuredTypes;
-using Evt;
 using UnityEngine;
 
 namespace Bubble.Extensions
@@ -152,17 +151,17 @@ namespace Bubble.Extensions
 		public void OnEnter()
 		{
 			Evt<Board.LoopEndState>.Register("loopEnd", OnLoopEnd);
-			Evt.EvtBase<EvtDelegate>.Register(lockMovesEvent, LockMoves);
-			Evt.EvtBase<EvtDelegate>.Register(unlockMovesEvent, UnlockMoves);
-			Evt.EvtBase<EvtDelegate>.Register(incrementMoves, OnSwap);
+			EvtBase<EvtDelegate>.Register(lockMovesEvent, LockMoves);
+			EvtBase<EvtDelegate>.Register(unlockMovesEvent, UnlockMoves);
+			EvtBase<EvtDelegate>.Register(incrementMoves, OnSwap);
 		}
 
 		public void OnExit()
 		{
-			Evt.EvtBase<EvtDelegate>.Unregister(lockMovesEvent, LockMoves);
-			Evt.EvtBase<EvtDelegate>.Unregister(unlockMovesEvent, UnlockMoves);
+			EvtBase<EvtDelegate>.Unregister(lockMovesEvent, LockMoves);
+			EvtBase<EvtDelegate>.Unregister(unlockMovesEvent, UnlockMoves);
 			Evt<Board.LoopEndState>.Unregister("loopEnd", OnLoopEnd);
-			Evt.EvtBase<EvtDelegate>.Unregister(incrementMoves, OnSwap);
+			EvtBase<EvtDelegate>.Unregister(incrementMoves, OnSwap);
 			
 			// queries
 			EvtBase<QuerryDelegate<int>>.Unregister(getExtraMovesQuerry, GetExtraMoves);

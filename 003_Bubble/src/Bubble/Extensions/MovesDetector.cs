@@ -3,7 +3,6 @@ using System;
 using UnityEngine;
 using System.Collections;
 using Bubble.Extensions.Boosts;
-using Evt;
 using Garravel;
 using Bubble.Extensions.UberGem;
 using Bubble.Extensions.SpecialGems;
@@ -90,7 +89,7 @@ namespace Bubble.Extensions
 			patternComparer.OnEnter();
 
 			Evt<BoostController>.Register("boostHasBeenApplied", OnBoostActivate);
-			Evt.EvtBase<EvtDelegate>.Register("anim", ResetEnumeration);
+			EvtBase<EvtDelegate>.Register("anim", ResetEnumeration);
 			ResetEnumeration();
 		}
 
@@ -104,7 +103,7 @@ namespace Bubble.Extensions
 			}
 
 			Evt<Board.LoopEndState>.Unregister("loopEnd", OnLoopEnd);
-			Evt.EvtBase<EvtDelegate>.Unregister("anim", ResetEnumeration);
+			EvtBase<EvtDelegate>.Unregister("anim", ResetEnumeration);
 			Evt<BoostController>.Unregister("boostHasBeenApplied", OnBoostActivate);
 
 			board = null;

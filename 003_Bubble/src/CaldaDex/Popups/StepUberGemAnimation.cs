@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using Bubble;
 using Garravel;
-using StateMachine;
 
 namespace CaldaDex.Popups
 {

@@ -5,7 +5,6 @@ namespace CaldaDex.Popups
 	using System.Collections.Generic;
 	using Bubble;
 	using Garravel;
-	using StateMachine;
 
 	/// <summary>
 	/// Tutorial panel showing a swap, bursts, a refill, a counter dropping to zero and a whirlwind
