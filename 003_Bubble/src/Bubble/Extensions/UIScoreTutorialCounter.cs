@@ -315,7 +315,7 @@ namespace Bubble.Extensions
                             delayAction = DelayTime.Give(delayCounter + 0.25f + 0.125f);
                             var playSoundAction = Call.Give(() =>
                             {
-                                Bubble.SoundManager.instance.PlaySound(SoundType.ui_gameplay_star, 1, 1);
+                                SoundManager.instance.PlaySound(SoundType.ui_gameplay_star, 1, 1);
                             });
                             float fadeInDuration = 0.165f;
                             // 0.5 - 0.165 = 0.335 s of fade-out, so fade-in plus fade-out match

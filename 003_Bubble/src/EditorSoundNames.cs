@@ -1,0 +1,43 @@
+/// <summary>
+/// The voice clips of the editor character's dialogues (see EditorSounds).
+/// </summary>
+public enum EditorSoundNames
+{
+	EditorIntroPart1_1,
+	EditorIntroPart1_2,
+	EditorIntroPart1_3,
+	EditorIntroPart1_4,
+	EditorIntroPart1_5,
+	EditorIntroPart1_6,
+	EditorIntroPart1_7,
+	EditorIntroPart1_8,
+	EditorIntroPart1_9,
+	EditorIntroPart1_10,
+	EditorIntroPart2_1,
+	EditorIntroPart2_2,
+	EditorIntroPart2_3,
+	EditorIntroPart2_4,
+	EditorIntroPart2_5,
+	EditorIntroPart2_6,
+	EditorIntroPart2_7,
+	EditorIntroPart2_8,
+	EditorOutroPart1_1,
+	EditorOutroPart1_2,
+	EditorOutroPart1_3,
+	EditorOutroPart1_4,
+	EditorOutroPart1_5,
+	EditorOutroPart1_6,
+	EditorOutroPart1_7,
+	EditorOutroPart1_8,
+	EditorOutroPart1_9,
+	EditorOutroPart2_die1,
+	EditorOutroPart2_die2,
+	EditorOutroPart2_die3,
+	EditorOutroPart2_die4,
+	EditorOutroPart2_die5,
+	EditorOutroPart2_live1,
+	EditorOutroPart2_live2,
+	EditorOutroPart2_live3,
+	EditorOutroPart2_live4,
+	EditorOutroPart2_live5
+}

@@ -1,0 +1,5 @@
+public enum MusicType
+{
+	MAP_MUSIC,
+	GAME_MUSIC
+}
