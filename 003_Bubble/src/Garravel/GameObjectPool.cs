@@ -64,10 +64,19 @@ namespace Garravel
 			return stack;
 		}
 
-		private static GameObject NewInstance(GameObject prefab, Transform parent)
+		/// <summary>
+		/// A new instance; its PoolElement, if any, is told where to return.
+		/// </summary>
+		private GameObject NewInstance(GameObject prefab, Transform parent)
 		{
 			var instance = (GameObject)Instantiate(prefab, parent, false);
 			instance.name = prefab.name;
+			var element = instance.GetComponent<PoolElement>();
+			if (element != null)
+			{
+				element.pool = this;
+				element.prefab = prefab;
+			}
 			return instance;
 		}
 	}
