@@ -92,5 +92,21 @@ namespace Garravel
 		{
 			return new List<T>(gameObject.GetComponentsInChildren<T>(true));
 		}
+
+		/// <summary>
+		/// The object's sprite widget, or null.
+		/// </summary>
+		public static ISprite GetISprite(this GameObject gameObject)
+		{
+			return gameObject.GetComponentByInterface<ISprite>();
+		}
+
+		/// <summary>
+		/// Tells NGUI that the object has a new parent.
+		/// </summary>
+		public static void MarkParentAsChanged(this GameObject gameObject)
+		{
+			NGUITools.MarkParentAsChanged(gameObject);
+		}
 	}
 }

@@ -1,0 +1,9 @@
+using System;
+
+namespace Garravel
+{
+	[Serializable]
+	public class PairStringString : Pair<string, string>
+	{
+	}
+}

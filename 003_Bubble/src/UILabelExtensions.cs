@@ -1,0 +1,52 @@
+using Quaravel.Localisation;
+
+/// <summary>
+/// Puts text, localised or not, on NGUI labels.
+/// </summary>
+public static class UILabelExtensions
+{
+	public static void SetText(this UILabel label, string text)
+	{
+		label.text = text;
+	}
+
+	/// <summary>
+	/// The localised text made ready to draw on the label. NGUI labels break their lines themselves,
+	/// so the text is only converted for rendering (right-to-left languages).
+	/// </summary>
+	public static string WordWrap(LocalisedValueData data, UILabel label)
+	{
+		return LocalisationManager.Instance.ConvertForRendering(data.UnconvertedStringValue);
+	}
+
+	public static void SetLocalizationData(this UILabel label, LocalisedValueData data)
+	{
+		label.text = WordWrap(data, label);
+	}
+
+	/// <summary>
+	/// Shows the text of key, formatted with arguments.
+	/// </summary>
+	public static void SetLocalizationKey(this UILabel label, string key, params object[] arguments)
+	{
+		label.SetLocalizationData(LocalisationManager.Instance.GetTextValue(key, arguments));
+	}
+
+	/// <summary>
+	/// Shows the text of the first key that the language has; the last key when it has none.
+	/// </summary>
+	public static void SetLocalizationKeyVariants(this UILabel label, string[] keys, params object[] arguments)
+	{
+		var manager = LocalisationManager.Instance;
+		var key = keys[keys.Length - 1];
+		foreach (var variant in keys)
+		{
+			if (manager.HasTextValue(variant))
+			{
+				key = variant;
+				break;
+			}
+		}
+		label.SetLocalizationKey(key, arguments);
+	}
+}
