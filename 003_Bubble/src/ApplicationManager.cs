@@ -6,7 +6,6 @@ using Garravel;
 using Garravel.GameShop;
 using Garravel.Social;
 using GameMap;
-using GameSettings;
 using Quaravel;
 using Quaravel.Localisation;
 using UnityEngine;

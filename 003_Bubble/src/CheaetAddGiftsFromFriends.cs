@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Garravel;
-using QuaravelConnect;
 
 /// <summary>
 /// Unsafe cheat; removed on Start, so it never appears at runtime.

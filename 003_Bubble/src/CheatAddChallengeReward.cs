@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Bubble;
-using Bubble2014;
 using Garravel;
 
 /// <summary>

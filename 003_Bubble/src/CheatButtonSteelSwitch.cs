@@ -1,5 +1,4 @@
 using UnityEngine;
-using QuaravelConnect;
 using Bubble.Extensions.Obstacles;
 
 /// <summary>

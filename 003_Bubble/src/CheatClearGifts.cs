@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Garravel;
-using QuaravelConnect;
 
 /// <summary>
 /// Cheat button; removed on Start like every CheatButton here.

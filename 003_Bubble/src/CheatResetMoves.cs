@@ -2,7 +2,6 @@ using UnityEngine;
 
 using Bubble;
 using Garravel;
-using Garravel.GiftController;
 
 /// <summary>
 /// Cheat button; removed on Start like every CheatButton here.

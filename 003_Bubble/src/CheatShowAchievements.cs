@@ -1,5 +1,4 @@
 using Bubble;
-using Bubble2014;
 using Garravel;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 
 using Bubble;
-using Bubble2014;
 
 /// <summary>
 /// Cheat button; removed on Start like every CheatButton here.

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Quaravel;
-using Quaravel.AssetBundles;
-using Quaravel.Engagement;
 
 public static class Engagement
 {

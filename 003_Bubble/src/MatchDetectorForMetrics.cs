@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Bubble;
 using Bubble.Extensions;
-using Bubble.Extensions.Balloons;
 using Bubble.Extensions.Fish;
 using Bubble.Extensions.SpecialGems;
 using Bubble.Extensions.UberGem;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Bubble;
 using Garravel;
-using Garravel.Extensions;
 using UnityEngine;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using Ionic.Zlib;
-using CodeStage.AntiCheat.Utils;
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;
 

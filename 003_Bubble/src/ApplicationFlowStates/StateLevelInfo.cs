@@ -1,6 +1,5 @@
 using UnityEngine;
 using CaldaDex.Popups;
-using QuaravelHelpers;
 using Garravel;
 using GameMap;
 using Analytics;

@@ -3,9 +3,7 @@ namespace ApplicationFlowStates
     using Garravel;
     using UnityEngine;
     using UnityEngine.UI;
-    using DataStructs;
     using CodeStage.AntiCheat.ObscuredTypes;
-    using ActionManager;
     using CaldaDex.Popups;
 
     /// <summary>

@@ -3,7 +3,6 @@ namespace ApplicationFlowStates
     using Garravel;
     using UnityEngine;
     using UnityEngine.UI;
-    using DataStructs;
     using CaldaDex.Popups;
 
     /// <summary>

@@ -4,9 +4,7 @@ namespace ApplicationFlowStates
     using UnityEngine;
     using UnityEngine.UI;
     using CaldaDex.Popups;
-    using DataStructs;
     using CodeStage.AntiCheat.ObscuredTypes;
-    using ActionManager;
 
     /// <summary>
     /// Game-flow state for restoring lives: paid single life, paid full refill, rewarded video,

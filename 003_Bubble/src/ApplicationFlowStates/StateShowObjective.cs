@@ -1,7 +1,6 @@
 using System;
 using CaldaDex;
 using CaldaDex.Popups;
-using CaldaDexInternals;
 
 namespace ApplicationFlowStates
 {

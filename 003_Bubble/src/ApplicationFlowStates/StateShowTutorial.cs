@@ -1,6 +1,5 @@
 using System;
 using Bubble;
-using Bubble.Analytics;
 using CaldaDex;
 using CaldaDex.Popups;
 

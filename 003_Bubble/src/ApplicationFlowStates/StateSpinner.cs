@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Garravel;
 using CaldaDex.Popups;
-using CaldaDexInternals;
-using PokerPop;
 using UnityEngine;
 
 namespace ApplicationFlowStates

@@ -1,4 +1,3 @@
-using ApplicationFlowForGame;
 using Garravel;
 using Parse;
 using System.Collections;

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using Garravel;
-using Garravel.Extensions;
 
 namespace Bubble{
     /// <summary>

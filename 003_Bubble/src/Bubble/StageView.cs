@@ -4,7 +4,6 @@ using System.Text;
 using Bubble.Extensions.Boosts;
 using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.UberGem;
-using Garravel.Animation.Extra;
 using UberStrike.Effects;
 using UnityEngine;
 

@@ -5,7 +5,6 @@ using System;
 using Bubble.Extensions.Mine;
 using Bubble.Extensions.SpecialGems;
 using Bubble.Extensions.Fish;
-using Bubble.LevelRules.Restrictions;
 
 namespace Bubble
 {

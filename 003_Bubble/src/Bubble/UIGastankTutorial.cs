@@ -1,10 +1,6 @@
 using Bubble.Model;
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;
-using Garravel.Ex;
-using Garravel.Gui;
-using Garravel.Node;
-using CaldaDex.Model;
 using CaldaDex.Popups;
 using Parse;
 using System.Collections.Generic;

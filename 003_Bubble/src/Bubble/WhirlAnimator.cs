@@ -4,7 +4,6 @@ using Garravel;
 using UnityEngine;
 using Bubble.Extensions;
 using Bubble.Extensions.Obstacles;
-using Bubble.Extensions.WhirlController;
 
 namespace Bubble
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using Bubble2014;
 
 namespace ChallengeControllerInternals
 {

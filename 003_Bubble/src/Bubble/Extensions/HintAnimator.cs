@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MovesDetector;
 using Bubble.Extensions.UberGem;
 using UnityEngine;
 using Garravel;

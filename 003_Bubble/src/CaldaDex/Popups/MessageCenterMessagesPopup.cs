@@ -1,7 +1,5 @@
 using UnityEngine;
 using Garravel;
-using CaldaDex.Facebooks;
-using CaldaDex.Promos;
 using System.Collections.Generic;
 using System;
 

@@ -1,6 +1,5 @@
 using Garravel;
 using Garravel.Social;
-using CaldaDex.Gameplay;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

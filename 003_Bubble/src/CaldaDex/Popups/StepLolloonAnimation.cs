@@ -2,7 +2,6 @@ using System;
 using Garravel;
 using Bubble;
 using UnityEngine;
-using Garravel.Unity;
 
 namespace CaldaDex.Popups
 {

@@ -1,7 +1,6 @@
 using Garravel;
 using Bubble;
 using UnityEngine;
-using Garravel.Unity;
 using System;
 
 namespace CaldaDex.Popups
