@@ -55,7 +55,7 @@ namespace Bubble
 		{
 			if (debugSeeds) 
 			{
-				string st = Environment.StackTrace;
+				string st = System.Environment.StackTrace;
 				st = st.Replace ("\n", "; ");
 				st = Regex.Replace(st, @"/(([a-zA-Z0-9_\- ])+/)+", String.Empty);
 				int index = st.IndexOf("StartMatch3EngineLoop");
