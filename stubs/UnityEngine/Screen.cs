@@ -1,8 +1,11 @@
-// Stand-in for the Unity engine (UnityEngine): Screen, the player's window (a portrait phone screen unless set).
+// Stand-in for the Unity engine (UnityEngine): Screen, a fixed portrait window of the desktop player.
 namespace UnityEngine {
+	public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4 }
+
 	public static class Screen {
-		public static int width { get; set; } = 720;
-		public static int height { get; set; } = 1280;
-		public static float dpi { get; set; } = 320f;
+		public static int width { get { return 720; } }
+		public static int height { get { return 1280; } }
+		public static float dpi { get { return 320f; } }
+		public static ScreenOrientation orientation { get { return ScreenOrientation.Portrait; } }
 	}
 }
