@@ -43,4 +43,20 @@ public static class nGUIGameObjectHelpers
 			tween.enabled = false;
 		}
 	}
+
+	/// <summary>
+	/// Jumps the running tweens on the object and below it to their end, without their onFinished.
+	/// </summary>
+	public static void FinalizeUITweensInChilds(GameObject gameObject)
+	{
+		foreach (var tween in gameObject.GetComponentsInChildren<UITweener>(true))
+		{
+			if (tween.enabled)
+			{
+				tween.tweenFactor = 1f;
+				tween.Sample(1f, true);
+				tween.enabled = false;
+			}
+		}
+	}
 }

@@ -35,7 +35,7 @@ public abstract class UITweener : MonoBehaviour {
 	/// <summary>Plays on from where it is towards the end.</summary>
 	public void PlayForward() { enabled = true; }
 
-	void Sample(float factor, bool isFinished) { OnUpdate(Ease(factor), isFinished); }
+	public void Sample(float factor, bool isFinished) { OnUpdate(Ease(factor), isFinished); }
 
 	float Ease(float f) {
 		switch (method) {
