@@ -1,5 +1,6 @@
 using UnityEngine;
 using CaldaDex.Popups;
+using QuaravelHelpers;
 using Garravel;
 using GameMap;
 using Analytics;

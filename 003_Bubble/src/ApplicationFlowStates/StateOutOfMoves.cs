@@ -4,6 +4,7 @@ namespace ApplicationFlowStates
     using UnityEngine;
     using UnityEngine.UI;
     using CodeStage.AntiCheat.ObscuredTypes;
+    using ActionManager;
     using CaldaDex.Popups;
 
     /// <summary>

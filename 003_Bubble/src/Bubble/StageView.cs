@@ -4,6 +4,7 @@ using System.Text;
 using Bubble.Extensions.Boosts;
 using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.UberGem;
+using Garravel.Animation.Extra;
 using UberStrike.Effects;
 using UnityEngine;
 

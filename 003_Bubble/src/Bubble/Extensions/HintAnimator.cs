@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using MovesDetector;
 using Bubble.Extensions.UberGem;
 using UnityEngine;
 using Garravel;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Common;
 using I2.Loc;
 using UnityEngine;
 

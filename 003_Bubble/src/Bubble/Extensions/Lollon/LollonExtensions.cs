@@ -1,6 +1,7 @@
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;
 using MathUtils;
+using Pop;
 using UnityEngine;
 using Log = MathUtils.Log;
 using LogColor = MathUtils.LogColor;
