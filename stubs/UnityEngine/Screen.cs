@@ -5,7 +5,7 @@ namespace UnityEngine {
 	public static class Screen {
 		public static int width { get { return 720; } }
 		public static int height { get { return 1280; } }
-		public static float dpi { get { return 320f; } }
 		public static ScreenOrientation orientation { get { return ScreenOrientation.Portrait; } }
+		public static float dpi { get { return 320f; } }
 	}
 }
