@@ -25,7 +25,7 @@ public class QuaravelTests : IDisposable
 	{
 		TestWorld.Init();
 		server.Start(0);
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 		service = server.Get<QuaravelService>();
 		var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Resources.RootPath, "SoldeNoSettings.json")));
 		service.ClientKeys[(string)settings["ApplicationIdentifier"]] = (string)settings["ApplicationKey"];
@@ -35,7 +35,7 @@ public class QuaravelTests : IDisposable
 	public void Dispose()
 	{
 		if (connect != null) connect.Deauthorize();
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 		server.Stop();
 	}
 
