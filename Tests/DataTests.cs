@@ -57,7 +57,7 @@ public class DataTests : IDisposable
 	{
 		var server = new Server.StandInServer();
 		server.Start(0);
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 		return server;
 	}
 
