@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): the immediate-mode GUI styles. Nothing is drawn: a style holds its values.
+// Stand-in for the Unity engine (UnityEngine): the immediate-mode GUI and its styles. Nothing is drawn: a style holds its values.
 namespace UnityEngine {
 	public class RectOffset {
 		public RectOffset() { }
@@ -15,5 +15,9 @@ namespace UnityEngine {
 		public int fontSize { get; set; }
 		public RectOffset padding { get; set; } = new RectOffset();
 		public RectOffset margin { get; set; } = new RectOffset();
+	}
+
+	public static class GUI {
+		public static void Label(Rect position, string text) { }
 	}
 }

@@ -7,6 +7,8 @@ namespace UnityEngine {
 	public class Renderer : Component {
 		public bool enabled { get; set; } = true;
 		public Material material { get; set; }
+		public Material sharedMaterial { get { return material; } set { material = value; } }
+		public Bounds bounds { get; set; }
 	}
 
 	public class Light : Behaviour {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine): Resources, reading the files of Game/Resources (copied beside the program) as
-// TextAssets, and ScriptableObject assets from their JSON (<path>.asset.json: the serialized fields by name).
+// TextAssets, and ScriptableObject and Font assets from their JSON (<path>.asset.json: the serialized fields by name).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,7 +42,7 @@ namespace UnityEngine {
 			var dir = Path.Combine(RootPath, Path.GetDirectoryName(path) ?? "");
 			var name = Path.GetFileName(path);
 			if (!Directory.Exists(dir)) return null;
-			if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(Object)) {
+			if (typeof(ScriptableObject).IsAssignableFrom(type) || type == typeof(Font) || type == typeof(Object)) {
 				var asset = Path.Combine(dir, name + ".asset.json");
 				if (File.Exists(asset)) return ScriptableObject.FromJson(File.ReadAllText(asset), type);
 				if (type != typeof(Object)) return null;
@@ -65,6 +65,17 @@ namespace UnityEngine {
 				if (item != null && !result.Contains(item)) result.Add(item);
 			}
 			return result.ToArray();
+		}
+
+		/// <summary>The engine's own assets (e.g. the font Arial.ttf): one plain object each.</summary>
+		public static Object GetBuiltinResource(Type type, string path) {
+			Object builtin;
+			if (!loaded.TryGetValue("builtin:" + path, out builtin)) {
+				builtin = (Object)Activator.CreateInstance(type, true);
+				builtin.name = Path.GetFileNameWithoutExtension(path);
+				loaded["builtin:" + path] = builtin;
+			}
+			return builtin;
 		}
 
 		public static void UnloadAsset(Object assetToUnload) { }
