@@ -96,4 +96,16 @@ public class LocalisationTests : IDisposable
 		Assert.Equal(TextAnchor.MiddleRight, label.GetComponent<Text>().alignment);
 		Assert.Equal("Arabic", label.GetComponent<Text>().font.name);
 	}
+
+	[Fact]
+	public void DynamicFontDrawsTheGlyphsOfItsKeyAgainInTheNewLanguage()
+	{
+		var title = new GameObject("Title").AddComponent<DynamicFont>();
+		title.LocalisedKey = "common.ok_button";
+		var glyphs = title.transform.Find("Scaler/FontRenderer").GetComponent<MeshFilter>();
+		Assert.Equal(2 * 4, glyphs.sharedMesh.vertices.Length);
+
+		LocalisationManager.Instance.ChangeCulture(Arabic);
+		Assert.Equal(5 * 4, glyphs.sharedMesh.vertices.Length);
+	}
 }
