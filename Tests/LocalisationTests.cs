@@ -23,13 +23,13 @@ public class LocalisationTests : IDisposable
 		TestWorld.Init();
 		Host.dataPath = Path.Combine(TestWorld.DataPath, Guid.NewGuid().ToString("N"));
 		server.Start(0);
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 	}
 
 	public void Dispose()
 	{
 		Host.DestroyAll();
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 		server.Stop();
 		Host.dataPath = TestWorld.DataPath;
 	}
@@ -107,5 +107,13 @@ public class LocalisationTests : IDisposable
 
 		LocalisationManager.Instance.ChangeCulture(Arabic);
 		Assert.Equal(5 * 4, glyphs.sharedMesh.vertices.Length);
+	}
+
+	[Fact]
+	public void BuiltInJsonLocalisationGoesIntoNGUILocalization()
+	{
+		LocalizationExtension.LoadJSONLocalization();
+		Assert.Equal(new[] { "English", "Arabic" }, Localization.knownLanguages);
+		Assert.Equal(new[] { "OK", "موافق" }, Localization.mDictionary["common.ok_button"]);
 	}
 }

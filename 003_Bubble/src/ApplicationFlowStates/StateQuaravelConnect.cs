@@ -5,7 +5,6 @@ namespace ApplicationFlowStates
     using Quaravel;
     using CodeStage.AntiCheat.ObscuredTypes;
     using ActionManager;
-    using GarravelHelpers;
 
     /// <summary>
     /// Signs the player in and moves on once the sign-in callback fires.
