@@ -11,8 +11,7 @@ namespace UnityEngine {
 	public enum HorizontalWrapMode { Wrap, Overflow }
 
 	public struct CharacterInfo {
-		public int index, size, advance, minX, maxX, minY, maxY;
-		public FontStyle style;
+		public int advance, minX, maxX, minY, maxY;
 		public Vector2 uvBottomLeft, uvBottomRight, uvTopLeft, uvTopRight;
 	}
 
@@ -21,7 +20,7 @@ namespace UnityEngine {
 		public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
 		public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) {
 			int advance = (size + 1) / 2;
-			info = new CharacterInfo { index = ch, size = size, style = style, advance = advance, maxX = advance, maxY = size, uvTopLeft = Vector2.up, uvTopRight = Vector2.one, uvBottomRight = Vector2.right };
+			info = new CharacterInfo { advance = advance, maxX = advance, maxY = size, uvTopLeft = Vector2.up, uvTopRight = Vector2.one, uvBottomRight = Vector2.right };
 			return true;
 		}
 	}
@@ -30,8 +29,6 @@ namespace UnityEngine {
 
 	public class TextMesh : Component {
 		public string text { get; set; } = "";
-		public Font font { get; set; }
-		public int fontSize { get; set; }
 	}
 
 	public class Mesh : Object {
