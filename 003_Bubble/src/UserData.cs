@@ -287,10 +287,13 @@ public class UserData
 		}
 	}
 
+	/// <summary>
+	/// Whether the player was given the booster once its level was reached: the custom data flag
+	/// "booster_unlocked_" + name.
+	/// </summary>
 	public bool IsBoosterUnlocked(string name)
 	{
-		BoosterData booster = gameData.GetBooster(name);
-		return booster != null && booster.IsUnlocked(unlockedLevel.GetValue());
+		return GetCustomScalar<bool>("booster_unlocked_" + name);
 	}
 
 	/// <summary>
