@@ -276,7 +276,7 @@ namespace Bubble
                     {
                         if (childDestroy.node == node)
                         {
-                            DestroyObstacle(match, node, childDestroy.nObject as Extensions.BubbleObjectBase);
+                            DestroyObstacle(match, node, childDestroy.nObject as BubbleObjectBase);
                             break;
                         }
                     }
@@ -518,7 +518,7 @@ namespace Bubble
         /// previous key, it converts to that earlier look and is re-instantiated when the animation
         /// finishes.
         /// </summary>
-        private void DestroyObstacle(Match match, Node node, Extensions.BubbleObjectBase bObject)
+        private void DestroyObstacle(Match match, Node node, BubbleObjectBase bObject)
         {
             var obstacle = bObject as INodeObject;
             var obstacleBase = obstacle as IObstacleBaseBehaviour;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Aloha;
-using Aloha.Unity;
 using Garravel;
 using UnityEngine;
 using Mathf = UnityEngine.Mathf;

@@ -1,4 +1,3 @@
-using Aloha;
 using Garravel;
 using UnityEngine;
 using Color = UnityEngine.Color;

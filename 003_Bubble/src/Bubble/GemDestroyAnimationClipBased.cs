@@ -2,7 +2,7 @@ using System;
 
 namespace Bubble
 {
-	using GemFactory;
+	using GemFactory = Garravel;
 	using Garravel;
 	using UnityEngine;
 

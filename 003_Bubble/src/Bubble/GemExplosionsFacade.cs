@@ -1,7 +1,7 @@
 namespace Bubble
 {
 	using Extensions.SpecialGems;
-	using GemFactory;
+	using GemFactory = Garravel;
 	using Garravel;
 	using UnityEngine;
 

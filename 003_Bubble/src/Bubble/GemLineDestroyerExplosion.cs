@@ -3,7 +3,7 @@ namespace Bubble
 	using Extensions;
 	using Extensions.Fish;
 	using Extensions.SpecialGems;
-	using GemFactory;
+	using GemFactory = Garravel;
 	using Garravel;
 	using System.Collections.Generic;
 	using UnityEngine;

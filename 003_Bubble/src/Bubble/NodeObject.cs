@@ -66,6 +66,28 @@ namespace Bubble
 		{
 			get { return ext; }
 		}
+
+		/// <summary>
+		/// Takes on the state of obj, a definition or another object of the same kind. An object
+		/// that already had a key records the key it turns into in prevKeys, for the view to play
+		/// each change. Null marks the object destroyed.
+		/// </summary>
+		public virtual void SwitchTo(T obj)
+		{
+			if (obj == null)
+			{
+				_destroyed = true;
+				EvInt<T>.Notify(markAsDestroyedEvent, this, (T)this);
+				return;
+			}
+
+			base.SwitchTo(obj);
+			if (key != null)
+				_prevKeys.Add(obj.key);
+			key = obj.key;
+			_nextKey = obj._nextKey;
+			next = obj.next;
+		}
 		#endregion
 
 		#region INodeObject

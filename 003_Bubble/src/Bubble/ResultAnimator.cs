@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Result;
+using static Bubble.Result;
 
 namespace Bubble {
 	[RequireComponent (typeof (StageView))]

@@ -1,7 +1,6 @@
 using System;
 using Garravel;
 using Pool = Garravel.Pool;
-using EntityFSM;
 
 namespace Bubble
 {

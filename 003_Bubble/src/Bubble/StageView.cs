@@ -4,8 +4,6 @@ using System.Text;
 using Bubble.Extensions.Boosts;
 using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.UberGem;
-using Garravel.Animation.Extra;
-using UberStrike.Effects;
 using UnityEngine;
 
 namespace Bubble
@@ -43,7 +41,7 @@ namespace Bubble
 
         public Transform gemsGamera;
 
-        public Pool pool;
+        public Garravel.Pool pool;
         public UISprite selectView;
 
         public int nodesUnderCenter = 4;

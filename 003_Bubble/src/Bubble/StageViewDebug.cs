@@ -1,5 +1,4 @@
 using UnityEngine;
-using Garravel.State;
 using Garravel;
 using System.Collections;
 

@@ -5,7 +5,6 @@ using System;
 using Bubble.Extensions.Mine;
 using Bubble.Extensions.SpecialGems;
 using Bubble.Extensions.Fish;
-using Bubble.LevelRules.Restrictions;
 
 namespace Bubble
 {
@@ -326,7 +325,7 @@ namespace Bubble
             Gem otherGem = gemViewOther.gem;
             // Sets the non-fish gem's line direction from the swap axis before the animation
             // copies it onto the fish.
-            otherGem.SetLineDirection(directionIsHorizontal ? Match.DestroyType.directionHorizontal : Match.DestroyType.directionVertical);
+            otherGem.SetLineDirection(directionIsHorizontal ? Match.DestroyType.lineH : Match.DestroyType.lineV);
             float duration = lineAndFishAnimation.Play(stage, view1.gemView, view2.gemView, match, () =>
             {
                 // Runs inside the animation and turns the fish into a special fish carrying the

@@ -1,6 +1,5 @@
 using Garravel;
 using Pool = Garravel.Pool;
-using EntityFSM;
 
 namespace Bubble
 {

@@ -4,7 +4,7 @@ using Garravel;
 using UnityEngine;
 using Bubble.Extensions;
 using Bubble.Extensions.Obstacles;
-using Bubble.Extensions.WhirlController;
+using static Bubble.Extensions.WhirlController;
 
 namespace Bubble
 {

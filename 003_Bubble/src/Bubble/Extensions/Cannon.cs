@@ -1,7 +1,7 @@
 using Garravel;
 using System.Collections.Generic;
 using System;
-using CodeStage.AntiCheat;
+using ObscuredTypes = CodeStage.AntiCheat.ObscuredTypes;
 
 namespace Bubble.Extensions
 {

@@ -1,8 +1,6 @@
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;
 using UnityEngine;
-using Log = MathUtils.Log;
-using LogColor = MathUtils.LogColor;
 
 namespace Bubble.Extensions
 {

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Log = MathUtils.Log;
-using LogColor = MathUtils.LogColor;
 
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;

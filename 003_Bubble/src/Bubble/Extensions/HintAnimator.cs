@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MovesDetector;
+using static Bubble.Extensions.MovesDetector;
 using Bubble.Extensions.UberGem;
 using UnityEngine;
 using Garravel;

@@ -6,7 +6,6 @@ using CodeStage.AntiCheat.ObscuredTypes;
 using Bubble.Extensions.Mine;
 using Bubble.Extensions.Lollon;
 using Bubble.Extensions.Obstacles;
-using Bubble.Extensions.ChildDestroyers;
 using Bubble.Extensions.Fish;
 using Bubble.Extensions.UberGem;
 using System;
@@ -14,7 +13,6 @@ using System;
 namespace Bubble.Extensions
 {
   using SpecialGems;
-  using Behaviours;
 
   /// <summary>
   /// Scores each batch of destroyed matches and tracks the chain-reaction combo coefficient C

@@ -3,8 +3,6 @@ using Garravel;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Log = MathUtils.Log;
-using LogColor = MathUtils.LogColor;
 
 
 namespace Bubble.Extensions

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common;
-using I2.Loc;
 using UnityEngine;
 
 namespace Bubble.Extensions

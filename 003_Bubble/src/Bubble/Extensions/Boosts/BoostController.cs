@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using CodeStage.AntiCheat;
+using ObscuredTypes = CodeStage.AntiCheat.ObscuredTypes;
 using Bubble.Extensions.Fish;
 using Bubble.Extensions.Lollon;
 

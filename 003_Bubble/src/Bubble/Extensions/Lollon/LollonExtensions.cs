@@ -1,10 +1,6 @@
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;
-using MathUtils;
-using Pop;
 using UnityEngine;
-using Log = MathUtils.Log;
-using LogColor = MathUtils.LogColor;
 
 namespace Bubble.Extensions.Lollon
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Bubble.Extensions.Obstacles
 {
-	public interface IObstacleBaseBehaviour
+	public interface IObstacleBaseBehaviour : INodeObject
 	{
 		bool destroyed { get; }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.Remoting.Messaging;
 using Garravel;
 
 namespace Bubble.Extensions.Obstacles

@@ -21,7 +21,7 @@ namespace Bubble.Extensions.Obstacles
 		{
 			//events
 			EvtBase<EvtDelegate<Node, Dictionary<string, object>>>.Register("m3ObjAw", OnNodeCreate);
-			EvtBase<EvtDelegate<BubbleObjectBase>>.Register(ObstacleExtensionEvents.forceRemove, ForceRemove);
+			EvtBase<EvtDelegate<BubbleObjectBase>>.Register(forceRemove, ForceRemove);
 		}
 
 		/// <summary>
@@ -333,7 +333,7 @@ namespace Bubble.Extensions.Obstacles
 		public void OnExit()
 		{
 			EvtBase<EvtDelegate<Node, Dictionary<string, object>>>.Unregister("m3ObjAw", OnNodeCreate);
-			EvtBase<EvtDelegate<BubbleObjectBase>>.Unregister(ObstacleExtensionEvents.forceRemove, ForceRemove);
+			EvtBase<EvtDelegate<BubbleObjectBase>>.Unregister(forceRemove, ForceRemove);
 			
 			if(workers != null)
 			{

@@ -5,7 +5,6 @@ using Bubble.Extensions.Mine;
 namespace Bubble.Extensions.SpecialGems
 {
     using SpecialGems;
-    using Adapters;
 
     public static class SpecialProperties
     {

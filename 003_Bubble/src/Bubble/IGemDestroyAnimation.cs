@@ -1,0 +1,9 @@
+namespace Bubble
+{
+	/// <summary>
+	/// A gem's destroy effect (see GemDestroyAnimation).
+	/// </summary>
+	public interface IGemDestroyAnimation
+	{
+	}
+}

@@ -1,0 +1,55 @@
+using System;
+using Bubble.Extensions.Boosts;
+using UnityEngine;
+
+namespace Bubble
+{
+	/// <summary>
+	/// A booster's button on the board: shows how many the player has, and a click arms the
+	/// booster on the stage (or disarms it when it is armed).
+	/// </summary>
+	public class UIBoostButton : MonoBehaviour
+	{
+		public UILabel countLabel;
+		public GameObject activeLook;
+
+		public Action onDestroy;
+
+		private BoostController boost;
+		private bool active;
+
+		public void Initialize(BoostController boost)
+		{
+			this.boost = boost;
+			Deactivate();
+		}
+
+		public void OnClick()
+		{
+			if (boost == null || (!boost.tutorialBoostLevel && (boost.scalar == null || boost.scalar.GetValue() <= 0)))
+				return;
+
+			active = !active;
+			if (activeLook)
+				activeLook.SetActive(active);
+			Evt<BoostController, bool>.Dispatch("boostButtonActive", boost, active);
+		}
+
+		/// <summary>
+		/// Back to the idle look, showing the current count.
+		/// </summary>
+		public void Deactivate()
+		{
+			active = false;
+			if (activeLook)
+				activeLook.SetActive(false);
+			if (countLabel && boost != null && boost.scalar != null)
+				countLabel.text = boost.scalar.GetValue().ToString();
+		}
+
+		public void Clean()
+		{
+			boost = null;
+		}
+	}
+}

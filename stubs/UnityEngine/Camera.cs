@@ -1,0 +1,18 @@
+// Stand-in for the Unity engine (UnityEngine): an orthographic Camera that converts points between the world and its screen.
+namespace UnityEngine {
+	public class Camera : Behaviour {
+		/// <summary>Half the screen height in pixels, the player's fixed portrait window.</summary>
+		const float halfHeight = 640f;
+
+		public float orthographicSize = 1f;
+
+		public Vector3 WorldToScreenPoint(Vector3 position) {
+			var p = position - transform.position;
+			return new Vector3(p.x / orthographicSize * halfHeight, p.y / orthographicSize * halfHeight, p.z);
+		}
+
+		public Vector3 ScreenToWorldPoint(Vector3 position) {
+			return transform.position + new Vector3(position.x / halfHeight * orthographicSize, position.y / halfHeight * orthographicSize, position.z);
+		}
+	}
+}
