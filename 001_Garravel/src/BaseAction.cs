@@ -118,7 +118,7 @@ namespace Garravel
         /// Start action for target GameObject.
         /// </summary>
         /// <param name="newTarget">Target GameObject.</param>
-        public BaseAction Start( GameObject newTarget )
+        public BaseAction Start( GameObject newTarget = null )
         {
             // Starting on a locked target silently does nothing; the action is neither entered nor
             // registered.

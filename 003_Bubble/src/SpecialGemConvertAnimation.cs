@@ -1,6 +1,5 @@
 using Garravel;
 using Pool = Garravel.Pool;
-using EntityFSM;
 
 public class SpecialGemConvertAnimation : UnityEngine.MonoBehaviour
 {

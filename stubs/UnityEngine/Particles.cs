@@ -1,24 +1,39 @@
-// Stand-in for the Unity engine (UnityEngine): ParticleSystem, which holds whether it plays; nothing is simulated or drawn.
+// Stand-in for the Unity engine (UnityEngine): ParticleSystem, which holds its settings and whether it plays; nothing is simulated or drawn.
 namespace UnityEngine {
 	public class ParticleSystem : Component {
 		bool playing;
+		bool emissionEnabled = true;
+		MinMaxCurve emissionRate;
 
 		public struct MinMaxCurve {
 			public float constant;
 			public MinMaxCurve(float constant) { this.constant = constant; }
 		}
 
+		/// <summary>A handle on the system's emission settings, as in Unity: setting it changes the system.</summary>
 		public struct EmissionModule {
-			public MinMaxCurve rate;
+			readonly ParticleSystem system;
+			internal EmissionModule(ParticleSystem system) { this.system = system; }
+			public bool enabled { get { return system.emissionEnabled; } set { system.emissionEnabled = value; } }
+			public MinMaxCurve rate { get { return system.emissionRate; } set { system.emissionRate = value; } }
 		}
 
-		public EmissionModule emission;
+		public struct EmitParams {
+			public Vector3 position;
+			public Vector3 velocity;
+		}
+
+		public EmissionModule emission { get { return new EmissionModule(this); } }
+		public float time;
+		public uint randomSeed;
 		public bool isPlaying { get { return playing; } }
 		/// <summary>No particles are simulated, so none is alive.</summary>
 		public int particleCount { get { return 0; } }
 
 		public void Play() { playing = true; }
 		public void Stop() { playing = false; }
+		public void Clear() { }
 		public void Emit(int count) { }
+		public void Emit(EmitParams emitParams, int count) { }
 	}
 }

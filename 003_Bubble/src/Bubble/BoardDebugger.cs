@@ -110,7 +110,7 @@ namespace Bubble
         {
             string sPath = "";
             DateTime dtObject = DateTime.Now;
-            char dirSeparatorChar = Path.AltDirectorySeparatorChar;
+            char dirSeparatorChar = System.IO.Path.AltDirectorySeparatorChar;
             string separator = dirSeparatorChar.ToString();
             // Names files to the second, so two saves within the same second use the same path and
             // the second overwrites the first.

@@ -544,7 +544,7 @@ namespace Bubble
                             // The view mapping is removed before dispatching, so the obstacle is
                             // not treated as still present.
                             stage.viewByNodeObject.Remove(bObject);
-                            Evt<BubbleObjectBase, global::ObstacleView>.Dispatch((string)delegateInfo, bObject, obstacleView);
+                            Evt<BubbleObjectBase, ObstacleView>.Dispatch((string)delegateInfo, bObject, obstacleView);
                         }
                         else
                         {
@@ -1098,7 +1098,7 @@ namespace Bubble
                 obj.transform.localPosition = oldGemView.transform.localPosition;
             }
 
-            var moveAction = BezierSplineLocalMoveCubic.Give(path, time, bezierSpeedNormalized: 0f);
+            var moveAction = BezierSplineLocalMoveCubic.Give(path, time);
             var animGemView = gemView;
             // Every frame of the flight, the anchor's z is forced to -3 and the scale to one,
             // keeping the rocket drawn above the board.

@@ -193,7 +193,7 @@ namespace Bubble
             // Tinting to mid grey over the grow phase darkens the gem before it bursts.
             var tint = sprite ? TintTo.Give(color, GemBombExplosion.growingUpDuration) : null;
 
-            var spawn = tint == null ? scaleAction : Simultaneity.Give(
+            var spawn = tint == null ? (FiniteTimeAction)scaleAction : Simultaneity.Give(
                 scaleAction,
                 tint
             );

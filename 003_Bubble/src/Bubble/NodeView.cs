@@ -152,7 +152,7 @@ namespace Bubble
 			// Exact float compare: at 1.25 the grow step is skipped and the pulse starts directly.
 			if (gemView.transform.localScale.x != scaleTo)
 			{
-				currentAction = Sequence.Give(EaseElasticOut.Give(ScaleTo.Give(Vector3.one * scaleTo, durationUp, autoPivot: true)), Call.Give(delegate
+				currentAction = Sequence.Give(EaseElasticOut.Give(ScaleTo.Give(Vector3.one * scaleTo, durationUp)), Call.Give(delegate
 				{
 					// The callback can run after the component is destroyed; the Unity null check
 					// guards that.
@@ -201,7 +201,7 @@ namespace Bubble
 
 			if (gemView.transform.localScale.x != scaleTo)
 			{
-				currentAction = Sequence.Give(EaseExponentialOut.Give(ScaleTo.Give(Vector3.one * scaleTo, durationUp, autoPivot: true)), Call.Give(delegate
+				currentAction = Sequence.Give(EaseExponentialOut.Give(ScaleTo.Give(Vector3.one * scaleTo, durationUp)), Call.Give(delegate
 				{
 					if (this)
 						currentAction = null;
@@ -229,7 +229,7 @@ namespace Bubble
 
 			if (gemView.transform.localScale.x != 1f)
 			{
-				currentAction = Sequence.Give(EaseExponentialOut.Give(ScaleTo.Give(Vector3.one, 0.3f, autoPivot: true)), Call.Give(delegate
+				currentAction = Sequence.Give(EaseExponentialOut.Give(ScaleTo.Give(Vector3.one, 0.3f)), Call.Give(delegate
 				{
 					if (this)
 						currentAction = null;
@@ -261,7 +261,7 @@ namespace Bubble
 
 			CancelTween();
 
-			currentAction = RepeatForever.Give(Sequence.Give(EaseSine01Concave.Give(ScaleTo.Give(Vector3.one * scaleToSelected, durationUp, autoPivot: true)), EaseSine01Convex.Give(ScaleTo.Give(Vector3.one * scaleTo, durationUp, autoPivot: true)))).Start(gemView.gameObject);
+			currentAction = RepeatForever.Give(Sequence.Give(EaseSine01Concave.Give(ScaleTo.Give(Vector3.one * scaleToSelected, durationUp)), EaseSine01Convex.Give(ScaleTo.Give(Vector3.one * scaleTo, durationUp)))).Start(gemView.gameObject);
 			currentActionToken = currentAction.token;
 			currentAction.onAbort += delegate
 			{

@@ -612,7 +612,7 @@ namespace Bubble
                             };
 
                             Evt.Register<Result>("m3OnResult", del1);
-                            stage.DestroyMatch(match);
+                            stage.DestroyMatch(match, false);
                             Evt.Unregister<Result>("m3OnResult", del1);
                         }
                     };

@@ -160,7 +160,7 @@ namespace Bubble
             stageView.currentLowPosY = destinationY;
             stageView.UpdateVisibleArea();
             if (!onlyPresentation)
-                stageView.SetVisibleNodesEnabled(true);
+                stageView.SetVisibleNodesEnabled(true, false);
         }
 
         void OnNextSubLevel()

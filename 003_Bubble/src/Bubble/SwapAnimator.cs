@@ -373,7 +373,7 @@ namespace Bubble
             // important.
             prismAndSomething.transform.localPosition = !view1.gemView.gem.GetIsPrism() ? view2.transform.localPosition : view1.transform.localPosition;
 
-            float duration = prismAndSomething.Play(stage, view1.gemView, view2.gemView, match);
+            float duration = prismAndSomething.Play(stage, view1.gemView, view2.gemView, match, null);
 
             view1.Swap(view2);
 
@@ -472,7 +472,7 @@ namespace Bubble
             // cell with the smaller y.
             twoPrismsAnimation.transform.localPosition = ((horizontalDifference > 0) ? ((view1Position.x < view2Position.x) ? view1 : view2) : (view1Position.y < view2Position.y ? view1 : view2)).transform.localPosition;
 
-            float duration = twoPrismsAnimation.Play(stage, view1.gemView, view2.gemView, match);
+            float duration = twoPrismsAnimation.Play(stage, view1.gemView, view2.gemView, match, null);
             view1.Swap(view2);
 
             Delayed.Call(duration, () =>

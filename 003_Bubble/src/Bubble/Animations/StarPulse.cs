@@ -105,20 +105,20 @@ namespace Bubble.Animations {
 
 			// scale
 			{
-				float scaleChange = maxScale - minScale;
+				float scaleChange = this.maxScale - this.minScale;
 				// A channel is skipped when its max and min are effectively equal, so an unset
 				// channel never overrides the transform.
 				if (Mathf.Abs(scaleChange) > 1.435e-42f) {
-					float resultingMinScale = minScale + Random.Range(-minScaleVariance, minScaleVariance);
-					float resultingMaxScale = maxScale + Random.Range(-maxScaleVariance, maxScaleVariance);
+					float resultingMinScale = this.minScale + Random.Range(-minScaleVariance, minScaleVariance);
+					float resultingMaxScale = this.maxScale + Random.Range(-maxScaleVariance, maxScaleVariance);
 					// Scales multiply the current local scale, so re-enabling without resetting
 					// compounds the scale each time.
 					Vector3 v = myTransform.localScale;
 					Vector3 minScale = v * resultingMinScale;
 					Vector3 maxScale = v * resultingMaxScale;
 					myTransform.localScale = minScale;
-					FiniteTimeAction scaleMaxAction = ScaleTo.Give(maxScale, singlePulseDuration, false);
-					FiniteTimeAction scaleMinAction = ScaleTo.Give(minScale, singlePulseDuration, false);
+					ActionInterval scaleMaxAction = ScaleTo.Give(maxScale, singlePulseDuration, false);
+					ActionInterval scaleMinAction = ScaleTo.Give(minScale, singlePulseDuration, false);
 					pulseActions.Add(Sequence.Give(
 						EaseSineInOut.Give(scaleMaxAction),
 						EaseSineInOut.Give(scaleMinAction)
@@ -135,8 +135,8 @@ namespace Bubble.Animations {
 					Quaternion maxRotation = Quaternion.Euler(new Vector3(0f, 0f,
 						this.maxRotation + Random.Range(-maxRotationVariance, maxRotationVariance)));
 					myTransform.localRotation = minRotation;
-					FiniteTimeAction rotationMaxAction = RotateQuaternionSpherically.Give(maxRotation, singlePulseDuration, true);
-					FiniteTimeAction rotationMinAction = RotateQuaternionSpherically.Give(minRotation, singlePulseDuration, true);
+					ActionInterval rotationMaxAction = RotateQuaternionSpherically.Give(maxRotation, singlePulseDuration, true);
+					ActionInterval rotationMinAction = RotateQuaternionSpherically.Give(minRotation, singlePulseDuration, true);
 					pulseActions.Add(Sequence.Give(
 						EaseSineInOut.Give(rotationMaxAction),
 						EaseSineInOut.Give(rotationMinAction)
@@ -162,8 +162,8 @@ namespace Bubble.Animations {
 						Random.Range(-maxOffsetVariance.z, maxOffsetVariance.z)
 					);
 					myTransform.localPosition = minOffset;
-					FiniteTimeAction moveToMaxOffset = MoveLocalTo.Give(maxOffset, singlePulseDuration, false);
-					FiniteTimeAction moveToMinOffset = MoveLocalTo.Give(minOffset, singlePulseDuration, false);
+					ActionInterval moveToMaxOffset = MoveLocalTo.Give(maxOffset, singlePulseDuration, false);
+					ActionInterval moveToMinOffset = MoveLocalTo.Give(minOffset, singlePulseDuration, false);
 					pulseActions.Add(Sequence.Give(
 						EaseSineInOut.Give(moveToMaxOffset),
 						EaseSineInOut.Give(moveToMinOffset)

@@ -342,7 +342,7 @@ namespace Bubble.Extensions
         {
           // A prism that fired through a chain reaction, or with no source, also pays B for each
           // plain gem in its source's follow-up match.
-          if (match.sourceMatch.source == Match.DestroySource.chainReaction || match.sourceMatch.source == Match.DestroySource.none)
+          if (match.sourceMatch.source == Match.DestroySource.chainReaction || match.sourceMatch.source == Match.DestroySource.otherUserInteraction)
           {
             var indexedNodes2 = new List<Node>();
             points = M(match.sourceMatch, ref indexedNodes2) * B;
@@ -878,7 +878,7 @@ namespace Bubble.Extensions
 
     void EnumerateNodesToShuffle(System.Action<Node> action, bool noPredefined = false)
     {
-      foreach (var node in board.graph.array)
+      foreach (Node node in board.graph.array)
       {
         if (node != null && !node.spawner && !node.portal && !node.locked && !node.moveOutLocked)
         {
@@ -1013,7 +1013,7 @@ namespace Bubble.Extensions
       var nodes = new List<Node>();
       var gems = new List<Gem>();
 
-      foreach (var node in board.graph.array)
+      foreach (Node node in board.graph.array)
       {
         if (node != null && !node.spawner && !node.portal && !node.locked && !node.moveOutLocked && !node.moveInLocked)
         {
@@ -1083,7 +1083,7 @@ namespace Bubble.Extensions
     /// </summary>
     bool NoSpecialMoves()
     {
-      foreach (var node in board.graph.array)
+      foreach (Node node in board.graph.array)
       {
         if (node != null && !node.spawner && !node.portal && !node.locked && !node.moveOutLocked && !node.touchLocked)
         {

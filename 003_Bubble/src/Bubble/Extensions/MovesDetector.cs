@@ -140,7 +140,7 @@ namespace Bubble.Extensions
 		{
 			// After the board starts, only the current area's nodes are searched; before that, the
 			// whole graph is searched.
-			var currentNodes = board.started ? new NodeArray<Node>(board.graph.array.currentArray) : board.graph.nodes;
+			var currentNodes = board.started ? (IEnumerable<Node>)new NodeArray<Node>(board.graph.array.currentArray) : board.graph.nodes;
 			var patterns = groupFinder.FindAllMatches(currentNodes);
 			
 			FilterSpecialMoves(currentNodes, patterns);

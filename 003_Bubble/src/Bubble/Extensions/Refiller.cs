@@ -470,7 +470,7 @@ namespace Bubble.Extensions
 			}
 
 			// 5.
-			foreach ( var node in graph.array )
+			foreach ( Node node in graph.array )
 			{
 				if (node != null)
 				{

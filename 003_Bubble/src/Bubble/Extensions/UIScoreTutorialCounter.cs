@@ -290,9 +290,9 @@ namespace Bubble.Extensions
 
                             delayAction = DelayTime.Give(delayCounter);
                             var fadeInAction1 = FadeUISpriteTo.Give(1f, 0.05f);
-                            var scaleUpAction1 = EaseSinOut.Give(ScaleTo.Give(DEFAULT_STAR_SCALE * 2f, 0.25f, shownTransform: true));
+                            var scaleUpAction1 = EaseSinOut.Give(ScaleTo.Give(DEFAULT_STAR_SCALE * 2f, 0.25f));
                             var simulataneity1 = Simultaneity.Give(fadeInAction1, scaleUpAction1);
-                            var scaleDownAction1 = EaseSineInOut.Give(ScaleTo.Give(DEFAULT_STAR_SCALE, 0.25f, shownTransform: true));
+                            var scaleDownAction1 = EaseSineInOut.Give(ScaleTo.Give(DEFAULT_STAR_SCALE, 0.25f));
                             var fadeOutAction1 = FadeUISpriteTo.Give(0f, 0.05f);
                             var disablePulseStarAction = Call.Give(() =>
                             {
@@ -322,7 +322,7 @@ namespace Bubble.Extensions
                             // the 0.5 s scale-up running beside them.
                             float fadeOutDuration = STAR_NOTIFICATION_DURATION - fadeInDuration;
                             var fadeInAction2 = FadeUISpriteTo.Give(1f, fadeInDuration);
-                            var scaleUpAction2 = ScaleTo.Give(UnityEngine.Vector3.one * 1.5f, STAR_NOTIFICATION_DURATION, shownTransform: true);
+                            var scaleUpAction2 = ScaleTo.Give(UnityEngine.Vector3.one * 1.5f, STAR_NOTIFICATION_DURATION);
                             var fadeOutAction2 = FadeUISpriteTo.Give(0f, fadeOutDuration);
                             var simulataneity2 = Simultaneity.Give(Sequence.Give(playSoundAction, fadeInAction2, fadeOutAction2), scaleUpAction2);
                             var disableAchievedStarAction = Call.Give(() =>

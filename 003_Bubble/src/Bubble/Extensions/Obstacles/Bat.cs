@@ -4,7 +4,7 @@ using System;
 
 namespace Bubble.Extensions.Obstacles
 {
-	public class Bat : NodeObject<Bat>, IObstacleBaseBehaviour
+	public class Bat : NodeObject<Bat>, IObstacleBaseBehaviour, IObstacleObject<Bat>
 	{
 		/// <summary>
 		/// Movement is delegated; the Bat itself holds no movement logic and reports the delegate's
