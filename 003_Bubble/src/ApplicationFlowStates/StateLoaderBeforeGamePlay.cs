@@ -161,9 +161,8 @@ namespace ApplicationFlowStates
             }
 
             int unlockedLevel = dataLibrary.userData.unlockedLevel.GetValue();
-            // unlockedLevel is compared against the 0-based index. With unlockedLevel 3, indices 0
-            // to 3 (levels 1 to 4) pass.
-            if (levelIndex > unlockedLevel)
+            // unlockedLevel is 1-based: with unlockedLevel 3, indices 0 to 2 (levels 1 to 3) pass.
+            if (levelIndex >= unlockedLevel)
             {
                 onLoadFail.Perform();
                 routine = null;

@@ -161,6 +161,7 @@ namespace Bubble
 		public Gem(Gem gem, Node newParent)
 			: base(gem.key, gem._config) 
 		{
+			isDef = false;
 			SwitchTo(gem);
 
 			nextGemDefinitions = new List<Gem>();

@@ -63,7 +63,8 @@ namespace Bubble.Extensions
 						{
 							if (level == 1 || LineExists(next, match, dir, level - 1, toAdd))
 							{
-								toAdd.Add(node);
+								if (!match.match.Contains(node) && !toAdd.Contains(node))
+									toAdd.Add(node);
 								return true;
 							}
 						}

@@ -139,18 +139,20 @@ namespace Bubble.Extensions.Obstacles
 			// each strength point.
 			if(matchLayer > minLayer && matchLayer < maxLayer)
 			{
+				int taken = 0;
 				for(int i = 0; i < match.GetStrength(target); i ++)
 				{
 					for(int j = matchLayer; j <= maxLayer; j ++)
 					{
 						if((!lockDestroyUndder || j >= 2) && checkLayer(j))
 						{
+							taken++;
 							break;
 						}
 					}
 				}
 				
-				for(int i = 0; i < match.GetStrength(target); i ++)
+				for(int i = taken; i < match.GetStrength(target); i ++)
 				{
 					for(int j = matchLayer - 1; j >= minLayer; j --)
 					{
