@@ -4,7 +4,6 @@ namespace ApplicationFlowStates
     using UnityEngine;
     using UnityEngine.UI;
     using CaldaDex.Popups;
-    using DataStructs;
     using CodeStage.AntiCheat.ObscuredTypes;
     using ActionManager;
 
