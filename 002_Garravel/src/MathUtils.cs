@@ -128,7 +128,7 @@ namespace Garravel
 		/// <summary>
 		/// The unit vector of v, also for lengths too small for Vector3.normalized; zero stays zero.
 		/// </summary>
-		public static Vector3 AccurateNormalized(Vector3 v)
+		public static Vector3 AccurateNormalized(this Vector3 v)
 		{
 			double length = Math.Sqrt((double)v.x * v.x + (double)v.y * v.y + (double)v.z * v.z);
 			return length > 0.0 ? new Vector3((float)(v.x / length), (float)(v.y / length), (float)(v.z / length)) : Vector3.zero;

@@ -104,6 +104,12 @@ public static class NGUITools {
 
 	public static bool GetActive(GameObject go) { return go && go.activeInHierarchy; }
 
+	/// <summary>The first camera that draws the layer, or null.</summary>
+	public static Camera FindCameraForLayer(int layer) {
+		foreach (var camera in Object.FindObjectsOfType<Camera>()) if ((camera.cullingMask & (1 << layer)) != 0) return camera;
+		return null;
+	}
+
 	/// <summary>Tells the widgets below that their parent changed.</summary>
 	public static void MarkParentAsChanged(GameObject go) {
 		foreach (var w in go.GetComponentsInChildren<UIWidget>(true)) w.MarkAsChanged();

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): legacy animation (Animation, AnimationClip, AnimationState, AnimationEvent): a clip plays over its length, sends its events and stops.
+// Stand-in for the Unity engine (UnityEngine): legacy animation (Animation, AnimationClip, AnimationState, AnimationEvent): a clip plays over its length, sends its events and stops; AnimationCurve.
 using System.Collections.Generic;
 
 namespace UnityEngine {
@@ -88,6 +88,28 @@ namespace UnityEngine {
 				if (state.time >= state.length && (state.clip.wrapMode == WrapMode.Loop || wrapMode == WrapMode.Loop)) state.time -= state.length;
 				else if (state.time >= state.length) state.enabled = false;
 			}
+		}
+	}
+
+	public struct Keyframe {
+		public float time;
+		public float value;
+		public Keyframe(float time, float value) { this.time = time; this.value = value; }
+	}
+
+	/// <summary>A value over time through its keys, straight between two keys and flat past the ends.</summary>
+	[System.Serializable]
+	public class AnimationCurve {
+		public Keyframe[] keys = new Keyframe[0];
+
+		public float Evaluate(float time) {
+			if (keys.Length == 0) return 0f;
+			if (time <= keys[0].time) return keys[0].value;
+			for (int i = 1; i < keys.Length; i++) {
+				if (time <= keys[i].time)
+					return Mathf.Lerp(keys[i - 1].value, keys[i].value, (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time));
+			}
+			return keys[keys.Length - 1].value;
 		}
 	}
 }

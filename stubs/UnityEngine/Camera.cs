@@ -5,6 +5,8 @@ namespace UnityEngine {
 		const float halfHeight = 640f;
 
 		public float orthographicSize = 1f;
+		/// <summary>The layers the camera draws, one bit each.</summary>
+		public int cullingMask = -1;
 
 		public Vector3 WorldToScreenPoint(Vector3 position) {
 			var p = position - transform.position;

@@ -21,6 +21,16 @@ namespace UnityEngine {
 		public struct EmitParams {
 			public Vector3 position;
 			public Vector3 velocity;
+			public Color32 startColor;
+			public float startLifetime;
+			public float startSize;
+		}
+
+		public struct Particle {
+			public Vector3 position;
+			public Vector3 velocity;
+			public float lifetime;
+			public float startLifetime;
 		}
 
 		public EmissionModule emission { get { return new EmissionModule(this); } }
@@ -35,5 +45,8 @@ namespace UnityEngine {
 		public void Clear() { }
 		public void Emit(int count) { }
 		public void Emit(EmitParams emitParams, int count) { }
+		/// <summary>Copies the live particles into the array and says how many there are: none here.</summary>
+		public int GetParticles(Particle[] particles) { return 0; }
+		public void SetParticles(Particle[] particles, int size) { }
 	}
 }

@@ -1,3 +1,4 @@
+using Garravel;
 using UnityEngine;
 
 namespace Bubble

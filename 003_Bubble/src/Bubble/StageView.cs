@@ -5,6 +5,7 @@ using Bubble.Extensions.Boosts;
 using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.UberGem;
 using UnityEngine;
+using Garravel;
 
 namespace Bubble
 {

@@ -99,5 +99,19 @@ namespace Garravel
 			foreach (var action in actions)
 				action();
 		}
+
+		/// <summary>
+		/// Puts the items in a random order; random(n) gives an index below n.
+		/// </summary>
+		public static void Shuffle<T>(this List<T> list, Func<int, int> random)
+		{
+			for (int i = list.Count - 1; i > 0; i--)
+			{
+				int j = random(i + 1);
+				var item = list[i];
+				list[i] = list[j];
+				list[j] = item;
+			}
+		}
 	}
 }

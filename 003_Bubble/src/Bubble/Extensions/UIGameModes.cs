@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 
-using Parse;
 using JsonFx.Json;
 using Garravel;
 using CodeStage.AntiCheat.ObscuredTypes;

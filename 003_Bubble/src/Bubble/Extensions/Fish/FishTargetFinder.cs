@@ -7,6 +7,7 @@ using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.Lollon;
 using Bubble.Extensions.Mine;
 using Bubble.Extensions.UberGem;
+using Garravel;
 
 namespace Bubble.Extensions.Fish
 {

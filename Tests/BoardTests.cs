@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Bubble;
+using Bubble.Extensions;
+using Bubble.Extensions.Boosts;
+using Bubble.Extensions.Fish;
+using Bubble.Extensions.SpecialGems;
+using Bubble.Extensions.Mine;
+using Bubble.Extensions.Obstacles;
+using Bubble.Extensions.UberGem;
+using Garravel;
+using UnityEngine;
+using Xunit;
+
+public class BoardTests
+{
+	public BoardTests() { TestWorld.Init(); }
+
+	/// <summary>
+	/// A level's board, joined as BoardRunner.Initialize joins it (less the parts that need the
+	/// application's services). The stage's part, playing each result and then starting the next
+	/// loop, is done at once.
+	/// </summary>
+	sealed class Level : IDisposable
+	{
+		public readonly Board board = new Board();
+		public readonly WeakBoard weakBoard;
+		public readonly MovesCounter movesCounter;
+		public readonly ScoreCounter scoreCounter;
+		public readonly BoostShuffle boostShuffle;
+		public readonly List<Result> results = new List<Result>();
+		public readonly List<string> flow = new List<string>();
+		readonly List<KeyValuePair<string, EvtDelegate>> listeners = new List<KeyValuePair<string, EvtDelegate>>();
+		readonly EvtDelegate<Result> onResult;
+		bool pending;
+
+		public Level(string levelJson, LevelData levelData)
+		{
+			var actions = Garravel.ActionManager.instance;
+			weakBoard = new WeakBoard(board);
+			var levelConfig = JsonFx.Json.JsonReader.Deserialize<Dictionary<string, object>>(levelJson);
+			var gemRandom = new GemRandom(levelConfig.GetVal<Dictionary<string, object>>("gems"), levelConfig.GetVal<int>("seed"), levelConfig.GetVal<int>("seedRefill"));
+			var tpd = new MatchPatternList(Text("Patterns"));
+			ObjectsDefinitions.constructors.Add("ICE", Ice.constructor);
+			ObjectsDefinitions.constructors.Add("NET", Net.constructor);
+			ObjectsDefinitions.constructors.Add("GEM_COTTON", Cotton.constructor);
+			ObjectsDefinitions.constructors.Add("GEM_CRATE", Crate.constructor);
+			ObjectsDefinitions.constructors.Add("GEM_CANNON", Cannon.constructor);
+			ObjectsDefinitions.constructors.Add("GEM_WHIRL", Whirl.constructor);
+			ObjectsDefinitions.constructors.Add("CRYSTAL", Crystal.constructor);
+			ObjectsDefinitions.constructors.Add("BAT", Bat.constructor);
+			var defs = new ObjectsDefinitions(Text("Gems"));
+			var spawnConfig = new PatternSpawnConfig(defs, Text("PatternSpawnConfig"));
+
+			weakBoard.Add(new BaseSwapProvider());
+			weakBoard.Add(new BaseLoopTrigger());
+			weakBoard.Add(new SpecialSwapChecker());
+			weakBoard.Add(new GroupFinderOptimised());
+			weakBoard.Add(new PatternComparer(tpd));
+			weakBoard.Add(new MatchSeparator());
+			weakBoard.Add(new JoinMatchRest());
+			var gameModeCompleteDetector = new GameModeCompleteDetector(levelData, () => Evt.Dispatch("flowEventGamePlayWillComplete"), weakBoard.graph, weakBoard);
+			var gemDestroyMode = new GemDestroyMode(gameModeCompleteDetector, levelData);
+			EvtDelegate<int> onAddMoves;
+			movesCounter = new MovesCounter(levelData, () => Evt.Dispatch("flowEventGamePlayOutOfMoves"), out onAddMoves);
+			var movesDetector = new MovesDetector(weakBoard, movesCounter, Text("BaseMoves"));
+			weakBoard.Add(new GameStateInfo(gameModeCompleteDetector, movesCounter));
+			weakBoard.Add(movesDetector);
+			weakBoard.Add(new Shuffler(weakBoard, gameModeCompleteDetector, movesDetector, () => Evt.Dispatch("flowEventGamePlayOutOfMatches")));
+			weakBoard.Add(new PreventInitialMatches(movesDetector, weakBoard));
+			weakBoard.Add(new PreventMatchesOnRefill(tpd, weakBoard));
+			weakBoard.Add(new BalloonCounter());
+			var controller = new ObstacleController();
+			var destroyer = new SynchronizedDestroyer(weakBoard.graph, defs, (gem, match) => 0f, controller);
+			var estimator = new NoTime();
+			var emitter = new FishEmitter(weakBoard.graph, destroyer, gemDestroyMode, controller, estimator, estimator, new string[0]);
+			controller.RegisterObstacleWorker(new IceWorker(defs));
+			controller.RegisterObstacleWorker(new CrateWorker(defs));
+			controller.RegisterObstacleWorker(new CottonWorker(defs, weakBoard.graph));
+			controller.RegisterObstacleWorker(new NetWorker(defs));
+			controller.RegisterObstacleWorker(new CrystalWorker(defs));
+			controller.RegisterObstacleWorker(new BatWorker(defs, weakBoard, estimator, estimator));
+			destroyer.specialSwapMatcher = emitter.MakeSpecialMatch;
+			weakBoard.Add(destroyer);
+			weakBoard.Add(new ConsequentSpawner(defs));
+			weakBoard.Add(new PatternSpawner(spawnConfig));
+			weakBoard.Add(emitter);
+			weakBoard.Add(controller);
+			weakBoard.Add(new CannonController(defs, destroyer));
+			weakBoard.Add(new WhirlController(defs, controller));
+			weakBoard.Add(new AutoDestroyScheduler());
+			weakBoard.Add(new GiftBoxController(defs, weakBoard.graph));
+			weakBoard.Add(new Refiller(weakBoard.graph, defs));
+			weakBoard.Add(new ResultDeliver());
+			weakBoard.Add(new UberGemController(movesCounter, gameModeCompleteDetector));
+			EvtDelegate<int> onAddMovesToMines;
+			var mineController = new MineController(() => Evt.Dispatch("flowEventGamePlayFailBecauseMine"), out onAddMovesToMines, weakBoard);
+			gameModeCompleteDetector.onPass += () => Evt.Dispatch("flowEventGamePlayCompleted");
+			gameModeCompleteDetector.onLogicPass += () => Evt.Dispatch("gamePlayLogicCompleted");
+			weakBoard.Add(gameModeCompleteDetector);
+			weakBoard.Add(gemDestroyMode);
+			weakBoard.Add(mineController);
+			weakBoard.Add(new BalloonFrenzy(weakBoard, movesCounter, () => Evt.Dispatch("flowEventBAlloonFrenzyCompleted")));
+			weakBoard.Add(movesCounter);
+			weakBoard.Add(scoreCounter = new ScoreCounter(null));
+			weakBoard.Add(boostShuffle = new BoostShuffle(new Scalar(1), new Scalar(0), null, weakBoard));
+			weakBoard.Init(defs, levelConfig, gemRandom);
+
+			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches" })
+			{
+				var eventName = name;
+				EvtDelegate listener = () => flow.Add(eventName);
+				listeners.Add(new KeyValuePair<string, EvtDelegate>(name, listener));
+				Evt.Register(name, listener);
+			}
+			onResult = result => { results.Add(result); pending = true; };
+			Evt.Register<Result>(ResultDeliver.resultEvent, onResult);
+			weakBoard.OnEnter();
+		}
+
+		static string Text(string name) { return Resources.Load<TextAsset>("Board/" + name).text; }
+
+		public Node this[int x, int y] { get { return board.graph.nodes.First(n => n.position.x == x && n.position.y == y); } }
+
+		/// <summary>Swaps two nodes as the stage does, then plays the loops until the board rests.</summary>
+		public void Swap(int x1, int y1, int x2, int y2)
+		{
+			Evt<Node, Node, bool>.Dispatch(BaseSwapProvider.swapEvent, this[x1, y1], this[x2, y2], false);
+			Settle();
+		}
+
+		public void Settle()
+		{
+			for (int i = 0; pending && i < 100; i++)
+			{
+				pending = false;
+				Evt.Dispatch(BaseLoopTrigger.triggerEvent);
+			}
+		}
+
+		public T Actions<T>() where T : Result.ResultAction { return results.SelectMany(r => r.list).OfType<T>().FirstOrDefault(); }
+
+		public void Dispose()
+		{
+			weakBoard.OnExit();
+			Evt.Unregister<Result>(ResultDeliver.resultEvent, onResult);
+			foreach (var listener in listeners)
+				Evt.Unregister(listener.Key, listener.Value);
+			foreach (var key in new[] { "ICE", "NET", "GEM_COTTON", "GEM_CRATE", "GEM_CANNON", "GEM_WHIRL", "CRYSTAL", "BAT" })
+				ObjectsDefinitions.constructors.Remove(key);
+		}
+	}
+
+	/// <summary>The stage's timing: every animation takes no time.</summary>
+	sealed class NoTime : ITimeEstimator
+	{
+		public float TimeFromFlashToAllDestroysFinish(ICollection<Match> destroyed, Gem gem) { return 0f; }
+		public float TotalDestroyTime(ICollection<Match> destroyed) { return 0f; }
+		public float EstimatePaths(ICollection<Path> path) { return 0f; }
+	}
+
+	/// <summary>
+	/// A level of the rows given top down (r, g, b, y: a gem of that colour; '.': a random gem), with
+	/// a spawner over each column, falling down; extra holds more level values, e.g. "maxMoves".
+	/// </summary>
+	static string Map(string extra, params string[] rows)
+	{
+		var keys = new Dictionary<char, string> { { 'r', "red" }, { 'g', "green" }, { 'b', "blue" }, { 'y', "yellow" } };
+		int w = rows[0].Length, h = rows.Length;
+		var nodes = new List<string>();
+		var edges = new List<string>();
+		for (int x = 0; x < w; x++)
+		{
+			for (int y = 0; y < h; y++)
+			{
+				char c = rows[h - 1 - y][x];
+				nodes.Add("{\"pos\":[" + x + "," + y + "]" + (keys.ContainsKey(c) ? ",\"gem\":\"" + keys[c] + "\"" : "") + "}");
+				if (x + 1 < w) edges.Add("{\"n1\":[" + x + "," + y + "],\"n2\":[" + (x + 1) + "," + y + "],\"match\":true}");
+				edges.Add("{\"n1\":[" + x + "," + y + "],\"n2\":[" + x + "," + (y + 1) + "]" + (y + 1 < h ? ",\"match\":true}" : "}"));
+			}
+			nodes.Add("{\"pos\":[" + x + "," + h + "],\"spawner\":true}");
+		}
+		return "{\"seed\":7,\"seedRefill\":11,\"gems\":{\"red\":1,\"green\":1,\"blue\":1,\"yellow\":1},\"directions\":[[0,-1],[-1,-1],[1,-1]]," +
+			"\"nodes\":[" + string.Join(",", nodes) + "],\"edges\":[" + string.Join(",", edges) + "]" + (extra.Length > 0 ? "," + extra : "") + "}";
+	}
+
+	static Level Play(string extra, params string[] rows)
+	{
+		var json = Map(extra, rows);
+		return new Level(json, new LevelData("test", 0, json));
+	}
+
+	[Fact]
+	public void SwapThatLinesUpThreeRedsDestroysThemScoresRefillsAndUsesOneMove()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.Swap(2, 1, 3, 1);
+			var destroyed = level.Actions<Result.Destroy>().destroyed.SelectMany(m => m.match).ToList();
+			Assert.Contains(level[0, 1], destroyed);
+			Assert.Contains(level[2, 1], destroyed);
+			Assert.NotNull(level.Actions<Result.Refill>());
+			Assert.True(level.scoreCounter.score > 0);
+			Assert.Equal(1, (int)level.movesCounter.moves);
+			Assert.All(level.board.graph.nodes.Where(n => !n.spawner), n => Assert.NotNull(n.gem));
+		}
+	}
+
+	[Fact]
+	public void SwapWithoutMatchIsUndoneAndCostsNothing()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			var gem = level[0, 0].gem;
+			level.Swap(0, 0, 1, 0);
+			Assert.NotNull(level.Actions<Result.MatchNotFound>());
+			Assert.Same(gem, level[0, 0].gem);
+			Assert.Equal(0, (int)level.movesCounter.moves);
+		}
+	}
+}
