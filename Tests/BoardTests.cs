@@ -162,8 +162,9 @@ public class BoardTests
 	}
 
 	/// <summary>
-	/// A level of the rows given top down (r, g, b, y: a gem of that colour; '.': a random gem), with
-	/// a spawner over each column, falling down; extra holds more level values, e.g. "maxMoves".
+	/// A level of the rows given top down (r, g, b, y: a gem of that colour, in capitals on ice; n: a
+	/// red gem on ice under a net; m: a mine due in two moves; '.': a random gem), with a spawner over
+	/// each column, falling down; extra holds more level values, e.g. "maxMoves".
 	/// </summary>
 	static string Map(string extra, params string[] rows)
 	{
@@ -176,7 +177,8 @@ public class BoardTests
 			for (int y = 0; y < h; y++)
 			{
 				char c = rows[h - 1 - y][x];
-				nodes.Add("{\"pos\":[" + x + "," + y + "]" + (keys.ContainsKey(c) ? ",\"gem\":\"" + keys[c] + "\"" : "") + "}");
+				string gem = c == 'm' ? ",\"gem\":\"mine\",\"mc\":2" : c == 'n' ? ",\"gem\":\"red\",\"net\":\"net1\"" : keys.ContainsKey(char.ToLower(c)) ? ",\"gem\":\"" + keys[char.ToLower(c)] + "\"" : "";
+				nodes.Add("{\"pos\":[" + x + "," + y + "]" + gem + (char.IsUpper(c) || c == 'n' ? ",\"ice\":\"ice1\"" : "") + "}");
 				if (x + 1 < w) edges.Add("{\"n1\":[" + x + "," + y + "],\"n2\":[" + (x + 1) + "," + y + "],\"match\":true}");
 				edges.Add("{\"n1\":[" + x + "," + y + "],\"n2\":[" + x + "," + (y + 1) + "]" + (y + 1 < h ? ",\"match\":true}" : "}"));
 			}
@@ -209,6 +211,141 @@ public class BoardTests
 			Assert.True(level.scoreCounter.score > 0);
 			Assert.Equal(1, (int)level.movesCounter.moves);
 			Assert.All(level.board.graph.nodes.Where(n => !n.spawner), n => Assert.NotNull(n.gem));
+		}
+	}
+
+	[Fact]
+	public void FourInALineSpawnsALineGemThatClearsItsRowWhenMatched()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgyg",
+			"bgbgy",
+			"rbrry",
+			"rryrg"))
+		{
+			level.Swap(2, 1, 2, 0);
+			Assert.Equal("red_line", level[2, 0].gem.key);
+			level.results.Clear();
+			level.Swap(0, 0, 1, 0);
+			var destroyed = level.Actions<Result.Destroy>().destroyed.SelectMany(m => m.match).ToList();
+			for (int x = 0; x < 5; x++)
+				Assert.Contains(level[x, 0], destroyed);
+		}
+	}
+
+	[Fact]
+	public void IceUnderAMatchLosesALayerAndAllIceDestroyedFiresAtZero()
+	{
+		using (var level = Play("\"maxMoves\":10,\"objective\":\"ice\"",
+			"gbgb",
+			"bgbg",
+			"rRyr",
+			"gbgb"))
+		{
+			var ice = level[1, 1].GetChild<Ice>();
+			Assert.Equal(1, ice.lives);
+			level.Swap(2, 1, 3, 1);
+			Assert.Equal(0, ice.lives);
+			Assert.Contains("gamePlayLogicCompleted", level.flow);
+		}
+	}
+
+	[Fact]
+	public void MineCountedDownTwoMovesFiresMineWillExplode()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"mgbgg",
+			"gbgyb",
+			"bgryb",
+			"rrybg"))
+		{
+			level.Swap(2, 1, 2, 0);
+			Assert.DoesNotContain("flowEventGamePlayMineWillExplode", level.flow);
+			level.Swap(3, 0, 4, 0);
+			Assert.Equal(2, (int)level.movesCounter.moves);
+			Assert.Contains("flowEventGamePlayMineWillExplode", level.flow);
+		}
+	}
+
+	[Fact]
+	public void BoardWithoutMovesIsShuffledToNoReadyMatchAndAMove()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"rgby",
+			"byrg",
+			"grby",
+			"ybgr"))
+		{
+			var detector = level.board.GetExtension<MovesDetector>();
+			Assert.True(detector.NoAvailableMoves());
+			bool shuffled = false;
+			EvtDelegate<List<Node>, List<Gem>> onShuffle = (nodes, gems) => shuffled = true;
+			Evt.Register(Shuffler.shuffleEvent, onShuffle);
+			Host.RunUntil(() => shuffled, 5f);
+			Evt.Unregister(Shuffler.shuffleEvent, onShuffle);
+			Assert.True(shuffled);
+			Assert.Empty(level.board.CheckMatches());
+			Assert.False(detector.NoAvailableMoves());
+		}
+	}
+
+	[Fact]
+	public void ReachingTheObjectiveCompletesTheGameAtTheLoopEnd()
+	{
+		using (var level = Play("\"maxMoves\":10,\"objective\":\"color\",\"objectiveColor\":{\"red\":3},\"objectiveCount\":3",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.Swap(2, 1, 3, 1);
+			Assert.Equal(new[] { "gamePlayLogicCompleted", "flowEventGamePlayCompleted" }, level.flow);
+		}
+	}
+
+	[Fact]
+	public void LastMoveWithoutTheObjectiveRunsOutOfMoves()
+	{
+		using (var level = Play("\"maxMoves\":1,\"objective\":\"color\",\"objectiveColor\":{\"blue\":9},\"objectiveCount\":9",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.Swap(2, 1, 3, 1);
+			Assert.Equal(new[] { "flowEventGamePlayOutOfMoves" }, level.flow);
+		}
+	}
+
+	[Fact]
+	public void RestJoinedIntoAMatchAddsEachNodeOnce()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbrbg",
+			"bgrgb",
+			"rryrg",
+			"gbrby"))
+		{
+			level.Swap(2, 0, 2, 1);
+			foreach (var match in level.Actions<Result.Destroy>().destroyed)
+				Assert.Equal(match.match.Distinct().Count(), match.match.Count);
+		}
+	}
+
+	[Fact]
+	public void OneHitTakesOneLayer()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgb",
+			"bgbg",
+			"rnyr",
+			"gbgb"))
+		{
+			var net = level[1, 1].GetChild<Net>();
+			var ice = level[1, 1].GetChild<Ice>();
+			level.Swap(2, 1, 3, 1);
+			Assert.True(net.destroyed);
+			Assert.False(ice.destroyed);
 		}
 	}
 
