@@ -669,7 +669,6 @@ namespace Bubble.Extensions
 							// Steal from someone else
 							NodePair old = toMove[target.refillSourceIndex];
 							old.Key = gemNode;
-							toMove[target.refillSourceIndex] = old;
 
 							break;
 						}
