@@ -276,7 +276,7 @@ namespace Bubble
                     {
                         if (childDestroy.node == node)
                         {
-                            DestroyObstacle(match, node, childDestroy.nObject as Extensions.BubbleObjectBase);
+                            DestroyObstacle(match, node, childDestroy.nObject as BubbleObjectBase);
                             break;
                         }
                     }
@@ -518,7 +518,7 @@ namespace Bubble
         /// previous key, it converts to that earlier look and is re-instantiated when the animation
         /// finishes.
         /// </summary>
-        private void DestroyObstacle(Match match, Node node, Extensions.BubbleObjectBase bObject)
+        private void DestroyObstacle(Match match, Node node, BubbleObjectBase bObject)
         {
             var obstacle = bObject as INodeObject;
             var obstacleBase = obstacle as IObstacleBaseBehaviour;
@@ -544,7 +544,7 @@ namespace Bubble
                             // The view mapping is removed before dispatching, so the obstacle is
                             // not treated as still present.
                             stage.viewByNodeObject.Remove(bObject);
-                            Evt<BubbleObjectBase, global::ObstacleView>.Dispatch((string)delegateInfo, bObject, obstacleView);
+                            Evt<BubbleObjectBase, ObstacleView>.Dispatch((string)delegateInfo, bObject, obstacleView);
                         }
                         else
                         {
@@ -1098,7 +1098,7 @@ namespace Bubble
                 obj.transform.localPosition = oldGemView.transform.localPosition;
             }
 
-            var moveAction = BezierSplineLocalMoveCubic.Give(path, time, bezierSpeedNormalized: 0f);
+            var moveAction = BezierSplineLocalMoveCubic.Give(path, time);
             var animGemView = gemView;
             // Every frame of the flight, the anchor's z is forced to -3 and the scale to one,
             // keeping the rocket drawn above the board.

@@ -21,7 +21,7 @@ namespace Bubble.Extensions.Obstacles
 		{
 			//events
 			EvtBase<EvtDelegate<Node, Dictionary<string, object>>>.Register("m3ObjAw", OnNodeCreate);
-			EvtBase<EvtDelegate<BubbleObjectBase>>.Register(ObstacleExtensionEvents.forceRemove, ForceRemove);
+			EvtBase<EvtDelegate<BubbleObjectBase>>.Register(forceRemove, ForceRemove);
 		}
 
 		/// <summary>
@@ -139,18 +139,20 @@ namespace Bubble.Extensions.Obstacles
 			// each strength point.
 			if(matchLayer > minLayer && matchLayer < maxLayer)
 			{
+				int taken = 0;
 				for(int i = 0; i < match.GetStrength(target); i ++)
 				{
 					for(int j = matchLayer; j <= maxLayer; j ++)
 					{
 						if((!lockDestroyUndder || j >= 2) && checkLayer(j))
 						{
+							taken++;
 							break;
 						}
 					}
 				}
 				
-				for(int i = 0; i < match.GetStrength(target); i ++)
+				for(int i = taken; i < match.GetStrength(target); i ++)
 				{
 					for(int j = matchLayer - 1; j >= minLayer; j --)
 					{
@@ -333,7 +335,7 @@ namespace Bubble.Extensions.Obstacles
 		public void OnExit()
 		{
 			EvtBase<EvtDelegate<Node, Dictionary<string, object>>>.Unregister("m3ObjAw", OnNodeCreate);
-			EvtBase<EvtDelegate<BubbleObjectBase>>.Unregister(ObstacleExtensionEvents.forceRemove, ForceRemove);
+			EvtBase<EvtDelegate<BubbleObjectBase>>.Unregister(forceRemove, ForceRemove);
 			
 			if(workers != null)
 			{
