@@ -7,7 +7,6 @@ using Com.Google.Android.Gms.Common.Api;
 
 using GooglePlayGames.Native;
 using GooglePlayGames.Native.PInvoke;
-using GooglePlayGames.Native.Cwrapper;
 
 namespace GooglePlayGames
 {

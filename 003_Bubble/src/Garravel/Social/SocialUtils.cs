@@ -6,7 +6,6 @@ using UnityEngine;
 
 using Parse;
 
-using Garravel.Parse;
 
 namespace Garravel.Social
 {
