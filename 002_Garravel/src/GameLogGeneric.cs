@@ -119,6 +119,12 @@ namespace Garravel
 		{
 			GameLog.Log(2, defaultTags, defaultPriority, message);
 		}
+
+		[Conditional("GF_GAME_LOG")]
+		public static void Info(string message)
+		{
+			GameLog.Log(2, defaultTags, LogPriority.Info, message);
+		}
 		
 		#endregion
 
