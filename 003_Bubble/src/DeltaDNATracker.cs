@@ -1,5 +1,3 @@
-using Freedom.Commands;
-using Freedom.QualityAssurance.Core;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Garravel;
 using JsonFx.Json;
-using PopupManager;
 
 /// <summary>
 /// Static fan-out of analytics calls to every registered tracker that implements the matching

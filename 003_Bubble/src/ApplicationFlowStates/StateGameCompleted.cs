@@ -1,4 +1,5 @@
 using UnityEngine;
+using GameUtils = Garravel.GameUtils;
 using CodeStage.AntiCheat.ObscuredTypes;
 
 namespace ApplicationFlowStates {

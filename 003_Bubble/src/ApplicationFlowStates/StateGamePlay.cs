@@ -1,5 +1,6 @@
 using CodeStage.AntiCheat.ObscuredTypes;
 using UnityEngine;
+using GameUtils = Garravel.GameUtils;
 using PopupFactory = Garravel.PopupFactory;
 using Quaravel;
 using Bubble;
