@@ -45,7 +45,7 @@ namespace Garravel
             }
         }
             
-        public void StartAction( BaseAction action, GameObject go )
+        public void StartAction( BaseAction action, GameObject go = null )
         {
             SetAction( action );
             action.Start( go );

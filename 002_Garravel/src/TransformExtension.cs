@@ -27,5 +27,29 @@ namespace Garravel
 				transform.GetChild(i).VisitComponentInHierarchy(visitor);
 			}
 		}
+
+		/// <summary>
+		/// Destroys every child of the transform (at the end of the frame, as Object.Destroy does).
+		/// </summary>
+		public static void DestroyAllChilds(this Transform transform)
+		{
+			for (int i = transform.childCount - 1; i >= 0; i--)
+			{
+				UnityEngine.Object.Destroy(transform.GetChild(i).gameObject);
+			}
+		}
+
+		/// <summary>
+		/// The component of type T on the transform's object, with a warning in the log when there is none.
+		/// </summary>
+		public static T GetComponentAndWarnIfMissing<T>(this Transform transform) where T : Component
+		{
+			T component = transform.GetComponent<T>();
+			if (component == null)
+			{
+				Debug.LogWarning(string.Format("{0} has no {1}.", transform.name, typeof(T).Name));
+			}
+			return component;
+		}
 	}
 }

@@ -54,7 +54,7 @@ public class GenericPopupWithOneButton : Match3Popup
 
 	public bool autoCloseOnAnyButtonClick = true;
 	
-	public PopupPriority priority = PopupPriority.Pop;
+	public PopupPriority priority = PopupPriority.Normal;
 	public bool deatachOnParentClose = false;
 
 	public event Popup.PopupAction onAnyButtonClick;

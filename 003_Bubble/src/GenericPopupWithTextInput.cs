@@ -24,7 +24,7 @@ public class GenericPopupWithTextInput : Match3Popup
 	
 	public bool autoCloseOnAnyButtonClick = true;
 	
-	public PopupPriority priority = PopupPriority.Pop;
+	public PopupPriority priority = PopupPriority.Normal;
 
 	public event Popup.PopupAction onTextInputChange;
 	public event Popup.PopupAction onButton1Click;

@@ -333,7 +333,7 @@ public class PurchaseItemInfoPopup : Popup
 
 	private void OnBuyClick()
 	{
-		if (popupState != PopupState.Opened || ignoreInput)
+		if (popupState != PopupState.Showed || ignoreInput)
 		{
 			return;
 		}

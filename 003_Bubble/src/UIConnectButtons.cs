@@ -308,5 +308,5 @@ public class UIConnectButtons : MonoBehaviour
     /// Clicks count only while the parent popup is persistently shown; with no parent every click
     /// is ignored.
     /// </summary>
-    private bool IgnoreInput { get { return parent == null || parent.popupState != PopupState.ShowPersistent; } }
+    private bool IgnoreInput { get { return parent == null || parent.popupState != PopupState.Showed; } }
 }

@@ -75,20 +75,61 @@ public class UIGrid : UIWidgetContainer {
 }
 
 public class UIScrollView : MonoBehaviour {
+	public enum Movement { Horizontal, Vertical, Unrestricted, Custom }
 	public delegate void OnDragNotification();
 
+	public Movement movement = Movement.Horizontal;
+	public Vector2 customMovement = new Vector2(1f, 0f);
 	public OnDragNotification onDragStarted;
 	public OnDragNotification onDragFinished;
 	public OnDragNotification onMomentumMove;
-	public bool canMoveVertically;
 	public Vector3 currentMomentum;
 
 	public UIPanel panel { get { return GetComponent<UIPanel>(); } }
 
-	/// <summary>The content is never dragged here, so it stays where it is and within its bounds.</summary>
+	public virtual bool canMoveHorizontally {
+		get { return movement == Movement.Horizontal || movement == Movement.Unrestricted || (movement == Movement.Custom && customMovement.x != 0f); }
+	}
+	public virtual bool canMoveVertically {
+		get { return movement == Movement.Vertical || movement == Movement.Unrestricted || (movement == Movement.Custom && customMovement.y != 0f); }
+	}
+
+	/// <summary>The content's bounds in the scroll view's space, worked out on each read.</summary>
+	public virtual Bounds bounds { get { return NGUIMath.CalculateRelativeWidgetBounds(transform, transform); } }
+
 	public void InvalidateBounds() { }
 	public void ResetPosition() { }
-	public bool RestrictWithinBounds(bool instant) { return false; }
+
+	/// <summary>Moves the content by relative and the panel's clip region back by as much, so the view stays in place.</summary>
+	public virtual void MoveRelative(Vector3 relative) {
+		transform.localPosition += relative;
+		var p = panel;
+		if (p != null) p.clipOffset -= new Vector2(relative.x, relative.y);
+	}
+
+	/// <summary>Moves the content back so that it covers the view, or lies within it when smaller, at once; true if it moved.</summary>
+	public bool RestrictWithinBounds(bool instant) {
+		var p = panel;
+		if (p == null) return false;
+		Bounds b = bounds;
+		Vector4 clip = p.finalClipRegion;
+		Vector2 offset = new Vector2(canMoveHorizontally ? Constrain(b.min.x, b.max.x, clip.x, clip.z) : 0f,
+			canMoveVertically ? Constrain(b.min.y, b.max.y, clip.y, clip.w) : 0f);
+		if (offset.sqrMagnitude < 0.001f) return false;
+		MoveRelative(offset);
+		currentMomentum = Vector3.zero;
+		return true;
+	}
+
+	/// <summary>The move along one axis that brings min..max over the view of this center and size.</summary>
+	static float Constrain(float min, float max, float center, float size) {
+		float viewMin = center - size * 0.5f, viewMax = center + size * 0.5f;
+		float extra = (max - min) - size;
+		if (extra > 0f) { viewMin -= extra; viewMax += extra; }
+		if (min < viewMin) return viewMin - min;
+		if (max > viewMax) return viewMax - max;
+		return 0f;
+	}
 }
 
 public class UIDragScrollView : MonoBehaviour { }

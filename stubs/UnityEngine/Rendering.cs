@@ -2,6 +2,9 @@
 namespace UnityEngine {
 	public class Material : Object {
 		public Color color { get; set; } = Color.white;
+		readonly System.Collections.Generic.Dictionary<string, Color> colors = new System.Collections.Generic.Dictionary<string, Color>();
+		public void SetColor(string name, Color value) { colors[name] = value; }
+		public Color GetColor(string name) { Color value; return colors.TryGetValue(name, out value) ? value : default(Color); }
 	}
 
 	public class Renderer : Component {

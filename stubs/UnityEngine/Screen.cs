@@ -5,7 +5,9 @@ namespace UnityEngine {
 	public static class Screen {
 		public static int width { get { return 720; } }
 		public static int height { get { return 1280; } }
-		public static ScreenOrientation orientation { get { return ScreenOrientation.Portrait; } }
+		/// <summary>The window stays portrait: setting an orientation does nothing on the desktop player.</summary>
+		public static ScreenOrientation orientation { get { return ScreenOrientation.Portrait; } set { } }
 		public static float dpi { get { return 320f; } }
+		public static bool autorotateToPortrait, autorotateToPortraitUpsideDown, autorotateToLandscapeLeft, autorotateToLandscapeRight;
 	}
 }

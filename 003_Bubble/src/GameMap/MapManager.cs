@@ -706,7 +706,7 @@ namespace GameMap {
 				popup.onButton2Click += this.OnDisallow3GClick;
 				popup.onCloseClick += this.OnCancelClick;
 
-				popup.priority = PopupPriority.OkOrContinue;
+				popup.priority = PopupPriority.High;
 
 				popup.SetTitleLocalizationKey("downloading_over_3g.popup.title");
 				popup.SetMessageLocalizationKey("downloading_over_3g.popup.message");
@@ -744,7 +744,7 @@ namespace GameMap {
 				popup.onButton2Click += this.OnCancelClick;
 				popup.onCloseClick += this.OnCancelClick;
 
-				popup.priority = PopupPriority.OkOrContinue;
+				popup.priority = PopupPriority.High;
 
 				popup.SetCloseButtonEnable(true);
 				popup.SetButton1Enabled(true);

@@ -598,7 +598,7 @@ namespace CaldaDex.Popups
 		/// </summary>
 		private bool ShouldIgnoreInput 
 		{
-			get { return ignoreInput || popupState != PopupState.Opened; }	
+			get { return ignoreInput || popupState != PopupState.Showed; }	
 		}
 		
 		private void OnRetrySpecialClick()

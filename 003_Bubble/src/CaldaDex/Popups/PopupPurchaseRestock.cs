@@ -293,7 +293,7 @@ namespace CaldaDex.Popups
 				{
 					// Closing the processing popup while it is still animating in is deferred
 					// until its show finishes.
-					if( processingPopup.popupState == PopupState.Presenting )
+					if( processingPopup.popupState == PopupState.Showing )
 					{
 						processingPopup.onShowed += delegate(Popup a) {
 							this.Close();

@@ -310,7 +310,7 @@ namespace CaldaDex.Popups
 			
 			// Play now if already presented or the prefab has no animation; otherwise OnShowed
 			// starts it.
-			if (this.popupState == PopupState.Presented || this.tutorialAnimationPrefab.GetComponent<TutorialAnimation>() == null)
+			if (this.popupState == PopupState.Showed || this.tutorialAnimationPrefab.GetComponent<TutorialAnimation>() == null)
 			{
 				//if there is no animation associated, play now
 				this.PlayTutorial();

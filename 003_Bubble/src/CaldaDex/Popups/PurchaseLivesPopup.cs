@@ -569,7 +569,7 @@ namespace CaldaDex.Popups {
     	private bool ShouldIgnoreInput {
     		get {
     			// True while ignoreInput is set or the popup is in any state other than Shown.
-    			return ignoreInput || popupState != PopupState.Shown;
+    			return ignoreInput || popupState != PopupState.Showed;
     		}
     	}
     #endregion

@@ -211,7 +211,7 @@ namespace CaldaDex.Popups
 		/// </summary>
 		private void OnOpenMessageCenterClick()
 		{
-			if (ignoreInput || popupState != PopupState.STATE_OPENED)
+			if (ignoreInput || popupState != PopupState.Showed)
 			{
 				return;
 			}

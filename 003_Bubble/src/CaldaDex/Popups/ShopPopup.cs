@@ -857,7 +857,7 @@ namespace CaldaDex.Popups
 		private bool IgnoreInput
 		{
 			// Input is refused while locked or while the popup is not fully open.
-			get { return isLocked || popupState != PopupState.STATE_OPENED; }
+			get { return isLocked || popupState != PopupState.Showed; }
 		}
 	}
 }

@@ -761,7 +761,7 @@ namespace CaldaDex.Popups
 		{
 			get
 			{
-				return popupState == PopupState.Opened && !IsSpinAnimationInProgress;
+				return popupState == PopupState.Showed && !IsSpinAnimationInProgress;
 			}
 		}
         
