@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Helpers on NGUI's scroll views: keep a view's content position and put it back later, and
-/// find a view's panel even before the view has awoken.
+/// Helpers on NGUI: keep a scroll view's content position and put it back later, find a view's
+/// panel even before the view has awoken, measure widgets in world space.
 /// </summary>
 public static class NGUIExtension
 {
@@ -28,5 +28,25 @@ public static class NGUIExtension
 	public static UIPanel GetPanelSafe(this UIScrollView scrollView)
 	{
 		return scrollView.panel != null ? scrollView.panel : scrollView.GetComponent<UIPanel>();
+	}
+
+	/// <summary>
+	/// The world-space bounds of the widgets on the transform and below it.
+	/// </summary>
+	public static Bounds CalculateAbsoluteWidgetBounds(this Transform transform)
+	{
+		bool any = false;
+		var bounds = new Bounds();
+		foreach (var widget in transform.GetComponentsInChildren<UIWidget>())
+		{
+			Vector4 d = widget.drawingDimensions;
+			foreach (var corner in new[] { new Vector3(d.x, d.y), new Vector3(d.z, d.w) })
+			{
+				Vector3 point = widget.transform.TransformPoint(corner);
+				if (any) bounds.Encapsulate(point); else bounds = new Bounds(point, Vector3.zero);
+				any = true;
+			}
+		}
+		return bounds;
 	}
 }

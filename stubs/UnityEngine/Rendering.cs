@@ -1,10 +1,20 @@
 // Stand-in for the Unity engine (UnityEngine): rendering components (Renderer, Material, Light); they hold their values and draw nothing.
 namespace UnityEngine {
 	public class Material : Object {
+		readonly System.Collections.Generic.Dictionary<string, object> properties = new System.Collections.Generic.Dictionary<string, object>();
+		public Material() { }
+		/// <summary>A copy of source: its color, shader and property values.</summary>
+		public Material(Material source) {
+			color = source.color;
+			shader = source.shader;
+			foreach (var p in source.properties) properties[p.Key] = p.Value;
+		}
 		public Color color { get; set; } = Color.white;
-		readonly System.Collections.Generic.Dictionary<string, Color> colors = new System.Collections.Generic.Dictionary<string, Color>();
-		public void SetColor(string name, Color value) { colors[name] = value; }
-		public Color GetColor(string name) { Color value; return colors.TryGetValue(name, out value) ? value : default(Color); }
+		public Shader shader { get; set; }
+		public void SetColor(string name, Color value) { properties[name] = value; }
+		public Color GetColor(string name) { object value; return properties.TryGetValue(name, out value) ? (Color)value : default(Color); }
+		public void SetFloat(string name, float value) { properties[name] = value; }
+		public void SetVector(string name, Vector4 value) { properties[name] = value; }
 	}
 
 	public class Renderer : Component {
