@@ -66,4 +66,26 @@ public class ScreenTests
 		Assert.Equal(new[] { "button1 Anna", "any" }, log);
 		Assert.True(Host.RunUntil(() => popup == null, 5f));
 	}
+
+	[Fact]
+	public void TwoButtonPopupTakesOnlyTheFirstTapAndCloses()
+	{
+		var go = new GameObject("two buttons popup");
+		go.SetActive(false);
+		var popup = go.AddComponent<GenericPopupWithTwoButtons>();
+		popup.button1 = Child<UIButton>(go, "button1");
+		popup.button2 = Child<UIButton>(go, "button2");
+		go.SetActive(true);
+		var log = new List<string>();
+		popup.onButton1Click += p => log.Add("button1");
+		popup.onButton2Click += p => log.Add("button2");
+		popup.onAnyButtonClick += p => log.Add("any");
+		popup.Show(manager);
+		Assert.True(Host.RunUntil(() => popup.popupState == PopupState.Showed, 5f));
+
+		Click(popup.button2);
+		Click(popup.button1);
+		Assert.Equal(new[] { "button2", "any" }, log);
+		Assert.True(Host.RunUntil(() => popup == null, 5f));
+	}
 }
