@@ -1139,29 +1139,29 @@ public class ApplicationManager : MonoBehaviour
         List<BaseAction> actions = new List<BaseAction>(8192);
 
         for (int i = 0; i < 1700; ++i) actions.Add(DelayTime.Give(0.0f));
-        for (int i = 0; i < 900; ++i) actions.Add(Call.Give());
+        for (int i = 0; i < 900; ++i) actions.Add(Call.Give(null));
         for (int i = 0; i < 2500; ++i) actions.Add(Sequence.Give());
         for (int i = 0; i < 1500; ++i) actions.Add(ScaleTo.Give(Vector3.zero, 0.0f, false, true, true, true));
-        for (int i = 0; i < 600; ++i) actions.Add(EaseSine01Concave.Give());
+        for (int i = 0; i < 600; ++i) actions.Add(EaseSine01Concave.Give(DelayTime.Give(0.0f)));
         for (int i = 0; i < 1900; ++i) actions.Add(FadeUISpriteTo.Give(0.0f, 0.0f));
-        for (int i = 0; i < 700; ++i) actions.Add(EaseExponentialOut.Give());
+        for (int i = 0; i < 700; ++i) actions.Add(EaseExponentialOut.Give(DelayTime.Give(0.0f)));
         for (int i = 0; i < 400; ++i) actions.Add(Simultaneity.Give(new List<FiniteTimeAction>()));
-        for (int i = 0; i < 150; ++i) actions.Add(MoveLocalThroughPoints.Give());
+        for (int i = 0; i < 150; ++i) actions.Add(MoveLocalThroughPoints.Give(new Vector3[0], 0.0f));
         for (int i = 0; i < 400; ++i) actions.Add(MoveLocalTo.Give(Vector3.zero, 0.0f, false));
-        for (int i = 0; i < 50; ++i) actions.Add(UpdateValue.Give());
-        for (int i = 0; i < 50; ++i) actions.Add(EaseSineInOut.Give());
-        for (int i = 0; i < 50; ++i) actions.Add(EaseExponentialIn.Give());
+        for (int i = 0; i < 50; ++i) actions.Add(UpdateValue.Give(0.0f, 0.0f, 0.0f, null));
+        for (int i = 0; i < 50; ++i) actions.Add(EaseSineInOut.Give(DelayTime.Give(0.0f)));
+        for (int i = 0; i < 50; ++i) actions.Add(EaseExponentialIn.Give(DelayTime.Give(0.0f)));
         for (int i = 0; i < 100; ++i) actions.Add(MoveLocalBy.Give(Vector3.zero, 0.0f));
-        for (int i = 0; i < 50; ++i) actions.Add(EaseElasticOut.Give());
-        for (int i = 0; i < 650; ++i) actions.Add(EaseSine01Convex.Give());
-        for (int i = 0; i < 8; ++i) actions.Add(RepeatForever.Give());
+        for (int i = 0; i < 50; ++i) actions.Add(EaseElasticOut.Give(DelayTime.Give(0.0f)));
+        for (int i = 0; i < 650; ++i) actions.Add(EaseSine01Convex.Give(DelayTime.Give(0.0f)));
+        for (int i = 0; i < 8; ++i) actions.Add(RepeatForever.Give(DelayTime.Give(0.0f)));
         for (int i = 0; i < 4; ++i) actions.Add(FadeUIPanelTo.Give(0.0f, 0.0f));
-        for (int i = 0; i < 4; ++i) actions.Add(Schedule.Give());
-        for (int i = 0; i < 4; ++i) actions.Add(EaseSinIn.Give());
-        for (int i = 0; i < 4; ++i) actions.Add(EaseSinOut.Give());
+        for (int i = 0; i < 4; ++i) actions.Add(Schedule.Give(null));
+        for (int i = 0; i < 4; ++i) actions.Add(EaseSinIn.Give(DelayTime.Give(0.0f)));
+        for (int i = 0; i < 4; ++i) actions.Add(EaseSinOut.Give(DelayTime.Give(0.0f)));
         for (int i = 0; i < 4; ++i) actions.Add(FadeUIWidgetTo.Give(0.0f, 0.0f));
         for (int i = 0; i < 4; ++i) actions.Add(RotateBy.Give(Vector3.zero, 0.0f));
-        for (int i = 0; i < 4; ++i) actions.Add(Repeat.Give());
+        for (int i = 0; i < 4; ++i) actions.Add(Repeat.Give(DelayTime.Give(0.0f), 1));
 
         // Everything is returned only after all Give calls, so the pools keep every instance
         // instead of handing the same one back repeatedly.

@@ -1,10 +1,7 @@
 using UnityEngine;
 using CaldaDex.Popups;
-using QuaravelHelpers;
 using Garravel;
 using GameMap;
-using Analytics;
-using Engage;
 
 namespace ApplicationFlowStates
 {
@@ -308,7 +305,7 @@ namespace ApplicationFlowStates
 					// The map must not reopen level info while the player is away in the client.
 					dataLibrary.sessionData.autoOpenLevelInfoOnMapViewShow = false;
 					ApplicationManager applicationManager = ApplicationManager.instance;
-					QuaravelHelpers.QuaravelHelpers quaravelHelpers = applicationManager.quaravelHelpers;
+					QuaravelHelpers quaravelHelpers = applicationManager.quaravelHelpers;
 					quaravelHelpers.OpenQuaravelClient();
 					onCloseSelected.Perform();
 				}

@@ -4,7 +4,6 @@ namespace ApplicationFlowStates
     using UnityEngine;
     using UnityEngine.UI;
     using CodeStage.AntiCheat.ObscuredTypes;
-    using ActionManager;
     using CaldaDex.Popups;
 
     /// <summary>

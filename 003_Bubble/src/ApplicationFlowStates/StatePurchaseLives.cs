@@ -5,7 +5,6 @@ namespace ApplicationFlowStates
     using UnityEngine.UI;
     using CaldaDex.Popups;
     using CodeStage.AntiCheat.ObscuredTypes;
-    using ActionManager;
 
     /// <summary>
     /// Game-flow state for restoring lives: paid single life, paid full refill, rewarded video,

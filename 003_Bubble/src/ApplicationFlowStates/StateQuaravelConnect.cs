@@ -4,7 +4,6 @@ namespace ApplicationFlowStates
     using UnityEngine.UI;
     using Quaravel;
     using CodeStage.AntiCheat.ObscuredTypes;
-    using ActionManager;
 
     /// <summary>
     /// Signs the player in and moves on once the sign-in callback fires.
