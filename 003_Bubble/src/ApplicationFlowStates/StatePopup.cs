@@ -26,7 +26,7 @@ namespace ApplicationFlowStates
 
         Popup popup;
 
-        public StatePopup (StateMachine machine, string name, PopupFactory popupFactory, string popupName, PopupClassType type, bool autoCloseOnAnyButtonClick = true, PopupPriority priority = PopupPriority.Default) : base (machine, name)
+        public StatePopup (StateMachine machine, string name, PopupFactory popupFactory, string popupName, PopupClassType type, bool autoCloseOnAnyButtonClick = true, PopupPriority priority = PopupPriority.Normal) : base (machine, name)
         {
             this.popupFactory = popupFactory;
             this.popupName = popupName;

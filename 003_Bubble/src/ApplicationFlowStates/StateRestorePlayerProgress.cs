@@ -215,7 +215,7 @@ namespace ApplicationFlowStates
 				popup.onButton1Click += OnErrorRetryClick;
 				popup.onButton2Click += OnErrorTryLaterClick;
 				popup.autoCloseOnAnyButtonClick = true;
-				popup.priority = PopupPriority.AboveNormalPriority;
+				popup.priority = PopupPriority.High;
 				popup.SetDecorationType(GenericPopupWithOneButton.DecorationType.Error);
 			}
 		}
