@@ -4,6 +4,7 @@ using System;
 
 using Garravel;
 using Prime31;
+using Object = System.Object;
 
 public sealed class AppsFlyerTracker : MetricsBroker.iTracker, MetricsBroker.iTrackerTransactions {
 

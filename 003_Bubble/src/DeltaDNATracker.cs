@@ -156,7 +156,7 @@ public sealed class DeltaDNATracker : MetricsBroker.iTracker, MetricsBroker.iTra
 		// reports BOUGHT_WITH_HARD_CURRENCY whatever gateUnlockMethod was; otherwise the
 		// requirement type is cast straight to GateUnlockMethod, so the two enums must keep
 		// matching values.
-		DeltaDNAMetricsParameters.GateUnlockMethod method = (DeltaDNAMetricsParameters.GateUnlockMethod)((hcSpent > 0) ? (int)DeltaDNAMetricsParameters.GateUnlockMethod.BOUGHT_WITH_HARD_CURRENCY : (int)(gateUnlockMethod));
+		DeltaDNAMetricsParameters.GateUnlockMethod method = (DeltaDNAMetricsParameters.GateUnlockMethod)((hcSpent > 0) ? (int)DeltaDNAMetricsParameters.GateUnlockMethod.hc : (int)(gateUnlockMethod));
 		Dictionary<string, object> arguments =
 			new Dictionary<string, object>()
 			{

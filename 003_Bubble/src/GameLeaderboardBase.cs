@@ -179,7 +179,7 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 
 	private void OnConnectClick()
 	{
-		if (this.parentPopup.popupState != PopupState.Opened)
+		if (this.parentPopup.popupState != PopupState.Showed)
 		{
 			return;
 		}
@@ -189,7 +189,7 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 
 	private void OnRetryClick()
 	{
-		if (this.parentPopup.popupState != PopupState.Opened)
+		if (this.parentPopup.popupState != PopupState.Showed)
 		{
 			return;
 		}

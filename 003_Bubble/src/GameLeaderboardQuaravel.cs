@@ -73,7 +73,7 @@ public class GameLeaderboardQuaravel : GameLeaderboardBase
 		// The board name is "level" followed by the number, for example level 12 gives "level12".
 		string levelName = string.Format("{0}{1}", "level", levelNumber);
 
-		this.quaravelHelpers.GetLeaderboardScores(levelName, Quaravel.LeaderboardViewType.Global, offset, limit, request.Complete);
+		this.quaravelHelpers.GetLeaderboardScores(levelName, Quaravel.LeaderboardViewType.Alltime, offset, limit, request.Complete);
 
 		// Returns null when the request is no longer valid, so the base class does not treat it as
 		// loading.

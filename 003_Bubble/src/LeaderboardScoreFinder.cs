@@ -82,7 +82,7 @@ public class LeaderboardScoreFinder : Command
 	{
 		RegisterForTimeout(true);
 
-		quaravelHelpers.GetLeaderboardScores(leaderboardID, LeaderboardViewType.GLOBAL, offset, ENTRIES_FOR_PAGE, OnScores);
+		quaravelHelpers.GetLeaderboardScores(leaderboardID, LeaderboardViewType.Alltime, offset, ENTRIES_FOR_PAGE, OnScores);
 	}
 
 	/// <summary>

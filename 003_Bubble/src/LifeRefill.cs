@@ -224,7 +224,7 @@ public class LifeRefill
 		// Restriction "rate can only increase or decrease" guarantee we don't take time from past (lifes refill start time)
 		var refillStartTime = dataLibrary.userData.livesRefillStartTime;
 
-		var now = TimeUtils.GetTimestampInSeconds();
+		var now = (long)TimeUtils.GetTimestampInSeconds();
 
 		// Time to refull
 		var endTimestamp = refillStartTime + (max - current) * singleRefillTime;
@@ -271,7 +271,7 @@ public class LifeRefill
 		{
 			var foo = dataLibrary.userData.livesRefillStartTime;
 
-			var now = TimeUtils.GetTimestampInSeconds();
+			var now = (long)TimeUtils.GetTimestampInSeconds();
 			var elElapsed = now - foo;
 
 			long newElapsed;
@@ -394,7 +394,7 @@ public class LifeRefill
 		{
 			if (!RefillerWorks)
 			{
-				dataLibrary.userData.livesRefillStartTime = TimeUtils.GetTimestampInSeconds();
+				dataLibrary.userData.livesRefillStartTime = (long)TimeUtils.GetTimestampInSeconds();
 				dataLibrary.Synchronize(false);
 			}
 		}
@@ -411,7 +411,7 @@ public class LifeRefill
 		{
 			if (!RefillerWorks)
 			{
-				dataLibrary.userData.livesRefillStartTime = TimeUtils.GetTimestampInSeconds();
+				dataLibrary.userData.livesRefillStartTime = (long)TimeUtils.GetTimestampInSeconds();
 				dataLibrary.Synchronize(false);
 			}
 		}
@@ -485,7 +485,7 @@ public class LifeRefill
 		// Read
 		var max = scalar.GetMaxValue();
 		var current = scalar.GetValue();
-		var now = TimeUtils.GetTimestampInSeconds();
+		var now = (long)TimeUtils.GetTimestampInSeconds();
 
 		// update infinite option state
 		infiniteLifesBuff.Update();

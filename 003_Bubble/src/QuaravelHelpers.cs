@@ -1053,7 +1053,7 @@ public sealed class QuaravelHelpers : ISocialService {
 			// this first call requests page 0.
 			int page = ++currentMaxLevelRequestPage;
 			currentMaxLevelRequest = new QuaravelLeaderBoardRequest(OnFriendsMaxLevelRequestCompleted, true);
-			GetLeaderboardScores(LEVEL_LEADERBOARD_NAME, Quaravel.LeaderboardViewType.Friends, page * MAX_ELEMENTS_ON_SINGLE_PAGE, MAX_ELEMENTS_ON_SINGLE_PAGE, currentMaxLevelRequest.Complete);
+			GetLeaderboardScores(LEVEL_LEADERBOARD_NAME, Quaravel.LeaderboardViewType.Contacts, page * MAX_ELEMENTS_ON_SINGLE_PAGE, MAX_ELEMENTS_ON_SINGLE_PAGE, currentMaxLevelRequest.Complete);
 		}
 	}
     

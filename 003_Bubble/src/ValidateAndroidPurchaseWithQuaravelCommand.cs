@@ -43,13 +43,13 @@ public class ValidateAndroidPurchaseWithQuaravelCommand : Command
 
     private void OnComplete(Quaravel.ReceiptVerificationResult receiptVerification)
     {
-		if (receiptVerification == Quaravel.ReceiptVerificationResult.VerificationFail) 
+		if (receiptVerification == Quaravel.ReceiptVerificationResult.Error) 
 		{
 			NotifyCommandFailAndCleanup();
 			return;
 		}
 
-		transactionIsValid = receiptVerification == Quaravel.ReceiptVerificationResult.Verified;
+		transactionIsValid = receiptVerification == Quaravel.ReceiptVerificationResult.Succeeded;
 		NotifyCommandSuccessAndCleanup();
 	}
 }

@@ -78,6 +78,14 @@ namespace Quaravel
 			get {return _gameUniqueIdentifier;} 
 			private set {_gameUniqueIdentifier = value;}
 		}
+
+		/// <summary>
+		/// The developer payload of the user's Google Play purchases: his user id, which the purchase check compares.
+		/// </summary>
+		public string GoogleDeveloperPayload()
+		{
+			return UserId;
+		}
 	
 	    /// <summary>
 	    /// Gets the reputation level.

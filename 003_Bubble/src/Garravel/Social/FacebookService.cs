@@ -1387,7 +1387,7 @@ namespace Garravel.Social
         {
             bool showButton = !string.IsNullOrEmpty(button);
             GenericPopupWithOneButton popupInstance = (GenericPopupWithOneButton)popupFactory.Create("generic_1_button_without_hint");
-            popupInstance.priority = PopupPriority.Required;
+            popupInstance.priority = PopupPriority.Critical;
             popupInstance.deatachOnParentClose = true;
             popupInstance.SetTitleLocalizationKey(title);
             popupInstance.SetMessageLocalizationKey(message);
