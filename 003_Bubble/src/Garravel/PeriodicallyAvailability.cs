@@ -28,6 +28,7 @@ namespace Garravel
 			this.synchronizeCustomData = synchronizeCustomData;
 			this.synchronizeTime = synchronizeTime;
 			this.serverTime = serverTime;
+			serverTime.RegisterForLastKnownServerTimeChange(OnLastKnownServerTimeChange);
 		}
 
 		/// <summary>
@@ -45,21 +46,43 @@ namespace Garravel
 		}
 
 		/// <summary>
-		/// Checked against the last time the server told. When by the device clock it should be
-		/// available already, a time check is asked for and the answer waits for it.
+		/// By the last time the server told.
 		/// </summary>
 		public bool isAvailable
 		{
+			get { return serverTime.IsLastKnownServerTimeConfident && availableTime.serverTime <= serverTime.LastKnownServerTime; }
+		}
+
+		/// <summary>
+		/// Seconds until it is available by the device clock.
+		/// </summary>
+		public long estimatedSecondsToRestock
+		{
+			get { return (long)Math.Ceiling(Math.Max(0, (availableTime.localTime - DateTime.UtcNow).TotalSeconds)); }
+		}
+
+		/// <summary>
+		/// By the device clock it is available, but not by the last time the server told: the
+		/// server's time is asked for (once until it answers).
+		/// </summary>
+		public bool requireTimeSynchronization
+		{
 			get
 			{
-				ServerDateTime time = availableTime;
-				if (serverTime.IsLastKnownServerTimeConfident && time.serverTime <= serverTime.LastKnownServerTime)
-					return true;
-				if (time.localTime <= DateTime.UtcNow)
+				bool required = !isAvailable && estimatedSecondsToRestock <= 0;
+				if (required && !waitsForTimeSynchronization)
+				{
+					waitsForTimeSynchronization = true;
 					DataUtils.SafeCall(synchronizeTime);
-				return false;
+				}
+				return required;
 			}
 		}
+
+		/// <summary>
+		/// The server's time was asked for and has not come yet.
+		/// </summary>
+		public bool waitsForTimeSynchronization { get; private set; }
 
 		public void Consume()
 		{
@@ -69,11 +92,18 @@ namespace Garravel
 
 		public void Cleanup()
 		{
+			if (serverTime != null)
+				serverTime.UnregisterForLastKnownServerTimeChange(OnLastKnownServerTimeChange);
 			getCustomData = null;
 			setCustomData = null;
 			synchronizeCustomData = null;
 			synchronizeTime = null;
 			serverTime = null;
+		}
+
+		private void OnLastKnownServerTimeChange(DateTime time)
+		{
+			waitsForTimeSynchronization = false;
 		}
 	}
 }
