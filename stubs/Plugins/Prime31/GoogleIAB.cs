@@ -128,10 +128,11 @@ namespace Prime31
 			};
 		}
 
-		/// <summary>The next purchase of the product is paid.</summary>
-		public static void Pay(string sku)
+		/// <summary>The next purchase of the product is paid: the order id it will have.</summary>
+		public static string Pay(string sku)
 		{
 			paid.Add(sku);
+			return "GPA.0000-" + (lastOrder + 1);
 		}
 
 		/// <summary>Empties the store.</summary>

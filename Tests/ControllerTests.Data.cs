@@ -1,0 +1,255 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using ChallengeControllerInternals;
+using Garravel;
+using Garravel.GameShop;
+using NotificationsControllerInternals;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The controllers as the game joins them: ApplicationManager starts on a fresh install, as the start scene does, against
+/// the stand-in servers.
+/// </summary>
+public partial class ControllerTests : IDisposable
+{
+	readonly Server.StandInServer server = new Server.StandInServer();
+	ApplicationManager app;
+
+	public void Dispose()
+	{
+		Host.DestroyAll();
+		Prime31.GooglePlayStore.Clear();
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
+		server.Stop();
+	}
+
+	/// <summary>
+	/// A fresh install: the scene's objects and ApplicationManager with the built-in game data, as the editor sets it.
+	/// </summary>
+	ApplicationManager StartGame()
+	{
+		foreach (var file in Directory.GetFiles(TestWorld.DataPath)) File.Delete(file);
+		PlayerPrefs.DeleteAll();
+		server.Start(0);
+		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
+		var quaravel = server.Get<Server.QuaravelService>();
+		var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Resources.RootPath, "SoldeNoSettings.json")));
+		quaravel.ClientKeys[(string)settings["ApplicationIdentifier"]] = (string)settings["ApplicationKey"];
+
+		var uiRoot = new GameObject("UI Root");
+		new GameObject("GamePopupsContainer").transform.SetParent(uiRoot.transform, false);
+		new GameObject("GamePopupsShadow").transform.SetParent(uiRoot.transform, false);
+		var go = new GameObject("ApplicationManager");
+		go.SetActive(false);
+		go.AddComponent<PurchaseManager>();
+		app = go.AddComponent<ApplicationManager>();
+		string hash;
+		app.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(GameDataFile.Description(File.ReadAllText(GameDataFile.PlainPath)), out hash));
+		app.buildInGameDataDescriptionHash = hash;
+		app.buildInDefinitionVersion = 1;
+		go.SetActive(true);
+		Host.RunFrame();
+		return app;
+	}
+
+	/// <summary>
+	/// Runs frames until the condition holds, for at most 10 s of real time (the requests are real HTTP).
+	/// </summary>
+	static bool Wait(Func<bool> condition)
+	{
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		while (!condition() && clock.Elapsed.TotalSeconds < 10)
+		{
+			Host.RunFrame();
+			Thread.Sleep(2);
+		}
+		return condition();
+	}
+
+	/// <summary>
+	/// The player is "alice" on the game's backend, with the server's time known.
+	/// </summary>
+	void SignInToBackend(NotificationsController notifications)
+	{
+		app.dataLibrary.SwitchUser("alice");
+		notifications.UserID = "alice";
+		app.backendController.CheckServerTime(true);
+		Assert.True(Wait(() => app.backendController.IsLastKnownServerTimeConfident));
+	}
+
+	[Fact]
+	public void TenProgressStepsCompleteAchievement126AndFireItsEvent()
+	{
+		StartGame();
+		var completed = new List<int>();
+		app.achievementsController.onNewAchievementComplete += completed.Add;
+		for (int i = 0; i < 9; i++)
+			app.achievementsController.UpdateProgressiveAchievement(126, 1);
+		Assert.Empty(completed);
+		app.achievementsController.UpdateProgressiveAchievement(126, 1);
+		Assert.Equal(new[] { 126 }, completed);
+		Assert.Contains(126, app.achievementsController.GetCompletedAchivements());
+	}
+
+	[Fact]
+	public void ChallengeRunsCompletesAtItsEndAndIsConfirmedWithItsReward()
+	{
+		StartGame();
+		var challenges = app.challengeController;
+		var backend = app.backendController;
+		var states = new List<string>();
+		challenges.onChallengeBegin += c => states.Add("begin " + c.GetState());
+		challenges.onChallengeAwaitsConfirmation += c => states.Add("await " + c.GetState());
+		challenges.UserID = "alice";
+		backend.UpdateServerTimeOffset(DateTime.UtcNow, 0);
+		double now = TimeUtils.DateTimeToTimestampInMiliseconds(backend.LastKnownServerTime);
+		var description = new Dictionary<string, object> {
+			{ "id", 7L }, { "type", "UseAnyBooster" }, { "startTime", now - 3600000 }, { "endTime", now + 3600000 }, { "minGlobalProgress", 1 },
+			{ "tiers", new List<object> { new Dictionary<string, object> { { "treshold", 2 }, { "rewards", new List<object> {
+				new Dictionary<string, object> { { "giftId", 3L }, { "quantity", 5 } } } } } } }
+		};
+		challenges.UpdateChallengesData(new List<ChallengeData> { new ChallengeData(description, backend) });
+		Host.RunFrames(2);
+		Assert.Equal(new[] { "begin InProgress" }, states);
+
+		challenges.UpdateProgress(ChallengeType.UseAnyBooster, 3);
+		var readOnly = new List<ReadOnlyChallenge>();
+		challenges.GetAllAcitveChallenges(readOnly);
+		Assert.Equal(3, readOnly.Single().totalUserProgress);
+
+		backend.UpdateServerTimeOffset(DateTime.UtcNow.AddHours(2), 0);
+		Host.RunFrames(2);
+		Assert.Equal(new[] { "begin InProgress", "await Completed" }, states);
+		Assert.True(challenges.AnyChallengeIsCompleted);
+		Assert.True(challenges.ConfirmCompletedChallenge(7));
+		Assert.False(challenges.AnyChallengeIsCompleted);
+		Assert.Contains(149, app.achievementsController.GetCompletedAchivements());
+	}
+
+	[Fact]
+	public void AcceptingAHeartGiftGivesALife()
+	{
+		StartGame();
+		var notifications = app.notificationsController;
+		SignInToBackend(notifications);
+		var lives = app.dataLibrary.userData.lives;
+		lives.Substract(1);
+
+		bool sent = false;
+		var send = new SendNotificationCommand("bob", "alice", 1, Server.BackendService.Token("bob"), app.backendController, app.dataLibrary);
+		send.onCommandSuccess += c => sent = true;
+		send.Execute();
+		Assert.True(Wait(() => sent));
+
+		NotificationData heart = null;
+		notifications.onNotificationAdded += data => heart = data;
+		notifications.SetAutoRefreshEnabled(true, "test");
+		Assert.True(Wait(() => heart != null));
+		Assert.Equal(4, lives.GetValue());
+		Assert.True(notifications.AcceptGift(heart.id));
+		Assert.Equal(5, lives.GetValue());
+		Assert.False(notifications.CanAcceptConcreteGift(heart.id));
+	}
+
+	[Fact]
+	public void SecondGiftToTheSameFriendWithin24HoursIsRefused()
+	{
+		StartGame();
+		var notifications = app.notificationsController;
+		SignInToBackend(notifications);
+		var sentGifts = new List<long>();
+		int restrictionChanges = 0;
+		notifications.onGiftSended += sentGifts.Add;
+		notifications.onGiftsRestrictionsChange += () => restrictionChanges++;
+
+		Assert.True(notifications.SendGift(1, "bob"));
+		Assert.Equal(new[] { 1L }, sentGifts);
+		// Queued, then sent: the backend's answer takes the send out of the queue and keeps its date.
+		Assert.True(Wait(() => restrictionChanges >= 3));
+		Assert.True(notifications.GiftWasSend(1, "bob"));
+		Assert.False(notifications.CanSendGiftToUser(1, "bob"));
+		Assert.False(notifications.SendGift(1, "bob"));
+		Assert.True(notifications.CanSendGiftToUser(1, "carol"));
+		Assert.Equal(new[] { 1L }, sentGifts);
+	}
+
+	[Fact]
+	public void LivesRefillOnePerInterval()
+	{
+		StartGame();
+		var userData = app.dataLibrary.userData;
+		userData.lives.Substract(2);
+		Assert.True(app.lifeRefill.RefillerWorks);
+		Host.RunFor(1);
+		Assert.Equal(3, userData.lives.GetValue());
+
+		userData.livesRefillStartTime -= app.dataLibrary.gameData.LifeRefilTimeInSeconds;
+		Host.RunFor(1);
+		Assert.Equal(4, userData.lives.GetValue());
+		Assert.True(app.lifeRefill.RefillerWorks);
+	}
+
+	[Fact]
+	public void StorePurchaseGivesItsPackOnlyWhenPaidAndValidated()
+	{
+		const string sku = "com.example.game.gold_small";
+		Prime31.GooglePlayStore.AddProduct(sku, 990000, "USD");
+		StartGame();
+		var quaravel = server.Get<Server.QuaravelService>();
+		quaravel.AddUser("alice", "secret", "Alice");
+		((Quaravel.PasswordAuthorization)app.quaravelConnect.AuthorizationService).SetCredentials("alice", "secret");
+		Quaravel.AuthorizationResult? signedIn = null;
+		app.quaravelConnect.Authorize().Wait(r => signedIn = r);
+		Assert.True(Wait(() => signedIn.HasValue));
+
+		var shop = app.shopController;
+		Assert.True(Wait(() => app.purchaseManager.IsInitialized));
+		var pack = shop.GetVisibleItems().First(item => item.data.resourceId == sku);
+		Assert.Equal("0.99 USD", pack.price);
+		var gold = app.dataLibrary.userData.gold;
+		int goldBefore = gold.GetValue();
+
+		string result = null;
+		shop.Purchase(pack, item => result = "paid", item => result = "failed", null);
+		Assert.True(Wait(() => result != null));
+		Assert.Equal("failed", result);
+		Assert.Empty(shop.GetItemsPendingForConfirmation());
+		Assert.Equal(goldBefore, gold.GetValue());
+
+		quaravel.ConfirmedReceipts.Add(Prime31.GooglePlayStore.Pay(sku));
+		result = null;
+		shop.Purchase(pack, item => result = "paid", item => result = "failed", null);
+		Assert.True(Wait(() => result != null));
+		Assert.Equal("paid", result);
+		Assert.True(shop.ConfirmProductPurchase(shop.GetItemsPendingForConfirmation().Single(), null));
+		Assert.Equal(goldBefore + 100, gold.GetValue());
+		Assert.False(shop.AnyItemWaitForConfirmation);
+	}
+
+	[Fact]
+	public void GiftSentReachesTheDeltaDNATrackerWithItsParameters()
+	{
+		var sent = new List<KeyValuePair<string, Dictionary<string, object>>>();
+		var tracker = new DeltaDNATracker((eventName, parameters) => sent.Add(new KeyValuePair<string, Dictionary<string, object>>(eventName, parameters)));
+		MetricsBroker.RegisterTracker(tracker);
+		try
+		{
+			MetricsBroker.GiftSent("Heart", 1, 7);
+		}
+		finally
+		{
+			MetricsBroker.UnregisterTracker(tracker);
+		}
+		var gift = sent.Single();
+		Assert.Equal("giftSent", gift.Key);
+		Assert.Equal("Heart", gift.Value["giftType"]);
+		Assert.Equal(1, gift.Value["numGiftsSent"]);
+		Assert.Equal(7, gift.Value["maxLevel"]);
+	}
+}
