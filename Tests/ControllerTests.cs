@@ -6,7 +6,7 @@ using Xunit;
 /// <summary>
 /// The controllers and services of the game: achievements, challenges, gifts, lives, the shop, social, metrics, ads.
 /// </summary>
-public class ControllerTests
+public partial class ControllerTests
 {
 	public ControllerTests() { TestWorld.Init(); }
 
