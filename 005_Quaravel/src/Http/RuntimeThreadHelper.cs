@@ -12,7 +12,7 @@ namespace Quaravel.Http
 	internal sealed class RuntimeThreadHelper : MonoBehaviour, IThreadRunner
 	{
 		/// <summary>
-		/// One helper per process; Initialize creates its GameObject only the first time.
+		/// One helper per process; Initialize creates its GameObject when there is none, or it was destroyed.
 		/// </summary>
 		private static IThreadRunner _instance;
 
@@ -26,7 +26,7 @@ namespace Quaravel.Http
 
 		public static void Initialize ()
 		{
-			if ( _instance == null )
+			if ( (RuntimeThreadHelper)_instance == null )
 			{
 				GameObject lObj = new GameObject ( "RuntimeThreadHelper" );
 				_instance = lObj.AddComponent<RuntimeThreadHelper> ();
