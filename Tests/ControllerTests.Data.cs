@@ -24,6 +24,7 @@ public partial class ControllerTests : IDisposable
 	public void Dispose()
 	{
 		Host.DestroyAll();
+		Host.dataPath = TestWorld.DataPath;
 		Prime31.GooglePlayStore.Clear();
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 		server.Stop();
@@ -34,8 +35,7 @@ public partial class ControllerTests : IDisposable
 	/// </summary>
 	ApplicationManager StartGame()
 	{
-		foreach (var file in Directory.GetFiles(TestWorld.DataPath)) File.Delete(file);
-		PlayerPrefs.DeleteAll();
+		Host.dataPath = Path.Combine(TestWorld.DataPath, Guid.NewGuid().ToString("N"));
 		server.Start(0);
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 		var quaravel = server.Get<Server.QuaravelService>();
