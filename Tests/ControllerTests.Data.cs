@@ -35,6 +35,8 @@ public partial class ControllerTests : IDisposable
 	/// </summary>
 	ApplicationManager StartGame()
 	{
+		// The game log keeps the file it opened first: it is opened in the tests' own data folder.
+		GameLog.Synchronize();
 		Host.dataPath = Path.Combine(TestWorld.DataPath, Guid.NewGuid().ToString("N"));
 		server.Start(0);
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
