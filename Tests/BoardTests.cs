@@ -195,6 +195,26 @@ public class BoardTests
 	}
 
 	[Fact]
+	public void LevelOfTheGameDataLoadsSeededWithoutReadyMatchAndWithAMove()
+	{
+		var levels = (System.Collections.IDictionary)((System.Collections.IDictionary)JSON.Decode(Resources.Load<TextAsset>("BuildInGameData").text))["levels"];
+		var description = JSON.Encode(levels["level_1"]);
+		var keys = new List<string>();
+		for (int run = 0; run < 2; run++)
+		{
+			using (var level = new Level(description, new LevelData("level_1", 0, description)))
+			{
+				var playable = level.board.graph.nodes.Where(n => !n.spawner).ToList();
+				Assert.Equal(36, playable.Count);
+				Assert.Empty(level.board.CheckMatches());
+				Assert.False(level.board.GetExtension<MovesDetector>().NoAvailableMoves());
+				keys.Add(string.Join(",", playable.Select(n => n.gem.key)));
+			}
+		}
+		Assert.Equal(keys[0], keys[1]);
+	}
+
+	[Fact]
 	public void SwapThatLinesUpThreeRedsDestroysThemScoresRefillsAndUsesOneMove()
 	{
 		using (var level = Play("\"maxMoves\":10",
