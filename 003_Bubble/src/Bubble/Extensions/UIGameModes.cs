@@ -2,6 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 
+using Parse;
 using JsonFx.Json;
 using Garravel;
 using CodeStage.AntiCheat.ObscuredTypes;
