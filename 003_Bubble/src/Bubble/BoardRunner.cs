@@ -797,7 +797,7 @@ namespace Bubble
                 if (animated)
                 {
                     var action = Sequence.Give(
-                            FadenGUIObject.Give(alpha, fadeTime: 0.3f)
+                            FadenGUIObject.Give(alpha, 0.3f)
                         );
                     // The completion step drops this action's token from uiBoostActionTokens so
                     // CancelAllUIBoostActions only aborts fades that are still running.
@@ -833,7 +833,7 @@ namespace Bubble
                     ActionManager.AbortTarget(goBoostTooltip);
 
                     var action = Sequence.Give(
-                            FadenGUIObject.Give(tooltipAlpha, fadeTime: 0.3f),
+                            FadenGUIObject.Give(tooltipAlpha, 0.3f),
                             Call.Give(
                                 delegate
                                 {
