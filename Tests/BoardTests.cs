@@ -20,8 +20,8 @@ public class BoardTests
 
 	/// <summary>
 	/// A level's board, joined as BoardRunner.Initialize joins it (less the parts that need the
-	/// application's services). The stage's part, playing each result and then starting the next
-	/// loop, is done at once.
+	/// application's services). The stage's part, playing each result (a frenzy conversion spends
+	/// its move there) and then starting the next loop, is done at once.
 	/// </summary>
 	sealed class Level : IDisposable
 	{
@@ -108,14 +108,21 @@ public class BoardTests
 			weakBoard.Add(boostShuffle = new BoostShuffle(new Scalar(1), new Scalar(0), null, weakBoard));
 			weakBoard.Init(defs, levelConfig, gemRandom);
 
-			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches" })
+			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
 			{
 				var eventName = name;
 				EvtDelegate listener = () => flow.Add(eventName);
 				listeners.Add(new KeyValuePair<string, EvtDelegate>(name, listener));
 				Evt.Register(name, listener);
 			}
-			onResult = result => { results.Add(result); pending = true; };
+			onResult = result =>
+			{
+				results.Add(result);
+				foreach (var convert in result.list.OfType<Result.FrenzyConvert>())
+					foreach (var gem in convert.gems)
+						((EvtDelegate)gem.ext["onConvertAction"])();
+				pending = true;
+			};
 			Evt.Register<Result>(ResultDeliver.resultEvent, onResult);
 			weakBoard.OnEnter();
 		}
@@ -366,6 +373,24 @@ public class BoardTests
 			level.Swap(2, 1, 3, 1);
 			Assert.True(net.destroyed);
 			Assert.False(ice.destroyed);
+		}
+	}
+
+	[Fact]
+	public void BalloonFrenzyAfterAWinSpendsTheMovesLeft()
+	{
+		using (var level = Play("\"maxMoves\":5,\"objective\":\"color\",\"objectiveColor\":{\"red\":3},\"objectiveCount\":3",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.Swap(2, 1, 3, 1);
+			Evt.Dispatch(BalloonFrenzy.startBalloonFrenzyEvent);
+			Evt.Dispatch(BalloonFrenzy.startBalloonFrenzyFlow);
+			level.Settle();
+			Assert.Equal(0, (int)level.movesCounter.remainingMoves);
+			Assert.Contains("flowEventBAlloonFrenzyCompleted", level.flow);
 		}
 	}
 
