@@ -1,12 +1,9 @@
 using UnityEngine;
 
-namespace Garravel.Extensions
+/// <summary>
+/// A point of an effect that carries the colour the effect uses there.
+/// </summary>
+public class ColorPoint : MonoBehaviour
 {
-	/// <summary>
-	/// A point of an effect that carries the colour the effect uses there.
-	/// </summary>
-	public class ColorPoint : MonoBehaviour
-	{
-		public Color color = Color.white;
-	}
+	public Color color = Color.white;
 }
