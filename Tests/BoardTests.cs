@@ -149,6 +149,9 @@ public class BoardTests
 
 		public T Actions<T>() where T : Result.ResultAction { return results.SelectMany(r => r.list).OfType<T>().FirstOrDefault(); }
 
+		/// <summary>Lets a stage view play the results from now on.</summary>
+		public void UseStage() { Evt.Unregister<Result>(ResultDeliver.resultEvent, onResult); }
+
 		public void Dispose()
 		{
 			weakBoard.OnExit();
@@ -391,6 +394,74 @@ public class BoardTests
 			level.Settle();
 			Assert.Equal(0, (int)level.movesCounter.remainingMoves);
 			Assert.Contains("flowEventBAlloonFrenzyCompleted", level.flow);
+		}
+	}
+
+	[Fact]
+	public void StagePlaysASwapWithoutMatchAndHandsBackToTheBoard()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.UseStage();
+			var prefabs = new GameObject("prefabs");
+			prefabs.SetActive(false);
+			Func<string, GameObject> prefab = name =>
+			{
+				var go = new GameObject(name);
+				go.transform.parent = prefabs.transform;
+				return go;
+			};
+			var stageObject = new GameObject("stage");
+			var list = stageObject.AddComponent<GameObjectList>();
+			foreach (var key in new[] { "red", "green", "blue", "yellow" })
+			{
+				var gem = prefab(key).AddComponent<GemView>();
+				gem.anchor = prefab("anchor");
+				gem.anchor.AddComponent<UISprite>().spriteName = key;
+				gem.anchor.transform.parent = gem.transform;
+				gem.anchor2 = gem.anchor3 = gem.anchor;
+				list.list.Add(gem.gameObject);
+			}
+			var stage = stageObject.AddComponent<StageView>();
+			stage.prefabsList = list;
+			stage.nodeViewPrefab = prefab("node");
+			stage.nodeViewPrefab.AddComponent<NodeView>();
+			stage.spawnerViewPrefab = stage.nodeViewPrefab;
+			stage.gemsContainer = new GameObject("gems");
+			stage.gemsBottomPanel = stage.gemsTopPanel = stage.gemsTopPanel2 = stage.gemsTopPanel3 = stage.gemsTopPanel4 = stage.gemsContainer.transform;
+			stage.gemsGamera = new GameObject("camera").transform;
+			stage.pool = new GameObject("pool").AddComponent<Pool>();
+			stage.selectView = prefab("select").AddComponent<UISprite>();
+			stageObject.AddComponent<NodePairClickDetector>();
+			stageObject.AddComponent<NodePairSwipeDetector>();
+			stageObject.AddComponent<StageViewPresentation>();
+			var swapAnimator = stageObject.AddComponent<SwapAnimator>();
+			swapAnimator.twoPrismsAnimation = stageObject.AddComponent<SwapSpecialAnimationMulti>();
+			Host.RunFrame();
+			stage.Init(level.weakBoard);
+			Evt.Dispatch(StageView.startLevelEvent);
+			Evt.Dispatch(StageView.unlockViewEvent);
+			var view1 = stage.GetNodeView(level[0, 0]);
+			var view2 = stage.GetNodeView(level[1, 0]);
+			var gemView = view1.gemView;
+			bool loopEnd = false;
+			EvtDelegate<Board.LoopEndState> onLoopEnd = state => loopEnd = true;
+			Evt.Register("loopEnd", onLoopEnd);
+			stage.OnPairSwap(view1, view2);
+			Assert.True(stage.touchLocked);
+			Host.RunUntil(() => loopEnd, 2f);
+			Evt.Unregister("loopEnd", onLoopEnd);
+			Assert.True(loopEnd);
+			Assert.False(stage.touchLocked);
+			Assert.Same(gemView, view1.gemView);
+			Assert.Equal(view1.transform.localPosition.x, gemView.transform.localPosition.x, 3);
+			UnityEngine.Object.Destroy(stageObject);
+			UnityEngine.Object.Destroy(prefabs);
+			Host.RunFrame();
 		}
 	}
 
