@@ -4,9 +4,8 @@ using System.Text;
 using Bubble.Extensions.Boosts;
 using Bubble.Extensions.Obstacles;
 using Bubble.Extensions.UberGem;
-using Garravel.Animation.Extra;
-using UberStrike.Effects;
 using UnityEngine;
+using Garravel;
 
 namespace Bubble
 {
@@ -43,7 +42,7 @@ namespace Bubble
 
         public Transform gemsGamera;
 
-        public Pool pool;
+        public Garravel.Pool pool;
         public UISprite selectView;
 
         public int nodesUnderCenter = 4;
@@ -614,7 +613,7 @@ namespace Bubble
                             };
 
                             Evt.Register<Result>("m3OnResult", del1);
-                            stage.DestroyMatch(match);
+                            stage.DestroyMatch(match, false);
                             Evt.Unregister<Result>("m3OnResult", del1);
                         }
                     };
