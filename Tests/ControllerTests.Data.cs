@@ -103,35 +103,38 @@ public partial class ControllerTests : IDisposable
 	public void ChallengeRunsCompletesAtItsEndAndIsConfirmedWithItsReward()
 	{
 		StartGame();
+		long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+		server.Get<Server.BackendService>().Challenges.Add(JsonNode.Parse("{\"id\": 7, \"type\": \"UseAnyBooster\", \"startTime\": " + (now - 3600000)
+			+ ", \"endTime\": " + (now + 2000) + ", \"minGlobalProgress\": 1, \"tiers\": [{\"treshold\": 2, \"rewards\": [{\"giftId\": 3, \"quantity\": 5}]}]}"));
 		var challenges = app.challengeController;
-		var backend = app.backendController;
 		var states = new List<string>();
 		challenges.onChallengeBegin += c => states.Add("begin " + c.GetState());
 		challenges.onChallengeAwaitsConfirmation += c => states.Add("await " + c.GetState());
+		SignInToBackend(app.notificationsController);
 		challenges.UserID = "alice";
-		backend.UpdateServerTimeOffset(DateTime.UtcNow, 0);
-		double now = TimeUtils.DateTimeToTimestampInMiliseconds(backend.LastKnownServerTime);
-		var description = new Dictionary<string, object> {
-			{ "id", 7L }, { "type", "UseAnyBooster" }, { "startTime", now - 3600000 }, { "endTime", now + 3600000 }, { "minGlobalProgress", 1 },
-			{ "tiers", new List<object> { new Dictionary<string, object> { { "treshold", 2 }, { "rewards", new List<object> {
-				new Dictionary<string, object> { { "giftId", 3L }, { "quantity", 5 } } } } } } }
-		};
-		challenges.UpdateChallengesData(new List<ChallengeData> { new ChallengeData(description, backend) });
-		Host.RunFrames(2);
-		Assert.Equal(new[] { "begin InProgress" }, states);
+		challenges.InitCompleted();
+		Assert.True(Wait(() => states.Count == 1));
+		Assert.Equal("begin InProgress", states[0]);
 
 		challenges.UpdateProgress(ChallengeType.UseAnyBooster, 3);
-		var readOnly = new List<ReadOnlyChallenge>();
-		challenges.GetAllAcitveChallenges(readOnly);
-		Assert.Equal(3, readOnly.Single().totalUserProgress);
+		var running = new List<ReadOnlyChallenge>();
+		challenges.GetAllAcitveChallenges(running);
+		Assert.True(Wait(() => running[0].unsynchronizedUserProgress == 0));
+		Assert.Equal(3, running[0].globalProgress);
 
-		backend.UpdateServerTimeOffset(DateTime.UtcNow.AddHours(2), 0);
-		Host.RunFrames(2);
+		// The challenge ends by the server's clock; its reward tier's gift comes to the inbox.
+		NotificationData reward = null;
+		app.notificationsController.onNotificationAdded += data => reward = data;
+		Assert.True(Wait(() => reward != null));
 		Assert.Equal(new[] { "begin InProgress", "await Completed" }, states);
-		Assert.True(challenges.AnyChallengeIsCompleted);
+		Assert.True(reward.isChallenge);
 		Assert.True(challenges.ConfirmCompletedChallenge(7));
 		Assert.False(challenges.AnyChallengeIsCompleted);
 		Assert.Contains(149, app.achievementsController.GetCompletedAchivements());
+		var gold = app.dataLibrary.userData.gold;
+		int goldBefore = gold.GetValue();
+		Assert.True(app.notificationsController.AcceptGift(reward.id));
+		Assert.Equal(goldBefore + 5, gold.GetValue());
 	}
 
 	[Fact]

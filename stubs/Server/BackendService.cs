@@ -10,7 +10,7 @@ using System.Text.Json.Nodes;
 
 namespace Server
 {
-	public class BackendService : Service {
+	public partial class BackendService : Service {
 		public const string HostName = "game-api.example";
 		const string ApiPath = "/match3/api/";
 		const string ResourcesPath = "/match3/resources/";
@@ -37,6 +37,8 @@ namespace Server
 			public long requestId, giftId, sentDate, acceptDate;
 			public string senderId, receiverId, useType, name;
 			public bool fromRequest, accepted;
+			public long challengeId;
+			public int tier, quantity = 1;
 		}
 
 		/// <summary>Starts with the game data of Resources/BuildInGameData.json beside the program (Game/Resources).</summary>
@@ -121,6 +123,7 @@ namespace Server
 					restocked[user] = now;
 					return answer.ToJsonString();
 				case "notification/requests": {
+					GiveChallengeRewards(user, now);
 					answer["userId"] = user;
 					var list = new JsonArray();
 					foreach (var g in gifts.Where(g => g.receiverId == user && !g.accepted && g.sentDate > now - 7 * Day)) list.Add(Describe(g));
@@ -184,7 +187,7 @@ namespace Server
 					return answer.ToJsonString();
 				}
 			}
-			return null;
+			return ChallengeApi(call, request, user, answer, now);
 		}
 
 		/// <summary>Start of the 24 hours whose sends and accepts count against a player's limits; a restock starts it anew.</summary>
@@ -208,7 +211,7 @@ namespace Server
 			return new JsonObject {
 				["requestId"] = g.requestId, ["giftId"] = g.giftId, ["senderId"] = g.senderId, ["name"] = g.name, ["type"] = g.useType,
 				["sentDate"] = g.sentDate, ["expirationDate"] = g.sentDate + 7 * Day, ["status"] = g.accepted ? 1 : 0,
-				["fromRequest"] = g.fromRequest, ["quantity"] = 1,
+				["fromRequest"] = g.fromRequest, ["quantity"] = g.quantity, ["challengeId"] = g.challengeId, ["tier"] = g.tier,
 			};
 		}
 
