@@ -1,6 +1,8 @@
 // The game's first scene, as the Unity editor would have saved it: the objects the code finds by name and the
 // ApplicationManager object with its inspector fields. The tests load it too.
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -16,53 +18,210 @@ public static class FirstScene
 		server.Get<QuaravelService>().ClientKeys[(string)settings["ApplicationIdentifier"]] = (string)settings["ApplicationKey"];
 	}
 
-	/// <summary>Creates the scene's objects; the last one, the ApplicationManager, starts the game in its Awake.</summary>
-	public static void Load()
+	/// <summary>
+	/// Creates the scene's objects. The ApplicationManager object comes alive last but one, with its fields set as the
+	/// editor saved them: its Awake starts the game; the map and the main menu, which read it, follow.
+	/// </summary>
+	public static ApplicationManager Load()
 	{
+		IDictionary description = GameDataFile.Description(File.ReadAllText(GameDataFile.PlainPath));
+		new GameObject("ActionManager", typeof(Garravel.ActionManager));
 		var uiRoot = new GameObject("UI Root", typeof(UIRoot));
+		Child<UICamera>(uiRoot, "Camera").gameObject.AddComponent<Camera>();
 		Child<UIPanel>(uiRoot, "GamePopupsContainer").depth = 1000;
 		Child<UISprite>(uiRoot, "GamePopupsShadow");
+		Scene<LevelLoader>(uiRoot, "GameLoader").gameObject.SetActive(true);
+		var mainMenu = Scene<GameMap.MainMenu>(uiRoot, "MainMenu", m => m.smartPoolPrefab = Prefab<Garravel.SmartPool>("SmartPool").gameObject);
+		var map = Map(uiRoot, description);
+		var pile = Scene<GameMap.PlayerFacePile>(map.gameObject, "PlayerFacePile");
+
+		var go = new GameObject("ApplicationManager");
+		go.SetActive(false);
+		go.AddComponent<Garravel.PurchaseManager>();
+		var manager = go.AddComponent<ApplicationManager>();
+		string hash;
+		manager.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(description, out hash));
+		manager.buildInGameDataDescriptionHash = hash;
+		var versionInfo = (IDictionary)description["version_info"];
+		manager.buildInDefinitionClientVersion = Convert.ToInt32(versionInfo["client"]);
+		manager.buildInDefinitionVersion = Convert.ToInt32(versionInfo["definition"]);
+		manager.gameRunnerPrefab = Prefab<Bubble.BoardRunner>("GameRunner", runner => {
+			runner.gemsDefinition = Resources.Load<TextAsset>("Board/Gems");
+			runner.patternsDefinition = Resources.Load<TextAsset>("Board/Patterns");
+			runner.baseMovesDefinition = Resources.Load<TextAsset>("Board/BaseMoves");
+			runner.patternSpawnConfig = Resources.Load<TextAsset>("Board/PatternSpawnConfig");
+			var stage = new GameObject("Stage", typeof(Bubble.StageView), typeof(Bubble.DestroyAnimator), typeof(Bubble.RefillAnimator),
+				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector));
+			stage.transform.SetParent(runner.transform);
+			runner.stageView = stage.GetComponent<Bubble.StageView>();
+			// The views of the board's nodes, and of each gem and object the board knows, named by its key.
+			runner.stageView.nodeViewPrefab = Prefab<Bubble.NodeView>("NodeView").gameObject;
+			runner.stageView.spawnerViewPrefab = Prefab<Bubble.NodeView>("SpawnerView").gameObject;
+			runner.stageView.portalViewPrefab = Prefab<Bubble.NodeView>("PortalView").gameObject;
+			runner.stageView.prefabsList = stage.AddComponent<GameObjectList>();
+			foreach (DictionaryEntry gem in (IDictionary)Garravel.JSON.Decode(runner.gemsDefinition.text))
+				runner.stageView.prefabsList.list.Add(Prefab<Bubble.GemView>((string)gem.Key).gameObject);
+			foreach (var c in stage.GetComponents<Component>()) Fill(c, 3);
+		}).gameObject;
+		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups();
+		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
+		var flow = go.GetComponent<ApplicationFlow>();
+		flow.mainMenu = mainMenu.gameObject;
+		flow.mapManager = map;
+		flow.playerPile = pile.gameObject;
+		go.SetActive(true);
+
+		map.gameObject.SetActive(true);
+		pile.gameObject.SetActive(true);
+		mainMenu.gameObject.SetActive(true);
+		return manager;
+	}
+
+	/// <summary>The popups the factory makes by name, each from its prefab.</summary>
+	static List<Garravel.PopupFactory.StringGameObjectPair> Popups()
+	{
+		var popups = new List<Garravel.PopupFactory.StringGameObjectPair>();
+		Action<string, Type> add = (name, type) => {
+			var prefab = Prefab<Transform>(name).gameObject;
+			var popup = prefab.AddComponent(type);
+			// The table of the objectives' icons, which the level's popups show.
+			var icons = type.GetField("objectiveIcons");
+			if (icons != null) icons.SetValue(popup, Resources.Load<TextAsset>("ObjectiveIcons"));
+			foreach (var c in prefab.GetComponents<Component>()) Fill(c, 3);
+			popups.Add(new Garravel.PopupFactory.StringGameObjectPair { Key = name, Value = prefab });
+		};
+		foreach (var name in new[] { "generic_1_button", "generic_1_button_without_hint", "generic_processing_with_message", "noMoreMovesFreeRefill",
+				"noMoreLivesFreeRefill", "SpinnerLocked", "SpinnerUnlocked", "FacebookInviteReminder", "HardestLevelShare" })
+			add(name, typeof(GenericPopupWithOneButton));
+		add("generic_2_buttons", typeof(GenericPopupWithTwoButtons));
+		add("generic_2_buttons_without_hint", typeof(GenericPopupWithTwoButtons));
+		add("update_game_data", typeof(UpdateGameDataPopup));
+		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup));
+		add("gate", typeof(CaldaDex.Popups.GatePopup));
+		add("tutorial", typeof(CaldaDex.Popups.TutorialPopup));
+		add("objectiveMessage", typeof(CaldaDex.Popups.ObjectiveMessage));
+		add("game_result", typeof(CaldaDex.Popups.GameResultPopup));
+		add("no_more_levels", typeof(CaldaDex.Popups.NoMoreLevelsPopup));
+		add("out_of_moves", typeof(CaldaDex.Popups.PurchaseMovesPopup));
+		add("purchase_lives", typeof(CaldaDex.Popups.PurchaseLivesPopup));
+		add("Shop", typeof(CaldaDex.Popups.ShopPopup));
+		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup));
+		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward));
+		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup));
+		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup));
+		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked));
+		return popups;
+	}
+
+	/// <summary>
+	/// The level map: its scroll view with the view of the map's fragments, a control point for each level of the
+	/// game data and one for each world's gate, each named by its number as the map sorts them.
+	/// </summary>
+	static GameMap.MapManager Map(GameObject parent, IDictionary description)
+	{
+		var go = new GameObject("Map");
+		go.SetActive(false);
+		go.transform.SetParent(parent.transform);
+		var map = go.AddComponent<GameMap.MapManager>();
+		map.gameObject.AddComponent<GameMap.AsyncLoadingGroup>();
+		var scrollView = Child<UIScrollViewExtended>(map.gameObject, "MapScrollView");
+		scrollView.gameObject.AddComponent<UIPanel>();
+		map.mapViewManager = Child<GameMap.MapViewManager>(scrollView.gameObject, "MapView");
+		map.levelControlPointsContainer = Child<Transform>(scrollView.gameObject, "LevelControlPoints");
+		map.gateControlPointsContainer = Child<Transform>(scrollView.gameObject, "GateControlPoints");
+		var levels = (IList)description["levels_set"];
+		for (int i = 1; i <= levels.Count; i++) Child<Transform>(map.levelControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 100 * i, 0);
+		for (int i = 1; i <= QuaravelConstants.WORLDS.Length; i++) Child<Transform>(map.gateControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 1600 * i, 0);
+		map.levelLockedPrefab = Prefab<GameMap.MapItemRunner>("LevelLocked").gameObject;
+		map.levelUnlockedPrefab = Prefab<GameMap.MapItemRunner>("LevelUnlocked").gameObject;
+		map.levelCompletedPrefab = Prefab<GameMap.MapItemRunner>("LevelCompleted").gameObject;
+		map.gateLockedPrefab = Prefab<GameMap.GateItem>("GateLocked").gameObject;
+		map.gateUnlockedPrefab = Prefab<GameMap.GateItem>("GateUnlocked").gameObject;
+		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);
+		return map;
 	}
 
 	static T Child<T>(GameObject parent, string name) where T : Component
 	{
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform);
-		return go.AddComponent<T>();
+		return go.GetComponent<T>() ?? go.AddComponent<T>();
 	}
 
 	/// <summary>
-	/// A prefab as the editor keeps it: an inactive object holding the component, whose empty references to objects
-	/// and components (and to their children's, a few levels down) each point at a child of their own; an array
-	/// holds one.
+	/// A prefab as the editor keeps it: an inactive object holding the component, its serialized fields as Unity loads
+	/// them (Fill), and each empty reference to an object or a component (a few levels down) on a child of its own; an
+	/// array of them holds one.
 	/// </summary>
-	static T Prefab<T>(GameObject parent, string name) where T : Component
+	/// <summary>An object of the scene, made inactive (it comes alive when Load activates it), its fields filled.</summary>
+	static T Scene<T>(GameObject parent, string name, Action<T> setup = null) where T : Component
 	{
 		var go = new GameObject(name);
 		go.SetActive(false);
-		if (parent != null) go.transform.SetParent(parent.transform);
+		go.transform.SetParent(parent.transform);
 		var component = go.AddComponent<T>();
+		if (setup != null) setup(component);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 3);
 		return component;
 	}
 
-	static void Fill(Component component, int depth)
+	/// <summary>
+	/// A prefab as the editor keeps it, with its fields filled: active itself, so that its copies are, but kept under
+	/// an inactive holder, so that it never runs.
+	/// </summary>
+	static T Prefab<T>(string name, Action<T> setup = null) where T : Component
 	{
-		if (depth == 0 || component is Transform) return;
-		for (var type = component.GetType(); type != typeof(MonoBehaviour) && type != typeof(Component); type = type.BaseType) {
+		if (!prefabs) {
+			prefabs = new GameObject("Prefabs");
+			prefabs.SetActive(false);
+		}
+		var go = new GameObject(name);
+		go.transform.SetParent(prefabs.transform);
+		var component = go.AddComponent<T>();
+		if (setup != null) setup(component);
+		foreach (var c in go.GetComponents<Component>()) Fill(c, 3);
+		return component;
+	}
+
+	static GameObject prefabs;
+
+	/// <summary>Components Fill made, as opposed to those the scene places itself.</summary>
+	static readonly HashSet<Component> made = new HashSet<Component>();
+
+	/// <summary>
+	/// The serialized fields of a loaded object: Unity leaves no array, list, string or serializable class empty (null);
+	/// with depth, an empty reference points at the component of its type the scene placed in the same hierarchy, or
+	/// at an object of its own.
+	/// </summary>
+	static void Fill(object target, int depth)
+	{
+		for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Component) && type != typeof(object); type = type.BaseType) {
 			foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
 				if (f.IsInitOnly || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), true)) continue;
-				Type element = f.FieldType.IsArray ? f.FieldType.GetElementType() : f.FieldType;
-				if (!(element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element)) || element.IsAbstract) continue;
-				var current = f.GetValue(component);
-				if (current != null && !(current is Array && ((Array)current).Length == 0)) continue;
-				var reference = Make(component.gameObject, f.Name, element, depth - 1);
-				if (f.FieldType.IsArray) {
+				Type t = f.FieldType;
+				Type element = t.IsArray ? t.GetElementType() : t;
+				bool isReference = element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element);
+				var current = f.GetValue(target);
+				if (isReference) {
+					if (depth == 0 || element.IsAbstract || !(target is Component) || (current != null && !(current is Array && ((Array)current).Length == 0))) continue;
+					var go = ((Component)target).gameObject;
+					var root = go.transform;
+					while (root.parent != null && root.parent.gameObject != prefabs) root = root.parent;
+					object placed = element == typeof(GameObject) ? null : Array.Find(root.GetComponentsInChildren(element, true), c => !made.Contains(c));
+					var reference = placed ?? Make(go, f.Name, element, depth - 1);
+					if (!t.IsArray) { f.SetValue(target, reference); continue; }
 					var array = Array.CreateInstance(element, 1);
 					array.SetValue(reference, 0);
-					f.SetValue(component, array);
-				} else {
-					f.SetValue(component, reference);
+					f.SetValue(target, array);
+				} else if (current == null) {
+					if (t == typeof(string)) f.SetValue(target, "");
+					else if (t.IsArray) f.SetValue(target, Array.CreateInstance(element, 0));
+					else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) f.SetValue(target, Activator.CreateInstance(t));
+					else if (t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null) {
+						var value = Activator.CreateInstance(t);
+						Fill(value, 0);
+						f.SetValue(target, value);
+					}
 				}
 			}
 		}
@@ -72,10 +231,12 @@ public static class FirstScene
 	{
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform);
-		if (type == typeof(GameObject)) return go;
+		// A bare object of a UI prefab is most often one of its sprites.
+		if (type == typeof(GameObject)) { made.Add(go.AddComponent<UISprite>()); return go; }
 		if (type == typeof(Transform)) return go.transform;
-		var made = go.AddComponent(type);
+		var component = go.AddComponent(type);
+		foreach (var c in go.GetComponents<Component>()) made.Add(c);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, depth);
-		return made;
+		return component;
 	}
 }

@@ -28,6 +28,8 @@ public static class Program
 			System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 			Console.WriteLine("Stand-in server on " + server.Url + "; data folder " + Host.dataPath);
 
+			// The player's log carries the stack of each exception, as Unity's does.
+			Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) Console.Error.WriteLine(stack); };
 			FirstScene.Load();
 
 			// Frames keep the player's pace (Host.frameTime apart), so the server's replies come in game time.

@@ -11,7 +11,7 @@ namespace Garravel
 	{
 		#region Numbers
 
-		public static int Clamp(int value, int min, int max)
+		public static int Clamp(this int value, int min, int max)
 		{
 			return value < min ? min : (value > max ? max : value);
 		}

@@ -1075,7 +1075,7 @@ public class ApplicationManager : MonoBehaviour
         try
         {
             Connect.EnableDebugLogging = false;
-            quaravelConnect = new Connect(HostConfiguration.ProductionHost, Connect.Options.cacheKeys);
+            quaravelConnect = new Connect(HostConfiguration.ProductionHost, Connect.Options.Default);
             quaravelHelpers = new QuaravelHelpers(dataLibrary, popupFactory, quaravelConnect);
             quaravelHelpers.onQuaravelAuthorizationChange += OnQuaravelAuthChange;
             quaravelHelpers.onCatchedCurrentAuthorizedLeaderboardScore += OnCatchedCurrentAuthorizedLeaderboardScore;
@@ -1154,7 +1154,7 @@ public class ApplicationManager : MonoBehaviour
         for (int i = 0; i < 100; ++i) actions.Add(MoveLocalBy.Give(Vector3.zero, 0.0f));
         for (int i = 0; i < 50; ++i) actions.Add(EaseElasticOut.Give(DelayTime.Give(0.0f)));
         for (int i = 0; i < 650; ++i) actions.Add(EaseSine01Convex.Give(DelayTime.Give(0.0f)));
-        for (int i = 0; i < 8; ++i) actions.Add(RepeatForever.Give(DelayTime.Give(0.0f)));
+        for (int i = 0; i < 8; ++i) actions.Add(RepeatForever.Give(DelayTime.Give(1.0f)));
         for (int i = 0; i < 4; ++i) actions.Add(FadeUIPanelTo.Give(0.0f, 0.0f));
         for (int i = 0; i < 4; ++i) actions.Add(Schedule.Give(null));
         for (int i = 0; i < 4; ++i) actions.Add(EaseSinIn.Give(DelayTime.Give(0.0f)));

@@ -71,7 +71,8 @@ namespace UnityEngine {
 			}
 		}
 
-		public bool isActiveAndEnabled { get { return enabledValue && !destroyed && gameObject.activeInHierarchy; } }
+		/// <summary>True from just before OnEnable to just before OnDisable, as in Unity (false in Awake, and for a child not yet enabled while its parent is).</summary>
+		public bool isActiveAndEnabled { get { return enableCalled && !destroyed; } }
 
 		/// <summary>Awake once, then OnEnable if enabled (called when the object is active).</summary>
 		internal void Wake() {
