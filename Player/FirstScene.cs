@@ -31,7 +31,7 @@ public static class FirstScene
 		Child<UIPanel>(uiRoot, "GamePopupsContainer").depth = 1000;
 		Child<UISprite>(uiRoot, "GamePopupsShadow");
 		Scene<LevelLoader>(uiRoot, "GameLoader").gameObject.SetActive(true);
-		var mainMenu = Scene<GameMap.MainMenu>(uiRoot, "MainMenu", m => m.smartPoolPrefab = Prefab<Garravel.SmartPool>("SmartPool").gameObject);
+		var mainMenu = Scene<GameMap.MainMenu>(uiRoot, "MainMenu");
 		var map = Map(uiRoot, description);
 		var pile = Scene<GameMap.PlayerFacePile>(map.gameObject, "PlayerFacePile");
 
@@ -54,14 +54,16 @@ public static class FirstScene
 				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector));
 			stage.transform.SetParent(runner.transform);
 			runner.stageView = stage.GetComponent<Bubble.StageView>();
-			// The views of the board's nodes, and of each gem and object the board knows, named by its key.
-			runner.stageView.nodeViewPrefab = Prefab<Bubble.NodeView>("NodeView").gameObject;
-			runner.stageView.spawnerViewPrefab = Prefab<Bubble.NodeView>("SpawnerView").gameObject;
-			runner.stageView.portalViewPrefab = Prefab<Bubble.NodeView>("PortalView").gameObject;
+			// The views of each gem and object the board knows, named by its key.
 			runner.stageView.prefabsList = stage.AddComponent<GameObjectList>();
 			foreach (DictionaryEntry gem in (IDictionary)Garravel.JSON.Decode(runner.gemsDefinition.text))
 				runner.stageView.prefabsList.list.Add(Prefab<Bubble.GemView>((string)gem.Key).gameObject);
 			foreach (var c in stage.GetComponents<Component>()) Fill(c, 3);
+			// The score panel finds its debug counter by name.
+			var score = Child<Bubble.Extensions.UIScoreCounter>(runner.gameObject, "ScoreCounter");
+			Child<UILabel>(score.gameObject, "debug_counter");
+			runner.uiScoreCounters = new[] { score };
+			foreach (var c in score.GetComponentsInChildren<Component>(true)) Fill(c, 3);
 		}).gameObject;
 		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups();
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
@@ -81,35 +83,47 @@ public static class FirstScene
 	static List<Garravel.PopupFactory.StringGameObjectPair> Popups()
 	{
 		var popups = new List<Garravel.PopupFactory.StringGameObjectPair>();
-		Action<string, Type> add = (name, type) => {
+		Action<string, Type, Action<Component>> add = (name, type, setup) => {
 			var prefab = Prefab<Transform>(name).gameObject;
 			var popup = prefab.AddComponent(type);
-			// The table of the objectives' icons, which the level's popups show.
-			var icons = type.GetField("objectiveIcons");
-			if (icons != null) icons.SetValue(popup, Resources.Load<TextAsset>("ObjectiveIcons"));
+			if (setup != null) setup(popup);
 			foreach (var c in prefab.GetComponents<Component>()) Fill(c, 3);
 			popups.Add(new Garravel.PopupFactory.StringGameObjectPair { Key = name, Value = prefab });
 		};
 		foreach (var name in new[] { "generic_1_button", "generic_1_button_without_hint", "generic_processing_with_message", "noMoreMovesFreeRefill",
 				"noMoreLivesFreeRefill", "SpinnerLocked", "SpinnerUnlocked", "FacebookInviteReminder", "HardestLevelShare" })
-			add(name, typeof(GenericPopupWithOneButton));
-		add("generic_2_buttons", typeof(GenericPopupWithTwoButtons));
-		add("generic_2_buttons_without_hint", typeof(GenericPopupWithTwoButtons));
-		add("update_game_data", typeof(UpdateGameDataPopup));
-		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup));
-		add("gate", typeof(CaldaDex.Popups.GatePopup));
-		add("tutorial", typeof(CaldaDex.Popups.TutorialPopup));
-		add("objectiveMessage", typeof(CaldaDex.Popups.ObjectiveMessage));
-		add("game_result", typeof(CaldaDex.Popups.GameResultPopup));
-		add("no_more_levels", typeof(CaldaDex.Popups.NoMoreLevelsPopup));
-		add("out_of_moves", typeof(CaldaDex.Popups.PurchaseMovesPopup));
-		add("purchase_lives", typeof(CaldaDex.Popups.PurchaseLivesPopup));
-		add("Shop", typeof(CaldaDex.Popups.ShopPopup));
-		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup));
-		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward));
-		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup));
-		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup));
-		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked));
+			add(name, typeof(GenericPopupWithOneButton), null);
+		add("generic_2_buttons", typeof(GenericPopupWithTwoButtons), null);
+		add("generic_2_buttons_without_hint", typeof(GenericPopupWithTwoButtons), null);
+		add("update_game_data", typeof(UpdateGameDataPopup), null);
+		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup), null);
+		add("gate", typeof(CaldaDex.Popups.GatePopup), null);
+		add("tutorial", typeof(CaldaDex.Popups.TutorialPopup), null);
+		// Its character's animation plays while it is up; the popup closes itself after it.
+		add("objectiveMessage", typeof(CaldaDex.Popups.ObjectiveMessage), p => ((CaldaDex.Popups.ObjectiveMessage)p).virko = new[] { Child<Animation>(p.gameObject, "virko").gameObject });
+		add("game_result", typeof(CaldaDex.Popups.GameResultPopup), null);
+		add("no_more_levels", typeof(CaldaDex.Popups.NoMoreLevelsPopup), null);
+		add("out_of_moves", typeof(CaldaDex.Popups.PurchaseMovesPopup), null);
+		add("purchase_lives", typeof(CaldaDex.Popups.PurchaseLivesPopup), null);
+		// The shop's tabs (hard currency, boosters, lives, the rest), each holding the items whose tags it names.
+		add("Shop", typeof(CaldaDex.Popups.ShopPopup), p => {
+			var shop = (CaldaDex.Popups.ShopPopup)p;
+			shop.itemPrefabNormal = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItem").gameObject;
+			shop.itemPrefabPromoted = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItemPromoted").gameObject;
+			shop.itemPrefabPromotedNoTimeLimit = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItemPromotedNoTimeLimit").gameObject;
+			shop.tabs = Array.ConvertAll(new[] { "hc", "boosters", "lives" }, tag => {
+				var tab = Child<CaldaDex.Popups.ShopPopupTab>(shop.gameObject, "tab " + tag);
+				tab.matchingTags = new[] { tag };
+				return tab;
+			});
+			shop.tabForNotMachingItemsAnywhere = Child<CaldaDex.Popups.ShopPopupTab>(shop.gameObject, "tab others");
+			foreach (var tab in shop.GetComponentsInChildren<CaldaDex.Popups.ShopPopupTab>(true)) Fill(tab, 3);
+		});
+		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), null);
+		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), null);
+		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), null);
+		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup), null);
+		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked), null);
 		return popups;
 	}
 
@@ -123,20 +137,16 @@ public static class FirstScene
 		go.SetActive(false);
 		go.transform.SetParent(parent.transform);
 		var map = go.AddComponent<GameMap.MapManager>();
-		map.gameObject.AddComponent<GameMap.AsyncLoadingGroup>();
-		var scrollView = Child<UIScrollViewExtended>(map.gameObject, "MapScrollView");
+		go.AddComponent<GameMap.AsyncLoadingGroup>();
+		var scrollView = Child<UIScrollViewExtended>(go, "MapScrollView");
 		scrollView.gameObject.AddComponent<UIPanel>();
 		map.mapViewManager = Child<GameMap.MapViewManager>(scrollView.gameObject, "MapView");
+		map.mapViewManager.gameObject.AddComponent<UIWidget>();
 		map.levelControlPointsContainer = Child<Transform>(scrollView.gameObject, "LevelControlPoints");
 		map.gateControlPointsContainer = Child<Transform>(scrollView.gameObject, "GateControlPoints");
 		var levels = (IList)description["levels_set"];
 		for (int i = 1; i <= levels.Count; i++) Child<Transform>(map.levelControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 100 * i, 0);
 		for (int i = 1; i <= QuaravelConstants.WORLDS.Length; i++) Child<Transform>(map.gateControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 1600 * i, 0);
-		map.levelLockedPrefab = Prefab<GameMap.MapItemRunner>("LevelLocked").gameObject;
-		map.levelUnlockedPrefab = Prefab<GameMap.MapItemRunner>("LevelUnlocked").gameObject;
-		map.levelCompletedPrefab = Prefab<GameMap.MapItemRunner>("LevelCompleted").gameObject;
-		map.gateLockedPrefab = Prefab<GameMap.GateItem>("GateLocked").gameObject;
-		map.gateUnlockedPrefab = Prefab<GameMap.GateItem>("GateUnlocked").gameObject;
 		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);
 		return map;
 	}
@@ -148,11 +158,6 @@ public static class FirstScene
 		return go.GetComponent<T>() ?? go.AddComponent<T>();
 	}
 
-	/// <summary>
-	/// A prefab as the editor keeps it: an inactive object holding the component, its serialized fields as Unity loads
-	/// them (Fill), and each empty reference to an object or a component (a few levels down) on a child of its own; an
-	/// array of them holds one.
-	/// </summary>
 	/// <summary>An object of the scene, made inactive (it comes alive when Load activates it), its fields filled.</summary>
 	static T Scene<T>(GameObject parent, string name, Action<T> setup = null) where T : Component
 	{
@@ -185,6 +190,15 @@ public static class FirstScene
 
 	static GameObject prefabs;
 
+	/// <summary>The component on the prefab of each prefab field of the scene's classes (field name: component).</summary>
+	static readonly Dictionary<string, Type> prefabComponents = new Dictionary<string, Type> {
+		{ "smartPoolPrefab", typeof(Garravel.SmartPool) }, { "listElementPrefab", typeof(GameResultLeaderboardUser) },
+		{ "nodeViewPrefab", typeof(Bubble.NodeView) }, { "spawnerViewPrefab", typeof(Bubble.NodeView) }, { "portalViewPrefab", typeof(Bubble.NodeView) },
+		{ "levelLockedPrefab", typeof(GameMap.MapItemRunner) }, { "levelUnlockedPrefab", typeof(GameMap.MapItemRunner) },
+		{ "levelCompletedPrefab", typeof(GameMap.MapItemRunner) }, { "gateLockedPrefab", typeof(GameMap.GateItem) },
+		{ "gateUnlockedPrefab", typeof(GameMap.GateItem) },
+	};
+
 	/// <summary>Components Fill made, as opposed to those the scene places itself.</summary>
 	static readonly HashSet<Component> made = new HashSet<Component>();
 
@@ -193,8 +207,9 @@ public static class FirstScene
 	/// with depth, an empty reference points at the component of its type the scene placed in the same hierarchy, or
 	/// at an object of its own.
 	/// </summary>
-	static void Fill(object target, int depth)
+	static void Fill(object target, int depth, GameObject owner = null)
 	{
+		if (owner == null) owner = ((Component)target).gameObject;
 		for (var type = target.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Component) && type != typeof(object); type = type.BaseType) {
 			foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
 				if (f.IsInitOnly || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), true)) continue;
@@ -203,23 +218,26 @@ public static class FirstScene
 				bool isReference = element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element);
 				var current = f.GetValue(target);
 				if (isReference) {
-					if (depth == 0 || element.IsAbstract || !(target is Component) || (current != null && !(current is Array && ((Array)current).Length == 0))) continue;
-					var go = ((Component)target).gameObject;
-					var root = go.transform;
+					if (depth == 0 || element.IsAbstract || (current != null && !(current is Array && ((Array)current).Length == 0))) continue;
+					var root = owner.transform;
 					while (root.parent != null && root.parent.gameObject != prefabs) root = root.parent;
-					object placed = element == typeof(GameObject) ? null : Array.Find(root.GetComponentsInChildren(element, true), c => !made.Contains(c));
-					var reference = placed ?? Make(go, f.Name, element, depth - 1);
+					object placed = element == typeof(GameObject) || element == typeof(Transform) ? null : Array.Find(root.GetComponentsInChildren(element, true), c => !made.Contains(c));
+					Type prefab;
+					var reference = placed ?? (element == typeof(GameObject) && prefabComponents.TryGetValue(f.Name, out prefab)
+						? Prefab<Transform>(f.Name, p => p.gameObject.AddComponent(prefab)).gameObject : Make(owner, f.Name, element, depth - 1));
 					if (!t.IsArray) { f.SetValue(target, reference); continue; }
 					var array = Array.CreateInstance(element, 1);
 					array.SetValue(reference, 0);
 					f.SetValue(target, array);
 				} else if (current == null) {
-					if (t == typeof(string)) f.SetValue(target, "");
+					// The table of the objectives' icons, which the level's popups and panels show.
+					if (t == typeof(TextAsset) && f.Name.StartsWith("objectiveIcon", StringComparison.Ordinal)) f.SetValue(target, Resources.Load<TextAsset>("ObjectiveIcons"));
+					else if (t == typeof(string)) f.SetValue(target, "");
 					else if (t.IsArray) f.SetValue(target, Array.CreateInstance(element, 0));
-					else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) f.SetValue(target, Activator.CreateInstance(t));
+					else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(target, Activator.CreateInstance(t));
 					else if (t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null) {
 						var value = Activator.CreateInstance(t);
-						Fill(value, 0);
+						Fill(value, depth, owner);
 						f.SetValue(target, value);
 					}
 				}

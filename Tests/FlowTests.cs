@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using CaldaDex.Popups;
 using Garravel;
 using Server;
 using UnityEngine;
@@ -14,63 +15,133 @@ public class FlowTests : IDisposable
 {
 	readonly StandInServer server = new StandInServer();
 	readonly ApplicationManager app;
-	bool mainMenuActive;
+	bool mainMenuActive, presentationEnded;
 
 	public FlowTests()
 	{
 		TestWorld.Init();
 		Host.DestroyAll();
+		// The store sells the game's gold pack; no test here pays for it.
+		Prime31.GooglePlayStore.Clear();
+		Prime31.GooglePlayStore.AddProduct("com.example.game.gold_small", 990000, "EUR");
+		// Each test starts as a new install: no saved player, no downloaded game data (the game log stays).
 		PlayerPrefs.DeleteAll();
+		foreach (var file in Directory.GetFiles(TestWorld.DataPath, "*", SearchOption.AllDirectories))
+			if (!Path.GetFileName(file).StartsWith("game_log", StringComparison.Ordinal)) File.Delete(file);
 		server.Start(0);
 		FirstScene.Serve(server);
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 		Evt.Register("flowMainMenuActive", OnMainMenuActive);
-		Application.logMessageReceived += (text, stack, type) => { if (type == LogType.Exception) Console.Error.WriteLine(stack); };
+		Evt.Register("presentationEnds", OnPresentationEnds);
 		app = FirstScene.Load();
 	}
 
 	public void Dispose()
 	{
 		Evt.Unregister("flowMainMenuActive", OnMainMenuActive);
+		Evt.Unregister("presentationEnds", OnPresentationEnds);
 		Host.DestroyAll();
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 		server.Stop();
 	}
 
 	void OnMainMenuActive() { mainMenuActive = true; }
+	void OnPresentationEnds() { presentationEnded = true; }
 
 	/// <summary>Runs frames at the player's pace (the server answers in real time) until the condition holds.</summary>
-	static bool RunUntil(Func<bool> condition, float seconds = 10)
+	static bool RunUntil(Func<bool> condition)
 	{
 		var clock = Stopwatch.StartNew();
 		while (!condition()) {
-			if (clock.Elapsed.TotalSeconds > seconds) return false;
+			if (clock.Elapsed.TotalSeconds > 20) return false;
 			Host.RunFrame();
-			Thread.Sleep(5);
+			Thread.Sleep(2);
 		}
 		return true;
 	}
 
-	static T Showed<T>(PopupManager manager) where T : Popup
+	T Showed<T>() where T : Popup
 	{
 		T popup = null;
-		RunUntil(() => (popup = manager.CurrentPopup as T) != null && popup.popupState == PopupState.Showed);
+		Assert.True(RunUntil(() => (popup = app.popupManager.CurrentPopup as T) != null && popup.popupState == PopupState.Showed), typeof(T).Name);
 		return popup;
 	}
 
-	[Fact]
-	public void Explore()
+	static void Click(Component button) { button.gameObject.SendMessage("OnClick"); }
+
+	/// <summary>The main menu's play, then the level picked on the map (as its item does), its info's play, until the game runs.</summary>
+	void Play(int level)
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
 		Evt.Dispatch("flowEventMainMenuPlayClick");
-		Host.RunFrames(3);
-		app.dataLibrary.SetSelectedLevel(1);
+		app.dataLibrary.SetSelectedLevel(level);
 		Evt.Dispatch("flowEventLevelOnMapSelected");
-		var info = Showed<CaldaDex.Popups.LevelInfoPopup>(app.popupManager);
-		Assert.NotNull(info);
-		info.playButton.gameObject.SendMessage("OnClick");
-		Assert.True(RunUntil(() => app.dataLibrary.sessionData.boardRunner != null));
-		Host.RunFrames(100);
+		Click(Showed<LevelInfoPopup>().playButton);
+		Assert.True(RunUntil(() => presentationEnded));
+	}
+
+	[Fact]
+	public void StartReachesTheMainMenuWithEveryControllerCreated()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		Assert.Same(app, ApplicationManager.instance);
+		Assert.All(new object[] { app.socialService, app.quaravelConnect, app.quaravelHelpers, app.facebookService, app.localizationManager,
+			app.dataLibrary, app.popupFactory, app.popupManager, app.applicationFlow, app.lifeRefill, app.timeProtection,
+			app.achievementsController, app.purchaseManager, app.shopController, app.backendController, app.challengeController,
+			app.notificationsController, app.notificationsControllerForFacebook, app.giftsController, app.localNotifications,
+			app.remoteContent, app.spinner, app.allBuffs, app.dataLibrary.userData }, Assert.NotNull);
+	}
+
+	[Fact]
+	public void PlayLeadsToTheMapAndTheSelectedLevelThroughItsInfoToItsBoard()
+	{
+		Play(1);
+		Assert.False(app.GetComponent<ApplicationFlow>().mainMenu.activeSelf);
+		var session = app.dataLibrary.sessionData;
+		Assert.Equal("level_1", (string)session.selectedLevelName);
+		Assert.True(session.boardRunner);
+		Assert.Equal(app.dataLibrary.gameData.GetLevel("level_1").GetMapDescription(), session.selectedLevelData.GetMapDescription());
+	}
+
+	[Fact]
+	public void AWonLevelReturnsToTheMapWithTheNextLevelUnlocked()
+	{
+		Play(1);
+		var userData = app.dataLibrary.userData;
+		int lives = userData.lives.GetValue();
+		Evt.Dispatch("flowEventGamePlayCompleted");
+		Click(Showed<GameResultPopup>().closeButton);
+		// The loader takes the board down and hides once the map is back.
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner && !GameObject.Find("GameLoader")));
+		Assert.Equal(2, userData.unlockedLevel.GetValue());
+		Assert.Equal(lives, userData.lives.GetValue());
+
+		// Back on the map: the next level opens its info.
+		app.dataLibrary.SetSelectedLevel(2);
+		Evt.Dispatch("flowEventLevelOnMapSelected");
+		Assert.True(Showed<LevelInfoPopup>());
+	}
+
+	[Fact]
+	public void OutOfMovesBuyingMovesWithTheBillingStandInFailsAndChangesNothing()
+	{
+		Play(1);
+		var userData = app.dataLibrary.userData;
+		userData.SetFreeMovesRefillGived(true);
+		userData.gold.SetValue(0);
+		Evt.Dispatch("flowEventGamePlayOutOfMoves");
+		Click(Showed<PurchaseMovesPopup>().purchaseButton);
+
+		// Not enough gold: the shop, where the gold pack goes to the store, which refuses it.
+		var shop = Showed<ShopPopup>();
+		bool failed = false;
+		shop.onPurchaseFail += p => failed = true;
+		var gold = Array.Find(shop.GetComponentsInChildren<ShopPopupItem>(), item => item.shopItem.data.packId == "gold_small");
+		Click(gold.buyButton);
+		Assert.True(RunUntil(() => failed));
+		Assert.True(Showed<PurchaseMovesPopup>());
+		Assert.Equal(0, userData.gold.GetValue());
+		Assert.Equal(0, (int)app.dataLibrary.sessionData.additionalMoves);
 	}
 }

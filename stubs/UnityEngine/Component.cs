@@ -95,7 +95,11 @@ namespace UnityEngine {
 			if (mb != null && !gameObject.activeInHierarchy) mb.StopAllCoroutines();
 		}
 
+		bool died;
+
 		internal void Die() {
+			if (died) return;
+			died = true;
 			Sleep();
 			var mb = this as MonoBehaviour;
 			if (mb != null) { mb.StopAllCoroutines(); mb.CancelInvoke(); }

@@ -199,6 +199,8 @@ namespace UnityEngine {
 			if (destroyed) return;
 			if (activeInHierarchy) Deactivate();
 			foreach (Transform child in ownTransform.Children()) child.gameObject.DestroyNow();
+			// Every component has its OnDestroy while its siblings still live, as in Unity.
+			foreach (var c in components.ToArray()) { var b = c as Behaviour; if (b != null) b.Die(); }
 			foreach (var c in components.ToArray()) c.DestroyNow();
 			ownTransform.SetParentInternal(null);
 			destroyed = true;
