@@ -69,7 +69,7 @@ public class AssetBundleStoreFont : MonoBehaviour
             return;
         }
 
-        if (!allFonts.Exists(weakRef => weakRef.Target == this))
+        if (!allFonts.Exists(weakRef => ReferenceEquals(weakRef.Target, this)))
         {
             allFonts.Add(new WeakReference(this));
         }
