@@ -124,13 +124,13 @@ public class ApplicationFlow : MonoBehaviour
         spinnerState.onCompleted = new Transition(spinnerState, levelSelect);
         levelSelect.onSpinnerUnlocked = new Transition(levelSelect, spinnerState);
         levelSelect.onSpinnerUnclaimedReward = new Transition(levelSelect, spinnerState);
-        levelSelect.onChallengeRequireConfirmation = ShowPopup(levelSelect, "challenge_end", popup =>
+        levelSelect.onChallengeRequireConfirmation = ShowPopup(levelSelect, "challenge_confirmation", "challenge_end", popup =>
         {
             var challenges = new List<ReadOnlyChallenge>();
             challengeController.GetAllCompletedChallengesAwaitingForConfirmation(challenges);
             ((ChallengeEndPopup)popup).Setup(challengeController, dataLibrary, challenges[0]);
         });
-        levelSelect.onBoosterUnlocked = ShowPopup(levelSelect, "booster_unlocked", popup =>
+        levelSelect.onBoosterUnlocked = ShowPopup(levelSelect, "booster_unlocked", "booster_unlocked", popup =>
         {
             // The popup only reports its close button; the booster counts as announced from then on.
             string boosterName = dataLibrary.sessionData.unlockedBoostName;
@@ -139,12 +139,12 @@ public class ApplicationFlow : MonoBehaviour
             boostUnlocked.onClosed += p => dataLibrary.userData.SetCustomData("booster_unlocked_" + boosterName, true);
             boostUnlocked.SetupForBoostType(boosterName);
         });
-        levelSelect.onLastLevelCompleted = ShowPopup(levelSelect, "no_more_levels", popup =>
+        levelSelect.onLastLevelCompleted = ShowPopup(levelSelect, "last_level_completed", "no_more_levels", popup =>
         {
             var noMoreLevels = (NoMoreLevelsPopup)popup;
             noMoreLevels.onCloseClick = noMoreLevels.onRetryClick = p => p.Close();
         });
-        levelSelect.onAskForDownloadingFilesOver3G = ShowPopup(levelSelect, "generic_2_buttons_without_hint", popup =>
+        levelSelect.onAskForDownloadingFilesOver3G = ShowPopup(levelSelect, "ask_for_downloading_over_3g", "generic_2_buttons_without_hint", popup =>
         {
             var question = (GenericPopupWithTwoButtons)popup;
             question.SetTitleLocalizationKey("downloading_over_3g.popup.title");
@@ -336,9 +336,9 @@ public class ApplicationFlow : MonoBehaviour
     /// A state that shows popupName on the way in (setup prepares it) and goes back to previous
     /// once the popup is closed.
     /// </summary>
-    private Transition ShowPopup(State previous, string popupName, Action<Popup> setup)
+    private Transition ShowPopup(State previous, string name, string popupName, Action<Popup> setup)
     {
-        var state = new State(machine, popupName);
+        var state = new State(machine, name);
         var back = new Transition(state, previous);
         var transition = new Transition(previous, state);
         transition.onTransition += () =>
