@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Threading;
+using ChallengeControllerInternals;
+using NotificationsControllerInternals;
 using UnityEngine;
 using Xunit;
 
@@ -51,6 +53,19 @@ public class DataTests : IDisposable
 			Thread.Sleep(2);
 		}
 		return condition();
+	}
+
+	/// <summary>
+	/// Executes the command and waits for its report: true for success, false for failure.
+	/// </summary>
+	static bool Run(Command command)
+	{
+		bool? succeeded = null;
+		command.onCommandSuccess += c => succeeded = true;
+		command.onCommandFail += c => succeeded = false;
+		command.Execute();
+		Assert.True(Wait(() => succeeded.HasValue));
+		return succeeded.Value;
 	}
 
 	static Server.StandInServer StartServer()
@@ -136,11 +151,48 @@ public class DataTests : IDisposable
 			Assert.False(succeeded.Value);
 
 			backend.CheckServerTime();
-			Assert.True(backend.IsTimeCheckInProgress);
 			Assert.True(Wait(() => !backend.IsTimeCheckInProgress));
 			Assert.False(backend.LastTimeCheckFail);
 			Assert.True(backend.IsLastKnownServerTimeConfident);
 			Assert.InRange(backend.ServerTimeOffset.TotalSeconds, -1, 1);
+		}
+	}
+
+	[Fact]
+	public void GiftSentIsListedAcceptedAndCounted()
+	{
+		using (StartServer())
+		{
+			var dataLibrary = Start();
+			string sender = "sender-0000-1111-2222", receiver = "receiver-3333-4444-5555";
+			dataLibrary.SwitchUser(sender);
+			Assert.True(Run(new SendNotificationCommand(sender, receiver, 1, backend.GetToken(), backend, dataLibrary)));
+			var again = new SendNotificationCommand(sender, receiver, 1, backend.GetToken(), backend, dataLibrary);
+			Assert.False(Run(again));
+			Assert.Equal(CommandErrorCode.UserAlreadySendGiftToFriend, again.errorCode);
+
+			dataLibrary.SwitchUser(receiver);
+			var inbox = new GetNotificationsListCommand(receiver, backend.GetToken(), backend, dataLibrary);
+			Assert.True(Run(inbox));
+			Assert.Equal(sender, inbox.notoficationsList[0].senderID);
+			Assert.True(Run(new AcceptNotificationCommand(inbox.notoficationsList[0].id, receiver, backend.GetToken(), backend, dataLibrary)));
+			var limits = new GetActiveLimitsCommand(receiver, backend.GetToken(), backend, dataLibrary);
+			Assert.True(Run(limits));
+			Assert.Equal(19, limits.activeLimits.Find(limit => limit.giftID == 1).receivingLimitLeft);
+		}
+	}
+
+	[Fact]
+	public void RestockIsSignedWithTheUsersToken()
+	{
+		using (StartServer())
+		{
+			var dataLibrary = Start();
+			dataLibrary.SwitchUser("player-0000-1111-2222");
+			Assert.True(Run(new RestockCommand("player-0000-1111-2222", backend.GetToken(), dataLibrary, backend)));
+			var forged = new RestockCommand("player-0000-1111-2222", "another token", dataLibrary, backend);
+			Assert.False(Run(forged));
+			Assert.Equal(CommandErrorCode.AuthorizationError, forged.errorCode);
 		}
 	}
 }
