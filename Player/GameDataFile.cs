@@ -4,10 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using Garravel;
 using Ionic.Zlib;
+using UnityEngine;
 
 /// <summary>
-/// Does the editor's part for the built-in game data: turns the plain JSON of
-/// Game/Resources/BuildInGameData.json into the form ApplicationManager keeps (levels stored as
+/// Does the editor's part for the built-in game data (the start and the tests): turns the plain JSON
+/// of Game/Resources/BuildInGameData.json into the form ApplicationManager keeps (levels stored as
 /// UpdateGameDataCommand stores them; the whole description zlib-compressed, masked and Base64) and
 /// its hash pair.
 /// </summary>
@@ -15,7 +16,7 @@ static class GameDataFile
 {
 	public static string PlainPath
 	{
-		get { return Path.Combine(AppContext.BaseDirectory, "Resources", "BuildInGameData.json"); }
+		get { return Path.Combine(Resources.RootPath, "BuildInGameData.json"); }
 	}
 
 	/// <summary>
