@@ -68,6 +68,27 @@ public class DataTests : IDisposable
 		return succeeded.Value;
 	}
 
+	/// <summary>
+	/// The ApplicationManager of the first scene with the built-in game data set as the editor sets it
+	/// (an inactive object: the game does not start).
+	/// </summary>
+	ApplicationManager Manager(out string hash)
+	{
+		var go = new GameObject("ApplicationManager");
+		go.SetActive(false);
+		var manager = go.AddComponent<ApplicationManager>();
+		manager.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(description, out hash));
+		manager.buildInGameDataDescriptionHash = hash;
+		manager.buildInDefinitionClientVersion = 65;
+		manager.buildInDefinitionVersion = 1;
+		return manager;
+	}
+
+	static int Definition(object description)
+	{
+		return new GameData(description, null).version.definition;
+	}
+
 	static Server.StandInServer StartServer()
 	{
 		var server = new Server.StandInServer();
@@ -110,6 +131,16 @@ public class DataTests : IDisposable
 	}
 
 	[Fact]
+	public void BuiltInDescriptionWithAWrongHashIsRefused()
+	{
+		string hash;
+		var manager = Manager(out hash);
+		Assert.Equal(1, Definition(manager.GetGameDataDescription()));
+		manager.buildInGameDataDescriptionHash = (hash[0] == '0' ? "1" : "0") + hash.Substring(1);
+		Assert.Null(manager.GetGameDataDescription());
+	}
+
+	[Fact]
 	public void GameDataUpdateWritesTheNewDefinition()
 	{
 		using (var server = StartServer())
@@ -125,7 +156,8 @@ public class DataTests : IDisposable
 			Assert.True(Wait(() => result != null));
 			Assert.Equal("updated", result);
 			Assert.True(File.Exists(ApplicationConstants.GetDownloadedGameDataPath()));
-			Assert.Equal(64, CodeStage.AntiCheat.ObscuredTypes.ObscuredPrefs.GetString("desc_hash").Length);
+			string hash;
+			Assert.Equal(2, Definition(Manager(out hash).GetGameDataDescription()));
 
 			result = null;
 			var again = new UpdateGameDataCommand(BackendTargetName.Android, description, 65, 2, null, null, backend);
