@@ -20,8 +20,8 @@ public class BoardTests
 
 	/// <summary>
 	/// A level's board, joined as BoardRunner.Initialize joins it (less the parts that need the
-	/// application's services). The stage's part, playing each result and then starting the next
-	/// loop, is done at once.
+	/// application's services). The stage's part, playing each result (a frenzy conversion spends
+	/// its move there) and then starting the next loop, is done at once.
 	/// </summary>
 	sealed class Level : IDisposable
 	{
@@ -108,14 +108,21 @@ public class BoardTests
 			weakBoard.Add(boostShuffle = new BoostShuffle(new Scalar(1), new Scalar(0), null, weakBoard));
 			weakBoard.Init(defs, levelConfig, gemRandom);
 
-			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches" })
+			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
 			{
 				var eventName = name;
 				EvtDelegate listener = () => flow.Add(eventName);
 				listeners.Add(new KeyValuePair<string, EvtDelegate>(name, listener));
 				Evt.Register(name, listener);
 			}
-			onResult = result => { results.Add(result); pending = true; };
+			onResult = result =>
+			{
+				results.Add(result);
+				foreach (var convert in result.list.OfType<Result.FrenzyConvert>())
+					foreach (var gem in convert.gems)
+						((EvtDelegate)gem.ext["onConvertAction"])();
+				pending = true;
+			};
 			Evt.Register<Result>(ResultDeliver.resultEvent, onResult);
 			weakBoard.OnEnter();
 		}
@@ -141,6 +148,9 @@ public class BoardTests
 		}
 
 		public T Actions<T>() where T : Result.ResultAction { return results.SelectMany(r => r.list).OfType<T>().FirstOrDefault(); }
+
+		/// <summary>Lets a stage view play the results from now on.</summary>
+		public void UseStage() { Evt.Unregister<Result>(ResultDeliver.resultEvent, onResult); }
 
 		public void Dispose()
 		{
@@ -192,6 +202,26 @@ public class BoardTests
 	{
 		var json = Map(extra, rows);
 		return new Level(json, new LevelData("test", 0, json));
+	}
+
+	[Fact]
+	public void LevelOfTheGameDataLoadsSeededWithoutReadyMatchAndWithAMove()
+	{
+		var levels = (System.Collections.IDictionary)((System.Collections.IDictionary)JSON.Decode(Resources.Load<TextAsset>("BuildInGameData").text))["levels"];
+		var description = JSON.Encode(levels["level_1"]);
+		var keys = new List<string>();
+		for (int run = 0; run < 2; run++)
+		{
+			using (var level = new Level(description, new LevelData("level_1", 0, description)))
+			{
+				var playable = level.board.graph.nodes.Where(n => !n.spawner).ToList();
+				Assert.Equal(36, playable.Count);
+				Assert.Empty(level.board.CheckMatches());
+				Assert.False(level.board.GetExtension<MovesDetector>().NoAvailableMoves());
+				keys.Add(string.Join(",", playable.Select(n => n.gem.key)));
+			}
+		}
+		Assert.Equal(keys[0], keys[1]);
 	}
 
 	[Fact]
@@ -346,6 +376,92 @@ public class BoardTests
 			level.Swap(2, 1, 3, 1);
 			Assert.True(net.destroyed);
 			Assert.False(ice.destroyed);
+		}
+	}
+
+	[Fact]
+	public void BalloonFrenzyAfterAWinSpendsTheMovesLeft()
+	{
+		using (var level = Play("\"maxMoves\":5,\"objective\":\"color\",\"objectiveColor\":{\"red\":3},\"objectiveCount\":3",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.Swap(2, 1, 3, 1);
+			Evt.Dispatch(BalloonFrenzy.startBalloonFrenzyEvent);
+			Evt.Dispatch(BalloonFrenzy.startBalloonFrenzyFlow);
+			level.Settle();
+			Assert.Equal(0, (int)level.movesCounter.remainingMoves);
+			Assert.Contains("flowEventBAlloonFrenzyCompleted", level.flow);
+		}
+	}
+
+	[Fact]
+	public void StagePlaysASwapWithoutMatchAndHandsBackToTheBoard()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			level.UseStage();
+			var prefabs = new GameObject("prefabs");
+			prefabs.SetActive(false);
+			Func<string, GameObject> prefab = name =>
+			{
+				var go = new GameObject(name);
+				go.transform.parent = prefabs.transform;
+				return go;
+			};
+			var stageObject = new GameObject("stage");
+			var list = stageObject.AddComponent<GameObjectList>();
+			foreach (var key in new[] { "red", "green", "blue", "yellow" })
+			{
+				var gem = prefab(key).AddComponent<GemView>();
+				gem.anchor = prefab("anchor");
+				gem.anchor.AddComponent<UISprite>().spriteName = key;
+				gem.anchor.transform.parent = gem.transform;
+				gem.anchor2 = gem.anchor3 = gem.anchor;
+				list.list.Add(gem.gameObject);
+			}
+			var stage = stageObject.AddComponent<StageView>();
+			stage.prefabsList = list;
+			stage.nodeViewPrefab = prefab("node");
+			stage.nodeViewPrefab.AddComponent<NodeView>();
+			stage.spawnerViewPrefab = stage.nodeViewPrefab;
+			stage.gemsContainer = new GameObject("gems");
+			stage.gemsBottomPanel = stage.gemsTopPanel = stage.gemsTopPanel2 = stage.gemsTopPanel3 = stage.gemsTopPanel4 = stage.gemsContainer.transform;
+			stage.gemsGamera = new GameObject("camera").transform;
+			stage.pool = new GameObject("pool").AddComponent<Pool>();
+			stage.selectView = prefab("select").AddComponent<UISprite>();
+			stageObject.AddComponent<NodePairClickDetector>();
+			stageObject.AddComponent<NodePairSwipeDetector>();
+			stageObject.AddComponent<StageViewPresentation>();
+			var swapAnimator = stageObject.AddComponent<SwapAnimator>();
+			swapAnimator.twoPrismsAnimation = stageObject.AddComponent<SwapSpecialAnimationMulti>();
+			Host.RunFrame();
+			stage.Init(level.weakBoard);
+			Evt.Dispatch(StageView.startLevelEvent);
+			Evt.Dispatch(StageView.unlockViewEvent);
+			var view1 = stage.GetNodeView(level[0, 0]);
+			var view2 = stage.GetNodeView(level[1, 0]);
+			var gemView = view1.gemView;
+			bool loopEnd = false;
+			EvtDelegate<Board.LoopEndState> onLoopEnd = state => loopEnd = true;
+			Evt.Register("loopEnd", onLoopEnd);
+			stage.OnPairSwap(view1, view2);
+			Assert.True(stage.touchLocked);
+			Host.RunUntil(() => loopEnd, 2f);
+			Evt.Unregister("loopEnd", onLoopEnd);
+			Assert.True(loopEnd);
+			Assert.False(stage.touchLocked);
+			Assert.Same(gemView, view1.gemView);
+			Assert.Equal(view1.transform.localPosition.x, gemView.transform.localPosition.x, 3);
+			UnityEngine.Object.Destroy(stageObject);
+			UnityEngine.Object.Destroy(prefabs);
+			Host.RunFrame();
 		}
 	}
 
