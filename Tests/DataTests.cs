@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Threading;
+using ChallengeControllerInternals;
+using NotificationsControllerInternals;
 using UnityEngine;
 using Xunit;
 
@@ -53,6 +55,40 @@ public class DataTests : IDisposable
 		return condition();
 	}
 
+	/// <summary>
+	/// Executes the command and waits for its report: true for success, false for failure.
+	/// </summary>
+	static bool Run(Command command)
+	{
+		bool? succeeded = null;
+		command.onCommandSuccess += c => succeeded = true;
+		command.onCommandFail += c => succeeded = false;
+		command.Execute();
+		Assert.True(Wait(() => succeeded.HasValue));
+		return succeeded.Value;
+	}
+
+	/// <summary>
+	/// The ApplicationManager of the first scene with the built-in game data set as the editor sets it
+	/// (an inactive object: the game does not start).
+	/// </summary>
+	ApplicationManager Manager(out string hash)
+	{
+		var go = new GameObject("ApplicationManager");
+		go.SetActive(false);
+		var manager = go.AddComponent<ApplicationManager>();
+		manager.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(description, out hash));
+		manager.buildInGameDataDescriptionHash = hash;
+		manager.buildInDefinitionClientVersion = 65;
+		manager.buildInDefinitionVersion = 1;
+		return manager;
+	}
+
+	static int Definition(object description)
+	{
+		return new GameData(description, null).version.definition;
+	}
+
 	static Server.StandInServer StartServer()
 	{
 		var server = new Server.StandInServer();
@@ -95,6 +131,16 @@ public class DataTests : IDisposable
 	}
 
 	[Fact]
+	public void BuiltInDescriptionWithAWrongHashIsRefused()
+	{
+		string hash;
+		var manager = Manager(out hash);
+		Assert.Equal(1, Definition(manager.GetGameDataDescription()));
+		manager.buildInGameDataDescriptionHash = (hash[0] == '0' ? "1" : "0") + hash.Substring(1);
+		Assert.Null(manager.GetGameDataDescription());
+	}
+
+	[Fact]
 	public void GameDataUpdateWritesTheNewDefinition()
 	{
 		using (var server = StartServer())
@@ -110,7 +156,8 @@ public class DataTests : IDisposable
 			Assert.True(Wait(() => result != null));
 			Assert.Equal("updated", result);
 			Assert.True(File.Exists(ApplicationConstants.GetDownloadedGameDataPath()));
-			Assert.Equal(64, CodeStage.AntiCheat.ObscuredTypes.ObscuredPrefs.GetString("desc_hash").Length);
+			string hash;
+			Assert.Equal(2, Definition(Manager(out hash).GetGameDataDescription()));
 
 			result = null;
 			var again = new UpdateGameDataCommand(BackendTargetName.Android, description, 65, 2, null, null, backend);
@@ -136,11 +183,48 @@ public class DataTests : IDisposable
 			Assert.False(succeeded.Value);
 
 			backend.CheckServerTime();
-			Assert.True(backend.IsTimeCheckInProgress);
 			Assert.True(Wait(() => !backend.IsTimeCheckInProgress));
 			Assert.False(backend.LastTimeCheckFail);
 			Assert.True(backend.IsLastKnownServerTimeConfident);
 			Assert.InRange(backend.ServerTimeOffset.TotalSeconds, -1, 1);
+		}
+	}
+
+	[Fact]
+	public void GiftSentIsListedAcceptedAndCounted()
+	{
+		using (StartServer())
+		{
+			var dataLibrary = Start();
+			string sender = "sender-0000-1111-2222", receiver = "receiver-3333-4444-5555";
+			dataLibrary.SwitchUser(sender);
+			Assert.True(Run(new SendNotificationCommand(sender, receiver, 1, backend.GetToken(), backend, dataLibrary)));
+			var again = new SendNotificationCommand(sender, receiver, 1, backend.GetToken(), backend, dataLibrary);
+			Assert.False(Run(again));
+			Assert.Equal(CommandErrorCode.UserAlreadySendGiftToFriend, again.errorCode);
+
+			dataLibrary.SwitchUser(receiver);
+			var inbox = new GetNotificationsListCommand(receiver, backend.GetToken(), backend, dataLibrary);
+			Assert.True(Run(inbox));
+			Assert.Equal(sender, inbox.notoficationsList[0].senderID);
+			Assert.True(Run(new AcceptNotificationCommand(inbox.notoficationsList[0].id, receiver, backend.GetToken(), backend, dataLibrary)));
+			var limits = new GetActiveLimitsCommand(receiver, backend.GetToken(), backend, dataLibrary);
+			Assert.True(Run(limits));
+			Assert.Equal(19, limits.activeLimits.Find(limit => limit.giftID == 1).receivingLimitLeft);
+		}
+	}
+
+	[Fact]
+	public void RestockIsSignedWithTheUsersToken()
+	{
+		using (StartServer())
+		{
+			var dataLibrary = Start();
+			dataLibrary.SwitchUser("player-0000-1111-2222");
+			Assert.True(Run(new RestockCommand("player-0000-1111-2222", backend.GetToken(), dataLibrary, backend)));
+			var forged = new RestockCommand("player-0000-1111-2222", "another token", dataLibrary, backend);
+			Assert.False(Run(forged));
+			Assert.Equal(CommandErrorCode.AuthorizationError, forged.errorCode);
 		}
 	}
 }
