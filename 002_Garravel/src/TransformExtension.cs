@@ -51,5 +51,13 @@ namespace Garravel
 			}
 			return component;
 		}
+
+		/// <summary>
+		/// The first component of type T on the transform's object or one of its parents.
+		/// </summary>
+		public static T FindInParents<T>(this Transform transform) where T : Component
+		{
+			return transform.GetComponentInParent<T>();
+		}
 	}
 }

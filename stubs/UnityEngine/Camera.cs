@@ -8,6 +8,9 @@ namespace UnityEngine {
 		/// <summary>The layers the camera draws, one bit each.</summary>
 		public int cullingMask = -1;
 
+		/// <summary>The screen area the camera draws to, in the screen space of these conversions (centred on the camera).</summary>
+		public Rect pixelRect { get { return new Rect(-Screen.width * 0.5f, -Screen.height * 0.5f, Screen.width, Screen.height); } }
+
 		public Vector3 WorldToScreenPoint(Vector3 position) {
 			var p = position - transform.position;
 			return new Vector3(p.x / orthographicSize * halfHeight, p.y / orthographicSize * halfHeight, p.z);

@@ -248,12 +248,12 @@ namespace GameMap
                             if (isCrystal)
                             {
                                 MonoSingleton<SoundManager>.instance.PlaySound(SoundType.ui_booster_counter_up, volume: 1f,
-                                    pitchRandomness: 1f);
+                                    pitch: 1f);
                             }
                             else
                             {
                                 MonoSingleton<SoundManager>.instance.PlaySound(SoundType.ui_gameplay_star, volume: 1f,
-                                    pitchRandomness: 1f);
+                                    pitch: 1f);
                             }
                         });
                         EaseSineInOut scaleDown = EaseSineInOut.Give(ScaleTo.Give(SCALE_NORMAL, SCALE_DOWN_DURATION, false, true, true, true));

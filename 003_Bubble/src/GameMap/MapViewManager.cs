@@ -737,7 +737,7 @@ namespace GameMap {
                         fragment.container.mainTexture = null;
 
                         if (bundleManager) {
-                            bundleManager.UnloadAssetBundle(fragment.bundleName, keepAlssetInMemory : false);
+                            bundleManager.UnloadAssetBundle(fragment.bundleName, unloadAllLoadedObjects : true);
                         }
 
                         // Ensure whole object deletion. It's possible, that NGUI stay stored them after runtime deletion.
