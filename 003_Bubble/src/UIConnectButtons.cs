@@ -1,7 +1,6 @@
 using UnityEngine;
 using Garravel;
 using Garravel.Social;
-using ShouldHaveBeenNative;
 
 /// <summary>
 /// Connect buttons for the two services with their rewards; a connected service hides its button

@@ -2,7 +2,6 @@ using UnityEngine;
 
 using Garravel;
 using Garravel.Social;
-using ShouldHaveBeenNative;
 
 /// <summary>
 /// UIInviteButton is used to prompt the user to invite friends via Facebook.

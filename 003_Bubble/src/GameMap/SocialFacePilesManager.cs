@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using Garravel;
 using Garravel.Social;
-using ShouldHaveBeenNative;
 
 namespace GameMap
 {
