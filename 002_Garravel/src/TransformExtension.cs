@@ -59,5 +59,30 @@ namespace Garravel
 		{
 			return transform.GetComponentInParent<T>();
 		}
+
+		/// <summary>
+		/// The first component of type T on the transform or below it, active or not.
+		/// </summary>
+		public static T FindInHierarchy<T>(this Transform transform) where T : Component
+		{
+			return transform.GetComponentInChildren<T>(true);
+		}
+
+		/// <summary>
+		/// The first transform named name below the transform, searched depth first; null if there is none.
+		/// </summary>
+		public static Transform FindInHierarchyByName(this Transform transform, string name)
+		{
+			for (int i = 0; i < transform.childCount; i++)
+			{
+				Transform child = transform.GetChild(i);
+				Transform found = child.name == name ? child : child.FindInHierarchyByName(name);
+				if (found != null)
+				{
+					return found;
+				}
+			}
+			return null;
+		}
 	}
 }

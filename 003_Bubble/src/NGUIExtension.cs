@@ -1,11 +1,15 @@
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>
 /// Helpers on NGUI: keep a scroll view's content position and put it back later, find a view's
-/// panel even before the view has awoken, measure widgets in world space.
+/// panel even before the view has awoken, measure widgets in world space, shift the depths of the
+/// widgets under a transform.
 /// </summary>
 public static class NGUIExtension
 {
+	static readonly ConditionalWeakTable<UIWidget, StrongBox<int>> originalDepths = new ConditionalWeakTable<UIWidget, StrongBox<int>>();
+
 	public struct ScrollViewState
 	{
 		public Vector3 position;
@@ -48,5 +52,31 @@ public static class NGUIExtension
 			}
 		}
 		return bounds;
+	}
+
+	/// <summary>
+	/// Draws the widgets on the transform and below it offset depths above their own (the depth
+	/// each had when first offset); an offset of 0 puts them back.
+	/// </summary>
+	public static void SetDepthOffset(this Transform transform, int offset)
+	{
+		foreach (var widget in transform.GetComponentsInChildren<UIWidget>(true))
+		{
+			widget.depth = originalDepths.GetValue(widget, w => new StrongBox<int>(w.depth)).Value + offset;
+		}
+	}
+
+	public static int GetHighestDepth(this Transform transform)
+	{
+		int depth = int.MinValue;
+		foreach (var widget in transform.GetComponentsInChildren<UIWidget>(true)) depth = Mathf.Max(depth, widget.depth);
+		return depth;
+	}
+
+	public static int GetLowestDepth(this Transform transform)
+	{
+		int depth = int.MaxValue;
+		foreach (var widget in transform.GetComponentsInChildren<UIWidget>(true)) depth = Mathf.Min(depth, widget.depth);
+		return depth;
 	}
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Garravel;
 using Garravel.GameShop;
-using P31RestKit.QuaravelAPI;
 using CaldaDex.Popups;
 using UnityEngine;
 

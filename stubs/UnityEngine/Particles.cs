@@ -36,6 +36,8 @@ namespace UnityEngine {
 		public EmissionModule emission { get { return new EmissionModule(this); } }
 		public float time;
 		public uint randomSeed;
+		public bool loop = true;
+		public Color startColor = Color.white;
 		public bool isPlaying { get { return playing; } }
 		/// <summary>No particles are simulated, so none is alive.</summary>
 		public int particleCount { get { return 0; } }

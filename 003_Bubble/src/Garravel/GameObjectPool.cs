@@ -42,6 +42,11 @@ namespace Garravel
 			GetStack(prefab).Push(instance);
 		}
 
+		public void PreparePoolForPrefab(GameObject prefab, int count)
+		{
+			PreparePoolForPrefab(prefab, count, transform);
+		}
+
 		/// <summary>
 		/// Makes instances of prefab under parent until count are kept.
 		/// </summary>

@@ -845,7 +845,7 @@ namespace CaldaDex.Popups
 				// Removing and then scheduling again merges several confirmation events in a row
 				// into one deferred confirmation pass.
 				scheduler.Unschedule(ConfirmAllPendingShopItems);
-				scheduler.Schedule(ConfirmAllPendingShopItems);
+				scheduler.Schedule(ConfirmAllPendingShopItems, 0f);
 			}
 		}
 

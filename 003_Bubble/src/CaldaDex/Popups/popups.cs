@@ -613,7 +613,7 @@ public class ObjectiveMessage : Match3Popup
 	public override void OnShowed()
 	{
 		base.OnShowed();
-		if (mode == ApplicationFlowStates.StateShowObjective.Mode.Start)
+		if (mode == ApplicationFlowStates.StateShowObjective.Mode.Info)
 		{
 			SoundManager.instance.PlaySound(SoundType.effect_level_Start);
 		}
