@@ -57,6 +57,14 @@ namespace Bubble
             this.onAnimDestroyFlash = onAnimDestroyFlash;
         }
 
+        /// <summary>
+        /// Plays the effect on its own gem view, with no board behind it (the tutorials' gems).
+        /// </summary>
+        public void Play()
+        {
+            Play(null, GetComponent<GemView>(), null, null, null);
+        }
+
         protected virtual void Reuse()
         {
         }

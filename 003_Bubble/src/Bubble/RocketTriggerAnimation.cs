@@ -140,7 +140,7 @@ namespace Bubble
 		/// explosionTime is the delay before the chosen explosion plays; targetPosition is not read
 		/// here.
 		/// </summary>
-		public void Play(StageView stage, GemView gemView, Gem gem, Match match, UnityEngine.Vector3 targetPosition, float explosionTime)
+		public void Play(StageView stage, GemView gemView, Gem gem, Match match, UnityEngine.Vector3 targetPosition, float explosionTime = 0f)
 		{
 			this.stage = stage;
 
