@@ -88,4 +88,19 @@ public class ScreenTests
 		Assert.Equal(new[] { "button2", "any" }, log);
 		Assert.True(Host.RunUntil(() => popup == null, 5f));
 	}
+
+	[Fact]
+	public void CheatsAndDevelopmentObjectsRemoveThemselvesAsInARelease()
+	{
+		var cheats = new GameObject("Cheats");
+		cheats.SetActive(false);
+		cheats.AddComponent<CheatsGameObject>().elementsToActivate = new[] { new GameObject("cheat menu") };
+		cheats.SetActive(true);
+		var development = new GameObject("Development", typeof(DevelopmentGameObject));
+		var goldButton = new GameObject("gold cheat", typeof(CheatGoldAdd));
+		Assert.NotNull(goldButton.GetComponent<UIButton>());
+
+		Host.RunFrame();
+		Assert.True(cheats == null && development == null && goldButton == null);
+	}
 }
