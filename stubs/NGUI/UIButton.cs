@@ -35,18 +35,26 @@ public class UIToggle : UIWidgetContainer {
 	public List<EventDelegate> onChange = new List<EventDelegate>();
 	public bool startsActive;
 	bool mValue;
+	bool mStarted;
 
-	/// <summary>Setting a new value runs the onChange handlers.</summary>
+	/// <summary>Setting a new value runs the onChange handlers; before Start it only sets startsActive, as in NGUI.</summary>
 	public bool value {
-		get { return mValue; }
+		get { return mStarted ? mValue : startsActive; }
 		set {
+			if (!mStarted) { startsActive = value; return; }
 			if (mValue == value) return;
 			mValue = value;
 			EventDelegate.Execute(onChange);
 		}
 	}
 
-	void Awake() { mValue = startsActive; }
+	/// <summary>Takes startsActive as its value and tells the handlers.</summary>
+	void Start() {
+		mStarted = true;
+		mValue = !startsActive;
+		value = startsActive;
+	}
+
 	void OnClick() { if (enabled) value = !value; }
 }
 
