@@ -3,7 +3,7 @@ using Garravel;
 using UnityEngine;
 using Xunit;
 
-public class ScreenTests
+public partial class ScreenTests
 {
 	readonly PopupManager manager;
 
