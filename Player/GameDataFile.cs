@@ -12,7 +12,7 @@ using UnityEngine;
 /// UpdateGameDataCommand stores them; the whole description zlib-compressed, masked and Base64) and
 /// its hash pair.
 /// </summary>
-static class GameDataFile
+public static class GameDataFile
 {
 	public static string PlainPath
 	{

@@ -55,7 +55,7 @@ public class LanguageSwitcher : MonoBehaviour
 			loadingPopup.SetCloseButtonEnable(false);
 			loadingPopup.SetDecorationType(GenericPopupWithOneButton.DecorationType.None);
 			loadingPopup.SetHint(null);
-			loadingPopup.priority = PopupPriority.ABOVE_HIGH;
+			loadingPopup.priority = PopupPriority.Critical;
 
 			// Culture and fonts change only after the blocking popup is fully shown, so the swap
 			// happens behind it.

@@ -19,5 +19,8 @@ namespace UnityEngine {
 		public Vector3 ScreenToWorldPoint(Vector3 position) {
 			return transform.position + new Vector3(position.x / halfHeight * orthographicSize, position.y / halfHeight * orthographicSize, position.z);
 		}
+
+		/// <summary>The ray into the scene through a screen point, along the camera's forward.</summary>
+		public Ray ScreenPointToRay(Vector3 position) { return new Ray(ScreenToWorldPoint(position), transform.forward); }
 	}
 }

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): colliders and rigidbodies, which hold their settings; nothing collides or moves.
+// Stand-in for the Unity engine (UnityEngine): colliders and rigidbodies, which hold their settings; nothing collides or moves,
+// so a ray cast hits nothing.
 namespace UnityEngine {
 	public class Collider : Component {
 		public bool enabled { get; set; } = true;
@@ -12,5 +13,18 @@ namespace UnityEngine {
 	public class Rigidbody : Component {
 		public bool useGravity = true;
 		public bool isKinematic;
+	}
+
+	public struct Ray {
+		public Vector3 origin, direction;
+		public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+	}
+
+	public struct RaycastHit {
+		public Collider collider { get; set; }
+	}
+
+	public static class Physics {
+		public static RaycastHit[] RaycastAll(Ray ray) { return new RaycastHit[0]; }
 	}
 }

@@ -16,6 +16,7 @@ namespace UnityEngine {
 		public Color GetColor(string name) { object value; return properties.TryGetValue(name, out value) ? (Color)value : Color.black; }
 		public void SetFloat(string name, float value) { properties[name] = value; }
 		public void SetVector(string name, Vector4 value) { properties[name] = value; }
+		public void SetVector(int nameID, Vector4 value) { SetVector(Shader.NameOf(nameID), value); }
 	}
 
 	public class Renderer : Component {

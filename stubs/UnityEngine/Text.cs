@@ -25,7 +25,16 @@ namespace UnityEngine {
 		}
 	}
 
-	public class Shader : Object { }
+	public class Shader : Object {
+		static readonly System.Collections.Generic.List<string> propertyNames = new System.Collections.Generic.List<string>();
+		/// <summary>A number for the property name, the same each time it is asked.</summary>
+		public static int PropertyToID(string name) {
+			int id = propertyNames.IndexOf(name);
+			if (id < 0) { id = propertyNames.Count; propertyNames.Add(name); }
+			return id;
+		}
+		internal static string NameOf(int id) { return propertyNames[id]; }
+	}
 
 	public class TextMesh : Component {
 		public string text { get; set; } = "";
@@ -34,6 +43,7 @@ namespace UnityEngine {
 	public class Mesh : Object {
 		public Vector3[] vertices { get; set; } = new Vector3[0];
 		public Vector2[] uv { get; set; } = new Vector2[0];
+		public Vector2[] uv2 { get; set; }
 		public int[] triangles { get; set; } = new int[0];
 		public Color[] colors { get; set; } = new Color[0];
 		public Bounds bounds { get; set; }

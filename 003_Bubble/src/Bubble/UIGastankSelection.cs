@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
+using Garravel;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using Bubble.Model;
 using CodeStage.AntiCheat.ObscuredTypes;
 using Garravel;
 using CaldaDex.Popups;
@@ -115,10 +114,10 @@ namespace Bubble
 			particlesStatic[3].transform.localPosition = particles[3].transform.localPosition = Vector3.down * tileSize * 0.5f;
 			particlesStatic[3].transform.localRotation = particles[3].transform.localRotation = Quaternion.Euler(0, 0, 180);
 
-			var m0 = MoveLocalBy.Give(Vector3.up * tileSize * 1.1f, particlesDuration);
-			var m1 = MoveLocalBy.Give(Vector3.right * tileSize * 1.1f, particlesDuration);
-			var m2 = MoveLocalBy.Give(Vector3.left * tileSize * 1.1f, particlesDuration);
-			var m3 = MoveLocalBy.Give(Vector3.down * tileSize * 1.1f, particlesDuration);
+			ActionInterval m0 = MoveLocalBy.Give(Vector3.up * tileSize * 1.1f, particlesDuration);
+			ActionInterval m1 = MoveLocalBy.Give(Vector3.right * tileSize * 1.1f, particlesDuration);
+			ActionInterval m2 = MoveLocalBy.Give(Vector3.left * tileSize * 1.1f, particlesDuration);
+			ActionInterval m3 = MoveLocalBy.Give(Vector3.down * tileSize * 1.1f, particlesDuration);
 			m0 = EaseSine01Concave.Give(m0);
 			m1 = EaseSine01Concave.Give(m1);
 			m2 = EaseSine01Concave.Give(m2);
@@ -383,7 +382,7 @@ namespace Bubble
 		/// anchor position into the gem camera, and the first collider hit with a NodeView decides
 		/// the result.
 		/// </summary>
-		List<Bubble.Model.Node> FindListOfAffectedBalloons()
+		List<Node> FindListOfAffectedBalloons()
 		{
 			if (touch != null)
 			{

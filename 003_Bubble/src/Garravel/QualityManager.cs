@@ -63,7 +63,7 @@ namespace Garravel
 					float abs_delta = Mathf.Abs( delta );
 					float abs_res_delta = Mathf.Abs( res_delta );
 
-					if ( matchStrategy == MatchStrategy.HighPrecedence )
+					if ( matchStrategy == MatchStrategy.ClosestTargetHeight )
 						is_found = abs_delta > abs_res_delta;
 					else
 					{
