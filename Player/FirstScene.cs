@@ -203,9 +203,8 @@ public static class FirstScene
 	static readonly HashSet<Component> made = new HashSet<Component>();
 
 	/// <summary>
-	/// The serialized fields of a loaded object: Unity leaves no array, list, string or serializable class empty (null);
-	/// with depth, an empty reference points at the component of its type the scene placed in the same hierarchy, or
-	/// at an object of its own.
+	/// The serialized fields of a loaded object (the engine leaves none of them null): with depth, an empty reference
+	/// points at the component of its type the scene placed in the same hierarchy, or at an object of its own.
 	/// </summary>
 	static void Fill(object target, int depth, GameObject owner = null)
 	{
@@ -229,17 +228,11 @@ public static class FirstScene
 					var array = Array.CreateInstance(element, 1);
 					array.SetValue(reference, 0);
 					f.SetValue(target, array);
-				} else if (current == null) {
+				} else if (current == null && t == typeof(TextAsset) && f.Name.StartsWith("objectiveIcon", StringComparison.Ordinal)) {
 					// The table of the objectives' icons, which the level's popups and panels show.
-					if (t == typeof(TextAsset) && f.Name.StartsWith("objectiveIcon", StringComparison.Ordinal)) f.SetValue(target, Resources.Load<TextAsset>("ObjectiveIcons"));
-					else if (t == typeof(string)) f.SetValue(target, "");
-					else if (t.IsArray) f.SetValue(target, Array.CreateInstance(element, 0));
-					else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(target, Activator.CreateInstance(t));
-					else if (t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null) {
-						var value = Activator.CreateInstance(t);
-						Fill(value, depth, owner);
-						f.SetValue(target, value);
-					}
+					f.SetValue(target, Resources.Load<TextAsset>("ObjectiveIcons"));
+				} else if (current != null && t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false)) {
+					Fill(current, depth, owner);
 				}
 			}
 		}

@@ -28,6 +28,7 @@ namespace UnityEngine {
 		static void Write(object message, LogType type, string stackTrace) {
 			var text = message == null ? "Null" : message.ToString();
 			var line = type == LogType.Log ? text : "[" + type + "] " + text;
+			if (type == LogType.Exception && !string.IsNullOrEmpty(stackTrace)) line += "\n" + stackTrace;
 			if (type == LogType.Log || type == LogType.Warning) Console.Out.WriteLine(line); else Console.Error.WriteLine(line);
 			Application.RaiseLog(text, stackTrace ?? "", type);
 		}

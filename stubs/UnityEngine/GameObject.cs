@@ -89,6 +89,7 @@ namespace UnityEngine {
 				Debug.LogException(e.InnerException);
 				return null;
 			}
+			InitSerializedFields(c, 0);
 			c.AttachTo(this);
 			var b = c as Behaviour;
 			if (b != null && activeInHierarchy) b.Wake();

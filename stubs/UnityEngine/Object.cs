@@ -171,6 +171,27 @@ namespace UnityEngine {
 			return true;
 		}
 
+		/// <summary>
+		/// What Unity's serializer does to a new component or serializable object: no serialized string, array, list
+		/// or serializable class is left null.
+		/// </summary>
+		internal static void InitSerializedFields(object target, int depth) {
+			for (var type = target.GetType(); type != null && type != typeof(Object) && type != typeof(object); type = type.BaseType) {
+				foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
+					if (!IsSerialized(f) || f.GetValue(target) != null) continue;
+					var t = f.FieldType;
+					if (t == typeof(string)) f.SetValue(target, "");
+					else if (t.IsArray) f.SetValue(target, Array.CreateInstance(t.GetElementType(), 0));
+					else if (t.IsGenericType) f.SetValue(target, Activator.CreateInstance(t));
+					else if (depth < 7 && t.IsClass && !typeof(Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null) {
+						var value = Activator.CreateInstance(t);
+						InitSerializedFields(value, depth + 1);
+						f.SetValue(target, value);
+					}
+				}
+			}
+		}
+
 		internal static void CopySerializedFields(object from, object to, Dictionary<Object, Object> map) {
 			for (var type = from.GetType(); type != null && type != typeof(Object) && type != typeof(object); type = type.BaseType) {
 				foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
