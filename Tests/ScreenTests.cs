@@ -3,7 +3,7 @@ using Garravel;
 using UnityEngine;
 using Xunit;
 
-public partial class ScreenTests
+public class ScreenTests
 {
 	readonly PopupManager manager;
 
@@ -102,5 +102,33 @@ public partial class ScreenTests
 
 		Host.RunFrame();
 		Assert.True(cheats == null && development == null && goldButton == null);
+	}
+
+	[Fact]
+	public void OptionsSoundToggleSavesTheSettingOnlyWhileThePanelIsOpen()
+	{
+		var sound = SoundManager.instance;
+		sound.SoundMute = false;
+		var go = new GameObject("options");
+		go.SetActive(false);
+		var view = go.AddComponent<OptionsView>();
+		view.optionsButton = Child<UIButton>(go, "options button");
+		view.outsideOptionsButton = Child<UIButton>(go, "outside");
+		view.musicToggle = Child<UIToggle>(go, "music");
+		view.soundToggle = Child<UIToggle>(go, "sound");
+		view.rotateToggle = Child<UIToggle>(go, "rotate");
+		view.optionsPanel = Child<UIWidget>(go, "panel").gameObject;
+		view.touchOutsideOptionsDetector = Child<UIWidget>(go, "outside detector").gameObject;
+		go.SetActive(true);
+		Host.RunFrame();
+		Assert.True(view.soundToggle.value);
+
+		Click(view.soundToggle);
+		Assert.False(sound.SoundMute);
+		Click(view.optionsButton);
+		Click(view.soundToggle);
+		Click(view.soundToggle);
+		Assert.True(sound.SoundMute);
+		Assert.Equal(1, PlayerPrefs.GetInt("SoundMute"));
 	}
 }
