@@ -1,4 +1,5 @@
 using System;
+using UnityEngine;
 
 /// <summary>
 /// One state of a StateMachine. Derived states do their work in OnEnter and undo it in OnExit.
@@ -32,6 +33,7 @@ public class State
 
 	internal void Enter()
 	{
+		Debug.Log("(Flow) " + name);
 		IsActive = true;
 		OnEnter();
 	}
