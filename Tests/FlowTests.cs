@@ -101,6 +101,8 @@ public class FlowTests : IDisposable
 		var session = app.dataLibrary.sessionData;
 		Assert.Equal("level_1", (string)session.selectedLevelName);
 		Assert.True(session.boardRunner);
+		// The board's start went through its camera move: the start's last step (the replay's) has run.
+		Assert.Null(session.boardRunner.stageView.onStartFinish);
 		Assert.Equal(app.dataLibrary.gameData.GetLevel("level_1").GetMapDescription(), session.selectedLevelData.GetMapDescription());
 	}
 

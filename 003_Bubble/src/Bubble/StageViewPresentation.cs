@@ -161,6 +161,9 @@ namespace Bubble
             stageView.UpdateVisibleArea();
             if (!onlyPresentation)
                 stageView.SetVisibleNodesEnabled(true, false);
+            // The callers move the camera themselves and step "onTween" from 0 to 1 beside it; the
+            // window and the nodes change at once here, so the tween has nothing to follow.
+            parameters["onTween"] = (UpdateValue.UpdateValueDelegate)(value => { });
         }
 
         void OnNextSubLevel()

@@ -283,8 +283,8 @@ namespace Bubble.Extensions.UberGem
 						prop.Add("distance", new Vector2(0, distance));
 						prop.Add("destinationY", destinationY);
 						prop.Add("end", end);
-						// Receivers may put an "onTween" delegate into prop, and it is read back
-						// straight after this call.
+						// The receiver puts an "onTween" delegate into prop; it is read back straight
+						// after this call and stepped beside the camera move.
 						this.gameObject.SendMessage("OnMoveCameraTo", prop);
 
 						UpdateValue.UpdateValueDelegate onTween = prop.GetVal<UpdateValue.UpdateValueDelegate>("onTween");
