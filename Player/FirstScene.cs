@@ -50,14 +50,26 @@ public static class FirstScene
 			runner.patternsDefinition = Resources.Load<TextAsset>("Board/Patterns");
 			runner.baseMovesDefinition = Resources.Load<TextAsset>("Board/BaseMoves");
 			runner.patternSpawnConfig = Resources.Load<TextAsset>("Board/PatternSpawnConfig");
+			// The board: its view, the animators of the results, its start, input, and the explosions' shared effects.
 			var stage = new GameObject("Stage", typeof(Bubble.StageView), typeof(Bubble.DestroyAnimator), typeof(Bubble.RefillAnimator),
-				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector));
+				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector), typeof(Bubble.FrenzyConvertAnimator),
+				typeof(Bubble.GemExplosionsFacade));
 			stage.transform.SetParent(runner.transform);
 			runner.stageView = stage.GetComponent<Bubble.StageView>();
 			// The views of each gem and object the board knows, named by its key.
 			runner.stageView.prefabsList = stage.AddComponent<GameObjectList>();
+			// A gem can take its former view's look while it changes (its stub); a fish flies off as a rocket.
 			foreach (DictionaryEntry gem in (IDictionary)Garravel.JSON.Decode(runner.gemsDefinition.text))
-				runner.stageView.prefabsList.list.Add(Prefab<Bubble.GemView>((string)gem.Key).gameObject);
+				runner.stageView.prefabsList.list.Add(Prefab<Bubble.GemView>((string)gem.Key, view => {
+					view.gameObject.AddComponent<Bubble.GemStubView>();
+					if (!((string)gem.Key).EndsWith("_fish", StringComparison.Ordinal)) return;
+					// Its trail puts a cloud every fifth of a tile flown, or every tenth of a second.
+					var rocket = view.gameObject.AddComponent<Bubble.RocketTriggerAnimation>();
+					rocket.distanceBetweenNextParticle = 10;
+					rocket.maxTimeBwtweenNextParticle = 0.1f;
+					foreach (var explosion in new[] { typeof(Bubble.GemBombExplosion), typeof(Bubble.GemLineDestroyerExplosion), typeof(Bubble.GemRocketExplosion) })
+						view.gameObject.AddComponent(explosion);
+				}).gameObject);
 			foreach (var c in stage.GetComponents<Component>()) Fill(c, 3);
 			// The score panel finds its debug counter by name.
 			var score = Child<Bubble.Extensions.UIScoreCounter>(runner.gameObject, "ScoreCounter");
@@ -196,7 +208,7 @@ public static class FirstScene
 		{ "nodeViewPrefab", typeof(Bubble.NodeView) }, { "spawnerViewPrefab", typeof(Bubble.NodeView) }, { "portalViewPrefab", typeof(Bubble.NodeView) },
 		{ "levelLockedPrefab", typeof(GameMap.MapItemRunner) }, { "levelUnlockedPrefab", typeof(GameMap.MapItemRunner) },
 		{ "levelCompletedPrefab", typeof(GameMap.MapItemRunner) }, { "gateLockedPrefab", typeof(GameMap.GateItem) },
-		{ "gateUnlockedPrefab", typeof(GameMap.GateItem) },
+		{ "gateUnlockedPrefab", typeof(GameMap.GateItem) }, { "startingAnimationPrefab", typeof(Bubble.RocketStartAnimationController) },
 	};
 
 	/// <summary>Components Fill made, as opposed to those the scene places itself.</summary>

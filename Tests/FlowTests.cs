@@ -112,8 +112,15 @@ public class FlowTests : IDisposable
 		Play(1);
 		var userData = app.dataLibrary.userData;
 		int lives = userData.lives.GetValue();
+		var board = app.dataLibrary.sessionData.boardRunner;
+		int score = board.GetScore();
+		Assert.True(Querry<int>.Ask("getRemainingMoves") > 0);
 		Evt.Dispatch("flowEventGamePlayCompleted");
-		Click(Showed<GameResultPopup>().closeButton);
+		var result = Showed<GameResultPopup>();
+		// The balloon frenzy came between: the moves left went into specials that fired and scored.
+		Assert.Equal(0, Querry<int>.Ask("getRemainingMoves"));
+		Assert.True(board.GetScore() > score);
+		Click(result.closeButton);
 		// The loader takes the board down and hides once the map is back.
 		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner && !GameObject.Find("GameLoader")));
 		Assert.Equal(2, userData.unlockedLevel.GetValue());

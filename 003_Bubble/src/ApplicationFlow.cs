@@ -40,6 +40,8 @@ public class ApplicationFlow : MonoBehaviour
     private StateGameCompleted stateGameFailed;
     private DataLibrary dataLibrary;
     private PopupFactory popupFactory;
+    private EvtDelegate onFrenzyIntro;
+    private EvtDelegate onFrenzyCompleted;
 
     #endregion
 
@@ -240,6 +242,8 @@ public class ApplicationFlow : MonoBehaviour
 
         Evt.Unregister("flowEventMainMenuConnectClick", stateMainMenu.connectToQuaravel.Perform);
         Evt.Unregister("flowEventMainMenuConnectFBClick", stateMainMenu.connectToFacebook.Perform);
+        Evt.Unregister(Bubble.Extensions.BalloonFrenzy.startBalloonFrenzyIntro, onFrenzyIntro);
+        Evt.Unregister("flowEventBAlloonFrenzyCompleted", onFrenzyCompleted);
         machine.Exit();
         machine = null;
     }
@@ -317,8 +321,38 @@ public class ApplicationFlow : MonoBehaviour
     private State Result(StateShowObjective.Mode mode, StateGameCompleted result)
     {
         var objective = new StateShowObjective(machine, "show_objective_" + mode, popupFactory, dataLibrary, mode);
-        objective.next = Result(objective, result);
+        objective.next = mode == StateShowObjective.Mode.Completed ? new Transition(objective, Frenzy(result)) : Result(objective, result);
         return objective;
+    }
+
+    /// <summary>
+    /// The balloon frenzy after a won level: on its first frame the board is told to start it, the frame after its
+    /// intro starts the frenzy itself, and the result follows when the board reports it completed.
+    /// </summary>
+    private State Frenzy(StateGameCompleted result)
+    {
+        var frenzy = new State(machine, "balloon_frenzy");
+        var done = Result(frenzy, result);
+        bool started = false, introShown = false;
+        frenzy.onUpdate += () =>
+        {
+            if (!started)
+            {
+                started = true;
+                Evt.Dispatch(Bubble.Extensions.BalloonFrenzy.startBalloonFrenzyEvent);
+            }
+            else if (introShown)
+            {
+                introShown = false;
+                Evt.Dispatch(Bubble.Extensions.BalloonFrenzy.startBalloonFrenzyFlow);
+            }
+        };
+        done.onTransition += () => started = introShown = false;
+        onFrenzyIntro = () => introShown = frenzy.IsActive;
+        onFrenzyCompleted = done.Perform;
+        Evt.Register(Bubble.Extensions.BalloonFrenzy.startBalloonFrenzyIntro, onFrenzyIntro);
+        Evt.Register("flowEventBAlloonFrenzyCompleted", onFrenzyCompleted);
+        return frenzy;
     }
 
     /// <summary>
