@@ -52,7 +52,7 @@ public static class FirstScene
 			runner.patternSpawnConfig = Resources.Load<TextAsset>("Board/PatternSpawnConfig");
 			// The board: its view, the animators of the results, its start, input, and the explosions' shared effects.
 			var stage = new GameObject("Stage", typeof(Bubble.StageView), typeof(Bubble.DestroyAnimator), typeof(Bubble.RefillAnimator),
-				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector), typeof(Bubble.FrenzyConvertAnimator),
+				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector), typeof(Bubble.FrenzyConvertAnimator), typeof(Bubble.SwapAnimator),
 				typeof(Bubble.GemExplosionsFacade));
 			stage.transform.SetParent(runner.transform);
 			runner.stageView = stage.GetComponent<Bubble.StageView>();
@@ -71,6 +71,12 @@ public static class FirstScene
 						view.gameObject.AddComponent(explosion);
 				}).gameObject);
 			foreach (var c in stage.GetComponents<Component>()) Fill(c, 3);
+			// The gems' top panels lie over their container, in its frame: a gem lifted onto one keeps its cell's local position.
+			var stageView = runner.stageView;
+			foreach (var panel in new[] { stageView.gemsTopPanel, stageView.gemsTopPanel2, stageView.gemsTopPanel3, stageView.gemsTopPanel3b, stageView.gemsTopPanel4 })
+				panel.SetParent(stageView.gemsContainer.transform, false);
+			// The swap's special effects lift themselves onto the stage's top panel when they wake.
+			foreach (var multi in stage.GetComponentsInChildren<Bubble.SwapSpecialAnimationMulti>(true)) multi.gemsTopPanel = stageView.gemsTopPanel;
 			// The score panel finds its debug counter by name.
 			var score = Child<Bubble.Extensions.UIScoreCounter>(runner.gameObject, "ScoreCounter");
 			Child<UILabel>(score.gameObject, "debug_counter");

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using Bubble.Extensions;
 using CaldaDex.Popups;
 using Garravel;
 using Server;
@@ -152,5 +155,40 @@ public class FlowTests : IDisposable
 		Assert.True(Showed<PurchaseMovesPopup>());
 		Assert.Equal(0, userData.gold.GetValue());
 		Assert.Equal(0, (int)app.dataLibrary.sessionData.additionalMoves);
+	}
+
+	[Fact]
+	public void ASwapOnTheBoardThatLinesUpThreeDestroysThemScoresAndUsesOneMove()
+	{
+		// The swaps of the seeded board, as the board's moves detector finds them once it starts.
+		List<MovesDetector.Move> moves = null;
+		EvtDelegate<List<MovesDetector.Move>> onMoves = found => moves = found;
+		Evt.Register(MovesDetector.onMovesDetectEvent, onMoves);
+		Play(1);
+		Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
+		var board = app.dataLibrary.sessionData.boardRunner;
+		var stage = board.stageView;
+		var move = moves.First(m => m.matches.All(match => match.match.Count == 3));
+		var lined = move.matches.First().match.Select(n => n == move.node1 ? move.node2.gem : n == move.node2 ? move.node1.gem : n.gem).ToList();
+		int score = board.GetScore(), remaining = Querry<int>.Ask("getRemainingMoves");
+		// Each gem destroyed goes with the view its cell shows: the swap moved the views with the gems.
+		bool viewsFollow = true;
+		EvtDelegate<Bubble.Gem> onViewDestroy = gem => viewsFollow &= stage.GetNodeView(gem.parent).gemView?.gem == gem;
+		Evt.Register(Bubble.Gem.onViewDestroyEvent, onViewDestroy);
+
+		// The player drags the first gem onto the second.
+		var view1 = stage.GetNodeView(move.node1);
+		view1.SendMessage("OnPress", true);
+		stage.GetNodeView(move.node2).SendMessage("OnDragOver", view1.gameObject);
+		Assert.True(RunUntil(() => board.GetScore() > score && !stage.GetTouchLocked()));
+		Evt.Unregister(Bubble.Gem.onViewDestroyEvent, onViewDestroy);
+		Assert.Empty(lined.Intersect(stage.graph.nodes.Select(n => n.gem)));
+		Assert.True(viewsFollow);
+		Assert.Equal(remaining - 1, Querry<int>.Ask("getRemainingMoves"));
+		// Refilled: once the gems land, each cell shows the gem it holds, in its place.
+		Assert.True(RunUntil(() => stage.graph.nodes.Where(n => !n.spawner && !n.portal && !n.locked).All(n => {
+			var view = stage.GetNodeView(n);
+			return n.gem != null && view.gemView && view.gemView.gem == n.gem && view.gemView.transform.position == view.transform.position;
+		})));
 	}
 }
