@@ -380,6 +380,24 @@ public class BoardTests
 	}
 
 	[Fact]
+	public void TheFourthStarEndsTheDiamondStarModeAtTheLoopEnd()
+	{
+		var diamond = new Bubble.Extensions.GoldenGem.DiamondStarController(new LevelData("test", 0, "{\"starThresholds\":[1,2,3,4]}"), false, null);
+		var modes = new List<string>();
+		EvtDelegate<bool> onStart = c => modes.Add("on"), onEnd = c => modes.Add("off");
+		Evt<bool>.Register(Bubble.Extensions.GoldenGem.DiamondStarController.enableDiamondStarModeEvent, onStart);
+		Evt<bool>.Register(Bubble.Extensions.GoldenGem.DiamondStarController.disableDiamondStarModeEvent, onEnd);
+		diamond.OnEnter();
+		Evt<int>.Dispatch("updateScoreCounterEvent", 3);
+		Evt<int>.Dispatch("updateScoreCounterEvent", 1);
+		Evt<Board.LoopEndState>.Dispatch("loopEnd", new Board.LoopEndState());
+		diamond.OnExit();
+		Evt<bool>.Unregister(Bubble.Extensions.GoldenGem.DiamondStarController.enableDiamondStarModeEvent, onStart);
+		Evt<bool>.Unregister(Bubble.Extensions.GoldenGem.DiamondStarController.disableDiamondStarModeEvent, onEnd);
+		Assert.Equal(new[] { "on", "off" }, modes);
+	}
+
+	[Fact]
 	public void BalloonFrenzyAfterAWinSpendsTheMovesLeft()
 	{
 		using (var level = Play("\"maxMoves\":5,\"objective\":\"color\",\"objectiveColor\":{\"red\":3},\"objectiveCount\":3",

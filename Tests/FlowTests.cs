@@ -133,6 +133,34 @@ public class FlowTests : IDisposable
 	}
 
 	[Fact]
+	public void ARetryWithASpecialSpendsItAsTheGameStarts()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var userData = app.dataLibrary.userData;
+		userData.SetCustomData("retrySpecial", true);
+		userData.SetCustomData("retrySpecial_custom", "_bomb");
+		Play(1);
+		Assert.True(RunUntil(() => !userData.GetCustomScalar<bool>("retrySpecial")));
+	}
+
+	[Fact]
+	public void SurrenderingToAMineGoesBackToTheBoardForItsExplosionAndThenToTheLoss()
+	{
+		Play(1);
+		bool backToTheMine = false;
+		EvtDelegate onBack = () => backToTheMine = true;
+		Evt.Register("gameplayBeforeMineReturnSurrender", onBack);
+		app.dataLibrary.userData.SetFreeMovesRefillGived(true);
+		Evt.Dispatch("flowEventGamePlayMineWillExplode");
+		Click(Showed<PurchaseMovesPopup>().closeButton);
+		Evt.Unregister("gameplayBeforeMineReturnSurrender", onBack);
+		Assert.True(backToTheMine);
+		// The board, back in play, explodes the mine and reports the loss.
+		Evt.Dispatch("flowEventGamePlayFailBecauseMine");
+		Assert.True(Showed<GameResultPopup>());
+	}
+
+	[Fact]
 	public void OutOfMovesBuyingMovesWithTheBillingStandInFailsAndChangesNothing()
 	{
 		Play(1);

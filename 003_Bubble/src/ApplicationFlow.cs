@@ -40,6 +40,7 @@ public class ApplicationFlow : MonoBehaviour
     private StateGameCompleted stateGameFailed;
     private DataLibrary dataLibrary;
     private PopupFactory popupFactory;
+    private ChartBoostController chartBoost;
     private EvtDelegate onFrenzyIntro;
     private EvtDelegate onFrenzyCompleted;
 
@@ -198,6 +199,8 @@ public class ApplicationFlow : MonoBehaviour
         tutorial.next = new Transition(tutorial, objective);
         objective.next = new Transition(objective, presentation);
         presentation.next = new Transition(presentation, gamePlay);
+        // The game proper starts: the specials granted for it (a retry's, the pre-boosters) and the extra moves come in.
+        presentation.next.onTransition += () => { Evt.Dispatch("StartGameplay"); Evt.Dispatch("StartGameplayAfterTutorial"); };
 
         gamePlay.onOutOfMoves = new Transition(gamePlay, outOfMoves);
         gamePlay.onMineWillExplode = new Transition(gamePlay, mineWillExplode);
@@ -213,8 +216,12 @@ public class ApplicationFlow : MonoBehaviour
         outOfMoves.onMovesAdded = new Transition(outOfMoves, gamePlay);
         outOfMoves.onGameSurrender = new Transition(outOfMoves, Result(StateShowObjective.Mode.Fail, gameFailed));
         outOfMoves.onNotEnoughHardCurrency = Back(new StatePurchaseHardCurrency(machine, "purchase_hard_currency_for_moves", dataLibrary, popupFactory), outOfMoves, (s, t) => s.onPurchaseSuccess = s.onPurchaseFail = t);
+        // The board waits on the mine until the flow is back: with the moves added it plays on, after a surrender
+        // the mine explodes and the board reports the loss (onGameFailAfterMine).
         mineWillExplode.onMovesAdded = new Transition(mineWillExplode, gamePlay);
-        mineWillExplode.onGameSurrender = new Transition(mineWillExplode, Result(StateShowObjective.Mode.FailBecauseMine, gameFailed));
+        mineWillExplode.onMovesAdded.onTransition += () => Evt.Dispatch("gameplayBeforeMineReturn");
+        mineWillExplode.onGameSurrender = new Transition(mineWillExplode, gamePlay);
+        mineWillExplode.onGameSurrender.onTransition += () => Evt.Dispatch("gameplayBeforeMineReturnSurrender");
         mineWillExplode.onNotEnoughHardCurrency = Back(new StatePurchaseHardCurrency(machine, "purchase_hard_currency_for_mine", dataLibrary, popupFactory), mineWillExplode, (s, t) => s.onPurchaseSuccess = s.onPurchaseFail = t);
 
         // The result, then the map (the next level's info opens there), a replay or the menu.
@@ -231,6 +238,13 @@ public class ApplicationFlow : MonoBehaviour
 
         Evt.Register("flowEventMainMenuConnectClick", mainMenuState.connectToQuaravel.Perform);
         Evt.Register("flowEventMainMenuConnectFBClick", mainMenuState.connectToFacebook.Perform);
+        // The views that show the Quaravel sign-in (options, gates, achievements) hear of its changes.
+        quaravelHelpers.onAuthorizationChange += () => Evt.Dispatch("floaQuaravelAuthorizationChange");
+        // The interstitial, at most once a day, on the map after a level.
+        chartBoost = new ChartBoostController();
+        chartBoost.OnEnter();
+        levelSelect.onEnter += () => Evt.Dispatch("levelSelectorEnter");
+        levelSelect.onExit += () => Evt.Dispatch("levelSelectorExit");
 
         machine.Enter();
     }
@@ -246,6 +260,7 @@ public class ApplicationFlow : MonoBehaviour
         Evt.Unregister("flowEventBAlloonFrenzyCompleted", onFrenzyCompleted);
         machine.Exit();
         machine = null;
+        chartBoost.OnExit();
     }
 
     #endregion
@@ -428,6 +443,7 @@ public class ApplicationFlow : MonoBehaviour
         }
 
         dataLibrary.Synchronize(false);
+        Evt.Dispatch("gameplaySceneCompleted");
     }
 
     private void AllowDownloadsOver3G(RemoteContentManager remoteContent, bool allow)

@@ -14,6 +14,11 @@ public class State
 	/// </summary>
 	public event Action onUpdate;
 
+	/// <summary>
+	/// Raised as the state is entered (before its own OnEnter, which may leave it at once), and as it is left.
+	/// </summary>
+	public event Action onEnter, onExit;
+
 	public bool IsActive { get; private set; }
 
 	public State(StateMachine machine, string name)
@@ -35,6 +40,8 @@ public class State
 	{
 		Debug.Log("(Flow) " + name);
 		IsActive = true;
+		if (onEnter != null)
+			onEnter();
 		OnEnter();
 	}
 
@@ -42,6 +49,8 @@ public class State
 	{
 		IsActive = false;
 		OnExit();
+		if (onExit != null)
+			onExit();
 	}
 
 	internal void Update()

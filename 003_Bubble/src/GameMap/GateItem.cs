@@ -29,6 +29,13 @@ namespace GameMap {
         }
 
         /// <summary>
+        /// A tap on the gate (its collider is on while its requirements are) asks the map for it.
+        /// </summary>
+        void OnClick() {
+            Evt.Dispatch("flowEventGateOnMapSelected");
+        }
+
+        /// <summary>
         /// Must be called once per gate; calling it again registers event handlers again.
         /// </summary>
         public void Init(GateData.Requirements req) {

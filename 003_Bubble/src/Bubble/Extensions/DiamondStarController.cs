@@ -89,6 +89,7 @@ namespace Bubble.Extensions
                 if (diamondStarDisableRequest)
                 {
                     diamondStarDisableRequest = false;
+                    Evt<bool>.Dispatch(disableDiamondStarModeEvent, collectedBefore);
                 }
             }
         }

@@ -223,10 +223,12 @@ namespace Bubble.Extensions.UberGem
                 }
             }
 
-            // Once every tracked gem has passed, the set is emptied, and later refills do nothing.
+            // Once every tracked gem has passed, the set is emptied and the objective told (its win waits
+            // for the loop end), and later refills do nothing.
             if (passed.Count > 0 && passed.Count == obstacles.Count)
             {
                 obstacles.Clear();
+                Evt.Dispatch(allGemsPassed);
             }
         }
     }
