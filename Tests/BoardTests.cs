@@ -108,7 +108,7 @@ public class BoardTests
 			weakBoard.Add(boostShuffle = new BoostShuffle(new Scalar(1), new Scalar(0), null, weakBoard));
 			weakBoard.Init(defs, levelConfig, gemRandom);
 
-			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
+			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayFailBecauseMine", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
 			{
 				var eventName = name;
 				EvtDelegate listener = () => flow.Add(eventName);
@@ -294,6 +294,10 @@ public class BoardTests
 			level.Swap(3, 0, 4, 0);
 			Assert.Equal(2, (int)level.movesCounter.moves);
 			Assert.Contains("flowEventGamePlayMineWillExplode", level.flow);
+			// The flow comes back after a surrender: the mine explodes and the level is lost.
+			Evt.Dispatch("gameplayBeforeMineReturnSurrender");
+			level.Settle();
+			Assert.Contains("flowEventGamePlayFailBecauseMine", level.flow);
 		}
 	}
 

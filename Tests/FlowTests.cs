@@ -113,10 +113,18 @@ public class FlowTests : IDisposable
 		var userData = app.dataLibrary.userData;
 		int lives = userData.lives.GetValue();
 		var board = app.dataLibrary.sessionData.boardRunner;
-		int score = board.GetScore();
-		Assert.True(Querry<int>.Ask("getRemainingMoves") > 0);
+		int score = board.GetScore(), movesLeft = Querry<int>.Ask("getRemainingMoves");
+		Assert.True(movesLeft > 0);
+		var played = new System.Collections.Generic.Dictionary<string, object>();
+		var tracker = new DeltaDNATracker((name, parameters) => { if (name == "levelPlayed") played = parameters; });
+		MetricsBroker.RegisterTracker(tracker);
 		Evt.Dispatch("flowEventGamePlayCompleted");
 		var result = Showed<GameResultPopup>();
+		MetricsBroker.UnregisterTracker(tracker);
+		// The level's metrics went out with its result.
+		Assert.Equal(true, played["levelSuccess"]);
+		Assert.Equal(1, played["level"]);
+		Assert.Equal(movesLeft, played["movesLeft"]);
 		// The balloon frenzy came between: the moves left went into specials that fired and scored.
 		Assert.Equal(0, Querry<int>.Ask("getRemainingMoves"));
 		Assert.True(board.GetScore() > score);

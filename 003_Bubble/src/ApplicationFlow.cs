@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ApplicationFlowStates;
+using Bubble.Extensions;
+using Bubble.Extensions.Boosts;
 using CaldaDex.Popups;
 using ChallengeControllerInternals;
 using Garravel;
@@ -41,6 +43,7 @@ public class ApplicationFlow : MonoBehaviour
     private DataLibrary dataLibrary;
     private PopupFactory popupFactory;
     private ChartBoostController chartBoost;
+    private float gameStartTime;
     private EvtDelegate onFrenzyIntro;
     private EvtDelegate onFrenzyCompleted;
 
@@ -200,7 +203,7 @@ public class ApplicationFlow : MonoBehaviour
         objective.next = new Transition(objective, presentation);
         presentation.next = new Transition(presentation, gamePlay);
         // The game proper starts: the specials granted for it (a retry's, the pre-boosters) and the extra moves come in.
-        presentation.next.onTransition += () => { Evt.Dispatch("StartGameplay"); Evt.Dispatch("StartGameplayAfterTutorial"); };
+        presentation.next.onTransition += () => { gameStartTime = Time.realtimeSinceStartup; Evt.Dispatch("StartGameplay"); Evt.Dispatch("StartGameplayAfterTutorial"); };
 
         gamePlay.onOutOfMoves = new Transition(gamePlay, outOfMoves);
         gamePlay.onMineWillExplode = new Transition(gamePlay, mineWillExplode);
@@ -422,6 +425,7 @@ public class ApplicationFlow : MonoBehaviour
         UserData userData = dataLibrary.userData;
         int level = sessionData.selectedLevel;
         int score = sessionData.boardRunner != null ? sessionData.boardRunner.GetScore() : 0;
+        bool surrender = false;
 
         sessionData.currentCompletedLevelResult.score = score;
         sessionData.currentCompletedLevelResult.stars = success ? sessionData.selectedLevelData.GetStarsForScore(score) : 0;
@@ -438,9 +442,23 @@ public class ApplicationFlow : MonoBehaviour
         }
         else
         {
-            stateGameFailed.SetSurrender(sessionData.PopGameSurrender());
+            stateGameFailed.SetSurrender(surrender = sessionData.PopGameSurrender());
             userData.lives.Substract(1);
         }
+
+        // The level's metrics, asked of the board before the loader takes it down (a win's moves left went to the frenzy).
+        Func<string, int> ask = Querry<int>.Ask;
+        var played = sessionData.currentCompletedLevelResult;
+        int seconds = (int)(Time.realtimeSinceStartup - gameStartTime), version = dataLibrary.gameData.version.definition, deploy = VersionInfo.GetDefaultVersionInfo().GetVersionCode();
+        int[] boosts = { ask(BoostShuffle.usedQuerry), ask(BoostShuffle.usedGiftedQuerry), ask(BoostPin.usedQuerry), ask(BoostPin.usedGiftedQuerry), ask(BoostSwap.usedQuerry), ask(BoostSwap.usedGiftedQuerry) };
+        if (success)
+            MetricsBroker.LevelPlayedWithSuccess(ask(MovesCounter.getRemainingMovesQuerry) + ask(BalloonFrenzy.movesUsedQuerry), level, seconds, ask(Shuffler.shuffleCounterQuerry),
+                boosts[0], boosts[1], boosts[2], boosts[3], boosts[4], boosts[5], ask(MovesCounter.getExtraMovesQuerry), played.usedGastank, score, sessionData.selectedLevelName,
+                version, played.usedSpecials, played.createdCombinations, deploy, ask(BalloonCounter.getCounter));
+        else
+            MetricsBroker.LevelPlayedWithFail(surrender, ask(MovesCounter.getRemainingMovesQuerry), ask(GameModeCompleteDetector.objectiveCompletedRatioQuerry), sessionData.selectedLevelData.objective,
+                level, seconds, ask(Shuffler.shuffleCounterQuerry), boosts[0], boosts[1], boosts[2], boosts[3], boosts[4], boosts[5], ask(MovesCounter.getExtraMovesQuerry), played.usedGastank,
+                score, sessionData.selectedLevelName, version, played.usedSpecials, played.createdCombinations, deploy, ask(BalloonCounter.getCounter));
 
         dataLibrary.Synchronize(false);
         Evt.Dispatch("gameplaySceneCompleted");
