@@ -134,6 +134,11 @@ public class FlowTests : IDisposable
 		Assert.Equal(2, userData.unlockedLevel.GetValue());
 		Assert.Equal(lives, userData.lives.GetValue());
 
+		// On the map after a level an interstitial is due, once past the third level.
+		userData.unlockedLevel.SetValue(4);
+		Assert.True(ChartboostSDK.Chartboost.shouldDisplayInterstitial(ChartboostSDK.CBLocation.Default));
+		userData.unlockedLevel.SetValue(2);
+
 		// Back on the map: the next level opens its info.
 		app.dataLibrary.SetSelectedLevel(2);
 		Evt.Dispatch("flowEventLevelOnMapSelected");
