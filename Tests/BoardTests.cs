@@ -108,7 +108,7 @@ public class BoardTests
 			weakBoard.Add(boostShuffle = new BoostShuffle(new Scalar(1), new Scalar(0), null, weakBoard));
 			weakBoard.Init(defs, levelConfig, gemRandom);
 
-			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
+			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayFailBecauseMine", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
 			{
 				var eventName = name;
 				EvtDelegate listener = () => flow.Add(eventName);
@@ -294,6 +294,10 @@ public class BoardTests
 			level.Swap(3, 0, 4, 0);
 			Assert.Equal(2, (int)level.movesCounter.moves);
 			Assert.Contains("flowEventGamePlayMineWillExplode", level.flow);
+			// The flow comes back after a surrender: the mine explodes and the level is lost.
+			Evt.Dispatch("gameplayBeforeMineReturnSurrender");
+			level.Settle();
+			Assert.Contains("flowEventGamePlayFailBecauseMine", level.flow);
 		}
 	}
 
@@ -377,6 +381,24 @@ public class BoardTests
 			Assert.True(net.destroyed);
 			Assert.False(ice.destroyed);
 		}
+	}
+
+	[Fact]
+	public void TheFourthStarEndsTheDiamondStarModeAtTheLoopEnd()
+	{
+		var diamond = new Bubble.Extensions.GoldenGem.DiamondStarController(new LevelData("test", 0, "{\"starThresholds\":[1,2,3,4]}"), false, null);
+		var modes = new List<string>();
+		EvtDelegate<bool> onStart = c => modes.Add("on"), onEnd = c => modes.Add("off");
+		Evt<bool>.Register(Bubble.Extensions.GoldenGem.DiamondStarController.enableDiamondStarModeEvent, onStart);
+		Evt<bool>.Register(Bubble.Extensions.GoldenGem.DiamondStarController.disableDiamondStarModeEvent, onEnd);
+		diamond.OnEnter();
+		Evt<int>.Dispatch("updateScoreCounterEvent", 3);
+		Evt<int>.Dispatch("updateScoreCounterEvent", 1);
+		Evt<Board.LoopEndState>.Dispatch("loopEnd", new Board.LoopEndState());
+		diamond.OnExit();
+		Evt<bool>.Unregister(Bubble.Extensions.GoldenGem.DiamondStarController.enableDiamondStarModeEvent, onStart);
+		Evt<bool>.Unregister(Bubble.Extensions.GoldenGem.DiamondStarController.disableDiamondStarModeEvent, onEnd);
+		Assert.Equal(new[] { "on", "off" }, modes);
 	}
 
 	[Fact]

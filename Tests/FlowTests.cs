@@ -116,10 +116,18 @@ public class FlowTests : IDisposable
 		var userData = app.dataLibrary.userData;
 		int lives = userData.lives.GetValue();
 		var board = app.dataLibrary.sessionData.boardRunner;
-		int score = board.GetScore();
-		Assert.True(Querry<int>.Ask("getRemainingMoves") > 0);
+		int score = board.GetScore(), movesLeft = Querry<int>.Ask("getRemainingMoves");
+		Assert.True(movesLeft > 0);
+		var played = new System.Collections.Generic.Dictionary<string, object>();
+		var tracker = new DeltaDNATracker((name, parameters) => { if (name == "levelPlayed") played = parameters; });
+		MetricsBroker.RegisterTracker(tracker);
 		Evt.Dispatch("flowEventGamePlayCompleted");
 		var result = Showed<GameResultPopup>();
+		MetricsBroker.UnregisterTracker(tracker);
+		// The level's metrics went out with its result.
+		Assert.Equal(true, played["levelSuccess"]);
+		Assert.Equal(1, played["level"]);
+		Assert.Equal(movesLeft, played["movesLeft"]);
 		// The balloon frenzy came between: the moves left went into specials that fired and scored.
 		Assert.Equal(0, Querry<int>.Ask("getRemainingMoves"));
 		Assert.True(board.GetScore() > score);
@@ -129,10 +137,43 @@ public class FlowTests : IDisposable
 		Assert.Equal(2, userData.unlockedLevel.GetValue());
 		Assert.Equal(lives, userData.lives.GetValue());
 
+		// On the map after a level an interstitial is due, once past the third level.
+		userData.unlockedLevel.SetValue(4);
+		Assert.True(ChartboostSDK.Chartboost.shouldDisplayInterstitial(ChartboostSDK.CBLocation.Default));
+		userData.unlockedLevel.SetValue(2);
+
 		// Back on the map: the next level opens its info.
 		app.dataLibrary.SetSelectedLevel(2);
 		Evt.Dispatch("flowEventLevelOnMapSelected");
 		Assert.True(Showed<LevelInfoPopup>());
+	}
+
+	[Fact]
+	public void ARetryWithASpecialSpendsItAsTheGameStarts()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var userData = app.dataLibrary.userData;
+		userData.SetCustomData("retrySpecial", true);
+		userData.SetCustomData("retrySpecial_custom", "_bomb");
+		Play(1);
+		Assert.True(RunUntil(() => !userData.GetCustomScalar<bool>("retrySpecial")));
+	}
+
+	[Fact]
+	public void SurrenderingToAMineGoesBackToTheBoardForItsExplosionAndThenToTheLoss()
+	{
+		Play(1);
+		bool backToTheMine = false;
+		EvtDelegate onBack = () => backToTheMine = true;
+		Evt.Register("gameplayBeforeMineReturnSurrender", onBack);
+		app.dataLibrary.userData.SetFreeMovesRefillGived(true);
+		Evt.Dispatch("flowEventGamePlayMineWillExplode");
+		Click(Showed<PurchaseMovesPopup>().closeButton);
+		Evt.Unregister("gameplayBeforeMineReturnSurrender", onBack);
+		Assert.True(backToTheMine);
+		// The board, back in play, explodes the mine and reports the loss.
+		Evt.Dispatch("flowEventGamePlayFailBecauseMine");
+		Assert.True(Showed<GameResultPopup>());
 	}
 
 	[Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ApplicationFlowStates;
+using Bubble.Extensions;
+using Bubble.Extensions.Boosts;
 using CaldaDex.Popups;
 using ChallengeControllerInternals;
 using Garravel;
@@ -40,6 +42,8 @@ public class ApplicationFlow : MonoBehaviour
     private StateGameCompleted stateGameFailed;
     private DataLibrary dataLibrary;
     private PopupFactory popupFactory;
+    private ChartBoostController chartBoost;
+    private float gameStartTime;
     private EvtDelegate onFrenzyIntro;
     private EvtDelegate onFrenzyCompleted;
 
@@ -198,6 +202,8 @@ public class ApplicationFlow : MonoBehaviour
         tutorial.next = new Transition(tutorial, objective);
         objective.next = new Transition(objective, presentation);
         presentation.next = new Transition(presentation, gamePlay);
+        // The game proper starts: the specials granted for it (a retry's, the pre-boosters) and the extra moves come in.
+        presentation.next.onTransition += () => { gameStartTime = Time.realtimeSinceStartup; Evt.Dispatch("StartGameplay"); Evt.Dispatch("StartGameplayAfterTutorial"); };
 
         gamePlay.onOutOfMoves = new Transition(gamePlay, outOfMoves);
         gamePlay.onMineWillExplode = new Transition(gamePlay, mineWillExplode);
@@ -213,8 +219,12 @@ public class ApplicationFlow : MonoBehaviour
         outOfMoves.onMovesAdded = new Transition(outOfMoves, gamePlay);
         outOfMoves.onGameSurrender = new Transition(outOfMoves, Result(StateShowObjective.Mode.Fail, gameFailed));
         outOfMoves.onNotEnoughHardCurrency = Back(new StatePurchaseHardCurrency(machine, "purchase_hard_currency_for_moves", dataLibrary, popupFactory), outOfMoves, (s, t) => s.onPurchaseSuccess = s.onPurchaseFail = t);
+        // The board waits on the mine until the flow is back: with the moves added it plays on, after a surrender
+        // the mine explodes and the board reports the loss (onGameFailAfterMine).
         mineWillExplode.onMovesAdded = new Transition(mineWillExplode, gamePlay);
-        mineWillExplode.onGameSurrender = new Transition(mineWillExplode, Result(StateShowObjective.Mode.FailBecauseMine, gameFailed));
+        mineWillExplode.onMovesAdded.onTransition += () => Evt.Dispatch("gameplayBeforeMineReturn");
+        mineWillExplode.onGameSurrender = new Transition(mineWillExplode, gamePlay);
+        mineWillExplode.onGameSurrender.onTransition += () => Evt.Dispatch("gameplayBeforeMineReturnSurrender");
         mineWillExplode.onNotEnoughHardCurrency = Back(new StatePurchaseHardCurrency(machine, "purchase_hard_currency_for_mine", dataLibrary, popupFactory), mineWillExplode, (s, t) => s.onPurchaseSuccess = s.onPurchaseFail = t);
 
         // The result, then the map (the next level's info opens there), a replay or the menu.
@@ -231,6 +241,13 @@ public class ApplicationFlow : MonoBehaviour
 
         Evt.Register("flowEventMainMenuConnectClick", mainMenuState.connectToQuaravel.Perform);
         Evt.Register("flowEventMainMenuConnectFBClick", mainMenuState.connectToFacebook.Perform);
+        // The views that show the Quaravel sign-in (options, gates, achievements) hear of its changes.
+        quaravelHelpers.onAuthorizationChange += () => Evt.Dispatch("floaQuaravelAuthorizationChange");
+        // The interstitial, at most once a day, on the map after a level.
+        chartBoost = new ChartBoostController();
+        chartBoost.OnEnter();
+        levelSelect.onEnter += () => Evt.Dispatch("levelSelectorEnter");
+        levelSelect.onExit += () => Evt.Dispatch("levelSelectorExit");
 
         machine.Enter();
     }
@@ -246,6 +263,7 @@ public class ApplicationFlow : MonoBehaviour
         Evt.Unregister("flowEventBAlloonFrenzyCompleted", onFrenzyCompleted);
         machine.Exit();
         machine = null;
+        chartBoost.OnExit();
     }
 
     #endregion
@@ -407,6 +425,7 @@ public class ApplicationFlow : MonoBehaviour
         UserData userData = dataLibrary.userData;
         int level = sessionData.selectedLevel;
         int score = sessionData.boardRunner != null ? sessionData.boardRunner.GetScore() : 0;
+        bool surrender = false;
 
         sessionData.currentCompletedLevelResult.score = score;
         sessionData.currentCompletedLevelResult.stars = success ? sessionData.selectedLevelData.GetStarsForScore(score) : 0;
@@ -423,11 +442,26 @@ public class ApplicationFlow : MonoBehaviour
         }
         else
         {
-            stateGameFailed.SetSurrender(sessionData.PopGameSurrender());
+            stateGameFailed.SetSurrender(surrender = sessionData.PopGameSurrender());
             userData.lives.Substract(1);
         }
 
+        // The level's metrics, asked of the board before the loader takes it down (a win's moves left went to the frenzy).
+        Func<string, int> ask = Querry<int>.Ask;
+        var played = sessionData.currentCompletedLevelResult;
+        int seconds = (int)(Time.realtimeSinceStartup - gameStartTime), version = dataLibrary.gameData.version.definition, deploy = VersionInfo.GetDefaultVersionInfo().GetVersionCode();
+        int[] boosts = { ask(BoostShuffle.usedQuerry), ask(BoostShuffle.usedGiftedQuerry), ask(BoostPin.usedQuerry), ask(BoostPin.usedGiftedQuerry), ask(BoostSwap.usedQuerry), ask(BoostSwap.usedGiftedQuerry) };
+        if (success)
+            MetricsBroker.LevelPlayedWithSuccess(ask(MovesCounter.getRemainingMovesQuerry) + ask(BalloonFrenzy.movesUsedQuerry), level, seconds, ask(Shuffler.shuffleCounterQuerry),
+                boosts[0], boosts[1], boosts[2], boosts[3], boosts[4], boosts[5], ask(MovesCounter.getExtraMovesQuerry), played.usedGastank, score, sessionData.selectedLevelName,
+                version, played.usedSpecials, played.createdCombinations, deploy, ask(BalloonCounter.getCounter));
+        else
+            MetricsBroker.LevelPlayedWithFail(surrender, ask(MovesCounter.getRemainingMovesQuerry), ask(GameModeCompleteDetector.objectiveCompletedRatioQuerry), sessionData.selectedLevelData.objective,
+                level, seconds, ask(Shuffler.shuffleCounterQuerry), boosts[0], boosts[1], boosts[2], boosts[3], boosts[4], boosts[5], ask(MovesCounter.getExtraMovesQuerry), played.usedGastank,
+                score, sessionData.selectedLevelName, version, played.usedSpecials, played.createdCombinations, deploy, ask(BalloonCounter.getCounter));
+
         dataLibrary.Synchronize(false);
+        Evt.Dispatch("gameplaySceneCompleted");
     }
 
     private void AllowDownloadsOver3G(RemoteContentManager remoteContent, bool allow)
