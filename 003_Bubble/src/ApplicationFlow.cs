@@ -207,6 +207,9 @@ public class ApplicationFlow : MonoBehaviour
 
         gamePlay.onOutOfMoves = new Transition(gamePlay, outOfMoves);
         gamePlay.onMineWillExplode = new Transition(gamePlay, mineWillExplode);
+        // The offer of moves tells how many objectives are still open.
+        gamePlay.onOutOfMoves.onTransition += KeepNotFulfilledObjectives;
+        gamePlay.onMineWillExplode.onTransition += KeepNotFulfilledObjectives;
         gamePlay.onGameCompleted = new Transition(gamePlay, Result(StateShowObjective.Mode.Completed, gameWon));
         gamePlay.onGameCompleted2 = Result(gamePlay, gameWon);
         gamePlay.onGameFail = new Transition(gamePlay, Result(StateShowObjective.Mode.Fail, gameFailed));
@@ -419,6 +422,13 @@ public class ApplicationFlow : MonoBehaviour
 
     #region Handling Methods
 
+    private void KeepNotFulfilledObjectives()
+    {
+        SessionData sessionData = dataLibrary.sessionData;
+        if (sessionData.boardRunner != null)
+            sessionData.currentCompletedLevelResult.notFulfilledObjectives = sessionData.boardRunner.GetNotFulfilledObjectivesCount();
+    }
+
     private void OnGameEnd(bool success)
     {
         SessionData sessionData = dataLibrary.sessionData;
@@ -428,6 +438,7 @@ public class ApplicationFlow : MonoBehaviour
         bool surrender = false;
 
         sessionData.currentCompletedLevelResult.score = score;
+        KeepNotFulfilledObjectives();
         sessionData.currentCompletedLevelResult.stars = success ? sessionData.selectedLevelData.GetStarsForScore(score) : 0;
         sessionData.lastPlayedLevel = level;
         sessionData.playedLevelsForReview++;
