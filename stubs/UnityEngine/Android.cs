@@ -3,7 +3,7 @@
 using System;
 
 namespace UnityEngine {
-	public struct jvalue { public IntPtr l; public int i; public bool z; public long j; public float f; public double d; }
+	public struct jvalue { }
 
 	public static class AndroidJNI {
 		public static IntPtr FindClass(string name) { return IntPtr.Zero; }
@@ -22,8 +22,6 @@ namespace UnityEngine {
 	public class AndroidJavaObject : IDisposable {
 		public AndroidJavaObject(string className, params object[] args) { }
 		public IntPtr GetRawObject() { return IntPtr.Zero; }
-		public T Call<T>(string methodName, params object[] args) { return default(T); }
-		public void Call(string methodName, params object[] args) { }
 		public T GetStatic<T>(string fieldName) { return default(T); }
 		public T CallStatic<T>(string methodName, params object[] args) { return default(T); }
 		public void CallStatic(string methodName, params object[] args) { }

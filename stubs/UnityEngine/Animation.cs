@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 
 namespace UnityEngine {
-	public enum WrapMode { Default = 0, Once = 1, Loop = 2, PingPong = 4, ClampForever = 8 }
+	public enum WrapMode { Loop = 2 }
 
 	/// <summary>A message the clip sends to the object at a time of the clip.</summary>
 	public sealed class AnimationEvent {
@@ -22,7 +22,6 @@ namespace UnityEngine {
 		public float time;
 		public float speed = 1f;
 		public bool enabled;
-		public string name { get { return clip.name; } }
 		public float length { get { return clip.length; } }
 	}
 
@@ -37,16 +36,7 @@ namespace UnityEngine {
 		[SerializeField] List<AnimationClip> clips = new List<AnimationClip>();
 		readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
 
-		public AnimationState this[string name] { get { return State(name); } }
-
 		public bool isPlaying { get { foreach (var s in states.Values) if (s.enabled) return true; return false; } }
-
-		public void AddClip(AnimationClip clip, string newName) {
-			clip.name = newName;
-			if (!clips.Contains(clip)) clips.Add(clip);
-		}
-
-		public AnimationClip GetClip(string name) { var s = State(name); return s != null ? s.clip : null; }
 
 		public bool Play() { return clip != null && Play(clip.name); }
 
@@ -63,8 +53,6 @@ namespace UnityEngine {
 		public void Stop() { foreach (var s in states.Values) s.enabled = false; }
 
 		public void Rewind() { foreach (var s in states.Values) s.time = 0f; }
-
-		public bool IsPlaying(string name) { var s = State(name); return s != null && s.enabled; }
 
 		AnimationState State(string name) {
 			AnimationState state;
@@ -94,7 +82,6 @@ namespace UnityEngine {
 	public struct Keyframe {
 		public float time;
 		public float value;
-		public Keyframe(float time, float value) { this.time = time; this.value = value; }
 	}
 
 	/// <summary>A value over time through its keys, straight between two keys and flat past the ends.</summary>

@@ -4,39 +4,27 @@ using System.IO;
 
 namespace UnityEngine {
 	public enum RuntimePlatform {
-		OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-		LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17
+		OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13
 	}
 
 	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
 
-	public enum SystemLanguage {
-		Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese,
-		Finnish, French, German, Greek, Hebrew, Hugarian, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian,
-		Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish,
-		Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hungarian = Hugarian
-	}
+	public enum SystemLanguage { English }
 
 	public static class Application {
 		public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
 		public static event LogCallback logMessageReceived;
-		static LogCallback registeredLogCallback;
-
-		[Obsolete("use logMessageReceived")]
-		public static void RegisterLogCallback(LogCallback handler) { registeredLogCallback = handler; }
 
 		internal static void RaiseLog(string condition, string stackTrace, LogType type) {
 			var handler = logMessageReceived;
 			if (handler != null) handler(condition, stackTrace, type);
-			if (registeredLogCallback != null) registeredLogCallback(condition, stackTrace, type);
 		}
 
 		public static string persistentDataPath {
 			get { var path = Host.dataPath; Directory.CreateDirectory(path); return path; }
 		}
 		public static string temporaryCachePath { get { return Path.Combine(persistentDataPath, "Cache"); } }
-		public static string dataPath { get { return AppContext.BaseDirectory; } }
 		public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
 
 		public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
@@ -47,14 +35,11 @@ namespace UnityEngine {
 		public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
 		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 		public static string version { get { return "1.0"; } }
-		public static string unityVersion { get { return "5.6.0f3"; } }
 		public static string bundleIdentifier { get { return "com.example.game"; } }
 		public static string productName { get { return "Bubble"; } }
 		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; }
 
 		public static void OpenURL(string url) { Debug.Log("Application.OpenURL: " + url); }
 		public static void CaptureScreenshot(string filename) { }
-		public static void Quit() { Host.Quit(); }
 	}
 }

@@ -9,7 +9,6 @@ namespace UnityEngine {
 		public bool isPlaying { get; private set; }
 
 		public void Play() { isPlaying = clip != null; }
-		public void Stop() { isPlaying = false; }
 		public void PlayOneShot(AudioClip clip, float volumeScale) { }
 	}
 }

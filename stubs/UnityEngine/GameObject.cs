@@ -27,14 +27,11 @@ namespace UnityEngine {
 
 		public string tag { get; set; } = "Untagged";
 		public int layer { get; set; }
-		public bool isStatic { get; set; }
 		public Transform transform { get { return ownTransform; } }
 		public GameObject gameObject { get { return this; } }
 
 		#region Activation
 		public bool activeSelf { get { return activeSelfValue; } }
-		[Obsolete("use activeSelf / SetActive")]
-		public bool active { get { return activeInHierarchy; } set { SetActive(value); } }
 
 		public bool activeInHierarchy {
 			get {
@@ -78,9 +75,7 @@ namespace UnityEngine {
 
 		public Component AddComponent(Type componentType) {
 			foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true)) {
-				foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 }) {
-					if (t != null && GetComponent(t) == null) AddComponent(t);
-				}
+				if (req.m_Type0 != null && GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
 			}
 			Component c;
 			try {
@@ -103,24 +98,14 @@ namespace UnityEngine {
 			foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) return c;
 			return null;
 		}
-		public Component GetComponent(string type) {
-			foreach (var c in components) if (c.GetType().Name == type && !c.destroyed) return c;
-			return null;
-		}
 		public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
 		public void GetComponents<T>(List<T> results) {
 			results.Clear();
 			foreach (var c in components) if (c is T && !c.destroyed) results.Add((T)(object)c);
 		}
-		public Component[] GetComponents(Type type) {
-			var l = new List<Component>();
-			foreach (var c in components) if (type.IsInstanceOfType(c) && !c.destroyed) l.Add(c);
-			return l.ToArray();
-		}
 
 		public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
 		public T GetComponentInChildren<T>(bool includeInactive) { return (T)(object)GetComponentInChildren(typeof(T), includeInactive); }
-		public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
 		public Component GetComponentInChildren(Type type, bool includeInactive) {
 			if (!includeInactive && !activeInHierarchy) return null;
 			var own = GetComponent(type);
@@ -133,7 +118,6 @@ namespace UnityEngine {
 		}
 		public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { var l = new List<T>(); GetComponentsInChildren(includeInactive, l); return l.ToArray(); }
-		public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
 		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) {
 			results.Clear();
 			CollectInChildren(includeInactive, results);
@@ -158,14 +142,6 @@ namespace UnityEngine {
 			}
 			return null;
 		}
-		public T[] GetComponentsInParent<T>(bool includeInactive = false) {
-			var l = new List<T>();
-			for (var t = ownTransform; t != null; t = t.parent) {
-				if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-				foreach (var c in t.gameObject.components) if (c is T && !c.destroyed) l.Add((T)(object)c);
-			}
-			return l.ToArray();
-		}
 		#endregion
 
 		#region Messages
@@ -181,20 +157,13 @@ namespace UnityEngine {
 				Debug.LogError("SendMessage " + methodName + " has no receiver!");
 			}
 		}
-		public void BroadcastMessage(string methodName) { BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver); }
-		public void BroadcastMessage(string methodName, object parameter) { BroadcastMessage(methodName, parameter, SendMessageOptions.RequireReceiver); }
 		public void BroadcastMessage(string methodName, SendMessageOptions options) { BroadcastMessage(methodName, null, options); }
 		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options) {
 			if (!activeInHierarchy) return;
 			SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
 			foreach (Transform child in ownTransform.Children()) child.gameObject.BroadcastMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
 		}
-		public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-			for (var t = ownTransform; t != null; t = t.parent) t.gameObject.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-		}
 		#endregion
-
-		public bool CompareTag(string tag) { return this.tag == tag; }
 
 		internal override void DestroyNow() {
 			if (destroyed) return;
@@ -225,16 +194,6 @@ namespace UnityEngine {
 				}
 			}
 			return null;
-		}
-		public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-		public static GameObject FindGameObjectWithTag(string tag) {
-			var all = FindGameObjectsWithTag(tag);
-			return all.Length > 0 ? all[0] : null;
-		}
-		public static GameObject[] FindGameObjectsWithTag(string tag) {
-			var l = new List<GameObject>();
-			foreach (var go in Host.AllGameObjects()) if (go.activeInHierarchy && go.tag == tag) l.Add(go);
-			return l.ToArray();
 		}
 		#endregion
 	}

@@ -60,11 +60,6 @@ namespace UnityEngine {
 			coroutines.Clear();
 			invokes.Clear();
 		}
-
-		/// <summary>Unloads the scene: destroys the objects not kept with DontDestroyOnLoad.</summary>
-		public static void UnloadScene() {
-			foreach (var go in gameObjects.ToArray()) if (go.transform.parent == null && !go.dontDestroyOnLoad) go.DestroyNow();
-		}
 		#endregion
 
 		#region Frames
@@ -115,10 +110,6 @@ namespace UnityEngine {
 		#endregion
 
 		#region Application events
-		/// <summary>Sends OnApplicationPause to every behaviour, as when the app goes to the background and back.</summary>
-		public static void SetPaused(bool paused) { Broadcast("OnApplicationPause", paused); }
-		/// <summary>Sends OnApplicationFocus to every behaviour.</summary>
-		public static void SetFocus(bool focus) { Broadcast("OnApplicationFocus", focus); }
 		/// <summary>Sends OnApplicationQuit to every behaviour, as the player does before it shuts down.</summary>
 		public static void Quit() { Broadcast("OnApplicationQuit", null); }
 
@@ -158,10 +149,6 @@ namespace UnityEngine {
 
 		internal static void CancelInvoke(MonoBehaviour owner, string method) {
 			invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour owner, string method) {
-			return invokes.Exists(i => i.owner == (object)owner && (method == null || i.method == method));
 		}
 
 		static void RunInvokes() {

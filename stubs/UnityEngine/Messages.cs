@@ -48,11 +48,6 @@ namespace UnityEngine {
 			return true;
 		}
 
-		internal static object Return(object target, string name, object arg) {
-			var m = Pick(Find(target.GetType(), name), arg);
-			return m == null ? null : Run(target, m, arg);
-		}
-
 		static object Run(object target, MethodInfo m, object arg) {
 			try {
 				return m.Invoke(target, m.GetParameters().Length == 1 ? new[] { arg } : null);

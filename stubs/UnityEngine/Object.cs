@@ -7,8 +7,7 @@ using System.Reflection;
 namespace UnityEngine {
 	[Flags]
 	public enum HideFlags {
-		None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-		DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+		HideInHierarchy = 1, DontSaveInEditor = 4, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, HideAndDontSave = 61
 	}
 
 	public class Object {
@@ -19,8 +18,6 @@ namespace UnityEngine {
 
 		public virtual string name { get { return objectName; } set { objectName = value; } }
 		public HideFlags hideFlags { get; set; }
-
-		public int GetInstanceID() { return instanceId; }
 
 		public override string ToString() { return (name ?? "") + " (" + GetType().FullName + ")"; }
 		public override bool Equals(object other) { return other is Object ? this == (Object)other : other == null && destroyed; }
@@ -49,7 +46,6 @@ namespace UnityEngine {
 			if (IsNull(obj)) return;
 			obj.DestroyNow();
 		}
-		public static void DestroyObject(Object obj) { Destroy(obj); }
 
 		public static void DontDestroyOnLoad(Object target) {
 			var go = target as GameObject ?? (target as Component)?.gameObject;
@@ -82,28 +78,12 @@ namespace UnityEngine {
 
 		#region Instantiate
 		public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
-		public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Instantiate((Object)original, parent); }
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Instantiate((Object)original, position, rotation); }
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) {
-			var clone = Instantiate(original);
-			var t = TransformOf(clone);
-			if (t != null) { t.position = position; t.rotation = rotation; }
-			return clone;
-		}
-		public static Object Instantiate(Object original, Transform parent) { return Instantiate(original, parent, false); }
 		public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) {
 			var clone = CloneObject(original, parent, worldPositionStays);
 			return clone;
 		}
 		public static Object Instantiate(Object original) { return CloneObject(original, null, true); }
-
-		static Transform TransformOf(Object o) {
-			var go = o as GameObject;
-			if (go != null) return go.transform;
-			var c = o as Component;
-			return c != null ? c.transform : null;
-		}
 
 		static Object CloneObject(Object original, Transform parent, bool worldPositionStays) {
 			if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");

@@ -11,7 +11,6 @@ namespace UnityEngine {
 		public TextAsset(string text) : this(System.Text.Encoding.UTF8.GetBytes(text ?? "")) { }
 		internal TextAsset(byte[] data) { this.data = data; }
 		public string text { get { return System.Text.Encoding.UTF8.GetString(data); } }
-		public byte[] bytes { get { return data; } }
 		public override string ToString() { return text; }
 	}
 
@@ -54,19 +53,6 @@ namespace UnityEngine {
 			return null;
 		}
 
-		public static T[] LoadAll<T>(string path) where T : Object {
-			var result = new List<T>();
-			var dir = Path.Combine(RootPath, path);
-			if (!Directory.Exists(dir)) return result.ToArray();
-			foreach (var file in Directory.GetFiles(dir)) {
-				var name = Path.GetFileNameWithoutExtension(file);
-				if (name.EndsWith(".asset")) name = Path.GetFileNameWithoutExtension(name);
-				var item = Load<T>(Path.Combine(path, name));
-				if (item != null && !result.Contains(item)) result.Add(item);
-			}
-			return result.ToArray();
-		}
-
 		/// <summary>The engine's own assets (e.g. the font Arial.ttf): one plain object each.</summary>
 		public static Object GetBuiltinResource(Type type, string path) {
 			Object builtin;
@@ -77,8 +63,6 @@ namespace UnityEngine {
 			}
 			return builtin;
 		}
-
-		public static void UnloadAsset(Object assetToUnload) { }
 		public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation { isDone = true }; }
 	}
 }

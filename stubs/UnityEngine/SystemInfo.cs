@@ -12,11 +12,7 @@ namespace UnityEngine {
 				return File.ReadAllText(path).Trim();
 			}
 		}
-		public static string deviceModel { get { return "Desktop"; } }
-		public static string deviceName { get { return System.Environment.MachineName; } }
-		public static string operatingSystem { get { return System.Runtime.InteropServices.RuntimeInformation.OSDescription; } }
 		public static int systemMemorySize { get { return 4096; } }
 		public static int maxTextureSize { get { return 4096; } }
-		public static int processorCount { get { return System.Environment.ProcessorCount; } }
 	}
 }

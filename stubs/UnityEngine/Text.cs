@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine {
 	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+	public enum TextAnchor { UpperLeft, UpperRight, MiddleLeft, MiddleRight, LowerLeft, LowerRight }
 	public enum TextAlignment { Left, Center, Right }
-	public enum HorizontalWrapMode { Wrap, Overflow }
+	public enum HorizontalWrapMode { Wrap }
 
 	public struct CharacterInfo {
 		public int advance, minX, maxX, minY, maxY;

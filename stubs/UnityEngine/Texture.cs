@@ -3,16 +3,15 @@
 using System;
 
 namespace UnityEngine {
-	public enum FilterMode { Point, Bilinear, Trilinear }
+	public enum FilterMode { Point, Bilinear }
 	public enum TextureWrapMode { Repeat, Clamp }
-	public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, RGBA4444 = 13, BGRA32 = 14 }
+	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, RGBA4444 = 13 }
 
 	public class Texture : Object {
 		public virtual int width { get; set; }
 		public virtual int height { get; set; }
 		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 		public TextureWrapMode wrapMode { get; set; }
-		public int anisoLevel { get; set; }
 	}
 
 	public class Texture2D : Texture {
@@ -34,12 +33,8 @@ namespace UnityEngine {
 		}
 
 		public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-		public Color GetPixel(int x, int y) { return x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear; }
-		public Color[] GetPixels() { return (Color[])pixels.Clone(); }
 		public void SetPixels(Color[] colors) { if (colors.Length == pixels.Length) pixels = (Color[])colors.Clone(); }
 		public void Apply() { }
-		public void Apply(bool updateMipmaps) { }
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 		public void Compress(bool highQuality) { }
 
 		/// <summary>Keeps the image bytes; the size comes from a PNG or JPEG header. False when the bytes are not an image.</summary>
@@ -53,7 +48,6 @@ namespace UnityEngine {
 
 		public byte[] EncodeToPNG() { return encoded != null ? (byte[])encoded.Clone() : new byte[0]; }
 		public byte[] EncodeToJPG() { return EncodeToPNG(); }
-		public byte[] EncodeToJPG(int quality) { return EncodeToPNG(); }
 
 		static bool ReadSize(byte[] d, out int w, out int h) {
 			w = h = 0;
@@ -80,20 +74,14 @@ namespace UnityEngine {
 		}
 	}
 
-	public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21 }
+	public enum AudioType { MPEG = 13 }
 
-	public class AudioClip : Object {
-		public float length { get; set; }
-	}
+	public class AudioClip : Object { }
 
 	/// <summary>An asset bundle: this player loads none, so a bundle holds no assets.</summary>
 	public class AssetBundle : Object {
-		public Object mainAsset { get { return null; } }
 		public string[] GetAllAssetNames() { return new string[0]; }
 		public Object LoadAsset(string name) { return null; }
-		public Object LoadAsset(string name, Type type) { return null; }
-		public T LoadAsset<T>(string name) where T : Object { return null; }
-		public bool Contains(string name) { return false; }
 		public void Unload(bool unloadAllLoadedObjects) { }
 	}
 }

@@ -16,15 +16,9 @@ namespace UnityEngine {
 		public static float time { get { return (float)timeValue; } }
 		public static float deltaTime { get { return delta; } }
 		public static float smoothDeltaTime { get { return smoothDelta; } }
-		public static float unscaledTime { get { return (float)unscaledTimeValue; } }
-		public static float unscaledDeltaTime { get { return unscaledDelta; } }
 		/// <summary>The host's clock: the unscaled time of the frames run so far.</summary>
 		public static float realtimeSinceStartup { get { return (float)unscaledTimeValue; } }
-		public static float timeSinceLevelLoad { get { return (float)timeValue; } }
-		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float maximumDeltaTime { get; set; } = 0.333f;
 		public static float timeScale { get; set; } = 1f;
 		public static int frameCount { get; private set; }
-		public static int captureFramerate { get; set; }
 	}
 }

@@ -7,23 +7,6 @@ using System.Text;
 using System.Threading.Tasks;
 
 namespace UnityEngine {
-	public sealed class WWWForm {
-		readonly List<KeyValuePair<string, string>> fields = new List<KeyValuePair<string, string>>();
-		public Dictionary<string, string> headers { get { return new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } }; } }
-		public void AddField(string fieldName, string value) { fields.Add(new KeyValuePair<string, string>(fieldName, value)); }
-		public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString()); }
-		public byte[] data {
-			get {
-				var sb = new StringBuilder();
-				foreach (var f in fields) {
-					if (sb.Length > 0) sb.Append('&');
-					sb.Append(WWW.EscapeURL(f.Key)).Append('=').Append(WWW.EscapeURL(f.Value));
-				}
-				return Encoding.UTF8.GetBytes(sb.ToString());
-			}
-		}
-	}
-
 	public class WWW : CustomYieldInstruction, IDisposable {
 		static readonly HttpClient client = new HttpClient();
 		readonly Task task;
@@ -32,7 +15,6 @@ namespace UnityEngine {
 		Dictionary<string, string> headers = new Dictionary<string, string>();
 
 		public WWW(string url) : this(url, null, null) { }
-		public WWW(string url, WWWForm form) : this(url, form.data, form.headers) { }
 		public WWW(string url, byte[] postData) : this(url, postData, null) { }
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers) {
 			this.url = url;
@@ -77,23 +59,16 @@ namespace UnityEngine {
 		public string url { get; private set; }
 		public bool isDone { get { return task.IsCompleted; } }
 		public float progress { get { return isDone ? 1f : 0f; } }
-		public float uploadProgress { get { return isDone ? 1f : 0f; } }
 		public override bool keepWaiting { get { return !isDone; } }
 		public string error { get { return isDone ? errorText : null; } }
 		public byte[] bytes { get { return isDone ? responseBytes : new byte[0]; } }
-		public int bytesDownloaded { get { return bytes.Length; } }
 		public string text { get { return Encoding.UTF8.GetString(bytes); } }
-		public Dictionary<string, string> responseHeaders { get { return isDone ? headers : new Dictionary<string, string>(); } }
 		public Texture2D texture { get { var t = new Texture2D(2, 2); t.LoadImage(bytes); return t; } }
 		public Texture2D textureNonReadable { get { return texture; } }
 		public AssetBundle assetBundle { get { return null; } }
-		public AudioClip GetAudioClip(bool threeD) { return new AudioClip(); }
-		public AudioClip GetAudioClip(bool threeD, bool stream) { return new AudioClip(); }
 		public AudioClip GetAudioClip(bool threeD, bool stream, AudioType audioType) { return new AudioClip(); }
 		public void Dispose() { }
 
 		public static string EscapeURL(string s) { return Uri.EscapeDataString(s ?? ""); }
-		public static string EscapeURL(string s, Encoding e) { return EscapeURL(s); }
-		public static string UnEscapeURL(string s) { return Uri.UnescapeDataString(s ?? ""); }
 	}
 }

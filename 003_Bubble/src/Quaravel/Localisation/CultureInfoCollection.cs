@@ -12,7 +12,7 @@ namespace Quaravel.Localisation
         private List<QuaravelCultureInfo> _cultures = new List<QuaravelCultureInfo>();
 
         /// <summary>
-        /// The culture of the device's language, matched by its English name (e.g. SystemLanguage.Arabic and "Arabic");
+        /// The culture of the device's language, matched by its English name (e.g. SystemLanguage.English and "English");
         /// null when the collection has none.
         /// </summary>
         public QuaravelCultureInfo GetSystemLanguage()
