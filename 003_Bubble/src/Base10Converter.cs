@@ -4,10 +4,7 @@
 /// </summary>
 public abstract class Base10Converter
 {
-	protected readonly string digits;
-
 	protected Base10Converter(string digits)
 	{
-		this.digits = digits;
 	}
 }

@@ -4,12 +4,6 @@
 /// </summary>
 public interface IDataStore
 {
-	bool HasKey(string key);
-
-	void DeleteKey(string key);
-
-	string GetString(string key);
-
 	string GetString(string key, string defaultValue);
 
 	void SetString(string key, string value);

@@ -16,7 +16,6 @@ public class LevelData
 
 	private readonly string description;
 
-	public readonly string name;
 	/// <summary>
 	/// Position of the level in the levels set, from 0.
 	/// </summary>
@@ -35,7 +34,6 @@ public class LevelData
 
 	public LevelData(string name, int index, string description)
 	{
-		this.name = name;
 		this.index = index;
 		this.description = description;
 

@@ -76,7 +76,7 @@ namespace Quaravel
         public Async<AchievementInfo> GetAchievementInfo(int pAchievementID)
         {
             return _remote.FetchAuthenticated(_host.AchievementPath + "/" + pAchievementID).Then(pResponse =>
-                pResponse.IsSuccessful && pResponse.IsJson ? new AchievementInfo(pResponse.Payload) : null);
+                pResponse.IsSuccessful && pResponse.IsJson ? new AchievementInfo() : null);
         }
 
         public Async<bool> AwardAchievement(int achievementId)
@@ -170,11 +170,5 @@ namespace Quaravel
 
     public class AchievementInfo
     {
-        internal AchievementInfo(JValue pAchievementData)
-        {
-            AchievementId = pAchievementData["id"].IntValue ?? -1;
-        }
-
-        public int AchievementId { get; private set; }
     }
 }

@@ -49,7 +49,7 @@ namespace Quaravel
 
                 var products = new List<Product>();
                 foreach (JValue product in pResponse.Payload["products"])
-                    products.Add(new Product(product));
+                    products.Add(new Product());
                 return products;
             });
         }
@@ -82,11 +82,5 @@ namespace Quaravel
     /// </summary>
     public class Product
     {
-        internal Product(JValue pProductData)
-        {
-            ProductId = pProductData["id"].StringValue;
-        }
-
-        public string ProductId { get; private set; }
     }
 }

@@ -12,7 +12,7 @@ public class UILabel : UIWidget {
 }
 
 public static class NGUIText {
-	public enum Alignment { Automatic, Left, Center, Right, Justified }
+	public enum Alignment { Automatic }
 }
 
 public class UIFont : MonoBehaviour {

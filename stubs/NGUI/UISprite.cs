@@ -5,8 +5,8 @@ using Garravel;
 using UnityEngine;
 
 public abstract class UIBasicSprite : UIWidget {
-	public enum FillDirection { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-	public enum AdvancedType { Invisible, Sliced, Tiled }
+	public enum FillDirection { Horizontal, Vertical, Radial360 }
+	public enum AdvancedType { Invisible, Sliced }
 
 	[SerializeField] protected FillDirection mFillDirection = FillDirection.Radial360;
 	[SerializeField] protected float mFillAmount = 1f;

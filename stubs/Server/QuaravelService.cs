@@ -33,12 +33,10 @@ namespace Server
 			public HashSet<long> Members = new HashSet<long>();
 		}
 
-		/// <summary>A game event as received: who sent it, its type, name, targets and properties.</summary>
+		/// <summary>A game event as received: its name.</summary>
 		public class GameEvent
 		{
-			public long From;
-			public string Type, Name, Properties;
-			public List<long> Targets;
+			public string Name;
 		}
 
 		class Score { public long UserId; public int Value, Secondary; public DateTime At; }
@@ -187,7 +185,7 @@ namespace Server
 				: type == "groupEvent" && targets.All(id => Groups.ContainsKey(id) && Groups[id].Members.Contains(user.Id));
 			string name = (string)body["name"];
 			if (!valid || targets.Count == 0 || string.IsNullOrWhiteSpace(name) || name.Length > 32 || name.Contains(' ')) { x.Answer(400, "{\"error\":\"invalid event\"}"); return; }
-			Events.Add(new GameEvent { From = user.Id, Type = type, Name = name, Targets = targets, Properties = body["properties"] == null ? null : body["properties"].ToJsonString() });
+			Events.Add(new GameEvent { Name = name });
 			Ok(x, Success(true));
 		}
 

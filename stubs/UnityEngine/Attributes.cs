@@ -17,10 +17,10 @@ namespace UnityEngine {
 	public abstract class PropertyAttribute : Attribute { }
 
 	[AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-	public class HeaderAttribute : PropertyAttribute { public readonly string header; public HeaderAttribute(string header) { this.header = header; } }
+	public class HeaderAttribute : PropertyAttribute { public HeaderAttribute(string header) { } }
 
 	[AttributeUsage(AttributeTargets.Field)]
-	public class RangeAttribute : PropertyAttribute { public readonly float min, max; public RangeAttribute(float min, float max) { this.min = min; this.max = max; } }
+	public class RangeAttribute : PropertyAttribute { public RangeAttribute(float min, float max) { } }
 
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class ExecuteInEditMode : Attribute { }

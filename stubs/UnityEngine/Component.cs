@@ -95,7 +95,7 @@ namespace UnityEngine {
 		#region Coroutines
 		public Coroutine StartCoroutine(IEnumerator routine) {
 			if (routine == null) throw new NullReferenceException("routine is null");
-			return Host.StartCoroutine(this, routine, null);
+			return Host.StartCoroutine(this, routine);
 		}
 		public void StopCoroutine(IEnumerator routine) { Host.StopCoroutines(this, c => c.Runs(routine)); }
 		public void StopAllCoroutines() { Host.StopCoroutines(this, c => true); }

@@ -27,7 +27,6 @@ namespace UnityEngine {
 
 	public sealed class Coroutine : YieldInstruction {
 		internal readonly MonoBehaviour owner;
-		internal readonly string methodName;
 		readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 		readonly IEnumerator routine;
 		internal bool done;
@@ -37,10 +36,9 @@ namespace UnityEngine {
 
 		static readonly object NextFrame = new object();
 
-		internal Coroutine(MonoBehaviour owner, IEnumerator routine, string methodName) {
+		internal Coroutine(MonoBehaviour owner, IEnumerator routine) {
 			this.owner = owner;
 			this.routine = routine;
-			this.methodName = methodName;
 			stack.Push(routine);
 		}
 

@@ -10,7 +10,6 @@ namespace UnityEngine {
 		internal readonly List<Component> components = new List<Component>();
 		readonly Transform ownTransform;
 		internal bool activeSelfValue = true;
-		internal bool dontDestroyOnLoad;
 
 		public GameObject() : this("New Game Object") { }
 		public GameObject(string name) : this(name, true) { }

@@ -119,8 +119,8 @@ namespace UnityEngine {
 		#endregion
 
 		#region Coroutines
-		internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName) {
-			var c = new Coroutine(owner, routine, methodName);
+		internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine) {
+			var c = new Coroutine(owner, routine);
 			coroutines.Add(c);
 			c.Step(false);
 			if (c.done) coroutines.Remove(c);

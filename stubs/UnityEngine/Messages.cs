@@ -44,7 +44,7 @@ namespace UnityEngine {
 			var result = Run(target, m, arg);
 			var routine = result as IEnumerator;
 			var mb = target as MonoBehaviour;
-			if (routine != null && mb != null) Host.StartCoroutine(mb, routine, name);
+			if (routine != null && mb != null) Host.StartCoroutine(mb, routine);
 			return true;
 		}
 

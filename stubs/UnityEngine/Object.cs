@@ -47,10 +47,7 @@ namespace UnityEngine {
 			obj.DestroyNow();
 		}
 
-		public static void DontDestroyOnLoad(Object target) {
-			var go = target as GameObject ?? (target as Component)?.gameObject;
-			if (go != null) go.transform.root.gameObject.dontDestroyOnLoad = true;
-		}
+		public static void DontDestroyOnLoad(Object target) { }
 
 		public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
 		public static Object FindObjectOfType(Type type) {

@@ -6,8 +6,7 @@ namespace UnityEngine {
 		MinMaxCurve emissionRate;
 
 		public struct MinMaxCurve {
-			public float constant;
-			public MinMaxCurve(float constant) { this.constant = constant; }
+			public MinMaxCurve(float constant) { }
 		}
 
 		/// <summary>A handle on the system's emission settings, as in Unity: setting it changes the system.</summary>

@@ -46,14 +46,8 @@ namespace UnityEngine {
 		public Vector2[] uv2 { get; set; }
 		public int[] triangles { get; set; } = new int[0];
 		public Color[] colors { get; set; } = new Color[0];
-		public Bounds bounds { get; set; }
 		public void Clear() { vertices = new Vector3[0]; uv = new Vector2[0]; triangles = new int[0]; colors = new Color[0]; }
-		public void RecalculateBounds() {
-			if (vertices.Length == 0) { bounds = new Bounds(); return; }
-			Vector3 min = vertices[0], max = vertices[0];
-			foreach (var v in vertices) { min = Vector3.Min(min, v); max = Vector3.Max(max, v); }
-			bounds = new Bounds((min + max) * 0.5f, max - min);
-		}
+		public void RecalculateBounds() { }
 	}
 
 	public class MeshFilter : Component {
@@ -65,11 +59,9 @@ namespace UnityEngine {
 	public class MeshRenderer : Renderer { }
 
 	public class CanvasRenderer : Component {
-		public Mesh mesh { get; private set; }
-		public Material material { get; private set; }
-		public void SetMesh(Mesh mesh) { this.mesh = mesh; }
-		public void SetMaterial(Material material, Texture texture) { this.material = material; }
-		public void Clear() { mesh = null; }
+		public void SetMesh(Mesh mesh) { }
+		public void SetMaterial(Material material, Texture texture) { }
+		public void Clear() { }
 	}
 
 	public class RectTransform : Transform {

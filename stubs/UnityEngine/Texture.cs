@@ -4,14 +4,13 @@ using System;
 
 namespace UnityEngine {
 	public enum FilterMode { Point, Bilinear }
-	public enum TextureWrapMode { Repeat, Clamp }
+	public enum TextureWrapMode { Clamp }
 	public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, RGBA4444 = 13 }
 
 	public class Texture : Object {
 		public virtual int width { get; set; }
 		public virtual int height { get; set; }
 		public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-		public TextureWrapMode wrapMode { get; set; }
 	}
 
 	public class Texture2D : Texture {
@@ -20,11 +19,8 @@ namespace UnityEngine {
 
 		public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
 		public Texture2D(int width, int height, TextureFormat format, bool mipmap) {
-			this.format = format;
 			Resize(width, height);
 		}
-
-		public TextureFormat format { get; private set; }
 
 		void Resize(int w, int h) {
 			width = w;

@@ -2,11 +2,10 @@
 namespace UnityEngine {
 	public static class Time {
 		internal static double timeValue, unscaledTimeValue;
-		static float delta, unscaledDelta, smoothDelta;
+		static float delta, smoothDelta;
 
 		internal static void Advance(float step) {
 			frameCount++;
-			unscaledDelta = step;
 			delta = step * timeScale;
 			smoothDelta = smoothDelta == 0f ? delta : smoothDelta * 0.8f + delta * 0.2f;
 			unscaledTimeValue += step;

@@ -17,7 +17,6 @@ namespace UnityEngine {
 
 		#region Hierarchy
 		public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
-		public Transform root { get { var t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
 		public int childCount { get { return children.Count; } }
 		public Transform GetChild(int index) { return children[index]; }
 		internal Transform[] Children() { return children.ToArray(); }

@@ -12,12 +12,10 @@ namespace UnityEngine {
 		readonly Task task;
 		byte[] responseBytes = new byte[0];
 		string errorText;
-		Dictionary<string, string> headers = new Dictionary<string, string>();
 
 		public WWW(string url) : this(url, null, null) { }
 		public WWW(string url, byte[] postData) : this(url, postData, null) { }
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers) {
-			this.url = url;
 			task = Run(url, postData, headers);
 		}
 
@@ -44,11 +42,6 @@ namespace UnityEngine {
 				}
 				using (var response = await client.SendAsync(request).ConfigureAwait(false)) {
 					responseBytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-					var h = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-					foreach (var pair in response.Headers) h[pair.Key.ToUpperInvariant()] = string.Join(",", pair.Value);
-					foreach (var pair in response.Content.Headers) h[pair.Key.ToUpperInvariant()] = string.Join(",", pair.Value);
-					h["STATUS"] = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
-					headers = h;
 					if (!response.IsSuccessStatusCode) errorText = (int)response.StatusCode + " " + response.ReasonPhrase;
 				}
 			} catch (Exception e) {
@@ -56,7 +49,6 @@ namespace UnityEngine {
 			}
 		}
 
-		public string url { get; private set; }
 		public bool isDone { get { return task.IsCompleted; } }
 		public float progress { get { return isDone ? 1f : 0f; } }
 		public override bool keepWaiting { get { return !isDone; } }

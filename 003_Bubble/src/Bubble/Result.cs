@@ -67,10 +67,7 @@ namespace Bubble {
         /// A match the player made directly, not by a swap.
         /// </summary>
         public class UserMatch : ResultAction {
-            public readonly Match match;
-
             public UserMatch(Match match) {
-                this.match = match;
             }
         }
 

@@ -7,13 +7,8 @@ namespace Garravel
 	/// </summary>
 	public class NotEmptyReferenceAttribute : PropertyAttribute
 	{
-		public readonly string title;
-		public readonly string tooltip;
-
 		public NotEmptyReferenceAttribute(string title = null, string tooltip = null)
 		{
-			this.title = title;
-			this.tooltip = tooltip;
 		}
 	}
 
@@ -22,13 +17,8 @@ namespace Garravel
 	/// </summary>
 	public class OptionalReferenceAttribute : PropertyAttribute
 	{
-		public readonly string title;
-		public readonly string tooltip;
-
 		public OptionalReferenceAttribute(string title = null, string tooltip = null)
 		{
-			this.title = title;
-			this.tooltip = tooltip;
 		}
 	}
 
@@ -38,13 +28,8 @@ namespace Garravel
 	/// </summary>
 	public class EditableIfAttribute : PropertyAttribute
 	{
-		public readonly string fieldName;
-		public readonly bool value;
-
 		public EditableIfAttribute(string fieldName, bool value)
 		{
-			this.fieldName = fieldName;
-			this.value = value;
 		}
 	}
 
@@ -53,11 +38,8 @@ namespace Garravel
 	/// </summary>
 	public class SpriteSelectorAttribute : PropertyAttribute
 	{
-		public readonly string atlasFieldName;
-
 		public SpriteSelectorAttribute(string atlasFieldName)
 		{
-			this.atlasFieldName = atlasFieldName;
 		}
 	}
 

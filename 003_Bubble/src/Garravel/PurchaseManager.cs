@@ -84,11 +84,6 @@ namespace Garravel
 			};
 		}
 
-		public bool IsOwned(string productID)
-		{
-			return owned.ContainsKey(productID);
-		}
-
 		/// <summary>
 		/// One purchase at a time; the result comes once, after the receipt was checked.
 		/// </summary>

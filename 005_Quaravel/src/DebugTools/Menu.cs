@@ -8,18 +8,12 @@ namespace Quaravel.DebugTools
     /// </summary>
     class Menu
     {
-        public readonly string Title;
         public readonly List<MenuComponent> Components = new List<MenuComponent>();
         public readonly List<Menu> SubMenus = new List<Menu>();
 
-        public Menu(string pTitle)
-        {
-            Title = pTitle;
-        }
-
         public Menu AddMenu(string pTitle)
         {
-            var menu = new Menu(pTitle);
+            var menu = new Menu();
             SubMenus.Add(menu);
             return menu;
         }

@@ -6,9 +6,7 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 {
 	public static class ObscuredPrefs
 	{
-		private static string cryptoKey;
-
-		public static void SetNewCryptoKey(string newKey) { cryptoKey = newKey; }
+		public static void SetNewCryptoKey(string newKey) { }
 
 		public static bool HasKey(string key) { return PlayerPrefs.HasKey(key); }
 		public static void DeleteKey(string key) { PlayerPrefs.DeleteKey(key); }

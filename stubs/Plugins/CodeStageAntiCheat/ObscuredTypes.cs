@@ -22,7 +22,6 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 		public override int GetHashCode() { return value.GetHashCode(); }
 		public int CompareTo(ObscuredInt other) { return value.CompareTo(other.value); }
 		public override string ToString() { return value.ToString(); }
-		public string ToString(string format) { return value.ToString(format); }
 	}
 
 	[Serializable]
@@ -34,27 +33,9 @@ namespace CodeStage.AntiCheat.ObscuredTypes
 
 		public static implicit operator ObscuredLong(long value) { return new ObscuredLong(value); }
 		public static implicit operator long(ObscuredLong value) { return value.value; }
-		public static ObscuredLong operator ++(ObscuredLong a) { return new ObscuredLong(a.value + 1); }
-		public static ObscuredLong operator --(ObscuredLong a) { return new ObscuredLong(a.value - 1); }
 
 		public bool Equals(ObscuredLong other) { return value == other.value; }
 		public override bool Equals(object obj) { return obj is ObscuredLong && Equals((ObscuredLong)obj); }
-		public override int GetHashCode() { return value.GetHashCode(); }
-		public override string ToString() { return value.ToString(); }
-	}
-
-	[Serializable]
-	public struct ObscuredFloat : IEquatable<ObscuredFloat>
-	{
-		private float value;
-
-		private ObscuredFloat(float value) { this.value = value; }
-
-		public static implicit operator ObscuredFloat(float value) { return new ObscuredFloat(value); }
-		public static implicit operator float(ObscuredFloat value) { return value.value; }
-
-		public bool Equals(ObscuredFloat other) { return value.Equals(other.value); }
-		public override bool Equals(object obj) { return obj is ObscuredFloat && Equals((ObscuredFloat)obj); }
 		public override int GetHashCode() { return value.GetHashCode(); }
 		public override string ToString() { return value.ToString(); }
 	}

@@ -4,14 +4,10 @@ namespace GooglePlayGames.BasicApi
 {
 	public enum ResponseStatus
 	{
-		Success = 1,
-		NotAuthorized = -3,
 	}
 
 	public enum CommonStatusCodes
 	{
-		Success = 0,
-		SignInRequired = 4,
 	}
 }
 

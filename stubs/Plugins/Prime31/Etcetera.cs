@@ -70,8 +70,6 @@ namespace Prime31
 	{
 		public long secondsFromNow;
 		public string title;
-		public string subtitle;
-		public string tickerText;
 		public string extraData;
 		public string smallIcon;
 		public string largeIcon;
@@ -81,8 +79,6 @@ namespace Prime31
 		{
 			this.secondsFromNow = secondsFromNow;
 			this.title = title;
-			this.subtitle = subtitle;
-			this.tickerText = tickerText;
 		}
 	}
 }

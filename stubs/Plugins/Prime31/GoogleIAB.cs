@@ -11,8 +11,6 @@ namespace Prime31
 	{
 		public string orderId;
 		public string productId;
-		public string developerPayload;
-		public long purchaseTime;
 		/// <summary>The purchase as the store signed it (JSON): the receipt a server checks.</summary>
 		public string originalJson;
 		public string signature;
@@ -67,7 +65,7 @@ namespace Prime31
 			string orderId = "GPA.0000-" + (++GooglePlayStore.lastOrder);
 			long time = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
 			var purchase = new GooglePurchase {
-				orderId = orderId, productId = sku, developerPayload = developerPayload, purchaseTime = time,
+				orderId = orderId, productId = sku,
 				originalJson = "{\"orderId\":\"" + orderId + "\",\"productId\":\"" + sku + "\",\"purchaseTime\":" + time
 					+ ",\"developerPayload\":\"" + developerPayload + "\"}",
 				signature = "stand-in"

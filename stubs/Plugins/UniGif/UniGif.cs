@@ -56,7 +56,7 @@ namespace Quaravel.ThirdParty
                     if (indices[i] == transparent || x >= width || y >= height || table == null || indices[i] >= table.Length) continue;
                     canvas[(height - 1 - y) * width + x] = table[indices[i]];
                 }
-                var texture = new Texture2D(width, height, TextureFormat.ARGB32, false) { filterMode = filterMode, wrapMode = wrapMode };
+                var texture = new Texture2D(width, height, TextureFormat.ARGB32, false) { filterMode = filterMode };
                 texture.SetPixels(canvas);
                 texture.Apply();
                 frames.Add(new GifTexture { texture2d = texture, delaySec = delay });
