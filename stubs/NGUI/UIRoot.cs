@@ -92,8 +92,8 @@ public class UIAnchor : MonoBehaviour {
 
 public static class NGUITools {
 	/// <summary>The screen in pixels: a phone held upright.</summary>
-	public static Vector2 screenSize { get; set; } = new Vector2(720f, 1280f);
-	public static float soundVolume { get; set; } = 1f;
+	public static Vector2 screenSize { get; } = new Vector2(720f, 1280f);
+	public static float soundVolume { get; } = 1f;
 	public static string clipboard { get; set; }
 
 	/// <summary>The color premultiplied by its alpha.</summary>

@@ -33,7 +33,7 @@ namespace UnityEngine {
 		public static bool isPlaying { get { return true; } }
 		public static bool isWebPlayer { get { return false; } }
 		public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }
-		public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+		public static SystemLanguage systemLanguage { get; } = SystemLanguage.English;
 		public static string version { get { return "1.0"; } }
 		public static string bundleIdentifier { get { return "com.example.game"; } }
 		public static string productName { get { return "Bubble"; } }

@@ -20,7 +20,7 @@ namespace UnityEngine {
 	}
 
 	public struct RaycastHit {
-		public Collider collider { get; set; }
+		public Collider collider { get; }
 	}
 
 	public static class Physics {

@@ -23,7 +23,7 @@ namespace UnityEngine {
 		public bool enabled { get; set; } = true;
 		public Material material { get; set; }
 		public Material sharedMaterial { get { return material; } set { material = value; } }
-		public Bounds bounds { get; set; }
+		public Bounds bounds { get; }
 	}
 
 	public class Light : Behaviour {

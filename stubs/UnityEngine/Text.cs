@@ -16,7 +16,7 @@ namespace UnityEngine {
 	}
 
 	public class Font : Object {
-		public Material material { get; set; } = new Material();
+		public Material material { get; } = new Material();
 		public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
 		public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style) {
 			int advance = (size + 1) / 2;
@@ -69,7 +69,7 @@ namespace UnityEngine {
 		public Vector2 anchorMax { get; set; }
 		public Vector2 offsetMin { get; set; }
 		public Vector2 offsetMax { get; set; }
-		public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+		public Vector2 sizeDelta { get; } = new Vector2(100f, 100f);
 		public Rect rect { get { return new Rect(-sizeDelta.x / 2f, -sizeDelta.y / 2f, sizeDelta.x, sizeDelta.y); } }
 	}
 }
@@ -79,10 +79,10 @@ namespace UnityEngine.UI {
 	public class Text : MonoBehaviour {
 		public string text { get; set; } = "";
 		public Font font { get; set; }
-		public int fontSize { get; set; } = 14;
-		public FontStyle fontStyle { get; set; }
+		public int fontSize { get; } = 14;
+		public FontStyle fontStyle { get; }
 		public TextAnchor alignment { get; set; }
-		public HorizontalWrapMode horizontalOverflow { get; set; }
+		public HorizontalWrapMode horizontalOverflow { get; }
 		public RectTransform rectTransform { get { return GetComponent<RectTransform>(); } }
 	}
 

@@ -17,7 +17,7 @@ namespace UnityEngine {
 		public static float smoothDeltaTime { get { return smoothDelta; } }
 		/// <summary>The host's clock: the unscaled time of the frames run so far.</summary>
 		public static float realtimeSinceStartup { get { return (float)unscaledTimeValue; } }
-		public static float timeScale { get; set; } = 1f;
+		public static float timeScale { get; } = 1f;
 		public static int frameCount { get; private set; }
 	}
 }

@@ -99,10 +99,10 @@ namespace Facebook.Unity
 	{
 		public static AccessToken CurrentAccessToken { get { return null; } }
 
-		public string TokenString { get; private set; }
-		public DateTime ExpirationTime { get; private set; }
-		public IEnumerable<string> Permissions { get; private set; }
-		public string UserId { get; private set; }
+		public string TokenString { get; }
+		public DateTime ExpirationTime { get; }
+		public IEnumerable<string> Permissions { get; }
+		public string UserId { get; }
 	}
 
 	public static class ResultExtensions

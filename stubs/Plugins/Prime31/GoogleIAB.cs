@@ -79,22 +79,7 @@ namespace Prime31
 
 		public static void consumeProduct(string sku)
 		{
-			GooglePurchase purchase;
-			if (GooglePlayStore.owned.TryGetValue(sku, out purchase))
-			{
-				GooglePlayStore.owned.Remove(sku);
-				GooglePlayStore.Later(() => {
-					var consumed = GoogleIABManager.consumePurchaseSucceededEvent;
-					if (consumed != null) consumed(purchase);
-				});
-			}
-			else
-			{
-				GooglePlayStore.Later(() => {
-					var failed = GoogleIABManager.consumePurchaseFailedEvent;
-					if (failed != null) failed("Item not owned");
-				});
-			}
+			GooglePlayStore.owned.Remove(sku);
 		}
 	}
 
@@ -104,8 +89,6 @@ namespace Prime31
 		public static Action<List<GooglePurchase>, List<GoogleSkuInfo>> queryInventorySucceededEvent;
 		public static Action<GooglePurchase> purchaseSucceededEvent;
 		public static Action<string, int> purchaseFailedEvent;
-		public static Action<GooglePurchase> consumePurchaseSucceededEvent;
-		public static Action<string> consumePurchaseFailedEvent;
 	}
 
 	/// <summary>

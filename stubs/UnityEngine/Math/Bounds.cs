@@ -12,11 +12,11 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+        public Vector3 center { get => m_Center; }
+        public Vector3 extents { get => m_Extents; }
+        public Vector3 size { get => m_Extents * 2f; }
+        public Vector3 min { get => m_Center - m_Extents; }
+        public Vector3 max { get => m_Center + m_Extents; }
 
         public void SetMinMax(Vector3 min, Vector3 max)
         {

@@ -48,7 +48,6 @@ namespace UnityEngine
         public Vector3 eulerAngles
         {
             get => ToEuler(this);
-            set => this = Euler(value);
         }
 
         private static Vector3 ToEuler(Quaternion q)
