@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): Component, Behaviour and MonoBehaviour with their messages, coroutines and Invoke.
 using System;
 using System.Collections;
-using System.Collections.Generic;
 
 namespace UnityEngine {
 	public class Component : Object {
