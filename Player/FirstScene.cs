@@ -114,7 +114,14 @@ public static class FirstScene
 		add("generic_2_buttons", typeof(GenericPopupWithTwoButtons), null);
 		add("generic_2_buttons_without_hint", typeof(GenericPopupWithTwoButtons), null);
 		add("update_game_data", typeof(UpdateGameDataPopup), null);
-		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup), null);
+		// Its pre-boosters: each button names its booster and the session flag of its pick.
+		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup), p => ((CaldaDex.Popups.LevelInfoPopup)p).preBoostButtons = Array.ConvertAll(
+			new[] { "prism:prism", "blaster:lineAndBomb", "rocket:rocket", "moves:moves" }, names => {
+				var button = Child<Quaravel.ComponentLib.UIPreBoostButton>(p.gameObject, "preboost " + names.Split(':')[0]);
+				button.boosterName = names.Split(':')[0];
+				button.selectedKey = names.Split(':')[1] + "-selected";
+				return button;
+			}));
 		add("gate", typeof(CaldaDex.Popups.GatePopup), null);
 		add("tutorial", typeof(CaldaDex.Popups.TutorialPopup), null);
 		// Its character's animation plays while it is up; the popup closes itself after it.

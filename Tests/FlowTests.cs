@@ -232,4 +232,30 @@ public class FlowTests : IDisposable
 			return n.gem != null && view.gemView && view.gemView.gem == n.gem && view.gemView.transform.position == view.transform.position;
 		})));
 	}
+
+	[Fact]
+	public void APreBoosterPickedInTheLevelInfoIsSpentOnAGemAtTheStart()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var userData = app.dataLibrary.userData;
+		// Level 5 reached: the pin, the extra moves and the prism are unlocked (and were given before).
+		userData.unlockedLevel.SetValue(5);
+		foreach (var booster in new[] { "pin", "moves", "prism" })
+			userData.SetCustomData("booster_unlocked_" + booster, true);
+		userData.boostPrism.SetValue(1);
+		Host.RunFrames(2);
+		Evt.Dispatch("flowEventMainMenuPlayClick");
+		app.dataLibrary.SetSelectedLevel(1);
+		Evt.Dispatch("flowEventLevelOnMapSelected");
+		var info = Showed<LevelInfoPopup>();
+		// The rocket unlocks after level 15: the popup says so and nothing is picked.
+		Click(info.preBoostButtons.First(b => b.boosterName == "rocket"));
+		Assert.Equal("Unlocks at level 15", info.preBoosterUnavailableInTutorial.text);
+		Click(info.preBoostButtons.First(b => b.boosterName == "prism"));
+		Click(info.playButton);
+		Assert.True(RunUntil(() => presentationEnded));
+		Assert.True(RunUntil(() => app.dataLibrary.sessionData.boardRunner.stageView.graph.nodes.Any(n => n.gem != null && n.gem.key == "prism")));
+		Assert.Equal(0, userData.boostPrism.GetValue());
+		Assert.False(app.dataLibrary.sessionData.ext.ContainsKey("rocket-selected"));
+	}
 }
