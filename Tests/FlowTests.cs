@@ -14,7 +14,7 @@ using Xunit;
 /// <summary>
 /// The application flow as the start joins it: the first scene (Player) against the stand-in server, started in-process.
 /// </summary>
-public class FlowTests : IDisposable
+public partial class FlowTests : IDisposable
 {
 	readonly StandInServer server = new StandInServer();
 	readonly ApplicationManager app;
