@@ -208,7 +208,9 @@ public partial class ControllerTests : IDisposable
 		StartGame();
 		var quaravel = server.Get<Server.QuaravelService>();
 		quaravel.AddUser("alice", "secret", "Alice");
-		((Quaravel.PasswordAuthorization)app.quaravelConnect.AuthorizationService).SetCredentials("alice", "secret");
+		var passwordSignIn = new Quaravel.PasswordAuthorization(Quaravel.HostConfiguration.ProductionHost, app.quaravelConnect.ClientId);
+		passwordSignIn.SetCredentials("alice", "secret");
+		app.quaravelConnect.AuthorizationService = passwordSignIn;
 		Quaravel.AuthorizationResult? signedIn = null;
 		app.quaravelConnect.Authorize().Wait(r => signedIn = r);
 		Assert.True(Wait(() => signedIn.HasValue));

@@ -98,4 +98,14 @@ public class GarravelUtilitiesTests
 		Assert.Equal(new Vector3(0, 3, 0), spline.StartDerivative1);
 		Assert.Equal(new Vector3(0, -3, 0), spline.EndDerivative1);
 	}
+
+	[Fact]
+	public void CloneOfASerializableObjectIsAnEqualCopy()
+	{
+		var pair = new Pair<string, System.Collections.Generic.List<int>> { Key = "levels", Value = new System.Collections.Generic.List<int> { 1, 2, 3 } };
+		var clone = DataUtils.CloneSerializableObject(pair);
+		Assert.NotSame(pair.Value, clone.Value);
+		Assert.Equal(pair.Key, clone.Key);
+		Assert.Equal(pair.Value, clone.Value);
+	}
 }

@@ -39,11 +39,13 @@ public class QuaravelTests : IDisposable
 		server.Stop();
 	}
 
-	/// <summary>Starts the SDK as the game does and signs in with the player's own sign-in (a password here).</summary>
+	/// <summary>Starts the SDK as the game does and signs in with a password, the sign-in the SDK lets a caller set.</summary>
 	AuthorizationResult SignIn(string password)
 	{
 		connect = new Connect(HostConfiguration.ProductionHost, Connect.Options.Default);
-		((PasswordAuthorization)connect.AuthorizationService).SetCredentials("alice", password);
+		var passwordSignIn = new PasswordAuthorization(HostConfiguration.ProductionHost, connect.ClientId);
+		passwordSignIn.SetCredentials("alice", password);
+		connect.AuthorizationService = passwordSignIn;
 		return Await(connect.Authorize());
 	}
 

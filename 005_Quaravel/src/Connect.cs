@@ -311,7 +311,7 @@ namespace Quaravel
 
         /// <summary>
         /// Editor is checked first because Application.platform inside the editor is not a device
-        /// platform; any platform other than Android or iOS signs in as the editor does.
+        /// platform; any platform other than Android or iOS throws NotSupportedException.
         /// </summary>
         public IAuthorizationService GetNativeAuthorizationService()
         {
@@ -329,7 +329,7 @@ namespace Quaravel
                     return new IPhoneAuthorization(_backendApiHost, _clientId, _urlSuffix);
 
                 default:
-                    return new EditorAuthorization(_backendApiHost, _clientId);
+                    throw new NotSupportedException(); 
             }
         }
 

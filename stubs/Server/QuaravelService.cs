@@ -135,8 +135,6 @@ namespace Server
 			else if (x.Path == "v2/resource/leaderboard") SubmitScores(x, user, body["scores"].AsObject());
 			else if ((m = Regex.Match(x.Path, @"^v2/resource/leaderboard/([^/]+)$")).Success) Ok(x, Entries(Board(m.Groups[1].Value, user, x.Param("view")).Skip(int.Parse(x.Param("start") ?? "0")).Take(int.Parse(x.Param("limit") ?? "100"))));
 			else if ((m = Regex.Match(x.Path, @"^v2/resource/payment/(google|apple)(/verify)?$")).Success) CheckReceipt(x, user, body, m.Groups[1].Value == "google", m.Groups[2].Value == "");
-			else if (x.Path == "v2/resource/payment/products") Ok(x, new JsonObject { ["products"] = new JsonArray() });
-			else if (x.Path == "v2/resource/payment/available") Ok(x, new JsonObject { ["available"] = true });
 			else x.Answer(404, "{}");
 		}
 

@@ -1,10 +1,11 @@
-// Stand-in for the Unity engine (UnityEngine): Application, the desktop Linux player. persistentDataPath comes from Host.dataPath.
+// Stand-in for the Unity engine (UnityEngine): Application, the Android player that the build is (UNITY_ANDROID), off a
+// device. persistentDataPath comes from Host.dataPath.
 using System;
 using System.IO;
 
 namespace UnityEngine {
 	public enum RuntimePlatform {
-		OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13
+		OSXEditor = 0, WindowsEditor = 7, IPhonePlayer = 8, Android = 11
 	}
 
 	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
@@ -27,9 +28,9 @@ namespace UnityEngine {
 		public static string temporaryCachePath { get { return Path.Combine(persistentDataPath, "Cache"); } }
 		public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
 
-		public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
+		public static RuntimePlatform platform { get { return RuntimePlatform.Android; } }
 		public static bool isEditor { get { return false; } }
-		public static bool isMobilePlatform { get { return false; } }
+		public static bool isMobilePlatform { get { return true; } }
 		public static bool isPlaying { get { return true; } }
 		public static bool isWebPlayer { get { return false; } }
 		public static NetworkReachability internetReachability { get { return NetworkReachability.ReachableViaLocalAreaNetwork; } }

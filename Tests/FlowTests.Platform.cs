@@ -1,0 +1,26 @@
+using System.Reflection;
+using Garravel;
+using Quaravel;
+using Xunit;
+
+public partial class FlowTests
+{
+	[Fact]
+	public void TheConnectButtonOnTheAndroidPlayerEndsInTheSignInOfAClientThatIsNotInstalled()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		mainMenuActive = false;
+		// The tap's own code: the menu's connect button has no UIButton in the first scene yet.
+		var menu = app.GetComponent<ApplicationFlow>().mainMenu.GetComponent<GameMap.MainMenu>();
+		typeof(GameMap.MainMenu).GetMethod("OnQuaravelConnectClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, null);
+		Click(Showed<QuaravelConnectPopup>().connectButton);
+		// The device's sign-in: the Quaravel client is not installed, so no one is signed in and the failure is told.
+		GenericPopupWithOneButton failed = null;
+		Assert.True(RunUntil(() => (failed = Showed<GenericPopupWithOneButton>()).titleLabel.text == "palring_connect_popup_fail.title".LocalizeNotForRendering()));
+		Assert.IsType<AndroidAuthorization>(app.quaravelConnect.AuthorizationService);
+		Assert.False(app.quaravelConnect.IsClientInstalled);
+		Assert.False(app.quaravelConnect.IsAuthorized);
+		Click(failed.button1);
+		Assert.True(RunUntil(() => mainMenuActive));
+	}
+}
