@@ -158,4 +158,31 @@ public class PopupTests
 		Assert.True(RunUntilShowed(popup));
 		Assert.True(Time.time - shownAt >= 0.6f);
 	}
+
+	[Fact]
+	public void APopupDestroyedDuringItsMoveInLetsTheNextOnesShow()
+	{
+		// Destroyed halfway through its move-in, then one shown after it.
+		var halfway = Make("halfway");
+		halfway.Show(manager);
+		Host.RunFor(0.3f);
+		Object.Destroy(halfway.gameObject);
+		var after = Make("after");
+		after.Show(manager);
+		Assert.True(RunUntilShowed(after));
+		after.Close();
+		Assert.True(Host.RunUntil(() => after == null, 5f));
+
+		// Destroyed as its move-in ends: the manager drops it in the frame its tween finishes.
+		var ending = Make("ending");
+		ending.Show(manager);
+		var container = ending.transform.parent;
+		Assert.True(Host.RunUntil(() => container.GetComponent<TweenScale>() != null
+			&& container.GetComponent<TweenScale>().tweenFactor >= 1f - 2f * Host.frameTime / 0.6f, 5f));
+		Object.Destroy(ending.gameObject);
+		Host.RunFrames(3);
+		var next = Make("next");
+		next.Show(manager);
+		Assert.True(RunUntilShowed(next));
+	}
 }

@@ -567,7 +567,7 @@ namespace Garravel
                 MovePopupIn(currentPopupNode, () =>
                 {
                     checkingNextPopupToShowInProgress = true;
-                    if (currentPopupNode.state == PopupState.Showing)
+                    if (currentPopupNode != null && currentPopupNode.state == PopupState.Showing)
                     {
                         currentPopupNode.state = PopupState.Showed;
                         if (currentPopupNode.popup != null)
@@ -1140,6 +1140,7 @@ namespace Garravel
                 var node = currentPopupNode;
                 currentPopupNode = null;
                 RemovePopup(node);
+                popupChangeInProgress = false;
                 TryShowNext();
             }
         }
