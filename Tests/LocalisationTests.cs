@@ -110,6 +110,25 @@ public class LocalisationTests : IDisposable
 	}
 
 	[Fact]
+	public void AGenericPopupGivenNoMessageWakesWithEmptyLabels()
+	{
+		var exceptions = new List<string>();
+		Application.LogCallback onLog = (message, stack, type) => { if (type == LogType.Exception) exceptions.Add(message); };
+		var go = new GameObject("generic_1_button");
+		go.SetActive(false);
+		var popup = go.AddComponent<GenericPopupWithOneButton>();
+		popup.messageLabel = new GameObject("message").AddComponent<UILabel>();
+		popup.messageLabel.text = "left in the prefab";
+		popup.messageDynamicLabel = new GameObject("message glyphs").AddComponent<DynamicFont>();
+		Application.logMessageReceived += onLog;
+		go.SetActive(true);
+		Application.logMessageReceived -= onLog;
+		Assert.Empty(exceptions);
+		Assert.Equal("", popup.messageLabel.text);
+		Assert.Equal("", popup.messageDynamicLabel.TextToRender);
+	}
+
+	[Fact]
 	public void BuiltInJsonLocalisationGoesIntoNGUILocalization()
 	{
 		LocalizationExtension.LoadJSONLocalization();

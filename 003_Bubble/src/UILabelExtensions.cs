@@ -12,11 +12,11 @@ public static class UILabelExtensions
 
 	/// <summary>
 	/// The localised text made ready to draw on the label. NGUI labels break their lines themselves,
-	/// so the text is only converted for rendering (right-to-left languages).
+	/// so the text is only converted for rendering (right-to-left languages); no data is no text.
 	/// </summary>
 	public static string WordWrap(LocalisedValueData data, UILabel label)
 	{
-		return LocalisationManager.Instance.ConvertForRendering(data.UnconvertedStringValue);
+		return data == null ? string.Empty : LocalisationManager.Instance.ConvertForRendering(data.UnconvertedStringValue);
 	}
 
 	public static void SetLocalizationData(this UILabel label, LocalisedValueData data)

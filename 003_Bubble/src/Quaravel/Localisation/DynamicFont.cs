@@ -61,15 +61,17 @@ namespace Quaravel.Localisation
 		}
 
 		/// <summary>
-		/// Setting a text shows it as it is and drops the localisation key.
+		/// Setting a text, a string or localised data (converted for rendering), shows it as it is and drops the
+		/// localisation key; null is no text.
 		/// </summary>
-		public string TextToRender
+		public object TextToRender
 		{
 			get { return _textToRender; }
 			set
 			{
 				_localisedKey = string.Empty;
-				_textToRender = value ?? string.Empty;
+				LocalisedValueData data = value as LocalisedValueData;
+				_textToRender = data != null ? (string)data : (value as string ?? string.Empty);
 				Refresh();
 			}
 		}
