@@ -99,7 +99,7 @@ namespace Garravel
 			}
 			Quaravel.ScoreBundle bundle = new Quaravel.ScoreBundle();
 			if (first)
-				bundle.Add(PLAYER_POSITION_LEADERBOARD, userData.unlockedLevel.GetValue(), 0);
+				bundle.Add(PLAYER_POSITION_LEADERBOARD, userData.unlockedLevel.GetValue() - 1, 0);
 			for (int i = 0; i < LEVELS_PER_REQUEST && levelsToSynchronize.Count > 0; i++)
 			{
 				int levelNumber = levelsToSynchronize.Dequeue();
