@@ -34,11 +34,15 @@ public static class FirstScene
 		var mainMenu = Scene<GameMap.MainMenu>(uiRoot, "MainMenu");
 		var map = Map(uiRoot, description);
 		var pile = Scene<GameMap.PlayerFacePile>(map.gameObject, "PlayerFacePile");
+		// The active buffs' button by the map's spinner, and the options (sound, music, rotation, information) over every screen.
+		var screens = new Component[] { Scene<Garravel.UIBuff>(map.gameObject, "Buffs"), Scene<OptionsView>(uiRoot, "OptionsView") };
 
 		var go = new GameObject("ApplicationManager");
 		go.SetActive(false);
 		go.AddComponent<Garravel.PurchaseManager>();
 		var manager = go.AddComponent<ApplicationManager>();
+		// It changes the language that a language button names.
+		go.AddComponent<LanguageSwitcher>();
 		string hash;
 		manager.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(description, out hash));
 		manager.buildInGameDataDescriptionHash = hash;
@@ -94,6 +98,7 @@ public static class FirstScene
 		map.gameObject.SetActive(true);
 		pile.gameObject.SetActive(true);
 		mainMenu.gameObject.SetActive(true);
+		foreach (var screen in screens) screen.gameObject.SetActive(true);
 		return manager;
 	}
 
@@ -130,18 +135,19 @@ public static class FirstScene
 		add("no_more_levels", typeof(CaldaDex.Popups.NoMoreLevelsPopup), null);
 		add("out_of_moves", typeof(CaldaDex.Popups.PurchaseMovesPopup), null);
 		add("purchase_lives", typeof(CaldaDex.Popups.PurchaseLivesPopup), null);
-		// The shop's tabs (hard currency, boosters, lives, the rest), each holding the items whose tags it names.
+		// The shop's tabs (hard currency, boosters, lives, the rest), each holding the items whose tags it names; the last
+		// also holds the items no other tab takes.
 		add("Shop", typeof(CaldaDex.Popups.ShopPopup), p => {
 			var shop = (CaldaDex.Popups.ShopPopup)p;
 			shop.itemPrefabNormal = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItem").gameObject;
 			shop.itemPrefabPromoted = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItemPromoted").gameObject;
 			shop.itemPrefabPromotedNoTimeLimit = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItemPromotedNoTimeLimit").gameObject;
-			shop.tabs = Array.ConvertAll(new[] { "hc", "boosters", "lives" }, tag => {
+			shop.tabs = Array.ConvertAll(new[] { "hc", "boosters", "lives", "others" }, tag => {
 				var tab = Child<CaldaDex.Popups.ShopPopupTab>(shop.gameObject, "tab " + tag);
 				tab.matchingTags = new[] { tag };
 				return tab;
 			});
-			shop.tabForNotMachingItemsAnywhere = Child<CaldaDex.Popups.ShopPopupTab>(shop.gameObject, "tab others");
+			shop.tabForNotMachingItemsAnywhere = shop.tabs[3];
 			foreach (var tab in shop.GetComponentsInChildren<CaldaDex.Popups.ShopPopupTab>(true)) Fill(tab, 3);
 		});
 		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), null);
@@ -149,6 +155,29 @@ public static class FirstScene
 		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), null);
 		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup), null);
 		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked), null);
+		add("connect_popup", typeof(QuaravelConnectPopup), null);
+		add("FacebookConnectPopup", typeof(FacebookConnectPopup), null);
+		add("message_center_friends", typeof(CaldaDex.Popups.MessageCenterFriendsPopup), null);
+		add("InformationPopup", typeof(CaldaDex.Popups.PopupInformation), null);
+		add("purchase_gastank", typeof(CaldaDex.Popups.PurchaseGastankPopup), null);
+		add("ShopItemInfo", typeof(PurchaseItemInfoPopup), null);
+		add("purchaseRestock", typeof(CaldaDex.Popups.PopupPurchaseRestock), null);
+		add("askForGoldenTickets", typeof(AskForGiftPopup), p => ((AskForGiftPopup)p).giftType = GiftType.GoldenTicket);
+		add("PopupBuffActive", typeof(CaldaDex.Popups.PopupBuffActive), null);
+		// A touch locker: a popup with nothing on it.
+		add("empty", typeof(Match3Popup), null);
+		// Its scroll view holds a button for each language the game knows, which sends its code.
+		add("LanguageSelectPopup", typeof(CaldaDex.Popups.LanguageSelectPopup), p => {
+			var languages = (CaldaDex.Popups.LanguageSelectPopup)p;
+			languages.scrollView = Child<UIScrollViewExtended>(p.gameObject, "scrollView");
+			languages.scrollView.gameObject.AddComponent<UIPanel>();
+			languages.buttonsContainer = Child<Transform>(languages.scrollView.gameObject, "buttonsContainer");
+			foreach (var code in new[] { "en", "ar" }) {
+				var button = Child<UIButtonEvt>(languages.buttonsContainer.gameObject, code);
+				button.eventName = LanguageSwitcher.changeLanguageEvent;
+				button.argument = code;
+			}
+		});
 		return popups;
 	}
 
@@ -222,7 +251,11 @@ public static class FirstScene
 		{ "levelLockedPrefab", typeof(GameMap.MapItemRunner) }, { "levelUnlockedPrefab", typeof(GameMap.MapItemRunner) },
 		{ "levelCompletedPrefab", typeof(GameMap.MapItemRunner) }, { "gateLockedPrefab", typeof(GameMap.GateItem) },
 		{ "gateUnlockedPrefab", typeof(GameMap.GateItem) }, { "startingAnimationPrefab", typeof(Bubble.RocketStartAnimationController) },
+		{ "connectButtonsPrefab", typeof(UIConnectButtons) }, { "friendPrefab", typeof(MessageCenterFriendItem) }, { "itemPrefab", typeof(AskForGitItem) },
 	};
+
+	/// <summary>The bare object fields that the code reads a button from: each is a button as well as a sprite.</summary>
+	static readonly HashSet<string> buttonObjects = new HashSet<string> { "buttonPlay", "buttonConnectQuaravel", "buttonConnectFacebook" };
 
 	/// <summary>Components Fill made, as opposed to those the scene places itself.</summary>
 	static readonly HashSet<Component> made = new HashSet<Component>();
@@ -239,6 +272,8 @@ public static class FirstScene
 				if (f.IsInitOnly || (!f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), true)) continue;
 				Type t = f.FieldType;
 				Type element = t.IsArray ? t.GetElementType() : t;
+				// An abstract widget type (UIRect) holds a plain widget.
+				if (element.IsAbstract && element.IsAssignableFrom(typeof(UIWidget))) element = typeof(UIWidget);
 				bool isReference = element == typeof(GameObject) || typeof(Component).IsAssignableFrom(element);
 				var current = f.GetValue(target);
 				if (isReference) {
@@ -256,7 +291,12 @@ public static class FirstScene
 				} else if (current == null && t == typeof(TextAsset) && f.Name.StartsWith("objectiveIcon", StringComparison.Ordinal)) {
 					// The table of the objectives' icons, which the level's popups and panels show.
 					f.SetValue(target, Resources.Load<TextAsset>("ObjectiveIcons"));
-				} else if (current != null && t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false)) {
+				} else if (current == null && typeof(ScriptableObject).IsAssignableFrom(t)) {
+					// An asset of its own, blank: a sprite dictionary with no entries gives no icon.
+					f.SetValue(target, current = Activator.CreateInstance(t));
+					Fill(current, depth, owner);
+				} else if (t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false)) {
+					if (current == null) f.SetValue(target, current = Activator.CreateInstance(t));
 					Fill(current, depth, owner);
 				}
 			}
@@ -268,7 +308,11 @@ public static class FirstScene
 		var go = new GameObject(name);
 		go.transform.SetParent(parent.transform);
 		// A bare object of a UI prefab is most often one of its sprites.
-		if (type == typeof(GameObject)) { made.Add(go.AddComponent<UISprite>()); return go; }
+		if (type == typeof(GameObject)) {
+			made.Add(go.AddComponent<UISprite>());
+			if (buttonObjects.Contains(name)) made.Add(go.AddComponent<UIButton>());
+			return go;
+		}
 		if (type == typeof(Transform)) return go.transform;
 		var component = go.AddComponent(type);
 		foreach (var c in go.GetComponents<Component>()) made.Add(c);

@@ -72,15 +72,24 @@ public partial class FlowTests : IDisposable
 
 	static void Click(Component button) { button.gameObject.SendMessage("OnClick"); }
 
-	/// <summary>The main menu's play, then the level picked on the map (as its item does), its info's play, until the game runs.</summary>
-	void Play(int level)
+	GameMap.MainMenu MainMenu() { return app.GetComponent<ApplicationFlow>().mainMenu.GetComponent<GameMap.MainMenu>(); }
+
+	/// <summary>The main menu's play, then the level's item on the map once the map shows it: its info.</summary>
+	LevelInfoPopup Info(int level)
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
-		Evt.Dispatch("flowEventMainMenuPlayClick");
-		app.dataLibrary.SetSelectedLevel(level);
-		Evt.Dispatch("flowEventLevelOnMapSelected");
-		Click(Showed<LevelInfoPopup>().playButton);
+		Click(MainMenu().buttonPlay.transform);
+		GameMap.MapItemRunner item = null;
+		Assert.True(RunUntil(() => (item = UnityEngine.Object.FindObjectsOfType<GameMap.MapItemRunner>().FirstOrDefault(i => i.GetComponent<GameMap.MapItem>().levelNumber == level)) != null));
+		Click(item);
+		return Showed<LevelInfoPopup>();
+	}
+
+	/// <summary>The level's info from the main menu, then its play, until the game runs.</summary>
+	void Play(int level)
+	{
+		Click(Info(level).playButton);
 		Assert.True(RunUntil(() => presentationEnded));
 	}
 
@@ -243,11 +252,7 @@ public partial class FlowTests : IDisposable
 		foreach (var booster in new[] { "pin", "moves", "prism" })
 			userData.SetCustomData("booster_unlocked_" + booster, true);
 		userData.boostPrism.SetValue(1);
-		Host.RunFrames(2);
-		Evt.Dispatch("flowEventMainMenuPlayClick");
-		app.dataLibrary.SetSelectedLevel(1);
-		Evt.Dispatch("flowEventLevelOnMapSelected");
-		var info = Showed<LevelInfoPopup>();
+		var info = Info(1);
 		// The rocket unlocks after level 15: the popup says so and nothing is picked.
 		Click(info.preBoostButtons.First(b => b.boosterName == "rocket"));
 		Assert.Equal("Unlocks at level 15", info.preBoosterUnavailableInTutorial.text);

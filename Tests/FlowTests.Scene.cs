@@ -1,0 +1,81 @@
+using System.Linq;
+using CaldaDex.Popups;
+using Garravel;
+using UnityEngine;
+using Xunit;
+
+/// <summary>The first scene's screens as a player taps them.</summary>
+public partial class FlowTests
+{
+	[Fact]
+	public void TheMainMenusQuaravelConnectAsksFirstAndItsCloseGoesBackToTheMenu()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		mainMenuActive = false;
+		Click(MainMenu().buttonConnectQuaravel.transform);
+		Click(Showed<QuaravelConnectPopup>().closeButton);
+		Assert.True(RunUntil(() => mainMenuActive));
+	}
+
+	[Fact]
+	public void TheMainMenusFacebookConnectAsksFirst()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		Click(MainMenu().buttonConnectFacebook.transform);
+		Assert.True(Showed<FacebookConnectPopup>());
+	}
+
+	[Fact]
+	public void TheOptionsSoundToggleMutesTheSoundAndTheirInformationButtonShowsTheInformation()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var options = Object.FindObjectOfType<OptionsView>();
+		Click(options.optionsButton);
+		Click(options.soundToggle);
+		Assert.True(SoundManager.instance.SoundMute);
+		Click(options.infoButton);
+		Assert.True(Showed<PopupInformation>());
+	}
+
+	[Fact]
+	public void TheBoardsPinTappedIsArmed()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		app.dataLibrary.userData.boostPin.SetValue(1);
+		Play(1);
+		var board = app.dataLibrary.sessionData.boardRunner;
+		Click(board.uiBoostButtonsPin[0]);
+		Assert.Equal("pin", board.stageView.boost.BoosterName);
+	}
+
+	[Fact]
+	public void AShopTabTappedShowsItsItems()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		app.popupFactory.Show("Shop");
+		var shop = Showed<ShopPopup>();
+		// The gold pack stands in the hard currency tab, the first one shown.
+		Assert.Contains(shop.tabs[0].items, item => item.shopItem.data.packId == "gold_small");
+		Click(shop.tabs[3].activator);
+		Assert.Equal(new[] { false, false, false, true }, shop.tabs.Select(tab => tab.tabContainer.activeSelf));
+	}
+
+	[Fact]
+	public void TheBuffButtonTappedDescribesTheActiveBuff()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		app.buffShopSale.Apply(3600);
+		Click(Object.FindObjectOfType<UIBuff>());
+		Assert.True(Showed<PopupBuffActive>());
+	}
+
+	[Fact]
+	public void ALanguageButtonTappedSwitchesTheLanguage()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var popup = (LanguageSelectPopup)app.popupFactory.Show("LanguageSelectPopup");
+		Assert.True(Showed<LanguageSelectPopup>());
+		Click(popup.buttonsContainer.Find("ar"));
+		Assert.True(RunUntil(() => Quaravel.Localisation.LocalisationManager.Instance.CurrentlyLoadedCulture.LanguageCode == "ar"));
+	}
+}
