@@ -150,7 +150,11 @@ public static class FirstScene
 			shop.tabForNotMachingItemsAnywhere = shop.tabs[3];
 			foreach (var tab in shop.GetComponentsInChildren<CaldaDex.Popups.ShopPopupTab>(true)) Fill(tab, 3);
 		});
-		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), null);
+		// Its wheel: a slot for each of the spinner's rewards, with the reward's icon in it.
+		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), p => ((CaldaDex.Popups.SpinnerPopup)p).slots = Garravel.SpinnerController.requiredPacks.ConvertAll(pack => {
+			var slot = Child<Transform>(p.gameObject, pack);
+			return new CaldaDex.Popups.SpinnerPopup.Slot { slotContainer = slot.gameObject, iconContainer = Child<Transform>(slot.gameObject, "icon") };
+		}).ToArray());
 		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), null);
 		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), null);
 		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup), null);
