@@ -118,7 +118,6 @@ public static class FirstScene
 			add(name, typeof(GenericPopupWithOneButton), null);
 		add("generic_2_buttons", typeof(GenericPopupWithTwoButtons), null);
 		add("generic_2_buttons_without_hint", typeof(GenericPopupWithTwoButtons), null);
-		add("connect_popup", typeof(QuaravelConnectPopup), null);
 		add("update_game_data", typeof(UpdateGameDataPopup), null);
 		// Its pre-boosters: each button names its booster and the session flag of its pick.
 		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup), p => ((CaldaDex.Popups.LevelInfoPopup)p).preBoostButtons = Array.ConvertAll(

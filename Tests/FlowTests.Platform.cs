@@ -1,4 +1,3 @@
-using System.Reflection;
 using Garravel;
 using Quaravel;
 using Xunit;
@@ -10,9 +9,7 @@ public partial class FlowTests
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
 		mainMenuActive = false;
-		// The tap's own code: the menu's connect button has no UIButton in the first scene yet.
-		var menu = app.GetComponent<ApplicationFlow>().mainMenu.GetComponent<GameMap.MainMenu>();
-		typeof(GameMap.MainMenu).GetMethod("OnQuaravelConnectClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(menu, null);
+		Click(MainMenu().buttonConnectQuaravel.transform);
 		Click(Showed<QuaravelConnectPopup>().connectButton);
 		// The device's sign-in: the Quaravel client is not installed, so no one is signed in and the failure is told.
 		GenericPopupWithOneButton failed = null;
