@@ -139,9 +139,15 @@ public static class FirstScene
 		// also holds the items no other tab takes.
 		add("Shop", typeof(CaldaDex.Popups.ShopPopup), p => {
 			var shop = (CaldaDex.Popups.ShopPopup)p;
-			shop.itemPrefabNormal = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItem").gameObject;
-			shop.itemPrefabPromoted = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItemPromoted").gameObject;
-			shop.itemPrefabPromotedNoTimeLimit = Prefab<CaldaDex.Popups.ShopPopupItem>("ShopItemPromotedNoTimeLimit").gameObject;
+			// An item's labels take their texts under the prefixes its prefab names, by the item's state.
+			Func<string, GameObject> item = name => Prefab<CaldaDex.Popups.ShopPopupItem>(name, i => {
+				i.buyButtonLocalizationKey = "shop_popup.buy_button";
+				i.description1LocalizationKey = "shop_popup.description1";
+				i.description2LocalizationKey = "shop_popup.description2";
+			}).gameObject;
+			shop.itemPrefabNormal = item("ShopItem");
+			shop.itemPrefabPromoted = item("ShopItemPromoted");
+			shop.itemPrefabPromotedNoTimeLimit = item("ShopItemPromotedNoTimeLimit");
 			shop.tabs = Array.ConvertAll(new[] { "hc", "boosters", "lives", "others" }, tag => {
 				var tab = Child<CaldaDex.Popups.ShopPopupTab>(shop.gameObject, "tab " + tag);
 				tab.matchingTags = new[] { tag };
