@@ -87,7 +87,7 @@ public static class FirstScene
 			runner.uiScoreCounters = new[] { score };
 			foreach (var c in score.GetComponentsInChildren<Component>(true)) Fill(c, 3);
 		}).gameObject;
-		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups();
+		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
 		var flow = go.GetComponent<ApplicationFlow>();
 		flow.mainMenu = mainMenu.gameObject;
@@ -103,7 +103,7 @@ public static class FirstScene
 	}
 
 	/// <summary>The popups the factory makes by name, each from its prefab.</summary>
-	static List<Garravel.PopupFactory.StringGameObjectPair> Popups()
+	static List<Garravel.PopupFactory.StringGameObjectPair> Popups(IDictionary description)
 	{
 		var popups = new List<Garravel.PopupFactory.StringGameObjectPair>();
 		Action<string, Type, Action<Component>> add = (name, type, setup) => {
@@ -164,7 +164,13 @@ public static class FirstScene
 		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), null);
 		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), null);
 		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup), null);
-		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked), null);
+		// Its icon for each booster of the game data.
+		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked), p => {
+			var infos = new List<CaldaDex.Popups.PopupBoostUnlocked.BoosterIconInfo>();
+			foreach (string booster in ((IDictionary)description["boosters_packs"]).Keys)
+				infos.Add(new CaldaDex.Popups.PopupBoostUnlocked.BoosterIconInfo { boosterName = booster, atlas = Child<UIAtlas>(p.gameObject, "atlas"), spriteName = booster });
+			((CaldaDex.Popups.PopupBoostUnlocked)p).boosterInfos = infos.ToArray();
+		});
 		add("connect_popup", typeof(QuaravelConnectPopup), null);
 		add("FacebookConnectPopup", typeof(FacebookConnectPopup), null);
 		add("message_center_friends", typeof(CaldaDex.Popups.MessageCenterFriendsPopup), null);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CaldaDex.Popups;
 using UnityEngine;
 using Xunit;
@@ -28,5 +29,29 @@ public partial class FlowTests
 			Application.logMessageReceived -= onLog;
 		}
 		Assert.Empty(missing);
+	}
+
+	[Fact]
+	public void TheBoostersALevelUnlocksAreEachAnnouncedOnceOnTheMap()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var userData = app.dataLibrary.userData;
+		userData.unlockedLevel.SetValue(5);
+		var unlocked = app.dataLibrary.gameData.EnumerateBoosters().Where(b => b.requiredPassLevel > 0 && b.IsUnlocked(5)).Select(b => b.name).ToList();
+		Assert.True(unlocked.Count > 1);
+		Host.RunFrames(2);
+		Click(MainMenu().buttonPlay.transform);
+		// One popup a booster, one after the other, each with its icon; its continue announces it.
+		var announced = new List<string>();
+		foreach (var booster in unlocked) {
+			var popup = Showed<PopupBoostUnlocked>();
+			announced.Add(popup.boosterIcon.spriteName);
+			Click(popup.continueButton);
+			Assert.True(RunUntil(() => !popup));
+		}
+		Assert.Equal(unlocked.OrderBy(b => b), announced.OrderBy(b => b));
+		Assert.All(unlocked, booster => Assert.True(userData.IsBoosterUnlocked(booster)));
+		Host.RunFrames(60);
+		Assert.Null(app.popupManager.CurrentPopup);
 	}
 }

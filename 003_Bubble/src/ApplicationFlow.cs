@@ -399,8 +399,8 @@ public class ApplicationFlow : MonoBehaviour
         transition.onTransition += () =>
         {
             Popup popup = popupFactory.Show(popupName);
-            popup.onClosed += p => back.Perform();
             setup(popup);
+            popup.onClosed += p => back.Perform();
         };
         return transition;
     }
