@@ -146,7 +146,21 @@ public static class FirstScene
 		});
 		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), null);
 		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), null);
-		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), null);
+		// Its list shows while there are messages: a clipping panel with its scroll view, where the scroll list lays out a
+		// row of each message's prefab.
+		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), p => {
+			var messages = (CaldaDex.Popups.MessageCenterMessagesPopup)p;
+			messages.messagesListContainer = Child<Transform>(p.gameObject, "messagesListContainer").gameObject;
+			var panel = Child<UIPanel>(messages.messagesListContainer, "messagesScrollView");
+			panel.baseClipRegion = new Vector4(0, 0, 600, 500);
+			messages.messagesScrollList = panel.gameObject.AddComponent<Garravel.UIScrollList>();
+			messages.messagesScrollList.cellHeight = 100;
+			messages.messagesScrollView = panel.GetComponent<UIScrollView>();
+			// Each row shows its gift's icon from the gifts' sprites (no art: an empty dictionary).
+			Action<MessageCenterMessageItem> row = item => item.iconDictionary = new UISpriteDictionarySerializableObject { dictionary = new UISpriteDictionary() };
+			messages.messagePrefab = Prefab("messagePrefab", row).gameObject;
+			messages.systemMessagePrefab = Prefab("systemMessagePrefab", row).gameObject;
+		});
 		add("challenge_end", typeof(CaldaDex.Popups.ChallengeEndPopup), null);
 		add("booster_unlocked", typeof(CaldaDex.Popups.PopupBoostUnlocked), null);
 		return popups;
@@ -163,6 +177,9 @@ public static class FirstScene
 		go.transform.SetParent(parent.transform);
 		var map = go.AddComponent<GameMap.MapManager>();
 		go.AddComponent<GameMap.AsyncLoadingGroup>();
+		// Its hud, over the map, holds the spinner's button.
+		map.hud = Child<Transform>(go, "hud").gameObject;
+		Child<GameMap.SpinnerButton>(map.hud, "SpinnerButton");
 		var scrollView = Child<UIScrollViewExtended>(go, "MapScrollView");
 		scrollView.gameObject.AddComponent<UIPanel>();
 		map.mapViewManager = Child<GameMap.MapViewManager>(scrollView.gameObject, "MapView");
@@ -173,6 +190,8 @@ public static class FirstScene
 		for (int i = 1; i <= levels.Count; i++) Child<Transform>(map.levelControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 100 * i, 0);
 		for (int i = 1; i <= QuaravelConstants.WORLDS.Length; i++) Child<Transform>(map.gateControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 1600 * i, 0);
 		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);
+		// A level's item keeps its stars under "Stars", which the level's unlock scales in.
+		foreach (var item in new[] { map.levelLockedPrefab, map.levelUnlockedPrefab, map.levelCompletedPrefab }) Child<Transform>(item, "Stars");
 		return map;
 	}
 

@@ -66,7 +66,7 @@ public partial class FlowTests : IDisposable
 	T Showed<T>() where T : Popup
 	{
 		T popup = null;
-		Assert.True(RunUntil(() => (popup = app.popupManager.CurrentPopup as T) != null && popup.popupState == PopupState.Showed), typeof(T).Name);
+		Assert.True(RunUntil(() => (popup = ApplicationManager.instance.popupManager.CurrentPopup as T) != null && popup.popupState == PopupState.Showed), typeof(T).Name);
 		return popup;
 	}
 
@@ -135,6 +135,8 @@ public partial class FlowTests : IDisposable
 		// The loader takes the board down and hides once the map is back.
 		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner && !GameObject.Find("GameLoader")));
 		Assert.Equal(2, userData.unlockedLevel.GetValue());
+		// The map shows the next level's unlock.
+		Assert.True(RunUntil(() => userData.animatedUnlockedLevel.GetValue() == 2));
 		Assert.Equal(lives, userData.lives.GetValue());
 
 		// On the map after a level an interstitial is due, once past the third level.
@@ -240,6 +242,7 @@ public partial class FlowTests : IDisposable
 		var userData = app.dataLibrary.userData;
 		// Level 5 reached: the pin, the extra moves and the prism are unlocked (and were given before).
 		userData.unlockedLevel.SetValue(5);
+		userData.animatedUnlockedLevel.SetValue(5);
 		foreach (var booster in new[] { "pin", "moves", "prism" })
 			userData.SetCustomData("booster_unlocked_" + booster, true);
 		userData.boostPrism.SetValue(1);

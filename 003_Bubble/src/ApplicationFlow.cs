@@ -40,6 +40,7 @@ public class ApplicationFlow : MonoBehaviour
     private StateMachine machine;
     private StateMainMenu stateMainMenu;
     private StateGameCompleted stateGameFailed;
+    private Transition mapSpinnerClick;
     private DataLibrary dataLibrary;
     private PopupFactory popupFactory;
     private ChartBoostController chartBoost;
@@ -130,6 +131,8 @@ public class ApplicationFlow : MonoBehaviour
         spinnerState.onCompleted = new Transition(spinnerState, levelSelect);
         levelSelect.onSpinnerUnlocked = new Transition(levelSelect, spinnerState);
         levelSelect.onSpinnerUnclaimedReward = new Transition(levelSelect, spinnerState);
+        // A tap on the map's spinner button enters it too (its locked popup while it is locked).
+        mapSpinnerClick = new Transition(levelSelect, spinnerState);
         levelSelect.onChallengeRequireConfirmation = ShowPopup(levelSelect, "challenge_confirmation", "challenge_end", popup =>
         {
             var challenges = new List<ReadOnlyChallenge>();
@@ -244,6 +247,7 @@ public class ApplicationFlow : MonoBehaviour
 
         Evt.Register("flowEventMainMenuConnectClick", mainMenuState.connectToQuaravel.Perform);
         Evt.Register("flowEventMainMenuConnectFBClick", mainMenuState.connectToFacebook.Perform);
+        Evt.Register("flowEventMapSpinnerClick", mapSpinnerClick.Perform);
         // The views that show the Quaravel sign-in (options, gates, achievements) hear of its changes.
         quaravelHelpers.onAuthorizationChange += () => Evt.Dispatch("floaQuaravelAuthorizationChange");
         // The interstitial, at most once a day, on the map after a level.
@@ -262,6 +266,7 @@ public class ApplicationFlow : MonoBehaviour
 
         Evt.Unregister("flowEventMainMenuConnectClick", stateMainMenu.connectToQuaravel.Perform);
         Evt.Unregister("flowEventMainMenuConnectFBClick", stateMainMenu.connectToFacebook.Perform);
+        Evt.Unregister("flowEventMapSpinnerClick", mapSpinnerClick.Perform);
         Evt.Unregister(Bubble.Extensions.BalloonFrenzy.startBalloonFrenzyIntro, onFrenzyIntro);
         Evt.Unregister("flowEventBAlloonFrenzyCompleted", onFrenzyCompleted);
         machine.Exit();

@@ -516,8 +516,8 @@ namespace ApplicationFlowStates
 			}
 
 			// check this first - it requires not synchronization
-			if (GameUtils.LastLevelCompletedPopupShouldBeShowed()
-				&& sessionData.allMapFragmentsWasAvailableOnMapSetup)
+			if (sessionData.allMapFragmentsWasAvailableOnMapSetup
+				&& GameUtils.LastLevelCompletedPopupShouldBeShowed())
 			{
 				sessionData.allMapFragmentsWasAvailableOnMapSetup = false;
 				onLastLevelCompleted.Perform();

@@ -560,6 +560,8 @@ namespace GameMap {
 		private void OnMapViewManagerEnable() {
 
 			this.PrepareLoadingClouds();
+			// The map is set up: the popup of the last level completed waits for a map with all its worlds.
+			this.dataLibrary.sessionData.allMapFragmentsWasAvailableOnMapSetup = this.AllWorldsAreCached();
 
 			if(this.mapViewManager != null) {
 				this.mapViewManager.onFragmentCached += this.OnMapViewFragmentCached;
@@ -1406,6 +1408,8 @@ namespace GameMap {
 			if(this.controlPointsInfo != null) {
 				for(int i = 0, l = this.controlPointsInfo.Count; i < l; i++) {
 					this.DestroyControlPointVisibleInstance(this.controlPointsInfo[i], false);
+					// Out of view until the next enable measures it again, so the instance is made anew there.
+					this.controlPointsInfo[i].isInVisibleArea = false;
 				}
 			}
 

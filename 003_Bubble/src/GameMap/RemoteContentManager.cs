@@ -32,9 +32,10 @@ namespace GameMap
         public bool AreAllFragmentsDownloadedForWorldNumber(int worldNumber)
         {
             List<MapFragmentRequirement> fragmentsInWorld;
+            // A world with no fragment to download (a build whose map has no bundles) has all it needs.
             if (!worldNumberToFragmentRequirement.TryGetValue(worldNumber, out fragmentsInWorld) || fragmentsInWorld == null)
             {
-                return false;
+                return true;
             }
             for(int i = 0, n = fragmentsInWorld.Count; i < n; i++)
             {

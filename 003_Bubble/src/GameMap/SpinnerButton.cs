@@ -161,5 +161,13 @@ namespace GameMap
     {
       CheckAndReschedule();
     }
+
+    /// <summary>
+    /// A tap on the button asks the map for the spinner.
+    /// </summary>
+    private void OnClick()
+    {
+      Evt.Dispatch("flowEventMapSpinnerClick");
+    }
   }
 }

@@ -1,0 +1,142 @@
+using System.Linq;
+using CaldaDex.Popups;
+using Garravel;
+using GameMap;
+using NotificationsControllerInternals;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The level map after a level, its spinner button, the popup after the last level and the message center.
+/// </summary>
+public partial class FlowTests
+{
+	MapManager Map { get { return app.GetComponent<ApplicationFlow>().mapManager; } }
+
+	[Fact]
+	public void BackOnTheMapAfterALevelLostOrWonItsItemsOpenTheirLevels()
+	{
+		Play(1);
+		// Lost: out of moves, the offer of moves refused.
+		app.dataLibrary.userData.SetFreeMovesRefillGived(true);
+		Evt.Dispatch("flowEventGamePlayOutOfMoves");
+		Click(Showed<PurchaseMovesPopup>().closeButton);
+		Click(Showed<GameResultPopup>().closeButton);
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner && !GameObject.Find("GameLoader")));
+		// The level's item is still there: played again, and won.
+		Click(Map.GetComponentsInChildren<MapItem>().First(item => item.levelNumber == 1));
+		presentationEnded = false;
+		Click(Showed<LevelInfoPopup>().playButton);
+		Assert.True(RunUntil(() => presentationEnded));
+		Evt.Dispatch("flowEventGamePlayCompleted");
+		Click(Showed<GameResultPopup>().closeButton);
+		// The map unlocks the next level: its item opens its info.
+		Assert.True(RunUntil(() => app.dataLibrary.userData.animatedUnlockedLevel.GetValue() == 2));
+		Click(Map.GetComponentsInChildren<MapItem>().First(item => item.levelNumber == 2));
+		Assert.True(Showed<LevelInfoPopup>());
+		Assert.Equal(2, (int)app.dataLibrary.sessionData.selectedLevel);
+	}
+
+	[Fact]
+	public void TheMapsSpinnerButtonTappedWhileLockedTellsWhenItUnlocks()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		Host.RunFrames(2);
+		Evt.Dispatch("flowEventMainMenuPlayClick");
+		var button = Map.hud.GetComponentInChildren<SpinnerButton>();
+		Assert.True(button.lockedState.activeSelf);
+		bool backOnTheMap = false;
+		EvtDelegate onMap = () => backOnTheMap = true;
+		Evt.Register("levelSelectorEnter", onMap);
+		Click(button);
+		var locked = Showed<GenericPopupWithOneButton>();
+		Assert.StartsWith("SpinnerLocked", locked.name);
+		Click(locked.button1);
+		Evt.Unregister("levelSelectorEnter", onMap);
+		Assert.True(backOnTheMap);
+	}
+
+	[Fact]
+	public void TheLastLevelCompletedShowsNoMoreLevelsOnTheMapOnce()
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		// The player has reached the last level; what the map announces on the way was announced.
+		var userData = app.dataLibrary.userData;
+		int last = app.dataLibrary.AvailableLevelsCount;
+		userData.unlockedLevel.SetValue(last);
+		userData.animatedUnlockedLevel.SetValue(last);
+		foreach (var booster in app.dataLibrary.gameData.EnumerateBoosters())
+			userData.SetCustomData("booster_unlocked_" + booster.name, true);
+		app.dataLibrary.SetSpinnerUnlockPopupSowed(true);
+		userData.SetCustomData("purchaseTutorialWatched", true);
+		// The gems' camera, which the board's objective effects look for (the first scene's, issue 14 point 4).
+		new GameObject(Bubble.GameplayHelpers.gemsCameraName, typeof(Camera));
+		Play(last);
+		Evt.Dispatch("flowEventGamePlayCompleted");
+		Click(Showed<GameResultPopup>().closeButton);
+		Click(Showed<NoMoreLevelsPopup>().closeButton[0]);
+
+		// Once: back on the map after another level, it doesn't show again.
+		Assert.True(RunUntil(() => app.popupManager.CurrentPopup == null));
+		presentationEnded = false;
+		Play(1);
+		Evt.Dispatch("flowEventGamePlayCompleted");
+		Click(Showed<GameResultPopup>().closeButton);
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner && !GameObject.Find("GameLoader")));
+		Host.RunFrames(30);
+		Assert.Null(app.popupManager.CurrentPopup);
+	}
+
+	[Fact]
+	public void TheMessageCenterShowsTheInboxsGiftAndRefreshesWhileOpen()
+	{
+		// A player who signed in to Quaravel starts the game again, signed in.
+		Assert.True(RunUntil(() => mainMenuActive));
+		server.Get<Server.QuaravelService>().AddUser("alice", "secret", "Alice");
+		((Quaravel.PasswordAuthorization)app.quaravelConnect.AuthorizationService).SetCredentials("alice", "secret");
+		bool signedIn = false;
+		app.quaravelConnect.Authorize().Wait(result => signedIn = true);
+		Assert.True(RunUntil(() => signedIn));
+		Host.DestroyAll();
+		var game = FirstScene.Load();
+		try
+		{
+			Assert.True(RunUntil(() => game.quaravelHelpers.IsAuthorizationCompleted));
+			// A friend's gift waits in the inbox; out of lives, the player opens the message center from the lives' offer.
+			string player = game.notificationsController.UserID;
+			SendGift("bob", player);
+			game.dataLibrary.userData.lives.SetValue(0);
+			game.dataLibrary.userData.SetFreeLivesRefillGived(true);
+			bool onMap = false;
+			EvtDelegate enter = () => onMap = true;
+			Evt.Register("levelSelectorEnter", enter);
+			Assert.True(RunUntil(() => { Evt.Dispatch("flowEventMainMenuPlayClick"); return onMap; }));
+			Evt.Unregister("levelSelectorEnter", enter);
+			Click(game.GetComponent<ApplicationFlow>().mapManager.GetComponentsInChildren<MapItem>().First(item => item.levelNumber == 1));
+			Click(Showed<LevelInfoPopup>().playButton);
+			Click(Showed<PurchaseLivesPopup>().messageCenterButton);
+			var list = Showed<MessageCenterMessagesPopup>().messagesScrollList;
+			Assert.True(RunUntil(() => list.GetComponentsInChildren<MessageCenterMessageItem>().Length == 1));
+
+			// Another friend's gift comes in while it is open: the next refresh, a minute on, shows it.
+			SendGift("carol", player);
+			Host.RunFor(61);
+			Assert.True(RunUntil(() => list.GetComponentsInChildren<MessageCenterMessageItem>().Length == 2));
+		}
+		finally
+		{
+			// Signed out, as the tests that follow expect.
+			game.quaravelConnect.Deauthorize();
+		}
+	}
+
+	/// <summary>A heart from sender to receiver, through the game's backend.</summary>
+	void SendGift(string sender, string receiver)
+	{
+		bool sent = false;
+		var send = new SendNotificationCommand(sender, receiver, 1, Server.BackendService.Token(sender), ApplicationManager.instance.backendController, ApplicationManager.instance.dataLibrary);
+		send.onCommandSuccess += c => sent = true;
+		send.Execute();
+		Assert.True(RunUntil(() => sent));
+	}
+}
