@@ -42,7 +42,7 @@ public partial class FlowTests
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
-		Evt.Dispatch("flowEventMainMenuPlayClick");
+		Click(MainMenu().buttonPlay.transform);
 		var button = Map.hud.GetComponentInChildren<SpinnerButton>();
 		Assert.True(button.lockedState.activeSelf);
 		bool backOnTheMap = false;
@@ -93,7 +93,9 @@ public partial class FlowTests
 		// A player who signed in to Quaravel starts the game again, signed in.
 		Assert.True(RunUntil(() => mainMenuActive));
 		server.Get<Server.QuaravelService>().AddUser("alice", "secret", "Alice");
-		((Quaravel.PasswordAuthorization)app.quaravelConnect.AuthorizationService).SetCredentials("alice", "secret");
+		var passwordSignIn = new Quaravel.PasswordAuthorization(Quaravel.HostConfiguration.ProductionHost, app.quaravelConnect.ClientId);
+		passwordSignIn.SetCredentials("alice", "secret");
+		app.quaravelConnect.AuthorizationService = passwordSignIn;
 		bool signedIn = false;
 		app.quaravelConnect.Authorize().Wait(result => signedIn = true);
 		Assert.True(RunUntil(() => signedIn));
@@ -110,7 +112,7 @@ public partial class FlowTests
 			bool onMap = false;
 			EvtDelegate enter = () => onMap = true;
 			Evt.Register("levelSelectorEnter", enter);
-			Assert.True(RunUntil(() => { Evt.Dispatch("flowEventMainMenuPlayClick"); return onMap; }));
+			Assert.True(RunUntil(() => { Click(game.GetComponent<ApplicationFlow>().mainMenu.GetComponent<MainMenu>().buttonPlay.transform); return onMap; }));
 			Evt.Unregister("levelSelectorEnter", enter);
 			Click(game.GetComponent<ApplicationFlow>().mapManager.GetComponentsInChildren<MapItem>().First(item => item.levelNumber == 1));
 			Click(Showed<LevelInfoPopup>().playButton);

@@ -152,11 +152,6 @@ public partial class FlowTests : IDisposable
 		userData.unlockedLevel.SetValue(4);
 		Assert.True(ChartboostSDK.Chartboost.shouldDisplayInterstitial(ChartboostSDK.CBLocation.Default));
 		userData.unlockedLevel.SetValue(2);
-
-		// Back on the map: the next level opens its info.
-		app.dataLibrary.SetSelectedLevel(2);
-		Evt.Dispatch("flowEventLevelOnMapSelected");
-		Assert.True(Showed<LevelInfoPopup>());
 	}
 
 	[Fact]

@@ -150,6 +150,7 @@ public class ApplicationFlow : MonoBehaviour
         });
         levelSelect.onLastLevelCompleted = ShowPopup(levelSelect, "last_level_completed", "no_more_levels", popup =>
         {
+            GameUtils.LastLevelCompletedPopupShowed();
             var noMoreLevels = (NoMoreLevelsPopup)popup;
             noMoreLevels.onCloseClick = noMoreLevels.onRetryClick = p => p.Close();
         });

@@ -516,8 +516,8 @@ namespace ApplicationFlowStates
 			}
 
 			// check this first - it requires not synchronization
-			if (sessionData.allMapFragmentsWasAvailableOnMapSetup
-				&& GameUtils.LastLevelCompletedPopupShouldBeShowed())
+			if (GameUtils.LastLevelCompletedPopupShouldBeShowed()
+				&& sessionData.allMapFragmentsWasAvailableOnMapSetup)
 			{
 				sessionData.allMapFragmentsWasAvailableOnMapSetup = false;
 				onLastLevelCompleted.Perform();

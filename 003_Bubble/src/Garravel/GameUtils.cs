@@ -130,7 +130,7 @@ namespace Garravel
 
 		#region Levels and boosters
 		/// <summary>
-		/// True once after the player completed the last level there is.
+		/// True after the player completed the last level there is, until its popup was shown.
 		/// </summary>
 		public static bool LastLevelCompletedPopupShouldBeShowed()
 		{
@@ -139,10 +139,16 @@ namespace Garravel
 			bool completed;
 			int score, stars;
 			dataLibrary.userData.GetLevelStats(lastLevel, out completed, out score, out stars);
-			if (!completed || DataUtils.SafeToInt(dataLibrary.userData.GetCustomData(KEY_LAST_LEVEL_COMPLETED_POPUP), 0) >= lastLevel)
-				return false;
-			dataLibrary.userData.SetCustomData(KEY_LAST_LEVEL_COMPLETED_POPUP, lastLevel);
-			return true;
+			return completed && DataUtils.SafeToInt(dataLibrary.userData.GetCustomData(KEY_LAST_LEVEL_COMPLETED_POPUP), 0) < lastLevel;
+		}
+
+		/// <summary>
+		/// The popup of the last level completed was shown: not again until there are more levels.
+		/// </summary>
+		public static void LastLevelCompletedPopupShowed()
+		{
+			DataLibrary dataLibrary = ApplicationManager.instance.dataLibrary;
+			dataLibrary.userData.SetCustomData(KEY_LAST_LEVEL_COMPLETED_POPUP, dataLibrary.AvailableLevelsCount);
 		}
 
 		/// <summary>
