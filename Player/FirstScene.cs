@@ -58,7 +58,8 @@ public static class FirstScene
 			runner.stageView = stage.GetComponent<Bubble.StageView>();
 			// The views of each gem and object the board knows, named by its key.
 			runner.stageView.prefabsList = stage.AddComponent<GameObjectList>();
-			// A gem can take its former view's look while it changes (its stub); a fish flies off as a rocket.
+			// A gem can take its former view's look while it changes (its stub); a fish carries the special it is swapped
+			// with and flies off as a rocket.
 			foreach (DictionaryEntry gem in (IDictionary)Garravel.JSON.Decode(runner.gemsDefinition.text))
 				runner.stageView.prefabsList.list.Add(Prefab<Bubble.GemView>((string)gem.Key, view => {
 					view.gameObject.AddComponent<Bubble.GemStubView>();
@@ -67,8 +68,8 @@ public static class FirstScene
 					var rocket = view.gameObject.AddComponent<Bubble.RocketTriggerAnimation>();
 					rocket.distanceBetweenNextParticle = 10;
 					rocket.maxTimeBwtweenNextParticle = 0.1f;
-					foreach (var explosion in new[] { typeof(Bubble.GemBombExplosion), typeof(Bubble.GemLineDestroyerExplosion), typeof(Bubble.GemRocketExplosion) })
-						view.gameObject.AddComponent(explosion);
+					foreach (var part in new[] { typeof(Bubble.FishView), typeof(Bubble.GemBombExplosion), typeof(Bubble.GemLineDestroyerExplosion), typeof(Bubble.GemRocketExplosion) })
+						view.gameObject.AddComponent(part);
 				}).gameObject);
 			foreach (var c in stage.GetComponents<Component>()) Fill(c, 3);
 			// The gems' top panels lie over their container, in its frame: a gem lifted onto one keeps its cell's local position.
@@ -77,6 +78,22 @@ public static class FirstScene
 				panel.SetParent(stageView.gemsContainer.transform, false);
 			// The swap's special effects lift themselves onto the stage's top panel when they wake.
 			foreach (var multi in stage.GetComponentsInChildren<Bubble.SwapSpecialAnimationMulti>(true)) multi.gemsTopPanel = stageView.gemsTopPanel;
+			// Each swap effect plays one clip of its own for every direction: a fish pair's particles, the flash at its
+			// full, the first gem then the second stopped, a fish pair's end.
+			foreach (var effect in stage.GetComponentsInChildren<MonoBehaviour>(true)) {
+				if (!(effect is Bubble.SwapSpecialAnimation || effect is Bubble.SwapSpecialAnimationMulti || effect is Bubble.SwapTwoFishes)) continue;
+				var events = new[] { "EmitParticles", "FlashFull", "Gem1Stop", "Gem2Stop", "OnAnimationCompleted" };
+				var clip = new AnimationClip { name = effect.name, length = 0.5f,
+					events = Array.ConvertAll(events, name => new AnimationEvent { functionName = name, time = 0.1f * (1 + Array.IndexOf(events, name)) }) };
+				var animation = effect.GetComponent<Animation>() ?? effect.gameObject.AddComponent<Animation>();
+				animation.clip = clip;
+				animation.playAutomatically = false;
+				foreach (var field in effect.GetType().GetFields())
+					if (field.FieldType == typeof(AnimationClip)) field.SetValue(effect, clip);
+			}
+			// The gems' camera and the stage's UI, which the board's effects move gems between.
+			Child<Camera>(runner.gameObject, Bubble.GameplayHelpers.gemsCameraName);
+			Child<Transform>(runner.gameObject, Bubble.GameplayHelpers.stageUIName);
 			// The score panel finds its debug counter by name.
 			var score = Child<Bubble.Extensions.UIScoreCounter>(runner.gameObject, "ScoreCounter");
 			Child<UILabel>(score.gameObject, "debug_counter");

@@ -281,6 +281,24 @@ public class BoardTests
 	}
 
 	[Fact]
+	public void ADiamondStarAskedOfTheRefillComesDownAsALiveGem()
+	{
+		using (var level = Play("\"maxMoves\":10",
+			"gbgb",
+			"bgbg",
+			"rryr",
+			"gbgb"))
+		{
+			// The diamond star controller asks for one, as it does once enough gems went.
+			Evt<string, bool>.Dispatch(Refiller.switchGemOnRefill, "_ds", false);
+			level.Swap(2, 1, 3, 1);
+			var star = level.Actions<Result.Refill>().paths.Select(p => p.gem).Single(g => g.isDiamodStar);
+			Assert.False(star.destroyed);
+			Assert.Equal(star.type + "_ds", star.key);
+		}
+	}
+
+	[Fact]
 	public void MineCountedDownTwoMovesFiresMineWillExplode()
 	{
 		using (var level = Play("\"maxMoves\":10",

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Bubble;
+using Bubble.Extensions;
+using Bubble.Extensions.Fish;
+using Bubble.Extensions.Mine;
+using Bubble.Extensions.Obstacles;
+using CaldaDex.Popups;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The levels of the built-in data played through the stage's input: won, lost, their ice broken, a special pair
+/// fired, a mine met.
+/// </summary>
+public partial class FlowTests
+{
+	/// <summary>
+	/// Plays the level from the map, then drags, move after move, the first of the moves the board finds that prefer
+	/// takes (else the first found) until done; nothing logs an exception meanwhile.
+	/// </summary>
+	void PlayMoves(int level, Func<MovesDetector.Move, bool> prefer, Func<bool> done)
+	{
+		List<MovesDetector.Move> moves = null;
+		EvtDelegate<List<MovesDetector.Move>> onMoves = found => moves = found;
+		var exceptions = new List<string>();
+		Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + stack); };
+		Evt.Register(MovesDetector.onMovesDetectEvent, onMoves);
+		Application.logMessageReceived += onLog;
+		try {
+			Play(level);
+			var stage = app.dataLibrary.sessionData.boardRunner.stageView;
+			for (int played = 0; !done(); played++) {
+				Assert.True(played < 20 && RunUntil(() => done() || moves != null && !stage.GetTouchLocked()));
+				if (done()) break;
+				var move = moves.FirstOrDefault(prefer) ?? moves[0];
+				moves = null;
+				var view = stage.GetNodeView(move.node1);
+				view.SendMessage("OnPress", true);
+				stage.GetNodeView(move.node2).SendMessage("OnDragOver", view.gameObject);
+			}
+		} finally {
+			Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
+			Application.logMessageReceived -= onLog;
+		}
+		Assert.Empty(exceptions);
+	}
+
+	bool Showing<T>() where T : Garravel.Popup { return app.popupManager.CurrentPopup is T; }
+
+	/// <summary>The level reached, its popups of boosters unlocked on the way already seen.</summary>
+	UserData Reached(int level)
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		var userData = app.dataLibrary.userData;
+		userData.unlockedLevel.SetValue(level);
+		foreach (var booster in app.dataLibrary.gameData.EnumerateBoosters().Where(b => b.IsUnlocked(level)))
+			userData.SetCustomData("booster_unlocked_" + booster.name, true);
+		return userData;
+	}
+
+	static bool OnIce(MovesDetector.Move move)
+	{
+		return move.matches.SelectMany(m => m.match).Any(n => n.GetChild<Ice>() != null && !n.GetChild<Ice>().destroyed);
+	}
+
+	[Fact]
+	public void Level1WonByItsMovesEndsInTheResultAndUnlocksLevel2()
+	{
+		PlayMoves(1, move => true, Showing<GameResultPopup>);
+		Click(Showed<GameResultPopup>().closeButton);
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner));
+		Assert.Equal(2, app.dataLibrary.userData.unlockedLevel.GetValue());
+	}
+
+	[Fact]
+	public void Level2WonByBreakingItsIceGoesThroughTheFrenzyToTheResult()
+	{
+		var userData = Reached(2);
+		PlayMoves(2, OnIce, Showing<GameResultPopup>);
+		var ice = app.dataLibrary.sessionData.boardRunner.stageView.graph.nodes.Select(n => n.GetChild<Ice>()).Where(i => i != null).ToList();
+		Assert.Equal(4, ice.Count(i => i.destroyed));
+		Click(Showed<GameResultPopup>().closeButton);
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner));
+		Assert.Equal(3, userData.unlockedLevel.GetValue());
+	}
+
+	[Fact]
+	public void Level2OutOfMovesWithItsIceLeftIsLostForALife()
+	{
+		var userData = Reached(2);
+		userData.SetFreeMovesRefillGived(true);
+		int lives = userData.lives.GetValue();
+		PlayMoves(2, move => !OnIce(move), Showing<PurchaseMovesPopup>);
+		Click(Showed<PurchaseMovesPopup>().closeButton);
+		Click(Showed<GameResultPopup>().closeButton);
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner));
+		Assert.Equal(lives - 1, userData.lives.GetValue());
+		Assert.Equal(2, userData.unlockedLevel.GetValue());
+	}
+
+	[Fact]
+	public void TwoFishSwappedOnLevel3FireTogether()
+	{
+		Reached(3);
+		var fired = new List<Gem>();
+		EvtDelegate<Result> onResult = result => fired.AddRange(result.list.OfType<Result.Destroy>().SelectMany(d => d.destroyed)
+			.Where(m => m.source == Match.DestroySource.swapSpecial).SelectMany(m => m.destroyedGems));
+		Evt.Register<Result>(ResultDeliver.resultEvent, onResult);
+		PlayMoves(3, move => move.node1.gem.GetIsFish() && move.node2.gem.GetIsFish(), () => fired.Count > 0);
+		Evt.Unregister<Result>(ResultDeliver.resultEvent, onResult);
+		Assert.Equal(2, fired.Count(gem => gem.GetIsFish() && gem.destroyed));
+	}
+
+	[Fact]
+	public void TheMineOfLevel4LeftAloneOffersMovesThenExplodesAndTheLevelIsLost()
+	{
+		Reached(4).SetFreeMovesRefillGived(true);
+		PlayMoves(4, move => !move.matches.SelectMany(m => m.match).Any(n => n.neighbours.Any(b => b != null && b.gem != null && b.gem.GetIsMine())),
+			Showing<PurchaseMovesPopup>);
+		var mine = app.dataLibrary.sessionData.boardRunner.stageView.graph.nodes.Single(n => n.gem != null && n.gem.GetIsMine()).gem;
+		Click(Showed<PurchaseMovesPopup>().closeButton);
+		Assert.True(Showed<GameResultPopup>());
+		Assert.True(mine.destroyed);
+	}
+}
