@@ -99,6 +99,16 @@ public static class FirstScene
 			Child<UILabel>(score.gameObject, "debug_counter");
 			runner.uiScoreCounters = new[] { score };
 			foreach (var c in score.GetComponentsInChildren<Component>(true)) Fill(c, 3);
+			// The objectives' panel: a row of one to four icons, each with its count and checkmark, and the board's
+			// particles that fly to each.
+			var goals = Child<Bubble.Extensions.UIGameModes>(runner.gameObject, "GameModes");
+			goals.iconVariants = Array.ConvertAll(new[] { 1, 2, 3, 4 }, count => {
+				var row = Child<Transform>(goals.gameObject, "icons " + count).gameObject;
+				return new Bubble.Extensions.UIGameModes.IconVariant { container = row, icons = Array.ConvertAll(new int[count], i => Child<UISprite>(row, "icon")),
+					labels = Array.ConvertAll(new int[count], i => Child<UILabel>(row, "count")), checkmarks = Array.ConvertAll(new int[count], i => Child<Transform>(row, "checkmark")) };
+			});
+			runner.objectiveParticles = goals.objectiveParticles = Array.ConvertAll(new int[4], i => Child<ObjectiveGenericParticles>(goals.gameObject, "particles"));
+			foreach (var c in goals.GetComponentsInChildren<Component>(true)) Fill(c, 3);
 		}).gameObject;
 		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups();
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
