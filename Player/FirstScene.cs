@@ -253,7 +253,8 @@ public static class FirstScene
 		map.hud = Child<Transform>(go, "hud").gameObject;
 		Child<GameMap.SpinnerButton>(map.hud, "SpinnerButton");
 		var scrollView = Child<UIScrollViewExtended>(go, "MapScrollView");
-		scrollView.gameObject.AddComponent<UIPanel>();
+		// Its panel clips to the screen; a drag moves what it shows.
+		scrollView.gameObject.AddComponent<UIPanel>().baseClipRegion = new Vector4(0, 0, NGUITools.screenSize.x, NGUITools.screenSize.y);
 		map.mapViewManager = Child<GameMap.MapViewManager>(scrollView.gameObject, "MapView");
 		map.mapViewManager.gameObject.AddComponent<UIWidget>();
 		map.levelControlPointsContainer = Child<Transform>(scrollView.gameObject, "LevelControlPoints");

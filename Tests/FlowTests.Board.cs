@@ -55,6 +55,7 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => mainMenuActive));
 		var userData = app.dataLibrary.userData;
 		userData.unlockedLevel.SetValue(level);
+		userData.animatedUnlockedLevel.SetValue(level);
 		foreach (var booster in app.dataLibrary.gameData.EnumerateBoosters().Where(b => b.IsUnlocked(level)))
 			userData.SetCustomData("booster_unlocked_" + booster.name, true);
 		return userData;

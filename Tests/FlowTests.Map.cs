@@ -11,8 +11,6 @@ using Xunit;
 /// </summary>
 public partial class FlowTests
 {
-	MapManager Map { get { return app.GetComponent<ApplicationFlow>().mapManager; } }
-
 	[Fact]
 	public void BackOnTheMapAfterALevelLostOrWonItsItemsOpenTheirLevels()
 	{
@@ -65,12 +63,11 @@ public partial class FlowTests
 		int last = app.dataLibrary.AvailableLevelsCount;
 		userData.unlockedLevel.SetValue(last);
 		userData.animatedUnlockedLevel.SetValue(last);
+		userData.unlockedGate.SetValue(QuaravelConstants.GetWorldInfoForLevel(last).number);
 		foreach (var booster in app.dataLibrary.gameData.EnumerateBoosters())
 			userData.SetCustomData("booster_unlocked_" + booster.name, true);
 		app.dataLibrary.SetSpinnerUnlockPopupSowed(true);
 		userData.SetCustomData("purchaseTutorialWatched", true);
-		// The gems' camera, which the board's objective effects look for (the first scene's, issue 14 point 4).
-		new GameObject(Bubble.GameplayHelpers.gemsCameraName, typeof(Camera));
 		Play(last);
 		Evt.Dispatch("flowEventGamePlayCompleted");
 		Click(Showed<GameResultPopup>().closeButton);

@@ -72,6 +72,8 @@ public partial class FlowTests : IDisposable
 
 	static void Click(Component button) { button.gameObject.SendMessage("OnClick"); }
 
+	GameMap.MapManager Map { get { return app.GetComponent<ApplicationFlow>().mapManager; } }
+
 	GameMap.MainMenu MainMenu() { return app.GetComponent<ApplicationFlow>().mainMenu.GetComponent<GameMap.MainMenu>(); }
 
 	/// <summary>The main menu's play, then the level's item on the map once the map shows it: its info.</summary>
@@ -80,6 +82,12 @@ public partial class FlowTests : IDisposable
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
 		Click(MainMenu().buttonPlay.transform);
+		// The player drags the map until the level's point lies in the middle of the view.
+		var scroll = Map.mapViewManager.ScrollView;
+		scroll.onDragStarted();
+		scroll.MoveRelative(new Vector3(0, scroll.panel.finalClipRegion.y - Map.levelControlPointsContainer.Find(level.ToString("000")).localPosition.y, 0));
+		Host.RunFrame();
+		scroll.onDragFinished();
 		GameMap.MapItemRunner item = null;
 		Assert.True(RunUntil(() => (item = UnityEngine.Object.FindObjectsOfType<GameMap.MapItemRunner>().FirstOrDefault(i => i.GetComponent<GameMap.MapItem>().levelNumber == level)) != null));
 		Click(item);

@@ -167,13 +167,18 @@ namespace UnityEngine {
 		internal override void DestroyNow() {
 			if (destroyed) return;
 			if (activeInHierarchy) Deactivate();
+			// Every component has its OnDestroy while the rest of the hierarchy still lives, as in Unity.
+			Die();
 			foreach (Transform child in ownTransform.Children()) child.gameObject.DestroyNow();
-			// Every component has its OnDestroy while its siblings still live, as in Unity.
-			foreach (var c in components.ToArray()) { var b = c as Behaviour; if (b != null) b.Die(); }
 			foreach (var c in components.ToArray()) c.DestroyNow();
 			ownTransform.SetParentInternal(null);
 			destroyed = true;
 			Host.Unregister(this);
+		}
+
+		void Die() {
+			foreach (Transform child in ownTransform.Children()) child.gameObject.Die();
+			foreach (var c in components.ToArray()) { var b = c as Behaviour; if (b != null) b.Die(); }
 		}
 
 		#region Find
