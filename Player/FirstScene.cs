@@ -54,19 +54,29 @@ public static class FirstScene
 			runner.patternsDefinition = Resources.Load<TextAsset>("Board/Patterns");
 			runner.baseMovesDefinition = Resources.Load<TextAsset>("Board/BaseMoves");
 			runner.patternSpawnConfig = Resources.Load<TextAsset>("Board/PatternSpawnConfig");
-			// The board: its view, the animators of the results, its start, input, and the explosions' shared effects.
+			// The board: its view, the animators of the results, its start, input, the explosions' shared effects, its frame,
+			// the culling of what its panel clips and the camera that follows the uber gems.
 			var stage = new GameObject("Stage", typeof(Bubble.StageView), typeof(Bubble.DestroyAnimator), typeof(Bubble.RefillAnimator),
 				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector), typeof(Bubble.FrenzyConvertAnimator), typeof(Bubble.SwapAnimator),
-				typeof(Bubble.GemExplosionsFacade));
+				typeof(Bubble.GemExplosionsFacade), typeof(Bubble.BoardFrame), typeof(Bubble.BoardObjectsCulling), typeof(Bubble.Extensions.UberGem.FollowUberGem));
 			stage.transform.SetParent(runner.transform);
 			runner.stageView = stage.GetComponent<Bubble.StageView>();
+			// The frame's pieces, named as its corners (1 to 15) and sides (top, bottom, left, right) that it sets them at.
+			var frame = stage.GetComponent<Bubble.BoardFrame>();
+			frame.corners = new GameObject[15];
+			for (int i = 0; i < frame.corners.Length; i++) frame.corners[i] = Prefab<UISprite>((i + 1).ToString()).gameObject;
+			frame.stripes = Array.ConvertAll(new[] { Bubble.BoardFrame.st, Bubble.BoardFrame.sb, Bubble.BoardFrame.sl, Bubble.BoardFrame.sr }, side => Prefab<UISprite>(side).gameObject);
 			// The views of each gem and object the board knows, named by its key.
 			runner.stageView.prefabsList = stage.AddComponent<GameObjectList>();
-			// A gem can take its former view's look while it changes (its stub); a fish carries the special it is swapped
-			// with and flies off as a rocket.
+			// A gem can take its former view's look while it changes (its stub), and plays the change of heart's clip as
+			// it is swapped; a fish carries the special it is swapped with and flies off as a rocket.
+			var boostSwap = stage.GetComponent<Bubble.SwapAnimator>().boostSwapAnimation = new AnimationClip { name = "boostSwap", length = 0.4f };
 			foreach (DictionaryEntry gem in (IDictionary)Garravel.JSON.Decode(runner.gemsDefinition.text))
 				runner.stageView.prefabsList.list.Add(Prefab<Bubble.GemView>((string)gem.Key, view => {
 					view.gameObject.AddComponent<Bubble.GemStubView>();
+					var animation = view.gameObject.AddComponent<Animation>();
+					animation.clip = boostSwap;
+					animation.playAutomatically = false;
 					if (!((string)gem.Key).EndsWith("_fish", StringComparison.Ordinal)) return;
 					// Its trail puts a cloud every fifth of a tile flown, or every tenth of a second.
 					var rocket = view.gameObject.AddComponent<Bubble.RocketTriggerAnimation>();
@@ -80,6 +90,8 @@ public static class FirstScene
 			var stageView = runner.stageView;
 			foreach (var panel in new[] { stageView.gemsTopPanel, stageView.gemsTopPanel2, stageView.gemsTopPanel3, stageView.gemsTopPanel3b, stageView.gemsTopPanel4 })
 				panel.SetParent(stageView.gemsContainer.transform, false);
+			// The uber gems' follower moves the stage's own camera.
+			stage.GetComponent<Bubble.Extensions.UberGem.FollowUberGem>().gemsGamera = stageView.gemsGamera;
 			// The swap's special effects lift themselves onto the stage's top panel when they wake.
 			foreach (var multi in stage.GetComponentsInChildren<Bubble.SwapSpecialAnimationMulti>(true)) multi.gemsTopPanel = stageView.gemsTopPanel;
 			// Each swap effect plays one clip of its own for every direction: a fish pair's particles, the flash at its

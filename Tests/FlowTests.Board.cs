@@ -24,24 +24,35 @@ public partial class FlowTests
 	{
 		List<MovesDetector.Move> moves = null;
 		EvtDelegate<List<MovesDetector.Move>> onMoves = found => moves = found;
-		var exceptions = new List<string>();
-		Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + stack); };
 		Evt.Register(MovesDetector.onMovesDetectEvent, onMoves);
-		Application.logMessageReceived += onLog;
 		try {
-			Play(level);
-			var stage = app.dataLibrary.sessionData.boardRunner.stageView;
-			for (int played = 0; !done(); played++) {
-				Assert.True(played < 20 && RunUntil(() => done() || moves != null && !stage.GetTouchLocked()));
-				if (done()) break;
-				var move = moves.FirstOrDefault(prefer) ?? moves[0];
-				moves = null;
-				var view = stage.GetNodeView(move.node1);
-				view.SendMessage("OnPress", true);
-				stage.GetNodeView(move.node2).SendMessage("OnDragOver", view.gameObject);
-			}
+			WithoutExceptions(() => {
+				Play(level);
+				var stage = app.dataLibrary.sessionData.boardRunner.stageView;
+				for (int played = 0; !done(); played++) {
+					Assert.True(played < 20 && RunUntil(() => done() || moves != null && !stage.GetTouchLocked()));
+					if (done()) break;
+					var move = moves.FirstOrDefault(prefer) ?? moves[0];
+					moves = null;
+					var view = stage.GetNodeView(move.node1);
+					view.SendMessage("OnPress", true);
+					stage.GetNodeView(move.node2).SendMessage("OnDragOver", view.gameObject);
+				}
+			});
 		} finally {
 			Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
+		}
+	}
+
+	/// <summary>Runs the play; nothing logs an exception meanwhile.</summary>
+	static void WithoutExceptions(Action play)
+	{
+		var exceptions = new List<string>();
+		Application.LogCallback onLog = (text, stack, type) => { if (type == LogType.Exception) exceptions.Add(text + stack); };
+		Application.logMessageReceived += onLog;
+		try {
+			play();
+		} finally {
 			Application.logMessageReceived -= onLog;
 		}
 		Assert.Empty(exceptions);
@@ -49,7 +60,7 @@ public partial class FlowTests
 
 	bool Showing<T>() where T : Garravel.Popup { return app.popupManager.CurrentPopup is T; }
 
-	/// <summary>The level reached, its popups of boosters unlocked on the way already seen.</summary>
+	/// <summary>The level reached, its popups of the boosters and the spinner unlocked and of the purchase tutorial on the way already seen.</summary>
 	UserData Reached(int level)
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
@@ -58,6 +69,8 @@ public partial class FlowTests
 		userData.animatedUnlockedLevel.SetValue(level);
 		foreach (var booster in app.dataLibrary.gameData.EnumerateBoosters().Where(b => b.IsUnlocked(level)))
 			userData.SetCustomData("booster_unlocked_" + booster.name, true);
+		app.dataLibrary.SetSpinnerUnlockPopupSowed(true);
+		userData.SetCustomData("purchaseTutorialWatched", true);
 		return userData;
 	}
 

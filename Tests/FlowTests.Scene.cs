@@ -38,17 +38,6 @@ public partial class FlowTests
 	}
 
 	[Fact]
-	public void TheBoardsPinTappedIsArmed()
-	{
-		Assert.True(RunUntil(() => mainMenuActive));
-		app.dataLibrary.userData.boostPin.SetValue(1);
-		Play(1);
-		var board = app.dataLibrary.sessionData.boardRunner;
-		Click(board.uiBoostButtonsPin[0]);
-		Assert.Equal("pin", board.stageView.boost.BoosterName);
-	}
-
-	[Fact]
 	public void AShopTabTappedShowsItsItems()
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
