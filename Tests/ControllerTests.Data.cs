@@ -31,7 +31,7 @@ public partial class ControllerTests : IDisposable
 	}
 
 	/// <summary>
-	/// A fresh install: the scene's objects and ApplicationManager with the built-in game data, as the editor sets it.
+	/// A fresh install: the first scene, ApplicationManager with the built-in game data, as the editor sets it.
 	/// </summary>
 	ApplicationManager StartGame()
 	{
@@ -40,22 +40,8 @@ public partial class ControllerTests : IDisposable
 		Host.dataPath = Path.Combine(TestWorld.DataPath, Guid.NewGuid().ToString("N"));
 		server.Start(0);
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
-		var quaravel = server.Get<Server.QuaravelService>();
-		var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Resources.RootPath, "SoldeNoSettings.json")));
-		quaravel.ClientKeys[(string)settings["ApplicationIdentifier"]] = (string)settings["ApplicationKey"];
-
-		var uiRoot = new GameObject("UI Root");
-		new GameObject("GamePopupsContainer").transform.SetParent(uiRoot.transform, false);
-		new GameObject("GamePopupsShadow").transform.SetParent(uiRoot.transform, false);
-		var go = new GameObject("ApplicationManager");
-		go.SetActive(false);
-		go.AddComponent<PurchaseManager>();
-		app = go.AddComponent<ApplicationManager>();
-		string hash;
-		app.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(GameDataFile.Description(File.ReadAllText(GameDataFile.PlainPath)), out hash));
-		app.buildInGameDataDescriptionHash = hash;
-		app.buildInDefinitionVersion = 1;
-		go.SetActive(true);
+		FirstScene.Serve(server);
+		app = FirstScene.Load();
 		Host.RunFrame();
 		return app;
 	}
