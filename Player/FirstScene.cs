@@ -35,7 +35,10 @@ public static class FirstScene
 		var map = Map(uiRoot, description);
 		var pile = Scene<GameMap.PlayerFacePile>(map.gameObject, "PlayerFacePile");
 		// The active buffs' button by the map's spinner, and the options (sound, music, rotation, information) over every screen.
-		var screens = new Component[] { Scene<Garravel.UIBuff>(map.gameObject, "Buffs"), Scene<OptionsView>(uiRoot, "OptionsView") };
+		var options = Scene<OptionsView>(uiRoot, "OptionsView");
+		var screens = new Component[] { Scene<Garravel.UIBuff>(map.gameObject, "Buffs"), options };
+		// Its panel's language button shows the language choice (the handler the editor sets on the button).
+		EventDelegate.Add(Child<UIButton>(options.optionsPanel, "languageButton").onClick, () => ApplicationManager.instance.popupFactory.Show("LanguageSelectPopup"));
 
 		var go = new GameObject("ApplicationManager");
 		go.SetActive(false);

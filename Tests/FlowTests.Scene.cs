@@ -62,9 +62,10 @@ public partial class FlowTests
 	public void ALanguageButtonTappedSwitchesTheLanguage()
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
-		var popup = (LanguageSelectPopup)app.popupFactory.Show("LanguageSelectPopup");
-		Assert.True(Showed<LanguageSelectPopup>());
-		Click(popup.buttonsContainer.Find("ar"));
+		var options = Object.FindObjectOfType<OptionsView>();
+		Click(options.optionsButton);
+		Click(options.optionsPanel.transform.Find("languageButton"));
+		Click(Showed<LanguageSelectPopup>().buttonsContainer.Find("ar"));
 		Assert.True(RunUntil(() => Quaravel.Localisation.LocalisationManager.Instance.CurrentlyLoadedCulture.LanguageCode == "ar"));
 	}
 }
