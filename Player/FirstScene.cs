@@ -57,10 +57,10 @@ public static class FirstScene
 			runner.patternsDefinition = Resources.Load<TextAsset>("Board/Patterns");
 			runner.baseMovesDefinition = Resources.Load<TextAsset>("Board/BaseMoves");
 			runner.patternSpawnConfig = Resources.Load<TextAsset>("Board/PatternSpawnConfig");
-			// The board: its view, the animators of the results, its start, input, the explosions' shared effects, its frame,
+			// The board: its view, the animators of the results and of the shuffle, its start, input, the explosions' shared effects, its frame,
 			// the culling of what its panel clips and the camera that follows the uber gems.
 			var stage = new GameObject("Stage", typeof(Bubble.StageView), typeof(Bubble.DestroyAnimator), typeof(Bubble.RefillAnimator),
-				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector), typeof(Bubble.FrenzyConvertAnimator), typeof(Bubble.SwapAnimator),
+				typeof(Bubble.StageViewPresentation), typeof(Bubble.NodePairClickDetector), typeof(Bubble.NodePairSwipeDetector), typeof(Bubble.FrenzyConvertAnimator), typeof(Bubble.SwapAnimator), typeof(Bubble.ShuffleAnimator),
 				typeof(Bubble.GemExplosionsFacade), typeof(Bubble.BoardFrame), typeof(Bubble.BoardObjectsCulling), typeof(Bubble.Extensions.UberGem.FollowUberGem));
 			stage.transform.SetParent(runner.transform);
 			runner.stageView = stage.GetComponent<Bubble.StageView>();

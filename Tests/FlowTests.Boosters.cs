@@ -2,19 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bubble;
+using Bubble.Extensions.SpecialGems;
+using CaldaDex.Popups;
+using UnityEngine;
 using Xunit;
 
 /// <summary>The board's boosters as a player uses them: its button tapped, then the board.</summary>
 public partial class FlowTests
 {
 	/// <summary>
-	/// The booster given once and the level where it unlocks reached and played: its button tapped once the board
-	/// takes input, then the board as use taps it, until the booster is spent and the board at rest again; nothing
-	/// logs an exception meanwhile.
+	/// The booster given once and a level past its unlock reached, the level played: its button tapped once the
+	/// board takes input, then the board as use taps it, until the booster is spent and the board at rest again;
+	/// nothing logs an exception meanwhile.
 	/// </summary>
-	StageView Boosted(int level, Func<UserData, Scalar> booster, Func<BoardRunner, UIBoostButton[]> buttons, Action<StageView> use)
+	StageView Boosted(int reached, int level, Func<UserData, Scalar> booster, Func<BoardRunner, UIBoostButton[]> buttons, Action<StageView> use)
 	{
-		var count = booster(Reached(level));
+		var count = booster(Reached(reached));
 		count.SetValue(1);
 		StageView stage = null;
 		WithoutExceptions(() => {
@@ -39,7 +42,7 @@ public partial class FlowTests
 	public void ThePinTappedThenAGemTappedDestroysThatGem()
 	{
 		Gem gem = null;
-		var stage = Boosted(3, user => user.boostPin, board => board.uiBoostButtonsPin, s => {
+		var stage = Boosted(4, 3, user => user.boostPin, board => board.uiBoostButtonsPin, s => {
 			Assert.Equal("pin", s.boost.BoosterName);
 			gem = AGem(s).gem;
 			Click(s.GetNodeView(gem.parent));
@@ -48,15 +51,34 @@ public partial class FlowTests
 		Assert.DoesNotContain(gem, stage.graph.nodes.Select(n => n.gem));
 	}
 
+	/// <summary>Each cell of the board shows the view of the gem it holds.</summary>
+	static void ViewsFollowTheirGems(StageView stage)
+	{
+		Assert.All(stage.graph.nodes.Where(n => n.gem != null && !n.spawner), n => Assert.Same(n.gem, stage.GetNodeView(n).gemView.gem));
+	}
+
 	[Fact]
-	public void TheShuffleTappedThenTheBoardTappedShufflesItsGems()
+	public void TheShuffleTappedThenTheBoardTappedShufflesItsGemsAndTheirViews()
 	{
 		List<Gem> before = null;
-		var stage = Boosted(5, user => user.boostShuffle, board => board.uiBoostButtonsShuffle, s => {
+		// Level 3 played again once the shuffle is unlocked: its specials are shuffled too.
+		var stage = Boosted(6, 3, user => user.boostShuffle, board => board.uiBoostButtonsShuffle, s => {
 			before = s.graph.nodes.Select(n => n.gem).ToList();
 			Click(s.GetNodeView(AGem(s)));
 		});
 		Assert.NotEqual(before, stage.graph.nodes.Select(n => n.gem));
+		ViewsFollowTheirGems(stage);
+
+		// The prism dragged onto a red gem takes every red one, which completes the level: the line gems among them
+		// fire, the fish they reach fly, and the level ends in its result.
+		var prism = stage.graph.nodes.Single(n => n.gem != null && n.gem.GetIsPrism());
+		var red = prism.neighbours.Where((n, i) => prism.matchLut[i] && n != null && n.gem != null && n.gem.type == "red").First();
+		WithoutExceptions(() => {
+			var view = stage.GetNodeView(prism);
+			view.SendMessage("OnPress", true);
+			stage.GetNodeView(red).SendMessage("OnDragOver", view.gameObject);
+			Assert.True(Showed<GameResultPopup>());
+		});
 	}
 
 	[Fact]
@@ -64,7 +86,7 @@ public partial class FlowTests
 	{
 		Node node1 = null, node2 = null;
 		Gem gem1 = null, gem2 = null;
-		Boosted(7, user => user.boostSwap, board => board.uiBoostButtonsSwap, s => {
+		Boosted(8, 7, user => user.boostSwap, board => board.uiBoostButtonsSwap, s => {
 			node1 = AGem(s);
 			node2 = AGem(s, 1);
 			gem1 = node1.gem;
@@ -74,5 +96,26 @@ public partial class FlowTests
 		});
 		Assert.Same(gem2, node1.gem);
 		Assert.Same(gem1, node2.gem);
+	}
+
+	[Fact]
+	public void ABoosterStillLockedIsArmedOnlyOnTheLevelOfItsTutorial()
+	{
+		// On level 3 the shuffle (unlocked once level 5 is passed) is held but locked: its tap arms nothing.
+		var shuffles = Reached(3).boostShuffle;
+		shuffles.SetValue(1);
+		Play(3);
+		var board = app.dataLibrary.sessionData.boardRunner;
+		var stage = board.stageView;
+		Assert.True(RunUntil(() => !stage.GetTouchLocked()));
+		Click(board.uiBoostButtonsShuffle[0]);
+		Host.RunFrame();
+		Assert.Null(stage.boost);
+		// Where the level's tutorial is the shuffle's (as BoardRunner sets it), it arms, though none is held.
+		shuffles.SetValue(0);
+		stage.stage.GetExtension<Bubble.Extensions.Boosts.BoostShuffle>().tutorialBoostLevel = true;
+		Click(board.uiBoostButtonsShuffle[0]);
+		Host.RunFrame();
+		Assert.Equal("shuffle", stage.boost.BoosterName);
 	}
 }

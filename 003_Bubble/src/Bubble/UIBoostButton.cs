@@ -1,12 +1,14 @@
 using System;
 using Bubble.Extensions.Boosts;
+using Garravel;
 using UnityEngine;
 
 namespace Bubble
 {
 	/// <summary>
 	/// A booster's button on the board: shows how many the player has, and a click arms the
-	/// booster on the stage (or disarms it when it is armed).
+	/// booster on the stage (or disarms it when it is armed): one the player holds once it is
+	/// unlocked, or any on the level of its tutorial.
 	/// </summary>
 	public class UIBoostButton : MonoBehaviour
 	{
@@ -26,7 +28,7 @@ namespace Bubble
 
 		public void OnClick()
 		{
-			if (boost == null || (!boost.tutorialBoostLevel && (boost.scalar == null || boost.scalar.GetValue() <= 0)))
+			if (boost == null || (!boost.tutorialBoostLevel && (boost.scalar == null || boost.scalar.GetValue() <= 0 || !GameUtils.IsBoosterUnlocked(boost.data.name))))
 				return;
 
 			active = !active;
