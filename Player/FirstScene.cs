@@ -111,7 +111,7 @@ public static class FirstScene
 					if (field.FieldType == typeof(AnimationClip)) field.SetValue(effect, clip);
 			}
 			// The gems' camera and the stage's UI, which the board's effects move gems between.
-			Child<Camera>(runner.gameObject, Bubble.GameplayHelpers.gemsCameraName);
+			var gemsCamera = Child<Camera>(runner.gameObject, Bubble.GameplayHelpers.gemsCameraName);
 			Child<Transform>(runner.gameObject, Bubble.GameplayHelpers.stageUIName);
 			// The score panel finds its debug counter by name.
 			var score = Child<Bubble.Extensions.UIScoreCounter>(runner.gameObject, "ScoreCounter");
@@ -128,6 +128,19 @@ public static class FirstScene
 			});
 			runner.objectiveParticles = goals.objectiveParticles = Array.ConvertAll(new int[4], i => Child<ObjectiveGenericParticles>(goals.gameObject, "particles"));
 			foreach (var c in goals.GetComponentsInChildren<Component>(true)) Fill(c, 3);
+			// The gas tank beside the board, pressed on its collider: dragged, it fires on the cells under its anchor,
+			// which a ray from the gems' camera finds by their views' tile-sized colliders.
+			stageView.nodeViewPrefab.AddComponent<BoxCollider>().size = new Vector3(stageView.tileSize, stageView.tileSize, 1);
+			var gastank = Child<Bubble.UIGastank>(runner.gameObject, "Gastank");
+			gastank.transform.localPosition = new Vector3(300, -400, 0);
+			gastank.gameObject.AddComponent<BoxCollider>().size = new Vector3(100, 100, 1);
+			gastank.stage = stageView;
+			gastank.cameraGems = gemsCamera;
+			gastank.topSprite = Child<UISprite>(gastank.gameObject, "top");
+			gastank.progressIndicatorThreshold1 = 150;
+			gastank.progressIndicatorThreshold2 = 200;
+			Fill(gastank, 3);
+			gastank.anchor.localPosition = new Vector3(0, 60, 0);
 		}).gameObject;
 		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bubble;
+using Bubble.Extensions;
 using Bubble.Extensions.SpecialGems;
 using CaldaDex.Popups;
 using UnityEngine;
@@ -117,5 +118,65 @@ public partial class FlowTests
 		Click(board.uiBoostButtonsShuffle[0]);
 		Host.RunFrame();
 		Assert.Equal("shuffle", stage.boost.BoosterName);
+	}
+
+	[Fact]
+	public void TheGasTankFilledByMatchesFiresOnTheCellsItIsDraggedOverThenSellsARefill()
+	{
+		// Past level 10 the gas tank works (here on level 2 played again); the levels before filled it but for the last
+		// three gems.
+		var userData = Reached(11);
+		int capacity = app.dataLibrary.gameData.GasTankCapacity;
+		userData.gasTank.SetValue(capacity - 3);
+		List<MovesDetector.Move> moves = null;
+		EvtDelegate<List<MovesDetector.Move>> onMoves = found => moves = found;
+		Evt.Register(MovesDetector.onMovesDetectEvent, onMoves);
+		bool fired = false;
+		EvtDelegate onFire = () => fired = true;
+		Evt.Register(GastankController.performEvent, onFire);
+		Play(2);
+		var board = app.dataLibrary.sessionData.boardRunner;
+		var stage = board.stageView;
+		var tank = board.GetComponentInChildren<UIGastank>();
+		List<Gem> gems = null;
+		WithoutExceptions(() => {
+			// A match of three, away from the ice, fills it.
+			Assert.True(RunUntil(() => moves != null && !stage.GetTouchLocked()));
+			var move = moves.First(m => m.matches.All(match => match.match.Count == 3) && !OnIce(m));
+			var view = stage.GetNodeView(move.node1);
+			view.SendMessage("OnPress", true);
+			stage.GetNodeView(move.node2).SendMessage("OnDragOver", view.gameObject);
+			Assert.True(RunUntil(() => userData.gasTank.GetValue() == capacity && !stage.GetTouchLocked()));
+
+			// Pressed, it tilts; dragged until its anchor lies over a cell, then let go: it fires on that cell and the
+			// four beside it.
+			UICamera.Press(tank.gameObject, tank.cameraUI.WorldToScreenPoint(tank.transform.position), true);
+			Host.RunFrames(20);
+			var target = stage.graph.nodes.Single(n => n.position.x == 1 && n.position.y == 4);
+			var anchor = tank.cameraUI.ScreenToWorldPoint(tank.cameraGems.WorldToScreenPoint(stage.GetNodeView(target).transform.position));
+			var touch = tank.cameraUI.WorldToScreenPoint(anchor - (tank.anchor.position - tank.transform.position));
+			UICamera.Drag(tank.gameObject, touch);
+			Host.RunFrame();
+			gems = target.neighbours.Where((n, i) => n != null && Math.Abs(target.directions[i].x) + Math.Abs(target.directions[i].y) == 1)
+				.Select(n => n.gem).Concat(new[] { target.gem }).ToList();
+			UICamera.Press(tank.gameObject, touch, false);
+			Assert.True(RunUntil(() => fired && gems.All(gem => gem.destroyed) && !stage.GetTouchLocked()));
+		});
+		Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
+		Evt.Unregister(GastankController.performEvent, onFire);
+		Assert.Equal(5, gems.Count);
+		// Emptied, it fills again from what is destroyed since.
+		Assert.True(userData.gasTank.GetValue() < capacity);
+
+		// Not full, a tap offers a refill for gold; with none, the shop's gold, which the store doesn't sell unpaid.
+		userData.gold.SetValue(0);
+		UICamera.Press(tank.gameObject, Vector2.zero, true);
+		UICamera.Press(tank.gameObject, Vector2.zero, false);
+		Click(Showed<PurchaseGastankPopup>().purchaseButton);
+		var shop = Showed<ShopPopup>();
+		var gold = Array.Find(shop.GetComponentsInChildren<ShopPopupItem>(), item => item.shopItem.data.packId == "gold_small");
+		Click(gold.buyButton);
+		Assert.True(RunUntil(() => Showing<PurchaseGastankPopup>()));
+		Assert.Equal(0, userData.gold.GetValue());
 	}
 }

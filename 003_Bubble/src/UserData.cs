@@ -121,7 +121,8 @@ public class UserData
 		boostPrism = AddScalar("prism", 0);
 		boostBlaster = AddScalar("blaster", 0);
 		boostRocket = AddScalar("rocket", 0);
-		gasTank = AddScalar("gasTank", 0);
+		// The tank holds at most its capacity: only a full one fires (UIGastank), and gems beyond that are lost.
+		gasTank = AddScalar("gasTank", 0, 0, gameData.GasTankCapacity);
 		gasTankTmp = AddScalar("gasTankTmp", 0);
 		extraGoldForLevel = AddScalar("extraGoldForLevel", 0);
 		extraDiamondGemGoldForLevel = AddScalar("extraDiamondGemGoldForLevel", 0);

@@ -52,8 +52,37 @@ public class UICamera : MonoBehaviour {
 
 	static readonly List<UICamera> list = new List<UICamera>();
 	public static OnScreenResize onScreenResize;
-	/// <summary>The touch being handled; none here, as no touches come in.</summary>
+	/// <summary>The touch being handled: set only while a press or drag is delivered (Press, Drag).</summary>
 	public static MouseOrTouch currentTouch;
+	/// <summary>The touch that is down, whose position follows its drags.</summary>
+	static MouseOrTouch down;
+
+	/// <summary>
+	/// Delivers a press (or the release) of the touch at the screen position to the object under it, as the camera
+	/// does for a finger; the player and tests call it, nothing in the game does.
+	/// </summary>
+	public static void Press(GameObject target, Vector2 pos, bool isPressed) {
+		if (down == null) down = new MouseOrTouch();
+		down.pos = pos;
+		Deliver(target, "OnPress", isPressed);
+		if (!isPressed) down = null;
+	}
+
+	/// <summary>Moves the touch that is down to the screen position and delivers the drag to the pressed object.</summary>
+	public static void Drag(GameObject target, Vector2 pos) {
+		var delta = pos - down.pos;
+		down.pos = pos;
+		Deliver(target, "OnDrag", delta);
+	}
+
+	static void Deliver(GameObject target, string message, object value) {
+		currentTouch = down;
+		try {
+			target.SendMessage(message, value, SendMessageOptions.DontRequireReceiver);
+		} finally {
+			currentTouch = null;
+		}
+	}
 
 	/// <summary>The UI camera on that layer, or null.</summary>
 	public static UICamera FindCameraForLayer(int layer) {
