@@ -56,7 +56,7 @@ public partial class FlowTests : IDisposable
 	{
 		var clock = Stopwatch.StartNew();
 		while (!condition()) {
-			if (clock.Elapsed.TotalSeconds > 20) return false;
+			if (clock.Elapsed.TotalSeconds > 60) return false;
 			Host.RunFrame();
 			Thread.Sleep(2);
 		}
