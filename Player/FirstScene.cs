@@ -290,6 +290,8 @@ public static class FirstScene
 		var levels = (IList)description["levels_set"];
 		for (int i = 1; i <= levels.Count; i++) Child<Transform>(map.levelControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 100 * i, 0);
 		for (int i = 1; i <= QuaravelConstants.WORLDS.Length; i++) Child<Transform>(map.gateControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 1600 * i, 0);
+		// The friends' faces, each at the level it has reached.
+		go.AddComponent<GameMap.SocialFacePilesManager>();
 		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);
 		// A level's item keeps its stars under "Stars", which the level's unlock scales in.
 		foreach (var item in new[] { map.levelLockedPrefab, map.levelUnlockedPrefab, map.levelCompletedPrefab }) Child<Transform>(item, "Stars");
@@ -343,6 +345,7 @@ public static class FirstScene
 		{ "levelCompletedPrefab", typeof(GameMap.MapItemRunner) }, { "gateLockedPrefab", typeof(GameMap.GateItem) },
 		{ "gateUnlockedPrefab", typeof(GameMap.GateItem) }, { "startingAnimationPrefab", typeof(Bubble.RocketStartAnimationController) },
 		{ "connectButtonsPrefab", typeof(UIConnectButtons) }, { "friendPrefab", typeof(MessageCenterFriendItem) }, { "itemPrefab", typeof(AskForGitItem) },
+		{ "facePillPrefab", typeof(GameMap.FacePile) },
 	};
 
 	/// <summary>The bare object fields that the code reads a button from: each is a button as well as a sprite.</summary>

@@ -44,6 +44,9 @@ public partial class FlowTests : IDisposable
 		Evt.Unregister("flowMainMenuActive", OnMainMenuActive);
 		Evt.Unregister("presentationEnds", OnPresentationEnds);
 		Host.DestroyAll();
+		// Nobody is logged in to Facebook or Parse after a test, whoever it named.
+		Facebook.Unity.FacebookAccount.Clear();
+		Parse.ParseUser.LogOut();
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", null);
 		server.Stop();
 	}

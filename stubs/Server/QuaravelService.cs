@@ -307,7 +307,7 @@ namespace Server
 		static string Hex(byte[] bytes) { return Convert.ToHexString(bytes).ToLowerInvariant(); }
 
 		/// <summary>A size x size PNG of one colour (8-bit RGB, each row unfiltered).</summary>
-		static byte[] Png(int size, byte r, byte g, byte b)
+		internal static byte[] Png(int size, byte r, byte g, byte b)
 		{
 			var raw = new MemoryStream();
 			using (var z = new ZLibStream(raw, CompressionLevel.Fastest, true))
