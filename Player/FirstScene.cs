@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Server;
@@ -36,7 +37,9 @@ public static class FirstScene
 		var pile = Scene<GameMap.PlayerFacePile>(map.gameObject, "PlayerFacePile");
 		// The active buffs' button by the map's spinner, and the options (sound, music, rotation, information) over every screen.
 		var options = Scene<OptionsView>(uiRoot, "OptionsView");
-		var screens = new Component[] { Scene<Garravel.UIBuff>(map.gameObject, "Buffs"), options };
+		// The icons of the spinner's rewards and of the buffs, which show their multiplier (filled once the buffs are there).
+		var icons = Prefab<GameObjectDictionary>("BuffIcons");
+		var screens = new Component[] { Scene<Garravel.UIBuff>(map.gameObject, "Buffs", buffs => buffs.buffIcons = icons), options };
 		// Its panel's language button shows the language choice (the handler the editor sets on the button).
 		EventDelegate.Add(Child<UIButton>(options.optionsPanel, "languageButton").onClick, () => ApplicationManager.instance.popupFactory.Show("LanguageSelectPopup"));
 
@@ -142,13 +145,19 @@ public static class FirstScene
 			Fill(gastank, 3);
 			gastank.anchor.localPosition = new Vector3(0, 60, 0);
 		}).gameObject;
-		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description);
+		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description, icons);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
 		var flow = go.GetComponent<ApplicationFlow>();
 		flow.mainMenu = mainMenu.gameObject;
 		flow.mapManager = map;
 		flow.playerPile = pile.gameObject;
 		go.SetActive(true);
+		// An icon for each spinner pack and each buff ("*": all of them at once), a sprite with the label of its multiplier.
+		foreach (var key in Garravel.SpinnerController.requiredPacks.Concat(manager.allBuffs.Select(buff => buff.Key)).Concat(new[] { "*" })) {
+			var icon = Prefab<UISprite>(key, sprite => sprite.spriteName = key).gameObject;
+			Child<UILabel>(icon, "multiplier");
+			icons.entries.Add(new GameObjectDictionary.Entry { key = key, value = icon });
+		}
 
 		map.gameObject.SetActive(true);
 		pile.gameObject.SetActive(true);
@@ -158,7 +167,7 @@ public static class FirstScene
 	}
 
 	/// <summary>The popups the factory makes by name, each from its prefab.</summary>
-	static List<Garravel.PopupFactory.StringGameObjectPair> Popups(IDictionary description)
+	static List<Garravel.PopupFactory.StringGameObjectPair> Popups(IDictionary description, GameObjectDictionary icons)
 	{
 		var popups = new List<Garravel.PopupFactory.StringGameObjectPair>();
 		Action<string, Type, Action<Component>> add = (name, type, setup) => {
@@ -216,7 +225,7 @@ public static class FirstScene
 			var slot = Child<Transform>(p.gameObject, pack);
 			return new CaldaDex.Popups.SpinnerPopup.Slot { slotContainer = slot.gameObject, iconContainer = Child<Transform>(slot.gameObject, "icon") };
 		}).ToArray());
-		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), null);
+		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), p => ((CaldaDex.Popups.SpinnerClaimReward)p).rewardIconsDictionary = icons);
 		// Its list shows while there are messages: a clipping panel with its scroll view, where the scroll list lays out a
 		// row of each message's prefab.
 		add("message_center_messages", typeof(CaldaDex.Popups.MessageCenterMessagesPopup), p => {
@@ -248,7 +257,7 @@ public static class FirstScene
 		add("ShopItemInfo", typeof(PurchaseItemInfoPopup), null);
 		add("purchaseRestock", typeof(CaldaDex.Popups.PopupPurchaseRestock), null);
 		add("askForGoldenTickets", typeof(AskForGiftPopup), p => ((AskForGiftPopup)p).giftType = GiftType.GoldenTicket);
-		add("PopupBuffActive", typeof(CaldaDex.Popups.PopupBuffActive), null);
+		add("PopupBuffActive", typeof(CaldaDex.Popups.PopupBuffActive), p => ((CaldaDex.Popups.PopupBuffActive)p).buffIconsPrefab = icons);
 		// A touch locker: a popup with nothing on it.
 		add("empty", typeof(Match3Popup), null);
 		// Its scroll view holds a button for each language the game knows, which sends its code.

@@ -55,6 +55,24 @@ public partial class FlowTests
 	}
 
 	[Fact]
+	public void TheSpinnersRewardAndItsBuffShowTheMultiplierOfTheData()
+	{
+		Reached(app.dataLibrary.gameData.SpinnerUnlockLevel + 1);
+		Host.RunFrames(2);
+		Click(MainMenu().buttonPlay.transform);
+		Click(Map.hud.GetComponentInChildren<SpinnerButton>());
+		// The data's odds give the diamond balloons, whose multiplier in the data is 2.
+		Click(Showed<SpinnerPopup>().spinButton);
+		var claim = Showed<SpinnerClaimReward>();
+		Assert.Equal("Diamond balloons x2 for a day!", claim.rewardDescription.text);
+		Click(claim.claimButton);
+		// Claimed, it is the active buff: its button by the spinner's tells it.
+		Assert.True(RunUntil(() => app.popupManager.CurrentPopup == null));
+		Click(Map.GetComponentInChildren<UIBuff>());
+		Assert.Equal("Diamond balloons count x2.", Showed<PopupBuffActive>().description.text);
+	}
+
+	[Fact]
 	public void TheLastLevelCompletedShowsNoMoreLevelsOnTheMapOnce()
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
