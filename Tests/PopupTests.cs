@@ -173,16 +173,18 @@ public class PopupTests
 		after.Close();
 		Assert.True(Host.RunUntil(() => after == null, 5f));
 
-		// Destroyed as its move-in ends: the manager drops it in the frame its tween finishes.
+		// Destroyed as its move-in ends, while the next one waits: the manager drops it in the frame its tween finishes,
+		// and the next one's move-in is its own (it is shown only once its tween has run).
 		var ending = Make("ending");
 		ending.Show(manager);
+		var next = Make("next");
+		next.Show(manager);
 		var container = ending.transform.parent;
 		Assert.True(Host.RunUntil(() => container.GetComponent<TweenScale>() != null
 			&& container.GetComponent<TweenScale>().tweenFactor >= 1f - 2f * Host.frameTime / 0.6f, 5f));
 		Object.Destroy(ending.gameObject);
 		Host.RunFrames(3);
-		var next = Make("next");
-		next.Show(manager);
+		Assert.Equal(PopupState.Showing, next.popupState);
 		Assert.True(RunUntilShowed(next));
 	}
 }

@@ -567,7 +567,7 @@ namespace Garravel
                 MovePopupIn(currentPopupNode, () =>
                 {
                     checkingNextPopupToShowInProgress = true;
-                    if (currentPopupNode != null && currentPopupNode.state == PopupState.Showing)
+                    if (currentPopupNode.state == PopupState.Showing)
                     {
                         currentPopupNode.state = PopupState.Showed;
                         if (currentPopupNode.popup != null)
@@ -828,6 +828,8 @@ namespace Garravel
                 //Call next frame – let Unity make blur stuff and other custom stuff in single pass
                 ExecuteOnNextFrame(() =>
                 {
+                    // A node dropped during its move-in (its popup destroyed) leaves the next one's move-in alone.
+                    if (node != currentPopupNode) return;
                     popupChangeInProgress = false;
                     if (onComplete != null)
                     {
