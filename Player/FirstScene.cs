@@ -147,6 +147,9 @@ public static class FirstScene
 		}).gameObject;
 		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description, icons);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
+		// The map's fragment of each world, named as the map's view names them (built into the player: Config/AssetBundlesInfo).
+		go.GetComponent<GameMap.RemoteContentManager>().fragmentRequirements = Array.ConvertAll(QuaravelConstants.WORLDS,
+			world => new GameMap.RemoteContentManager.MapFragmentRequirement { bundleName = "Map_" + (world.number - 1), relatedWorldNumbers = new[] { world.number } }).ToList();
 		var flow = go.GetComponent<ApplicationFlow>();
 		flow.mainMenu = mainMenu.gameObject;
 		flow.mapManager = map;

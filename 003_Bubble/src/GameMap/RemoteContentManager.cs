@@ -32,10 +32,9 @@ namespace GameMap
         public bool AreAllFragmentsDownloadedForWorldNumber(int worldNumber)
         {
             List<MapFragmentRequirement> fragmentsInWorld;
-            // A world with no fragment to download (a build whose map has no bundles) has all it needs.
             if (!worldNumberToFragmentRequirement.TryGetValue(worldNumber, out fragmentsInWorld) || fragmentsInWorld == null)
             {
-                return true;
+                return false;
             }
             for(int i = 0, n = fragmentsInWorld.Count; i < n; i++)
             {
