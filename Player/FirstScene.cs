@@ -224,10 +224,13 @@ public static class FirstScene
 			foreach (var tab in shop.GetComponentsInChildren<CaldaDex.Popups.ShopPopupTab>(true)) Fill(tab, 3);
 		});
 		// Its wheel: a slot for each of the spinner's rewards, with the reward's icon in it.
-		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), p => ((CaldaDex.Popups.SpinnerPopup)p).slots = Garravel.SpinnerController.requiredPacks.ConvertAll(pack => {
-			var slot = Child<Transform>(p.gameObject, pack);
-			return new CaldaDex.Popups.SpinnerPopup.Slot { slotContainer = slot.gameObject, iconContainer = Child<Transform>(slot.gameObject, "icon") };
-		}).ToArray());
+		add("SpinnerWheel", typeof(CaldaDex.Popups.SpinnerPopup), p => {
+			((CaldaDex.Popups.SpinnerPopup)p).rewardIconsDictionary = icons;
+			((CaldaDex.Popups.SpinnerPopup)p).slots = Garravel.SpinnerController.requiredPacks.ConvertAll(pack => {
+				var slot = Child<Transform>(p.gameObject, pack);
+				return new CaldaDex.Popups.SpinnerPopup.Slot { slotContainer = slot.gameObject, iconContainer = Child<Transform>(slot.gameObject, "icon") };
+			}).ToArray();
+		});
 		add("SpinnerClaimReward", typeof(CaldaDex.Popups.SpinnerClaimReward), p => ((CaldaDex.Popups.SpinnerClaimReward)p).rewardIconsDictionary = icons);
 		// Its list shows while there are messages: a clipping panel with its scroll view, where the scroll list lays out a
 		// row of each message's prefab.

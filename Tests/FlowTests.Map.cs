@@ -62,7 +62,9 @@ public partial class FlowTests
 		Click(MainMenu().buttonPlay.transform);
 		Click(Map.hud.GetComponentInChildren<SpinnerButton>());
 		// The data's odds give the diamond balloons, whose multiplier in the data is 2.
-		Click(Showed<SpinnerPopup>().spinButton);
+		var wheel = Showed<SpinnerPopup>();
+		Assert.Contains("x2", wheel.slots.Where(s => s.slotContainer.activeSelf).Select(s => s.iconContainer.GetComponentInChildren<UILabel>().text));
+		Click(wheel.spinButton);
 		var claim = Showed<SpinnerClaimReward>();
 		Assert.Equal("Diamond balloons x2 for a day!", claim.rewardDescription.text);
 		Click(claim.claimButton);

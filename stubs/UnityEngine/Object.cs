@@ -196,6 +196,13 @@ namespace UnityEngine {
 				foreach (var item in list) copy.Add(Remap(item, map));
 				return copy;
 			}
+			// A serializable class's object is copied with its fields, as Unity does (its references into the clone follow it).
+			var type = value != null ? value.GetType() : null;
+			if (type != null && type.IsClass && type != typeof(string) && type.IsDefined(typeof(SerializableAttribute), false) && type.GetConstructor(Type.EmptyTypes) != null) {
+				var copy = Activator.CreateInstance(type);
+				CopySerializedFields(value, copy, map);
+				return copy;
+			}
 			return value;
 		}
 		#endregion
