@@ -251,16 +251,21 @@ public static class FirstScene
 		add("PopupBuffActive", typeof(CaldaDex.Popups.PopupBuffActive), null);
 		// A touch locker: a popup with nothing on it.
 		add("empty", typeof(Match3Popup), null);
-		// Its scroll view holds a button for each language the game knows, which sends its code.
+		// Its scroll view holds a button for each language the game knows, one under the other, named in its language,
+		// which sends its code.
 		add("LanguageSelectPopup", typeof(CaldaDex.Popups.LanguageSelectPopup), p => {
 			var languages = (CaldaDex.Popups.LanguageSelectPopup)p;
 			languages.scrollView = Child<UIScrollViewExtended>(p.gameObject, "scrollView");
 			languages.scrollView.gameObject.AddComponent<UIPanel>();
 			languages.buttonsContainer = Child<Transform>(languages.scrollView.gameObject, "buttonsContainer");
-			foreach (var code in new[] { "en", "ar" }) {
+			var names = new[] { "en:English", "ar:العربية" };
+			for (int i = 0; i < names.Length; i++) {
+				var code = names[i].Split(':')[0];
 				var button = Child<UIButtonEvt>(languages.buttonsContainer.gameObject, code);
 				button.eventName = LanguageSwitcher.changeLanguageEvent;
 				button.argument = code;
+				button.transform.localPosition = new Vector3(0, -100 * i, 0);
+				Child<UILabel>(button.gameObject, "label").text = names[i].Split(':')[1];
 			}
 		});
 		return popups;

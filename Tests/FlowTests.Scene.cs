@@ -59,13 +59,16 @@ public partial class FlowTests
 	}
 
 	[Fact]
-	public void ALanguageButtonTappedSwitchesTheLanguage()
+	public void ALanguageButtonTappedSwitchesTheLanguageOfWhatIsOnScreen()
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
 		var options = Object.FindObjectOfType<OptionsView>();
 		Click(options.optionsButton);
 		Click(options.optionsPanel.transform.Find("languageButton"));
 		Click(Showed<LanguageSelectPopup>().buttonsContainer.Find("ar"));
-		Assert.True(RunUntil(() => Quaravel.Localisation.LocalisationManager.Instance.CurrentlyLoadedCulture.LanguageCode == "ar"));
+		var localisation = Quaravel.Localisation.LocalisationManager.Instance;
+		Assert.True(RunUntil(() => localisation.CurrentlyLoadedCulture.LanguageCode == "ar" && app.popupManager.CurrentPopup == null));
+		// The main menu's play, set by its key in English, reads its Arabic text.
+		Assert.Equal(localisation.ConvertForRendering("العب"), MainMenu().labelPlay.text);
 	}
 }

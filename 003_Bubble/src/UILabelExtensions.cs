@@ -7,6 +7,7 @@ public static class UILabelExtensions
 {
 	public static void SetText(this UILabel label, string text)
 	{
+		Follow(label, null);
 		label.text = text;
 	}
 
@@ -21,15 +22,26 @@ public static class UILabelExtensions
 
 	public static void SetLocalizationData(this UILabel label, LocalisedValueData data)
 	{
+		Follow(label, null);
 		label.text = WordWrap(data, label);
 	}
 
 	/// <summary>
-	/// Shows the text of key, formatted with arguments.
+	/// Shows the text of key, formatted with arguments, in each language the culture changes to.
 	/// </summary>
 	public static void SetLocalizationKey(this UILabel label, string key, params object[] arguments)
 	{
-		label.SetLocalizationData(LocalisationManager.Instance.GetTextValue(key, arguments));
+		Follow(label, key, arguments);
+	}
+
+	/// <summary>
+	/// The label's UIQuaravelLocalizedLabel keeps it in the text of key after each culture change; no key, it stops.
+	/// </summary>
+	static void Follow(UILabel label, string key, params object[] arguments)
+	{
+		var follower = label.GetComponent<UIQuaravelLocalizedLabel>();
+		if (follower == null && key != null) follower = label.gameObject.AddComponent<UIQuaravelLocalizedLabel>();
+		if (follower != null) follower.SetLocalizationKey(key, arguments);
 	}
 
 	/// <summary>
