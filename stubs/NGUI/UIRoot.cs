@@ -59,7 +59,7 @@ public class UICamera : MonoBehaviour {
 
 	/// <summary>
 	/// Delivers a press (or the release) of the touch at the screen position to the object under it, as the camera
-	/// does for a finger; the player and tests call it, nothing in the game does.
+	/// does for a finger (no touch comes into this player: tests call it).
 	/// </summary>
 	public static void Press(GameObject target, Vector2 pos, bool isPressed) {
 		if (down == null) down = new MouseOrTouch();
