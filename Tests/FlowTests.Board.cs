@@ -114,6 +114,43 @@ public partial class FlowTests
 		Assert.Equal(2, userData.unlockedLevel.GetValue());
 	}
 
+	/// <summary>The board's quit: the options' back button, then the quit question's yes, to the result.</summary>
+	GameResultPopup Quit()
+	{
+		var options = UnityEngine.Object.FindObjectOfType<OptionsView>();
+		Click(options.optionsButton);
+		Click(options.backButton);
+		Click(Showed<GenericPopupWithTwoButtons>().button1);
+		return Showed<GameResultPopup>();
+	}
+
+	[Fact]
+	public void QuittingALevelBeforeAnyMoveKeepsTheLivesAndAfterAMoveTakesOne()
+	{
+		List<MovesDetector.Move> moves = null;
+		EvtDelegate<List<MovesDetector.Move>> onMoves = found => moves = found;
+		Evt.Register(MovesDetector.onMovesDetectEvent, onMoves);
+		Play(1);
+		var userData = app.dataLibrary.userData;
+		int lives = userData.lives.GetValue();
+		var result = Quit();
+		Assert.Equal(lives, userData.lives.GetValue());
+
+		// Retried: one swap dragged, then the quit.
+		presentationEnded = false;
+		moves = null;
+		Click(result.retryButton[0]);
+		Assert.True(RunUntil(() => presentationEnded && moves != null));
+		Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
+		var stage = app.dataLibrary.sessionData.boardRunner.stageView;
+		var view = stage.GetNodeView(moves[0].node1);
+		view.SendMessage("OnPress", true);
+		stage.GetNodeView(moves[0].node2).SendMessage("OnDragOver", view.gameObject);
+		Assert.True(RunUntil(() => Querry<int>.Ask("getRemainingMoves") < Querry<int>.Ask("getMaxMoves") && !stage.GetTouchLocked()));
+		Quit();
+		Assert.Equal(lives - 1, userData.lives.GetValue());
+	}
+
 	[Fact]
 	public void TwoFishSwappedOnLevel3FireTogether()
 	{

@@ -384,7 +384,7 @@ public class ApplicationFlow : MonoBehaviour
 
     /// <summary>
     /// The way into a result: the level's score and stars are kept, a won level unlocks the next
-    /// one and a lost one costs a life.
+    /// one and a lost one costs a life (not a surrender before any move).
     /// </summary>
     private Transition Result(State from, StateGameCompleted result)
     {
@@ -460,7 +460,10 @@ public class ApplicationFlow : MonoBehaviour
         else
         {
             stateGameFailed.SetSurrender(surrender = sessionData.PopGameSurrender());
-            userData.lives.Substract(1);
+            // A surrender before any move (StateGamePlay marks it) costs no life.
+            if (!userData.GetCustomScalar<bool>("playerDidntMakeMoves"))
+                userData.lives.Substract(1);
+            userData.RemoveCustomData("playerDidntMakeMoves");
         }
 
         // The level's metrics, asked of the board before the loader takes it down (a win's moves left went to the frenzy).
