@@ -1,9 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
+using CaldaDex.Popups;
 using Facebook.Unity;
 using Garravel;
 using Garravel.Social;
 using Parse;
 using Quaravel;
+using UnityEngine;
 using Xunit;
 
 public partial class FlowTests
@@ -56,5 +59,35 @@ public partial class FlowTests
 		Assert.Equal(Map.GetPlayerPileWorldPosition(7), face.transform.position);
 		Assert.True(face.facebookLogo.activeSelf);
 		Assert.NotNull(face.avatarTexture.mainTexture);
+	}
+
+	[Fact]
+	public void StartsAndLevelsAreCountedAndAWonLevelGoesToTheFacebookFriendsOnceThePlayerLogsIn()
+	{
+		// Level 1 won before any Facebook login.
+		Play(1);
+		Evt.Dispatch("flowEventGamePlayCompleted");
+		Click(Showed<GameResultPopup>().closeButton);
+		int score = app.dataLibrary.sessionData.currentCompletedLevelResult.score;
+		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner && !GameObject.Find("GameLoader")));
+
+		// Started again, the player logs in to Facebook as Alice, Bob's friend.
+		Host.DestroyAll();
+		FacebookAccount.Grant("1001", "Alice", new Dictionary<string, string> { { "1002", "Bob" } });
+		mainMenuActive = false;
+		var game = FirstScene.Load();
+		Assert.True(RunUntil(() => mainMenuActive));
+		Assert.Equal(2, game.dataLibrary.GetTotalPlayedSessionsCount());
+		Assert.Equal(1, game.dataLibrary.GetTotalPlayedLevels());
+		Click(game.GetComponent<ApplicationFlow>().mainMenu.GetComponent<GameMap.MainMenu>().buttonConnectFacebook.transform);
+		Click(Showed<FacebookConnectPopup>().connectButton);
+		Assert.True(RunUntil(() => game.facebookService.isUserAuthorized));
+
+		// What a friend's game reads of Alice (the scores of the Parse user with her Facebook id), once sent: her level
+		// reached and her score of level 1.
+		List<FacebookScore> alices = null;
+		Assert.True(RunUntil(() => (alices = new ParseQuery<FacebookScore>().FindAsync().Result.Where(s => s.User.Get<string>("fbId") == "1001").ToList()).Count == 2));
+		Assert.Equal(2, alices.Single(s => s.LeaderboardName == "userLevel").Value);
+		Assert.Equal(score, alices.Single(s => s.LeaderboardName == "lvl1").Value);
 	}
 }

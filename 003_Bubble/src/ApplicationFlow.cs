@@ -43,6 +43,7 @@ public class ApplicationFlow : MonoBehaviour
     private Transition mapSpinnerClick;
     private DataLibrary dataLibrary;
     private PopupFactory popupFactory;
+    private FacebookService facebookService;
     private ChartBoostController chartBoost;
     private float gameStartTime;
     private EvtDelegate onFrenzyIntro;
@@ -69,6 +70,7 @@ public class ApplicationFlow : MonoBehaviour
     {
         this.dataLibrary = dataLibrary;
         this.popupFactory = popupFactory;
+        this.facebookService = facebookService;
         machine = new StateMachine();
 
         var map = new TypedWeakReference<MapManager>(mapManager);
@@ -97,8 +99,9 @@ public class ApplicationFlow : MonoBehaviour
         var gameWon = new StateGameCompleted(machine, "game_completed", true, dataLibrary, popupFactory, facebookService);
         var gameFailed = stateGameFailed = new StateGameCompleted(machine, "game_failed", false, dataLibrary, popupFactory, facebookService);
 
-        // Start: bundles, game data, main menu.
+        // Start: bundles, game data, main menu, where the start counts one session (only its first entry counts).
         loadBundles.onCompleted = new Transition(loadBundles, UpdateGameData(machine, "update_game_data_on_init", mainMenuState, challengeController, backendController, true));
+        mainMenuState.onEnter += dataLibrary.TryIncreaseTotalPlayedSessions;
 
         // Main menu.
         mainMenuState.play = new Transition(mainMenuState, levelSelect);
@@ -383,8 +386,8 @@ public class ApplicationFlow : MonoBehaviour
     }
 
     /// <summary>
-    /// The way into a result: the level's score and stars are kept, a won level unlocks the next
-    /// one and a lost one costs a life (not a surrender before any move).
+    /// The way into a result: the level's score and stars are kept and the level counted, a won level
+    /// unlocks the next one and goes to Facebook, a lost one costs a life (not a surrender before any move).
     /// </summary>
     private Transition Result(State from, StateGameCompleted result)
     {
@@ -448,6 +451,7 @@ public class ApplicationFlow : MonoBehaviour
         sessionData.currentCompletedLevelResult.stars = success ? sessionData.selectedLevelData.GetStarsForScore(score) : 0;
         sessionData.lastPlayedLevel = level;
         sessionData.playedLevelsForReview++;
+        dataLibrary.IncreaseTotalPlayedLevels();
         sessionData.lastLevelWinForReview = success;
         userData.lastPlayedLevel.SetValue(level);
 
@@ -456,6 +460,9 @@ public class ApplicationFlow : MonoBehaviour
             userData.UpdateLevelStats(level, sessionData.goldenGemCollected, score, sessionData.currentCompletedLevelResult.stars);
             if (level >= userData.unlockedLevel.GetValue())
                 userData.unlockedLevel.SetValue(level + 1);
+            // The friends see the level reached and this level's score (kept until a Facebook login when there is none).
+            facebookService.UpdateUserLevel(userData.unlockedLevel.GetValue());
+            facebookService.SendLevelScore(level, score);
         }
         else
         {
