@@ -60,7 +60,7 @@ public partial class FlowTests
 
 	bool Showing<T>() where T : Garravel.Popup { return app.popupManager.CurrentPopup is T; }
 
-	/// <summary>The level reached, its popups of the boosters and the spinner unlocked and of the purchase tutorial on the way already seen.</summary>
+	/// <summary>The level reached, its popups of the boosters and the spinner unlocked, of the purchase tutorial and the free gold on the way already seen.</summary>
 	UserData Reached(int level)
 	{
 		Assert.True(RunUntil(() => mainMenuActive));
@@ -71,6 +71,7 @@ public partial class FlowTests
 			userData.SetCustomData("booster_unlocked_" + booster.name, true);
 		app.dataLibrary.SetSpinnerUnlockPopupSowed(true);
 		userData.SetCustomData("purchaseTutorialWatched", true);
+		userData.SetFreeHardCurrencyGived(true);
 		return userData;
 	}
 

@@ -75,6 +75,29 @@ public partial class FlowTests
 	}
 
 	[Fact]
+	public void TheGateOpenedWithGoldThroughItsPopupLeadsToTheNextWorldsFirstLevel()
+	{
+		// Levels 1 to 16 won: the gate to world 2 stands before level 17; the player holds its price in gold.
+		var userData = Reached(17);
+		userData.gold.SetValue((int)app.dataLibrary.gameData.Gates.GetRequirements(2).Value.hcAmount);
+		bool onMap = false;
+		EvtDelegate enter = () => onMap = true;
+		Evt.Register("levelSelectorEnter", enter);
+		Host.RunFrames(2);
+		Click(MainMenu().buttonPlay.transform);
+		Assert.True(RunUntil(() => onMap));
+		onMap = false;
+		Click(Map.gateControlPointsContainer.Find("002").GetComponentInChildren<GateItem>());
+		Click(Showed<GatePopup>().hcButton);
+		// The gate opens on the map; level 17, the first of world 2, opens its info.
+		Assert.True(RunUntil(() => onMap));
+		Evt.Unregister("levelSelectorEnter", enter);
+		Assert.Equal(0, userData.gold.GetValue());
+		Assert.True(Tap<LevelInfoPopup>(17));
+		Assert.Equal(17, (int)app.dataLibrary.sessionData.selectedLevel);
+	}
+
+	[Fact]
 	public void TheLastLevelCompletedShowsNoMoreLevelsOnTheMapOnce()
 	{
 		Assert.True(RunUntil(() => mainMenuActive));

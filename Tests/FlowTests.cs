@@ -85,7 +85,12 @@ public partial class FlowTests : IDisposable
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
 		Click(MainMenu().buttonPlay.transform);
-		// The player drags the map until the level's point lies in the middle of the view.
+		return Tap<LevelInfoPopup>(level);
+	}
+
+	/// <summary>The player drags the map until the level's point lies in the middle of the view, then taps its item: the popup it opens.</summary>
+	T Tap<T>(int level) where T : Popup
+	{
 		var scroll = Map.mapViewManager.ScrollView;
 		scroll.onDragStarted();
 		scroll.MoveRelative(new Vector3(0, scroll.panel.finalClipRegion.y - Map.levelControlPointsContainer.Find(level.ToString("000")).localPosition.y, 0));
@@ -94,7 +99,7 @@ public partial class FlowTests : IDisposable
 		GameMap.MapItemRunner item = null;
 		Assert.True(RunUntil(() => (item = UnityEngine.Object.FindObjectsOfType<GameMap.MapItemRunner>().FirstOrDefault(i => i.GetComponent<GameMap.MapItem>().levelNumber == level)) != null));
 		Click(item);
-		return Showed<LevelInfoPopup>();
+		return Showed<T>();
 	}
 
 	/// <summary>The level's info from the main menu, then its play, until the game runs.</summary>

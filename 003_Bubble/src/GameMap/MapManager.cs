@@ -420,7 +420,7 @@ namespace GameMap {
 			});
 
 			// Инстанциация новых ворот
-			GameObject goNext = gateTransform.gameObject.InstantiateWithParent(this.gateUnlockedPrefab);
+			GameObject goNext = this.gateUnlockedPrefab.InstantiateWithParent(gateTransform.gameObject);
 			GateItem nextGateItem = goNext.GetComponent<GateItem>();
 			nextGateItem.PlayUnlockAnimations();
 			goNext.transform.SetDepthOffset(this.sortedElements[gateTransform] * DEPTH_SPACE);
