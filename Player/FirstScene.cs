@@ -195,7 +195,36 @@ public static class FirstScene
 				return button;
 			}));
 		add("gate", typeof(CaldaDex.Popups.GatePopup), null);
-		add("tutorial", typeof(CaldaDex.Popups.TutorialPopup), null);
+		// Its demo of each booster's step: a prefab in the Resources folder it names, whose gems explode as the board's
+		// do; the change of heart's swapped gem plays its clip, the gas tank's demo has one cascade before the tank.
+		add("tutorial", typeof(CaldaDex.Popups.TutorialPopup), p => {
+			var tutorial = (CaldaDex.Popups.TutorialPopup)p;
+			tutorial.animationPrefabsPath = "Tutorials/";
+			// Its play button waits below the frame until the demo has played twice.
+			tutorial.playButtonHiden = new Vector3(0, -1000, 0);
+			foreach (var demo in new Dictionary<string, Type> { { "BoosterPin", typeof(CaldaDex.Popups.StepDartAnimation) },
+					{ "BoosterShuffle", typeof(CaldaDex.Popups.StepShuffleAnimation) }, { "BoosterChangeOfHeart", typeof(CaldaDex.Popups.StepSwapAnimation) },
+					{ "BoosterGastank", typeof(CaldaDex.Popups.StepGastankAnimation) } }) {
+				tutorial.animationList.values.Add(new Garravel.PairStringString { Key = demo.Key, Value = demo.Key });
+				var step = Prefab<Transform>(demo.Key, t => t.gameObject.AddComponent(demo.Value)).GetComponent<CaldaDex.Popups.TutorialAnimation>();
+				var swap = step as CaldaDex.Popups.StepSwapAnimation;
+				if (swap) {
+					swap.boostSwapAnimation = new AnimationClip { name = "boostSwap", length = 0.4f };
+					foreach (var gem in new[] { swap.swapGem1, swap.swapGem2 }) gem.gameObject.AddComponent<Animation>().clip = swap.boostSwapAnimation;
+				}
+				var gastank = step as CaldaDex.Popups.StepGastankAnimation;
+				if (gastank) {
+					gastank.cascades = new[] { new CaldaDex.Popups.StepGastankAnimation.DestroyAndRefillPair() };
+					Fill(gastank.cascades[0], 3, gastank.gameObject);
+					gastank.uiGastank.topSprite = Child<UISprite>(gastank.uiGastank.gameObject, "top");
+				}
+				foreach (var gem in step.GetComponentsInChildren<Bubble.GemView>(true)) {
+					gem.animStandard = gem.gameObject.AddComponent<Bubble.GemBasicExplosion>();
+					Fill(gem.animStandard, 2);
+				}
+				Resources.Keep(tutorial.animationPrefabsPath + demo.Key, step.gameObject);
+			}
+		});
 		// Its character's animation plays while it is up; the popup closes itself after it.
 		add("objectiveMessage", typeof(CaldaDex.Popups.ObjectiveMessage), p => ((CaldaDex.Popups.ObjectiveMessage)p).virko = new[] { Child<Animation>(p.gameObject, "virko").gameObject });
 		add("game_result", typeof(CaldaDex.Popups.GameResultPopup), null);

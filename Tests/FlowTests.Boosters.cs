@@ -102,22 +102,20 @@ public partial class FlowTests
 	[Fact]
 	public void ABoosterStillLockedIsArmedOnlyOnTheLevelOfItsTutorial()
 	{
-		// On level 3 the shuffle (unlocked once level 5 is passed) is held but locked: its tap arms nothing.
-		var shuffles = Reached(3).boostShuffle;
-		shuffles.SetValue(1);
-		Play(3);
+		// Level 3, on which the pin unlocks, shows the pin's tutorial before its board.
+		Reached(3).boostShuffle.SetValue(1);
+		Assert.Equal("Pin", Play(3));
 		var board = app.dataLibrary.sessionData.boardRunner;
 		var stage = board.stageView;
 		Assert.True(RunUntil(() => !stage.GetTouchLocked()));
+		// The shuffle (unlocked once level 5 is passed) is held but locked: its tap arms nothing.
 		Click(board.uiBoostButtonsShuffle[0]);
 		Host.RunFrame();
 		Assert.Null(stage.boost);
-		// Where the level's tutorial is the shuffle's (as BoardRunner sets it), it arms, though none is held.
-		shuffles.SetValue(0);
-		stage.stage.GetExtension<Bubble.Extensions.Boosts.BoostShuffle>().tutorialBoostLevel = true;
-		Click(board.uiBoostButtonsShuffle[0]);
+		// The pin, locked too, arms on the level of its tutorial.
+		Click(board.uiBoostButtonsPin[0]);
 		Host.RunFrame();
-		Assert.Equal("shuffle", stage.boost.BoosterName);
+		Assert.Equal("pin", stage.boost.BoosterName);
 	}
 
 	[Fact]

@@ -102,11 +102,23 @@ public partial class FlowTests : IDisposable
 		return Showed<T>();
 	}
 
-	/// <summary>The level's info from the main menu, then its play, until the game runs.</summary>
-	void Play(int level)
+	/// <summary>
+	/// The level's info from the main menu, then its play, until the game runs; the tutorial that a level shows first
+	/// is closed by its play button once that has come in: its title.
+	/// </summary>
+	string Play(int level)
 	{
 		Click(Info(level).playButton);
+		Assert.True(RunUntil(() => presentationEnded || Showing<TutorialPopup>()));
+		string title = null;
+		if (!presentationEnded) {
+			var tutorial = Showed<TutorialPopup>();
+			title = tutorial.titleLabel.text;
+			Assert.True(RunUntil(() => tutorial.playButton.transform.localPosition == tutorial.playButtonVisible));
+			Click(tutorial.playButton);
+		}
 		Assert.True(RunUntil(() => presentationEnded));
+		return title;
 	}
 
 	[Fact]

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): Resources, reading the files of Game/Resources (copied beside the program) as
-// TextAssets, and ScriptableObject and Font assets from their JSON (<path>.asset.json: the serialized fields by name).
+// TextAssets, and ScriptableObject and Font assets from their JSON (<path>.asset.json: the serialized fields by name), and the
+// prefabs that the first scene keeps there.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,8 +29,14 @@ namespace UnityEngine {
 		public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
 		public static Object Load(string path) { return Load(path, typeof(Object)); }
 
+		static readonly Dictionary<string, Object> kept = new Dictionary<string, Object>();
+
+		/// <summary>Keeps an asset that no file of the folder holds (a prefab the first scene makes) at its path: Load returns it.</summary>
+		public static void Keep(string path, Object asset) { kept[path] = asset; }
+
 		public static Object Load(string path, Type systemTypeInstance) {
 			Object cached;
+			if (kept.TryGetValue(path, out cached) && cached && systemTypeInstance.IsInstanceOfType(cached)) return cached;
 			var key = systemTypeInstance.FullName + ":" + path;
 			if (loaded.TryGetValue(key, out cached) && cached) return cached;
 			var result = Read(path, systemTypeInstance);
