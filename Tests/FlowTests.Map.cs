@@ -28,10 +28,10 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => presentationEnded));
 		Evt.Dispatch("flowEventGamePlayCompleted");
 		Click(Showed<GameResultPopup>().closeButton);
-		// The map unlocks the next level: its item opens its info.
+		// The map unlocks the next level: its item opens its info, which asks for all of its ice.
 		Assert.True(RunUntil(() => app.dataLibrary.userData.animatedUnlockedLevel.GetValue() == 2));
 		Click(Map.GetComponentsInChildren<MapItem>().First(item => item.levelNumber == 2));
-		Assert.True(Showed<LevelInfoPopup>());
+		Assert.Equal("Break all the ice", Showed<LevelInfoPopup>().objectiveDescription.text);
 		Assert.Equal(2, (int)app.dataLibrary.sessionData.selectedLevel);
 	}
 
