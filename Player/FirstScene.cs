@@ -155,10 +155,11 @@ public static class FirstScene
 		flow.mapManager = map;
 		flow.playerPile = pile.gameObject;
 		go.SetActive(true);
-		// An icon for each spinner pack and each buff ("*": all of them at once), a sprite with the label of its multiplier.
+		// An icon for each spinner pack and each buff ("*": all of them at once), a sprite with the label of its multiplier;
+		// the shop sale's value is a percentage, so its icons have none.
 		foreach (var key in Garravel.SpinnerController.requiredPacks.Concat(manager.allBuffs.Select(buff => buff.Key)).Concat(new[] { "*" })) {
 			var icon = Prefab<UISprite>(key, sprite => sprite.spriteName = key).gameObject;
-			Child<UILabel>(icon, "multiplier");
+			if (key != "spinner_buff_shopSale" && key != manager.buffShopSale.name) Child<UILabel>(icon, "multiplier");
 			icons.entries.Add(new GameObjectDictionary.Entry { key = key, value = icon });
 		}
 

@@ -61,9 +61,10 @@ public partial class FlowTests
 		Host.RunFrames(2);
 		Click(MainMenu().buttonPlay.transform);
 		Click(Map.hud.GetComponentInChildren<SpinnerButton>());
-		// The data's odds give the diamond balloons, whose multiplier in the data is 2.
+		// The data's odds give the diamond balloons, whose multiplier in the data is 2; the shop sale's slot, a percentage, shows none.
 		var wheel = Showed<SpinnerPopup>();
-		Assert.Contains("x2", wheel.slots.Where(s => s.slotContainer.activeSelf).Select(s => s.iconContainer.GetComponentInChildren<UILabel>().text));
+		Assert.Contains("x2", wheel.slots.Where(s => s.slotContainer.activeSelf).Select(s => s.iconContainer.GetComponentInChildren<UILabel>()?.text));
+		Assert.Null(wheel.slots.Single(s => s.slotContainer.name == "spinner_buff_shopSale").iconContainer.GetComponentInChildren<UILabel>());
 		Click(wheel.spinButton);
 		var claim = Showed<SpinnerClaimReward>();
 		Assert.Equal("Diamond balloons x2 for a day!", claim.rewardDescription.text);
