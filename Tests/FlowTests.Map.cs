@@ -28,10 +28,10 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => presentationEnded));
 		Evt.Dispatch("flowEventGamePlayCompleted");
 		Click(Showed<GameResultPopup>().closeButton);
-		// The map unlocks the next level: its item opens its info.
+		// The map unlocks the next level: its item opens its info, which asks for all of its ice.
 		Assert.True(RunUntil(() => app.dataLibrary.userData.animatedUnlockedLevel.GetValue() == 2));
 		Click(Map.GetComponentsInChildren<MapItem>().First(item => item.levelNumber == 2));
-		Assert.True(Showed<LevelInfoPopup>());
+		Assert.Equal("Break all the ice", Showed<LevelInfoPopup>().objectiveDescription.text);
 		Assert.Equal(2, (int)app.dataLibrary.sessionData.selectedLevel);
 	}
 
@@ -61,9 +61,10 @@ public partial class FlowTests
 		Host.RunFrames(2);
 		Click(MainMenu().buttonPlay.transform);
 		Click(Map.hud.GetComponentInChildren<SpinnerButton>());
-		// The data's odds give the diamond balloons, whose multiplier in the data is 2.
+		// The data's odds give the diamond balloons, whose multiplier in the data is 2; the shop sale's slot, a percentage, shows none.
 		var wheel = Showed<SpinnerPopup>();
-		Assert.Contains("x2", wheel.slots.Where(s => s.slotContainer.activeSelf).Select(s => s.iconContainer.GetComponentInChildren<UILabel>().text));
+		Assert.Contains("x2", wheel.slots.Where(s => s.slotContainer.activeSelf).Select(s => s.iconContainer.GetComponentInChildren<UILabel>()?.text));
+		Assert.Null(wheel.slots.Single(s => s.slotContainer.name == "spinner_buff_shopSale").iconContainer.GetComponentInChildren<UILabel>());
 		Click(wheel.spinButton);
 		var claim = Showed<SpinnerClaimReward>();
 		Assert.Equal("Diamond balloons x2 for a day!", claim.rewardDescription.text);
@@ -72,6 +73,29 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => app.popupManager.CurrentPopup == null));
 		Click(Map.GetComponentInChildren<UIBuff>());
 		Assert.Equal("Diamond balloons count x2.", Showed<PopupBuffActive>().description.text);
+	}
+
+	[Fact]
+	public void TheGateOpenedWithGoldThroughItsPopupLeadsToTheNextWorldsFirstLevel()
+	{
+		// Levels 1 to 16 won: the gate to world 2 stands before level 17; the player holds its price in gold.
+		var userData = Reached(17);
+		userData.gold.SetValue((int)app.dataLibrary.gameData.Gates.GetRequirements(2).Value.hcAmount);
+		bool onMap = false;
+		EvtDelegate enter = () => onMap = true;
+		Evt.Register("levelSelectorEnter", enter);
+		Host.RunFrames(2);
+		Click(MainMenu().buttonPlay.transform);
+		Assert.True(RunUntil(() => onMap));
+		onMap = false;
+		Click(Map.gateControlPointsContainer.Find("002").GetComponentInChildren<GateItem>());
+		Click(Showed<GatePopup>().hcButton);
+		// The gate opens on the map; level 17, the first of world 2, opens its info.
+		Assert.True(RunUntil(() => onMap));
+		Evt.Unregister("levelSelectorEnter", enter);
+		Assert.Equal(0, userData.gold.GetValue());
+		Assert.True(Tap<LevelInfoPopup>(17));
+		Assert.Equal(17, (int)app.dataLibrary.sessionData.selectedLevel);
 	}
 
 	[Fact]

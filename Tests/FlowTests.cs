@@ -85,7 +85,12 @@ public partial class FlowTests : IDisposable
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
 		Click(MainMenu().buttonPlay.transform);
-		// The player drags the map until the level's point lies in the middle of the view.
+		return Tap<LevelInfoPopup>(level);
+	}
+
+	/// <summary>The player drags the map until the level's point lies in the middle of the view, then taps its item: the popup it opens.</summary>
+	T Tap<T>(int level) where T : Popup
+	{
 		var scroll = Map.mapViewManager.ScrollView;
 		scroll.onDragStarted();
 		scroll.MoveRelative(new Vector3(0, scroll.panel.finalClipRegion.y - Map.levelControlPointsContainer.Find(level.ToString("000")).localPosition.y, 0));
@@ -94,14 +99,26 @@ public partial class FlowTests : IDisposable
 		GameMap.MapItemRunner item = null;
 		Assert.True(RunUntil(() => (item = UnityEngine.Object.FindObjectsOfType<GameMap.MapItemRunner>().FirstOrDefault(i => i.GetComponent<GameMap.MapItem>().levelNumber == level)) != null));
 		Click(item);
-		return Showed<LevelInfoPopup>();
+		return Showed<T>();
 	}
 
-	/// <summary>The level's info from the main menu, then its play, until the game runs.</summary>
-	void Play(int level)
+	/// <summary>
+	/// The level's info from the main menu, then its play, until the game runs; the tutorial that a level shows first
+	/// is closed by its play button once that has come in: its title.
+	/// </summary>
+	string Play(int level)
 	{
 		Click(Info(level).playButton);
+		Assert.True(RunUntil(() => presentationEnded || Showing<TutorialPopup>()));
+		string title = null;
+		if (!presentationEnded) {
+			var tutorial = Showed<TutorialPopup>();
+			title = tutorial.titleLabel.text;
+			Assert.True(RunUntil(() => tutorial.playButton.transform.localPosition == tutorial.playButtonVisible));
+			Click(tutorial.playButton);
+		}
 		Assert.True(RunUntil(() => presentationEnded));
+		return title;
 	}
 
 	[Fact]
