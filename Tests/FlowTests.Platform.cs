@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Facebook.Unity;
 using Garravel;
 using Garravel.Social;
@@ -28,23 +29,12 @@ public partial class FlowTests
 	[Fact]
 	public void ConnectingWithFacebookGivesItsRewardAndShowsTheConnectedMenuAndAFriendAtTheirLevel()
 	{
-		// A friend who plays: their Parse user, as their own connect left it, has reached level 7.
-		var friend = ParseFacebookUtils.LogInAsync("1002", "token", System.DateTime.UtcNow.AddDays(1)).Result;
-		friend["fbId"] = "1002";
-		friend["fbUserName"] = "Bob";
-		friend.SaveAsync().Wait();
-		var level = new FacebookScore { User = friend, LeaderboardName = "userLevel", Value = 7 };
-		level.SaveAsync().Wait();
-		ParseUser.LogOut();
-		// The player logs in to Facebook as Alice, Bob's friend.
-		FacebookAccount.Grant("1001", "Alice", new Dictionary<string, string> { { "1002", "Bob" } });
-
+		// A friend who plays has reached level 7.
+		var friend = Friend("1002", "Bob", "userLevel", 7);
 		Assert.True(RunUntil(() => mainMenuActive));
 		var userData = app.dataLibrary.userData;
 		int gold = userData.gold.GetValue();
-		Click(MainMenu().buttonConnectFacebook.transform);
-		Click(Showed<FacebookConnectPopup>().connectButton);
-		Assert.True(RunUntil(() => app.facebookService.isUserAuthorized));
+		ConnectAsAlice(new Dictionary<string, string> { { "1002", "Bob" } });
 		Assert.Equal(gold + app.dataLibrary.gameData.ExtraGoldForFacebookConnect, userData.gold.GetValue());
 		Assert.Equal("1001", ParseUser.CurrentUser.Get<string>("authData.facebook.id"));
 		Assert.NotSame(friend, ParseUser.CurrentUser);
@@ -56,5 +46,41 @@ public partial class FlowTests
 		Assert.Equal(Map.GetPlayerPileWorldPosition(7), face.transform.position);
 		Assert.True(face.facebookLogo.activeSelf);
 		Assert.NotNull(face.avatarTexture.mainTexture);
+	}
+
+	[Fact]
+	public void ALevelsInfoShowsTheFacebookFriendsScoresInOrder()
+	{
+		Friend("1003", "Carol", "lvl1", 3100);
+		Friend("1002", "Bob", "lvl1", 4200);
+		ConnectAsAlice(new Dictionary<string, string> { { "1002", "Bob" }, { "1003", "Carol" } });
+		Assert.True(RunUntil(() => app.facebookService.isFriendListLoaded));
+		var board = Info(1).leaderboard.facebookLeaderboard;
+		GameResultLeaderboardUser[] rows = null;
+		Assert.True(RunUntil(() => (rows = board.grid.GetComponentsInChildren<GameResultLeaderboardUser>()).Length == 2));
+		Assert.Equal(new[] { "Bob 4200", "Carol 3100" }, rows.Select(row => row.userName.text + " " + row.score.text));
+		Assert.False(board.emptyListNotification.activeSelf);
+	}
+
+	/// <summary>A friend who plays: their Parse user, as their own connect left it, with their score on a leaderboard.</summary>
+	static ParseUser Friend(string id, string name, string leaderboard, int value)
+	{
+		var friend = ParseFacebookUtils.LogInAsync(id, "token", System.DateTime.UtcNow.AddDays(1)).Result;
+		friend["fbId"] = id;
+		friend["fbUserName"] = name;
+		friend.SaveAsync().Wait();
+		new FacebookScore { User = friend, LeaderboardName = leaderboard, Value = value }.SaveAsync().Wait();
+		ParseUser.LogOut();
+		return friend;
+	}
+
+	/// <summary>The player logs in to Facebook as Alice, with these friends, through the main menu's connect and its popup.</summary>
+	void ConnectAsAlice(Dictionary<string, string> friends)
+	{
+		FacebookAccount.Grant("1001", "Alice", friends);
+		Assert.True(RunUntil(() => mainMenuActive));
+		Click(MainMenu().buttonConnectFacebook.transform);
+		Click(Showed<FacebookConnectPopup>().connectButton);
+		Assert.True(RunUntil(() => app.facebookService.isUserAuthorized));
 	}
 }

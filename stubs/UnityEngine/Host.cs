@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): the host's side of the player loop. Host is not Unity API: the Player and
-// the tests call it to run frames (Start, Update, coroutines, Invoke, LateUpdate, end of frame, destruction), to set the
-// data folder and to send the application events; nothing in Game calls it.
+// the tests call it to run frames (Start, Update, coroutines, Invoke, LateUpdate, OnGUI, end of frame, destruction), to set
+// the data folder and to send the application events; nothing in Game calls it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -77,6 +77,7 @@ namespace UnityEngine {
 			RunInvokes();
 			StepCoroutines(false);
 			foreach (var b in snapshot) if (b.started && b.isActiveAndEnabled) Messages.Call(b, "LateUpdate");
+			foreach (var b in snapshot) if (b.started && b.isActiveAndEnabled) Messages.Call(b, "OnGUI");
 			StepCoroutines(true);
 			RunDestroys();
 		}
