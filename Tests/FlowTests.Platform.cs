@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using CaldaDex.Popups;
 using Facebook.Unity;
 using Garravel;
 using Garravel.Social;
+using NotificationsControllerInternals;
 using Parse;
 using Quaravel;
 using Xunit;
@@ -60,6 +62,37 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => (rows = board.grid.GetComponentsInChildren<GameResultLeaderboardUser>()).Length == 2));
 		Assert.Equal(new[] { "Bob 4200", "Carol 3100" }, rows.Select(row => row.userName.text + " " + row.score.text));
 		Assert.False(board.emptyListNotification.activeSelf);
+	}
+
+	[Fact]
+	public void AHeartToAFacebookFriendFromTheMessageCenterReachesTheirRequests()
+	{
+		Friend("1002", "Bob", "userLevel", 7);
+		ConnectAsAlice(new Dictionary<string, string> { { "1002", "Bob" } });
+		// Out of lives, the player opens the message center from the lives' offer, then its friends.
+		app.dataLibrary.userData.lives.SetValue(0);
+		app.dataLibrary.userData.SetFreeLivesRefillGived(true);
+		Click(Info(1).playButton);
+		Click(Showed<PurchaseLivesPopup>().messageCenterButton);
+		Click(Showed<MessageCenterMessagesPopup>().openFriendListButton);
+		var friends = Showed<MessageCenterFriendsPopup>();
+		MessageCenterFriendItem bob = null;
+		Assert.True(RunUntil(() => (bob = friends.GetComponentsInChildren<MessageCenterFriendItem>().FirstOrDefault(item => item.nameLabel.text == "Bob")) != null));
+		Click(bob.giftButtons[0].button);
+		// Bob's requests on the backend hold Alice's heart, once her controller has sent it.
+		string alice = "__fb__1001".PadRight(32, '_'), receiver = "__fb__1002".PadRight(32, '_');
+		Assert.True(RunUntil(() => Requests(receiver).Any(request => request.senderID == alice && request.giftID == 1)));
+	}
+
+	/// <summary>The user's requests, as the game's backend answers them.</summary>
+	List<NotificationData> Requests(string user)
+	{
+		var requests = new GetNotificationsListCommand(user, Server.BackendService.Token(user), app.backendController, app.dataLibrary);
+		bool answered = false;
+		requests.onCommandSuccess += c => answered = true;
+		requests.Execute();
+		Assert.True(RunUntil(() => answered));
+		return requests.notoficationsList;
 	}
 
 	/// <summary>A friend who plays: their Parse user, as their own connect left it, with their score on a leaderboard.</summary>

@@ -46,7 +46,15 @@ public class BackendController : MonoBehaviour, IServerTimeManager
 		UserData userData = dataLibrary != null ? dataLibrary.userData : null;
 		if (userData == null || userData.IsDefaultUser)
 			return null;
-		return DataUtils.CalculateHashMD5(userData.userName + ApplicationConstants.SECRET_BYTES3);
+		return GetToken(userData.userName);
+	}
+
+	/// <summary>
+	/// The request token of a backend user id (a controller's own user, e.g. a Facebook one).
+	/// </summary>
+	public string GetToken(string userID)
+	{
+		return DataUtils.CalculateHashMD5(userID + ApplicationConstants.SECRET_BYTES3);
 	}
 
 	/// <summary>

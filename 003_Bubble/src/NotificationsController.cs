@@ -41,7 +41,7 @@ public class NotificationsController : MonoBehaviour
 		this.dataLibrary = dataLibrary;
 		backend = GetComponent<BackendController>();
 		GiftsController gifts = GetComponent<GiftsController>();
-		model = new NotificationsModel(backend.GetToken, gifts.AwardGift, backend, GetComponent<ChallengesController>(), dataLibrary, dataStorePrefix);
+		model = new NotificationsModel(() => backend.GetToken(model.UserID), gifts.AwardGift, backend, GetComponent<ChallengesController>(), dataLibrary, dataStorePrefix);
 		model.onNotificationAdded += data => DataUtils.SafeCall(onNotificationAdded, data);
 		model.onNotificationRemoved += data => DataUtils.SafeCall(onNotificationRemoved, data);
 		model.onNotificationUpdated += data => DataUtils.SafeCall(onNotificationUpdated, data);
