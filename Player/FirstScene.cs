@@ -12,11 +12,16 @@ using UnityEngine;
 
 public static class FirstScene
 {
-	/// <summary>Gives the stand-in server what the game's own backend holds for it: the Quaravel client keys.</summary>
+	/// <summary>
+	/// Gives the stand-in server what the game's own backend holds for it: the Quaravel client keys; and lists the game
+	/// data's native packs with the billing stand-in, as the store's console does (0.99 EUR each; nobody pays for them).
+	/// </summary>
 	public static void Serve(StandInServer server)
 	{
 		var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(Resources.RootPath, "SoldeNoSettings.json")));
 		server.Get<QuaravelService>().ClientKeys[(string)settings["ApplicationIdentifier"]] = (string)settings["ApplicationKey"];
+		foreach (var pack in JsonNode.Parse(File.ReadAllText(GameDataFile.PlainPath))["prices"].AsArray())
+			if ((string)pack["paymentMethod"] == "NativePayment") Prime31.GooglePlayStore.AddProduct((string)pack["resourceId"], 990000, "EUR");
 	}
 
 	/// <summary>

@@ -190,7 +190,6 @@ public partial class ControllerTests : IDisposable
 	public void StorePurchaseGivesItsPackOnlyWhenPaidAndValidated()
 	{
 		const string sku = "com.example.game.gold_small";
-		Prime31.GooglePlayStore.AddProduct(sku, 990000, "USD");
 		StartGame();
 		var quaravel = server.Get<Server.QuaravelService>();
 		quaravel.AddUser("alice", "secret", "Alice");
@@ -204,7 +203,7 @@ public partial class ControllerTests : IDisposable
 		var shop = app.shopController;
 		Assert.True(Wait(() => app.purchaseManager.IsInitialized));
 		var pack = shop.GetVisibleItems().First(item => item.data.resourceId == sku);
-		Assert.Equal("0.99 USD", pack.price);
+		Assert.Equal("0.99 EUR", pack.price);
 		var gold = app.dataLibrary.userData.gold;
 		int goldBefore = gold.GetValue();
 

@@ -24,9 +24,8 @@ public partial class FlowTests : IDisposable
 	{
 		TestWorld.Init();
 		Host.DestroyAll();
-		// The store sells the game's gold pack; no test here pays for it.
+		// The store sells what the first scene's Serve lists (the game's gold pack); no test here pays for it.
 		Prime31.GooglePlayStore.Clear();
-		Prime31.GooglePlayStore.AddProduct("com.example.game.gold_small", 990000, "EUR");
 		// Each test starts as a new install: no saved player, no downloaded game data (the game log stays).
 		PlayerPrefs.DeleteAll();
 		foreach (var file in Directory.GetFiles(TestWorld.DataPath, "*", SearchOption.AllDirectories))

@@ -92,7 +92,8 @@ namespace Prime31
 	}
 
 	/// <summary>
-	/// Not part of the plugin: the store behind the stand-in. A test lists products and pays for a purchase here.
+	/// Not part of the plugin: the store behind the stand-in. The first scene's Serve (as the store's console) or a test
+	/// lists products here; only a test pays for a purchase.
 	/// </summary>
 	public static class GooglePlayStore
 	{
