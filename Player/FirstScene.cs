@@ -344,7 +344,8 @@ public static class FirstScene
 		map.gateControlPointsContainer = Child<Transform>(scrollView.gameObject, "GateControlPoints");
 		var levels = (IList)description["levels_set"];
 		for (int i = 1; i <= levels.Count; i++) Child<Transform>(map.levelControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 100 * i, 0);
-		for (int i = 1; i <= QuaravelConstants.WORLDS.Length; i++) Child<Transform>(map.gateControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 1600 * i, 0);
+		// Gate N leads into world N: it stands just below that world's first level.
+		for (int i = 1; i <= QuaravelConstants.WORLDS.Length; i++) Child<Transform>(map.gateControlPointsContainer.gameObject, i.ToString("000")).localPosition = new Vector3(0, 100 * QuaravelConstants.WORLDS[i - 1].firstLevel - 50, 0);
 		// The friends' faces, each at the level it has reached.
 		go.AddComponent<GameMap.SocialFacePilesManager>();
 		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);

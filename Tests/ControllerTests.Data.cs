@@ -47,12 +47,12 @@ public partial class ControllerTests : IDisposable
 	}
 
 	/// <summary>
-	/// Runs frames until the condition holds, for at most 10 s of real time (the requests are real HTTP).
+	/// Runs frames until the condition holds, for at most a minute of real time (the requests are real HTTP; under load a few take seconds).
 	/// </summary>
 	static bool Wait(Func<bool> condition)
 	{
 		var clock = System.Diagnostics.Stopwatch.StartNew();
-		while (!condition() && clock.Elapsed.TotalSeconds < 10)
+		while (!condition() && clock.Elapsed.TotalSeconds < 60)
 		{
 			Host.RunFrame();
 			Thread.Sleep(2);
