@@ -34,14 +34,20 @@ public partial class FlowTests
 					if (done()) break;
 					var move = moves.FirstOrDefault(prefer) ?? moves[0];
 					moves = null;
-					var view = stage.GetNodeView(move.node1);
-					view.SendMessage("OnPress", true);
-					stage.GetNodeView(move.node2).SendMessage("OnDragOver", view.gameObject);
+					Drag(stage, move.node1, move.node2);
 				}
 			});
 		} finally {
 			Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
 		}
+	}
+
+	/// <summary>The player presses the gem of one cell and drags it over the other's.</summary>
+	static void Drag(StageView stage, Node from, Node to)
+	{
+		var view = stage.GetNodeView(from);
+		view.SendMessage("OnPress", true);
+		stage.GetNodeView(to).SendMessage("OnDragOver", view.gameObject);
 	}
 
 	/// <summary>Runs the play; nothing logs an exception meanwhile.</summary>
@@ -144,9 +150,7 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => presentationEnded && moves != null));
 		Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
 		var stage = app.dataLibrary.sessionData.boardRunner.stageView;
-		var view = stage.GetNodeView(moves[0].node1);
-		view.SendMessage("OnPress", true);
-		stage.GetNodeView(moves[0].node2).SendMessage("OnDragOver", view.gameObject);
+		Drag(stage, moves[0].node1, moves[0].node2);
 		Assert.True(RunUntil(() => Querry<int>.Ask("getRemainingMoves") < Querry<int>.Ask("getMaxMoves") && !stage.GetTouchLocked()));
 		Quit();
 		Assert.Equal(lives - 1, userData.lives.GetValue());

@@ -75,9 +75,7 @@ public partial class FlowTests
 		var prism = stage.graph.nodes.Single(n => n.gem != null && n.gem.GetIsPrism());
 		var red = prism.neighbours.Where((n, i) => prism.matchLut[i] && n != null && n.gem != null && n.gem.type == "red").First();
 		WithoutExceptions(() => {
-			var view = stage.GetNodeView(prism);
-			view.SendMessage("OnPress", true);
-			stage.GetNodeView(red).SendMessage("OnDragOver", view.gameObject);
+			Drag(stage, prism, red);
 			Assert.True(Showed<GameResultPopup>());
 		});
 	}
@@ -141,9 +139,7 @@ public partial class FlowTests
 			// A match of three, away from the ice, fills it.
 			Assert.True(RunUntil(() => moves != null && !stage.GetTouchLocked()));
 			var move = moves.First(m => m.matches.All(match => match.match.Count == 3) && !OnIce(m));
-			var view = stage.GetNodeView(move.node1);
-			view.SendMessage("OnPress", true);
-			stage.GetNodeView(move.node2).SendMessage("OnDragOver", view.gameObject);
+			Drag(stage, move.node1, move.node2);
 			Assert.True(RunUntil(() => userData.gasTank.GetValue() == capacity && !stage.GetTouchLocked()));
 
 			// Pressed, it tilts; dragged until its anchor lies over a cell, then let go: it fires on that cell and the

@@ -94,7 +94,7 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => onMap));
 		Evt.Unregister("levelSelectorEnter", enter);
 		Assert.Equal(0, userData.gold.GetValue());
-		Assert.True(Tap<LevelInfoPopup>(17));
+		Assert.True(Tap(17));
 		Assert.Equal(17, (int)app.dataLibrary.sessionData.selectedLevel);
 	}
 

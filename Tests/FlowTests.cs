@@ -84,11 +84,11 @@ public partial class FlowTests : IDisposable
 		Assert.True(RunUntil(() => mainMenuActive));
 		Host.RunFrames(2);
 		Click(MainMenu().buttonPlay.transform);
-		return Tap<LevelInfoPopup>(level);
+		return Tap(level);
 	}
 
-	/// <summary>The player drags the map until the level's point lies in the middle of the view, then taps its item: the popup it opens.</summary>
-	T Tap<T>(int level) where T : Popup
+	/// <summary>The player drags the map until the level's point lies in the middle of the view, then taps its item: its info.</summary>
+	LevelInfoPopup Tap(int level)
 	{
 		var scroll = Map.mapViewManager.ScrollView;
 		scroll.onDragStarted();
@@ -98,7 +98,7 @@ public partial class FlowTests : IDisposable
 		GameMap.MapItemRunner item = null;
 		Assert.True(RunUntil(() => (item = UnityEngine.Object.FindObjectsOfType<GameMap.MapItemRunner>().FirstOrDefault(i => i.GetComponent<GameMap.MapItem>().levelNumber == level)) != null));
 		Click(item);
-		return Showed<T>();
+		return Showed<LevelInfoPopup>();
 	}
 
 	/// <summary>
@@ -251,9 +251,7 @@ public partial class FlowTests : IDisposable
 		Evt.Register(Bubble.Gem.onViewDestroyEvent, onViewDestroy);
 
 		// The player drags the first gem onto the second.
-		var view1 = stage.GetNodeView(move.node1);
-		view1.SendMessage("OnPress", true);
-		stage.GetNodeView(move.node2).SendMessage("OnDragOver", view1.gameObject);
+		Drag(stage, move.node1, move.node2);
 		Assert.True(RunUntil(() => board.GetScore() > score && !stage.GetTouchLocked()));
 		Evt.Unregister(Bubble.Gem.onViewDestroyEvent, onViewDestroy);
 		Assert.Empty(lined.Intersect(stage.graph.nodes.Select(n => n.gem)));
