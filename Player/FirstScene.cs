@@ -149,6 +149,18 @@ public static class FirstScene
 			gastank.progressIndicatorThreshold2 = 200;
 			Fill(gastank, 3);
 			gastank.anchor.localPosition = new Vector3(0, 60, 0);
+			// The boosters' buttons, each with the label of its count, and their tooltip with its message.
+			var tooltip = Child<Transform>(runner.gameObject, "uiBoostTooltip").gameObject;
+			runner.uiBoostTooltip = new[] { tooltip };
+			runner.uiBoostTooltipLabel = new[] { Child<UILabel>(tooltip, "message") };
+			Func<string, Bubble.UIBoostButton[]> boostButton = name => {
+				var button = Child<Bubble.UIBoostButton>(runner.gameObject, name);
+				button.countLabel = Child<UILabel>(button.gameObject, "count");
+				return new[] { button };
+			};
+			runner.uiBoostButtonsPin = boostButton("pin");
+			runner.uiBoostButtonsShuffle = boostButton("shuffle");
+			runner.uiBoostButtonsSwap = boostButton("changeOfHeart");
 		}).gameObject;
 		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description, icons);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
@@ -192,14 +204,17 @@ public static class FirstScene
 		add("generic_2_buttons", typeof(GenericPopupWithTwoButtons), null);
 		add("generic_2_buttons_without_hint", typeof(GenericPopupWithTwoButtons), null);
 		add("update_game_data", typeof(UpdateGameDataPopup), null);
-		// Its pre-boosters: each button names its booster and the session flag of its pick.
-		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup), p => ((CaldaDex.Popups.LevelInfoPopup)p).preBoostButtons = Array.ConvertAll(
-			new[] { "prism:prism", "blaster:lineAndBomb", "rocket:rocket", "moves:moves" }, names => {
+		// Its stars, and its pre-boosters: each button names its booster and the session flag of its pick.
+		add("level_info", typeof(CaldaDex.Popups.LevelInfoPopup), p => {
+			var info = (CaldaDex.Popups.LevelInfoPopup)p;
+			info.stars = Stars<CaldaDex.Popups.LevelInfoPopup.StarGraphics>(p.gameObject);
+			info.preBoostButtons = Array.ConvertAll(new[] { "prism:prism", "blaster:lineAndBomb", "rocket:rocket", "moves:moves" }, names => {
 				var button = Child<Quaravel.ComponentLib.UIPreBoostButton>(p.gameObject, "preboost " + names.Split(':')[0]);
 				button.boosterName = names.Split(':')[0];
 				button.selectedKey = names.Split(':')[1] + "-selected";
 				return button;
-			}));
+			});
+		});
 		add("gate", typeof(CaldaDex.Popups.GatePopup), null);
 		// Its demo of each booster's step: a prefab in the Resources folder it names, whose gems explode as the board's
 		// do; the change of heart's swapped gem plays its clip, the gas tank's demo has one cascade before the tank.
@@ -233,7 +248,7 @@ public static class FirstScene
 		});
 		// Its character's animation plays while it is up; the popup closes itself after it.
 		add("objectiveMessage", typeof(CaldaDex.Popups.ObjectiveMessage), p => ((CaldaDex.Popups.ObjectiveMessage)p).virko = new[] { Child<Animation>(p.gameObject, "virko").gameObject });
-		add("game_result", typeof(CaldaDex.Popups.GameResultPopup), null);
+		add("game_result", typeof(CaldaDex.Popups.GameResultPopup), p => ((CaldaDex.Popups.GameResultPopup)p).starsSet = Stars<CaldaDex.Popups.GameResultPopup.StarSet>(p.gameObject));
 		add("no_more_levels", typeof(CaldaDex.Popups.NoMoreLevelsPopup), null);
 		add("out_of_moves", typeof(CaldaDex.Popups.PurchaseMovesPopup), null);
 		add("purchase_lives", typeof(CaldaDex.Popups.PurchaseLivesPopup), null);
@@ -349,9 +364,20 @@ public static class FirstScene
 		// The friends' faces, each at the level it has reached.
 		go.AddComponent<GameMap.SocialFacePilesManager>();
 		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);
-		// A level's item keeps its stars under "Stars", which the level's unlock scales in.
-		foreach (var item in new[] { map.levelLockedPrefab, map.levelUnlockedPrefab, map.levelCompletedPrefab }) Child<Transform>(item, "Stars");
+		// An open level's item keeps its stars under "Stars", which the level's unlock scales in (a locked one shows none).
+		foreach (var item in new[] { map.levelUnlockedPrefab, map.levelCompletedPrefab })
+			item.GetComponent<GameMap.MapItem>().stars = Stars<GameMap.MapItem.StarInfo>(Child<Transform>(item, "Stars").gameObject);
 		return map;
+	}
+
+	/// <summary>A level's four stars (the fourth the perfect one, of crystal), each on an object of its own, their looks filled there.</summary>
+	static T[] Stars<T>(GameObject parent) where T : new()
+	{
+		return Array.ConvertAll(new int[4], i => {
+			var star = new T();
+			Fill(star, 1, Child<Transform>(parent, "star " + (i + 1)).gameObject);
+			return star;
+		});
 	}
 
 	static T Child<T>(GameObject parent, string name) where T : Component

@@ -96,15 +96,30 @@ public partial class FlowTests
 	}
 
 	[Fact]
-	public void Level2WonByBreakingItsIceGoesThroughTheFrenzyToTheResult()
+	public void Level2WonByBreakingItsIceGoesThroughTheFrenzyToTheResultAndShowsItsStars()
 	{
 		var userData = Reached(2);
 		PlayMoves(2, OnIce, Showing<GameResultPopup>);
 		var ice = app.dataLibrary.sessionData.boardRunner.stageView.graph.nodes.Select(n => n.GetChild<Ice>()).Where(i => i != null).ToList();
 		Assert.Equal(4, ice.Count(i => i.destroyed));
-		Click(Showed<GameResultPopup>().closeButton);
+		// The result lights as many of its four stars as the level gave (with the frenzy, all); the rest stay off.
+		int stars = app.dataLibrary.sessionData.currentCompletedLevelResult.stars;
+		Assert.True(stars > 0);
+		var result = Showed<GameResultPopup>();
+		Assert.True(RunUntil(() => result.starsSet.Take(stars).All(s => s.on.activeSelf && s.on.GetUI().alpha == 1)));
+		Assert.All(result.starsSet.Skip(stars), s => Assert.True(!s.on.activeSelf && s.off.activeSelf));
+		Click(result.closeButton);
 		Assert.True(RunUntil(() => !app.dataLibrary.sessionData.boardRunner));
 		Assert.Equal(3, userData.unlockedLevel.GetValue());
+		// The map's item of the level and its info show as many; the next level's item, none.
+		Assert.True(RunUntil(() => userData.animatedUnlockedLevel.GetValue() == 3));
+		var item = Map.GetComponentsInChildren<GameMap.MapItem>().First(i => i.levelNumber == 2);
+		Assert.Equal(stars, item.stars.Count(s => s.starOn.activeSelf));
+		Assert.All(Map.GetComponentsInChildren<GameMap.MapItem>().First(i => i.levelNumber == 3).stars, s => Assert.True(!s.starOn.activeSelf && s.starOff.activeSelf));
+		Click(item);
+		var info = Showed<LevelInfoPopup>();
+		Assert.Equal(stars, info.stars.Count(s => s.on.activeSelf && !s.off.activeSelf));
+		Assert.All(info.stars.Skip(stars), s => Assert.True(s.off.activeSelf));
 	}
 
 	[Fact]

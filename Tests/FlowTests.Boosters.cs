@@ -34,22 +34,35 @@ public partial class FlowTests
 		return stage;
 	}
 
+	static UILabel ScorePanelLabel(BoardRunner board) { return board.uiScoreCounters[0].transform.Find("debug_counter").GetComponent<UILabel>(); }
+
 	static Node AGem(StageView stage, int skip = 0)
 	{
 		return stage.graph.nodes.Where(n => n.gem != null && n.gem.baseGem && !n.spawner).Skip(skip).First();
 	}
 
 	[Fact]
-	public void ThePinTappedThenAGemTappedDestroysThatGem()
+	public void ThePinTappedThenAGemTappedDestroysThatGemAndItsButtonCountsOneLess()
 	{
+		Reached(4).boostShuffle.SetValue(3);
 		Gem gem = null;
-		var stage = Boosted(4, 3, user => user.boostPin, board => board.uiBoostButtonsPin, s => {
+		BoardRunner runner = null;
+		string score = null;
+		var stage = Boosted(4, 3, user => user.boostPin, board => (runner = board).uiBoostButtonsPin, s => {
 			Assert.Equal("pin", s.boost.BoosterName);
+			// Each booster's button reads the player's count of its own booster.
+			Assert.Equal("1", runner.uiBoostButtonsPin[0].countLabel.text);
+			Assert.Equal("3", runner.uiBoostButtonsShuffle[0].countLabel.text);
+			score = ScorePanelLabel(runner).text;
 			gem = AGem(s).gem;
 			Click(s.GetNodeView(gem.parent));
 		});
 		Assert.True(gem.destroyed);
 		Assert.DoesNotContain(gem, stage.graph.nodes.Select(n => n.gem));
+		// Used, the pin's button reads one less; the shuffle's and the score panel's labels are as they were.
+		Assert.Equal("0", runner.uiBoostButtonsPin[0].countLabel.text);
+		Assert.Equal("3", runner.uiBoostButtonsShuffle[0].countLabel.text);
+		Assert.Equal(score, ScorePanelLabel(runner).text);
 	}
 
 	/// <summary>Each cell of the board shows the view of the gem it holds.</summary>

@@ -20,10 +20,22 @@ namespace Bubble
 		private BoostController boost;
 		private bool active;
 
+		/// <summary>
+		/// Takes the booster and follows its count until the board's end releases it (onDestroy).
+		/// </summary>
 		public void Initialize(BoostController boost)
 		{
 			this.boost = boost;
+			Scalar scalar = boost.scalar;
+			scalar.onChange += OnCountChange;
+			onDestroy = () => scalar.onChange -= OnCountChange;
 			Deactivate();
+		}
+
+		private void OnCountChange(int previousValue, int newValue, int diff)
+		{
+			if (countLabel)
+				countLabel.text = newValue.ToString();
 		}
 
 		public void OnClick()
