@@ -15,18 +15,11 @@ public partial class FlowTests
 	[Fact]
 	public void TheConnectButtonOnTheAndroidPlayerEndsInTheSignInOfAClientThatIsNotInstalled()
 	{
-		Assert.True(RunUntil(() => mainMenuActive));
-		mainMenuActive = false;
-		Click(MainMenu().buttonConnectQuaravel.transform);
-		Click(Showed<QuaravelConnectPopup>().connectButton);
 		// The device's sign-in: the Quaravel client is not installed, so no one is signed in and the failure is told.
-		GenericPopupWithOneButton failed = null;
-		Assert.True(RunUntil(() => (failed = Showed<GenericPopupWithOneButton>()).titleLabel.text == "palring_connect_popup_fail.title".LocalizeNotForRendering()));
+		Connect("palring_connect_popup_fail");
 		Assert.IsType<AndroidAuthorization>(app.quaravelConnect.AuthorizationService);
 		Assert.False(app.quaravelConnect.IsClientInstalled);
 		Assert.False(app.quaravelConnect.IsAuthorized);
-		Click(failed.button1);
-		Assert.True(RunUntil(() => mainMenuActive));
 	}
 
 	[Fact]
@@ -113,6 +106,74 @@ public partial class FlowTests
 		// Bob's requests on the backend hold Alice's heart, once her controller has sent it.
 		string alice = "__fb__1001".PadRight(32, '_'), receiver = "__fb__1002".PadRight(32, '_');
 		Assert.True(RunUntil(() => Requests(receiver).Any(request => request.senderID == alice && request.giftID == 1)));
+	}
+
+	[Fact]
+	public void ALevelWonAfterTheQuaravelSignInReachesTheServiceOnTheWayBackToTheMap()
+	{
+		var quaravel = server.Get<Server.QuaravelService>();
+		quaravel.AddUser("alice", "secret", "Alice");
+		quaravel.AddUser("bob", "secret", "Bob");
+		try
+		{
+			// Alice, past level 1, signs in through the main menu, then wins level 2 by play.
+			Reached(2);
+			SignIn("alice");
+			PlayMoves(2, OnIce, Showing<GameResultPopup>);
+			int score = app.dataLibrary.sessionData.currentCompletedLevelResult.score;
+			Click(Showed<GameResultPopup>().closeButton);
+			// Back on the map, the service's boards hold her score of level 2 and her position: two levels completed.
+			Assert.True(RunUntil(() => app.dataLibrary.userData.animatedUnlockedLevel.GetValue() == 3 && app.dataLibrary.userData.UnlockedLevelSynchronized));
+			Assert.Equal(score, Board("level2").Single(e => e.User.Nickname == "Alice").Score);
+			Assert.Equal(2, Board("PlayerPosition").Single(e => e.User.Nickname == "Alice").Score);
+			app.quaravelConnect.Deauthorize();
+
+			// Bob, on a device of his own and signed in, reads it in level 2's info.
+			Host.DestroyAll();
+			mainMenuActive = false;
+			Install();
+			Reached(3);
+			SignIn("bob");
+			var board = Info(2).leaderboard.quaravelLeaderboard;
+			GameResultLeaderboardUser row = null;
+			Assert.True(RunUntil(() => (row = board.grid.GetComponentsInChildren<GameResultLeaderboardUser>().FirstOrDefault()) != null));
+			Assert.Equal("Alice " + score, row.userName.text + " " + row.score.text);
+		}
+		finally
+		{
+			app.quaravelConnect.Deauthorize();
+		}
+	}
+
+	/// <summary>The player signs in to Quaravel with a password through the main menu's connect.</summary>
+	void SignIn(string login)
+	{
+		var passwordSignIn = new PasswordAuthorization(HostConfiguration.ProductionHost, app.quaravelConnect.ClientId);
+		passwordSignIn.SetCredentials(login, "secret");
+		app.quaravelConnect.AuthorizationService = passwordSignIn;
+		Connect("palring_connect_popup_success");
+	}
+
+	/// <summary>The main menu's Quaravel connect, its popup's connect, then the button of the popup that tells the end (of that key), back to the menu.</summary>
+	void Connect(string told)
+	{
+		Assert.True(RunUntil(() => mainMenuActive));
+		mainMenuActive = false;
+		Click(MainMenu().buttonConnectQuaravel.transform);
+		Click(Showed<QuaravelConnectPopup>().connectButton);
+		GenericPopupWithOneButton popup = null;
+		Assert.True(RunUntil(() => (popup = Showed<GenericPopupWithOneButton>()).titleLabel.text == (told + ".title").LocalizeNotForRendering()));
+		Click(popup.button1);
+		Assert.True(RunUntil(() => mainMenuActive));
+	}
+
+	/// <summary>A board of the service as the game reads it.</summary>
+	List<LeaderboardEntry> Board(string id)
+	{
+		List<LeaderboardEntry> entries = null;
+		app.quaravelHelpers.GetLeaderboardScores(id, LeaderboardViewType.Alltime, 0, 10, list => entries = list);
+		Assert.True(RunUntil(() => entries != null));
+		return entries;
 	}
 
 	/// <summary>The user's requests, as the game's backend answers them.</summary>

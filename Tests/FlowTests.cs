@@ -17,7 +17,7 @@ using Xunit;
 public partial class FlowTests : IDisposable
 {
 	readonly StandInServer server = new StandInServer();
-	readonly ApplicationManager app;
+	ApplicationManager app;
 	bool mainMenuActive, presentationEnded;
 
 	public FlowTests()
@@ -26,15 +26,23 @@ public partial class FlowTests : IDisposable
 		Host.DestroyAll();
 		// The store sells what the first scene's Serve lists (the game's gold pack); no test here pays for it.
 		Prime31.GooglePlayStore.Clear();
-		// Each test starts as a new install: no saved player, no downloaded game data (the game log stays).
-		PlayerPrefs.DeleteAll();
-		foreach (var file in Directory.GetFiles(TestWorld.DataPath, "*", SearchOption.AllDirectories))
-			if (!Path.GetFileName(file).StartsWith("game_log", StringComparison.Ordinal)) File.Delete(file);
 		server.Start(0);
 		FirstScene.Serve(server);
 		System.Environment.SetEnvironmentVariable("GAME_SERVER_URL", server.Url);
 		Evt.Register("flowMainMenuActive", OnMainMenuActive);
 		Evt.Register("presentationEnds", OnPresentationEnds);
+		Install();
+	}
+
+	/// <summary>
+	/// Each test starts as a new install: no saved player, no downloaded game data (the game log stays); the first
+	/// scene loaded.
+	/// </summary>
+	void Install()
+	{
+		PlayerPrefs.DeleteAll();
+		foreach (var file in Directory.GetFiles(TestWorld.DataPath, "*", SearchOption.AllDirectories))
+			if (!Path.GetFileName(file).StartsWith("game_log", StringComparison.Ordinal)) File.Delete(file);
 		app = FirstScene.Load();
 	}
 
@@ -210,7 +218,7 @@ public partial class FlowTests : IDisposable
 	}
 
 	[Fact]
-	public void OutOfMovesBuyingMovesWithTheBillingStandInFailsAndChangesNothing()
+	public void OutOfMovesBuyingGoldFailsUnpaidAndOncePaidGivesItToAPlayerNotSignedIn()
 	{
 		Play(1);
 		var userData = app.dataLibrary.userData;
@@ -221,14 +229,24 @@ public partial class FlowTests : IDisposable
 
 		// Not enough gold: the shop, where the gold pack goes to the store, which refuses it.
 		var shop = Showed<ShopPopup>();
-		bool failed = false;
+		bool failed = false, paid = false;
 		shop.onPurchaseFail += p => failed = true;
 		var gold = Array.Find(shop.GetComponentsInChildren<ShopPopupItem>(), item => item.shopItem.data.packId == "gold_small");
+		string sku = gold.shopItem.data.resourceId;
 		Click(gold.buyButton);
 		Assert.True(RunUntil(() => failed));
 		Assert.True(Showed<PurchaseMovesPopup>());
 		Assert.Equal(0, userData.gold.GetValue());
 		Assert.Equal(0, (int)app.dataLibrary.sessionData.additionalMoves);
+
+		// Paid at the store, the receipt is verified by the service although nobody is signed in to it: the pack's gold.
+		Assert.False(app.quaravelConnect.IsAuthorized);
+		server.Get<Server.QuaravelService>().ConfirmedReceipts.Add(Prime31.GooglePlayStore.Pay(sku));
+		userData.gold.onChange += (previous, value, diff) => paid |= diff == 100;
+		Click(Showed<PurchaseMovesPopup>().purchaseButton);
+		shop = Showed<ShopPopup>();
+		Click(Array.Find(shop.GetComponentsInChildren<ShopPopupItem>(), item => item.shopItem.data.packId == "gold_small").buyButton);
+		Assert.True(RunUntil(() => paid));
 	}
 
 	[Fact]

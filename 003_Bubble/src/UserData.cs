@@ -106,6 +106,8 @@ public class UserData
 		gold = AddScalar("gold", isNew ? gameData.GoldInitialValue : 0);
 		goldenTickets = AddScalar("goldenTickets", 0);
 		unlockedLevel = AddScalar("unlockedLevel", 1, 1);
+		// A level reached is progress the service has not had yet.
+		unlockedLevel.onChange += (previousValue, newValue, diff) => { if (diff > 0) UnlockedLevelSynchronized = false; };
 		animatedUnlockedLevel = AddScalar("animatedUnlockedLevel", 1, 1);
 		unlockedGate = AddScalar("unlockedGate", 1, 1);
 		lastPlayedLevel = AddScalar("lastPlayedLevel", 0);
@@ -227,6 +229,8 @@ public class UserData
 		GetLevelStats(levelNumber, out completed, out oldScore, out oldStars);
 		goldenGemCollected |= GetGoldenGemWasCollected(levelNumber);
 		GetSection(KEY_LEVELS)[LevelKey(levelNumber)] = new List<object> { Math.Max(score, oldScore), Math.Max(stars, oldStars), goldenGemCollected };
+		if (!completed || score > oldScore || stars > oldStars)
+			UnlockedLevelSynchronized = false;
 	}
 
 	public bool GetGoldenGemWasCollected(int levelNumber)
@@ -262,6 +266,9 @@ public class UserData
 		SetAnimatedLevelStats(levelNumber, Math.Max(score, oldScore), Math.Max(stars, oldStars), false);
 	}
 
+	/// <summary>
+	/// The player's levels and position were sent to the service since they last changed.
+	/// </summary>
 	public bool UnlockedLevelSynchronized
 	{
 		get { return DataUtils.SafeGetBoolean(record, KEY_LEVEL_SYNCHRONIZED); }

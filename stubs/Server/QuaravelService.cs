@@ -96,6 +96,8 @@ namespace Server
 			}
 			Match m;
 			if ((m = Regex.Match(x.Path, @"^resource/subscriber/avatar/(\d+)$")).Success) Avatar(x, Find(m.Groups[1].Value, null));
+			// A receipt's check needs no user (the SDK sends it for a player not signed in); its processing credits the signed-in one.
+			else if ((m = Regex.Match(x.Path, @"^v2/resource/payment/(google|apple)/verify$")).Success) CheckReceipt(x, user, JsonNode.Parse(x.Body), m.Groups[1].Value == "google", false);
 			else if (user == null) x.Answer(401, "{\"error\":\"not authorized\"}");
 			else Route(x, user);
 			if (signed) Sign(x, key, tokenString);
@@ -134,7 +136,7 @@ namespace Server
 			else if (x.Path == "v2/resource/leaderboard/ranks") Ok(x, Entries(leaderboards.Values.SelectMany(b => b.Where(s => s.UserId == user.Id))));
 			else if (x.Path == "v2/resource/leaderboard") SubmitScores(x, user, body["scores"].AsObject());
 			else if ((m = Regex.Match(x.Path, @"^v2/resource/leaderboard/([^/]+)$")).Success) Ok(x, Entries(Board(m.Groups[1].Value, user, x.Param("view")).Skip(int.Parse(x.Param("start") ?? "0")).Take(int.Parse(x.Param("limit") ?? "100"))));
-			else if ((m = Regex.Match(x.Path, @"^v2/resource/payment/(google|apple)(/verify)?$")).Success) CheckReceipt(x, user, body, m.Groups[1].Value == "google", m.Groups[2].Value == "");
+			else if ((m = Regex.Match(x.Path, @"^v2/resource/payment/(google|apple)$")).Success) CheckReceipt(x, user, body, m.Groups[1].Value == "google", true);
 			else x.Answer(404, "{}");
 		}
 

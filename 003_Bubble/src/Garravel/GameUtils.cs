@@ -94,6 +94,7 @@ namespace Garravel
 			UserData userData = app.dataLibrary.userData;
 			if (levelsToSynchronize.Count == 0 && !first)
 			{
+				userData.UnlockedLevelSynchronized = true;
 				EndSynchronization(true);
 				return;
 			}
