@@ -24,7 +24,7 @@ public partial class FlowTests : IDisposable
 	{
 		TestWorld.Init();
 		Host.DestroyAll();
-		// The store sells what the first scene's Serve lists (the game's gold pack); no test here pays for it.
+		// The store sells what the first scene's Serve lists (the game's gold pack), unpaid unless a test pays for it.
 		Prime31.GooglePlayStore.Clear();
 		server.Start(0);
 		FirstScene.Serve(server);
