@@ -121,11 +121,17 @@ public static class FirstScene
 			// The gems' camera and the stage's UI, which the board's effects move gems between.
 			var gemsCamera = Child<Camera>(runner.gameObject, Bubble.GameplayHelpers.gemsCameraName);
 			Child<Transform>(runner.gameObject, Bubble.GameplayHelpers.stageUIName);
-			// The score panel finds its debug counter by name.
+			// The score panel: the label of its score, and its debug counter, which it finds by name (and hides).
 			var score = Child<Bubble.Extensions.UIScoreCounter>(runner.gameObject, "ScoreCounter");
 			Child<UILabel>(score.gameObject, "debug_counter");
+			score.label = score.valueLabel = Child<UILabel>(score.gameObject, "score");
 			runner.uiScoreCounters = new[] { score };
 			foreach (var c in score.GetComponentsInChildren<Component>(true)) Fill(c, 3);
+			// The moves counter, with the label of the moves left.
+			var moves = Child<Bubble.Extensions.UIMovesCounter>(runner.gameObject, "MovesCounter");
+			moves.label = Child<UILabel>(moves.gameObject, "label");
+			runner.uiMovesCounters = new[] { moves };
+			Fill(moves, 3);
 			// The objectives' panel: a row of one to four icons, each with its count and checkmark, and the board's
 			// particles that fly to each.
 			var goals = Child<Bubble.Extensions.UIGameModes>(runner.gameObject, "GameModes");
@@ -161,6 +167,8 @@ public static class FirstScene
 			runner.uiBoostButtonsPin = boostButton("pin");
 			runner.uiBoostButtonsShuffle = boostButton("shuffle");
 			runner.uiBoostButtonsSwap = boostButton("changeOfHeart");
+			// They fade out while a booster is armed, its tooltip in their place.
+			runner.uiBoostButtons = new[] { runner.uiBoostButtonsPin, runner.uiBoostButtonsShuffle, runner.uiBoostButtonsSwap }.Select(b => b[0].gameObject).ToArray();
 		}).gameObject;
 		go.GetComponent<Garravel.PopupFactory>().popupPrefabs = Popups(description, icons);
 		foreach (var c in go.GetComponents<Component>()) Fill(c, 0);
@@ -373,9 +381,9 @@ public static class FirstScene
 	/// <summary>A level's four stars (the fourth the perfect one, of crystal), each on an object of its own, their looks filled there.</summary>
 	static T[] Stars<T>(GameObject parent) where T : new()
 	{
-		return Array.ConvertAll(new int[4], i => {
+		return Array.ConvertAll(new[] { 1, 2, 3, 4 }, i => {
 			var star = new T();
-			Fill(star, 1, Child<Transform>(parent, "star " + (i + 1)).gameObject);
+			Fill(star, 1, Child<Transform>(parent, "star " + i).gameObject);
 			return star;
 		});
 	}

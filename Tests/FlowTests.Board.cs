@@ -164,9 +164,15 @@ public partial class FlowTests
 		Click(result.retryButton[0]);
 		Assert.True(RunUntil(() => presentationEnded && moves != null));
 		Evt.Unregister(MovesDetector.onMovesDetectEvent, onMoves);
-		var stage = app.dataLibrary.sessionData.boardRunner.stageView;
-		Drag(stage, moves[0].node1, moves[0].node2);
-		Assert.True(RunUntil(() => Querry<int>.Ask("getRemainingMoves") < Querry<int>.Ask("getMaxMoves") && !stage.GetTouchLocked()));
+		var runner = app.dataLibrary.sessionData.boardRunner;
+		Drag(runner.stageView, moves[0].node1, moves[0].node2);
+		Assert.True(RunUntil(() => Querry<int>.Ask("getRemainingMoves") < Querry<int>.Ask("getMaxMoves") && !runner.stageView.GetTouchLocked()));
+		// The board shows the moves left and the score, each on a label of its own.
+		var movesLabel = runner.uiMovesCounters[0].label;
+		var scoreLabel = runner.uiScoreCounters[0].label;
+		Assert.NotSame(movesLabel, scoreLabel);
+		Assert.True(RunUntil(() => movesLabel.text == Querry<int>.Ask("getRemainingMoves").ToString() && scoreLabel.text == runner.GetScore().ToString()));
+		Assert.True(movesLabel.gameObject.activeInHierarchy && scoreLabel.gameObject.activeInHierarchy);
 		Quit();
 		Assert.Equal(lives - 1, userData.lives.GetValue());
 	}

@@ -53,6 +53,8 @@ public partial class FlowTests
 			// Each booster's button reads the player's count of its own booster.
 			Assert.Equal("1", runner.uiBoostButtonsPin[0].countLabel.text);
 			Assert.Equal("3", runner.uiBoostButtonsShuffle[0].countLabel.text);
+			// Armed, the boosters' buttons fade out, its tooltip in their place.
+			Assert.True(RunUntil(() => runner.uiBoostButtonsPin[0].gameObject.GetUIAlpha() == 0 && runner.uiBoostButtonsShuffle[0].gameObject.GetUIAlpha() == 0));
 			score = ScorePanelLabel(runner).text;
 			gem = AGem(s).gem;
 			Click(s.GetNodeView(gem.parent));
