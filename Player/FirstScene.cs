@@ -132,6 +132,11 @@ public static class FirstScene
 			moves.label = Child<UILabel>(moves.gameObject, "label");
 			runner.uiMovesCounters = new[] { moves };
 			Fill(moves, 3);
+			// The combo caption over the board: its label, with the text's colours on the same object.
+			runner.comboTextAnimator = Child<Bubble.Extensions.ComboTextAnimator>(runner.gameObject, "ComboText");
+			runner.comboTextAnimator.comboText = Child<UIComboText>(runner.comboTextAnimator.gameObject, "label");
+			runner.comboTextAnimator.comboLabel = runner.comboTextAnimator.comboText.GetComponent<UILabel>();
+			Fill(runner.comboTextAnimator, 3);
 			// The objectives' panel: a row of one to four icons, each with its count and checkmark, and the board's
 			// particles that fly to each.
 			var goals = Child<Bubble.Extensions.UIGameModes>(runner.gameObject, "GameModes");
@@ -151,6 +156,7 @@ public static class FirstScene
 			gastank.stage = stageView;
 			gastank.cameraGems = gemsCamera;
 			gastank.topSprite = Child<UISprite>(gastank.gameObject, "top");
+			gastank.progress = Child<UISprite>(gastank.gameObject, "progress");
 			gastank.progressIndicatorThreshold1 = 150;
 			gastank.progressIndicatorThreshold2 = 200;
 			Fill(gastank, 3);
@@ -159,6 +165,7 @@ public static class FirstScene
 			var tooltip = Child<Transform>(runner.gameObject, "uiBoostTooltip").gameObject;
 			runner.uiBoostTooltip = new[] { tooltip };
 			runner.uiBoostTooltipLabel = new[] { Child<UILabel>(tooltip, "message") };
+			runner.uiBoostTooltipIcon = new[] { Child<UISprite>(tooltip, "icon") };
 			Func<string, Bubble.UIBoostButton[]> boostButton = name => {
 				var button = Child<Bubble.UIBoostButton>(runner.gameObject, name);
 				button.countLabel = Child<UILabel>(button.gameObject, "count");
@@ -245,11 +252,16 @@ public static class FirstScene
 				if (gastank) {
 					gastank.cascades = new[] { new CaldaDex.Popups.StepGastankAnimation.DestroyAndRefillPair() };
 					Fill(gastank.cascades[0], 3, gastank.gameObject);
-					gastank.uiGastank.topSprite = Child<UISprite>(gastank.uiGastank.gameObject, "top");
 				}
 				foreach (var gem in step.GetComponentsInChildren<Bubble.GemView>(true)) {
 					gem.animStandard = gem.gameObject.AddComponent<Bubble.GemBasicExplosion>();
 					Fill(gem.animStandard, 2);
+				}
+				// The demo's tank, with its top and its gauge, and the demo's flash (after the gems' explosions, which make their own sprites).
+				if (gastank) {
+					gastank.uiGastank.topSprite = Child<UISprite>(gastank.uiGastank.gameObject, "top");
+					gastank.uiGastank.progress = Child<UISprite>(gastank.uiGastank.gameObject, "progress");
+					gastank.flashes = new UIWidget[] { Child<UISprite>(gastank.gameObject, "flash") };
 				}
 				Resources.Keep(tutorial.animationPrefabsPath + demo.Key, step.gameObject);
 			}
@@ -372,6 +384,8 @@ public static class FirstScene
 		// The friends' faces, each at the level it has reached.
 		go.AddComponent<GameMap.SocialFacePilesManager>();
 		foreach (var c in map.GetComponentsInChildren<Component>(true)) Fill(c, 3);
+		// The notification of the worlds being downloaded shows their progress on a bar of its own.
+		map.loadingWorldsProgress = Child<UISprite>(map.loadingWorldsContainer, "progress");
 		// An open level's item keeps its stars under "Stars", which the level's unlock scales in (a locked one shows none).
 		foreach (var item in new[] { map.levelUnlockedPrefab, map.levelCompletedPrefab })
 			item.GetComponent<GameMap.MapItem>().stars = Stars<GameMap.MapItem.StarInfo>(Child<Transform>(item, "Stars").gameObject);

@@ -48,6 +48,9 @@ public partial class FlowTests
 		Gem gem = null;
 		BoardRunner runner = null;
 		string score = null;
+		int combo = 0;
+		EvtDelegate<int> onCombo = c => { if (c >= 3) combo = c; };
+		Evt.Register(ScoreCounter.onFinishEvent, onCombo);
 		var stage = Boosted(4, 3, user => user.boostPin, board => (runner = board).uiBoostButtonsPin, s => {
 			Assert.Equal("pin", s.boost.BoosterName);
 			// Each booster's button reads the player's count of its own booster.
@@ -56,7 +59,10 @@ public partial class FlowTests
 			// Armed, the boosters' buttons fade out, its tooltip in their place.
 			Assert.True(RunUntil(() => runner.uiBoostButtonsPin[0].gameObject.GetUIAlpha() == 0 && runner.uiBoostButtonsShuffle[0].gameObject.GetUIAlpha() == 0));
 			score = ScorePanelLabel(runner).text;
-			gem = AGem(s).gem;
+			// Its tooltip shows the pin's icon on a sprite of its own: the objective's icon keeps its gem.
+			Assert.Equal("gem_red", runner.GetComponentInChildren<UIGameModes>().iconVariants[0].icons[0].spriteName);
+			// The blue gem at (2, 1): what falls in its place sets off a chain of five matches.
+			gem = s.graph.nodes.Single(n => n.position.x == 2 && n.position.y == 1).gem;
 			Click(s.GetNodeView(gem.parent));
 		});
 		Assert.True(gem.destroyed);
@@ -65,6 +71,12 @@ public partial class FlowTests
 		Assert.Equal("0", runner.uiBoostButtonsPin[0].countLabel.text);
 		Assert.Equal("3", runner.uiBoostButtonsShuffle[0].countLabel.text);
 		Assert.Equal(score, ScorePanelLabel(runner).text);
+		// The blast's combo shows its caption on a label of its own.
+		Evt.Unregister(ScoreCounter.onFinishEvent, onCombo);
+		var caption = runner.comboTextAnimator.comboLabel;
+		Assert.True(caption.gameObject.activeInHierarchy);
+		Assert.Equal((string)("combo_text." + Math.Min(combo, 7)).Localize(), caption.text);
+		Assert.NotSame(ScorePanelLabel(runner), caption);
 	}
 
 	/// <summary>Each cell of the board shows the view of the gem it holds.</summary>
@@ -151,11 +163,14 @@ public partial class FlowTests
 		var tank = board.GetComponentInChildren<UIGastank>();
 		List<Gem> gems = null;
 		WithoutExceptions(() => {
-			// A match of three, away from the ice, fills it.
+			// A match of three, away from the ice, fills it: its gauge grows to its full width.
 			Assert.True(RunUntil(() => moves != null && !stage.GetTouchLocked()));
+			int gauge = tank.progress.width;
 			var move = moves.First(m => m.matches.All(match => match.match.Count == 3) && !OnIce(m));
 			Drag(stage, move.node1, move.node2);
 			Assert.True(RunUntil(() => userData.gasTank.GetValue() == capacity && !stage.GetTouchLocked()));
+			Assert.True(RunUntil(() => tank.progress.width == (int)tank.progressIndicatorThreshold2));
+			Assert.True(gauge < tank.progress.width && tank.progress.gameObject.activeInHierarchy && tank.progress.transform.parent == tank.transform);
 
 			// Pressed, it tilts; dragged until its anchor lies over a cell, then let go: it fires on that cell and the
 			// four beside it.
