@@ -257,10 +257,12 @@ public static class FirstScene
 					gem.animStandard = gem.gameObject.AddComponent<Bubble.GemBasicExplosion>();
 					Fill(gem.animStandard, 2);
 				}
-				// The demo's tank, with its top and its gauge, and the demo's flash (after the gems' explosions, which make their own sprites).
+				// The demo's tank, with its top and its gauge (as wide as the board's), and the demo's flash (after the gems' explosions, which make their own sprites).
 				if (gastank) {
 					gastank.uiGastank.topSprite = Child<UISprite>(gastank.uiGastank.gameObject, "top");
 					gastank.uiGastank.progress = Child<UISprite>(gastank.uiGastank.gameObject, "progress");
+					gastank.uiGastank.progressIndicatorThreshold1 = 150;
+					gastank.uiGastank.progressIndicatorThreshold2 = 200;
 					gastank.flashes = new UIWidget[] { Child<UISprite>(gastank.gameObject, "flash") };
 				}
 				Resources.Keep(tutorial.animationPrefabsPath + demo.Key, step.gameObject);
