@@ -161,7 +161,7 @@ public static class FirstScene
 			gastank.progressIndicatorThreshold2 = 200;
 			Fill(gastank, 3);
 			gastank.anchor.localPosition = new Vector3(0, 60, 0);
-			// The boosters' buttons, each with the label of its count, and their tooltip with its message.
+			// The boosters' buttons, each with the label of its count, and their tooltip with its message and icon.
 			var tooltip = Child<Transform>(runner.gameObject, "uiBoostTooltip").gameObject;
 			runner.uiBoostTooltip = new[] { tooltip };
 			runner.uiBoostTooltipLabel = new[] { Child<UILabel>(tooltip, "message") };
