@@ -241,6 +241,7 @@ namespace Garravel
 		private static void Save(bool sync)
 		{
 			bool isThreadDone = false;
+			Thread runningThread = null;
 			lock(threadLog)
 			{
 				for (int i = 0, count = log.Count; i < count; i++)
@@ -250,14 +251,15 @@ namespace Garravel
 				
 				// A set saveThread means a writer is already running and will drain threadLog
 				// itself.
-				isThreadDone = saveThread != null;
+				runningThread = saveThread;
+				isThreadDone = runningThread != null;
 			}
 			
 			if (sync)
 			{
 				// Joins the running writer first so entries are written in order.
 				if (isThreadDone)
-					saveThread.Join();
+					runningThread.Join();
 				
 				if (threadLog.Count > 0)
 					SaveWorker();
