@@ -165,7 +165,14 @@ namespace Garravel
 				// The app's own folder on the shared storage. It is created here and kept only if
 				// it exists after creation.
 				defaultExternalStorageEnvironmentPath = Path.Combine(defaultExternalStorageEnvironmentPath, string.Format("Android/data/{0}/files", bundleId));
-				IOUtils.CreateDirectory(defaultExternalStorageEnvironmentPath);
+				try
+				{
+					IOUtils.CreateDirectory(defaultExternalStorageEnvironmentPath);
+				}
+				catch (Exception exception)
+				{
+					Debug.LogException(exception);
+				}
 
 				if (!Directory.Exists(defaultExternalStorageEnvironmentPath))
 				{
