@@ -29,6 +29,13 @@ public class GarravelUtilitiesTests
 		Host.RunFor(2f);
 		Assert.Equal(2, count);
 		Assert.Equal(count, times.Count);
+
+		// Everything unscheduled by a task's own call: the repeating task stops as well.
+		times.Clear();
+		Scheduler.Instance.Schedule(task, 0.5f, Scheduler.REPEATS_INFINITELY);
+		Scheduler.Instance.Schedule(Scheduler.Instance.UnscheduleAll, 0.7f);
+		Host.RunFor(2f);
+		Assert.Single(times);
 	}
 
 	[Fact]

@@ -500,8 +500,8 @@ namespace Garravel {
         /// Unschedule all methods which was scheduled. 
         /// </summary>
         public void UnscheduleAll() {
-            // During Update, only pending tasks are freed. Tasks already in the running list keep
-            // their actions and will continue to fire.
+            // During Update, pending tasks are freed and tasks already in the running list are
+            // only marked by nulling action, so Update returns them to the pool.
             if (isUpdated) {
                 for (int i = 0, count = tasksToAdd.Count; i < count; i++) {
                     var task = tasksToAdd[i];
@@ -511,6 +511,10 @@ namespace Garravel {
                 }
 
                 tasksToAdd.Clear();
+
+                for (int i = 0, count = tasks.Count; i < count; i++) {
+                    tasks[i].action = null;
+                }
             }
             else {
                 for (int i = 0, count = tasks.Count; i < count; i++) {
