@@ -319,16 +319,17 @@ public class AchievementsController
         {
             foreach (DictionaryEntry progressiveAchievement in progressiveUniqueElementsData)
             {
-                var list = progressiveAchievement.Value as IList;
+                var list = progressiveAchievement.Value as IEnumerable;
                 // Empty key lists are skipped and leave no entry.
-                if (list != null && list.Count > 0)
+                if (list != null)
                 {
                     var set = new HashSet<string>();
                     foreach (var item in list)
                     {
                         set.Add(DataUtils.SafeToString(item));
                     }
-                    progressiveAchievementsUniqueElements[DataUtils.SafeToInt(progressiveAchievement.Key)] = set;
+                    if (set.Count > 0)
+                        progressiveAchievementsUniqueElements[DataUtils.SafeToInt(progressiveAchievement.Key)] = set;
                 }
             }
         }
