@@ -294,9 +294,9 @@ namespace ApplicationFlowStates
 				int friendsAmount = (int)req.friendsAmount;
 				int playingFriends = ApplicationManager.instance.quaravelHelpers.FriendsPlaying.Count;
 
-				// The count must be strictly greater than the requirement. With friendsAmount 3,
-				// four playing friends unlock the gate and three do not.
-				if(playingFriends > friendsAmount)
+				// The count must be at least the requirement. With friendsAmount 3,
+				// three playing friends unlock the gate and two do not.
+				if(playingFriends >= friendsAmount)
 				{
 					UnlockGate(req);
 				}
