@@ -130,6 +130,10 @@ public sealed class AppsFlyerTracker : MetricsBroker.iTracker, MetricsBroker.iTr
 					transactionInfo.Remove( transaction.Value.Key );
 				};
 			}
+			else {
+				// No validated receipt is left for this purchase; as in DeltaDNATracker, it is not reported.
+				return;
+			}
 
 			string revenue = productPurchased.priceNumber.ToString();
 			string currency = DeltaDNAMetricsParameters.ValidateRealCurrencyType( productPurchased.priceCurrency );
