@@ -667,7 +667,7 @@ public class AskForGiftPopup : Match3Popup
             else
             {
                 var gridWidth = items.Count * grid.cellWidth;
-                offsetPosition += addPosition - new Vector3(0f, gridWidth * 0.5f, 3f);
+                offsetPosition += addPosition - new Vector3(gridWidth * 0.5f, 0f, 0f);
             }
         }
 
