@@ -12,8 +12,11 @@ namespace Bubble
 		public ParticleSystem shootParticles;
 		public ParticleSystem hitParticles;
 
+		private int startCount;
+
 		public void StartBullet()
 		{
+			startCount++;
 			gameObject.SetActive(true);
 
 			foreach(var sprite in sprites)
@@ -35,11 +38,13 @@ namespace Bubble
 			if(loopedParticles)loopedParticles.Stop();
 			if(hit && hitParticles)hitParticles.Play();
 
+			var stopCount = startCount;
+
 			// The object stays active for a second so hit particles can finish; the check skips a
-			// destroyed bullet.
+			// destroyed or restarted bullet.
 			Garravel.Delayed.Call(1, ()=>
 			{
-				if(this)gameObject.SetActive(false);
+				if(this && startCount == stopCount)gameObject.SetActive(false);
 			});
 		}
 	}
