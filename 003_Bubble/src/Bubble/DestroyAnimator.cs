@@ -425,6 +425,7 @@ namespace Bubble
                                 for (int i = gemView.additionalDestroyAnimations; gem.destroyRequests.Count > 0 && i > 0; --i)
                                 {
                                     break2 = true;
+                                    --gemView.additionalDestroyAnimations;
                                     request = gem.destroyRequests.PopFirst();
                                 }
                             }
