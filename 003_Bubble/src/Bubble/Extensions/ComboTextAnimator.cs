@@ -94,7 +94,10 @@ namespace Bubble.Extensions
         {
           // Returns before any counter change, so a skipped combo leaves stageView.anim balanced.
           if (combo < 3)
+          {
+            this.PopAndPlayNext();
             return;
+          }
           // Combos above 7 reuse the last table entry; combo 12 uses index 7.
           int index = UnityEngine.Mathf.Min(combo, this.emitCount.Length - 1);
           LocalisedValueData localizedString = LocalisationStringExtensions.Localize(prefix + index.ToString());
@@ -102,7 +105,10 @@ namespace Bubble.Extensions
           // A result still containing the key prefix counts as a missing translation and shows
           // nothing.
           if (string.IsNullOrEmpty(text) || text.Contains(prefix))
+          {
+            this.PopAndPlayNext();
             return;
+          }
           ++this.stageView.anim;
           // A running caption is aborted first; its onAbort already lowers stageView.anim for its
           // own increment.
