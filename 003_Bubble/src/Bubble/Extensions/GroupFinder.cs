@@ -264,16 +264,17 @@ namespace Bubble.Extensions
                                 List<Node> nodeGroup = groups[node];
                                 List<Node> candidateGroup = groups[candidate];
                                 // Two separate groups meet here: the candidate group's nodes are
-                                // moved into the node group; only the candidate's entry is
-                                // repointed, and other members of the old candidate group still
-                                // map to the old list.
+                                // moved into the node group, and every member of the old candidate
+                                // group is repointed to the node group.
                                 if (nodeGroup != candidateGroup)
                                 {
 									for (int i = 0; i < nodeGroup.Count; i++) {
 										candidateGroup.Remove (nodeGroup [i]);
 									}
                                     nodeGroup.AddRange(candidateGroup);
-                                    groups[candidate] = nodeGroup;
+                                    for (int i = 0; i < candidateGroup.Count; i++) {
+                                        groups[candidateGroup[i]] = nodeGroup;
+                                    }
                                 }
                             }
                             else
