@@ -238,7 +238,7 @@ namespace Bubble.Extensions {
 		int CompareMoves(Move a, Move b) {
 			// Ranking order: a move that spawns a special gem wins, then a swap of two plain
 			// specials, then the larger spawning match, then the higher average row, then a
-			// swapSpecial source, then the larger match, and finally a random pick.
+			// swapSpecial source, then the larger match; if still tied, the moves compare equal.
 			if(a == b) return 0;
 			
 			Match match1 = null, match2 = null;
@@ -256,7 +256,9 @@ namespace Bubble.Extensions {
 			if(match2 == null) return -1;
 			
 			// The result is decided by id, so two matches with equal ids count as a win for a.
-			return GetBetterMatch(match1, match2, a, b).id == match1.id ? -1 : 1;
+			Match better = GetBetterMatch(match1, match2, a, b);
+			if(better.id != GetBetterMatch(match2, match1, b, a).id) return 0;
+			return better.id == match1.id ? -1 : 1;
 		}
 		/// <summary>
 		/// Compares the two matches.
@@ -359,8 +361,8 @@ namespace Bubble.Extensions {
 			if(match1.match.Count > match2.match.Count) return match1;
 			else if(match2.match.Count > match1.match.Count) return match2;
 			
-			//If matches are equal - return randomly
-			return stage.stage.graph.random.randomRange(0, 2) == 0 ? match1 : match2; 
+			//If matches are equal - return the first
+			return match1; 
 		}
 
 		void ResetActions() {
