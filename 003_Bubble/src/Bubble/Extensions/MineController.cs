@@ -96,6 +96,7 @@ namespace Bubble.Extensions
                     foreach (Gem gem in toRemove)
                     {
                         obstacles.Remove(gem);
+                        currentAmountOfMines--;
                     }
                     toRemove.Clear();
                     // The maximum is sent after pruning, so it can be lower than minesAtStart.
@@ -313,6 +314,11 @@ namespace Bubble.Extensions
                         }
                     }
                     obstacles.Substract(removeGems);
+                    currentAmountOfMines -= removeGems.Count;
+                    if (removeGems.Count > 0 && minesAtStart > 0 && currentAmountOfMines <= 0)
+                    {
+                        Evt.Dispatch(allMineDestroyedEvent);
+                    }
                     removeGems.Clear();
                 }
             }
