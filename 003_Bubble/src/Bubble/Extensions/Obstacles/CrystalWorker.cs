@@ -80,6 +80,7 @@ namespace Bubble.Extensions.Obstacles
             Crystal crystal = bObject as Crystal;
             crystal.parent.childs.Remove(crystal.GetType());
             obstacles.Remove(crystal.parent);
+            groups.Remove(crystal.parent.group, crystal.parent);
 
             // Releases the touch lock and lowers both counts, which also lowers the maximum used
             // for goals.
