@@ -85,6 +85,7 @@ namespace Bubble.Extensions
 					if(respawned.ContainsKey(path.gem))
 					{
 						path.gem = respawned[path.gem];
+						spawnedGems.Add(path.gem);
 					}
 				}
 				
