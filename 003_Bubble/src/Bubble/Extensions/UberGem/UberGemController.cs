@@ -28,6 +28,7 @@ namespace Bubble.Extensions.UberGem
         List<Gem> justPassed = new List<Gem>();
 
         GroupsCollection<Gem> groups = new GroupsCollection<Gem>();
+        Dictionary<Gem, Node> startNodes = new Dictionary<Gem, Node>();
 
         public UberGemController(MovesCounter movesCounter, GameModeCompleteDetector modesController)
         {
@@ -90,6 +91,7 @@ namespace Bubble.Extensions.UberGem
                 // Groups are keyed by the group of each gem's starting node. A group is complete
                 // once all its gems have passed.
                 groups.Add(item.parent.group, item);
+                startNodes[item] = item.parent;
             }
         }
 
@@ -164,7 +166,7 @@ namespace Bubble.Extensions.UberGem
                                 passed.Add(goal);
                                 justPassed.Add(goal);
                                 goal.SetPassed(true);
-                                groups.Remove(goal.parent.group, goal);
+                                groups.Remove((startNodes.ContainsKey(goal) ? startNodes[goal] : goal.parent).group, goal);
 
                                 movesCounter.LockMoves();
 
