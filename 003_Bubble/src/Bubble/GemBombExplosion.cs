@@ -225,7 +225,7 @@ namespace Bubble
                 var pool = (customPoolSplash ? customPoolSplash : GemExplosionsFacade.instance.gems_1_pool);
                 this.splash = pool.PopInstance(this.splashPrefab, pool.gameObject);
 
-                this.splash.transform.position = this.target.transform.position;
+                this.splash.transform.position = (this.target ? this.target.transform : this.transform).position;
                 this.splash.transform.localScale = Vector3.one;
 
                 if(this.splash.activeSelf == false)
@@ -304,7 +304,7 @@ namespace Bubble
                 // New seed each burst so the shared particle system does not repeat the same
                 // pattern.
                 particle.randomSeed = (uint)UnityEngine.Random.Range(0, int.MaxValue);
-                particle.transform.position = this.target.transform.position;
+                particle.transform.position = (this.target ? this.target.transform : this.transform).position;
                 // Emits 8 to 11 particles; the int Range excludes the upper bound.
                 particle.Emit (UnityEngine.Random.Range (8, 12));
             }
@@ -337,7 +337,7 @@ namespace Bubble
                 var pool = (customPoolShockwave ? customPoolShockwave : GemExplosionsFacade.instance.gems_2_pool);
                     this.shockwave = pool.PopInstance(this.shockwavePrefab, pool.gameObject);
 
-                this.shockwave.transform.position = this.target.transform.position;
+                this.shockwave.transform.position = (this.target ? this.target.transform : this.transform).position;
 
                 if(this.shockwave.activeSelf == false)
                 {
