@@ -82,6 +82,17 @@ namespace Bubble
             {
                 this._sprite.gameObject.SetActive(true);
             }
+
+            if(this.disableOnExplode != null)
+            {
+                foreach(var go in this.disableOnExplode)
+                {
+                    if(go)
+                    {
+                        go.SetActive(true);
+                    }
+                }
+            }
         }
 
         /// <summary>
