@@ -29,8 +29,8 @@ namespace Bubble
 			get
 			{
 				// Duration is the sum of every clip in the chain, e.g. clips of 0.3 and 0.5
-				// seconds give 0.8; otherwise the Animation component's default clip length is
-				// used.
+				// seconds give 0.8; otherwise the single clip's length is used, or failing that the
+				// Animation component's default clip length.
 				if (clips != null && clips.Length > 0)
 				{
 					float res = 0;
@@ -38,6 +38,8 @@ namespace Bubble
 						res += anim.length;
 					return res;
 				}
+				if (clip)
+					return clip.length;
 				return myAnimation.clip.length;
 			}
 		}
