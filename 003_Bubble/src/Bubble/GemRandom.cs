@@ -148,8 +148,9 @@ namespace Bubble
 		{
 			// The draw happens only after the filtering. Remaining probabilities are not
 			// renormalised, so the last remaining key absorbs the excluded key's share.
-			float[] albetaprobs = new float[probs.Length - 1];
-			string[] albetakeys = new string[keys.Length - 1];
+			int skipped = Array.IndexOf(keys, except) >= 0 ? 1 : 0;
+			float[] albetaprobs = new float[probs.Length - skipped];
+			string[] albetakeys = new string[keys.Length - skipped];
 
 			int alpha = 0;
 			for(int i = 0; i < probs.Length; i++)
