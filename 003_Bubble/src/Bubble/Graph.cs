@@ -197,19 +197,17 @@ namespace Bubble
 				if (gem == "?") {
 					if (group == "simple") {
 						// Draws repeatedly until the definition allows initial spawning; a null
-						// definition here throws rather than looping.
+						// definition ends the loop.
 						do {
 							def = objectsDefs.GetDef<Gem>(random.gem);	
-						} while (def.spawnInit == false);
+						} while (def != null && def.spawnInit == false);
 					} else {
 						do {
 							def = objectsDefs.GetDef<Gem>(random.gem + "_" + group);
-						} while (def.spawnInit == false);	
+						} while (def != null && def.spawnInit == false);	
 					}
 				} else {
-					do {
-						def = objectsDefs.GetDef<Gem>(GetRandomKey(gem) + (group == "simple" ? (string.Empty) : "_" + group));
-					} while (def.spawnInit == false);
+					def = objectsDefs.GetDef<Gem>(GetRandomKey(gem) + (group == "simple" ? (string.Empty) : "_" + group));
 				}
 
 				return def == null && considerSimpleDef ? objectsDefs.GetDef<Gem>(defKey) : def as Gem;
