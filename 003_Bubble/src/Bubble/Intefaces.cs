@@ -333,6 +333,12 @@ namespace Bubble {
         /// dropped, just as they are for a user swap.
         /// </summary>
         private void LoopOnMatch(Match match) {
+            if (this.loopLock > 0) {
+                if (this.onLockedLoopAttempt != null) {
+                    this.onLockedLoopAttempt();
+                }
+                return;
+            }
             var result = new Result();
             this.scheduledMatches.Clear();
             this.history.Push("USER MATCH: [" + match + "]");
