@@ -436,14 +436,14 @@ namespace Bubble
 
 
 			// dequeue gem from spawn queue
+			bool dequeued = false;
 			if (request == null && spawnQueue != null && spawnQueue.Count > 0) 
 			{
 				string key = spawnQueue.Dequeue ();
 
 				request = parent.objectsDefs.GetDef<Gem> (key);
-				// This flag is set on the definition object returned by GetDef, which every
-				// instance is built from.
-				request.hasBeenDequeuedInSpawner = true;
+				// The flag is set on the new instance only, not on the shared definition.
+				dequeued = request != null;
 			}
 
 			SetGemVariable((request != null) ?
@@ -451,6 +451,8 @@ namespace Bubble
 				parent.objectsDefs.GetDef<Gem>(parent.random.gemRefilled));
 
 			SetGemVariable(new Gem(_gem, this));
+			if (dequeued)
+				_gem.hasBeenDequeuedInSpawner = true;
 		}
 
 		public void RemoveAllEdges()
