@@ -164,6 +164,7 @@ namespace Bubble{
         public void Play()
         {
             transform.localScale = Vector3.one;
+            animationCompletd = false;
             myAnimation.Play();
         }
 
