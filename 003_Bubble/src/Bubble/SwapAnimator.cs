@@ -542,7 +542,7 @@ namespace Bubble
             // and this handler runs once per highlight.
             glowScaleAction.onAbort += () => {
 				if(!dontChangeParentOnCancell) {
-                	gemView.transform.parent = stage.gemsTopPanel; UITools.UpdateLayer(gemView.gameObject); NGUITools.MarkParentAsChanged(gemView.gameObject);
+                	gemView.transform.parent = stage.gemsContainer.transform; UITools.UpdateLayer(gemView.gameObject); NGUITools.MarkParentAsChanged(gemView.gameObject);
 				}
 				GemExplosionsFacade.instance.gems_1_pool.PushInstance(boostGlow, gemGlow);
             };
