@@ -651,10 +651,10 @@ namespace CaldaDex.Popups
 			for (int i = startIndex; i <= lastIndex; ++i)
 			{
 				var friend = list[i];
-				// Each item is placed by its absolute index in the full list. The container is
-				// moved back by startIndex cells further down, so the window lines up with the
+				// Each item is placed by its index within the window. The container is moved
+				// back by startIndex cells further down, so the window lines up with the
 				// scroll position.
-				Vector3 putPos = delta * i;
+				Vector3 putPos = delta * (i - startIndex);
 
 				MessageCenterFriendItem item = null;
 				while (item == null && previousFriendItems.Count > 0)
@@ -735,7 +735,7 @@ namespace CaldaDex.Popups
 						break;
 					default:
 						float gridHeight = friendItems.Count * friendsGridCellWidth;
-						Vector3 gridOffsetToCenter = new Vector3(0.0f, gridHeight * 0.5f, 0.0f);
+						Vector3 gridOffsetToCenter = new Vector3(gridHeight * 0.5f, 0.0f, 0.0f);
 						newFriendsPosition += gridMovement - gridOffsetToCenter;
 						break;
 				}
