@@ -287,7 +287,7 @@ public class MessageCenterMessagesPopup : MessageCenterBasePopup, IScrollListIte
 					// Only rows matching both controller and id are refreshed, because the two
 					// sources may reuse the same id.
 					if (item.notificationsController == controller && item.notificationData.id == id) {
-						RefreshMessageItem(item);
+						item.Setup(giftData, dataLibrary, item.notificationsController, serverTimeManager, notification);
 					}
 				}
 			}
