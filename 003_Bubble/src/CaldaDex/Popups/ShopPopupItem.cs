@@ -72,6 +72,7 @@ namespace CaldaDex.Popups
             {
                 shopController.onChangedItemState -= OnShopItemStateChange;
             }
+            UnscheduleUpdates();
             onBuyClick = null;
             onPromoStateShouldChange = null;
             dataLibrary = null;
@@ -127,6 +128,7 @@ namespace CaldaDex.Popups
             // needs a fresh schedule and lets the owner re-sort or move the entry.
             if (promoted != shopItem.isPromoted)
             {
+                promoted = shopItem.isPromoted;
                 if (isActiveAndEnabled)
                 {
                     UnscheduleUpdates();
