@@ -95,6 +95,12 @@ namespace CaldaDex.Popups
 				dataLibrary.onGameDataWasChanged += OnGameDataChanged;
 			}
 
+			if (spinCoroutine != null)
+			{
+				StartCoroutine(spinCoroutine);
+				EnableSpinButtonAnimation();
+			}
+
 			RefreshSpinButton();
 		}
 
