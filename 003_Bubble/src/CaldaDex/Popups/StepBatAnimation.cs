@@ -289,7 +289,7 @@ namespace CaldaDex.Popups
 					);
 				// Only the last refill object continues the chain. Its random start delay is at
 				// most 0.03 s, so the others have nearly finished when the next step runs. With
-				// zero refill objects, no action here calls Step2b.
+				// zero refill objects, Step2b is called directly below.
 				if(i == refillObjects_a.Length - 1)
 				{
 					moveAction.AddAction(Call.Give(Step2b));
@@ -298,6 +298,10 @@ namespace CaldaDex.Popups
 				moveAction.Start(refillObjects_a[i].gameObject);
 			}
 			StoreActions(refillActions);
+			if(refillObjects_a.Length == 0)
+			{
+				Step2b();
+			}
 		}
 
 		void Step2b()
