@@ -29,6 +29,7 @@ namespace CaldaDex.Popups
 
 		private Vector3 gem1StartPos;
 		private Vector3 gem2StartPos;
+		private Vector3 uberGemStartPos;
 
 		//===============================================================================================================
 		// UNITY METHODS
@@ -46,6 +47,7 @@ namespace CaldaDex.Popups
 
 			gem1StartPos = swapGem1.localPosition;
 			gem2StartPos = swapGem2.localPosition;
+			uberGemStartPos = uberGem.transform.localPosition;
 		}
 
 		//===============================================================================================================
@@ -85,6 +87,7 @@ namespace CaldaDex.Popups
 
 			swapGem1.localPosition = gem1StartPos;
 			swapGem2.localPosition = gem2StartPos;
+			uberGem.transform.localPosition = uberGemStartPos;
 
 			Step1();
 		}
@@ -229,6 +232,10 @@ namespace CaldaDex.Popups
 				action.Start(refill[i].gameObject);
 			}
 			StoreActions(actions);
+			if(length == 0)
+			{
+				Step6();
+			}
 		}
 
 		private void Step6()
