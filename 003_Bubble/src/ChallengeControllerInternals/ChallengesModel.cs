@@ -223,6 +223,7 @@ namespace ChallengeControllerInternals
 				// is dropped outright.
 				if(oldState == Challenge.State.InProgress)
 				{
+					UnregisterActiveChallenge(challenge);
 					DataUtils.SafeCall(onChallengeEnd, challenge);
 					DataUtils.SafeCall(onChallengeAwaitConfirmation, challenge);
 				}
