@@ -325,7 +325,7 @@ public class ChallengesController : MonoBehaviour {
             OnOldestActiveChallengeSwitch(oldestActiveChallenge, null);
         }
 
-        anyChallengeIsActive = false;
+        if (anyChallengeIsActive) OnLastActiveChallengeEnd();
 
         if (machine != null) machine.Exit();
         if (model != null) model.Cleanup();
