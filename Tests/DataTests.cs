@@ -106,6 +106,7 @@ public class DataTests : IDisposable
 		dataLibrary.userData.gold.Add(25);
 		dataLibrary.userData.lives.Substract(2);
 		dataLibrary.userData.unlockedLevel.SetValue(2);
+		dataLibrary.userData.lastPlayedLevel.SetValue(2);
 		dataLibrary.Synchronize();
 		dataLibrary.Cleanup();
 
@@ -114,6 +115,9 @@ public class DataTests : IDisposable
 		Assert.Equal(35, restarted.userData.gold.GetValue());
 		Assert.Equal(3, restarted.userData.lives.GetValue());
 		Assert.Equal(2, restarted.userData.unlockedLevel.GetValue());
+		// The level played last is the session's and the selected one again.
+		Assert.Equal(2, (int)restarted.sessionData.lastPlayedLevel);
+		Assert.Equal(2, (int)restarted.sessionData.selectedLevel);
 	}
 
 	[Fact]

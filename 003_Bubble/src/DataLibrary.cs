@@ -535,7 +535,6 @@ public class DataLibrary
         // The last played level is clamped to 1 through AvailableLevelsCount and then capped at
         // the unlocked level. For example, last played 250 with 192 available and unlocked 40
         // selects level 40.
-        if (userData.extraDiamondGemGoldForLevel.GetValue() > 0)
         {
             int levelNumber = MathUtils.Min(MathUtils.Clamp(userData.lastPlayedLevel.GetValue(), 1, AvailableLevelsCount), userData.unlockedLevel.GetValue());
             sessionData.lastPlayedLevel = levelNumber;
