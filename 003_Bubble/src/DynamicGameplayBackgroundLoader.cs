@@ -86,6 +86,7 @@ public class DynamicGameplayBackgroundLoader : MonoBehaviour {
         var bundle = Garravel.MonoSingleton<AssetBundleManagerWithDependencies>.instance;
         if(bundle && !string.IsNullOrEmpty(bundleName))
             bundle.UnloadAssetBundle(bundleName, true, false);
+        bundleName = null;
     }
 
     /// <summary>
