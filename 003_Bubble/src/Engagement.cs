@@ -103,8 +103,7 @@ public static class Engagement
                 ApplyLevelAngagement(levelIndex, response, dataLibrary);
             }
 
-            // A request that throws is only logged and never reaches this handler, so the rest of
-            // the queue waits until the next batch calls this method again.
+            // A request that throws is logged and the catch block below moves on to the next one.
             PerformNextEngagementRequest(dataLibrary);
         };
 
@@ -116,8 +115,9 @@ public static class Engagement
         }
         catch (Exception e)
         {
-            // A failure here does not advance the level queue; see the success handler.
+            // A failure here still advances the level queue, as the success handler does.
             Debug.LogWarning(e);
+            PerformNextEngagementRequest(dataLibrary);
         }
     }
 
