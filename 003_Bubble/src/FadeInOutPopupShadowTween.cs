@@ -38,7 +38,7 @@ public class FadeInOutPopupShadowTween : IPopupShadowTweenProvider
             shadow.SetActive(true);
             // The duration scales with how far the alpha has left to go, e.g. from alpha 0.5 it is
             // 0.5 * 0.2 = 0.1 s, so a fade reversed midway keeps the same speed.
-            TweenAlpha tweenAlpha = TweenAlpha.Begin(shadow, Mathf.Clamp01(shadow.GetUIAlpha()) * SHADOW_FADE_IN_OUT_DURATION, 1);
+            TweenAlpha tweenAlpha = TweenAlpha.Begin(shadow, (1f - Mathf.Clamp01(shadow.GetUIAlpha())) * SHADOW_FADE_IN_OUT_DURATION, 1);
             // Clear stale handlers so a Hide callback cannot deactivate the shade after this
             // fade-in ends.
             tweenAlpha.onFinished.Clear();
