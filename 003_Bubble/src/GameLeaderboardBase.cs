@@ -73,14 +73,14 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 	protected abstract System.IDisposable LoadScores(int levelNumber, int offset, int limit, System.Action<List<GameLeaderboardScore>> onCompleted, System.Action<string> onFail);
 
 	/// <summary>
-	/// Restarts from page 0 at the current grid and scroll position, because the old rows belong to
+	/// Restarts from page 0 at the captured grid and scroll position, because the old rows belong to
 	/// the previous account state.
 	/// </summary>
 	protected void NotifyConnectStateChange()
 	{
 		this.currentPageIndex = 0;
-		this.gridInitialPosition = this.grid.transform.localPosition;
-		this.scrollInitialState = this.scrollView.GetState();
+		this.grid.transform.localPosition = this.gridInitialPosition;
+		this.scrollView.SetState(this.scrollInitialState, instant: true);
 
 		this.CleanEntries();
 		this.LoadPage(this.currentPageIndex, force: true);
@@ -412,9 +412,9 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 			List<GameLeaderboardScore> scores = this.newScores;
 			this.newScores = null;
 			
-			// Shows wantedUsers - 1 rows. For page 2 that is offset 10, so 29 rows numbered 11 to
-			// 39.
-			for (int i = 0, c = Mathf.Min(scores.Count, wantedUsers - 1); i < c; i++)
+			// Shows up to wantedUsers rows. For page 2 that is offset 10, so 30 rows numbered 11 to
+			// 40.
+			for (int i = 0, c = Mathf.Min(scores.Count, wantedUsers); i < c; i++)
 			{
 				this.AddEntry(offset + i + 1, scores[i]);
 			}
@@ -472,7 +472,7 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 			else
 			{
 				float contentWidth = this._objects.Count * grid.cellWidth;
-				position += offsetV - new Vector3(0f, contentWidth * 0.5f, 3f);
+				position += offsetV - new Vector3(contentWidth * 0.5f, 0f, 0f);
 			}
 		}
 
@@ -580,7 +580,7 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 		// is left to the user.
 		if (status != NetworkReachability.NotReachable && !this.anyPageWasLoaded)
 		{
-			this.LoadPage(this.currentPageIndex);
+			this.LoadPage(this.currentPageIndex, force: true);
 		}
 
 		this.RefreshUI();
