@@ -35,6 +35,7 @@ public partial class FlowTests
 		Assert.Equal("1001", ParseUser.CurrentUser.Get<string>("authData.facebook.id"));
 		Assert.NotSame(friend, ParseUser.CurrentUser);
 		Assert.Equal("menu.facebook.connected".LocalizeNotForRendering(), MainMenu().labelConnectFacebook.text);
+		Assert.True(MainMenu().buttonConnectFacebook.activeInHierarchy && MainMenu().buttonConnectFacebook_connected_content.activeSelf);
 		// On the map, Bob's face (with the Facebook logo) stands at level 7.
 		Click(MainMenu().buttonPlay.transform);
 		GameMap.FacePile face = null;

@@ -81,8 +81,8 @@ namespace GameMap
 
             // These six objects are dereferenced without null checks, unlike the labels above;
             // they rely on the NotEmptyReference fields being assigned.
-            buttonConnectQuaravel.SetActive(!isQuaravelConnected);
-            buttonConnectFacebook.SetActive(!isFacebookConnected);
+            buttonConnectQuaravel.SetActive(true);
+            buttonConnectFacebook.SetActive(true);
             buttonConnectQuaravel_connected_content.SetActive(isQuaravelConnected);
             buttonConnectQuaravel_notConnectedContent.SetActive(!isQuaravelConnected);
             buttonConnectFacebook_connected_content.SetActive(isFacebookConnected);
