@@ -144,7 +144,7 @@ namespace GameMap
                     // under a parent scaled 2 maps to (20,0) before the target transform applies.
                     return MathUtils.TransformBounds(inSpace.worldToLocalMatrix * myTransform.localToWorldMatrix, world.relatedCloudsBound);
                 }
-                return MathUtils.TransformBounds(myTransform.localToWorldMatrix, world.relatedCloudsBound);
+                return world.relatedCloudsBound;
             }
             // An invalid index yields an empty bounds at the origin, not an exception.
             return new Bounds();
