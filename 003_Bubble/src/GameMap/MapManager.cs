@@ -254,9 +254,9 @@ namespace GameMap {
 		public int LastVisibleWorldNumber() {
 			WorldInfo[] worlds = QuaravelConstants.WORLDS;
 			int worldsCount = worlds.Length;
-			// The loop stops before the last world, so the last world is never checked here. If
-			// all earlier worlds are downloaded, the result is the full world count.
-			for(int i = 1; i < worldsCount; i++) {
+			// The loop checks every world, the last one included. If all worlds are downloaded,
+			// the result is the full world count.
+			for(int i = 1; i <= worldsCount; i++) {
 				if(!this.remoteContentManager.AreAllFragmentsDownloadedForWorldNumber(i)) {
 					// Worlds are counted as downloaded in order: the first missing world i makes i
 					// - 1 the last visible one. Example: if world 3 is missing, the result is 2
@@ -1077,10 +1077,10 @@ namespace GameMap {
 				this._worldsDepth = worldsDepth;
 				int prevDepth = 0;
 				for(int i = 0; i < worldCount; i++) {
-					// The comparison is <=, so for i equal to the world count the gate list is
-					// still indexed. The else branch only reuses the last depth for entries past
+					// The comparison is <, so the gate list is only indexed below the world
+					// count. The else branch only reuses the last depth for entries past
 					// that.
-					if(i <= controlPointCount) {
+					if(i < controlPointCount) {
 						Transform controlPoint = this.gatesControlPoints[i];
 						int depth = this.sortedElements[controlPoint] * DEPTH_SPACE;
 						prevDepth = depth;
