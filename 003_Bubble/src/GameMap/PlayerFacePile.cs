@@ -84,6 +84,7 @@ namespace GameMap
             bool isQuaravelAuthorized = quaravelService.isUserAuthorized;
             if (!isFacebookAuthorized && !isQuaravelAuthorized)
             {
+                avatarIsLoaded = false;
                 CancelAvatarRequest();
                 SetupAvatar(null);
             }
