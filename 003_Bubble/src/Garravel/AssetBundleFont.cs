@@ -135,7 +135,7 @@ public class AssetBundleFont : UIFont
         if (data && manager)
         {
             // Stops a pending load from calling back into this font.
-            manager.UnregisterListenerForAssetBundleLoad(data.assetBundleName, OnLoadSuccess, OnLoadFail);
+            manager.UnregisterListenerForAssetBundleLoad(finalBundleName ?? data.assetBundleName, OnLoadSuccess, OnLoadFail);
         }
 
         Unload();
@@ -213,7 +213,7 @@ public class AssetBundleFont : UIFont
 
         if (manager && data)
         {
-            manager.UnloadAssetBundle(data.assetBundleName, true, false);
+            manager.UnloadAssetBundle(finalBundleName, true, false);
         }
     }
 
