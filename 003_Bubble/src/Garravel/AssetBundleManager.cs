@@ -138,15 +138,13 @@ namespace Garravel
         {
             UnityEngine.Object asset = null;
             AssetBundle assetBundle = null;
-            // A kept bundle with no entry in loadedAssets gets its first asset re-extracted here.
-            // If loadedAssets already has the name, even with a null value, the bundle branch is
-            // skipped.
-            if (loadedAssets.TryGetValue(name, out asset) || loadedAssetBundles.TryGetValue(name, out assetBundle)) {
-                if (assetBundle != null) {
+            // A kept bundle whose entry in loadedAssets is missing or null gets its first asset
+            // re-extracted here.
+            if (loadedAssets.TryGetValue(name, out asset) | loadedAssetBundles.TryGetValue(name, out assetBundle)) {
+                if (asset == null && assetBundle != null) {
                     asset = assetBundle.LoadAsset(assetBundle.GetAllAssetNames()[0]);
-                    // Add throws if the name is already present. That cannot happen here, because
-                    // this branch is only reached when the TryGetValue on loadedAssets failed.
-                    loadedAssets.Add(name, asset);
+                    // The indexer replaces an existing null entry for the name.
+                    loadedAssets[name] = asset;
                 }
 
                 if (asset != null) {
@@ -201,10 +199,10 @@ namespace Garravel
         {
             UnityEngine.Object asset = null;
             AssetBundle assetBundle = null;
-            if (loadedAssets.TryGetValue(name, out asset) || loadedAssetBundles.TryGetValue(name, out assetBundle)) {
-                if (assetBundle != null) {
+            if (loadedAssets.TryGetValue(name, out asset) | loadedAssetBundles.TryGetValue(name, out assetBundle)) {
+                if (asset == null && assetBundle != null) {
                     asset = assetBundle.LoadAsset(assetBundle.GetAllAssetNames()[0]);
-                    loadedAssets.Add(name, asset);
+                    loadedAssets[name] = asset;
                 }
 
                 if (asset != null) {
@@ -611,10 +609,9 @@ namespace Garravel
                             }
                         }
 
-                        // This continue goes back to the tries loop. With one try it falls through
-                        // to the URL loop, which keeps trying the cleared request's URLs.
+                        // A cancelled request stops the tries loop and then the URL loop.
                         if (request.IsInvalid) {
-                            continue;
+                            break;
                         }
 
                         if (remoteRequest == null) {
@@ -640,6 +637,8 @@ namespace Garravel
                             if (saveInCacheAfterLoad) {
                                 SaveInCache(remoteRequest, URL, ref assetBundleLoadSuccess, ref errorDescription);
                                 if (assetBundleLoadSuccess == false) {
+                                    assetBundle.Unload(true);
+                                    remoteRequest.Dispose();
                                     continue;
                                 }
                             }
@@ -677,14 +676,14 @@ namespace Garravel
                         }
                     }
 
-                    if (assetBunlleLoadTimeout) {
+                    if (assetBunlleLoadTimeout || request.IsInvalid) {
                         break;
                     }
                 }
 
                 // If no URL produced an asset and there is no error text, a localized generic
                 // message is used instead.
-                if (!assetBundleLoadSuccess) {
+                if (!assetBundleLoadSuccess && !request.IsInvalid) {
                     if (string.IsNullOrEmpty(errorDescription)) {
                         errorDescription = GetLocalized("asset_bundle.loading_fail_invalid").Replace("{0}", bundleName);
                     }
@@ -706,7 +705,7 @@ namespace Garravel
             try {
                 CreateCacheContainer();
                 if (!Directory.Exists(assetBundlesCacheDirectory)) {
-                    throw (new System.Exception("Missing asset bundles cache directory."));
+                    throw (new IOException("Missing asset bundles cache directory."));
                 }
 
                 string path = GetCachePathForURL(URL);
@@ -776,9 +775,8 @@ namespace Garravel
                         Debug.LogWarning("main asset is null! " + name);
                     }
 
-                    // Add throws if the name is already present. This can happen after an asset
-                    // was loaded earlier without its bundle being kept.
-                    loadedAssets.Add(name, asset);
+                    // The indexer replaces an entry left from an earlier load of the same name.
+                    loadedAssets[name] = asset;
 
                     IAssetBundleMainAsset mainAssetInterface = asset as IAssetBundleMainAsset;
                     if (mainAssetInterface != null) {
@@ -787,7 +785,7 @@ namespace Garravel
                         } catch (Exception e) {
                             Debug.LogException(e);
                         }
-                        loadedMainAssets.Add(name, mainAssetInterface);
+                        loadedMainAssets[name] = mainAssetInterface;
                     }
 
                     if (request.keepAssetBundleInMemory) {
@@ -838,7 +836,7 @@ namespace Garravel
                         Debug.LogWarning("main asset is null! " + name);
                     }
 
-                    loadedAssets.Add(name, asset);
+                    loadedAssets[name] = asset;
 
                     IAssetBundleMainAsset mainAssetInterface = asset as IAssetBundleMainAsset;
                     if (mainAssetInterface != null) {
@@ -846,7 +844,7 @@ namespace Garravel
                         // caught.
                         mainAssetInterface.OnPostLoad();
 
-                        loadedMainAssets.Add(name, mainAssetInterface);
+                        loadedMainAssets[name] = mainAssetInterface;
                     }
 
                     if (request.onSuccess != null) {
