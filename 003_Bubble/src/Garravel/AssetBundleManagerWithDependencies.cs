@@ -802,6 +802,9 @@ namespace Garravel
 							currentRequest.onSuccess.Invoke(null);
 						}
 						currentRequest.Cleanup();
+						anyRequestIsProcessing = false;
+						StartProcessingRequests();
+						CheckAndNotifyLastAssetBundleRequestEnd();
 					}
 					else
 					{
