@@ -50,7 +50,7 @@ namespace Garravel
 			myTransform = transform;
 			root = NGUITools.FindInParents<UIRoot>(myTransform);
 
-			// With no configs, config stays null and Update would fail on it.
+			// With no configs, config stays null and Update skips scaling.
 			if (configCollection == null || configCollection.Count < 1)
 			{
 				return;
@@ -84,6 +84,11 @@ namespace Garravel
 
 		private void Update()
 		{
+			if (config == null)
+			{
+				return;
+			}
+
 			int activeHeight = root.activeHeight;
 			int virtualHeight = GetVirtualHeight();
 
