@@ -183,10 +183,10 @@ namespace Garravel.Social
             {
                 dataLibrary.onUserWasSwitched -= OnUserSwitched;
             }
-            // The cleanedUp flag is set before unscheduling, so ScheduleFriendListUpdate returns
-            // early and the scheduled update is never removed.
-            cleanedUp = true;
+            // The scheduled update is removed before the cleanedUp flag is set, because
+            // ScheduleFriendListUpdate returns early once the flag is set.
             ScheduleFriendListUpdate(false);
+            cleanedUp = true;
             friends.Clear();
             friendsByGameId.Clear();
             friendsByFBId.Clear();
@@ -1069,7 +1069,7 @@ namespace Garravel.Social
             }
             else
             {
-                scheduler.Unschedule(InternalUpdateFriendList);
+                scheduler.PreciseUnschedule(InternalUpdateFriendList);
             }
         }
 
@@ -1850,7 +1850,7 @@ namespace Garravel.Social
                             {
                                 scoreToFutureUsage.Value = newBestValue;
                                 scoreToFutureUsage.SaveAsync().ContinueWith(delegate(Task b) {
-                                    FinalizePostScoreSyncCallbackList(leaderboardName);
+                                    Loom.QueueOnMainThread(() => FinalizePostScoreSyncCallbackList(leaderboardName));
                                 });
                             }
                             else
@@ -1868,7 +1868,9 @@ namespace Garravel.Social
                         foreach (FacebookScore item in scoreToRemove)
                         {
                             ++actionsToFinalize;
-                            item.DeleteAsync().ContinueWith(finalization);
+                            item.DeleteAsync().ContinueWith(delegate(Task deleted) {
+                                Loom.QueueOnMainThread(() => finalization(deleted));
+                            });
                         }
                     }
                     finalization(null);
@@ -1885,7 +1887,7 @@ namespace Garravel.Social
             score.Value = value;
             score.SetupACL();
             score.SaveAsync().ContinueWith(delegate(Task task) {
-                FinalizePostScoreSyncCallbackList(leaderboardName);
+                Loom.QueueOnMainThread(() => FinalizePostScoreSyncCallbackList(leaderboardName));
             });
         }
 
