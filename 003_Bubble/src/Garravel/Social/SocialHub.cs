@@ -121,6 +121,8 @@ public class SocialHub : ISocialService
 		// immediately.
 		CheckLoadingInProgress();
 		CheckFullyLoadedServices();
+		CheckAuthorizedServices();
+		friendListIsOutDated = true;
 	}
 
 	public void UnregisterSocialService(ISocialService service)
@@ -453,10 +455,12 @@ public class SocialHub : ISocialService
 		service.onAuthorizationChange               -= OnAuthorizationChange;
 		service.onAuthorizedUserDataChange          -= OnAuthorizedUserDataChange;
 
+		friendListIsOutDated = true;
 		if(updateState)
 		{
 			CheckLoadingInProgress();
 			CheckFullyLoadedServices();
+			CheckAuthorizedServices();
 		}
 	}
 
