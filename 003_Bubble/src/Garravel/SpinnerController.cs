@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace Garravel
@@ -174,9 +175,9 @@ namespace Garravel
                 {
                     try
                     {
-                        // Convert.ToSingle uses the current culture, so on some locales a value
-                        // like "0.5" may fail to parse or be read differently.
-                        probabilities.Add(Convert.ToSingle(parts[i]));
+                        // Values are read with the invariant culture, so "0.5" parses the same
+                        // on every device locale.
+                        probabilities.Add(Convert.ToSingle(parts[i], CultureInfo.InvariantCulture));
                     }
                     catch (Exception ex)
                     {
