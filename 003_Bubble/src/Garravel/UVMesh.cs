@@ -19,6 +19,8 @@ namespace Garravel
 		public bool dynamicMesh = true;
 		public Vector3 targetScale = Vector3.one; // ignored if dynamicMesh == false.
 
+		private Mesh createdMesh;
+
 		public TextAsset Text {
 			get {
 				return text;
@@ -65,7 +67,7 @@ namespace Garravel
 		public void UpdateUVs(bool saveAssets) {
 			// All three inputs are required; if any is missing, the current mesh is left as it
 			// was.
-			if ((originalMesh != null) && (text != null) && (!string.IsNullOrEmpty(frame))) {
+			if ((originalMesh != null) && (text != null) && (!string.IsNullOrEmpty(frame)) && (UVMeshSpritesheetPool.Frames(text) != null)) {
 				MeshFilter mf = gameObject.GetComponent<MeshFilter>();
 				if (mf == null) {
 					mf = gameObject.AddComponent<MeshFilter>();
@@ -87,6 +89,14 @@ namespace Garravel
 						newMesh.RecalculateBounds();
 
 						mf.mesh = newMesh;
+						if (createdMesh != null) {
+							if (Application.isPlaying) {
+								Destroy(createdMesh);
+							} else {
+								DestroyImmediate(createdMesh);
+							}
+						}
+						createdMesh = newMesh;
 					} 
 				}
 			}
