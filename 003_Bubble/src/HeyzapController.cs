@@ -354,7 +354,7 @@ public static class HeyzapController
 	/// </summary>
 	private static void TryPerformNextAction()
 	{
-		if(actionsQueue.Count > 0 && currentAction == null)
+		while(actionsQueue.Count > 0 && currentAction == null)
 		{
 			var next = actionsQueue.PopFirst();
 
