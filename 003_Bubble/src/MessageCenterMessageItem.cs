@@ -319,7 +319,7 @@ public class MessageCenterMessageItem : PoolElement
 	}
 
 	/// <summary>
-	/// Remaining seconds are split into parts. Two or more hours, or any whole day, shows days and
+	/// Remaining seconds are split into parts. One or more hours, or any whole day, shows days and
 	/// hours. For example, 93784 s gives 1 d 2 h 3 m 4 s and uses the days/hours text.
 	/// </summary>
 	protected virtual void			UpdateExpirationDate()
@@ -330,7 +330,7 @@ public class MessageCenterMessageItem : PoolElement
 		long	seconds;
 		TimeUtils.SplitToalSecondsToDaysHoursMinutesAndSeconds((long)notificationData.SecondsToExpire(), out days, out hours, out minutes, out seconds);
 
-		if (days > 0 || hours > 1) {
+		if (days > 0 || hours > 0) {
 			expirationLabel.SetLocalizationKey("message_center.expiration_days_hours", days, hours);
 		}
 		else {
