@@ -34,6 +34,10 @@ namespace NotificationsControllerInternals {
 
         protected override void HandleResponseObject(object responseObject) {
             base.HandleResponseObject(responseObject);
+            if (backendController == null)
+            {
+                return;
+            }
 
             var serverTime = ServerDateTime.FromLocalTime(DateTime.UtcNow, backendController).serverTime;
             var latestData = backendController.LastKnownServerTime;
