@@ -168,6 +168,12 @@ public partial class ControllerTests : IDisposable
 		Assert.False(notifications.SendGift(1, "bob"));
 		Assert.True(notifications.CanSendGiftToUser(1, "carol"));
 		Assert.Equal(new[] { 1L }, sentGifts);
+		// The send's limit lasts a day: meanwhile the server's time is not asked for again and again.
+		int timeChecks = 0;
+		app.backendController.RegisterForLastKnownServerTimeChange(time => timeChecks++);
+		var clock = System.Diagnostics.Stopwatch.StartNew();
+		Wait(() => timeChecks > 2 || clock.Elapsed.TotalSeconds > 2);
+		Assert.InRange(timeChecks, 0, 2);
 	}
 
 	[Fact]

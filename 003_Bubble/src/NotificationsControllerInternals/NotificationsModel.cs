@@ -361,8 +361,8 @@ namespace NotificationsControllerInternals
 		}
 
 		/// <summary>
-		/// The second loop counts every accepted-but-unconfirmed notification whatever its gift, so
-		/// pending accepts of other gifts also count against this gift.
+		/// The second loop also counts accepted-but-unconfirmed notifications of this gift, so
+		/// pending accepts count against the limit.
 		/// </summary>
 		public int ActiveReceiveLimitForGift(GiftData gift)
 		{
@@ -380,7 +380,7 @@ namespace NotificationsControllerInternals
 			}
 			foreach (var pair in notificationsByID)
 			{
-				if (pair.Value.accepted)
+				if (pair.Value.accepted && pair.Value.data.giftID == giftID)
 				{
 					result++;
 				}
@@ -972,11 +972,11 @@ namespace NotificationsControllerInternals
 			}
 			if (updatingHistoryLimits.HasValue)
 			{
-				// Fires when the earliest recorded date is reached (not date + 24 h), which asks
+				// Fires when the earliest recorded date plus 24 h is reached, which asks
 				// for a server time refresh. That refresh triggers OnLastKnownServerTimeUpdate,
 				// which calls UpdateNotifications and re-runs this pruning.
-				timeToUpdateLimits = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value));
-				var updateTime = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value));
+				timeToUpdateLimits = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value + 24d * 60d * 60d));
+				var updateTime = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value + 24d * 60d * 60d));
 				scheduler.PreciseSchedule(OnLocalLockUpdateStateUpdateRequired, updateTime);
 			}
 
