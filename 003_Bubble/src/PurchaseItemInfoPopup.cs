@@ -142,6 +142,7 @@ public class PurchaseItemInfoPopup : Popup
 		go.name = string.Format("item_{0}", index);
 		// Passing false keeps the prefab's local transform under the grid.
 		go.transform.SetParent(itemsGrid.transform, worldPositionStays: false);
+		go.SetActive(true);
 
 		if (iconsDictionary != null)
 		{
