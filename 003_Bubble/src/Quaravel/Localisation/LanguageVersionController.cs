@@ -239,6 +239,7 @@ namespace Quaravel.Localisation {
 				}
 				else {
 					availableLanguageData.CurrentVersion = _isDevelopmentBuild ? _currentLanguageToDownload.CurrentVersion : _currentLanguageToDownload.ApprovedVersion;
+					availableLanguageData.ApprovedVersion = _currentLanguageToDownload.ApprovedVersion;
 				}
 
 				// The language file is written before the index, so the index never lists a
