@@ -414,9 +414,8 @@ namespace Quaravel.Localisation
             {
                 _languageVersionController.LanguageUpdatedEvent -= LanguageUpdated;
             }
-            // Clears the static reference even when a duplicate instance is destroyed, which also
-            // drops the reference to the surviving instance.
-            if (_instance != null)
+            // Clears the static reference only when the registered instance itself is destroyed.
+            if (_instance == this)
             {
                 _instance = null;
             }
@@ -458,8 +457,8 @@ namespace Quaravel.Localisation
             if (LoadLanguage(pSupportedCulture))
             {
                 InvokeCultureChangedEvent(pSupportedCulture);
-                // Throws if the system culture could not be found in Awake.
-                if (!pSupportedCulture.LanguageCode.Equals(_systemCulture.LanguageCode))
+                // A system culture that could not be found in Awake counts as a different language.
+                if (_systemCulture == null || !pSupportedCulture.LanguageCode.Equals(_systemCulture.LanguageCode))
                 {
                     // Going back to the master language when the system language is unsupported
                     // needs no saved preference, because startup already falls back to the master
