@@ -118,7 +118,7 @@ namespace Quaravel.Localisation
 			set 
 			{
 				_fontSettingsEntry = value;
-				Refresh(_localisedValue,_currentFont);
+				Localise(_localisedKey, _localisedArguments);
 			}
 		}
 
