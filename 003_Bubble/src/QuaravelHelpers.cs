@@ -442,6 +442,7 @@ public sealed class QuaravelHelpers : ISocialService {
     
     private void CompleteDeauthorize() {
         CancelCurrentFriendsRequest();
+        currentContactsUserRequests = null;
         
         cachedFriendList.Clear();
         cachedPlayingFriendList.Clear();
@@ -885,6 +886,7 @@ public sealed class QuaravelHelpers : ISocialService {
         });
         
         currentContactsUserRequests = new HashSet<QuaravelUserInfoRequest>();
+        var contactsUserRequests = currentContactsUserRequests;
 
         for(int i = 0, n = list.Count; i < n; i++) {
             Quaravel.User user = list[i];
@@ -892,6 +894,10 @@ public sealed class QuaravelHelpers : ISocialService {
             var request = new QuaravelUserInfoRequest(null, true);
             currentContactsUserRequests.Add(request);
             request.onCompleted += delegate(Quaravel.UserInfo userInfo) {
+                if(cleanedUp || ! ReferenceEquals(contactsUserRequests, currentContactsUserRequests))
+                {
+                    return;
+                }
                 currentContactsUserRequests.Remove(request);
                 
                 if(userInfo != null) {
@@ -1428,7 +1434,13 @@ public sealed class QuaravelHelpers : ISocialService {
             SocialUserAvatarRequest request = new SocialUserAvatarRequest();
             
             QuaravelHelpers helpers = (QuaravelHelpers) sourceService;
-            helpers.GetAvatar(userID).Wait(delegate(Quaravel.TextureContainer obj) {
+            Quaravel.Async<Quaravel.TextureContainer> avatar = helpers != null ? helpers.GetAvatar(userID) : null;
+            if(avatar == null)
+            {
+                request.Complete(null);
+                return request;
+            }
+            avatar.Wait(delegate(Quaravel.TextureContainer obj) {
                 request.Complete(obj != null ? obj.Texture : null);
             });
 
