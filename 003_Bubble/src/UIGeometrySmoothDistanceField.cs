@@ -80,7 +80,7 @@ public class UIGeometrySmoothDistanceField : UIGeometry
 					v.Add(mRtpVerts.buffer[i]);
 					u.Add(uvs.buffer[i]);
 					c.Add(cols.buffer[i]);
-					n.Add(norms.buffer[i]);
+					n.Add(i < norms.size ? norms.buffer[i] : mRtpNormal);
 					t.Add(mRtpTan);
 				}
 			}
