@@ -64,8 +64,10 @@ public class UIHighlightColor : UIWidgetContainer {
 		set
 		{
 			bool before = _highlight;
+			bool immediate = !started;
+			started = true;
 			_highlight = value;
-			if( _highlight != before ) UpdateColor(!started);
+			if( _highlight != before ) UpdateColor(immediate);
 		}
 	}
 	/// <summary>
