@@ -386,6 +386,7 @@ public class UpdateGameDataCommand : Command
 		DataUtils.SafeCall(onProgress, 1f);
 		onProgress = null;
 		onStartUpdate = null;
+		NotifyCommandSuccessAndCleanup();
 	}
 
 	private IEnumerator DownloadVersionsAndLevels()
