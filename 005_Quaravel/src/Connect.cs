@@ -970,6 +970,22 @@ namespace Quaravel
             return GetUserContacts(AccessToken.TokenString);
         }
 
+        private Async<string> GetLocalUserId()
+        {
+            return _userManager.GetLocalUser().Then((User pLocalUser) =>
+            {
+                if (pLocalUser == null)
+                    return Async<string>.MakePrecompleted(null);
+
+                var idResult = new Async<string>();
+                pLocalUser.GetUserInfo().Wait((UserInfo pUserInfo) =>
+                {
+                    idResult.Complete(pUserInfo == null ? null : pUserInfo.UserId);
+                });
+                return idResult;
+            });
+        }
+
         /// <summary>
         /// Gets a list of groups the currently authenticated user belongs to.
         /// </summary>
@@ -977,7 +993,12 @@ namespace Quaravel
         [Obsolete("Use Connect.Users.GetLocalUserGroups()")]
         public Async<List<Group>> GetLocalUserGroups()
         {
-            return GetUserGroups(AccessToken.TokenString);
+            return GetLocalUserId().Then((string pUserId) =>
+            {
+                if (pUserId == null)
+                    return Async<List<Group>>.MakePrecompleted(null);
+                return GetUserGroups(pUserId);
+            });
         }
 
         /// <summary>
