@@ -132,6 +132,17 @@ public class QuaravelTests : IDisposable
 	}
 
 	[Fact]
+	public void SignedRequestsWhileTheServiceIsDownAnswerUnexpectedError()
+	{
+		var group = service.AddGroup("Gem hunters");
+		SignIn("secret");
+		server.Stop();
+		// The second goes without a nonce, which the service can't give either.
+		Assert.Equal(GroupJoinResponse.UnexpectedError, Await(connect.GetGroup(group.Id.ToString()).Join()));
+		Assert.Equal(GroupJoinResponse.UnexpectedError, Await(connect.GetGroup(group.Id.ToString()).Join()));
+	}
+
+	[Fact]
 	public void PurchaseIsUnpaidUntilTheStoreConfirmsIt()
 	{
 		SignIn("secret");

@@ -649,9 +649,10 @@ namespace Quaravel.Http
 			}
 			else
 			{
-				// On a non-OK status the nonce stays null. The waiting request then runs next and
-				// fetches again.
+				// On a non-OK status the nonce stays null. The request waiting at the front of the
+				// queue completes with this failed response.
 				UnityEngine.Debug.LogError ( "Problem starting authentication. Status:" + pResponseData.StatusCode.ToString () + ". Payload:" + pResponseData.Payload );
+				_httpQueue.Dequeue ().ResponseHandler.Complete ( pResponseData );
 			}
 		}
 
