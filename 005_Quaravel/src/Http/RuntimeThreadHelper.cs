@@ -29,6 +29,7 @@ namespace Quaravel.Http
 			if ( (RuntimeThreadHelper)_instance == null )
 			{
 				GameObject lObj = new GameObject ( "RuntimeThreadHelper" );
+				DontDestroyOnLoad ( lObj );
 				_instance = lObj.AddComponent<RuntimeThreadHelper> ();
 			}
 		}
