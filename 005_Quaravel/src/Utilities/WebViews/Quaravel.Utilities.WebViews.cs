@@ -233,10 +233,8 @@ namespace Quaravel.Utilities.WebViews
                 UnityEngine.Debug.Log("Error unpacking " + pResourceUrl);
             }
             else {
-                // An existing cached file is kept and never overwritten.
-                if(!File.Exists(pDestinationResourcePath)) {
-                    File.WriteAllBytes(pDestinationResourcePath, unpackerWWW.bytes);
-                }
+                // The cached file is rewritten on every unpack so it matches the current resource.
+                File.WriteAllBytes(pDestinationResourcePath, unpackerWWW.bytes);
             }
 
             if(onUnpackDone != null) {
@@ -504,6 +502,7 @@ namespace Quaravel.Utilities.WebViews
             if (_initialized) {
                 gu_destroyWebView(ViewID);
                 UnregisterNativeEvents();
+                _initialized = false;
             }
         }
 
