@@ -29,6 +29,7 @@ namespace Quaravel.Utilities.WebViews
                 {
                     GameObject gameObject = new GameObject("WebViewNativeMessenger");
                     _instance = gameObject.AddComponent<WebViewNativeMessenger>();
+                    DontDestroyOnLoad(gameObject);
                 }
 
                 return _instance;
