@@ -164,7 +164,7 @@ namespace Bubble {
       if (splashPrefab) {
         var pool = customPoolSplash ? customPoolSplash : GemExplosionsFacade.instance.gems_1_pool;
         splash = pool.PopInstance(splashPrefab, pool.gameObject);
-        splash.transform.position = target.transform.position;
+        splash.transform.position = (target ? target.transform : transform).position;
         splash.transform.localScale = Vector3.one;
         if (!splash.activeSelf) {
           splash.SetActive(true);
@@ -293,7 +293,7 @@ namespace Bubble {
           particleGO.SetActive(true);
         }
         particle.randomSeed = (uint)Random.Range(0, int.MaxValue);
-        particle.transform.position = target.transform.position;
+        particle.transform.position = (target ? target.transform : transform).position;
         particle.Emit(Random.Range(8, 12));
       }
       // The splash returns to its pool right at the burst, cancelling the visual rather than
@@ -307,7 +307,7 @@ namespace Bubble {
       if (shockwavePrefab) {
         var pool = customPoolShockwave ? customPoolShockwave : GemExplosionsFacade.instance.gems_2_pool;
         shockwave = pool.PopInstance(shockwavePrefab, pool.gameObject);
-        shockwave.transform.position = target.transform.position;
+        shockwave.transform.position = (target ? target.transform : transform).position;
         if (!shockwave.activeSelf) {
           shockwave.SetActive(true);
         }
