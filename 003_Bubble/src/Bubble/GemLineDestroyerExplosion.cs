@@ -197,7 +197,7 @@ namespace Bubble
 			{
 				Pool pool = this.customPoolSplash ? this.customPoolSplash : GemExplosionsFacade.instance.gems_1_pool;
 				splash = pool.PopInstance(splashPrefab, pool.gameObject);
-				splash.transform.position = target.transform.position;
+				splash.transform.position = (target ? target.transform : transform).position;
 				splash.transform.localScale = Vector3.one;
 
 				if (!splash.activeSelf)
@@ -238,7 +238,7 @@ namespace Bubble
 
 				particle.randomSeed = (uint)UnityEngine.Random.Range(0, int.MaxValue);
 
-				particle.transform.position = target.transform.position;
+				particle.transform.position = (target ? target.transform : transform).position;
 				particle.Emit(UnityEngine.Random.Range(8, 12));
 			}
 
@@ -288,7 +288,7 @@ namespace Bubble
 				this.shockwaveSprites[isHorizontal] = shockwaveSprite;
 
 				shockwave.transform.localScale = Vector3.one * shockwavesIntensity;
-				shockwave.transform.position = target.transform.position;
+				shockwave.transform.position = (target ? target.transform : transform).position;
 				
 				if (!shockwave.activeSelf)
 					shockwave.SetActive(true);
