@@ -98,15 +98,14 @@ namespace Bubble {
         particle.randomSeed = (uint)Random.Range(0, int.MaxValue);
         // particle is found in Start under this object's name; Emit picks 8 to 11 particles, since
         // the int Range excludes its upper bound.
-        particle.transform.position = target.transform.position;
+        particle.transform.position = (target ? target.transform : transform).position;
         particle.Emit(Random.Range(8, 12));
       }
 
       if (shockwavePrefab) {
         var pool = customPoolShockwave ? customPoolShockwave : GemExplosionsFacade.instance.gems_2_pool;
         shockwave = pool.PopInstance(shockwavePrefab, pool.gameObject);
-        // Requires target to be set whenever a shockwave prefab is assigned.
-        shockwave.transform.position = target.transform.position;
+        shockwave.transform.position = (target ? target.transform : transform).position;
         if (!shockwave.activeSelf) {
           shockwave.SetActive(true);
         }
