@@ -51,6 +51,9 @@ namespace NotificationsControllerInternals {
 
         protected override void HandleResponseObject(object responseObject) {
             base.HandleResponseObject(responseObject);
+            if (backendController == null) {
+                return;
+            }
 
             IDictionary response = (IDictionary)responseObject;
             sendTime = ServerDateTime.FromServerTimestampInMiliseconds(DataUtils.SafeGetDouble(response, "firstSentTimestamp", 0), backendController);
