@@ -171,8 +171,8 @@ namespace CaldaDex.Popups
 					MoveLocalBy.Give(UPPER_TILE_OFFSET, 0.2f),
 					GetBounceAction(refill1 [i])
 				);
-				// Only the last refill gem moves on to Step5; an empty refill1 array would stop
-				// the chain here.
+				// Only the last refill gem moves on to Step5; with an empty refill1 array, Step5
+				// is called directly below.
 				if (i == refill1.Length - 1)
 				{
 					sequence.AddAction(Call.Give(Step5));
@@ -181,6 +181,10 @@ namespace CaldaDex.Popups
 				sequence.Start(refill1[i].gameObject);
 			}
 			StoreActions(refillActions);
+			if (refill1.Length == 0)
+			{
+				Step5();
+			}
 		}
 
 		void Step5()
@@ -261,6 +265,10 @@ namespace CaldaDex.Popups
 				sequence.Start(refill2[i].gameObject);
 			}
 			StoreActions(refillActions);
+			if (refill2.Length == 0)
+			{
+				Step8();
+			}
 		}
 
 		void Step8()
