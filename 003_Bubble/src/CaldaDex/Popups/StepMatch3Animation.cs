@@ -195,8 +195,8 @@ namespace CaldaDex.Popups
 					DelayTime.Give(UnityEngine.Random.value * 0.03f),
 					MoveLocalBy.Give(Vector3.up * 34f, 0.2f),
 					GetBounceAction(refill[r]));
-				// Step6 is chained to the last piece only, which assumes refill is not empty; with
-				// zero pieces the animation stops here.
+				// Step6 is chained to the last piece only; with zero pieces it is called directly
+				// below.
 				if (r == refill.Length - 1)
 				{
 					s.AddAction(Call.Give(Step6));
@@ -205,6 +205,10 @@ namespace CaldaDex.Popups
 				s.Start(refill[r].gameObject);
 			}
 			StoreActions(ref_actions);
+			if (refill.Length == 0)
+			{
+				Step6();
+			}
 		}
 		
 		void Step6()
