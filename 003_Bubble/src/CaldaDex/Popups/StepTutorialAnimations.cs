@@ -457,7 +457,7 @@ namespace CaldaDex.Popups
                 );
 
                 // Only the last refill gem triggers Step6. With an empty refill array, Step6 is
-                // never reached and the loop stops.
+                // called directly below.
                 if (i == (refill.Length - 1)) {
                     refillAction.AddAction(Call.Give(Step6));
                 }
@@ -467,6 +467,10 @@ namespace CaldaDex.Popups
 			}
 
 			StoreActions(refillActions);
+			if (refill.Length == 0)
+			{
+				Step6();
+			}
         }
 
         void Step6() {
