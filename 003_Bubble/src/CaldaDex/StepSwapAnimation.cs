@@ -499,6 +499,10 @@ namespace CaldaDex
 				}
 
 				StoreActions(actions);
+				if (refill.Length == 0)
+				{
+					Step6();
+				}
 			}
 
 			private void Step6()
