@@ -78,6 +78,7 @@ namespace Bubble.Extensions.Obstacles
             Ice ice = bObject as Ice;
             ice.parent.childs.Remove(ice.GetType());
             obstacles.Remove(ice.parent);
+            groups.Remove(ice.parent.group, ice.parent);
             
             // Lowers the start count too, so the goal maximum shrinks along with the remaining
             // count.
