@@ -102,6 +102,7 @@ namespace Bubble.Extensions.Obstacles
 			Net net = bObject as Net;
 			net.parent.childs.Remove(net.GetType());
 			obstacles.Remove(net.parent);
+			groups.Remove(net.parent.group, net.parent);
 			net.parent.UnlockMoveOut();
 			net.parent.UnlockTouch();
 			
