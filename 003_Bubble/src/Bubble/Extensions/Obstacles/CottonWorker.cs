@@ -153,6 +153,7 @@ namespace Bubble.Extensions.Obstacles {
             cotton.parent.childs.Remove(cotton.GetType());
 
             obstacles.Remove(cotton.parent);
+            groups.Remove(cotton.parent.group, cotton.parent);
 
             cotton.parent.UnlockMoveIn();
 
