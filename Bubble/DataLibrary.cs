@@ -535,11 +535,9 @@ public class DataLibrary
         // The last played level is clamped to 1 through AvailableLevelsCount and then capped at
         // the unlocked level. For example, last played 250 with 192 available and unlocked 40
         // selects level 40.
-        {
-            int levelNumber = MathUtils.Min(MathUtils.Clamp(userData.lastPlayedLevel.GetValue(), 1, AvailableLevelsCount), userData.unlockedLevel.GetValue());
-            sessionData.lastPlayedLevel = levelNumber;
-            SetSelectedLevel(levelNumber);
-        }
+        int levelNumber = MathUtils.Min(MathUtils.Clamp(userData.lastPlayedLevel.GetValue(), 1, AvailableLevelsCount), userData.unlockedLevel.GetValue());
+        sessionData.lastPlayedLevel = levelNumber;
+        SetSelectedLevel(levelNumber);
         
         // Raised after the new userData and the selected level are set, so listeners see the new
         // user's state.
