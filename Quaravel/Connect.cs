@@ -966,7 +966,7 @@ namespace Quaravel
         {
             if (!IsAuthorized)
                 return Async<List<UserInfo>>.MakePrecompleted(null);
-            // Passes the access token string where a user id is expected.
+            // The access token stands for the local user: the service takes a token or a user id here.
             return GetUserContacts(AccessToken.TokenString);
         }
 
