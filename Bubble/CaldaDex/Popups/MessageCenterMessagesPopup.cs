@@ -388,15 +388,6 @@ public class MessageCenterMessagesPopup : MessageCenterBasePopup, IScrollListIte
 	}
 
 	/// <summary>
-	/// Re-runs Setup on the existing row, which first drops its old subscriptions and then
-	/// subscribes again.
-	/// </summary>
-	private void	RefreshMessageItem(MessageCenterMessageItem item)
-	{
-		item.Setup(item.giftData, dataLibrary, item.notificationsController, serverTimeManager, item.notificationData);
-	}
-
-	/// <summary>
 	/// Objects without the item component are destroyed rather than pooled.
 	/// </summary>
 	private void	DestroyMessageItem(GameObject itemGO)
