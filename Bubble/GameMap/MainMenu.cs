@@ -98,22 +98,22 @@ namespace GameMap
             ApplicationManager am = ApplicationManager.instance;
             DataLibrary dl = am.dataLibrary;
             GameData gd = dl.gameData;
-            QuaravelHelpers ph = am.quaravelHelpers;
-            FacebookService ft = am.facebookService;
+            QuaravelHelpers quaravelHelpers = am.quaravelHelpers;
+            FacebookService facebookService = am.facebookService;
 
             // Assumes ApplicationManager and its services exist at enable time; OnDisable checks
             // for them because they may already be gone at teardown.
-            ph.onQuaravelAuthorizationChange += OnQuaravelAuthChange;
-            ft.onAuthorizationChange += OnFacebookAuthChange;
+            quaravelHelpers.onQuaravelAuthorizationChange += OnQuaravelAuthChange;
+            facebookService.onAuthorizationChange += OnFacebookAuthChange;
 
-            UIButton buttonCPe = GetButton(buttonConnectQuaravel);
-            if(buttonCPe!=null) EventDelegate.Add(buttonCPe.onClick, OnQuaravelConnectClick);
+            UIButton quaravelButton = GetButton(buttonConnectQuaravel);
+            if(quaravelButton!=null) EventDelegate.Add(quaravelButton.onClick, OnQuaravelConnectClick);
 
-            UIButton buttonCFt = GetButton(buttonConnectFacebook);
-            if(buttonCFt!=null) EventDelegate.Add(buttonCFt.onClick, OnFacebookConnectClick);
+            UIButton facebookButton = GetButton(buttonConnectFacebook);
+            if(facebookButton!=null) EventDelegate.Add(facebookButton.onClick, OnFacebookConnectClick);
 
-            UIButton buttonPl = GetButton(buttonPlay);
-            if(buttonPl) EventDelegate.Add(buttonPl.onClick, OnPlayClick);
+            UIButton playButton = GetButton(buttonPlay);
+            if(playButton) EventDelegate.Add(playButton.onClick, OnPlayClick);
 
             // Update rewards
             if(rewardQuaravelValue!=null) rewardQuaravelValue.SetLocalizationKey("menu.quaravel.reward.value", gd.ExtraLivesForQuaravelConnect);
@@ -151,26 +151,26 @@ namespace GameMap
             ApplicationManager am = ApplicationManager.instance;
             if(am)
             {
-                var ph = am.quaravelHelpers;
-                if(ph != null)
+                var quaravelHelpers = am.quaravelHelpers;
+                if(quaravelHelpers != null)
                 {
-                    ph.onQuaravelAuthorizationChange -= OnQuaravelAuthChange;
+                    quaravelHelpers.onQuaravelAuthorizationChange -= OnQuaravelAuthChange;
                 }
-                var ft = am.facebookService;
-                if(ft != null)
+                var facebookService = am.facebookService;
+                if(facebookService != null)
                 {
-                    ft.onAuthorizationChange -= OnFacebookAuthChange;
+                    facebookService.onAuthorizationChange -= OnFacebookAuthChange;
                 }
             }
 
-            UIButton buttonCPe = GetButton(buttonConnectQuaravel);
-            if(buttonCPe!=null) EventDelegate.Remove(buttonCPe.onClick, OnQuaravelConnectClick);
+            UIButton quaravelButton = GetButton(buttonConnectQuaravel);
+            if(quaravelButton!=null) EventDelegate.Remove(quaravelButton.onClick, OnQuaravelConnectClick);
 
-            UIButton buttonCFt = GetButton(buttonConnectFacebook);
-            if(buttonCFt!=null) EventDelegate.Remove(buttonCFt.onClick, OnFacebookConnectClick);
+            UIButton facebookButton = GetButton(buttonConnectFacebook);
+            if(facebookButton!=null) EventDelegate.Remove(facebookButton.onClick, OnFacebookConnectClick);
 
-            UIButton buttonPl = GetButton(buttonPlay);
-            if(buttonPl) EventDelegate.Remove(buttonPl.onClick, OnPlayClick);
+            UIButton playButton = GetButton(buttonPlay);
+            if(playButton) EventDelegate.Remove(playButton.onClick, OnPlayClick);
         }
 
         private void OnDestroy()

@@ -166,12 +166,12 @@ namespace CaldaDex.Popups
 			float scrollBorderX = (Mathf.Max(0f, clipRect.z - buttonExtendsFull.x)) * 0.5f;
 			float scrollBorderY = (Mathf.Max(0f, clipRect.w - buttonExtendsFull.y)) * 0.5f;
 
-			Vector2 mixpanleClipRegionCenter = new Vector2(clipRect.x - scrollBorderX, clipRect.y - scrollBorderY);
+			Vector2 minClipRegionCenter = new Vector2(clipRect.x - scrollBorderX, clipRect.y - scrollBorderY);
 			Vector2 maxClipRegionCenter = new Vector2(clipRect.x + scrollBorderX, clipRect.y + scrollBorderY);
 			
 			// Clamping gives the nearest position where the whole button is visible; delta is the
 			// move that brings it there.
-			Vector2 clampedButtonCenter = MathUtils.Clamp(buttonCenter, mixpanleClipRegionCenter, maxClipRegionCenter);
+			Vector2 clampedButtonCenter = MathUtils.Clamp(buttonCenter, minClipRegionCenter, maxClipRegionCenter);
 
 			Vector2 delta = clampedButtonCenter - buttonCenter;
 

@@ -312,9 +312,9 @@ public class NoMoreLevelsPopup : Match3Popup
 
 		if (closeButton != null)
 		{
-			foreach (UIButton buttonCQ in closeButton)
+			foreach (UIButton button in closeButton)
 			{
-				EventDelegate.Add(buttonCQ.onClick, OnCloseClick);
+				EventDelegate.Add(button.onClick, OnCloseClick);
 			}
 		}
 
@@ -329,9 +329,9 @@ public class NoMoreLevelsPopup : Match3Popup
 	{
 		if (closeButton != null)
 		{
-			foreach (UIButton buttonCQ in closeButton)
+			foreach (UIButton button in closeButton)
 			{
-				EventDelegate.Remove(buttonCQ.onClick, OnCloseClick);
+				EventDelegate.Remove(button.onClick, OnCloseClick);
 			}
 		}
 
@@ -469,9 +469,9 @@ public class ObjectiveMessage : Match3Popup
 		// sprite with the objective as it stands.
 		this.objective = levelData.objective.ToLower();
 
-		foreach(Set iconSetCQ in iconSets)
+		foreach(Set iconSet in iconSets)
 		{
-			SetupIconSet(levelData, iconSetCQ);
+			SetupIconSet(levelData, iconSet);
 		}
 
 		bool success     = mode == ApplicationFlowStates.StateShowObjective.Mode.Completed;
@@ -488,11 +488,11 @@ public class ObjectiveMessage : Match3Popup
 
 		if (virko != null)
 		{
-			foreach(GameObject virkoCQ in virko)
+			foreach(GameObject virkoObject in virko)
 			{
-				if(virkoCQ)
+				if(virkoObject)
 				{
-					virkoCQ.SetActive(needToCloseLevel);
+					virkoObject.SetActive(needToCloseLevel);
 				}
 			}
 		}
@@ -522,12 +522,12 @@ public class ObjectiveMessage : Match3Popup
 			int i = -1;
 
 			// The order of the entries decides which slot each colour objective takes.
-			foreach(KeyValuePair<string, CodeStage.AntiCheat.ObscuredTypes.ObscuredInt> iconCQ in levelData.objectiveColor)
+			foreach(KeyValuePair<string, CodeStage.AntiCheat.ObscuredTypes.ObscuredInt> colorObjective in levelData.objectiveColor)
 			{
 				i++;
 
-				string objectiveName = iconCQ.Key;
-				int    count         = iconCQ.Value;
+				string objectiveName = colorObjective.Key;
+				int    count         = colorObjective.Value;
 
 				// Colour entries beyond the number of icon slots are counted in i but are not
 				// displayed.
@@ -547,14 +547,14 @@ public class ObjectiveMessage : Match3Popup
 
 			// Hides the icon slots left over after the colour entries. When there are more entries
 			// than slots, i passes the array length and the loop does not run.
-			for(int indexCQ = i + 1, countCQ = objectiveIcons.Length; indexCQ < countCQ; indexCQ++)
+			for(int index = i + 1, count = objectiveIcons.Length; index < count; index++)
 			{
-				objectiveIcons[indexCQ].SetActive(false);
+				objectiveIcons[index].SetActive(false);
 			}
 
-			for(int indexCQ = 0, countCQ = layouts.Length; indexCQ < countCQ; indexCQ++)
+			for(int index = 0, count = layouts.Length; index < count; index++)
 			{
-				layouts[indexCQ].SetActive(false);
+				layouts[index].SetActive(false);
 			}
 
 			// Picks the layout for the number of colour objectives shown, where i is the last
@@ -598,11 +598,11 @@ public class ObjectiveMessage : Match3Popup
 
 		if (virko != null)
 		{
-			foreach(GameObject virkoCQ in virko)
+			foreach(GameObject virkoObject in virko)
 			{
-				if (virkoCQ != null && virkoCQ.GetComponent<Animation>() != null)
+				if (virkoObject != null && virkoObject.GetComponent<Animation>() != null)
 				{
-					Animation a = virkoCQ.GetComponent<Animation>();
+					Animation a = virkoObject.GetComponent<Animation>();
 					a.Stop();
 					a.Rewind();
 				}
@@ -621,11 +621,11 @@ public class ObjectiveMessage : Match3Popup
 
 		if (virko != null)
 		{
-			foreach (GameObject virkoCQ in virko)
+			foreach (GameObject virkoObject in virko)
 			{
-				if (virkoCQ != null && virkoCQ.GetComponent<Animation>() != null)
+				if (virkoObject != null && virkoObject.GetComponent<Animation>() != null)
 				{
-					virkoCQ.GetComponent<Animation>().Play();
+					virkoObject.GetComponent<Animation>().Play();
 					animated = true;
 				}
 			}
@@ -658,9 +658,9 @@ public class ObjectiveMessage : Match3Popup
 
 	private static void SetActive(GameObject[] objects, bool active)
 	{
-		for (int indexCQ = 0; indexCQ < objects.Length; indexCQ++)
+		for (int index = 0; index < objects.Length; index++)
 		{
-			GameObject go = objects[indexCQ];
+			GameObject go = objects[index];
 			if (go != null) go.SetActive(active);
 		}
 	}
@@ -923,11 +923,11 @@ public class PopupBoostLocked : Match3Popup
 
 		BoosterIconInfo boosterIconInfo = null;
 		// The match is an exact, case-sensitive comparison. The first matching entry wins.
-		foreach(BoosterIconInfo infoCQ in boosterInfos)
+		foreach(BoosterIconInfo info in boosterInfos)
 		{
-			if(string.Equals(infoCQ.boosterName, boosterName))
+			if(string.Equals(info.boosterName, boosterName))
 			{
-				boosterIconInfo = infoCQ;
+				boosterIconInfo = info;
 				break;
 			}
 		}
@@ -1092,11 +1092,11 @@ public class PopupBoostUnlocked : Match3Popup
 		boosterIcon.spriteName = null;
 
 		BoosterIconInfo boosterIconInfo = null;
-		foreach(BoosterIconInfo infoCQ in boosterInfos)
+		foreach(BoosterIconInfo info in boosterInfos)
 		{
-			if(string.Equals(infoCQ.boosterName, boosterName))
+			if(string.Equals(info.boosterName, boosterName))
 			{
-				boosterIconInfo = infoCQ;
+				boosterIconInfo = info;
 				break;
 			}
 		}
