@@ -265,7 +265,7 @@ public class NotificationsController : MonoBehaviour
 
 	private void OnAccepted(long notificationID, long giftID, AcceptNotificationCommand finished)
 	{
-		model.SetLastAcceptGiftTime(giftID, notificationID, finished.getTime);
+		model.SetLastAcceptGiftTime(giftID, notificationID, finished.acceptTime);
 		model.NotificationAcceptedOnServerSide(notificationID);
 	}
 

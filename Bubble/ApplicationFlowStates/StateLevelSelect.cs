@@ -225,10 +225,10 @@ namespace ApplicationFlowStates
 			}
 
 			var mapManager = weakMapManager.Get();
-			var piePile = weakPlayerPile.Get();
+			var playerPile = weakPlayerPile.Get();
 			// Throws if the pile or map manager has been collected; the flag is only cleared after
 			// these lookups succeed.
-			var pileTransform = piePile.transform;
+			var pileTransform = playerPile.transform;
 
 			//for next overloads, we would update it
 			updatePlayerFacePilePositionOnOnEnableEnabled = false;

@@ -479,11 +479,11 @@ namespace CaldaDex
 
 				for (var i = 0; i < refill.Length; ++i)
 				{
-					var refillIndex = refill[i];
+					var refillGem = refill[i];
 
 					var refillMotion = Sequence.Give(DelayTime.Give(UnityEngine.Random.value * 0.03f),
 						MoveLocalBy.Give(Vector3.up * 34, 0.2f),
-						GetBounceAction(refillIndex));
+						GetBounceAction(refillGem));
 
 					// Only the last refill gem continues to Step6; every refill gem gets a random
 					// start delay of up to 0.03, so this does not promise it lands last, and Step6

@@ -199,13 +199,13 @@ namespace GameMap
 
 					// Returns after one request; friends whose LoadAvatar returns null are passed
 					// over.
-					request.Wait(OnQuaravelAvatarLoaded);
+					request.Wait(OnAvatarLoaded);
 					return;
 				}
 			}
 		}
 
-		private void OnQuaravelAvatarLoaded(Texture2D avatar)
+		private void OnAvatarLoaded(Texture2D avatar)
 		{
             if (avatar != null)
             {
@@ -274,10 +274,10 @@ namespace GameMap
                     Sequence seq = Sequence.Give(delay, zoomIn);
                     seq.Start(pile);
 
-                    var changerPoint = mapManager.GetLevelControlPoint(level);
+                    var levelControlPoint = mapManager.GetLevelControlPoint(level);
                     // Puts the lowest depth of the pile one above the highest depth of the level
                     // control point, so avatars draw over it.
-                    int offset = changerPoint.GetHighestDepth() - pileTransform.GetLowestDepth() + 1;
+                    int offset = levelControlPoint.GetHighestDepth() - pileTransform.GetLowestDepth() + 1;
                     pileTransform.SetDepthOffset(offset);
                 }
             }

@@ -285,15 +285,15 @@ namespace Garravel
 			notificationIDToNotificationName.Clear();
 
 			// An empty or missing value leaves both maps empty.
-			string frameString = PlayerPrefs.GetString(KEY_NOTIFICATIONS);
+			string storedPairs = PlayerPrefs.GetString(KEY_NOTIFICATIONS);
 
-			if (string.IsNullOrEmpty(frameString))
+			if (string.IsNullOrEmpty(storedPairs))
 			{
 				return;
 			}
 
 			// Empty pairs are dropped. For example, "a:1;;b:2" yields two pairs.
-			string[] parsedPairs = frameString.Split(new string[]{PAIR_SEPARATOR}, StringSplitOptions.RemoveEmptyEntries);
+			string[] parsedPairs = storedPairs.Split(new string[]{PAIR_SEPARATOR}, StringSplitOptions.RemoveEmptyEntries);
 			if (parsedPairs != null && parsedPairs.Length > 0)
 			{
 				string[] separator = new string[]{KEY_VALUE_SEPARATOR};
@@ -343,9 +343,9 @@ namespace Garravel
 				separator = PAIR_SEPARATOR;
 			}
 
-			string frameString = builder.ToString();
+			string storedPairs = builder.ToString();
 
-			PlayerPrefs.SetString(KEY_NOTIFICATIONS, frameString);
+			PlayerPrefs.SetString(KEY_NOTIFICATIONS, storedPairs);
 			PlayerPrefs.Save();
 		}
 

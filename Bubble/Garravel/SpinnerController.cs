@@ -129,14 +129,14 @@ namespace Garravel
             // Unity's float Range includes both ends, so a roll of exactly 1.0 can happen. It
             // still lands on the last slot whose running total reaches 1.
             float rand = UnityEngine.Random.Range(0.0f, 1.0f);
-            float startIndex = 0;
+            float cumulativeProbability = 0;
             // If rounding leaves the running total just under the roll, no slot matches and index
             // 0 is used.
             index = 0;
             for (int i = 0; i < probabilities.Count; ++i)
             {
-                startIndex += probabilities[i];
-                if (startIndex >= rand)
+                cumulativeProbability += probabilities[i];
+                if (cumulativeProbability >= rand)
                 {
                     index = i;
                     break;

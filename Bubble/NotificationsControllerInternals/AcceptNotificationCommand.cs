@@ -15,7 +15,7 @@ namespace NotificationsControllerInternals {
             this.securityToken = securityToken;
         }
 
-        public ServerDateTime getTime { get;  private set; }
+        public ServerDateTime acceptTime { get;  private set; }
 
         public override void Execute() {
             IDictionary requestData = new Dictionary <object, object>();
@@ -40,8 +40,8 @@ namespace NotificationsControllerInternals {
             }
 
             var serverTime = ServerDateTime.FromLocalTime(DateTime.UtcNow, backendController).serverTime;
-            var latestData = backendController.LastKnownServerTime;
-            getTime = new ServerDateTime((serverTime > latestData) ? serverTime : latestData, backendController);
+            var lastKnownServerTime = backendController.LastKnownServerTime;
+            acceptTime = new ServerDateTime((serverTime > lastKnownServerTime) ? serverTime : lastKnownServerTime, backendController);
 
             if (this.errorCode != CommandErrorCode.NoError)
             {

@@ -498,9 +498,9 @@ namespace CaldaDex.Popups
 
 				var items = tab.items;
 				var itemCount = items.Count;
-				for (int i1 = 0; i1 < itemCount; ++i1)
+				for (int j = 0; j < itemCount; ++j)
 				{
-					var popupItem = items[i1];
+					var popupItem = items[j];
 
 					if (popupItem == null) continue;
 

@@ -136,9 +136,9 @@ namespace CaldaDex.Popups
 			{
 				// Only the first blinking match drives Step4; the rest blink with no callback, so
 				// the chain advances exactly once.
-				var showMatch = i > 0;
+				var isNotFirst = i > 0;
 				var match = blinkingMatch[i];
-				var action = showMatch
+				var action = isNotFirst
 					? HelperPlayBlinkAction(match)
 					: HelperPlayBlinkAction(match, Step4);
 

@@ -68,9 +68,9 @@ namespace CaldaDex.Popups
 			if (refillPositions != null && refillPositions.Length == refill.Length)
 			{
 				destPositions = new Vector3[refillPositions.Length];
-				for (int i2 = 0; i2 < refillPositions.Length; i2++)
+				for (int i = 0; i < refillPositions.Length; i++)
 				{
-					destPositions[i2] = refillPositions[i2].localPosition;
+					destPositions[i] = refillPositions[i].localPosition;
 				}
 			}
 			customPool = GetComponent<Pool>();

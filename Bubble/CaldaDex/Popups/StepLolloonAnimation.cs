@@ -107,10 +107,10 @@ namespace CaldaDex.Popups
 			{
 				// Only the first blinking object continues to Step4, so the list must not be empty
 				// or the sequence stalls.
-				bool hasNext = i > 0;
+				bool isNotFirst = i > 0;
 				GameObject obj = blinkingMatch[i];
 				BaseAction t = null;
-				if (hasNext)
+				if (isNotFirst)
 				{
 					t = HelperPlayBlinkAction(obj, null);
 				}

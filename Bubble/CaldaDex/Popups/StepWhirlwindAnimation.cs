@@ -185,10 +185,10 @@ namespace CaldaDex.Popups
 			{
 				// Only the first blink action carries Step6, so the next step runs once, however
 				// many blink anchors there are.
-				var doLast = i > 0;
+				var isNotFirst = i > 0;
 				var whirlAnchor = whirlBlink[i];
 				BaseAction action;
-				if(doLast) action = HelperPlayBlinkAction(whirlAnchor);
+				if(isNotFirst) action = HelperPlayBlinkAction(whirlAnchor);
 				else action = HelperPlayBlinkAction(whirlAnchor, Step6);
 				StoreActions(action);
 			}

@@ -330,12 +330,12 @@ namespace Quaravel.Localisation
                 _superDevelopmentBuildOverride = true;
                 // If the build was not already a development build, the document was loaded from
                 // the non-development path and has to be loaded again from the development path.
-                bool preColouringDevelopmentChange = !_isDevelopmentBuild;
+                bool developmentBuildChanged = !_isDevelopmentBuild;
                 _isDevelopmentBuild = true;
                 // The label sits in the bottom-right corner, 270x50 px, taken from the screen size
                 // at Awake; it is not recomputed if the screen changes.
                 developmentBuildDisclaimerRect = new Rect(Screen.width - 270, Screen.height - 50, 270, 50);
-                if (preColouringDevelopmentChange)
+                if (developmentBuildChanged)
                 {
                     languageDocument = Resources.Load<TextAsset>(RuntimeWorkspaceData.GetAvailableLanguagesFilePath(_isDevelopmentBuild));
                     _availableLanguagesDocument = AvailableLanguagesDocument.Deserialize(languageDocument.text);
