@@ -295,7 +295,7 @@ public class ApplicationManager : MonoBehaviour
         // Notifications need both social services for their serviceCodeName keys. The shop needs
         // purchaseManager and giftsController. Buffs2 needs shopController. The flow needs nearly
         // everything.
-        InitializeO();
+        InitializeObscuredPrefs();
         InitializeActionManagerPool();
         InitializeSocialService();
         InitializeLocalization();
@@ -1125,7 +1125,7 @@ public class ApplicationManager : MonoBehaviour
         ChartboostSDK.Chartboost.setAutoCacheAds(true);
     }
 
-    private void InitializeO()
+    private void InitializeObscuredPrefs()
     {
         string secret = "OBSCURED_PREFS_CRYPTO_KEY";
         ObscuredPrefs.SetNewCryptoKey(secret);

@@ -238,8 +238,8 @@ public class BuildVersion : MonoBehaviour {
 			List<string> lines = new List<string>();
 			foreach (KeyValuePair<string,User> pair in changes) {
 				
-				foreach (Change change2 in pair.Value.changes) {
-					lines.Add(" - " + change2.text);
+				foreach (Change change in pair.Value.changes) {
+					lines.Add(" - " + change.text);
 				}
 			}
 			

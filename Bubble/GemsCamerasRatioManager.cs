@@ -22,7 +22,7 @@ public class GemsCamerasRatioManager : MonoBehaviour
 
 	private void Awake()
 	{
-		UICamera.onScreenResize += Toggle;
+		UICamera.onScreenResize += OnScreenResize;
 		UpdateRatio();
 	}
 
@@ -38,10 +38,10 @@ public class GemsCamerasRatioManager : MonoBehaviour
 
 	private void OnDestroy()
 	{
-		UICamera.onScreenResize -= Toggle;
+		UICamera.onScreenResize -= OnScreenResize;
 	}
 
-	private void Toggle()
+	private void OnScreenResize()
 	{
 		UpdateRatio();
 	}
@@ -57,20 +57,20 @@ public class GemsCamerasRatioManager : MonoBehaviour
 			// Portrait and wide screens use preferredSize, ratios up to minimumUsedRatio use
 			// safeSize, and ratios between the two limits blend. With the defaults, a ratio of
 			// 1.391 gives t of about 0.5 and a size of about 0.95.
-			float num = (float)width / (float)height;
-			if (num < 1f)
+			float aspectRatio = (float)width / (float)height;
+			if (aspectRatio < 1f)
 			{
 				SetSize(preferredSize);
 			}
-			else if (num <= minimumUsedRatio)
+			else if (aspectRatio <= minimumUsedRatio)
 			{
 				SetSize(safeSize);
 			}
-			else if (num <= minimumSafeRatio)
+			else if (aspectRatio <= minimumSafeRatio)
 			{
 				// t is 1 at minimumUsedRatio, giving safeSize, and 0 at minimumSafeRatio, giving
 				// preferredSize.
-				float t = 1f - (num - minimumUsedRatio) / (minimumSafeRatio - minimumUsedRatio);
+				float t = 1f - (aspectRatio - minimumUsedRatio) / (minimumSafeRatio - minimumUsedRatio);
 				SetSize(Mathf.Lerp(preferredSize, safeSize, t));
 			}
 			else

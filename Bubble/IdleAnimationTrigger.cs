@@ -51,10 +51,10 @@ public class IdleAnimationTrigger : MonoBehaviour
 		if ((bool)myAnim && myAnim.isPlaying)
 		{
 			myAnim.Stop();
-			FiniteTimeAction a = ScaleTo.Give(Vector3.one, 15F / 100F);
-			FiniteTimeAction a2 = RotateQuaternionSpherically.Give(Quaternion.identity, 15F / 100F);
-			FiniteTimeAction a3 = MoveLocalTo.Give(Vector3.zero, 15F / 100F);
-			FiniteTimeAction finiteTimeAction = Simultaneity.Give(a, a2, a3);
+			FiniteTimeAction scaleBack = ScaleTo.Give(Vector3.one, 15F / 100F);
+			FiniteTimeAction rotateBack = RotateQuaternionSpherically.Give(Quaternion.identity, 15F / 100F);
+			FiniteTimeAction moveBack = MoveLocalTo.Give(Vector3.zero, 15F / 100F);
+			FiniteTimeAction finiteTimeAction = Simultaneity.Give(scaleBack, rotateBack, moveBack);
 			finiteTimeAction.Start(anchor);
 		}
 	}

@@ -269,29 +269,29 @@ public class LifeRefill
 		var currentRate = singleLifeRefillTimeRate;
 		if (prevRate != currentRate)
 		{
-			var foo = dataLibrary.userData.livesRefillStartTime;
+			var refillStartTime = dataLibrary.userData.livesRefillStartTime;
 
 			var now = (long)TimeUtils.GetTimestampInSeconds();
-			var elElapsed = now - foo;
+			var elapsed = now - refillStartTime;
 
 			long newElapsed;
 			if (currentRate > prevRate)
 			{
-				newElapsed = (long)Math.Round((double)elElapsed / currentRate);
+				newElapsed = (long)Math.Round((double)elapsed / currentRate);
 			}
 			else
 			{
 				// prevRate > currentRate
-				newElapsed = (long)Math.Round((double)elElapsed * prevRate);
+				newElapsed = (long)Math.Round((double)elapsed * prevRate);
 			}
 
-			var newFoo = now - newElapsed;
+			var newRefillStartTime = now - newElapsed;
 
 			// Rate is stored with the new start time so the conversion happens once per change.
 			dataLibrary.userData.livesRefillStartTimeRate = (long)currentRate;
-			dataLibrary.userData.livesRefillStartTime = newFoo;
+			dataLibrary.userData.livesRefillStartTime = newRefillStartTime;
 
-			UnityEngine.Debug.LogError("Update elapsed time from " + elElapsed + " to " + newElapsed);
+			UnityEngine.Debug.LogError("Update elapsed time from " + elapsed + " to " + newElapsed);
 		}
 	}
 
@@ -381,7 +381,7 @@ public class LifeRefill
 
 	/// <summary>
 	/// fire when
-	/// 1. after losing level (Foo = Now + RefillSeconds)
+	/// 1. after losing level (refill start time = now + refill seconds)
 	/// 2. after cloud score update (CloudScore refresh).
 	/// 3. after life add (as editor console command)
 	/// 4. after IAP (like CloudScore refresh).

@@ -1076,10 +1076,10 @@ public sealed class QuaravelHelpers : ISocialService {
         
         for(int i = 0, n = cachedFriendList.Count; i < n; i++)
         {
-            GameUser list = cachedFriendList[i];
+            GameUser user = cachedFriendList[i];
             // The stored position is the final tie-break in CompareByActivityNickNameAndID, so
             // equal names and ids keep the order of this rebuild.
-            list.nameSortOrder = i;
+            user.nameSortOrder = i;
         }
 
         // The playing-friends list is rebuilt lazily on the next FriendsPlaying read instead of on

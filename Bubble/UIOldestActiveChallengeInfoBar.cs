@@ -515,10 +515,10 @@ public class UIOldestActiveChallengeInfoBar : MonoBehaviour {
 		}
 		timerRegistered = false;
 
-		var origami = Scheduler.Instance;
+		var scheduler = Scheduler.Instance;
 		// The scheduler may already be gone during teardown.
-		if ( origami ) {
-			origami.Unschedule(UpdateTimer);
+		if ( scheduler ) {
+			scheduler.Unschedule(UpdateTimer);
 		}
 	}
 

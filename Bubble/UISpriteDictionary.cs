@@ -60,10 +60,10 @@ public class UISpriteDictionary {
 
         dict = new Dictionary<string, UISpriteDictionaryEntry>();
         for (int i = 0, max = list.Count; i < max; i++) {
-            var emptr = list[i];
-            if (emptr != null) {
+            var entry = list[i];
+            if (entry != null) {
                 // With duplicate keys the later entry wins; a null key would throw here.
-                dict[emptr.key] = emptr;
+                dict[entry.key] = entry;
             }
         }
     }
