@@ -42,7 +42,7 @@ public class BoardTests
 			weakBoard = new WeakBoard(board);
 			var levelConfig = JsonFx.Json.JsonReader.Deserialize<Dictionary<string, object>>(levelJson);
 			var gemRandom = new GemRandom(levelConfig.GetVal<Dictionary<string, object>>("gems"), levelConfig.GetVal<int>("seed"), levelConfig.GetVal<int>("seedRefill"));
-			var tpd = new MatchPatternList(Text("Patterns"));
+			var patternList = new MatchPatternList(Text("Patterns"));
 			ObjectsDefinitions.constructors.Add("ICE", Ice.constructor);
 			ObjectsDefinitions.constructors.Add("NET", Net.constructor);
 			ObjectsDefinitions.constructors.Add("GEM_COTTON", Cotton.constructor);
@@ -58,7 +58,7 @@ public class BoardTests
 			weakBoard.Add(new BaseLoopTrigger());
 			weakBoard.Add(new SpecialSwapChecker());
 			weakBoard.Add(new GroupFinderOptimised());
-			weakBoard.Add(new PatternComparer(tpd));
+			weakBoard.Add(new PatternComparer(patternList));
 			weakBoard.Add(new MatchSeparator());
 			weakBoard.Add(new JoinMatchRest());
 			var gameModeCompleteDetector = new GameModeCompleteDetector(levelData, () => Evt.Dispatch("flowEventGamePlayWillComplete"), weakBoard.graph, weakBoard);
@@ -70,7 +70,7 @@ public class BoardTests
 			weakBoard.Add(movesDetector);
 			weakBoard.Add(new Shuffler(weakBoard, gameModeCompleteDetector, movesDetector, () => Evt.Dispatch("flowEventGamePlayOutOfMatches")));
 			weakBoard.Add(new PreventInitialMatches(movesDetector, weakBoard));
-			weakBoard.Add(new PreventMatchesOnRefill(tpd, weakBoard));
+			weakBoard.Add(new PreventMatchesOnRefill(patternList, weakBoard));
 			weakBoard.Add(new BalloonCounter());
 			var controller = new ObstacleController();
 			var destroyer = new SynchronizedDestroyer(weakBoard.graph, defs, (gem, match) => 0f, controller);

@@ -101,15 +101,15 @@ namespace Bubble
 				}
 			}
 
-            // behead is the per-level "dMoves" value from user data and defaults to 0. It is
+            // engagementMaxMoves is the per-level "dMoves" value from user data and defaults to 0. It is
             // handed to MovesCounter.
-            var behead = 0;
+            var engagementMaxMoves = 0;
 			if (applicationManager)
 			{
 				var dMoves = applicationManager.dataLibrary.userData.GetCustomData<Dictionary<string, object>>(Engagement.LevelDecisionPoint(levelData.index));
 				if (dMoves != null)
 				{
-					behead = DataUtils.SafeGetInt(dMoves, "dMoves");
+					engagementMaxMoves = DataUtils.SafeGetInt(dMoves, "dMoves");
 				}
 			}
 
@@ -128,7 +128,7 @@ namespace Bubble
 				)
 			));
 
-			var tpd = new MatchPatternList(patternsDefinition.text);
+			var patternList = new MatchPatternList(patternsDefinition.text);
 
 			// The constructors registry is static and Add throws on a duplicate key. OnDestroy
 			// removes these same eight keys, so a second Initialize before that teardown would
@@ -150,7 +150,7 @@ namespace Bubble
 			var refillAnimator = stageView.GetComponent<RefillAnimator>();
 
 			// array of gems that cause special effect in their expanded thing
-			var btns = new[]
+			var fishPriorities = new[]
 			{
 				"objective",
 				"mine",
@@ -173,7 +173,7 @@ namespace Bubble
 			weakBoard.Add(new BaseLoopTrigger());
 			weakBoard.Add(new Extensions.SpecialGems.SpecialSwapChecker());
 			weakBoard.Add(new GroupFinderOptimised());
-			weakBoard.Add(new PatternComparer(tpd));
+			weakBoard.Add(new PatternComparer(patternList));
 			weakBoard.Add(new MatchSeparator());
 			weakBoard.Add(new JoinMatchRest());
 
@@ -202,7 +202,7 @@ namespace Bubble
             };
 			// getBoostMoves is evaluated once, here. MovesCounter gets the bonus number, and
 			// consumeBoostMove is passed on for it to call.
-			var movesCounter = new MovesCounter(levelData, new EvtDelegate(delegate() { Evt.Dispatch("flowEventGamePlayOutOfMoves"); }), out onAddMovesDelegate1, behead, getBoostMoves(), consumeBoostMove);
+			var movesCounter = new MovesCounter(levelData, new EvtDelegate(delegate() { Evt.Dispatch("flowEventGamePlayOutOfMoves"); }), out onAddMovesDelegate1, engagementMaxMoves, getBoostMoves(), consumeBoostMove);
             var balloonsCounter = new BalloonCounter();
             // MovesCounter and MineController each give back a handler through an out parameter.
             // Both are chained on onAddMoves, so one "flowEventAddMoves" event reaches both.
@@ -218,14 +218,14 @@ namespace Bubble
 			weakBoard.Add(movesDetector);
 			weakBoard.Add(shuffler);
 			weakBoard.Add(preventMatches);
-			weakBoard.Add(new PreventMatchesOnRefill(tpd, weakBoard));
+			weakBoard.Add(new PreventMatchesOnRefill(patternList, weakBoard));
 			weakBoard.Add(balloonsCounter);
 
 			var controller = new Bubble.Extensions.Obstacles.ObstacleController();
 			var destroyer = new SynchronizedDestroyer(weakBoard.graph, defs, destroyAnimator.EstimateDelayDuration, controller);
 			var spawner = new PatternSpawner(spawnConfig);
 
-            var emitter = new Extensions.Fish.FishEmitter(weakBoard.graph, destroyer, gemDestroyMode, controller, destroyAnimator, refillAnimator, btns);
+            var emitter = new Extensions.Fish.FishEmitter(weakBoard.graph, destroyer, gemDestroyMode, controller, destroyAnimator, refillAnimator, fishPriorities);
 			var netWorker = new NetWorker(defs);
 			var crateWorker = new CrateWorker(defs);
 			var cottonWorker = new CottonWorker(defs, weakBoard.graph);

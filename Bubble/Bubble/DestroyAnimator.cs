@@ -267,9 +267,9 @@ namespace Bubble
 
         private void OnDestroyObstacle(Match match, Node node)
         {
-            foreach (var prokludiki in match.destroyedChilds)
+            foreach (var childGroup in match.destroyedChilds)
             {
-                var child = prokludiki.Value;
+                var child = childGroup.Value;
                 if (child != null && child.Count > 0)
                 {
                     foreach (var childDestroy in child)

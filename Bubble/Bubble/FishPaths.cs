@@ -58,8 +58,8 @@ namespace Bubble {
 			// Loops are centred on the midpoint, pushed sideways by cpOffset2.
 			var centerLine = middlePoint + cpOffset2;
 
-			var spLength = spline.spline;
-			spLength.Clear();
+			var segments = spline.spline;
+			segments.Clear();
 
 			BezierDataCubic bdc;
 
@@ -77,19 +77,19 @@ namespace Bubble {
 					bdc.controlPoint1 = startPoint + cpOffset1 - directionOffset;
 					bdc.controlPoint2 = centerLine + innerOffset1 + innerOffset2;
 					bdc.end = centerLine + innerOffset1;
-					spLength.Add(bdc);
+					segments.Add(bdc);
 					bdc = new BezierDataCubic();
 					bdc.start = centerLine + innerOffset1;
 					bdc.controlPoint1 = centerLine + innerOffset1 - innerOffset2;
 					bdc.controlPoint2 = centerLine - innerOffset1 - innerOffset2;
 					bdc.end = centerLine - innerOffset1;
-					spLength.Add(bdc);
+					segments.Add(bdc);
 					bdc = new BezierDataCubic();
 					bdc.start = centerLine - innerOffset1;
 					bdc.controlPoint1 = centerLine - innerOffset1 + innerOffset2;
 					bdc.controlPoint2 = endPoint + cpOffset1 + directionOffset;
 					bdc.end = endPoint;
-					spLength.Add(bdc);
+					segments.Add(bdc);
 			} else {
 				// The barrels are centred on centerLine. With 3 barrels, barrelsDistance 0 and
 				// absoluteBarrelsDistance 160, the span is 320, so the first centre sits 160 units
@@ -107,7 +107,7 @@ namespace Bubble {
 				bdc.controlPoint1 = startPoint + cpOffset1;
 				bdc.controlPoint2 = barrelCenter + innerOffset1 + innerOffset2;
 				bdc.end = barrelCenter + innerOffset1;
-				spLength.Add(bdc);
+				segments.Add(bdc);
 				// Each barrel adds a half-loop segment. Every barrel except the last also adds a
 				// linking segment to the next centre, so n barrels give 2n + 1 segments including
 				// the entry and exit.
@@ -117,7 +117,7 @@ namespace Bubble {
 					bdc.controlPoint1 = barrelCenter + innerOffset1 - innerOffset2;
 					bdc.controlPoint2 = barrelCenter - innerOffset1 - innerOffset2;
 					bdc.end = barrelCenter - innerOffset1;
-					spLength.Add(bdc);
+					segments.Add(bdc);
 					if (i + 1 < barrels) {
 						var nextBarrelCenter = firstBarrelCenter + barrelStep * (i + 1);
 						bdc = new BezierDataCubic();
@@ -125,7 +125,7 @@ namespace Bubble {
 						bdc.controlPoint1 = barrelCenter - innerOffset1 + innerOffset2;
 						bdc.controlPoint2 = nextBarrelCenter + innerOffset1 + innerOffset2;
 						bdc.end = nextBarrelCenter + innerOffset1;
-						spLength.Add(bdc);
+						segments.Add(bdc);
 						barrelCenter = nextBarrelCenter;
 					}
 				}
@@ -134,7 +134,7 @@ namespace Bubble {
 				bdc.controlPoint1 = barrelCenter - innerOffset1 + innerOffset2;
 				bdc.controlPoint2 = endPoint + cpOffset1;
 				bdc.end = endPoint;
-				spLength.Add(bdc);
+				segments.Add(bdc);
 			}
 			// The spline length is refreshed after rebuilding, so consumers see the length of the
 			// new path.

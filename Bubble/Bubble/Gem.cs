@@ -120,10 +120,10 @@ namespace Bubble
 
 		public Gem RandomizeNextGemDefinition(Dictionary<string, object> config, string randomNextGemKey)
 		{
-			var fDict = TryGetRandomNextGem(config, randomNextGemKey);
+			var weights = TryGetRandomNextGem(config, randomNextGemKey);
 
 			string gemType = null;
-			if(fDict != null && !string.IsNullOrEmpty(gemType = RandomizeKey(fDict)))
+			if(weights != null && !string.IsNullOrEmpty(gemType = RandomizeKey(weights)))
 			{
 				return Graph.staticGraph.GetDefinitionGroupForKey(gemType, true);
 			}
@@ -133,10 +133,10 @@ namespace Bubble
 
 		public Gem RandomizeNextGemDefinition2(Dictionary<string, object> config, string randomNextGem2Key)
 		{
-			var fDict = TryGetRandomNextGem2(config, randomNextGem2Key);
+			var weights = TryGetRandomNextGem2(config, randomNextGem2Key);
 
 			string gemType = null;
-			if(fDict != null && !string.IsNullOrEmpty(gemType = RandomizeKey(fDict)))
+			if(weights != null && !string.IsNullOrEmpty(gemType = RandomizeKey(weights)))
 			{
 				return Graph.staticGraph.GetDefinitionGroupForKey(gemType, true);
 			}
@@ -397,13 +397,13 @@ namespace Bubble
 				var destConfTmpDict = destConfTmp as Dictionary<string, object>;
 				if(destConfTmpDict != null)
 				{
-					Dictionary<string, float> destConface 
+					Dictionary<string, float> weights 
 						= new Dictionary<string, float>(destConfTmpDict.Count);
 					foreach(var t in destConfTmpDict)
 					{
-						destConface.Add(t.Key, Convert.ToSingle(t.Value));
+						weights.Add(t.Key, Convert.ToSingle(t.Value));
 					}
-					return destConface;
+					return weights;
 				}
 			}
 			return null;
@@ -417,13 +417,13 @@ namespace Bubble
 				var destConfTmpDict = destConfTmp as Dictionary<string, object>;
 				if(destConfTmpDict != null)
 				{
-					Dictionary<string, float> destConface 
+					Dictionary<string, float> weights 
 						= new Dictionary<string, float>(destConfTmpDict.Count);
 					foreach(var t in destConfTmpDict)
 					{
-						destConface.Add(t.Key, Convert.ToSingle(t.Value));
+						weights.Add(t.Key, Convert.ToSingle(t.Value));
 					}
-					return destConface;
+					return weights;
 				}
 			}
 			return null;

@@ -151,7 +151,7 @@ namespace Bubble
 
 
             // Final grow scale; at intensity 1 the gem and splash reach 1.8 times their size.
-            var sco = 1.8f * this.intensity;
+            var scale = 1.8f * this.intensity;
             var color = new Color(0.5f, 0.5f, 0.5f, 1);
 
             if(this.soundOnStart != SoundType.NONE)
@@ -182,7 +182,7 @@ namespace Bubble
 
             var scaleAction = EaseSine01Convex.Give(
                 (ActionInterval)ScaleTo.Give(
-                    Vector3.one * sco,
+                    Vector3.one * scale,
                     GemBombExplosion.growingUpDuration,
                     false,
                     true,
@@ -242,7 +242,7 @@ namespace Bubble
                     splashSprite.alpha = 0.1f;
 
                     var scaleAction2 = EaseSine01Convex.Give((ActionInterval)ScaleTo.Give(
-                        Vector3.one * sco,
+                        Vector3.one * scale,
                         GemBombExplosion.growingUpDuration,
                         false,
                         true,

@@ -13,7 +13,7 @@ namespace Bubble {
 		protected override void Play(List<Result.ResultAction> actions, EvtDelegate<int> onFinish) {
 			// Each special gem adds one second, so with two specials the effects start at 0.3s and
 			// 1.3s.
-			float timeUntilFlymodo = 0;
+			float specialConvertDelay = 0;
 			foreach(Result.ResultAction action in actions) {
 				Result.GemConvert conv = action as Result.GemConvert;
 				if(conv != null) {
@@ -49,7 +49,7 @@ namespace Bubble {
 								stage.anim++;
 								GemExplosionsFacade.instance.TintBackground();
 								GemExplosionsFacade.instance.TintShadows();
-								Delayed.Call(timeUntilFlymodo + 0.3f, () => {
+								Delayed.Call(specialConvertDelay + 0.3f, () => {
 									GemExplosionsFacade.instance.specialGemConvert.Play(gemView.transform);
 									Delayed.Call(0.75f, () => {
 										GemExplosionsFacade.instance.UntintBackground();
@@ -59,7 +59,7 @@ namespace Bubble {
 									});
 								});
 
-								timeUntilFlymodo++;
+								specialConvertDelay++;
 							} else { //normal gem
 								convertGem();
 							}

@@ -279,13 +279,13 @@ namespace Bubble
 			// gives 0..1, vertical only 2..3, both 0..3.
 			int first = horizontal ? 0 : 2;
 			int last = vertical ? 4 : 2;
-			for (int isHorizontal = first; isHorizontal < last; isHorizontal++)
+			for (int side = first; side < last; side++)
 			{
 				GameObject shockwave = f.PopInstance(shockWavePrefab, f.gameObject);
 				UISprite shockwaveSprite = shockwave.GetComponentOnSelfOrInChilds<UISprite>();
 
-				this.shockwaves[isHorizontal] = shockwave;
-				this.shockwaveSprites[isHorizontal] = shockwaveSprite;
+				this.shockwaves[side] = shockwave;
+				this.shockwaveSprites[side] = shockwaveSprite;
 
 				shockwave.transform.localScale = Vector3.one * shockwavesIntensity;
 				shockwave.transform.position = (target ? target.transform : transform).position;
@@ -304,7 +304,7 @@ namespace Bubble
 				float rotateZ = 0f;
 				Vector3 dir = Vector3.zero;
 
-				switch (isHorizontal)
+				switch (side)
 				{
 					case 0: //LEFT
 						rotateZ = 90f;

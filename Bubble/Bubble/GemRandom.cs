@@ -149,10 +149,10 @@ namespace Bubble
 			// The draw happens only after the filtering. Remaining probabilities are not
 			// renormalised, so the last remaining key absorbs the excluded key's share.
 			int skipped = Array.IndexOf(keys, except) >= 0 ? 1 : 0;
-			float[] albetaprobs = new float[probs.Length - skipped];
-			string[] albetakeys = new string[keys.Length - skipped];
+			float[] remainingProbs = new float[probs.Length - skipped];
+			string[] remainingKeys = new string[keys.Length - skipped];
 
-			int alpha = 0;
+			int count = 0;
 			for(int i = 0; i < probs.Length; i++)
 			{
 				if(keys[i] == except)
@@ -160,20 +160,20 @@ namespace Bubble
 					continue;
 				}
 
-				albetaprobs[alpha] = probs[i];
-				albetakeys[alpha] = keys[i];
-				alpha++;
+				remainingProbs[count] = probs[i];
+				remainingKeys[count] = keys[i];
+				count++;
 			}
 
 			float r = randomNumber;
 			float currSum = 0f;
 
-			for(int i = 0; i < albetaprobs.Length; i++)
+			for(int i = 0; i < remainingProbs.Length; i++)
 			{
-				float prob = albetaprobs[i];
+				float prob = remainingProbs[i];
 				if(r >= currSum && r < currSum + prob)
 				{
-					return albetakeys[i];
+					return remainingKeys[i];
 				}
 				else
 				{
@@ -181,7 +181,7 @@ namespace Bubble
 				}
 			}
 			
-			return albetakeys[albetakeys.Length - 1];
+			return remainingKeys[remainingKeys.Length - 1];
 		}
 		
 		public string gem

@@ -268,11 +268,11 @@ namespace Bubble {
 
 			action.Start(gemView.gameObject);
 
-			Node pntl = gemView.gem.parent;
+			Node landingNode = gemView.gem.parent;
 			// The landing cells are recorded so no splash wave spawns under a gem that is still
 			// falling into the cell above.
-			if(pntl != null)
-				animLut.Add(pntl.position);
+			if(landingNode != null)
+				animLut.Add(landingNode.position);
 
 			// Path length is counted in tiles, including the start delay, for the total duration.
 			return startDelay + path.list.Count - 1;

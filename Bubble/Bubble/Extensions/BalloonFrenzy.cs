@@ -404,7 +404,7 @@ namespace Bubble.Extensions
                 }
 
                 List<Node> candidates, emptyCandidates;
-                var candidatesToConvert = GetCandidatesToConvert(out candidates, out emptyCandidates);
+                var moreSpecialsChanceAvailable = GetCandidatesToConvert(out candidates, out emptyCandidates);
 
                 //shuffling candidates to convert
                 for (int shuffleIter = 0; shuffleIter < 2; shuffleIter++)
@@ -438,7 +438,7 @@ namespace Bubble.Extensions
                 var additionalLimit = Mathf.Min(movesCounter.remainingMoves, movesLimit - amountScheduledAlready);
                 additionalLimit = Mathf.Min(additionalLimit, candidatesAmount);
 
-                var variants = (candidatesToConvert ? new string[] { "_fish", "_line", "_bomb" } : new string[] { "_line", "_bomb" });
+                var variants = (moreSpecialsChanceAvailable ? new string[] { "_fish", "_line", "_bomb" } : new string[] { "_line", "_bomb" });
 
                 for (int i = 0; i < additionalLimit; i++)
                 {
@@ -471,8 +471,8 @@ namespace Bubble.Extensions
                     else if (emptyCandidates.Count > 0)
                     {
                         Node freeSpot = emptyCandidates.PopFirst();
-                        var rgs = board.graph.objectsDefs.baseGems;
-                        Gem gem = rgs[board.graph.random.randomRange(0, rgs.Count)];
+                        var baseGems = board.graph.objectsDefs.baseGems;
+                        Gem gem = baseGems[board.graph.random.randomRange(0, baseGems.Count)];
                         gem = board.graph.objectsDefs.GetDef<Gem>(gem.key + RandomString(variants));
 
                         if (gem != null)

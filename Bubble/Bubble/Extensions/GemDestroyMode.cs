@@ -59,8 +59,8 @@ namespace Bubble.Extensions
 				int otherCount = 0;
 				foreach (var kvp in possibleOtherObjectives)
 				{
-					var match = kvp.Key.gem;
-					if (match != null && match.type == type)
+					var otherGem = kvp.Key.gem;
+					if (otherGem != null && otherGem.type == type)
 					{
 						otherCount += 1;
 					}

@@ -390,7 +390,7 @@ namespace Bubble.Extensions
 				
 				var neighbours = node.neighbours;
 				var neighboursLut = node.matchLut;
-				for (int i = 0, if0 = neighbours.Length; i < if0; ++i)
+				for (int i = 0, count = neighbours.Length; i < count; ++i)
 				{
 					// matchLut marks which neighbour directions may be swapped with.
 					if (!neighboursLut[i])

@@ -260,18 +260,17 @@ namespace Bubble.Extensions
                     {
                         if (node != null)
                         {
-                            // The name reads inverted. The value is true when the match strength
-                            // does not exceed the obstacle lives on the node, and in that case the
-                            // gem is shielded. A special gem is only triggered when the value is
-                            // false.
-                            var canDestroyObstacle = match.GetStrength(node) <= obstacleController.AmountOfObstacleLives(node, match.sourceLayer, 2);
+                            // True when the match strength does not exceed the obstacle lives on
+                            // the node: the gem is shielded. A special gem is only triggered when
+                            // the value is false.
+                            var shieldedByObstacle = match.GetStrength(node) <= obstacleController.AmountOfObstacleLives(node, match.sourceLayer, 2);
 
-                            if (canDestroyObstacle)
+                            if (shieldedByObstacle)
                             {
                                 // Nodes in ignoreGemDestroyLockForNode (those from the prism
                                 // line/bomb combos) always count as reachable.
                                 if (match.ignoreGemDestroyLockForNode.Count > 0 && match.ignoreGemDestroyLockForNode.Contains(node))
-                                    canDestroyObstacle = false;
+                                    shieldedByObstacle = false;
                             }
                             
                             var gem = node.gem;
@@ -282,7 +281,7 @@ namespace Bubble.Extensions
                                 gem != null && 
                                 !matchSourceSpecialGems.ContainsKey(gem) &&
                                 !usersGemsSwap.Contains(gem) &&
-                                !canDestroyObstacle &&
+                                !shieldedByObstacle &&
                                 !node.gem.unbreakable
                             )
                             {
@@ -330,9 +329,9 @@ namespace Bubble.Extensions
                     // chainReaction matches that are queued like any other match.
                     if (node != null && ObstacleWorker.DestroyNearCondition(match, node, true))
                     {
-                        var canDestroyObstacle = match.GetStrength(node) <= obstacleController.AmountOfObstacleLives(node, int.MaxValue, 2);
+                        var shieldedByObstacle = match.GetStrength(node) <= obstacleController.AmountOfObstacleLives(node, int.MaxValue, 2);
 
-                        if (!canDestroyObstacle)
+                        if (!shieldedByObstacle)
                         {
                             foreach (var edge in node.edges)
                             {
@@ -344,12 +343,12 @@ namespace Bubble.Extensions
                                     // Uses the source node's strength against the neighbour's
                                     // obstacle lives. An obstacle-covered neighbour blocks the
                                     // splash.
-                                    var neighCanDestroyObstacle = match.GetStrength(node) <= obstacleController.AmountOfObstacleLives(neigh, int.MaxValue, 2);
+                                    var neighShieldedByObstacle = match.GetStrength(node) <= obstacleController.AmountOfObstacleLives(neigh, int.MaxValue, 2);
                                     
                                     if (neigh != null
                                         && !neigh.spawner
                                         && !neigh.portal
-                                        && !neighCanDestroyObstacle
+                                        && !neighShieldedByObstacle
                                         && !neigh.moveOutLocked
                                     )
                                     {
@@ -831,20 +830,20 @@ namespace Bubble.Extensions
                 
                 destroyStrength -= obstacleController.AmountOfObstacleLives(node, match.sourceLayer, 2);
 
-                var canDestroyObstacle = destroyStrength <= 0;
+                var shieldedByObstacle = destroyStrength <= 0;
 
-                if (canDestroyObstacle)
+                if (shieldedByObstacle)
                 {
                     if (match.ignoreGemDestroyLockForNode.Count > 0 && match.ignoreGemDestroyLockForNode.Contains(node))
                     {
-                        canDestroyObstacle = false;
+                        shieldedByObstacle = false;
                         // Forces exactly one hit on ignore-listed nodes, whatever the obstacle
                         // lives.
                         destroyStrength = 1;
                     }
                 }
 
-                if (gem != null && !canDestroyObstacle && !gem.unbreakable && destroy)
+                if (gem != null && !shieldedByObstacle && !gem.unbreakable && destroy)
                 {
                     // Each strength point peels one layer: a gem with nextGem switches to that
                     // definition, and otherwise it is removed and the node emptied. The loop stops

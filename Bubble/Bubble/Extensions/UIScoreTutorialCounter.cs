@@ -374,14 +374,14 @@ namespace Bubble.Extensions
             }
             if (this.starsInvertedProgress)
             {
-                float previousInvertedProgress = 1f - progress;
-                this.starsInvertedProgress.fillAmount = previousInvertedProgress;
+                float invertedProgress = 1f - progress;
+                this.starsInvertedProgress.fillAmount = invertedProgress;
                 
                 Delayed.Call(0f, () =>
                 {
                     if (this.starsInvertedProgress)
                     {
-                        this.starsInvertedProgress.fillAmount = previousInvertedProgress;
+                        this.starsInvertedProgress.fillAmount = invertedProgress;
                     }
                 });
                 

@@ -22,7 +22,7 @@ namespace Bubble.Extensions
         /// Counts the swaps since the last Perform. It is added to every unlocked whirl and then
         /// reset.
         /// </summary>
-        private int decrementWhirlCounters;
+        private int pendingSwaps;
 
         public class WhirlResult : Result.ResultAction
         {
@@ -130,7 +130,7 @@ namespace Bubble.Extensions
                 // reset below for every whirl.
                 if (!whirl.parent.locked)
                 {
-                    whirl.counter += decrementWhirlCounters;
+                    whirl.counter += pendingSwaps;
                     // With chargeCounter 3, three swaps bring the counter from 0 to 3, which
                     // activates the whirl and resets the counter to 0. Extra swaps beyond the
                     // threshold are lost.
@@ -142,7 +142,7 @@ namespace Bubble.Extensions
                 }
             }
 
-            decrementWhirlCounters = 0;
+            pendingSwaps = 0;
 
             bool rotated = false;
             foreach (Whirl whirl in whirls)
@@ -292,7 +292,7 @@ namespace Bubble.Extensions
 
         public void OnSwap()
         {
-            decrementWhirlCounters++;
+            pendingSwaps++;
         }
 
         private void OnNodeCreate(Node node, Dictionary<string, object> config)
