@@ -55,14 +55,14 @@ namespace Bubble
 				orgSpriteName = sprite.spriteName;
 			}
 			sprite.SetSprite(sprite2.spriteName, resetSize: true);
-			GemShadow component = GetComponent<GemShadow>();
-			if ((bool)component)
+			GemShadow gemShadow = GetComponent<GemShadow>();
+			if ((bool)gemShadow)
 			{
 				if (string.IsNullOrEmpty(orgShadowName))
 				{
-					orgShadowName = component.shadowSprite.spriteName;
+					orgShadowName = gemShadow.shadowSprite.spriteName;
 				}
-				sprite = component.shadowSprite;
+				sprite = gemShadow.shadowSprite;
 				sprite2 = other.GetComponent<GemShadow>().shadowSprite;
 				sprite.SetSprite(sprite2.spriteName, resetSize: true);
 			}
@@ -79,14 +79,14 @@ namespace Bubble
 			Start();
 			if (!string.IsNullOrEmpty(orgSpriteName))
 			{
-				GemView component = GetComponent<GemView>();
-				ISprite sprite = component.anchor.GetISprite();
+				GemView gemView = GetComponent<GemView>();
+				ISprite sprite = gemView.anchor.GetISprite();
 				sprite.SetSprite(orgSpriteName, resetSize: true);
 			}
 			if (!string.IsNullOrEmpty(orgShadowName))
 			{
-				GemShadow component2 = GetComponent<GemShadow>();
-				ISprite shadowSprite = component2.shadowSprite;
+				GemShadow gemShadow = GetComponent<GemShadow>();
+				ISprite shadowSprite = gemShadow.shadowSprite;
 				shadowSprite.SetSprite(orgShadowName, resetSize: true);
 			}
 		}
@@ -96,8 +96,8 @@ namespace Bubble
 			Start();
 			if (!string.IsNullOrEmpty(orgSpriteNameForReuse))
 			{
-				GemView component = GetComponent<GemView>();
-				ISprite sprite = component.anchor.GetISprite();
+				GemView gemView = GetComponent<GemView>();
+				ISprite sprite = gemView.anchor.GetISprite();
 				sprite.SetSprite(orgSpriteNameForReuse, resetSize: true);
 			}
 			if (!string.IsNullOrEmpty(orgShadowNameForResuse))

@@ -63,8 +63,8 @@ namespace Bubble
 		{
 			if ((bool)anchor)
 			{
-				UIWidget component = anchor.GetComponent<UIWidget>();
-				startColor = component.color;
+				UIWidget widget = anchor.GetComponent<UIWidget>();
+				startColor = widget.color;
 			}
 			if ((bool)animStandard)
 			{
@@ -94,8 +94,8 @@ namespace Bubble
 				}
 				if (anchor3.transform.localPosition != Vector3.zero)
 				{
-					float time2 = anchor3.transform.localPosition.sqrMagnitude / 119.99999f;
-					MoveLocalTo.Give(Vector3.zero, time2).Start(anchor3);
+					float time = anchor3.transform.localPosition.sqrMagnitude / 119.99999f;
+					MoveLocalTo.Give(Vector3.zero, time).Start(anchor3);
 				}
 			}
 		}
@@ -134,9 +134,9 @@ namespace Bubble
 				anchor.transform.localScale = Vector3.one;
 				anchor.transform.localPosition = Vector3.zero;
 				anchor.transform.localRotation = Quaternion.identity;
-				UIWidget component = anchor.GetComponent<UIWidget>();
-				component.alpha = 1f;
-				component.color = startColor;
+				UIWidget widget = anchor.GetComponent<UIWidget>();
+				widget.alpha = 1f;
+				widget.color = startColor;
 			}
 			if ((bool)anchor2)
 			{
@@ -159,10 +159,10 @@ namespace Bubble
 				item.SetActive(false);
 				UnityEngine.Object.Destroy(item);
 			}
-			UISprite uISprite = (!(anchor == null)) ? anchor.GetComponent<UISprite>() : null;
-			if ((bool)uISprite)
+			UISprite sprite = (!(anchor == null)) ? anchor.GetComponent<UISprite>() : null;
+			if ((bool)sprite)
 			{
-				uISprite.alpha = 1f;
+				sprite.alpha = 1f;
 			}
 			if ((bool)animStandard)
 			{

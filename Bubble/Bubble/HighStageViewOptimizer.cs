@@ -90,10 +90,10 @@ namespace Bubble
 				}
 				foreach (KeyValuePair<System.Type, BubbleObjectBase> child in item.childs)
 				{
-					BubbleObjectBase value = child.Value;
-					if (value != null && stageView.viewByNodeObject.ContainsKey(value))
+					BubbleObjectBase childObject = child.Value;
+					if (childObject != null && stageView.viewByNodeObject.ContainsKey(childObject))
 					{
-						stageView.viewByNodeObject[value].SetActive(enable);
+						stageView.viewByNodeObject[childObject].SetActive(enable);
 					}
 				}
 			}
@@ -116,17 +116,17 @@ namespace Bubble
 			Vector4i currentArea = array.currentArea;
 			currentArray = array.currentArray;
 			lowPosY = stageView.currentLowPosY;
-			// num is the last row to free, counting from the bottom. That row becomes spawners,
-			// and the rows below it are nulled. Each step also reads row i + 1, so the array must
-			// hold at least num + 2 rows.
-			int num = lowPosY - currentArea.y - 1;
-			for (int i = 0; i <= num; i++)
+			// lastFreedRow is the last row to free, counting from the bottom. That row becomes
+			// spawners, and the rows below it are nulled. Each step also reads row i + 1, so the
+			// array must hold at least lastFreedRow + 2 rows.
+			int lastFreedRow = lowPosY - currentArea.y - 1;
+			for (int i = 0; i <= lastFreedRow; i++)
 			{
 				for (int j = 0; j <= currentArea.z; j++)
 				{
 					Node down = currentArray[j, i];
 					Node up = currentArray[j, i + 1];
-					OptimizeNode(down, up, i == num, j, i, num);
+					OptimizeNode(down, up, i == lastFreedRow, j, i, lastFreedRow);
 				}
 			}
 		}
@@ -138,43 +138,43 @@ namespace Bubble
 			// random source.
 			if (specialsRemoved != null && specialsRemoved.Count > 0)
 			{
-				List<Node> list = new List<Node>();
+				List<Node> spawners = new List<Node>();
 				foreach (Node item in graph.array)
 				{
 					if (item != null && item.spawner)
 					{
-						list.Add(item);
+						spawners.Add(item);
 					}
 				}
-				if (list.Count > 0)
+				if (spawners.Count > 0)
 				{
-					foreach (KeyValuePair<int, List<string>> item2 in specialsRemoved)
+					foreach (KeyValuePair<int, List<string>> removed in specialsRemoved)
 					{
-						int key = item2.Key;
-						List<string> value = item2.Value;
-						int count = value.Count;
+						int column = removed.Key;
+						List<string> gemKeys = removed.Value;
+						int count = gemKeys.Count;
 						for (int i = 0; i < count; i++)
 						{
-							string key2 = value[i];
-							Node node = list[0];
-							int num = Mathf.Abs(node.position.x - key);
-							int count2 = list.Count;
-							for (int j = 1; j < count2; j++)
+							string gemKey = gemKeys[i];
+							Node nearest = spawners[0];
+							int nearestDistance = Mathf.Abs(nearest.position.x - column);
+							int spawnerCount = spawners.Count;
+							for (int j = 1; j < spawnerCount; j++)
 							{
-								Node node2 = list[j];
-								int num2 = Mathf.Abs(node2.position.x - key);
-								if (num2 < num)
+								Node spawner = spawners[j];
+								int distance = Mathf.Abs(spawner.position.x - column);
+								if (distance < nearestDistance)
 								{
-									node = node2;
-									num = num2;
+									nearest = spawner;
+									nearestDistance = distance;
 								}
-								else if (num2 == num && graph.random.randomRange(0, 2) > 0)
+								else if (distance == nearestDistance && graph.random.randomRange(0, 2) > 0)
 								{
-									node = node2;
-									num = num2;
+									nearest = spawner;
+									nearestDistance = distance;
 								}
 							}
-							node.QueueGemToSpawn(key2);
+							nearest.QueueGemToSpawn(gemKey);
 						}
 					}
 				}
@@ -264,13 +264,13 @@ namespace Bubble
 			}
 			node.ReFill(null);
 			Graph.SetNodeHelpers(node);
-			NodeView value = null;
-			stageView.viewByNode.TryGetValue(node, out value);
-			if (value == null)
+			NodeView nodeView = null;
+			stageView.viewByNode.TryGetValue(node, out nodeView);
+			if (nodeView == null)
 			{
-				value = stageView.InstantiateNode(node);
+				nodeView = stageView.InstantiateNode(node);
 			}
-			stageView.InstantiateGem(value, node.gem, null, true);
+			stageView.InstantiateGem(nodeView, node.gem, null, true);
 		}
 
 		private void ChangeToSpawner(Node node)
@@ -302,30 +302,30 @@ namespace Bubble
 				// remembered, keyed by the x of the on-screen node they could reach.
 				if (keepSpecialsInSpawners && (gem.isSpecial || gem.isDiamodStar) && !gem.unbreakable && !node.moveOutLocked && !MineProperties.GetIsMine(gem))
 				{
-					Node node2 = CanReachOnScreenNode(node);
+					Node reachableNode = CanReachOnScreenNode(node);
 					if (specialsRemoved == null)
 					{
 						specialsRemoved = new Dictionary<int, List<string>>();
 					}
-					if (node2 != null)
+					if (reachableNode != null)
 					{
-						int x = node2.position.x;
-						List<string> value;
-						if (!specialsRemoved.TryGetValue(x, out value))
+						int x = reachableNode.position.x;
+						List<string> gemKeys;
+						if (!specialsRemoved.TryGetValue(x, out gemKeys))
 						{
-							value = (specialsRemoved[x] = new List<string>());
+							gemKeys = (specialsRemoved[x] = new List<string>());
 						}
-						value.Add(gem.key);
+						gemKeys.Add(gem.key);
 					}
 				}
 			}
 			foreach (KeyValuePair<System.Type, BubbleObjectBase> child in node.childs)
 			{
-				BubbleObjectBase value2 = child.Value;
-				if (value2 != null && stageView.viewByNodeObject.ContainsKey(value2))
+				BubbleObjectBase childObject = child.Value;
+				if (childObject != null && stageView.viewByNodeObject.ContainsKey(childObject))
 				{
-					Object.Destroy(stageView.viewByNodeObject[value2]);
-					stageView.viewByNodeObject.Remove(value2);
+					Object.Destroy(stageView.viewByNodeObject[childObject]);
+					stageView.viewByNodeObject.Remove(childObject);
 				}
 			}
 			// Detached both ways after the view is destroyed, so the gem keeps no stale node.
@@ -340,13 +340,13 @@ namespace Bubble
 		{
 			if (node != null)
 			{
-				NodeView value = null;
-				stageView.viewByNode.TryGetValue(node, out value);
-				if ((bool)value)
+				NodeView nodeView = null;
+				stageView.viewByNode.TryGetValue(node, out nodeView);
+				if ((bool)nodeView)
 				{
 					stageView.viewByNode.Remove(node);
 					// The view is handed to viewByNodesToRemove and not destroyed here.
-					stageView.viewByNodesToRemove.Add(node, value);
+					stageView.viewByNodesToRemove.Add(node, nodeView);
 				}
 			}
 		}
