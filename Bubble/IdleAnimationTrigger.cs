@@ -26,7 +26,7 @@ public class IdleAnimationTrigger : MonoBehaviour
 	{
 		myAnim = GetComponent<Animation>();
 		windManager = WindManager.currentInstance;
-		if ((bool)windManager)
+		if (windManager)
 		{
 			windManager.RegisterIdleAnimationTrigger(this);
 		}
@@ -37,7 +37,7 @@ public class IdleAnimationTrigger : MonoBehaviour
 
 	public float Play()
 	{
-		if ((bool)myAnim && (bool)idleAnim && !myAnim.isPlaying)
+		if (myAnim && idleAnim && !myAnim.isPlaying)
 		{
 			myAnim.Stop();
 			myAnim.Play(idleAnim.name);
@@ -48,7 +48,7 @@ public class IdleAnimationTrigger : MonoBehaviour
 
 	public void Stop()
 	{
-		if ((bool)myAnim && myAnim.isPlaying)
+		if (myAnim && myAnim.isPlaying)
 		{
 			myAnim.Stop();
 			FiniteTimeAction scaleBack = ScaleTo.Give(Vector3.one, 15F / 100F);
@@ -65,7 +65,7 @@ public class IdleAnimationTrigger : MonoBehaviour
 	/// </summary>
 	private void OnEnable()
 	{
-		if ((bool)windManager)
+		if (windManager)
 		{
 			windManager.OnIdleAnimTriggerEnable(this);
 		}
@@ -73,7 +73,7 @@ public class IdleAnimationTrigger : MonoBehaviour
 
 	private void OnDisable()
 	{
-		if ((bool)windManager)
+		if (windManager)
 		{
 			windManager.OnIdleAnimTriggerDisable(this);
 		}

@@ -115,7 +115,7 @@ public class UIBackgroundStretch : MonoBehaviour
 		{
 			Texture2D tx = sprite.mainTexture as Texture2D;
 
-			if ( (bool)tx )
+			if ( tx )
 			{
 				txW = tx.width;
 				txH = tx.height;

@@ -56,7 +56,7 @@ namespace Bubble
 			}
 			sprite.SetSprite(sprite2.spriteName, resetSize: true);
 			GemShadow gemShadow = GetComponent<GemShadow>();
-			if ((bool)gemShadow)
+			if (gemShadow)
 			{
 				if (string.IsNullOrEmpty(orgShadowName))
 				{

@@ -61,16 +61,16 @@ namespace Bubble
 		/// </summary>
 		private void Awake()
 		{
-			if ((bool)anchor)
+			if (anchor)
 			{
 				UIWidget widget = anchor.GetComponent<UIWidget>();
 				startColor = widget.color;
 			}
-			if ((bool)animStandard)
+			if (animStandard)
 			{
 				animStandard.enabled = false;
 			}
-			if ((bool)animSpecial)
+			if (animSpecial)
 			{
 				animSpecial.enabled = false;
 			}
@@ -129,7 +129,7 @@ namespace Bubble
 		{
 			needReuseEvent = false;
 			isAnimating = 0;
-			if ((bool)anchor)
+			if (anchor)
 			{
 				anchor.transform.localScale = Vector3.one;
 				anchor.transform.localPosition = Vector3.zero;
@@ -138,13 +138,13 @@ namespace Bubble
 				widget.alpha = 1f;
 				widget.color = startColor;
 			}
-			if ((bool)anchor2)
+			if (anchor2)
 			{
 				anchor2.transform.localScale = Vector3.one;
 				anchor2.transform.localPosition = Vector3.zero;
 				anchor2.transform.localRotation = Quaternion.identity;
 			}
-			if ((bool)anchor3)
+			if (anchor3)
 			{
 				anchor3.transform.localScale = Vector3.one;
 				anchor3.transform.localPosition = Vector3.zero;
@@ -160,15 +160,15 @@ namespace Bubble
 				UnityEngine.Object.Destroy(item);
 			}
 			UISprite sprite = (!(anchor == null)) ? anchor.GetComponent<UISprite>() : null;
-			if ((bool)sprite)
+			if (sprite)
 			{
 				sprite.alpha = 1f;
 			}
-			if ((bool)animStandard)
+			if (animStandard)
 			{
 				animStandard.enabled = false;
 			}
-			if ((bool)animSpecial)
+			if (animSpecial)
 			{
 				animSpecial.enabled = false;
 			}
@@ -191,7 +191,7 @@ namespace Bubble
 		{
 			// An override wave prefab wins over flexWave; with neither, nothing is emitted.
 			GameObject original = ((!overrideFlexWave) ? flexWave : overrideFlexWave);
-			if ((bool)original)
+			if (original)
 			{
 				StageView.InstantiateWave(original, base.transform.position);
 			}

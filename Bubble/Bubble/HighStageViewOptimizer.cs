@@ -79,11 +79,11 @@ namespace Bubble
 					continue;
 				}
 				NodeView nodeView = stageView.GetNodeView(item);
-				if ((bool)nodeView)
+				if (nodeView)
 				{
 					nodeView.gameObject.SetActive(enable);
 					GemView gemView = nodeView.gemView;
-					if ((bool)gemView)
+					if (gemView)
 					{
 						gemView.gameObject.SetActive(enable);
 					}
@@ -294,7 +294,7 @@ namespace Bubble
 			{
 				GemView gemView = stageView.viewByGem[gem];
 				stageView.viewByGem.Remove(gem);
-				if ((bool)gemView)
+				if (gemView)
 				{
 					Object.Destroy(gemView.gameObject);
 				}
@@ -342,7 +342,7 @@ namespace Bubble
 			{
 				NodeView nodeView = null;
 				stageView.viewByNode.TryGetValue(node, out nodeView);
-				if ((bool)nodeView)
+				if (nodeView)
 				{
 					stageView.viewByNode.Remove(node);
 					// The view is handed to viewByNodesToRemove and not destroyed here.

@@ -355,7 +355,7 @@ namespace GameMap {
 						if(this == null) {
 							return;
 						}
-						if((bool)childGO) {
+						if(childGO) {
 							childGO.transform.localScale = orgScale;
 						}
 						if(currentIndex == 0) {
@@ -936,7 +936,7 @@ namespace GameMap {
 				this.SetupControlPointInfo(pointInfo, userData, null, levelNumber, false, false, null);
 			}
 
-			if((bool)this.loadingWorldsResumeButton) {
+			if(this.loadingWorldsResumeButton) {
 				EventDelegate.Add(this.loadingWorldsResumeButton.onClick, this.OnLoadingWorldsResumeClick);
 			}
 
@@ -1008,7 +1008,7 @@ namespace GameMap {
 				if(gRequirements == null) {
 					// No requirements for gate
 					GateItem gateItem = gateLockedPrefab.InstantiateWithParent(gateTransform.gameObject).GetComponent<GateItem>();
-					if((bool)gateItem) {
+					if(gateItem) {
 						gateItem.gameObject.SetActive(false);
 					}
 				} else {
@@ -1295,7 +1295,7 @@ namespace GameMap {
 		}
 		private void UpdateControlPointDepth(ControlPointInfo controlPointInfo) {
 			Transform point = controlPointInfo.point;
-			if((bool)point) {
+			if(point) {
 				point.SetDepthOffset(this.sortedElements[point] * DEPTH_SPACE);
 			}
 		}
@@ -1401,7 +1401,7 @@ namespace GameMap {
 		}
 
 		protected void OnDisable() {
-			if((bool)this.loadingWorldsResumeButton) {
+			if(this.loadingWorldsResumeButton) {
 				EventDelegate.Remove(this.loadingWorldsResumeButton.onClick, this.OnLoadingWorldsResumeClick);
 			}
 
@@ -1673,7 +1673,7 @@ namespace GameMap {
 			this.diamondStarAnimation.Cleanup();
 			this.onUpdateBalanceAfterDiamondStarAnimation();
 			this.NotifyDiamondStarAnimationCompleted();
-			if((bool)this.diamondStarIcon) {
+			if(this.diamondStarIcon) {
 				GameObject.Destroy(this.diamondStarIcon);
 			}
 		}
@@ -1705,7 +1705,7 @@ namespace GameMap {
 			}
 			this.grantedHCAnimation.Cleanup();
 			this.OnUpdateBalance();
-			if((bool)this.grantedHCIcon) {
+			if(this.grantedHCIcon) {
 				GameObject.Destroy(this.grantedHCIcon);
 			}
 		}
@@ -2056,10 +2056,10 @@ namespace GameMap {
 		private void SetLoadingWorldsNotificationState(DownloadingWorldsNotificationState state) {
 			bool isMain = state == DownloadingWorldsNotificationState.Normal;
 			bool isError = !isMain;
-			if((bool)this.loadingWorldsStateNormal) {
+			if(this.loadingWorldsStateNormal) {
 				this.loadingWorldsStateNormal.SetActive(isMain);
 			}
-			if((bool)this.loadingWorldsStateError) {
+			if(this.loadingWorldsStateError) {
 				this.loadingWorldsStateError.SetActive(isError);
 			}
 		}

@@ -142,9 +142,9 @@ namespace NotificationsControllerInternals
 				backendController.UnregisterForLastKnownServerTimeChange(OnLastKnownServerTimeUpdate);
 			}
 			var scheduler = Scheduler.Instance;
-			// The explicit bool cast relies on UnityEngine.Object's truthiness, so the check also
-			// fails for a destroyed scheduler, not only for null.
-			if ((bool)scheduler)
+			// UnityEngine.Object's truthiness: the check also fails for a destroyed scheduler, not
+			// only for null.
+			if (scheduler)
 			{
 				scheduler.PreciseUnschedule(OnUpdateTimerExpired);
 				scheduler.PreciseUnschedule(OnLocalLockUpdateStateUpdateRequired);

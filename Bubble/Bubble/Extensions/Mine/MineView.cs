@@ -138,7 +138,7 @@ namespace Bubble.Extensions.Mine
 		private void Emit1(int amount)
 		{
 			// The check on this matters because the repeating action can fire after destruction.
-			if ((bool)this && (bool)continuesParticles1)
+			if (this && continuesParticles1)
 			{
 				continuesParticles1.transform.position = (sparklesPosition ? sparklesPosition.position : base.transform.position);
 				continuesParticles1.Emit(amount);
@@ -147,7 +147,7 @@ namespace Bubble.Extensions.Mine
 
 		private void Emit2(int amount)
 		{
-			if ((bool)this && (bool)continuesParticles2)
+			if (this && continuesParticles2)
 			{
 				continuesParticles2.transform.position = (sparklesPosition ? sparklesPosition.position : base.transform.position);
 				continuesParticles2.Emit(amount);
