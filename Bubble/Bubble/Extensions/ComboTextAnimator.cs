@@ -80,15 +80,15 @@ namespace Bubble.Extensions
       if (this.action == null)
         return;
       this.action.Abort(this.actionToken);
-      this.action = (BaseAction) null;
+      this.action = null;
     }
 
     private void OnScoreCounted(int combo)
     {
       if (this.gameStateInfo == null)
         return;
-      // Captions only play while the game state is 0.
-      if ((int) this.gameStateInfo.GetState() != 0)
+      // Captions only play while the game is in its normal state.
+      if (this.gameStateInfo.GetState() != GameStateInfo.State.Normal)
         return;
       this.PlayAnimation(delegate
         {
@@ -101,7 +101,7 @@ namespace Bubble.Extensions
           // Combos above 7 reuse the last table entry; combo 12 uses index 7.
           int index = UnityEngine.Mathf.Min(combo, this.emitCount.Length - 1);
           LocalisedValueData localizedString = LocalisationStringExtensions.Localize(prefix + index.ToString());
-          string text = (string) localizedString;
+          string text = localizedString;
           // A result still containing the key prefix counts as a missing translation and shows
           // nothing.
           if (string.IsNullOrEmpty(text) || text.Contains(prefix))
@@ -115,7 +115,7 @@ namespace Bubble.Extensions
           if (this.action != null)
           {
             this.action.Abort(this.actionToken);
-            this.action = (BaseAction) null;
+            this.action = null;
           }
           this.comboLabel.bitmapFont = this.fonts[0];
           this.comboLabel.text = UILabelExtensions.WordWrap(localizedString, this.comboLabel);
@@ -123,7 +123,7 @@ namespace Bubble.Extensions
           this.comboLabel.transform.localPosition = Vector3.up * -500f;
           string languageCode = null;
           Quaravel.Localisation.LocalisationManager localisationManager = Quaravel.Localisation.LocalisationManager.Instance;
-          if ((UnityEngine.Object) localisationManager != (UnityEngine.Object) null && localisationManager.CurrentlyLoadedCulture != null)
+          if (localisationManager != null && localisationManager.CurrentlyLoadedCulture != null)
             languageCode = localisationManager.CurrentlyLoadedCulture.LanguageCode;
           if (string.IsNullOrEmpty(languageCode))
             languageCode = "en";
@@ -133,42 +133,42 @@ namespace Bubble.Extensions
             this.comboLabel.color = this.colors[index];
           this.comboText.propertiesValues = this.materialProperties[index];
           MonoSingleton<SoundManager>.instance.PlaySound(SoundType.effect_combo_in, 1f, 1f);
-          ActionInterval easing1 = EaseExponentialOut.Give((ActionInterval) MoveLocalTo.Give(Vector3.up * -2f, 0.5f));
+          ActionInterval easing1 = EaseExponentialOut.Give(MoveLocalTo.Give(Vector3.up * -2f, 0.5f));
           ActionInterval moveLocalTo = MoveLocalTo.Give(Vector3.up * 2f, 0.2f);
-          Call call = Call.Give((Call.Delegate) (() => {
+          Call call = Call.Give(() => {
               MonoSingleton<SoundManager>.instance.PlaySoundAfterDelay(0.2f, SoundType.effect_combo_out, 1f, 1f);
-          }));
-          ActionInterval easing2 = EaseExponentialIn.Give((ActionInterval) MoveLocalTo.Give(Vector3.up * 500f, 0.5f));
+          });
+          ActionInterval easing2 = EaseExponentialIn.Give(MoveLocalTo.Give(Vector3.up * 500f, 0.5f));
           // In, a small 0.2 s overshoot, then out; the closing call plays the next queued caption
           // and releases the anim count.
-          this.action = Sequence.Give(easing1, moveLocalTo, call, easing2, Call.Give((Call.Delegate) (() =>
+          this.action = Sequence.Give(easing1, moveLocalTo, call, easing2, Call.Give(() =>
           {
             // Unity's overloaded equality is true once this component is destroyed, so callbacks
             // stop touching it then.
-            if (!((UnityEngine.Object) this != (UnityEngine.Object) null))
+            if (this == null)
               return;
-            this.action = (BaseAction) null;
+            this.action = null;
             this.PopAndPlayNext();
             --this.stageView.anim;
-          })));
+          }));
           this.actionToken = this.action.token;
           this.action.Start(this.comboLabel.gameObject);
           // Set after Start, the abort path frees the action and undoes the anim increment, since
           // the closing call never runs.
-          this.action.onAbort = (BaseAction.OnAbortDelegate) (() =>
+          this.action.onAbort = () =>
           {
-            if (!((UnityEngine.Object) this != (UnityEngine.Object) null))
+            if (this == null)
               return;
-            this.action = (BaseAction) null;
+            this.action = null;
             --this.stageView.anim;
-          });
-          Delayed.Call(0.15f, (Call.Delegate) (() =>
+          };
+          Delayed.Call(0.15f, () =>
           {
-            if ((UnityEngine.Object) this == (UnityEngine.Object) null)
+            if (this == null)
               return;
             this.particles.time = 0.0f;
             this.particles.Emit(this.emitCount[index]);
-          }));
+          });
           this.StartContinuesParticles(index);
         });
     }
@@ -178,23 +178,23 @@ namespace Bubble.Extensions
       this.continuesParticles.transform.localPosition = this.bottomAnchor.transform.localPosition;
       // Emission turns on at the combo's rate, follows the label for 0.4 s, then drops to zero so
       // existing particles fade.
-      ActionInterval sequence = Sequence.Give((FiniteTimeAction) Call.Give((Call.Delegate) (() =>
+      ActionInterval sequence = Sequence.Give(Call.Give(() =>
       {
         this.continuesParticles.time = 0.0f;
         ParticleSystem.EmissionModule emission = this.continuesParticles.emission;
         emission.enabled = true;
         emission.rate = new ParticleSystem.MinMaxCurve(this.emmisionRates[index]);
         this.continuesParticles.Play();
-      })), (FiniteTimeAction) UpdateValue.Give(0.0f, 1f, 0.4f, (UpdateValue.UpdateValueDelegate) (timeRate =>
+      }), UpdateValue.Give(0.0f, 1f, 0.4f, timeRate =>
       {
-        if (!((UnityEngine.Object) this != (UnityEngine.Object) null))
+        if (this == null)
           return;
         this.continuesParticles.transform.localPosition = this.comboLabel.transform.localPosition;
-      })), (FiniteTimeAction) Call.Give((Call.Delegate) (() =>
+      }), Call.Give(() =>
       {
         ParticleSystem.EmissionModule emission = this.continuesParticles.emission;
         emission.rate = new ParticleSystem.MinMaxCurve(0.0f);
-      })));
+      }));
       sequence.Start(this.continuesParticles.gameObject);
     }
   }
