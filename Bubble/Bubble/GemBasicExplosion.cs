@@ -158,7 +158,7 @@ namespace Bubble
 
             // Sprite grows to 1.2 over 0.2 s while fadeAction hides it from 0.1 s to 0.15 s, so it
             // vanishes mid-growth.
-            var scaleAction = EaseSine01Concave.Give((ActionInterval)ScaleTo.Give(Vector3.one * scale1, delay1, false, true, true, true));
+            var scaleAction = EaseSine01Concave.Give(ScaleTo.Give(Vector3.one * scale1, delay1, false, true, true, true));
 
             var fadeAction = Sequence.Give(
                 DelayTime.Give(delay2),
@@ -166,7 +166,7 @@ namespace Bubble
             );
 
             // Left out of the duration sum because it matches scaleAction exactly (0.2 s).
-            var glowAction1 = EaseSine01Concave.Give((ActionInterval)ScaleTo.Give(Vector3.one * scale1, delay1, false, true, true, true));
+            var glowAction1 = EaseSine01Concave.Give(ScaleTo.Give(Vector3.one * scale1, delay1, false, true, true, true));
             var glowAction2 = Sequence.Give(
                 DelayTime.Give(delay3),
                 Call.Give(() => {

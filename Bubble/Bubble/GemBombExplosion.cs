@@ -181,7 +181,7 @@ namespace Bubble
             var seq = Sequence.Give();
 
             var scaleAction = EaseSine01Convex.Give(
-                (ActionInterval)ScaleTo.Give(
+                ScaleTo.Give(
                     Vector3.one * scale,
                     GemBombExplosion.growingUpDuration,
                     false,
@@ -241,7 +241,7 @@ namespace Bubble
                     // Splash starts nearly invisible and fades in while it grows with the gem.
                     splashSprite.alpha = 0.1f;
 
-                    var scaleAction2 = EaseSine01Convex.Give((ActionInterval)ScaleTo.Give(
+                    var scaleAction2 = EaseSine01Convex.Give(ScaleTo.Give(
                         Vector3.one * scale,
                         GemBombExplosion.growingUpDuration,
                         false,

@@ -117,7 +117,7 @@ namespace Bubble
             var seq = Sequence.Give();
 
             var scaleAction = EaseSine01Concave.Give(
-                (ActionInterval)ScaleTo.Give(
+                ScaleTo.Give(
                     Vector3.one * scale,
                     growingUpDuration,
                     false,
@@ -249,8 +249,8 @@ namespace Bubble
                     shockwaveSprite.alpha = 1;
                     this.shockwave.transform.localScale = Vector3.one;
 
-                    var fadeAction2 = EaseSine01Convex.Give((ActionInterval)FadeUIWidgetTo.Give(0, 0.4f));
-                    var scaleAction2 = EaseSine01Convex.Give((ActionInterval)ScaleTo.Give(Vector3.one * 1.75f, 0.4f, false, true, true));
+                    var fadeAction2 = EaseSine01Convex.Give(FadeUIWidgetTo.Give(0, 0.4f));
+                    var scaleAction2 = EaseSine01Convex.Give(ScaleTo.Give(Vector3.one * 1.75f, 0.4f, false, true, true));
                     var spawnSplash = Simultaneity.Give(
                         fadeAction2,
                         scaleAction2

@@ -102,7 +102,7 @@ namespace Bubble
 			int counter = 0;
 			foreach(var kvp in config)
 			{
-				probs[counter] = (float)Convert.ToSingle(kvp.Value);
+				probs[counter] = Convert.ToSingle(kvp.Value);
 				keys[counter] = kvp.Key;
 				divider += probs[counter];
 				counter++;

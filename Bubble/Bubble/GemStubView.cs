@@ -72,7 +72,7 @@ namespace Bubble
 		{
 			// Unity's overloaded equality makes this true for a destroyed component, so a late
 			// call on a freed gem returns early.
-			if ((UnityEngine.Object)this == (UnityEngine.Object)null)
+			if (this == null)
 			{
 				return;
 			}

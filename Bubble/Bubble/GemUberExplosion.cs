@@ -33,7 +33,7 @@ namespace Bubble
             get
             {
                 this.Create();
-                return (object) this.action != null ? this.action.duration : 0.3f;
+                return this.action != null ? this.action.duration : 0.3f;
             }
         }
 
@@ -62,7 +62,7 @@ namespace Bubble
                 var shadowObject = shadow.shadow;
                 if (shadowObject)
                 {
-                    GameObject.Destroy((UnityEngine.Object) shadow);
+                    GameObject.Destroy(shadow);
                     Garravel.FadeUIWidgetTo.Give(0, 0.3f).Start(shadowObject);
                 }
             }
@@ -134,7 +134,7 @@ namespace Bubble
             var smallDuration = 1;
             var kickCall =
                 Garravel.Call.Give(
-                    (Garravel.Call.Delegate) (() => { this.uberGemView.loopParticles.Play(); }));
+                    () => { this.uberGemView.loopParticles.Play(); });
             moveSubAction = Garravel.MoveTo.Give(
                 UnityEngine.Vector3.zero,
                 smallDuration,
@@ -147,7 +147,7 @@ namespace Bubble
                     UnityEngine.Vector3.one * initialKick, smallDuration * 0.4f));
             var changes = Garravel.Simultaneity.Give(move, scaleTo);
             var completeCall = Garravel.Call.Give(
-                (Garravel.Call.Delegate) (() =>
+                () =>
                 {
                     // The object may be destroyed by the time the sequence reaches here, so
                     // Unity's null check guards every member access.
@@ -173,10 +173,10 @@ namespace Bubble
                             }
                         }
                     }
-                }));
+                });
             var wait = Garravel.DelayTime.Give(waitTime);
             var destroy = Garravel.Call.Give(
-                (Garravel.Call.Delegate) (() =>
+                () =>
                 {
                     if (this)
                     {
@@ -189,7 +189,7 @@ namespace Bubble
                         action = null;
                         moveSubAction = null;
                     }
-                }));
+                });
             this.action = Garravel.Sequence.Give(
                 Garravel.Call.Give(uberGemView.particles.Play),
                 kickCall,

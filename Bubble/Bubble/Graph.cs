@@ -210,7 +210,7 @@ namespace Bubble
 					def = objectsDefs.GetDef<Gem>(GetRandomKey(gem) + (group == "simple" ? (string.Empty) : "_" + group));
 				}
 
-				return def == null && considerSimpleDef ? objectsDefs.GetDef<Gem>(defKey) : def as Gem;
+				return def == null && considerSimpleDef ? objectsDefs.GetDef<Gem>(defKey) : def;
 			}
 
 			return considerSimpleDef ? objectsDefs.GetDef<Gem>(defKey) : null;

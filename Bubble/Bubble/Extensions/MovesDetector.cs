@@ -82,7 +82,7 @@ namespace Bubble.Extensions
 		{
 			Evt<Board.LoopEndState>.Register("loopEnd", OnLoopEnd);
 
-			updateAction = (BaseAction)Schedule.Give(Call.Give(Update)).Start();
+			updateAction = Schedule.Give(Call.Give(Update)).Start();
 			updateActionToken = updateAction.token;
 
 			groupFinder.OnEnter();

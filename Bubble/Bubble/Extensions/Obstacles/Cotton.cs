@@ -32,7 +32,7 @@ namespace Bubble.Extensions.Obstacles {
         Dictionary<string, object> INodeObject.iExt { get { return iExt; } }
 
         public int lives {
-            get { return ((IObstacleObject<Cotton>)this).Lives<Cotton>(); }
+            get { return this.Lives(); }
         }
 
         /// <summary>

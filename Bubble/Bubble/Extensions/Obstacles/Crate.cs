@@ -34,7 +34,7 @@ namespace Bubble.Extensions.Obstacles {
         }
 
         public int lives {
-            get { return ((IObstacleObject<Crate>)this).Lives<Crate>(); }
+            get { return this.Lives(); }
         }
 
         public bool Move(Node target) {

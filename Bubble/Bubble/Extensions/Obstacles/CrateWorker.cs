@@ -72,7 +72,7 @@ namespace Bubble.Extensions.Obstacles
             // group collection fill
             foreach (Node o in obstacles)
             {
-                Crate c = (Crate)o.GetChild<Crate>();
+                Crate c = o.GetChild<Crate>();
                 if (c != null)
                 {
                     if (c.steel)
