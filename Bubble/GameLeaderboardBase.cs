@@ -353,7 +353,7 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 	protected void RefreshUI()
 	{
 		// Unity's overloaded == makes this true for a destroyed component.
-		if ((this) == null)
+		if (this == null)
 		{
 			throw new System.InvalidOperationException("destroyed object");
 		}

@@ -38,7 +38,7 @@ public class MoveFromBottomToTopTween : IPopupTweenProvider
 
         // The callback only runs after the eased move, since Sequence runs its steps in order.
         Sequence.Give(
-            EaseExponentialOut.Give((ActionInterval)MoveLocalTo.Give(Vector3.zero, moveInDuration, false)),
+            EaseExponentialOut.Give(MoveLocalTo.Give(Vector3.zero, moveInDuration, false)),
             Call.Give(() => {
                 if (onComplete != null) {
                     onComplete();
@@ -50,7 +50,7 @@ public class MoveFromBottomToTopTween : IPopupTweenProvider
     public void MoveOut(GameObject popupGameObject, System.Action onComplete = null)
     {
         Sequence.Give(
-            EaseExponentialIn.Give((ActionInterval)MoveLocalTo.Give(stopPosition, moveOutDuration, false)),
+            EaseExponentialIn.Give(MoveLocalTo.Give(stopPosition, moveOutDuration, false)),
             Call.Give(() => {
                 // Deactivate before the callback so the popup is already hidden when the caller
                 // reacts.

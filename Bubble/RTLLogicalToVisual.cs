@@ -5,7 +5,7 @@ public class RTLLogicalToVisual : MonoBehaviour
 {
 		// Use this for initialization
 		public void Start (){
-				UILabel label =((UILabel)GetComponent<UILabel>());
+				UILabel label = GetComponent<UILabel>();
 				if(label == true)
 				{
 						string oinput = label.text;

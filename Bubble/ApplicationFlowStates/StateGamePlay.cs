@@ -166,14 +166,14 @@ public class StateGamePlay : State
 	
 	void OnGameFail()
 	{
-		if((ObscuredBool)parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
+		if(parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
 		onGameFail.Perform();
 		StopSomeGameplayFeatures();
 	}
 	
 	void OnGameFailBecauseMine()
 	{
-        if((ObscuredBool)parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
+        if(parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
         parent.StoreValue("failBecauseMine", (ObscuredBool)true);
 		onGameFailAfterMine.Perform();
 		StopSomeGameplayFeatures();
@@ -181,7 +181,7 @@ public class StateGamePlay : State
 	
 	void OnGameOutOfMoves()
 	{
-        if((ObscuredBool)parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
+        if(parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
 		
 		onOutOfMoves.Perform();
 		StopSomeGameplayFeatures();
@@ -198,7 +198,7 @@ public class StateGamePlay : State
 	
 	void OnGameOutOfMatches()
 	{
-        if((ObscuredBool)parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
+        if(parent.GetStruct<ObscuredBool>("gameWillComplete")) return;
 
 		onOutOfMatches.Perform();
 		StopSomeGameplayFeatures();

@@ -92,14 +92,14 @@ namespace GameMap
             Vector3 pos;
             if (diff > 0)
             {
-                var first = MapManager.Static.LevelControlPoint(lastIntroLevelIndex) as Transform;
-                var previous = MapManager.Static.LevelControlPoint(changeLevelIndex) as Transform;
+                var first = MapManager.Static.LevelControlPoint(lastIntroLevelIndex);
+                var previous = MapManager.Static.LevelControlPoint(changeLevelIndex);
                 var step = previous.localPosition.y - first.localPosition.y;
                 pos = new Vector3(0.0f, first.localPosition.y - step * diff, first.localPosition.z);
             }
             else
             {
-                var t = MapManager.Static.LevelControlPoint(level + 1) as Transform;
+                var t = MapManager.Static.LevelControlPoint(level + 1);
                 pos = t.localPosition;
             }
             return pos;

@@ -228,7 +228,7 @@ namespace CaldaDex.Popups
 				{
 					StoreActions(Delayed.Call(0.16f, Step6));
 				}
-				actions[i] = action as BaseAction;
+				actions[i] = action;
 				action.Start(refill[i].gameObject);
 			}
 			StoreActions(actions);

@@ -1119,7 +1119,7 @@ namespace Garravel.Social
                             Loom.QueueOnMainThread(() =>
                             {
                                 Debug.LogError("Parse login fail with excetpion: " + t.Exception);
-                                AggregateException exta = t.Exception as AggregateException;
+                                AggregateException exta = t.Exception;
                                 if (exta != null)
                                 {
                                     foreach (Exception ex in exta.InnerExceptions) Debug.LogException(ex);

@@ -40,7 +40,7 @@ namespace Quaravel.Localisation
                 fontToUse = Resources.GetBuiltinResource(typeof(Font), "Arial.ttf") as Font;
 			}
 
-			fontToUse.RequestCharactersInTexture (pWordToMeasure, (int)pLabel.fontSize, pLabel.fontStyle); 
+			fontToUse.RequestCharactersInTexture (pWordToMeasure, pLabel.fontSize, pLabel.fontStyle); 
 
 			// No text to wrap, no need to process it.
 			float textWidth = 0;
@@ -50,7 +50,7 @@ namespace Quaravel.Localisation
 				for (int i = 0; i < pWordToMeasure.Length; i++)
 				{
 					CharacterInfo ci;
-                    fontToUse.GetCharacterInfo(pWordToMeasure[i], out ci, (int)pLabel.fontSize, pLabel.fontStyle);
+                    fontToUse.GetCharacterInfo(pWordToMeasure[i], out ci, pLabel.fontSize, pLabel.fontStyle);
 					textWidth += ci.advance;
 				}
 			}
