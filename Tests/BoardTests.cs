@@ -110,8 +110,7 @@ public class BoardTests
 
 			foreach (var name in new[] { "flowEventGamePlayOutOfMoves", "flowEventGamePlayCompleted", "gamePlayLogicCompleted", "flowEventGamePlayMineWillExplode", "flowEventGamePlayFailBecauseMine", "flowEventGamePlayOutOfMatches", "flowEventBAlloonFrenzyCompleted" })
 			{
-				var eventName = name;
-				EvtDelegate listener = () => flow.Add(eventName);
+				EvtDelegate listener = () => flow.Add(name);
 				listeners.Add(new KeyValuePair<string, EvtDelegate>(name, listener));
 				Evt.Register(name, listener);
 			}

@@ -41,8 +41,7 @@ namespace UnityEngine {
 		internal static bool Send(object target, string name, object arg) {
 			var m = Pick(Find(target.GetType(), name), arg);
 			if (m == null) return false;
-			var result = Run(target, m, arg);
-			var routine = result as IEnumerator;
+			var routine = Run(target, m, arg) as IEnumerator;
 			var mb = target as MonoBehaviour;
 			if (routine != null && mb != null) Host.StartCoroutine(mb, routine);
 			return true;

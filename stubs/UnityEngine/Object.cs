@@ -77,8 +77,7 @@ namespace UnityEngine {
 		public static T Instantiate<T>(T original) where T : Object { return (T)Instantiate((Object)original); }
 		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Instantiate((Object)original, parent, worldPositionStays); }
 		public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) {
-			var clone = CloneObject(original, parent, worldPositionStays);
-			return clone;
+			return CloneObject(original, parent, worldPositionStays);
 		}
 		public static Object Instantiate(Object original) { return CloneObject(original, null, true); }
 
@@ -107,7 +106,7 @@ namespace UnityEngine {
 				t.localRotation = source.rotation;
 			}
 			cloneGo.Activate();
-			return original is GameObject ? (Object)cloneGo : map[original];
+			return original is GameObject ? cloneGo : map[original];
 		}
 
 		static GameObject CloneHierarchy(GameObject source, Dictionary<Object, Object> map) {
