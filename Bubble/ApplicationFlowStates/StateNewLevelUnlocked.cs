@@ -114,8 +114,6 @@ namespace ApplicationFlowStates
                 yield break;
             }
 
-            const float FACE_PILE_SPEED = PILE_SPEED;
-
             // When locked on a gate, the level is not unlocked and the pile moves to the gate
             // position instead.
             bool lockOnGate = UserData.ShouldLockOnCurrentGate(0);
@@ -155,7 +153,7 @@ namespace ApplicationFlowStates
 
             float facePileMoveDistance = (targetPosition - previousPosition).magnitude;
             // Duration is distance over speed. Example: 100 local units at 50 gives 2 seconds.
-            float facePileMoveDuration = facePileMoveDistance / FACE_PILE_SPEED;
+            float facePileMoveDuration = facePileMoveDistance / PILE_SPEED;
 
             bool waitingForMove = true;
 

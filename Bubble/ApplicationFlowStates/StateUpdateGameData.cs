@@ -210,8 +210,7 @@ namespace ApplicationFlowStates
 
 		private void ReloadGameData()
 		{
-			var app = ApplicationManager.instance;
-			app.ReloadGameData();
+			ApplicationManager.instance.ReloadGameData();
 		}
 
 		private UpdateGameDataCommand updateCommand;

@@ -314,8 +314,7 @@ namespace GameMap
         /// </summary>
         public GameObject GetDiamodStarGameObject()
         {
-            var result = dsAnimationStartPoint;
-            return result.Clone();
+            return dsAnimationStartPoint.Clone();
         }
 
         private void OnAnimationCompleted()

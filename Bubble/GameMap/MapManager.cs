@@ -1358,8 +1358,6 @@ namespace GameMap {
 		// ---------------------------------------------------------------------
 
 		private GameObject PrefabForLevel(bool unlocked, bool completed) {
-			GameObject goToAdd = this.levelLockedPrefab;
-
 			if(!unlocked) {
 				return this.levelLockedPrefab;
 			}
@@ -1747,8 +1745,7 @@ namespace GameMap {
 
 				for(int j = 0; j < worldCount; j++) {
 					if(this.worldsBoundary[j].Intersects(fragmentBounds)) {
-						var worldFragages = this.worldFragmentInfos[j];
-						worldFragages.fragments.Add(fragment);
+						this.worldFragmentInfos[j].fragments.Add(fragment);
 					}
 				}
 			}

@@ -565,8 +565,7 @@ namespace GameMap {
             }
 
             int index = Mathf.FloorToInt(pos / step);
-            int safeIndex = ClampFragmentIndex(index);
-            return safeIndex;
+            return ClampFragmentIndex(index);
         }
 
         private int GetClosestLoadedFragmentIndex(Vector2 position) {

@@ -203,7 +203,6 @@ namespace GameMap
 
                 #region initialize information
                 string bundleName = requirement.bundleName;
-                requirement.bundleName = bundleName;
                 requirement.isCached = bundleManager.IsAssetBundleCached(bundleName);
                 requirement.bundleSize = bundleManager.GetAssetBundleSize(bundleName);
 
@@ -770,8 +769,7 @@ namespace GameMap
             }
             float total = totalBytesToDownload;
             float progress = total > 0 ? current / total : 1;
-            float result = Mathf.Clamp01(progress);
-            return result;
+            return Mathf.Clamp01(progress);
         }
 
         private void NotifyDownloadFail(string errorDescription)

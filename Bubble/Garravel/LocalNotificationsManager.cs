@@ -93,9 +93,7 @@ namespace Garravel
 					  						System.Collections.Generic.Dictionary<string, object> options = null)
 		{
 			InternalCheck();
-			int result = backend.ScheduleNotification(title, message, action, secondsFromNow, options);
-
-			return result;
+			return backend.ScheduleNotification(title, message, action, secondsFromNow, options);
 		}
 
 		/// <summary>

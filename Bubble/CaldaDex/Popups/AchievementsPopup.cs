@@ -20,8 +20,7 @@ namespace CaldaDex.Popups
 		{
 			base.Awake ();
 
-			ApplicationManager g = ApplicationManager.instance;
-			achievementsController = g.achievementsController;
+			achievementsController = ApplicationManager.instance.achievementsController;
 
 			SetTitle("Achievements");
 			SetButton1Label("Close");

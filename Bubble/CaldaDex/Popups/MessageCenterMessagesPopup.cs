@@ -79,8 +79,7 @@ public class MessageCenterMessagesPopup : MessageCenterBasePopup, IScrollListIte
 		GameData				gameData = dataLibrary.gameData;
 		GiftData				giftData = gameData.GetGiftByID(data.giftID);
 		
-		GameObject				instance = CreateMessageItem(giftData, item);
-		return instance;
+		return CreateMessageItem(giftData, item);
 	}
 
 	public void			Hide(GameObject item)

@@ -280,11 +280,9 @@ namespace CaldaDex.Popups
 			
 			StoreActions(action);
 
-			var action4 = Delayed.Call(delayToFirstDestroyByBullet, DestroyGemsByBullet);
-			StoreActions(action4);
+			StoreActions(Delayed.Call(delayToFirstDestroyByBullet, DestroyGemsByBullet));
 
-			var action5 = Delayed.Call(delayToSecondRefill, Step9);
-			StoreActions(action5);
+			StoreActions(Delayed.Call(delayToSecondRefill, Step9));
 		}
 
 		private void FireBullet()

@@ -419,8 +419,7 @@ namespace CaldaDex.Popups
 			var targetRotation = zRotation + rotationAmount;
 			var rotation = EaseSineInOut.Give (RotateBy.Give(new Vector3 (0, 0, targetRotation), jumpDuration));
 			var move = Simultaneity.Give (takeoff, rotation);
-			var seq = Sequence.Give (sndAction, move, callback);
-			return seq;
+			return Sequence.Give (sndAction, move, callback);
 		}
 	}
 }

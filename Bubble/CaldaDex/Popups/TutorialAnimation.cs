@@ -132,8 +132,7 @@ namespace CaldaDex.Popups
             // / 0.2 s timing.
             Sequence upSeq = Sequence.Give(moveUpAction, moveDownAction);
             Sequence downSeq = Sequence.Give(scaleUpAction, scaleDownAction);
-            ActionInterval simAction = Simultaneity.Give(upSeq, downSeq);
-            return simAction;
+            return Simultaneity.Give(upSeq, downSeq);
         }
 
         /// <summary>
