@@ -276,9 +276,8 @@ public class ApplicationManager : MonoBehaviour
         }
 
         VersionInfoSource vi = VersionInfo.GetDefaultVersionInfo();
-        string str = string.Format("Hello I'm '{0}' v{1} code {2} client {3}.",
-                                   vi.bundleIdentifier, vi.GetVersionText(), vi.GetVersionCode(), 65);
-        Debug.Log(str);
+        Debug.Log(string.Format("Hello I'm '{0}' v{1} code {2} client {3}.",
+                                vi.bundleIdentifier, vi.GetVersionText(), vi.GetVersionCode(), 65));
 
         // Now we can setup global game settings. It heavily uses ApplicationUtils.
         GameUtils.SetupGlobalGameSettings();
@@ -690,8 +689,7 @@ public class ApplicationManager : MonoBehaviour
 
     private void InitializeLocalNotifications()
     {
-        LocalNotificationsManager lnm = new LocalNotificationsManager();
-        localNotifications = new NamedLocalNotificationsManager(lnm);
+        localNotifications = new NamedLocalNotificationsManager(new LocalNotificationsManager());
 
         localNotifications.RegisterForNotificationFired(KEY_NOTIFICATION_ALL_LIVE_RESTORED, OnNotificationLivesRestored);
         localNotifications.RegisterForNotificationFired(KEY_NOTIFICATION_MESSAGE_CENTER_LIMITS_RESTOCKED, OnNotificationMessageCenterLimitsRestocked);

@@ -243,8 +243,7 @@ public class ChartBoostController
 	bool ShouldDisplayAdvertisement(CBLocation location)
 	{
 		// Map or chartboost state, and all gating conditions; the location argument is ignored.
-		var parameters = (isGameInTheMap || isGameChartboostState) && (playerPlayedLevelInCurrentSession && completed3rdLevel && lastAdWasShownDayAgo && afterGratifyingParticles) && notInfoPopup;
-		return parameters;
+		return (isGameInTheMap || isGameChartboostState) && (playerPlayedLevelInCurrentSession && completed3rdLevel && lastAdWasShownDayAgo && afterGratifyingParticles) && notInfoPopup;
 	}
 
 	void DidDisplayAdvertisement(CBLocation location)

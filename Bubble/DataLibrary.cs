@@ -548,8 +548,7 @@ public class DataLibrary
     {
         get
         {
-            bool value = DataUtils.SafeToBoolean(commonData.Get(KEY_GAME_DATA_UPDATE_REQUIRED), false);
-            return value;
+            return DataUtils.SafeToBoolean(commonData.Get(KEY_GAME_DATA_UPDATE_REQUIRED), false);
         }
         set
         {

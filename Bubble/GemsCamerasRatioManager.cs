@@ -82,8 +82,7 @@ public class GemsCamerasRatioManager : MonoBehaviour
 
 	private void SetSize(float newSize)
 	{
-		Camera[] array = cameras;
-		foreach (Camera camera in array)
+		foreach (Camera camera in cameras)
 		{
 			camera.orthographicSize = newSize;
 		}

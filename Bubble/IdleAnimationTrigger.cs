@@ -54,8 +54,7 @@ public class IdleAnimationTrigger : MonoBehaviour
 			FiniteTimeAction scaleBack = ScaleTo.Give(Vector3.one, 15F / 100F);
 			FiniteTimeAction rotateBack = RotateQuaternionSpherically.Give(Quaternion.identity, 15F / 100F);
 			FiniteTimeAction moveBack = MoveLocalTo.Give(Vector3.zero, 15F / 100F);
-			FiniteTimeAction finiteTimeAction = Simultaneity.Give(scaleBack, rotateBack, moveBack);
-			finiteTimeAction.Start(anchor);
+			Simultaneity.Give(scaleBack, rotateBack, moveBack).Start(anchor);
 		}
 	}
 

@@ -1240,8 +1240,7 @@ public sealed class QuaravelHelpers : ISocialService {
             return;
         }
         
-        Popup parentPopup = null;
-        parentPopup = infoPopup.ParentPopup;
+        Popup parentPopup = infoPopup.ParentPopup;
         // The handler is removed before it may be added again, so repeated calls while the popup
         // is still showing never attach it twice. Once the popup has fully shown, the summary is
         // built through OnInfoPopupFullyShowed.

@@ -8,10 +8,9 @@ public class RTLLogicalToVisual : MonoBehaviour
 				UILabel label = GetComponent<UILabel>();
 				if(label == true)
 				{
-						string oinput = label.text;
 						// Prepends a tab like ConvertForRendering does, but the tab is not removed
 						// afterwards.
-						string input = "\t"+oinput;
+						string input = "\t"+label.text;
 						input=NBidi.NBidi.LogicalToVisual (input);
 						label.text = input;
 				}

@@ -141,8 +141,7 @@ public class Scalar {
 		// Fails when the sum wraps past int range (a positive change giving a smaller result or a
 		// negative one a larger) or falls outside [min, max]; e.g. value 5, min 0, change -6 gives
 		// false.
-		bool result = !(change > 0 && newValue < val || change < 0 && newValue > val || newValue < min || newValue > max);
-		return result;
+		return !(change > 0 && newValue < val || change < 0 && newValue > val || newValue < min || newValue > max);
 	}
 
 	public void Add(int change)

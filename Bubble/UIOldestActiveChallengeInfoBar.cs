@@ -187,10 +187,7 @@ public class UIOldestActiveChallengeInfoBar : MonoBehaviour {
 	}
 
 	void OnConnectClick() {
-		var app = ApplicationManager.instance;
-		var palHelper = app.quaravelHelpers;
-
-		palHelper.Authorize();
+		ApplicationManager.instance.quaravelHelpers.Authorize();
 	}
 
 	void HandleChallengeDataUpdate(ChallengeControllerInternals.ReadOnlyChallenge challenge, bool animated) {
