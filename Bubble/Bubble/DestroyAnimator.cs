@@ -156,8 +156,7 @@ namespace Bubble
                 // agrees with the animation that actually plays.
                 GemDestroyAnimation anim = match.source == Match.DestroySource.swapSpecial ? (loopedGems ? gv.animStandard : gv.animSpecial) : gv.animStandard;
                 if (MatchProperties.GetMatchLoose(match)) anim = gv.animSpecial;
-                var returnValue = anim ? anim.delay : 0f;
-                return returnValue;
+                return anim ? anim.delay : 0f;
             }
             return 0f;
         }
@@ -982,9 +981,7 @@ namespace Bubble
         private float TimeForPath(BezierSplineCubic spline, float minTime, long seed)
         {
             var normalTime = (spline.length / fishSpeed) - barrelTime;
-            var time = Mathf.Max(Mathf.Max(fishMinDuration, minTime), normalTime);
-
-            return time;
+            return Mathf.Max(Mathf.Max(fishMinDuration, minTime), normalTime);
         }
 
         private BezierSplineCubic PathForFish(Node target, GemView gemView, Vector3 targetPositionCorrection, int amountOfBarrels)

@@ -387,8 +387,7 @@ namespace Bubble
                     NodeView nodeView = hit.collider.GetComponent<NodeView>();
                     if (nodeView)
                     {
-                        var queryResult = Querry<List<Node>, Node>.Ask("gastankAffectedBalloons", nodeView.node);
-                        return queryResult;
+                        return Querry<List<Node>, Node>.Ask("gastankAffectedBalloons", nodeView.node);
                     }
                 }
             }

@@ -551,9 +551,7 @@ namespace Bubble.Extensions
     {
       if (IsGemSpecialCounted(gem))
       {
-        var p = PointsForGem(gem, true);
-
-        return p;
+        return PointsForGem(gem, true);
       }
 
       return 0;

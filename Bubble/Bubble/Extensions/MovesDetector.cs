@@ -156,8 +156,7 @@ namespace Bubble.Extensions
 			IEnumerable<Node> nodes;
 			if (onlyCurrentArea || board.started)
 			{
-				var currentArray = board.graph.array.currentArray;
-				nodes = new NodeArray<Node>(currentArray);
+				nodes = new NodeArray<Node>(board.graph.array.currentArray);
 			}
 			else
 				nodes = board.graph.nodes;

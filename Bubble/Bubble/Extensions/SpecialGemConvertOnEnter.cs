@@ -63,9 +63,7 @@ namespace Bubble.Extensions
                         {
                             for (int i2 = 0, j = gems.Length; i2 < j; i2++)
                             {
-                                Gem gem = gems[i2];
-                                Result.GemConvert convert = new Result.GemConvert(new HashSet<Node>() { gem.parent });
-                                result.Add(convert);
+                                result.Add(new Result.GemConvert(new HashSet<Node>() { gems[i2].parent }));
                                 doConvert = true;
                             }
                         }

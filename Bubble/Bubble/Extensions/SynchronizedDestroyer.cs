@@ -643,8 +643,7 @@ namespace Bubble.Extensions
 
         private float Distance(Node node1, Node node2)
         {
-            var distance = (node1.position - node2.position).magnitude;
-            return distance;
+            return (node1.position - node2.position).magnitude;
         }
 
         /// <summary>

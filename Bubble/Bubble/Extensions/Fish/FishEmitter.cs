@@ -116,10 +116,7 @@ namespace Bubble.Extensions.Fish
             {
                 foreach (var fish in fishes)
                 {
-                    float fishFlashTime = 0;
-                    
-                    fishFlashTime = destroyEstimator.TimeFromFlashToAllDestroysFinish(destroyed, fish);
-                    fish.SetFishMinTime(fishFlashTime);
+                    fish.SetFishMinTime(destroyEstimator.TimeFromFlashToAllDestroysFinish(destroyed, fish));
                 }
             }
 
