@@ -176,6 +176,7 @@ namespace Bubble.Extensions.Obstacles
             Crate crate = bObject as Crate;
             crate.parent.childs.Remove(crate.GetType());
             obstacles.Remove(crate.parent);
+            (crate.steel ? groupsSteels : groupsCrates).Remove(crate.parent.group, crate.parent);
 
             crate.parent.UnlockMoveIn();
             
