@@ -125,9 +125,7 @@ namespace Bubble {
       if (shockwavePrefab) {
         var pool = customPoolShockwave ? customPoolShockwave : GemExplosionsFacade.instance.gems_2_pool;
         shockwave = pool.PopInstance(shockwavePrefab, pool.gameObject);
-        // Reads target.transform even when target is unset, so a shockwave prefab assumes a
-        // target.
-        shockwave.transform.position = target.transform.position;
+        shockwave.transform.position = (target ? target.transform : transform).position;
         if (!shockwave.activeSelf) {
           shockwave.SetActive(true);
         }
