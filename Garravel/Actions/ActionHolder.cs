@@ -138,9 +138,9 @@ namespace Garravel
             while ( list.Count > 0 )
             {
                 var i = list.Count - 1;
-                var action = list[ i ];
+                var holder = list[ i ];
                 list.RemoveAt( i );
-                action.CancelAction();
+                holder.CancelAction();
             }
         } 
         

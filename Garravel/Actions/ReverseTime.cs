@@ -19,18 +19,18 @@ namespace Garravel
 
 		public static ReverseTime Give(ActionInterval action)
 		{
-			ReverseTime actionRepeat;
+			ReverseTime reverseTime;
 			if (_pool.Count > 0)
 			{
-				actionRepeat = _pool.Dequeue();
-				actionRepeat.Init(action);
+				reverseTime = _pool.Dequeue();
+				reverseTime.Init(action);
 			}
 			else
 			{
-				actionRepeat = new ReverseTime(action);
+				reverseTime = new ReverseTime(action);
 			}
 
-			return actionRepeat;
+			return reverseTime;
 		}
 
 		public override void Clean()

@@ -240,7 +240,7 @@ namespace Garravel
 		[Conditional("GF_GAME_LOG")]
 		private static void Save(bool sync)
 		{
-			bool isThreadDone = false;
+			bool isThreadRunning = false;
 			Thread runningThread = null;
 			lock(threadLog)
 			{
@@ -252,13 +252,13 @@ namespace Garravel
 				// A set saveThread means a writer is already running and will drain threadLog
 				// itself.
 				runningThread = saveThread;
-				isThreadDone = runningThread != null;
+				isThreadRunning = runningThread != null;
 			}
 			
 			if (sync)
 			{
 				// Joins the running writer first so entries are written in order.
-				if (isThreadDone)
+				if (isThreadRunning)
 					runningThread.Join();
 				
 				if (threadLog.Count > 0)
@@ -266,7 +266,7 @@ namespace Garravel
 				
 				logFile.Flush();
 			}
-			else if (!isThreadDone)
+			else if (!isThreadRunning)
 			{
 				saveThread = new Thread(SaveWorker_NotConditional);
 				saveThread.Start();

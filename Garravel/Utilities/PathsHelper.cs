@@ -196,14 +196,14 @@ namespace Garravel
 
 				foreach (var item in testPaths)
 				{
-					string path2 = string.Format("{0}/Android/data/{1}/files", item, bundleId);
+					string candidatePath = string.Format("{0}/Android/data/{1}/files", item, bundleId);
 
 					try
 					{
-						IOUtils.CreateDirectory(path2);
-						if (Directory.Exists(path2))
+						IOUtils.CreateDirectory(candidatePath);
+						if (Directory.Exists(candidatePath))
 						{
-							defaultExternalStorageEnvironmentPath = path2;
+							defaultExternalStorageEnvironmentPath = candidatePath;
 							break;
 						}
 					}

@@ -51,13 +51,13 @@ namespace Quaravel.DebugTools
             string hostType = (isLiveHost == true) ? "Live" : "Dev";
             pSettings.Text = "Quaravel (" + hostType + ")";
 
-            DeltaDNAAnalytics authenticatedConnectOb = (DeltaDNAAnalytics)_connectObject.Analytics;
+            DeltaDNAAnalytics deltaDNAAnalytics = (DeltaDNAAnalytics)_connectObject.Analytics;
             string displayKey = string.Empty;
             
             // Keys are shown only while analytics is enabled; otherwise a fixed placeholder
             // replaces them.
-            if (authenticatedConnectOb.DeltaDNAEnabled)                
-                displayKey = authenticatedConnectOb.QuaravelEnvironmentKey;
+            if (deltaDNAAnalytics.DeltaDNAEnabled)                
+                displayKey = deltaDNAAnalytics.QuaravelEnvironmentKey;
             else
                 displayKey = "Not enabled";
 
@@ -71,11 +71,11 @@ namespace Quaravel.DebugTools
             string hostType = (isLiveHost == true)? "Live" : "Dev";
             pSettings.Text = "Game (" + hostType + ")";
 
-            DeltaDNAAnalytics authenticatedConnectOb = (DeltaDNAAnalytics)_connectObject.Analytics;
+            DeltaDNAAnalytics deltaDNAAnalytics = (DeltaDNAAnalytics)_connectObject.Analytics;
             string displayKey = string.Empty;
 
-            if (authenticatedConnectOb.DeltaDNAEnabled)
-                displayKey = authenticatedConnectOb.GameEnvironmentKey;
+            if (deltaDNAAnalytics.DeltaDNAEnabled)
+                displayKey = deltaDNAAnalytics.GameEnvironmentKey;
             else
                 displayKey = "Not enabled";
 

@@ -580,7 +580,7 @@ namespace Quaravel.Utilities {
         /// URI returns an empty dictionary.
         /// </summary>
         public static System.Collections.Generic.Dictionary<string, string> ExtractQueryParameters(this System.Uri pUri) {
-            System.Collections.Generic.Dictionary<string, string> mutableCopy = new System.Collections.Generic.Dictionary<string, string>();
+            System.Collections.Generic.Dictionary<string, string> parameters = new System.Collections.Generic.Dictionary<string, string>();
 
             if (pUri != null && !string.IsNullOrEmpty(pUri.Query)) {
 
@@ -596,7 +596,7 @@ namespace Quaravel.Utilities {
                     for (int i = 0; i < keyValuePairs.Length; ++i) {
                         string[] keyValue = keyValuePairs[i].Split('=');
                         if (keyValue.Length == 2) {
-                            mutableCopy.Add(keyValue[0], keyValue[1]);
+                            parameters.Add(keyValue[0], keyValue[1]);
                         } else {
                             UnityEngine.Debug.LogError("Invalid Key/Value pair in query! Cannot Extract Value. Parameter:" + keyValuePairs[i]);
                         }
@@ -604,7 +604,7 @@ namespace Quaravel.Utilities {
                 }
             }
 
-            return mutableCopy;
+            return parameters;
         }
 
         /// <summary>

@@ -77,29 +77,29 @@ namespace Quaravel.Utilities.WebViews
         /// key, "url" or "error".
         /// </summary>
         protected void OnWebViewMessageRecieved(string pJsonData) {
-            var wvnm = JValue.Parse(pJsonData);
+            var message = JValue.Parse(pJsonData);
 
-            if (wvnm.ContainsKey("type")) {
-                var wvnmType = (WebViewNativeMessageType)Enum.Parse(typeof(WebViewNativeMessageType), wvnm["type"].StringValue);
-                switch (wvnmType) {
+            if (message.ContainsKey("type")) {
+                var messageType = (WebViewNativeMessageType)Enum.Parse(typeof(WebViewNativeMessageType), message["type"].StringValue);
+                switch (messageType) {
                 case WebViewNativeMessageType.onUrlLoaded:
                     if (OnUrlLoaded != null) {
-                        OnUrlLoaded(wvnm["url"].StringValue);
+                        OnUrlLoaded(message["url"].StringValue);
                     }
                     break;
 
                 case WebViewNativeMessageType.onUrlLoadFailed:
                     if (OnUrlLoadFailed != null) {
-                        OnUrlLoadFailed(wvnm["error"].StringValue);
+                        OnUrlLoadFailed(message["error"].StringValue);
                     }
                     break;
                 case WebViewNativeMessageType.onUrlFiltered:
                     if (OnUrlFiltered != null) {
-                        OnUrlFiltered(wvnm["url"].StringValue);
+                        OnUrlFiltered(message["url"].StringValue);
                     }
                     break;
                 default:
-                    Debug.LogError("Message type is not known to AbstractNativeHook:" + wvnmType);
+                    Debug.LogError("Message type is not known to AbstractNativeHook:" + messageType);
                     break;
                 }
             } else {
