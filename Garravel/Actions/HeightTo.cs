@@ -105,7 +105,7 @@ namespace Garravel
 
 			// Heights are whole numbers, so the lerp is rounded; from 10 to 20 at timeRate 0.25
 			// gives 12.5, which rounds to 12.
-			widget.height = Mathf.RoundToInt(Mathf.Lerp((float)originalHeight, (float)targetHeight, timeRate));
+			widget.height = Mathf.RoundToInt(Mathf.Lerp(originalHeight, targetHeight, timeRate));
 		}
 	}
 }

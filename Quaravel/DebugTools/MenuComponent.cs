@@ -69,7 +69,7 @@ namespace Quaravel.DebugTools
 
         public Color GetColor(int r, int g, int b)
         {
-            return new Color((float)r / 255f, (float)g / 255f, (float)b / 255f);
+            return new Color(r / 255f, g / 255f, b / 255f);
         }
 
         // NOTE: Apparently Texture2d generation isnt very efficient, so we cache textures we've already used

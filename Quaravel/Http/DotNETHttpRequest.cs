@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 
-using System.Collections.Specialized;
-
 namespace Quaravel.Http
 {
     
@@ -94,7 +92,7 @@ namespace Quaravel.Http
                 HttpStatusCode statusCode;
                 byte[] payloadBytes;
                 Dictionary<string, string> headers;                                    
-                using (HttpWebResponse response = (((WebRequest)state.Request).EndGetResponse(pResult) as HttpWebResponse))
+                using (HttpWebResponse response = (state.Request.EndGetResponse(pResult) as HttpWebResponse))
                 {
                     ExtractDataFromResponse(pResult, response, out statusCode, out payloadBytes, out headers);                    
                 }
@@ -173,7 +171,7 @@ namespace Quaravel.Http
         private HttpWebRequest CreateRequestWithData(HttpRequestData pRequestData)
         {
             HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create (new Uri(UnityEngine.WWW.Redirect(pRequestData.Url)));
-            ((WebRequest)request).Method = pRequestData.Method.ToString();
+            request.Method = pRequestData.Method.ToString();
             
             if(pRequestData.Headers != null)
             {
@@ -187,13 +185,13 @@ namespace Quaravel.Http
                     {
                         // Set replaces an existing value, so each header name ends up with exactly
                         // one value.
-                        if(((NameValueCollection)((WebRequest)request).Headers).Get(header.Key) == null)
+                        if(request.Headers.Get(header.Key) == null)
                         {
-                            ((NameValueCollection)((WebRequest)request).Headers).Add(header.Key, header.Value);
+                            request.Headers.Add(header.Key, header.Value);
                         }
                         else
                         {
-                            ((NameValueCollection)((WebRequest)request).Headers).Set(header.Key, header.Value);
+                            request.Headers.Set(header.Key, header.Value);
                         }
                     }
                 }
@@ -203,7 +201,7 @@ namespace Quaravel.Http
             {
                 // The body is written synchronously while the request is built, before
                 // BeginGetResponse.
-                using(Stream stream = ((WebRequest)request).GetRequestStream())
+                using(Stream stream = request.GetRequestStream())
                 {
                     byte[] payloadBytes = pRequestData.PayloadBytes;
                     stream.Write(payloadBytes, 0, payloadBytes.Length);
@@ -246,9 +244,9 @@ namespace Quaravel.Http
         private static Dictionary<string, string> GetHeaderDictionary(HttpWebResponse pResponse)
         {
             Dictionary<string, string> headers = new Dictionary<string, string>();
-            foreach(string key in ((NameValueCollection)((WebResponse)pResponse).Headers).AllKeys)
+            foreach(string key in pResponse.Headers.AllKeys)
             {
-                string value = ((NameValueCollection)((WebResponse)pResponse).Headers)[key];
+                string value = pResponse.Headers[key];
                 // Add throws on a duplicate key; keys come from the response's distinct header
                 // names.
                 headers.Add(key, value);
@@ -272,11 +270,11 @@ namespace Quaravel.Http
                 break;
                 
                 case "content-length":
-                    ((WebRequest)pRequest).ContentLength = Convert.ToInt64(pValue);
+                    pRequest.ContentLength = Convert.ToInt64(pValue);
                 break;
                 
                 case "content-type":
-                    ((WebRequest)pRequest).ContentType = pValue;
+                    pRequest.ContentType = pValue;
                 break;
                 
                 case "expect":
@@ -300,7 +298,7 @@ namespace Quaravel.Http
                 break;
                 
                 case "proxy-connection":
-                    ((WebRequest)pRequest).Proxy = new WebProxy(pValue);
+                    pRequest.Proxy = new WebProxy(pValue);
                 break;
                 
                 default:
