@@ -1051,12 +1051,45 @@ public class ApplicationManager : MonoBehaviour
         achievementsController = new AchievementsController(dataLibrary, quaravelConnect, quaravelHelpers);
         // Each complex achievement is built from the listed sub-achievement IDs; the progressive
         // ones complete at the given counts (10, 100, 10).
-        achievementsController.DefineComplexAchievement(115, new[] { 116, 117, 118, 119, 120, 121, 122, 150, 123 });
-        achievementsController.DefineComplexAchievement(135, new[] { 136, 137, 138, 139, 140, 141, 142, 143, 144, 151, 145, 146, 147, 148 });
-        achievementsController.DefineComplexAchievement(124, new[] { 125, 126, 127, 128, 129, 130, 131, 132, 133, 134 });
-        achievementsController.DefineProgressiveAchievement(126, 10);
-        achievementsController.DefineProgressiveAchievement(127, 100);
-        achievementsController.DefineProgressiveAchievement(133, 10);
+        achievementsController.DefineComplexAchievement(QuaravelConstants.ACHIEVEMENT_LEVEL, new[] {
+            QuaravelConstants.ACHIEVEMENT_NEWBIE,
+            QuaravelConstants.ACHIEVEMENT_FUN_PARK,
+            QuaravelConstants.ACHIEVEMENT_ALICE_IN_WONDERLAND,
+            QuaravelConstants.ACHIEVEMENT_PIRATE,
+            QuaravelConstants.ACHIEVEMENT_AQUA_LAND,
+            QuaravelConstants.ACHIEVEMENT_WILD_WEST,
+            QuaravelConstants.ACHIEVEMENT_DINO_WORLD,
+            QuaravelConstants.ACHIEVEMENT_HAUNTED_FOREST,
+            QuaravelConstants.ACHIEVEMENT_MR_FUN });
+        achievementsController.DefineComplexAchievement(QuaravelConstants.ACHIEVEMENT_STAR_GAZER, new[] {
+            QuaravelConstants.ACHIEVEMENT_5_LEVELS_WITH_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_25_LEVELS_WITH_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_75_LEVELS_WITH_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_FUN_PARK_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_ALICE_IN_WONDERLAND_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_PIRATE_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_AQUA_LAND_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_WILD_WEST_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_DINO_WORLD_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_HAUNTED_FOREST_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_ALL_ORIGINAL_LEVELS_ALL_STARS,
+            QuaravelConstants.ACHIEVEMENT_DIAMOND_STAR,
+            QuaravelConstants.ACHIEVEMENT_50_DIAMOND_STARS,
+            QuaravelConstants.ACHIEVEMENT_DIAMOND_STARS_COLLECTOR });
+        achievementsController.DefineComplexAchievement(QuaravelConstants.ACHIEVEMENT_TASKS, new[] {
+            QuaravelConstants.ACHIEVEMENT_FRIEND_IN_NEED,
+            QuaravelConstants.ACHIEVEMENT_SUPPORTER,
+            QuaravelConstants.ACHIEVEMENT_GIVER,
+            QuaravelConstants.ACHIEVEMENT_COMBINER,
+            QuaravelConstants.ACHIEVEMENT_SCIENTIS,
+            QuaravelConstants.ACHIEVEMENT_NEVER_ALONE,
+            QuaravelConstants.ACHIEVEMENT_SOCIALBEE,
+            QuaravelConstants.ACHIEVEMENT_BEST_FRIEND,
+            QuaravelConstants.ACHIEVEMENT_COMMUNITY_SUPPORT,
+            QuaravelConstants.ACHIEVEMENT_BLING });
+        achievementsController.DefineProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_SUPPORTER, 10);
+        achievementsController.DefineProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_GIVER, 100);
+        achievementsController.DefineProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_COMMUNITY_SUPPORT, 10);
     }
 
     private void CleanupAchievements()
@@ -1425,8 +1458,8 @@ public class ApplicationManager : MonoBehaviour
             // once.
             if (notification.giftUseType == GiftUseType.OnlyOne || notification.giftUseType == GiftUseType.RequestOnly)
             {
-                achievementsController.AwardAchievement(132);
-                achievementsController.UpdateProgressiveAchievementWithUniqueKey(133, notification.senderID);
+                achievementsController.AwardAchievement(QuaravelConstants.ACHIEVEMENT_BEST_FRIEND);
+                achievementsController.UpdateProgressiveAchievementWithUniqueKey(QuaravelConstants.ACHIEVEMENT_COMMUNITY_SUPPORT, notification.senderID);
             }
         }
     }
@@ -1440,9 +1473,9 @@ public class ApplicationManager : MonoBehaviour
         if (achievementsController == null)
             return;
 
-        achievementsController.AwardAchievement(125);
-        achievementsController.UpdateProgressiveAchievement(126, 1);
-        achievementsController.UpdateProgressiveAchievement(127, 1);
+        achievementsController.AwardAchievement(QuaravelConstants.ACHIEVEMENT_FRIEND_IN_NEED);
+        achievementsController.UpdateProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_SUPPORTER, 1);
+        achievementsController.UpdateProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_GIVER, 1);
     }
 
     private void OnRequestSended(long giftID)
@@ -1464,7 +1497,7 @@ public class ApplicationManager : MonoBehaviour
         // Awarded only for a confirmed challenge in which the user has made some progress.
         if (challenge.totalUserProgress > 0)
         {
-            achievementsController.AwardAchievement(149);
+            achievementsController.AwardAchievement(QuaravelConstants.ACHIEVEMENT_FIRST_CHALLENGE_COMPLETED);
         }
     }
     

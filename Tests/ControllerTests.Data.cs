@@ -72,17 +72,17 @@ public partial class ControllerTests : IDisposable
 	}
 
 	[Fact]
-	public void TenProgressStepsCompleteAchievement126AndFireItsEvent()
+	public void TenProgressStepsCompleteTheSupporterAchievementAndFireItsEvent()
 	{
 		StartGame();
 		var completed = new List<int>();
 		app.achievementsController.onNewAchievementComplete += completed.Add;
 		for (int i = 0; i < 9; i++)
-			app.achievementsController.UpdateProgressiveAchievement(126, 1);
+			app.achievementsController.UpdateProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_SUPPORTER, 1);
 		Assert.Empty(completed);
-		app.achievementsController.UpdateProgressiveAchievement(126, 1);
-		Assert.Equal(new[] { 126 }, completed);
-		Assert.Contains(126, app.achievementsController.GetCompletedAchivements());
+		app.achievementsController.UpdateProgressiveAchievement(QuaravelConstants.ACHIEVEMENT_SUPPORTER, 1);
+		Assert.Equal(new[] { QuaravelConstants.ACHIEVEMENT_SUPPORTER }, completed);
+		Assert.Contains(QuaravelConstants.ACHIEVEMENT_SUPPORTER, app.achievementsController.GetCompletedAchivements());
 	}
 
 	[Fact]
@@ -116,7 +116,7 @@ public partial class ControllerTests : IDisposable
 		Assert.True(reward.isChallenge);
 		Assert.True(challenges.ConfirmCompletedChallenge(7));
 		Assert.False(challenges.AnyChallengeIsCompleted);
-		Assert.Contains(149, app.achievementsController.GetCompletedAchivements());
+		Assert.Contains(QuaravelConstants.ACHIEVEMENT_FIRST_CHALLENGE_COMPLETED, app.achievementsController.GetCompletedAchivements());
 		var gold = app.dataLibrary.userData.gold;
 		int goldBefore = gold.GetValue();
 		Assert.True(app.notificationsController.AcceptGift(reward.id));

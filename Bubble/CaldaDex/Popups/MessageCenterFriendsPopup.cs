@@ -549,7 +549,7 @@ namespace CaldaDex.Popups
 
 				if(friendCount >= 1)
 				{
-					achievementsController.AwardAchievement(130);
+					achievementsController.AwardAchievement(QuaravelConstants.ACHIEVEMENT_NEVER_ALONE);
 				}
 
 				// count friends currently played the game during last week
@@ -567,7 +567,7 @@ namespace CaldaDex.Popups
 
 				if (activePlayerCount >= 50)
 				{
-					achievementsController.AwardAchievement(131);
+					achievementsController.AwardAchievement(QuaravelConstants.ACHIEVEMENT_SOCIALBEE);
 				}
 			}
 		}
