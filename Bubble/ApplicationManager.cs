@@ -277,7 +277,7 @@ public class ApplicationManager : MonoBehaviour
 
         VersionInfoSource vi = VersionInfo.GetDefaultVersionInfo();
         Debug.Log(string.Format("Hello I'm '{0}' v{1} code {2} client {3}.",
-                                vi.bundleIdentifier, vi.GetVersionText(), vi.GetVersionCode(), 65));
+                                vi.bundleIdentifier, vi.GetVersionText(), vi.GetVersionCode(), ApplicationConstants.CLIENT_VERSION));
 
         // Now we can setup global game settings. It heavily uses ApplicationUtils.
         GameUtils.SetupGlobalGameSettings();
@@ -475,7 +475,7 @@ public class ApplicationManager : MonoBehaviour
                 GetVersionInfo(gameDataDescription, out clientVersion, out definitionVersion);
                 // Downloaded data is only accepted when its "client" version equals the client
                 // version this build is compiled for (65, the same value logged at startup).
-                if (clientVersion != 65)
+                if (clientVersion != ApplicationConstants.CLIENT_VERSION)
                     throw new InvalidDataException("Invalid client version.");
 
                 // Downloaded definitions older than the ones shipped in the build are rejected, so
@@ -533,7 +533,7 @@ public class ApplicationManager : MonoBehaviour
             GetVersionInfo(gameDataDescription, out clientVersion, out definitionVersion);
             // A built-in hash or version mismatch is swallowed, so this method can return null.
             // LoadGameDataForDataLibrary then skips DataLibrary.Initialize entirely.
-            if (clientVersion != 65)
+            if (clientVersion != ApplicationConstants.CLIENT_VERSION)
                 throw new InvalidDataException("Fatal error - invalid build in description client version and defined client version in constants!");
         }
         catch (Exception)

@@ -241,7 +241,7 @@ public class UpdateGameDataCommand : Command
 			onChallengeData(challengesData);
 		}
 		// The command fails outright whenever the server reports a client version above 65.
-		if (65 < latestClientVersion)
+		if (ApplicationConstants.CLIENT_VERSION < latestClientVersion)
 		{
 			DataUtils.SafeCall(onFail, FailReason.InvalidClientVersion);
 			NotifyCommandFailAndCleanup();

@@ -79,7 +79,7 @@ public class DataTests : IDisposable
 		var manager = go.AddComponent<ApplicationManager>();
 		manager.buildInGameDataDescription = new TextAsset(GameDataFile.Encode(description, out hash));
 		manager.buildInGameDataDescriptionHash = hash;
-		manager.buildInDefinitionClientVersion = 65;
+		manager.buildInDefinitionClientVersion = ApplicationConstants.CLIENT_VERSION;
 		manager.buildInDefinitionVersion = 1;
 		return manager;
 	}
@@ -152,7 +152,7 @@ public class DataTests : IDisposable
 			string plain = File.ReadAllText(GameDataFile.PlainPath);
 			server.Get<Server.BackendService>().Publish(plain.Replace("\"definition\": 1", "\"definition\": 2"));
 			string result = null;
-			var update = new UpdateGameDataCommand(BackendTargetName.Android, description, 65, 1, null, null, backend);
+			var update = new UpdateGameDataCommand(BackendTargetName.Android, description, ApplicationConstants.CLIENT_VERSION, 1, null, null, backend);
 			update.onDataUpdated += () => result = "updated";
 			update.onIsActual += () => result = "actual";
 			update.onFail += reason => result = reason.ToString();
@@ -164,7 +164,7 @@ public class DataTests : IDisposable
 			Assert.Equal(2, Definition(Manager(out hash).GetGameDataDescription()));
 
 			result = null;
-			var again = new UpdateGameDataCommand(BackendTargetName.Android, description, 65, 2, null, null, backend);
+			var again = new UpdateGameDataCommand(BackendTargetName.Android, description, ApplicationConstants.CLIENT_VERSION, 2, null, null, backend);
 			again.onDataUpdated += () => result = "updated";
 			again.onIsActual += () => result = "actual";
 			again.Execute();

@@ -62,7 +62,7 @@ namespace ApplicationFlowStates {
                 versionInfoSource.version, 
                 versionInfoSource.revision,
                 applicationManager.dataLibrary.gameData.version.definition,
-                65,
+                ApplicationConstants.CLIENT_VERSION,
                 "Quaravel live",
                 host);
 			popup.SetHintLocalizationKey(null);

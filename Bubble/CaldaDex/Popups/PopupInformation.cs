@@ -42,7 +42,7 @@ namespace CaldaDex.Popups
 				var versionInfo = VersionInfo.GetDefaultVersionInfo();
 				if( versionInfo != null )
 				{
-					tmpVersion = versionInfo.version + "." + 65;
+					tmpVersion = versionInfo.version + "." + ApplicationConstants.CLIENT_VERSION;
 				}
 				
 				var manager = ApplicationManager.instance;
