@@ -583,7 +583,7 @@ public class DataLibrary
     public int AvailableLevelsCount
     {
         // The level count is capped at 192 even when the level set is longer.
-        get { return System.Math.Min(gameData.GetLevelsSet().Count, 192); }
+        get { return System.Math.Min(gameData.GetLevelsSet().Count, QuaravelConstants.LAST_LEVEL_NUMBER); }
     }
     /// <summary>
     /// Selects level data.

@@ -11,7 +11,7 @@ public sealed class QuaravelHelpers : ISocialService {
     private const string QUARAVEL_AUTH_COMPLETED = "quaravel_auth_completed";
     private const float MOCKUP_DATA_RESPONSE_DELAY_FAST = 0.1f;
     private const float MOCKUP_DATA_RESPONSE_DELAY_SLOW = 0.1f;
-    private const int MAX_LEVEL = 192;
+    private const int MAX_LEVEL = QuaravelConstants.LAST_LEVEL_NUMBER;
     private const string LEVEL_LEADERBOARD_NAME = "PlayerPosition";
 	private const int MAX_ELEMENTS_ON_SINGLE_PAGE = 1000;
 	private const int MIN_TIME_BETWEEN_CONTACTS_REFRESH = 60;

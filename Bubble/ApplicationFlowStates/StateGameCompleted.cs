@@ -186,7 +186,7 @@ namespace ApplicationFlowStates {
 				int unlockedLevelId = dataLibrary.userData.unlockedLevel.GetValue();
 				// The no-more-levels popup appears only when the player has just beaten the
 				// highest unlocked level and that level is at least 192.
-				bool shouldShowNoMoreLevelsPopup = unlockedLevelId >= 192 &&
+				bool shouldShowNoMoreLevelsPopup = unlockedLevelId >= QuaravelConstants.LAST_LEVEL_NUMBER &&
 					currentlLevelId == unlockedLevelId;
 				
 				if(shouldShowNoMoreLevelsPopup)

@@ -947,7 +947,7 @@ namespace Garravel.Social
                 // Levels read from the leaderboard are clamped. completedLevel falls in the range
                 // 0..192 and level in the range 1..192. For example, a value of 0 gives
                 // completedLevel 0 and level 1.
-                int maxLevel = 192;
+                int maxLevel = QuaravelConstants.LAST_LEVEL_NUMBER;
                 GameUser user;
                 GameUser me = this.internalAuthorizedUser;
                 for (int i = 0, count = scores.Count; i < count; i++)
