@@ -109,7 +109,7 @@ public static class HeyzapController
 
 			// Rolling 24-hour window, not calendar days: a video at 10:00 frees its slot at 10:00
 			// next day.
-			if (ts - time >= 24 * 60 * 60)
+			if (ts - time >= TimeUtils.SECONDS_IN_DAY)
 			{
 				rewardedList.RemoveAt(i);
 				needToSave = true;

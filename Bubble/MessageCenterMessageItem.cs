@@ -420,10 +420,10 @@ public class MessageCenterMessageItem : PoolElement
 		int		timerPeriodInSeconds = 1;
 		
 		
-		if (remainingTimeInSeconds >= 86400/* one day */ || remainingTimeInSeconds >= 2 * 3600 /* two hours */) {
-			timerPeriodInSeconds = 3600;
-		} else if (remainingTimeInSeconds >= 2 * 60 /* two minutes */){
-			timerPeriodInSeconds = 60;
+		if (remainingTimeInSeconds >= TimeUtils.SECONDS_IN_DAY || remainingTimeInSeconds >= 2 * TimeUtils.SECONDS_IN_HOUR) {
+			timerPeriodInSeconds = TimeUtils.SECONDS_IN_HOUR;
+		} else if (remainingTimeInSeconds >= 2 * TimeUtils.SECONDS_IN_MINUTE){
+			timerPeriodInSeconds = TimeUtils.SECONDS_IN_MINUTE;
 		}
 		
 		scheduled = true;

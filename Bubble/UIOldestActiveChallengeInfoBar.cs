@@ -409,7 +409,7 @@ public class UIOldestActiveChallengeInfoBar : MonoBehaviour {
 			// Clamped at zero once the end time has passed, which then shows the "checking" text.
 			int timeLeftSeconds = nowLocal < endTimeLocal ? (int)(endTimeLocal - nowLocal).TotalSeconds : 0;
 
-			int days = timeLeftSeconds / 86400;
+			int days = timeLeftSeconds / TimeUtils.SECONDS_IN_DAY;
 			if ( days > 0 ) {
 				if ( days > 1 ) {
 					timeLeftLabel.SetLocalizationKey("challenge_bar.time_days", days );		// text "in X days" 
@@ -419,9 +419,9 @@ public class UIOldestActiveChallengeInfoBar : MonoBehaviour {
 
 			} else if ( timeLeftSeconds > 0 ) {
 				// Below one day, hours stay below 24; e.g. 5000 seconds shows 1:23:20.
-				int hours = timeLeftSeconds / 3600;
-				int minutes = (timeLeftSeconds / 60) % 60;
-				int seconds = timeLeftSeconds % 60;
+				int hours = timeLeftSeconds / TimeUtils.SECONDS_IN_HOUR;
+				int minutes = (timeLeftSeconds / TimeUtils.SECONDS_IN_MINUTE) % TimeUtils.MINUTES_IN_HOUR;
+				int seconds = timeLeftSeconds % TimeUtils.SECONDS_IN_MINUTE;
 
 				timeLeftLabel.SetLocalizationKey("challenge_bar.time_hours", hours.ToString(), minutes.ToString("D2"), seconds.ToString("D2"));// text with fotmat ex: 23:49:01
 			} else {
@@ -451,13 +451,13 @@ public class UIOldestActiveChallengeInfoBar : MonoBehaviour {
 
 		int timeLeftSeconds = nowLocal < endTimeLocal ? (int)(endTimeLocal - nowLocal).TotalSeconds : 0;
 
-		int days = timeLeftSeconds / 86400;
-		int hours = (timeLeftSeconds / 3600) % 24;
+		int days = timeLeftSeconds / TimeUtils.SECONDS_IN_DAY;
+		int hours = (timeLeftSeconds / TimeUtils.SECONDS_IN_HOUR) % TimeUtils.HOURS_IN_DAY;
 
 		if ( days > 1 ) {
-			return 86400;
+			return TimeUtils.SECONDS_IN_DAY;
 		} else if ( days > 0 && hours > 1 ) {
-			return 3600;
+			return TimeUtils.SECONDS_IN_HOUR;
 		} else {
 			return 1;
 		}

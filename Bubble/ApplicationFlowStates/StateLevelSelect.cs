@@ -342,8 +342,8 @@ namespace ApplicationFlowStates
 				// Backward compatibility support, if GD isn't defined.
 				inviteReminderFirstPeriodSessionsCount = inviteReminderFirstPeriodSessionsCount == 0 ? 2 : inviteReminderFirstPeriodSessionsCount;
 				inviteReminderSecondPeriodCount = inviteReminderSecondPeriodCount == 0 ? 7 : inviteReminderSecondPeriodCount;
-				inviteReminderSecondPeriodDurationInSeconds = inviteReminderSecondPeriodDurationInSeconds == 0 ? 24 * 3600 : inviteReminderSecondPeriodDurationInSeconds;
-				inviteReminderThirdPeriodDurationInSeconds = inviteReminderThirdPeriodDurationInSeconds == 0 ? 7 * 24 * 3600 : inviteReminderThirdPeriodDurationInSeconds;
+				inviteReminderSecondPeriodDurationInSeconds = inviteReminderSecondPeriodDurationInSeconds == 0 ? TimeUtils.SECONDS_IN_DAY : inviteReminderSecondPeriodDurationInSeconds;
+				inviteReminderThirdPeriodDurationInSeconds = inviteReminderThirdPeriodDurationInSeconds == 0 ? 7 * TimeUtils.SECONDS_IN_DAY : inviteReminderThirdPeriodDurationInSeconds;
 
 				long currentTimestamp = (long)TimeUtils.GetTimestampInSeconds();
 				// A timestamp of 0 means the first reminder, which stores the current time as the

@@ -277,12 +277,12 @@ namespace NotificationsControllerInternals
 				if (closestDate <= 0.0 && notificationsToSend.Count > 0)
 				{
 					// Queued sends have no server date yet, so a full day is assumed.
-					return 24d * 60d * 60d;
+					return TimeUtils.SECONDS_IN_DAY;
 				}
 				// The server timestamp is converted to local time before being compared with the
 				// local frame clock. For example, a send at local time T and now at T+3600 gives
 				// 86400 - 3600 = 82800 s.
-				return Math.Max(0d, TimeUtils.TimestampInSecondsServerToLocal(backendController, closestDate) + 24d * 60d * 60d - TimeUtils.CurrentFrameTimestampInSeconds);
+				return Math.Max(0d, TimeUtils.TimestampInSecondsServerToLocal(backendController, closestDate) + TimeUtils.SECONDS_IN_DAY - TimeUtils.CurrentFrameTimestampInSeconds);
 			}
 		}
 
@@ -323,7 +323,7 @@ namespace NotificationsControllerInternals
 			{
 				// The window is inclusive here (>=), while CanSendGiftToUser and
 				// ActiveReceiveLimitForGift use a strict >.
-				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - 24d * 60d * 60d;
+				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - TimeUtils.SECONDS_IN_DAY;
 				foreach (var pair in innerDict)
 				{
 					if (pair.Value >= limit) result++;
@@ -372,7 +372,7 @@ namespace NotificationsControllerInternals
 			Dictionary<long, double> innerDict;
 			if (getGiftsPerNotificationDates.TryGetValue(giftID, out innerDict))
 			{
-				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - 24d * 60d * 60d;
+				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - TimeUtils.SECONDS_IN_DAY;
 				foreach (var pair in innerDict)
 				{
 					if (pair.Value > limit) result++;
@@ -416,13 +416,13 @@ namespace NotificationsControllerInternals
 				{
 					if (closestDate > pair.Value) closestDate = pair.Value;
 				}
-				return Math.Max(0d, TimeUtils.TimestampInSecondsServerToLocal(backendController, closestDate) + 24d * 60d * 60d - TimeUtils.CurrentFrameTimestampInSeconds);
+				return Math.Max(0d, TimeUtils.TimestampInSecondsServerToLocal(backendController, closestDate) + TimeUtils.SECONDS_IN_DAY - TimeUtils.CurrentFrameTimestampInSeconds);
 			}
 			for (int i = 0, max = notificationsToSend.Count; i < max; i++)
 			{
 				var notificationToSend = notificationsToSend[i];
 				if (notificationToSend.giftID != giftID) continue;
-				return 24d * 60d * 60d;
+				return TimeUtils.SECONDS_IN_DAY;
 			}
 			return 0d;
 		}
@@ -448,7 +448,7 @@ namespace NotificationsControllerInternals
 			double date;
 			if (innerDict.TryGetValue(targetUserID, out date))
 			{
-				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - 24d * 60d * 60d;
+				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - TimeUtils.SECONDS_IN_DAY;
 				if (date >= limit) return true;
 			}
 			return false;
@@ -485,7 +485,7 @@ namespace NotificationsControllerInternals
 			if (sendGiftsToUsersDates.TryGetValue(giftID, out innerDict) && innerDict.TryGetValue(targetUserID, out date))
 			{
 				if (!backendController.IsLastKnownServerTimeConfident) return false;
-				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - 24d * 60d * 60d;
+				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - TimeUtils.SECONDS_IN_DAY;
 				if (date > limit) return false;
 			}
 			for (int i = 0, max = notificationsToSend.Count; i < max; i++)
@@ -907,7 +907,7 @@ namespace NotificationsControllerInternals
 				// removals is shared across gifts and cleared after each one, so it holds only the
 				// current gift's expired users.
 				List<string> removals = null;
-				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - 24d * 60d * 60d;
+				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - TimeUtils.SECONDS_IN_DAY;
 				foreach (var pair in sendGiftsToUsersDates)
 				{
 					var userDatesDict = pair.Value;
@@ -939,7 +939,7 @@ namespace NotificationsControllerInternals
 			}
 			if (getGiftsPerNotificationDates.Count > 0)
 			{
-				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - 24d * 60d * 60d;
+				var limit = TimeUtils.DateTimeToTimestampInSeconds(backendController.LastKnownServerTime) - TimeUtils.SECONDS_IN_DAY;
 				foreach (var pair in getGiftsPerNotificationDates)
 				{
 					var notificationsDict = pair.Value;
@@ -975,8 +975,8 @@ namespace NotificationsControllerInternals
 				// Fires when the earliest recorded date plus 24 h is reached, which asks
 				// for a server time refresh. That refresh triggers OnLastKnownServerTimeUpdate,
 				// which calls UpdateNotifications and re-runs this pruning.
-				timeToUpdateLimits = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value + 24d * 60d * 60d));
-				var updateTime = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value + 24d * 60d * 60d));
+				timeToUpdateLimits = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value + TimeUtils.SECONDS_IN_DAY));
+				var updateTime = backendController.TimeServerToLocal(TimeUtils.DateTimeFromTimestampInSeconds(updatingHistoryLimits.Value + TimeUtils.SECONDS_IN_DAY));
 				scheduler.PreciseSchedule(OnLocalLockUpdateStateUpdateRequired, updateTime);
 			}
 
