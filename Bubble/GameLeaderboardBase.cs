@@ -330,7 +330,7 @@ public abstract class GameLeaderboardBase : MonoBehaviour
 			this.CalculateOffsetAndWantedUsers(pageIndex, out offset, out wantedUsers);
 			
 			// One row more than wanted is requested. If it comes back, another page exists.
-			System.IDisposable request = this.LoadScores(this.levelNumber, offset, wantedUsers + 1, this.OnScoreRequestSuccess, this.OnScoreRequestFail);
+			System.IDisposable request = this.LoadScores(this.levelNumber, offset, wantedUsers + ADDITIONAL_USER, this.OnScoreRequestSuccess, this.OnScoreRequestFail);
 			
 			// A null request means there is nothing to wait for, so the board does not show as
 			// loading.

@@ -160,7 +160,7 @@ public class UpdateGameDataCommand : Command
 		{
 			// onStartUpdate fires at most once, and only if the init request is still running
 			// after more than 1 second. The field is nulled so it cannot fire again later.
-			if (onStartUpdate != null && TimeUtils.AbsoluteSecondsBetweenDates(TimeUtils.CurrentFrameTime, requestStartTime) > 1.0)
+			if (onStartUpdate != null && TimeUtils.AbsoluteSecondsBetweenDates(TimeUtils.CurrentFrameTime, requestStartTime) > MAX_TIME_TO_SHOW_UPDATE_NOTIFICATION)
 			{
 				DataUtils.SafeCall(onStartUpdate);
 				onStartUpdate = null;
@@ -280,7 +280,7 @@ public class UpdateGameDataCommand : Command
 		{
 			DataUtils.SafeCall(onStartUpdate);
 			onStartUpdate = null;
-			DataUtils.SafeCall(onProgress, Mathf.Clamp((float)progressIndex * 0.1f, 0f, 1f));
+			DataUtils.SafeCall(onProgress, Mathf.Clamp(progressIndex * progressStep, 0f, 1f));
 			progressIndex++;
 			yield return downloadVersionsAndLevels.Current;
 		}
@@ -846,7 +846,7 @@ public class UpdateGameDataCommand : Command
 	{
 		WWW request = new WWW(URL);
 		DateTime requestStartTime = TimeUtils.CurrentFrameTime;
-		while (!request.isDone && TimeUtils.AbsoluteSecondsBetweenDates(TimeUtils.CurrentFrameTime, requestStartTime) < 60.0)
+		while (!request.isDone && TimeUtils.AbsoluteSecondsBetweenDates(TimeUtils.CurrentFrameTime, requestStartTime) < TIMEOUT_DURATION)
 		{
 			if (shouldCancel)
 			{
@@ -905,7 +905,7 @@ public class UpdateGameDataCommand : Command
 		byte[] dataRAW = System.Text.Encoding.UTF8.GetBytes(JSON.Encode(data, false, false, int.MaxValue));
 		WWW remoteRequest = new WWW(URL, dataRAW, BackendConstants.DEFAULT_REQUEST_HEADERS);
 		DateTime requestStartTime = TimeUtils.CurrentFrameTime;
-		while (!remoteRequest.isDone && TimeUtils.AbsoluteSecondsBetweenDates(TimeUtils.CurrentFrameTime, requestStartTime) < 60.0)
+		while (!remoteRequest.isDone && TimeUtils.AbsoluteSecondsBetweenDates(TimeUtils.CurrentFrameTime, requestStartTime) < TIMEOUT_DURATION)
 		{
 			if (shouldCancel)
 			{

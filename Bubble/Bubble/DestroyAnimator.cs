@@ -1274,8 +1274,8 @@ namespace Bubble
                 int combo = match.GetCombo();
                 if (combo == 0) combo = (int) scoreCounter.C;
 
-                int comboMin = 401;
-                int comboMax = 407;
+                int comboMin = (int)SoundType.effect_combo_1;
+                int comboMax = (int)SoundType.effect_combo_7;
                 int comboLen = comboMax - comboMin + 1;
 
                 combo = Mathf.Clamp(combo, 1, comboLen);

@@ -20,8 +20,8 @@ namespace Bubble {
 			int count = 0;
 			// Combo sounds run from SoundType 401 to 407; with amountCombo = 6 the seventh gem
 			// onward keeps playing 407.
-			int startCombo = 401;
-			int lastCombo = 407;
+			int startCombo = (int)SoundType.effect_combo_1;
+			int lastCombo = (int)SoundType.effect_combo_7;
 			int amountCombo = lastCombo - startCombo;
 
 			foreach(Result.ResultAction action in actions) {

@@ -354,7 +354,7 @@ namespace Bubble
                     var fadeAction2 = FadeUIWidgetTo.Give(0, 0.5f);
                     // Shockwave grows from 0.8 to 1.8 times intensity over 1 s while fading out in
                     // 0.5 s.
-                    var scaleAction2 = EaseExponentialOut.Give(ScaleTo.Give(Vector3.one * 1.8f * this.intensity, 1, false, true, true));
+                    var scaleAction2 = EaseExponentialOut.Give(ScaleTo.Give(Vector3.one * 1.8f * this.intensity, shockwaveDuration, false, true, true));
                     var spawnSplash = Simultaneity.Give(
                         scaleAction2,
                         fadeAction2

@@ -56,7 +56,7 @@ namespace Bubble
 
 		public override float duration
 		{
-			get { return 1f; }
+			get { return shockwaveDuration; }
 		}
 
 		public override float delay

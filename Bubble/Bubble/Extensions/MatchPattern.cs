@@ -21,8 +21,7 @@ namespace Bubble.Extensions
   public class ScoreCounter : BubbleObjectBase, ICustomAction, IDestroyFilter, IExtension
   {
     /// <summary>
-    /// Not referenced by the shown code; each FilterDestroyedMatches call resets combosAvailable to
-    /// 1 directly.
+    /// Each FilterDestroyedMatches call resets combosAvailable to this.
     /// </summary>
     const int combosPerRefill = 1;
 
@@ -94,7 +93,7 @@ namespace Bubble.Extensions
     {
       // Allows at most one combo increment per destroyed batch, however many refill matches it
       // contains.
-      combosAvailable = 1;
+      combosAvailable = combosPerRefill;
 
       // Two prisms swapped together score everything they destroy through T, and the per-source
       // counting is skipped.

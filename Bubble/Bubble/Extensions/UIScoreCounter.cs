@@ -313,9 +313,9 @@ namespace Bubble.Extensions {
 							const float FIRST_PART = 0.165f;
 							// The fade-in and fade-out add up to the 0.5 s scale duration, so the
 							// burst fades out exactly as it finishes scaling.
-							const float LATER_PART = 0.5f - FIRST_PART;
+							const float LATER_PART = STAR_NOTIFICATION_DURATION - FIRST_PART;
 							FadeUISpriteTo achivedPulseFadeIn = FadeUISpriteTo.Give(1.0f, FIRST_PART);
-							ScaleTo achivedPulseScale = ScaleTo.Give(Vector3.one * 1.5f, 0.5f, false, true, true, true);
+							ScaleTo achivedPulseScale = ScaleTo.Give(Vector3.one * 1.5f, STAR_NOTIFICATION_DURATION, false, true, true, true);
 							FadeUISpriteTo achivedPulseFadeOut = FadeUISpriteTo.Give(0.0f, LATER_PART);
 							Sequence achivedPulseFade = Sequence.Give(playSound, achivedPulseFadeIn, achivedPulseFadeOut);
 							Simultaneity achivedPulse = Simultaneity.Give(achivedPulseFade, achivedPulseScale);

@@ -181,7 +181,7 @@ namespace Bubble.Extensions
             // If threshold 4 is zero or less, the factor stays at float.MaxValue and the clamp
             // turns any positive score into a full bar.
             this.scoreToStarProgress = float.MaxValue;
-            float scorePerStar = this.starThreshold4 * 1f;
+            float scorePerStar = this.starThreshold4 * COUNTER_MAX_VALUE_PERCENT_OF_LAST_STAR_TRESHOLD;
             if (scorePerStar > 0f)
             {
                 this.scoreToStarProgress = 1f / scorePerStar;
