@@ -171,7 +171,7 @@ namespace Quaravel
                 // Built lazily so every caller, including the constructors' log line, gets the
                 // same value.
                 if (!_sdkVersion.HasValue)
-                    _sdkVersion = new VersionNumber(1, 7, "final");
+                    _sdkVersion = new VersionNumber(AssemblyVersionInfo.Major, AssemblyVersionInfo.Minor, AssemblyVersionInfo.Revision);
 
                 return _sdkVersion.Value;
             }

@@ -32,7 +32,7 @@ namespace Quaravel
 
         internal bool Authenticate(HttpResponseData pHttpResponse, string accessToken, out string newNonce)
         {
-            return Authenticate((int)pHttpResponse.StatusCode != 200, pHttpResponse.Payload, pHttpResponse.Headers, accessToken, out newNonce);
+            return Authenticate(pHttpResponse.StatusCode != System.Net.HttpStatusCode.OK, pHttpResponse.Payload, pHttpResponse.Headers, accessToken, out newNonce);
         }
 
         public bool Authenticate(bool pIsError, string pBody, Dictionary<string, string> pHeaders, string accessToken, out string newNonce)

@@ -822,7 +822,7 @@ namespace Quaravel.Http
 			// debug logging is on.
 			if ( !string.IsNullOrEmpty ( pResponse.Url ) &&
 				pResponse.Url.Contains ( "resource/subscriber/avatar/" ) &&
-				( int ) pResponse.StatusCode == 404 )
+				pResponse.StatusCode == HttpStatusCode.NotFound )
 			{
 				// you'll see this a lot, so just silently ignore it if debug logging is off!
 				if ( Connect.EnableDebugLogging )
