@@ -482,7 +482,7 @@ namespace CaldaDex
 					var refillGem = refill[i];
 
 					var refillMotion = Sequence.Give(DelayTime.Give(UnityEngine.Random.value * 0.03f),
-						MoveLocalBy.Give(Vector3.up * 34, 0.2f),
+						MoveLocalBy.Give(UPPER_TILE_OFFSET, SINGLE_TILE_MOVE_DURATION),
 						GetBounceAction(refillGem));
 
 					// Only the last refill gem continues to Step6; every refill gem gets a random

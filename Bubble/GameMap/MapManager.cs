@@ -943,7 +943,7 @@ namespace GameMap {
 			// Проверяем анимацию hard старов
 			// this.starsAnimationsInProgressCount == 0 - нет анимации лвла
 			if(this.starsAnimationsInProgressCount == 0) {
-				this.CheckAvaliableDiamondStarAnimation(0.5f);
+				this.CheckAvaliableDiamondStarAnimation(INITIAL_STAR_ANIMATION_DELAY);
 			}
 
 			if(this.starsAnimationsInProgressCount == 0) {

@@ -341,7 +341,7 @@ namespace CaldaDex.Popups
 				{
 					s = Sequence.Give(
 						DelayTime.Give(UnityEngine.Random.value * 0.03f),
-						MoveLocalBy.Give(Vector3.up * 34f, 0.2f),
+						MoveLocalBy.Give(UPPER_TILE_OFFSET, SINGLE_TILE_MOVE_DURATION),
 						GetBounceAction(refill[r]));
 
 				}

@@ -275,7 +275,7 @@ namespace CaldaDex.Popups
 					s = Sequence.Give
 						(
 							DelayTime.Give(Random.value * 0.03f),
-							MoveLocalBy.Give(Vector3.up * 34, 0.2f),
+							MoveLocalBy.Give(UPPER_TILE_OFFSET, SINGLE_TILE_MOVE_DURATION),
 							GetBounceAction(refill[i])
 						);
 				}

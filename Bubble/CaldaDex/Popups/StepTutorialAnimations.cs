@@ -452,7 +452,7 @@ namespace CaldaDex.Popups
 				// the layout.
 				var refillAction = Sequence.Give(
 					DelayTime.Give(UnityEngine.Random.value * 0.03f),
-                    MoveLocalBy.Give(Vector3.up * 34, 0.2f),
+                    MoveLocalBy.Give(UPPER_TILE_OFFSET, SINGLE_TILE_MOVE_DURATION),
                     GetBounceAction(refill[i])
                 );
 

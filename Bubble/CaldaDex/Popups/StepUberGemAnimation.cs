@@ -219,7 +219,7 @@ namespace CaldaDex.Popups
 			{
 				var action = Sequence.Give(
 					DelayTime.Give(UnityEngine.Random.value * 0.03f),
-					MoveLocalBy.Give(Vector3.up * 34, 0.2f),
+					MoveLocalBy.Give(UPPER_TILE_OFFSET, SINGLE_TILE_MOVE_DURATION),
 					GetBounceAction(refill[i])
 				);
 				// Step6 is scheduled only once, on the last gem, and 0.16 seconds in, so it begins
