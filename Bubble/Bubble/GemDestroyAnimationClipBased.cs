@@ -2,7 +2,6 @@ using System;
 
 namespace Bubble
 {
-	using GemFactory = Garravel;
 	using Garravel;
 	using UnityEngine;
 

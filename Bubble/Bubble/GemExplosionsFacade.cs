@@ -1,7 +1,6 @@
 namespace Bubble
 {
 	using Extensions.SpecialGems;
-	using GemFactory = Garravel;
 	using Garravel;
 	using UnityEngine;
 

@@ -3,7 +3,6 @@ namespace Bubble
 	using Extensions;
 	using Extensions.Fish;
 	using Extensions.SpecialGems;
-	using GemFactory = Garravel;
 	using Garravel;
 	using System.Collections.Generic;
 	using UnityEngine;
@@ -52,7 +51,7 @@ namespace Bubble
 		private Transform blockkWaveBottom;
 		private Transform blockWaveTop;
 		
-		private List<GemFactory.ActionHolder> animActions = new List<GemFactory.ActionHolder>();
+		private List<ActionHolder> animActions = new List<ActionHolder>();
 
 		public override float duration
 		{
