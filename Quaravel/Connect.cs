@@ -970,22 +970,6 @@ namespace Quaravel
             return GetUserContacts(AccessToken.TokenString);
         }
 
-        private Async<string> GetLocalUserId()
-        {
-            return _userManager.GetLocalUser().Then((User pLocalUser) =>
-            {
-                if (pLocalUser == null)
-                    return Async<string>.MakePrecompleted(null);
-
-                var idResult = new Async<string>();
-                pLocalUser.GetUserInfo().Wait((UserInfo pUserInfo) =>
-                {
-                    idResult.Complete(pUserInfo == null ? null : pUserInfo.UserId);
-                });
-                return idResult;
-            });
-        }
-
         /// <summary>
         /// Gets a list of groups the currently authenticated user belongs to.
         /// </summary>
@@ -993,11 +977,12 @@ namespace Quaravel
         [Obsolete("Use Connect.Users.GetLocalUserGroups()")]
         public Async<List<Group>> GetLocalUserGroups()
         {
-            return GetLocalUserId().Then((string pUserId) =>
+            // The groups are asked for by the local user's id, not the access token.
+            return GetLocalUserInfo().Then((UserInfo pUserInfo) =>
             {
-                if (pUserId == null)
+                if (pUserInfo == null)
                     return Async<List<Group>>.MakePrecompleted(null);
-                return GetUserGroups(pUserId);
+                return GetUserGroups(pUserInfo.UserId);
             });
         }
 
