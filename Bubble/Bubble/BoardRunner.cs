@@ -101,8 +101,8 @@ namespace Bubble
 				}
 			}
 
-            // engagementMaxMoves is the per-level "dMoves" value from user data and defaults to 0. It is
-            // handed to MovesCounter.
+            // engagementMaxMoves is the per-level "dMoves" value from user data and defaults to 0. It
+            // is handed to MovesCounter.
             var engagementMaxMoves = 0;
 			if (applicationManager)
 			{
