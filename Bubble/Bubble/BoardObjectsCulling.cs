@@ -36,18 +36,18 @@ namespace Bubble
 
 		void OnEnable()
 		{
-			EvtBase<EvtDelegate>.Register("presentationAnimStart", AnimBoardStart);
-			EvtBase<EvtDelegate>.Register("presentationAnimStart", AnimBoardStop);
-			EvtBase<EvtDelegate>.Register("presentationAnimStart", AnimRefillStop);
-			EvtBase<EvtDelegate>.Register("presentationAnimStart", AnimRefillStop);
+			EvtBase<EvtDelegate>.Register(StageViewPresentation.animStart, AnimBoardStart);
+			EvtBase<EvtDelegate>.Register(StageViewPresentation.animStop, AnimBoardStop);
+			EvtBase<EvtDelegate>.Register(RefillAnimator.animStart, AnimRefillStart);
+			EvtBase<EvtDelegate>.Register(RefillAnimator.animStop, AnimRefillStop);
 		}
 
 		void OnDisable()
 		{
-			EvtBase<EvtDelegate>.Unregister("presentationAnimStart", AnimBoardStart);
-			EvtBase<EvtDelegate>.Unregister("presentationAnimStart", AnimBoardStop);
-			EvtBase<EvtDelegate>.Unregister("presentationAnimStart", AnimRefillStop);
-			EvtBase<EvtDelegate>.Unregister("presentationAnimStart", AnimRefillStop);
+			EvtBase<EvtDelegate>.Unregister(StageViewPresentation.animStart, AnimBoardStart);
+			EvtBase<EvtDelegate>.Unregister(StageViewPresentation.animStop, AnimBoardStop);
+			EvtBase<EvtDelegate>.Unregister(RefillAnimator.animStart, AnimRefillStart);
+			EvtBase<EvtDelegate>.Unregister(RefillAnimator.animStop, AnimRefillStop);
 		}
 
 		void AnimBoardStart()
