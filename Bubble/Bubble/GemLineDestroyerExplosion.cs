@@ -442,13 +442,13 @@ namespace Bubble
 
 		private void SetTransmissionLockedNodes(Gem gem, Match match)
 		{
-			if (match == null || match.nextMatches.IsNullOrEmpty())
-				return;
-			
 			this.blockWaveLeft = null;
 			this.blockWaveRight = null;
 			this.blockkWaveBottom = null;
 			this.blockWaveTop = null;
+
+			if (match == null || match.nextMatches.IsNullOrEmpty())
+				return;
 
 			List<Match> nextMatches = match.nextMatches;
 			// Defaults to the first next match when none originates from this gem.
