@@ -347,6 +347,8 @@ namespace Garravel
 				Action<int> onComplete;
 				if (notificationIDToCallback.TryGetValue(notificationID, out onComplete))
 				{
+					// A fired id is free for the next notification, so its callbacks go with it.
+					notificationIDToCallback.Remove(notificationID);
 					if (onComplete != null)
 					{
 						onComplete(notificationID);
