@@ -30,7 +30,11 @@ public partial class FlowTests
 		Assert.True(RunUntil(() => mainMenuActive));
 		var userData = app.dataLibrary.userData;
 		int gold = userData.gold.GetValue();
+		// Facebook alone loads its friends (Quaravel is signed out): the game's social hub reads as loading.
+		bool loadingAtBegin = false;
+		app.socialService.onFriendListUpdateBegin += () => loadingAtBegin = app.socialService.isFriendListUpdating;
 		ConnectAsAlice(new Dictionary<string, string> { { "1002", "Bob" } });
+		Assert.True(loadingAtBegin);
 		Assert.Equal(gold + app.dataLibrary.gameData.ExtraGoldForFacebookConnect, userData.gold.GetValue());
 		Assert.Equal("1001", ParseUser.CurrentUser.Get<string>("authData.facebook.id"));
 		Assert.NotSame(friend, ParseUser.CurrentUser);

@@ -155,9 +155,8 @@ public class SocialHub : ISocialService
 	{
 		get
 		{
-			// True only when every registered service counts as loading; unauthorized services are
-			// never counted, so one unauthorized service keeps this false.
-			return loadingsInProgress >= services.Count;
+			// True while any authorized service is loading, as the begin and end events tell.
+			return loadingsInProgress > 0;
 		}
 	}
 
