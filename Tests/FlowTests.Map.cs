@@ -165,6 +165,15 @@ public partial class FlowTests
 			SendGift("carol", player);
 			Host.RunFor(61);
 			Assert.True(RunUntil(() => list.GetComponentsInChildren<MessageCenterMessageItem>().Length == 2));
+
+			// More gifts than the list has rows for: one that comes in past its rows still stretches the scroll bounds to
+			// every message (a 100 high row each).
+			foreach (var sender in new[] { "dave", "erin", "frank", "grace", "heidi", "ivan" })
+				SendGift(sender, player);
+			Host.RunFor(61);
+			SendGift("judy", player);
+			Host.RunFor(61);
+			Assert.True(RunUntil(() => list.transform.Find("filler").GetComponent<UIWidget>().height == 9 * 100));
 		}
 		finally
 		{

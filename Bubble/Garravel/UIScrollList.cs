@@ -155,13 +155,13 @@ namespace Garravel
     //--------------------------Обработка событий от источника данных-----------
   public void OnItemAdded(int index)
   {
+   UpdateFillerSize();
    // An insertion past the end of the tracked range does not shift any shown row, so only an empty
    // tracked list needs handling there.
    if (index > lastAvailableItemIndex + 1 && availableItems.Count > 0)
    {
     return;
    }
-   UpdateFillerSize();
    if (!started)
    {
     // возможно события начнут вызываться раньше чем отработает Awake
