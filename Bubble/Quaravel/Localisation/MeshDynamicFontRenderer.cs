@@ -177,16 +177,15 @@ namespace Quaravel.Localisation
 		#region IDynamicFontRenderer implementation
 
 		/// <summary>
-		/// The setter ignores the value and always deactivates both objects. The next non-empty
-		/// mesh update turns them back on.
+		/// The setter turns both objects on or off together.
 		/// </summary>
 		public bool IsActive
 		{ 
 			get{ return FontObject.activeSelf || EmojiObject.activeSelf;}
 			set
 			{ 
-				FontObject.SetActive (false);
-				EmojiObject.SetActive (false); 
+				FontObject.SetActive (value);
+				EmojiObject.SetActive (value); 
 			}
 		}
 
