@@ -105,7 +105,10 @@ public class ActionTests
 		}
 		var scaled = new GameObject("scaled");
 		EaseExponentialOut.Give(MoveLocalTo.Give(Vector3.right, 1f), 0.5f).Start(scaled);
-		Host.RunFor(0.5f);
+		Host.RunFor(0.0625f);
+		// A bounce in hops off its start: it never goes back below it.
+		Assert.True(movers[EaseEnum.BounceIn].transform.localPosition.x > 0f);
+		Host.RunFor(0.4375f);
 		// Half the exponential curve 1 - 2^-5 plus half the linear 0.5.
 		Assert.Equal(0.734375f, scaled.transform.localPosition.x, 4);
 		foreach (var pair in movers)

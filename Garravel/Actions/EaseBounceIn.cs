@@ -1,9 +1,5 @@
 namespace Garravel
 {
-	/// <summary>
-	/// The type is named as a bounce, but Update applies MathUtils.EaseBackIn; it is the curve the
-	/// code actually runs here.
-	/// </summary>
 	public class EaseBounceIn : ActionEase
 	{
 		static PooledQueue<EaseBounceIn> _pool = new PooledQueue<EaseBounceIn>();
@@ -50,7 +46,7 @@ namespace Garravel
 		{
 			base.Update(timeRate);
 
-			innerAction.Update(MathUtils.EaseBackIn(timeRate));
+			innerAction.Update(MathUtils.EaseBounceIn(timeRate));
 		}
 	}
 }

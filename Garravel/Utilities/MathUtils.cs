@@ -205,14 +205,6 @@ namespace Garravel
 		const float BACK = 1.70158f;
 
 		/// <summary>
-		/// Backs off below 0 before it goes to 1.
-		/// </summary>
-		public static float EaseBackIn(float t)
-		{
-			return t * t * ((BACK + 1f) * t - BACK);
-		}
-
-		/// <summary>
 		/// Goes past 1 and comes back.
 		/// </summary>
 		public static float EaseBackOut(float t)
@@ -231,6 +223,35 @@ namespace Garravel
 			}
 			t -= 2f;
 			return 0.5f * (t * t * ((s + 1f) * t + s) + 2f);
+		}
+
+		/// <summary>
+		/// Hops off 0 in growing bounces (the mirror of a ball dropped on the floor), then reaches 1.
+		/// </summary>
+		public static float EaseBounceIn(float t)
+		{
+			float x = 1f - t;
+			float bounce;
+			if (x < 1f / 2.75f)
+			{
+				bounce = 7.5625f * x * x;
+			}
+			else if (x < 2f / 2.75f)
+			{
+				x -= 1.5f / 2.75f;
+				bounce = 7.5625f * x * x + 0.75f;
+			}
+			else if (x < 2.5f / 2.75f)
+			{
+				x -= 2.25f / 2.75f;
+				bounce = 7.5625f * x * x + 0.9375f;
+			}
+			else
+			{
+				x -= 2.625f / 2.75f;
+				bounce = 7.5625f * x * x + 0.984375f;
+			}
+			return 1f - bounce;
 		}
 
 		/// <summary>
