@@ -14,6 +14,12 @@ namespace Garravel
 
         public static bool UpdateSpriteSheet(TextAsset asset)
         {
+            // No asset (a cleared sheet) is no sheet.
+            if (asset == null)
+            {
+                return false;
+            }
+
             // Any old entry is dropped first, so the Add below cannot hit a duplicate key and a
             // failed parse leaves nothing stale.
             if (dict.ContainsKey(asset))
