@@ -164,7 +164,8 @@ public class SocialHub : ISocialService
 	{
 		get
 		{
-			return failedLoadings >= services.Count;
+			// Every authorized service failed; unauthorized ones are never counted.
+			return failedLoadings >= authorizedServices;
 		}
 	}
 
@@ -261,6 +262,8 @@ public class SocialHub : ISocialService
 
 	private void OnAuthorizationChange()
 	{
+		// A service signed in or out adds or takes its friends, before the hub's listeners read them.
+		friendListIsOutDated = true;
 		CheckFullyLoadedServices();
 		CheckLoadingInProgress();
 		CheckAuthorizedServices();
