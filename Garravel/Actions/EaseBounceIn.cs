@@ -1,5 +1,9 @@
 namespace Garravel
 {
+	/// <summary>
+	/// Bounce-in easing wrapper: Update drives the action by MathUtils.EaseBounceIn, which hops off
+	/// its start in growing bounces before it ends.
+	/// </summary>
 	public class EaseBounceIn : ActionEase
 	{
 		static PooledQueue<EaseBounceIn> _pool = new PooledQueue<EaseBounceIn>();
